@@ -1,0 +1,38 @@
+using UnityEngine;
+
+public class AbilityActionType : IOctSaveIgnore
+{
+    public bool self;
+
+    public virtual AbilityAction Begin(Ability ability) { return null; }
+}
+
+/// <summary>
+/// A running effect of an ability; it registers with the ability on construction and unregisters in
+/// End.
+/// </summary>
+public class AbilityAction
+{
+    public Ability ability { get; private set; }
+
+    public AbilityAction(AbilityActionType type, Ability ability)
+    {
+        this.ability = ability;
+        ability.AddAction(this);
+    }
+
+    public AbilityAction(OctSaveInitializer initializer)
+    {
+
+    }
+
+    public virtual void Tick(float dt)
+    {
+
+    }
+
+    public virtual void End(AbilityResolution resolution)
+    {
+        ability.RemoveAction(this);
+    }
+}

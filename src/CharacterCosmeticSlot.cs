@@ -1,0 +1,7 @@
+using System.Collections.Generic;
+
+public class CharacterCosmeticSlot
+{
+    public string name;
+    public List <CharacterCosmetic> cosmetics;
+}

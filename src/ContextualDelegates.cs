@@ -1,0 +1,6 @@
+/// <summary>
+/// Visitor callbacks over contextual functions and interactions; neither returns a value.
+/// </summary>
+public delegate void ContextualFunctionVisitor(ContextualFunction function);
+
+public delegate void ContextualInteractionVisitor(ContextualInteraction interaction);

@@ -1,0 +1,7 @@
+using UnityEngine;
+public class GraveTombstoneVariant : PropAccentType
+{
+    public GraveTombstoneVariant(OctDatGlobalInitializer initializer) : base(initializer)
+    {
+    }
+}

@@ -1,0 +1,7 @@
+public interface IEndlessMonsterMomentStatsProvider
+{
+	/// <summary>
+	/// Single accessor returning the stats as an EndlessMonsterMomentStats value.
+	/// </summary>
+	EndlessMonsterMomentStats GetStats();
+}

@@ -1,0 +1,3 @@
+public delegate bool InformationFilter(Information information);
+
+public delegate void InformationVisitor(Information information);

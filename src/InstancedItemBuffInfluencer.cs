@@ -1,0 +1,4 @@
+/// <summary>
+/// Maps a buff definition to a float influence value.
+/// </summary>
+public delegate float InstancedItemBuffInfluencer(InstancedItemBuffDefinition definition);

@@ -1,0 +1,13 @@
+using OctSave;
+
+[OctSaveData("LeafState")]
+public enum LeafState
+{
+	/// <summary>
+	/// Normal is 0, so default-initialised values read as Normal.
+	/// </summary>
+	Normal,
+	Falling,
+	Empty,
+	Growing
+}

@@ -1,0 +1,23 @@
+public class OfferPeaceQuest : EnvoyQuest
+{
+	public OfferPeaceQuest(Pawn from, Pawn to, Party executor, DiplomaticAction action)
+		: base(from, to, executor, action)
+	{
+	}
+
+	public OfferPeaceQuest(OctSaveInitializer initializer)
+		: base(initializer)
+	{
+	}
+
+	public override void CastReason()
+	{
+		Opinion opinion = from.ruler.GetOpinion(to.ruler);
+		// A reason is only set when the sender's ruler has an opinion of at least Enough toward
+		// the target ruler.
+		if (opinion != null && opinion.GetStrength() >= Opinion.Strength.Enough)
+		{
+			reason = opinion.information.reason;
+		}
+	}
+}

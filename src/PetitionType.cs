@@ -1,0 +1,74 @@
+using System.Collections.Generic;
+
+public class PetitionType : RenlarelDatGlobal
+{
+	public string name { get; private set; }
+
+	public float priority { get; private set; }
+
+	public ScriptableConversation conversation;
+
+	public List<string> tags { get; private set; } = new List<string>();
+
+	public List<PetitionStep> steps = new List<PetitionStep>();
+
+	public PetitionType(RenlarelDatGlobalInitializer initializer) : base(initializer)
+	{
+		if (!initializer.forDefaults)
+		{
+			Manager<PetitionManager>.Instance.AddType(this);
+		}
+	}
+
+	List<RenlarelScriptCondition> drawConditions = new List<RenlarelScriptCondition>();
+
+	public List<PetitionCasting> castings = new List<PetitionCasting>();
+
+	List<RenlarelScriptCondition> procConditions = new List<RenlarelScriptCondition>();
+
+	public List<RenlarelScriptOperation> procOperations = new List<RenlarelScriptOperation>();
+
+	public List<RenlarelScriptOperation> completeOperations = new List<RenlarelScriptOperation>();
+
+	public List<RenlarelScriptOperation> procFailedOperations = new List<RenlarelScriptOperation>();
+
+	/// <summary>
+	/// With no draw conditions the type is never drawn at random; it can still be triggered or
+	/// queued.
+	/// </summary>
+	public float ScoreDraw(RenlarelScriptContext context)
+	{
+		if (drawConditions.Count == 0)
+		{
+			return 0f;
+		}
+		var score = 1f;
+		foreach (RenlarelScriptCondition condition in drawConditions)
+		{
+			score *= condition.Score(context);
+			// Stops at the first non-positive product so later conditions are not evaluated.
+			if (score <= 0f)
+			{
+				return 0f;
+			}
+		}
+		return score;
+	}
+
+	/// <summary>
+	/// Unlike ScoreDraw, an empty condition list scores 1, so triggering always passes.
+	/// </summary>
+	public float ScoreProc(RenlarelScriptContext context)
+	{
+		var score = 1f;
+		foreach (RenlarelScriptCondition condition in procConditions)
+		{
+			score *= condition.Score(context);
+			if (score <= 0f)
+			{
+				return 0f;
+			}
+		}
+		return score;
+	}
+}

@@ -1,0 +1,8 @@
+using UnityEngine;
+
+/// <summary>
+/// An empty component type with no members.
+/// </summary>
+public class StatDeltaPerMinuteStatusEffectType : MonoBehaviour
+{
+}

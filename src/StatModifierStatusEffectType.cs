@@ -1,0 +1,10 @@
+public class StatModifierStatusEffectType : StatusEffectType
+{
+	public StatModifierStatusEffectType(OctDatGlobalInitializer initializer) : base(initializer)
+	{
+	}
+
+	public string statName;
+
+	public float statDelta;
+}

@@ -1,0 +1,10 @@
+public class StatMultiplierStatusEffectType : StatusEffectType
+{
+	public StatMultiplierStatusEffectType(OctDatGlobalInitializer initializer) : base(initializer)
+	{
+	}
+
+	public string statName;
+
+	public float statMult;
+}

@@ -1,0 +1,5 @@
+/// <summary>
+/// Singleton manager for verbs; it adds no members.
+/// </summary>
+public class VerbManager : Manager<VerbManager> {
+}
