@@ -1,0 +1,366 @@
+// Stand-in for the Unity engine (UnityEngine): colliders, Rigidbody and Collision. Colliders give the physics queries their world-space shapes; nothing is simulated.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+	public class Collider : Component
+	{
+		/// <summary>Every collider made; the queries skip destroyed, disabled and inactive ones.</summary>
+		internal static readonly List<Collider> all = new List<Collider>();
+
+		public Collider() { all.Add(this); }
+
+		public bool enabled { get; set; } = true;
+
+		/// <summary>
+		/// Distance from p to the surface when the collider is placed at pos/rot (negative inside a
+		/// solid shape), and the outward direction from the surface towards p.
+		/// </summary>
+		internal virtual float Distance(Vector3 p, Vector3 pos, Quaternion rot, out Vector3 normal)
+		{
+			normal = Vector3.up;
+			return float.PositiveInfinity;
+		}
+
+		/// <summary>
+		/// First distance t in [0, max] at which a sphere of radius r moving from o along the unit
+		/// direction d touches the collider, with the surface normal there. o is outside the shape.
+		/// </summary>
+		internal virtual bool Sweep(Vector3 o, Vector3 d, float r, float max, out float t, out Vector3 normal)
+		{
+			t = 0f;
+			normal = -d;
+			return false;
+		}
+
+		/// <summary>True for a solid shape (a ray starting inside it hits nothing); a concave mesh is only a surface.</summary>
+		internal virtual bool solid => true;
+
+		/// <summary>False when a sphere of radius r at p surely misses (a cheap test before the exact one).</summary>
+		internal virtual bool Near(Vector3 p, float r) => true;
+
+		internal static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
+
+		internal static Vector3 ClosestOnSegment(Vector3 p, Vector3 a, Vector3 b)
+		{
+			Vector3 ab = b - a;
+			float len2 = Vector3.Dot(ab, ab);
+			if (len2 <= 0f)
+				return a;
+			return a + ab * Math.Clamp(Vector3.Dot(p - a, ab) / len2, 0f, 1f);
+		}
+
+		/// <summary>Ray (o, unit d) against the capsule of radius R around segment a-b; t is the entry distance.</summary>
+		internal static bool RayCapsule(Vector3 o, Vector3 d, Vector3 a, Vector3 b, float R, out float t)
+		{
+			t = float.PositiveInfinity;
+			Vector3 ba = b - a, oa = o - a;
+			float baba = Vector3.Dot(ba, ba), bard = Vector3.Dot(ba, d), baoa = Vector3.Dot(ba, oa);
+			float k2 = baba - bard * bard;
+			if (k2 > 1e-9f)
+			{
+				// Side of the cylinder between the end caps.
+				float k1 = baba * Vector3.Dot(oa, d) - baoa * bard, k0 = baba * Vector3.Dot(oa, oa) - baoa * baoa - R * R * baba;
+				float h = k1 * k1 - k2 * k0;
+				if (h < 0f)
+					return false;
+				float tb = (-k1 - (float)Math.Sqrt(h)) / k2, y = baoa + tb * bard;
+				if (y > 0f && y < baba && tb >= 0f)
+					t = tb;
+			}
+			RaySphere(o, d, a, R, ref t);
+			RaySphere(o, d, b, R, ref t);
+			return t < float.PositiveInfinity;
+		}
+
+		static void RaySphere(Vector3 o, Vector3 d, Vector3 c, float R, ref float t)
+		{
+			Vector3 oc = o - c;
+			float b = Vector3.Dot(oc, d), h = b * b - (Vector3.Dot(oc, oc) - R * R);
+			if (h < 0f)
+				return;
+			float ts = -b - (float)Math.Sqrt(h);
+			if (ts >= 0f && ts < t)
+				t = ts;
+		}
+	}
+
+	public class CapsuleCollider : Collider
+	{
+		public Vector3 center { get; set; }
+		public float radius { get; set; } = 0.5f;
+		public float height { get; set; } = 2f;
+
+		/// <summary>The capsule's segment and radius in world space (along the local y axis).</summary>
+		internal void Segment(Vector3 pos, Quaternion rot, out Vector3 a, out Vector3 b, out float R)
+		{
+			Vector3 s = transform.lossyScale;
+			Vector3 c = pos + rot * Scale(center, s), up = rot * Vector3.up;
+			R = radius * Math.Max(Math.Abs(s.x), Math.Abs(s.z));
+			float half = Math.Max(0f, height * Math.Abs(s.y) * 0.5f - R);
+			a = c - up * half;
+			b = c + up * half;
+		}
+
+		internal override float Distance(Vector3 p, Vector3 pos, Quaternion rot, out Vector3 normal)
+		{
+			Segment(pos, rot, out Vector3 a, out Vector3 b, out float R);
+			Vector3 off = p - ClosestOnSegment(p, a, b);
+			float len = off.magnitude;
+			normal = len > 1e-6f ? off / len : rot * Vector3.up;
+			return len - R;
+		}
+
+		internal override bool Sweep(Vector3 o, Vector3 d, float r, float max, out float t, out Vector3 normal)
+		{
+			Segment(transform.position, transform.rotation, out Vector3 a, out Vector3 b, out float R);
+			normal = -d;
+			if (!RayCapsule(o, d, a, b, R + r, out t) || t > max)
+				return false;
+			Vector3 p = o + d * t;
+			normal = (p - ClosestOnSegment(p, a, b)).normalized;
+			return true;
+		}
+	}
+
+	/// <summary>
+	/// A convex MeshCollider is the box around its mesh; a concave one is the mesh's triangles
+	/// (front faces only unless Physics.queriesHitBackfaces).
+	/// </summary>
+	public class MeshCollider : Collider
+	{
+		public Mesh sharedMesh { get; set; }
+		public bool convex { get; set; }
+
+		// World-space triangles, rebuilt when the mesh or the pose changes.
+		Vector3[] world = new Vector3[0];
+		int[] tris = new int[0];
+		Bounds worldBox;
+		Mesh cachedMesh;
+		int cachedVersion = -1;
+		Vector3 cachedPos, cachedScale;
+		Quaternion cachedRot;
+
+		void Refresh(Vector3 pos, Quaternion rot)
+		{
+			Vector3 s = transform.lossyScale;
+			if ((object)cachedMesh == sharedMesh && sharedMesh != null && cachedVersion == sharedMesh.version
+				&& cachedPos.Equals(pos) && cachedRot.Equals(rot) && cachedScale.Equals(s))
+				return;
+			(cachedMesh, cachedPos, cachedRot, cachedScale) = (sharedMesh, pos, rot, s);
+			cachedVersion = sharedMesh != null ? sharedMesh.version : -1;
+			Vector3[] local = sharedMesh != null ? sharedMesh.rawVertices : new Vector3[0];
+			tris = sharedMesh != null ? sharedMesh.rawTriangles : new int[0];
+			world = new Vector3[local.Length];
+			Vector3 min = pos, max = pos;
+			for (int i = 0; i < local.Length; i++)
+			{
+				Vector3 w = world[i] = pos + rot * Scale(local[i], s);
+				if (i == 0) min = max = w;
+				min = new Vector3(Math.Min(min.x, w.x), Math.Min(min.y, w.y), Math.Min(min.z, w.z));
+				max = new Vector3(Math.Max(max.x, w.x), Math.Max(max.y, w.y), Math.Max(max.z, w.z));
+			}
+			worldBox = new Bounds((min + max) * 0.5f, max - min);
+		}
+
+		// The mesh's local box, placed by pos/rot and the scale: centre, half sizes, rotation.
+		void Box(Vector3 pos, Quaternion rot, out Vector3 c, out Vector3 e)
+		{
+			Vector3 s = transform.lossyScale;
+			Bounds b = sharedMesh != null ? sharedMesh.localBounds : new Bounds(Vector3.zero, Vector3.zero);
+			c = pos + rot * Scale(b.center, s);
+			Vector3 ext = Scale(b.extents, s);
+			e = new Vector3(Math.Abs(ext.x), Math.Abs(ext.y), Math.Abs(ext.z));
+		}
+
+		internal override bool solid => convex;
+
+		internal override bool Near(Vector3 p, float r)
+		{
+			if (convex)
+				return true;
+			Refresh(transform.position, transform.rotation);
+			Vector3 d = Vector3.Max(Vector3.Max(worldBox.min - p, p - (worldBox.center + worldBox.extents)), Vector3.zero);
+			return d.sqrMagnitude <= r * r;
+		}
+
+		internal override float Distance(Vector3 p, Vector3 pos, Quaternion rot, out Vector3 normal)
+		{
+			if (convex)
+			{
+				Box(pos, rot, out Vector3 c, out Vector3 e);
+				return BoxDistance(Quaternion.Inverse(rot) * (p - c), e, rot, out normal);
+			}
+			Refresh(pos, rot);
+			float best = float.PositiveInfinity;
+			normal = Vector3.up;
+			for (int i = 0; i + 2 < tris.Length; i += 3)
+			{
+				Vector3 a = world[tris[i]], b = world[tris[i + 1]], c = world[tris[i + 2]];
+				Vector3 off = p - ClosestOnTriangle(p, a, b, c);
+				float len = off.magnitude;
+				if (len < best)
+				{
+					best = len;
+					normal = len > 1e-6f ? off / len : Vector3.Cross(b - a, c - a).normalized;
+				}
+			}
+			return best;
+		}
+
+		internal override bool Sweep(Vector3 o, Vector3 d, float r, float max, out float t, out Vector3 normal)
+		{
+			t = float.PositiveInfinity;
+			normal = -d;
+			if (convex)
+			{
+				Box(transform.position, transform.rotation, out Vector3 c, out Vector3 e);
+				return SweepBox(o, d, r, max, c, e, transform.rotation, out t, out normal);
+			}
+			Refresh(transform.position, transform.rotation);
+			if (!Near(o, r) && !SweepBox(o, d, r, max, worldBox.center, worldBox.extents, Quaternion.identity, out _, out _))
+				return false;
+			for (int i = 0; i + 2 < tris.Length; i += 3)
+			{
+				Vector3 a = world[tris[i]], b = world[tris[i + 1]], c = world[tris[i + 2]];
+				Vector3 n = Vector3.Cross(b - a, c - a);
+				float len = n.magnitude;
+				if (len < 1e-12f)
+					continue;
+				n /= len;
+				float side = Vector3.Dot(o - a, n);
+				if (side < 0f && !Physics.queriesHitBackfaces)
+					continue;
+				Vector3 sn = side >= 0f ? n : -n;
+				float toward = -Vector3.Dot(d, sn), ti = float.PositiveInfinity;
+				Vector3 ni = sn;
+				if (toward > 0f)
+				{
+					float tf = (Math.Abs(side) - r) / toward;
+					if (tf >= 0f && InTriangle(o + d * tf - sn * r, a, b, c))
+						ti = tf;
+				}
+				if (r > 0f && ti == float.PositiveInfinity)
+				{
+					for (int k = 0; k < 3; k++)
+					{
+						Vector3 ea = k == 0 ? a : k == 1 ? b : c, eb = k == 0 ? b : k == 1 ? c : a;
+						if (RayCapsule(o, d, ea, eb, r, out float te) && te < ti)
+						{
+							ti = te;
+							Vector3 q = o + d * te;
+							ni = (q - ClosestOnSegment(q, ea, eb)).normalized;
+						}
+					}
+				}
+				if (ti < t)
+					(t, normal) = (ti, ni);
+			}
+			return t <= max;
+		}
+
+		static bool InTriangle(Vector3 p, Vector3 a, Vector3 b, Vector3 c)
+		{
+			Vector3 e1 = b - a, e2 = c - a, ap = p - a;
+			float d00 = Vector3.Dot(e1, e1), d01 = Vector3.Dot(e1, e2), d11 = Vector3.Dot(e2, e2);
+			float d20 = Vector3.Dot(ap, e1), d21 = Vector3.Dot(ap, e2), den = d00 * d11 - d01 * d01;
+			if (den == 0f)
+				return false;
+			float v = (d11 * d20 - d01 * d21) / den, w = (d00 * d21 - d01 * d20) / den;
+			return v >= -1e-5f && w >= -1e-5f && v + w <= 1f + 1e-5f;
+		}
+
+		/// <summary>The textbook closest point on triangle abc to p (by Voronoi regions).</summary>
+		static Vector3 ClosestOnTriangle(Vector3 p, Vector3 a, Vector3 b, Vector3 c)
+		{
+			Vector3 ab = b - a, ac = c - a, ap = p - a;
+			float d1 = Vector3.Dot(ab, ap), d2 = Vector3.Dot(ac, ap);
+			if (d1 <= 0f && d2 <= 0f) return a;
+			Vector3 bp = p - b;
+			float d3 = Vector3.Dot(ab, bp), d4 = Vector3.Dot(ac, bp);
+			if (d3 >= 0f && d4 <= d3) return b;
+			float vc = d1 * d4 - d3 * d2;
+			if (vc <= 0f && d1 >= 0f && d3 <= 0f) return a + ab * (d1 / (d1 - d3));
+			Vector3 cp = p - c;
+			float d5 = Vector3.Dot(ab, cp), d6 = Vector3.Dot(ac, cp);
+			if (d6 >= 0f && d5 <= d6) return c;
+			float vb = d5 * d2 - d1 * d6;
+			if (vb <= 0f && d2 >= 0f && d6 <= 0f) return a + ac * (d2 / (d2 - d6));
+			float va = d3 * d6 - d5 * d4;
+			if (va <= 0f && d4 - d3 >= 0f && d5 - d6 >= 0f) return b + (c - b) * ((d4 - d3) / (d4 - d3 + (d5 - d6)));
+			float den = 1f / (va + vb + vc);
+			return a + ab * (vb * den) + ac * (vc * den);
+		}
+
+		/// <summary>Signed distance from local point q to a box of half sizes e, with the outward normal in world space.</summary>
+		static float BoxDistance(Vector3 q, Vector3 e, Quaternion rot, out Vector3 normal)
+		{
+			float[] qa = { q.x, q.y, q.z }, ea = { e.x, e.y, e.z }, o = new float[3];
+			float outside = 0f, inside = float.NegativeInfinity;
+			int axis = 0;
+			for (int i = 0; i < 3; i++)
+			{
+				float di = Math.Abs(qa[i]) - ea[i];
+				if (di > 0f) { o[i] = Math.Sign(qa[i]) * di; outside += di * di; }
+				if (di > inside) { inside = di; axis = i; }
+			}
+			if (outside > 0f)
+			{
+				float len = (float)Math.Sqrt(outside);
+				normal = rot * (new Vector3(o[0], o[1], o[2]) / len);
+				return len;
+			}
+			o[axis] = qa[axis] >= 0f ? 1f : -1f;
+			normal = rot * new Vector3(o[0], o[1], o[2]);
+			return inside;
+		}
+
+		/// <summary>Ray (o, unit d) against the box (centre c, half sizes e, rotation rot) grown by r on every side.</summary>
+		internal static bool SweepBox(Vector3 o, Vector3 d, float r, float max, Vector3 c, Vector3 e, Quaternion rot, out float t, out Vector3 normal)
+		{
+			Quaternion inv = Quaternion.Inverse(rot);
+			Vector3 lo = inv * (o - c), ld = inv * d;
+			float[] oa = { lo.x, lo.y, lo.z }, da = { ld.x, ld.y, ld.z }, ea = { e.x + r, e.y + r, e.z + r };
+			float tmin = float.NegativeInfinity, tmax = float.PositiveInfinity;
+			int axis = 0;
+			float sign = 1f;
+			t = 0f;
+			normal = -d;
+			for (int i = 0; i < 3; i++)
+			{
+				if (Math.Abs(da[i]) < 1e-9f)
+				{
+					if (Math.Abs(oa[i]) > ea[i])
+						return false;
+					continue;
+				}
+				float t1 = (-ea[i] - oa[i]) / da[i], t2 = (ea[i] - oa[i]) / da[i];
+				if (t1 > t2) (t1, t2) = (t2, t1);
+				if (t1 > tmin) { tmin = t1; axis = i; sign = da[i] > 0f ? -1f : 1f; }
+				tmax = Math.Min(tmax, t2);
+				if (tmin > tmax)
+					return false;
+			}
+			if (tmin < 0f || tmin > max)
+				return false;
+			float[] n = new float[3];
+			n[axis] = sign;
+			t = tmin;
+			normal = rot * new Vector3(n[0], n[1], n[2]);
+			return true;
+		}
+	}
+
+	public class Rigidbody : Component
+	{
+		public Vector3 velocity { get; set; }
+
+		/// <summary>Nothing is simulated, so a body is always at rest.</summary>
+		public bool IsSleeping() => true;
+	}
+
+	public class Collision
+	{
+	}
+}
