@@ -21,7 +21,7 @@ public class AddBarricadeCommand : Command {
         this.target = target;
     }
 
-    public AddBarricadeCommand(RenlarelSaveInitializer initializer) : base(initializer) {
+    public AddBarricadeCommand(OctSaveInitializer initializer) : base(initializer) {
     }
 
     public override void VisitFuturePathTargets(CommandCharacterFacet forExecutor, System.Action<Vector3> visitor)
@@ -52,7 +52,7 @@ public class AddBarricadeCommand : Command {
         return true;
     }
 
-    public override bool CanExecute(CommandCharacterFacet forExecutor, RenlarelScriptContext castingContext = null, Command parent = null, bool micro = false) {
+    public override bool CanExecute(CommandCharacterFacet forExecutor, OctScriptContext castingContext = null, Command parent = null, bool micro = false) {
         if(!base.CanExecute(forExecutor, castingContext, parent, micro)) return false;
 
 		if(!target.CanPathTo(forExecutor.actor, null)) {

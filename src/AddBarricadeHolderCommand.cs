@@ -18,7 +18,7 @@ public class AddBarricadeHolderCommand : Command {
         this.target = target;
     }
 
-    public AddBarricadeHolderCommand(RenlarelSaveInitializer initializer) : base(initializer) {
+    public AddBarricadeHolderCommand(OctSaveInitializer initializer) : base(initializer) {
     }
 
     public override void VisitFuturePathTargets(CommandCharacterFacet forExecutor, System.Action<Vector3> visitor)
@@ -51,7 +51,7 @@ public class AddBarricadeHolderCommand : Command {
         return true;
     }
 
-    public override bool CanExecute(CommandCharacterFacet forExecutor, RenlarelScriptContext castingContext = null, Command parent = null, bool micro = false) {
+    public override bool CanExecute(CommandCharacterFacet forExecutor, OctScriptContext castingContext = null, Command parent = null, bool micro = false) {
         if(!base.CanExecute(forExecutor, castingContext, parent, micro)) return false;
 
 		if(!target.CanPathTo(forExecutor.actor, null)) {

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UIElements;
-using JalreTor.Save;
 
 /// <summary>
 /// Matches only when every child matches, using facets in order. Each child uses up facets from

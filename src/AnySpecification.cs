@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UIElements;
-using JalreTor.Save;
 
 /// <summary>
 /// Matches when any child matches. Only the first successful child's consumption is kept.

@@ -1,9 +1,9 @@
 public class AudioNotify : Notify
 {
-    public RFLib.Audio.IAudioHandle audio { get; private set; }
+    public IAudioHandle audio { get; private set; }
 
     public AudioNotify() { }
-    public AudioNotify(float time, RFLib.Audio.IAudioHandle audio) : base(time)
+    public AudioNotify(float time, IAudioHandle audio) : base(time)
     {
         this.audio = audio;
     }

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using ConditionalExpressions;
 
 public class AutoChoiceScriptableConversationStep : ScriptableConversationStep
 {

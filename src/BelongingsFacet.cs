@@ -125,8 +125,8 @@ public class BelongingsFacet : Facet
             {
                 return false;
             }
-            // Characters whose title ranks below C never refuse a transfer.
-            if (character.pawn.title.type < Title.Type.C)
+            // Characters whose title ranks below Noble never refuse a transfer.
+            if (character.pawn.title.type < PawnTitleType.Noble)
             {
                 return false;
             }
@@ -168,7 +168,7 @@ public class BelongingsFacet : Facet
             {
                 return false;
             }
-            if (character.pawn.title.type < Title.Type.C)
+            if (character.pawn.title.type < PawnTitleType.Noble)
             {
                 return false;
             }

@@ -1,5 +1,4 @@
 using UnityEngine;
-using UI.Text;
 using Pathfinding;
 
 public class BlobDebrisBehavior : ActorBehavior {

@@ -1,4 +1,3 @@
-using RFLib;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.EventSystems;

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using RFLib;
 using UnityEngine;
 
 /// <summary>

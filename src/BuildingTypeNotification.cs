@@ -6,7 +6,7 @@ public class BuildingTypeNotification : Notification
     {
     }
 
-    public BuildingTypeNotification(RenlarelSaveInitializer initializer) : base(initializer)
+    public BuildingTypeNotification(OctSaveInitializer initializer) : base(initializer)
     {
     }
 

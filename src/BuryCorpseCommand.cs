@@ -24,7 +24,7 @@ public class BuryCorpseCommand : Command {
         this.corpse = corpse;
     }
 
-    public BuryCorpseCommand(RenlarelSaveInitializer initializer) : base(initializer) {
+    public BuryCorpseCommand(OctSaveInitializer initializer) : base(initializer) {
     }
 
     public override string ToString() {
@@ -41,7 +41,7 @@ public class BuryCorpseCommand : Command {
         return base.GetBlockedReason(code);
     }
 
-    public override bool CanExecute(CommandCharacterFacet forExecutor, RenlarelScriptContext castingContext = null, Command parent = null, bool micro = false) {
+    public override bool CanExecute(CommandCharacterFacet forExecutor, OctScriptContext castingContext = null, Command parent = null, bool micro = false) {
         if(!base.CanExecute(forExecutor, castingContext, parent, micro)) return false;
 
         // inActor is null when the corpse is not lying in the world, for example when it is in an
@@ -85,7 +85,7 @@ public class BuryCorpseCommand : Command {
         return Manager<PropManager>.Instance.PropByPred(prop => (prop is GravePropActor) && ((GravePropActor)prop).corpse == null, PropState.Completed) as GravePropActor;
     }
 
-    protected override bool Assigned(RenlarelScriptContext castingContext) {
+    protected override bool Assigned(OctScriptContext castingContext) {
         if(!base.Assigned(castingContext))
             return false;
         this.targetGrave = castingContext.GetValue<GravePropActor>("Grave");

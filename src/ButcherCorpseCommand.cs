@@ -19,7 +19,7 @@ public class ButcherCorpseCommand : Command {
         return "Cooking";
     }
 
-    public ButcherCorpseCommand(RenlarelSaveInitializer initializer) : base(initializer) {
+    public ButcherCorpseCommand(OctSaveInitializer initializer) : base(initializer) {
     }
 
     public ButcherCorpseCommand(Actor owner, ItemActor corpse) : base(owner) {
@@ -72,7 +72,7 @@ public class ButcherCorpseCommand : Command {
         return base.GetBlockedReason(code);
     }
     
-    public override bool CanExecute(CommandCharacterFacet forExecutor, RenlarelScriptContext castingContext = null, Command parent = null, bool micro = false) {
+    public override bool CanExecute(CommandCharacterFacet forExecutor, OctScriptContext castingContext = null, Command parent = null, bool micro = false) {
         if(!base.CanExecute(forExecutor, castingContext, parent, micro)) return false;
         
         if(this.corpse.reservedBy != null && this.corpse.reservedBy != forExecutor.actor) {
@@ -100,7 +100,7 @@ public class ButcherCorpseCommand : Command {
         return true;
     }
 
-    protected override bool Assigned(RenlarelScriptContext castingContext) {
+    protected override bool Assigned(OctScriptContext castingContext) {
         if(!base.Assigned(castingContext))
             return false;
         
@@ -134,14 +134,14 @@ public class ButcherCorpseCommand : Command {
                 if(kingdom != null && Manager<KingdomManager>.Instance.IsControlledPlayerKingdom(kingdom)) {
                     // Starts a crisis only when some kingdom member's opinion would fall by more
                     // than 0.1; one such member is enough to stop the search.
-                    MoralInteractionType ritualCreatedType = Manager<InformationManager>.Instance.GetMoralInteractionType("Renlarel.Information.MoralInteraction.Butchered");
+                    MoralInteractionType ritualCreatedType = Manager<InformationManager>.Instance.GetMoralInteractionType("Oct.Information.MoralInteraction.Butchered");
                     if(ritualCreatedType != null) {
                         if(corpseItem.character.type.genus == CharacterType.Genus.Humanoid) {
                             if(ritualCreatedType.crisis != null) {
                                 bool anyoneUpset = false;
 
                                 foreach(Pawn member in kingdom.members) {
-                                    MoralInteractionReaction reaction = ritualCreatedType.GetReaction(member, kingdom.ruler, pawn, corpseItem.character.pawn);
+                                    InformationReaction reaction = ritualCreatedType.GetReaction(member, kingdom.ruler, pawn, corpseItem.character.pawn);
                                     if(reaction.deltaOpinion < -0.1f) {
                                         anyoneUpset = true;
                                         break;
@@ -149,11 +149,11 @@ public class ButcherCorpseCommand : Command {
                                 }
 
                                 if(anyoneUpset) {
-                                    RenlarelScriptContext ctx = RenlarelScriptContext.AllocateContext();
+                                    OctScriptContext ctx = OctScriptContext.AllocateContext();
                                     
                                     ctx.SetValue("ruler", kingdom.ruler);
 
-									RenlarelDatObject kontraObject = Manager<RenlarelDatManager>.Instance.GetRenlarelDatObject("Renlarel.Demigods.Kontra.Player");
+									OctDatObject kontraObject = Manager<OctDatManager>.Instance.GetOctDatObject("Oct.Demigods.Kontra.Player");
 									if (kontraObject != null)
 									{
 										ctx.SetValue("kontra", kontraObject.Instance() as Demigod);

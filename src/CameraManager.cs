@@ -1,11 +1,8 @@
-using RFLib;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.EventSystems;
 using Shapes;
-using October.UI;
 using Oct;
-using Cartography;
 using TMPro;
 using System.Collections.Generic;
 using static CharacterBehavior;

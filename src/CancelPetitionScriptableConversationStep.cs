@@ -1,5 +1,4 @@
 using System;
-using ConditionalExpressions;
 
 /// <summary>
 /// Destroys the petition stored under the key, if one is present, then always moves on.

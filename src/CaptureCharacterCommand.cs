@@ -10,7 +10,7 @@ public class CaptureCharacterCommand : Command {
         private set;
     }
 
-    public CaptureCharacterCommand(RenlarelSaveInitializer initializer) : base(initializer) {
+    public CaptureCharacterCommand(OctSaveInitializer initializer) : base(initializer) {
 
     }
 
@@ -26,7 +26,7 @@ public class CaptureCharacterCommand : Command {
         return "Capturing";
     }
     
-	public override bool CanExecute(CommandCharacterFacet forExecutor, RenlarelScriptContext castingContext = null, Command parent = null, bool micro = false) {
+	public override bool CanExecute(CommandCharacterFacet forExecutor, OctScriptContext castingContext = null, Command parent = null, bool micro = false) {
         if(!base.CanExecute(forExecutor, castingContext, parent, micro)) return false;
         
         if(!this.target.CanPathTo(forExecutor.actor, null)) {
@@ -36,7 +36,7 @@ public class CaptureCharacterCommand : Command {
 
         return true;
     }
-    protected override bool Assigned(RenlarelScriptContext castingContext) {
+    protected override bool Assigned(OctScriptContext castingContext) {
         if(!base.Assigned(castingContext))
             return false;
             

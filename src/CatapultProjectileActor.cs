@@ -12,7 +12,7 @@ public class CatapultProjectileActor : ProjectileActor {
 		// null.
 		inAir = Manager<EffectsManager>.Instance.InstanceEffect("CatpultProjectileInAir", this);
 	}
-	public CatapultProjectileActor(RenlarelSaveInitializer initializer)
+	public CatapultProjectileActor(OctSaveInitializer initializer)
 		: base(initializer) {
 	}
 

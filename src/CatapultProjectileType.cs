@@ -2,5 +2,5 @@
 /// Holds no data of its own; it exists so catapult shots have their own type.
 /// </summary>
 public class CatapultProjectileType : ProjectileType {
-	public CatapultProjectileType(RenlarelDatGlobalInitializer initializer) : base(initializer) {}
+	public CatapultProjectileType(OctDatGlobalInitializer initializer) : base(initializer) {}
 }

@@ -1,4 +1,3 @@
-using RFLib.Extensions;
 using UnityEngine;
 
 /// <summary>

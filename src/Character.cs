@@ -1,10 +1,8 @@
-using October.Items;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.UIElements;
-using static Items.ItemManager;
 
 public class Character : Actor {
 	public const bool Needs = true;

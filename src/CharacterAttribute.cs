@@ -1,6 +1,4 @@
 using System;
-using OctDat;
-using OctSave;
 
 /// <summary>
 /// Persisted under the "Character_Attribute" tag with save version "45".

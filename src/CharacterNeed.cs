@@ -8,7 +8,7 @@ using UnityEngine;
 /// </summary>
 public class CharacterNeed
 {
-    [RenlarelSaveIgnoreField]
+    [OctSaveIgnoreField]
     double lastExpiredReasons = 0;
     public CharacterNeedType type { get; private set; }
     public float trend { get; private set; }
@@ -77,7 +77,7 @@ public class CharacterNeed
         this.type = type;
     }
 
-    public CharacterNeed(RenlarelSaveInitializer initializer) : base()
+    public CharacterNeed(OctSaveInitializer initializer) : base()
     {
     }
 
@@ -105,7 +105,7 @@ public class CharacterNeed
         return true;
     }
 
-    public virtual string GetTooltip(RenlarelScriptContext context = null, Color? color = null)
+    public virtual string GetTooltip(OctScriptContext context = null, Color? color = null)
     {
         if (information != null)
         {
@@ -181,7 +181,7 @@ public class CharacterNeed
         }
     }
 
-    public string GetReasons(RenlarelScriptContext context = null)
+    public string GetReasons(OctScriptContext context = null)
     {
         string str = null;
         if (deltaReasons != null)

@@ -20,7 +20,7 @@ public class CharacterPreference {
 		preferences = null;
 	}
 
-	public CharacterPreference(RenlarelSaveInitializer initializer) {}
+	public CharacterPreference(OctSaveInitializer initializer) {}
 	public CharacterPreference(CharacterPreferencesFacet preferences, float preference) {
 		this.preferences = preferences;
 		preferences.AddPreference(this);

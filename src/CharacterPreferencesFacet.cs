@@ -22,7 +22,7 @@ public class CharacterPreferencesFacet : Facet {
 		private set;
 	} = new List<CharacterPreference>();
 
-	public CharacterPreferencesFacet(RenlarelSaveInitializer initializer) : base(initializer) {}
+	public CharacterPreferencesFacet(OctSaveInitializer initializer) : base(initializer) {}
 	public CharacterPreferencesFacet(Actor actor)
 		: base(actor, null) {
 		this.character = (Character)actor;

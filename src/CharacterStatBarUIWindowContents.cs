@@ -3,7 +3,6 @@ using UnityEngine.UI;
 using TMPro;
 using UnityEngine.Rendering.PostProcessing;
 using Shapes;
-using RFLib;
 using System.Linq;
 using System.Reflection.Emit;
 

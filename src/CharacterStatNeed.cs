@@ -4,7 +4,7 @@ public class CharacterStatNeedType : CharacterNeedType
 {
     public string stat;
 
-    public CharacterStatNeedType(RenlarelDatGlobalInitializer initializer) : base(initializer)
+    public CharacterStatNeedType(OctDatGlobalInitializer initializer) : base(initializer)
     {
     }
 }
@@ -20,7 +20,7 @@ public class CharacterStatNeed : CharacterNeed
     {
     }
 
-    public CharacterStatNeed(RenlarelSaveInitializer initializer) : base(initializer)
+    public CharacterStatNeed(OctSaveInitializer initializer) : base(initializer)
     {
     }
 

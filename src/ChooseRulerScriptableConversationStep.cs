@@ -1,5 +1,4 @@
 using UnityEngine;
-using ConditionalExpressions;
 
 public class ChooseRulerScriptableConversationStep : ScriptableConversationStep
 {

@@ -21,11 +21,11 @@ public class ChooseRulerUIAssets : UIAssets
         {
             if (instance == null)
             {
-                instance = Manager<UIManager>.Instance.GetAssets("Renlarel.UI.ChooseRuler") as ChooseRulerUIAssets;
+                instance = Manager<UIManager>.Instance.GetAssets("Oct.UI.ChooseRuler") as ChooseRulerUIAssets;
             }
             return instance;
         }
     }
 
-    public ChooseRulerUIAssets(RenlarelDatGlobalInitializer initializer) : base(initializer) { }
+    public ChooseRulerUIAssets(OctDatGlobalInitializer initializer) : base(initializer) { }
 }

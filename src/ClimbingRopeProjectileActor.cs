@@ -80,7 +80,7 @@ public class ClimbingRopeProjectileActor : ProjectileActor {
 		this.pathLink = pathLink;
 		pathLink.SetProjectile(this);
 	}
-	public ClimbingRopeProjectileActor(RenlarelSaveInitializer initializer)
+	public ClimbingRopeProjectileActor(OctSaveInitializer initializer)
 		: base(initializer) {
 	}
 

@@ -7,7 +7,7 @@ using UnityEngine;
 /// on the floor under the link.
 /// </summary>
 public class ClimbingRopeProjectileBehavior : ProjectileBehavior {
-	private List<RenlarelBehavior> segments = new List<RenlarelBehavior>();
+	private List<OctBehavior> segments = new List<OctBehavior>();
 
 	public ClimbingRopeProjectileActor ropeActor => actor as ClimbingRopeProjectileActor;
 
@@ -30,7 +30,7 @@ public class ClimbingRopeProjectileBehavior : ProjectileBehavior {
 			if (pathLink != null && pathLink.linkedFrom != TilePos.Invalid) {
 				// From actor to above
 				for (int i = ropeActor.tilePos.y - 1; i >= pathLink.linkedFrom.y; --i) {
-					var obj = RenlarelBehavior.InstantiatePrefab<RenlarelBehavior>(ropeActor.ropeType.ropeSegmentPrefab);
+					var obj = OctBehavior.InstantiatePrefab<OctBehavior>(ropeActor.ropeType.ropeSegmentPrefab);
 					obj.transform.position = new TilePos(pathLink.linkedFrom.x, i, pathLink.linkedFrom.z);
 					obj.transform.rotation = transform.rotation;
 
@@ -39,7 +39,7 @@ public class ClimbingRopeProjectileBehavior : ProjectileBehavior {
 				}
 
 				// Coil below link
-				var coilObj = RenlarelBehavior.InstantiatePrefab<RenlarelBehavior>(ropeActor.ropeType.ropeCoilPrefab);
+				var coilObj = OctBehavior.InstantiatePrefab<OctBehavior>(ropeActor.ropeType.ropeCoilPrefab);
 				var floorCoilPos = (Vector3)pathLink.linkedFrom;
 				// Drops the coil to the floor under the link rather than the link's own height.
 				floorCoilPos.y = Manager<PathingManager>.Instance.GetFloorAt(null, floorCoilPos, out _);

@@ -7,16 +7,16 @@ public class ClimbingRopeProjectileType : ProjectileType {
 		get;
 		private set;
 	}
-	public RenlarelBehavior ropeSegmentPrefab {
+	public OctBehavior ropeSegmentPrefab {
 		get;
 		private set;
 	}
-	public RenlarelBehavior ropeCoilPrefab {
+	public OctBehavior ropeCoilPrefab {
 		get;
 		private set;
 	}
 	
-	public ClimbingRopeProjectileType(RenlarelDatGlobalInitializer initializer)
+	public ClimbingRopeProjectileType(OctDatGlobalInitializer initializer)
 		: base(initializer) {
 	}
 }

@@ -6,7 +6,7 @@ public class ClothesCharacterNeed : CharacterStatNeed
     {
     }
 
-    public ClothesCharacterNeed(RenlarelSaveInitializer initializer) : base(initializer)
+    public ClothesCharacterNeed(OctSaveInitializer initializer) : base(initializer)
     {
     }
 

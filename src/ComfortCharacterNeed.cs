@@ -6,7 +6,7 @@ public class ComfortCharacterNeed : CharacterStatNeed
     {
     }
 
-    public ComfortCharacterNeed(RenlarelSaveInitializer initializer) : base(initializer)
+    public ComfortCharacterNeed(OctSaveInitializer initializer) : base(initializer)
     {
     }
 

@@ -435,7 +435,7 @@ public class CommandManager : Manager<CommandManager>
 
 	/// <summary>
 	/// Rebuilds every job list from scratch and clears all hour limits. Round i runs once per title
-	/// holder at Monarch or above. In each round a job gains a worker when ceil((i+1)*workforce)
+	/// holder at Serf or above. In each round a job gains a worker when ceil((i+1)*workforce)
 	/// &gt; ceil(i*workforce). Example: workforce 0.5 assigns in rounds 0 and 2. Jobs with negative
 	/// base priority are handled only in round 0. With no title holder, nothing is reassigned.
 	/// </summary>
@@ -452,7 +452,7 @@ public class CommandManager : Manager<CommandManager>
 			{
 				character.commands.ClearJobs();
 				character.commands.ClearLimits();
-				if (character.pawn != null && character.pawn.title.type >= PawnTitleType.Monarch)
+				if (character.pawn != null && character.pawn.title.type >= PawnTitleType.Serf)
 				{
 					num++;
 				}
@@ -558,7 +558,7 @@ public class CommandManager : Manager<CommandManager>
 			}
 		}
 		checkBlocks.Clear();
-		// Ranked members below Monarch are simply unblocked. Others are checked only if they are
+		// Ranked members below Serf are simply unblocked. Others are checked only if they are
 		// the assignee or hold a job covering this type with hours left today. A job whose hours
 		// are used up marks the character as blocked.
 		void CheckForBlockRemoval(Character character)
@@ -577,7 +577,7 @@ public class CommandManager : Manager<CommandManager>
 			}
 			if (character.pawn.title.kingdom != null)
 			{
-				if (character.pawn.title.type < PawnTitleType.Monarch)
+				if (character.pawn.title.type < PawnTitleType.Serf)
 				{
 					command.UnblockFor(character.commands);
 					return;

@@ -24,12 +24,12 @@ public class LikesOrLovesPawnOctScriptCondition : OctScriptCondition {
 			return 0.0f;
 		}
 		// This relies on Opinion.Strength being ordered so that stronger positive feelings compare
-		// greater than Like.
-		return p1.GetOpinionStrength(p2) >= Opinion.Strength.Like ? 1.0f : 0.0f;
+		// greater than Likes.
+		return p1.GetOpinionStrength(p2) >= Opinion.Strength.Likes ? 1.0f : 0.0f;
 	}
 }
 /// <summary>
-/// Scores 1 when pawn1's opinion of pawn2 is at Dislike strength or below, so Hate is included by
+/// Scores 1 when pawn1's opinion of pawn2 is at Dislikes strength or below, so Hates is included by
 /// the enum order.
 /// </summary>
 public class DislikesOrHatesPawnOctScriptCondition : OctScriptCondition {
@@ -47,7 +47,7 @@ public class DislikesOrHatesPawnOctScriptCondition : OctScriptCondition {
 		if(p2 == null) {
 			return 0.0f;
 		}
-		return p1.GetOpinionStrength(p2) <= Opinion.Strength.Dislike ? 1.0f : 0.0f;
+		return p1.GetOpinionStrength(p2) <= Opinion.Strength.Dislikes ? 1.0f : 0.0f;
 	}
 }
 /// <summary>

@@ -75,8 +75,8 @@ public class ComplaintMoment : Moment
             End();
             return;
         }
-        // Reconciled means the opinion has risen above Poor.
-        bool reconciled = complainer.GetOpinionStrength(complainee) > Opinion.Strength.Poor;
+        // Reconciled means the opinion has risen above Dislikes.
+        bool reconciled = complainer.GetOpinionStrength(complainee) > Opinion.Strength.Dislikes;
         bool cancelCommoner = false;
         if (complainer.character.dead) {
             cancelCommoner = true;

@@ -57,7 +57,7 @@ public class ComplaintMomentOctScriptCondition : OctScriptCondition
 						return;
 					}
 					float opinInfo = pawn.GetOpinionValue(other);
-					if (Opinion.ToStrength(opinInfo) == Opinion.Strength.Poor) {
+					if (Opinion.ToStrength(opinInfo) == Opinion.Strength.Dislikes) {
 						// Weight is how poor the opinion is, less any positive opinion of the
 						// ruler; e.g. opinion -30 and ruler opinion 10 gives 20, so liking the
 						// ruler can cancel a complaint.

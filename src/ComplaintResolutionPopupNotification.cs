@@ -13,7 +13,7 @@ public class ComplaintResolutionPopupNotification : Notification
         this.moment = moment;
     }
 
-    public ComplaintResolutionPopupNotification(RenlarelSaveInitializer initializer) : base(initializer)
+    public ComplaintResolutionPopupNotification(OctSaveInitializer initializer) : base(initializer)
     {
     }
 

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 
-using OctDat;
-using PlayMaker;
 using TMPro;
 using Unity.Jobs;
 using UnityEngine.Events;

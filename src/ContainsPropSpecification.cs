@@ -3,7 +3,6 @@ using System;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UIElements;
-using JalreTor.Save;
 
 /// <summary>
 /// Consumes one matching prop facet. When included is true, the prop must be owned by the facet

@@ -3,7 +3,6 @@ using System;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UIElements;
-using JalreTor.Save;
 
 /// <summary>
 /// Consumes one room facet of a listed type. Cell rooms never count as owned.

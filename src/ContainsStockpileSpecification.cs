@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UIElements;
-using JalreTor.Save;
 
 /// <summary>
 /// Consumes one stockpile that has at least size tiles. A size of 0 accepts any size.

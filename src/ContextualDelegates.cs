@@ -1,3 +1,4 @@
+using Oct.Selection;
 /// <summary>
 /// Visitor callbacks over contextual functions and interactions; neither returns a value.
 /// </summary>

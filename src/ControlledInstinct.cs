@@ -311,7 +311,7 @@ public class ControlledInstinct : Instinct, IOctSavePostLoad {
     movementInput = new Vector3(movementInput.x, 0, movementInput.z).normalized;
 
     bool combatSettingsPass = false;
-    if (Manager<PropManager>.Instance.buildMode == PropBuildMode.None && !Manager<CameraManager>.Instance.thirdPersonCursor) {
+    if (Manager<PropManager>.Instance.buildMode == BuildingMode.None && !Manager<CameraManager>.Instance.thirdPersonCursor) {
       combatSettingsPass = true;
     }
 
@@ -454,7 +454,7 @@ public class ControlledInstinct : Instinct, IOctSavePostLoad {
               // Hostile or attackable characters clear the attack interaction so the left click
               // becomes a plain melee strike instead.
               attackInteraction = null;
-            } else if (victim.type.genus == CharacterGenus.Human) {
+            } else if (victim.type.genus == CharacterType.Genus.Humanoid) {
               if (victim.faction == null) {
                 violenceVictim = characterTarget.character;
                 attackInteraction = null;
@@ -747,7 +747,7 @@ public class ControlledInstinct : Instinct, IOctSavePostLoad {
       focusWorkspace.Clear();
       focusScroll.Clear();
       Manager<CameraManager>.Instance.SetThirdPersonControlTarget(null);
-      if (Manager<PropManager>.Instance.buildMode != PropBuildMode.None && Manager<PropManager>.Instance.buildType != null) {
+      if (Manager<PropManager>.Instance.buildMode != BuildingMode.None && Manager<PropManager>.Instance.buildType != null) {
         if(Manager<PropManager>.Instance.previewActors.Count > 0) {
           Manager<CameraManager>.Instance.SetThirdPersonControlTargetText("Build " + Manager<PropManager>.Instance.buildType.name);
         } else {

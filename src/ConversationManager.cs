@@ -1,10 +1,8 @@
 using Oct;
-using Conditions;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using RedLine;
 
 public class ConversationManager : Manager<ConversationManager>
 {
@@ -1116,7 +1114,7 @@ public class ConversationManager : Manager<ConversationManager>
 	/// Holds the key snapshot for DecaySubjectRelevance, so entries can be removed or overwritten
 	/// while the snapshot is iterated.
 	/// </summary>
-	private List<Conditions.ISubject> conversationSubjects;
+	private List<ISubject> conversationSubjects;
 
 	public HashSet<int> usedLines
 	{

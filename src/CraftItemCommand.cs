@@ -166,7 +166,7 @@ public class CraftItemCommand : ProductionCommand {
                                                 foreach (Pawn member in Manager<KingdomManager>.Instance.playerKingdom.members) {
                                                     // Food opinion averages only members ranked Noble or
                                                     // above; with none it stays 0.
-                                                    if (member.title.type >= KingdomTitleType.Noble) {
+                                                    if (member.title.type >= PawnTitleType.Noble) {
                                                         opinion += member.GetOpinionValue(type, true);
                                                         leaders++;
                                                     }

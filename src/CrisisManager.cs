@@ -1,7 +1,6 @@
 using UnityEngine;
 using System.Collections.Generic;
 using SimpleJSON;
-using UI.Text;
 
 /// <summary>
 /// A live crisis registers itself, holds a reference on its context and queues its conversation;

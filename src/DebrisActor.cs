@@ -1,8 +1,6 @@
 using UnityEngine;
 using System.Collections.Generic;
 using SimpleJSON;
-using UI.Text;
-using AIRefactor;
 
 /// <summary>
 /// Debris with a volume; volume reaching zero or below destroys it, and cleaning or rain lower it.

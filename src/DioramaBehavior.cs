@@ -5,12 +5,12 @@ using UnityEngine;
 /// Runs one diorama scene: spawns character instances from slot data, owns the script context
 /// reference and any ambient override.
 /// </summary>
-public class DioramaBehavior : RenlarelBehavior
+public class DioramaBehavior : OctBehavior
 {
     public float speed { get; private set; } = 1.0f;
     public List<DioramaCharacterInstance> characters { get; private set; } = new List<DioramaCharacterInstance>();
     public Diorama diorama { get; private set; }
-    public RenlarelScriptContext context { get; private set; }
+    public OctScriptContext context { get; private set; }
     public Transform cameraParent { get; private set; }
 
     public void SetSpeed(float speed)
@@ -92,7 +92,7 @@ public class DioramaBehavior : RenlarelBehavior
         }
     }
 
-    public virtual void Begin(Diorama diorama, RenlarelScriptContext context)
+    public virtual void Begin(Diorama diorama, OctScriptContext context)
     {
         this.diorama = diorama;
         this.context = context;

@@ -36,7 +36,7 @@ public class DioramaBooth : MonoBehaviour
     public DioramaBehavior dioramaBeh { get; private set; }
     public PlayMakerFSM dioramaFSM { get; private set; }
 
-    public void BeginDiorama(Diorama diorama, RenlarelScriptContext context)
+    public void BeginDiorama(Diorama diorama, OctScriptContext context)
     {
         // Only one diorama is active at a time; a running one is ended before the next starts.
         if (dioramaBeh != null)
@@ -52,7 +52,7 @@ public class DioramaBooth : MonoBehaviour
         }
         else
         {
-            dioramaBeh = RenlarelBehavior.InstantiatePrefab<DioramaBehavior>(diorama.prefab);
+            dioramaBeh = OctBehavior.InstantiatePrefab<DioramaBehavior>(diorama.prefab);
             dioramaBeh.transform.SetParent(transform, false);
             dioramaBeh.gameObject.SetLayer(13 /* RenderTexture */);
         }

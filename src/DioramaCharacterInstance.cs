@@ -123,7 +123,7 @@ public class DioramaCharacterInstance
 
 			if (behavior == null)
 			{
-				behavior = RenlarelBehavior.InstantiatePrefab<CharacterBehavior>(pawn.character.type.prefab);
+				behavior = OctBehavior.InstantiatePrefab<CharacterBehavior>(pawn.character.type.prefab);
 				behavior.SetIsVirtual(true);
 				behavior.SetActor(pawn.character);
 				behavior.transform.position = transform.position;

@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 using System.Collections.Generic;
-using RFLib.Reflection;
 
 public class DiplomaticAction : OctDatGlobal {
     public ScriptableConversation conversation { get; private set; }

@@ -21,7 +21,7 @@ public class DiplomaticActionPopupNotification : Notification
         }
     }
 
-    public DiplomaticActionPopupNotification(RenlarelSaveInitializer initializer) : base(initializer)
+    public DiplomaticActionPopupNotification(OctSaveInitializer initializer) : base(initializer)
     {
     }
 

@@ -15,7 +15,7 @@ public class DismissPopupNotification : Notification
         this.details = details;
     }
 
-    public DismissPopupNotification(RenlarelSaveInitializer initializer) : base(initializer)
+    public DismissPopupNotification(OctSaveInitializer initializer) : base(initializer)
     {
     }
 

@@ -1,5 +1,4 @@
 using System;
-using OctSave;
 using UnityEngine;
 
 [OctSaveData("Effect_Emitter_Key_Float", Version = "1")]

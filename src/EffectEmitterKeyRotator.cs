@@ -1,5 +1,4 @@
 using System;
-using OctSave;
 using UnityEngine;
 
 [OctSaveData("Effect_Emitter_Key_Rotator", Version = "1")]

@@ -131,7 +131,7 @@ public class EnvoyQuest : Quest
 				{
 					time = 0f;
 				}
-				else if (executor.leader.GetOpinionStrength(targetPlace.kingdom.ruler) <= Opinion.Strength.Negative)
+				else if (executor.leader.GetOpinionStrength(targetPlace.kingdom.ruler) <= Opinion.Strength.Dislikes)
 				{
 					time = 0f;
 				}
@@ -169,7 +169,7 @@ public class EnvoyQuest : Quest
 								joinImportantConversation.AddOnDestroy(ConversationDestroyed);
 								remainingConversations.Add(joinImportantConversation);
 							}
-							else if (targetPlace.kingdom.ruler.GetOpinionStrength(pawn) >= Opinion.Strength.Enough)
+							else if (targetPlace.kingdom.ruler.GetOpinionStrength(pawn) >= Opinion.Strength.Likes)
 							{
 								pawn.Transfer(PawnTransferReason.Defected, targetPlace.kingdom, PawnTitleType.Noble);
 							}
@@ -194,7 +194,7 @@ public class EnvoyQuest : Quest
 							{
 								continue;
 							}
-							if (pawn2.party != executor && executor.leader.GetOpinionStrength(pawn2) >= Opinion.Strength.SomewhatPositive && pawn2.WantsToJoinParty(executor))
+							if (pawn2.party != executor && executor.leader.GetOpinionStrength(pawn2) >= Opinion.Strength.Likes && pawn2.WantsToJoinParty(executor))
 							{
 								if (pawn2.title.kingdom == targetPlace.kingdom && targetPlace.playing)
 								{
@@ -204,7 +204,7 @@ public class EnvoyQuest : Quest
 								}
 								else
 								{
-									pawn2.Transfer((pawn2.title.kingdom != null) ? PawnTransferReason.Fled : PawnTransferReason.Joined, executor.leader.title.kingdom, PawnTitleType.Noble, executor);
+									pawn2.Transfer((pawn2.title.kingdom != null) ? PawnTransferReason.Defected : PawnTransferReason.Joined, executor.leader.title.kingdom, PawnTitleType.Noble, executor);
 								}
 							}
 							if (executor == null)

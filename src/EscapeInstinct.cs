@@ -15,7 +15,7 @@ public class TryEscapeOctScriptCondition : OctScriptCondition
             {
                 if (character.pawn != null)
                 {
-                    if (character.pawn.title.type <= PawnTitleType.Guard)
+                    if (character.pawn.title.type <= PawnTitleType.Prisoner)
                     {
                         EscapeInstinct instinct;
                         if ((instinct = character.instincts.GetInstinctOfType<EscapeInstinct>()) != null)

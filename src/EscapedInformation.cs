@@ -1,4 +1,3 @@
-using System.ExceptionServices;
 using UnityEngine;
 
 public class EscapedInformation : KingdomTransferInformation {

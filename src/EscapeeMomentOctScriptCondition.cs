@@ -32,8 +32,8 @@ public class EscapeeMomentOctScriptCondition : OctScriptCondition
 						// ruler no more than moderately, and the ruler's prestige must reach its
 						// ambition less 25.
 						if (ruler.GetPrestige() >= pawn.GetAmbition()-25) {
-							if (pawn.GetOpinionStrength(ruler) >= Opinion.Strength.Moderate) {
-								if (pawn.GetOpinionStrength(other.ruler) <= Opinion.Strength.Moderate) {
+							if (pawn.GetOpinionStrength(ruler) >= Opinion.Strength.Likes) {
+								if (pawn.GetOpinionStrength(other.ruler) <= Opinion.Strength.Likes) {
 									commonerChance += chance;
 									if (UnityEngine.Random.value*commonerChance <= chance) {
 										pursuingKingdom = other;

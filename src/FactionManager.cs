@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using RFLib;
 using UnityEngine;
 
 public struct AverageYield

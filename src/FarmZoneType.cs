@@ -17,10 +17,10 @@ public class FarmZoneType : ZoneType
             return false;
 
         TilePos soil = tile + TilePos.StepYNeg;
-        if (Manager<TerrainManager>.Instance.TileType(tile) != TerrainTileType.NONE)
+        if (Manager<TerrainManager>.Instance.TileType(tile) != TerrainTileType.Empty)
             return false;
         TerrainTileType tt = Manager<TerrainManager>.Instance.TileType(soil);
-        if (tt != TerrainTileType.TERRAIN && tt != TerrainTileType.RAMP_UP)
+        if (tt != TerrainTileType.Full && tt < TerrainTileType.RampN)
             return false;
         string ts = Manager<TerrainManager>.Instance.TileSubstance(soil).name;
         if (ts != "Grass" && ts != "Dirt" && ts != "Tilled Soil")

@@ -63,7 +63,7 @@ public class FightMomentOctScriptCondition : OctScriptCondition
 					return;
 				
 				float opinion = pawn.GetOpinionValue(perceivedCharacter.pawn, true);
-				if (Opinion.ToStrength(opinion) <= Opinion.Strength.Dislike)
+				if (Opinion.ToStrength(opinion) <= Opinion.Strength.Dislikes)
 				{
 					hasFight = false;
 					character.VisitMoments(CheckForFight);

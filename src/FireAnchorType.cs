@@ -1,4 +1,3 @@
-using OctSave;
 
 [OctSaveData("FireAnchorType")]
 public enum FireAnchorType

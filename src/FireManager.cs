@@ -1334,7 +1334,7 @@ public class FireManager : Manager<FireManager>
 			{
 				break;
 			}
-			if (Manager<TerrainManager>.Instance.TileType(tile.ClampedAdd(TilePos.StepYPos)) != TerrainTileType.None)
+			if (Manager<TerrainManager>.Instance.TileType(tile.ClampedAdd(TilePos.StepYPos)) != TerrainTileType.Empty)
 			{
 				break;
 			}
@@ -1357,7 +1357,7 @@ public class FireManager : Manager<FireManager>
 			{
 				break;
 			}
-			if (Manager<TerrainManager>.Instance.TileType(tile.ClampedAdd(TilePos.StepYPos)) != TerrainTileType.None)
+			if (Manager<TerrainManager>.Instance.TileType(tile.ClampedAdd(TilePos.StepYPos)) != TerrainTileType.Empty)
 			{
 				break;
 			}

@@ -29,7 +29,7 @@ public class FlagPropActor : TilePropActor, IFlagActor
 
     private void ChooseEmblem()
     {
-        UISelectionPopupWindow popup = Manager<UIManager>.Instance.AddPopupWindow(true, false, false);
+        UIWindowBehavior popup = Manager<UIManager>.Instance.AddPopupWindow(true, false, false);
         UISelectionPopupWindowContents content = popup.InstanceContents<UISelectionPopupWindowContents>();
 
         // "None" has no payload, so choosing it sets emblem to null.

@@ -28,8 +28,8 @@ public class FloorPropType : TilePropType
         TilePos testBelow = tile + TilePos.StepYNeg;
 
         TerrainTileType tileType = Manager<TerrainManager>.Instance.TileType(testBelow);
-        // Terrain types ordered after Ramp count as solid support.
-        if (tileType > TerrainTileType.Ramp)
+        // Any terrain below, solid, hollow or sloped, counts as support.
+        if (tileType > TerrainTileType.Empty)
         {
             return true;
         }

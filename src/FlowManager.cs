@@ -1,4 +1,3 @@
-using PelroRen;
 using System;
 using System.Collections.Generic;
 

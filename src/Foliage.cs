@@ -1,4 +1,3 @@
-using PelroRen;
 using System.Collections.Generic;
 using UnityEngine;
 

@@ -144,7 +144,7 @@ public class FoliageManager : Manager<FoliageManager>
 	public void AddFoliage(Foliage fol)
 	{
 		this.foliage.Add(fol);
-		RFLib_DotNet_2018.TileIndex t = (RFLib_DotNet_2018.TileIndex)fol.tilePos;
+		TileIndex t = (TileIndex)fol.tilePos;
 		int num = t.ix / BinSize;
 		int num2 = t.iz / BinSize;
 		FoliageManager.FoliageBin foliageBin = this.bins[num + num2 * 16];
@@ -170,7 +170,7 @@ public class FoliageManager : Manager<FoliageManager>
 		int num = this.foliage.IndexOf(fol);
 		if (num != -1)
 		{
-			RFLib_DotNet_2018.TileIndex t = (RFLib_DotNet_2018.TileIndex)fol.tilePos;
+			TileIndex t = (TileIndex)fol.tilePos;
 			int num2 = t.ix / BinSize;
 			int num3 = t.iz / BinSize;
 			FoliageManager.FoliageBin foliageBin = this.bins[num2 + num3 * 16];
@@ -382,7 +382,7 @@ public class FoliageManager : Manager<FoliageManager>
 		// rebuilt here.
 		foreach (Foliage current in this.foliage)
 		{
-			RFLib_DotNet_2018.TileIndex t = (RFLib_DotNet_2018.TileIndex)current.tilePos;
+			TileIndex t = (TileIndex)current.tilePos;
 			int num = t.ix / BinSize;
 			int num2 = t.iz / BinSize;
 			FoliageManager.FoliageBin foliageBin = this.bins[num + num2 * 16];
@@ -440,7 +440,7 @@ public class FoliageManager : Manager<FoliageManager>
 	/// </summary>
 	public void VisitFoliage(Vector3 to, FoliageVisitor visitor, float maxDist)
 	{
-		RFLib_DotNet_2018.TileIndex t = (RFLib_DotNet_2018.TileIndex)((TilePos)to);
+		TileIndex t = (TileIndex)((TilePos)to);
 		// Bin range is clamped to 0..15, so queries near or past the edge only look at edge bins.
 		int num = Mathf.Clamp((t.ix - OctoberMath.CeilToInt(maxDist)) / 16, 0, 15);
 		int num2 = Mathf.Clamp((t.iz - OctoberMath.CeilToInt(maxDist)) / 16, 0, 15);
@@ -467,7 +467,7 @@ public class FoliageManager : Manager<FoliageManager>
 	/// </summary>
 	public Foliage ClosestFoliageByPred(Vector3 to, FoliagePred pred, float maxDist)
 	{
-		RFLib_DotNet_2018.TileIndex t = (RFLib_DotNet_2018.TileIndex)((TilePos)to);
+		TileIndex t = (TileIndex)((TilePos)to);
 		int num = Mathf.Clamp((t.ix - OctoberMath.CeilToInt(maxDist)) / 16, 0, 15);
 		int num2 = Mathf.Clamp((t.iz - OctoberMath.CeilToInt(maxDist)) / 16, 0, 15);
 		int num3 = Mathf.Clamp((t.ix + OctoberMath.CeilToInt(maxDist)) / 16, 0, 15);
@@ -500,7 +500,7 @@ public class FoliageManager : Manager<FoliageManager>
 	/// </summary>
 	public void VisitFoliageAt(TilePos tile, FoliageVisitor visitor)
 	{
-		RFLib_DotNet_2018.TileIndex t = (RFLib_DotNet_2018.TileIndex)tile;
+		TileIndex t = (TileIndex)tile;
 		int num = Mathf.Clamp(t.ix / BinSize, 0, BinSize - 1);
 		int num2 = Mathf.Clamp(t.iz / BinSize, 0, BinSize - 1);
 		int num3 = Mathf.Clamp(t.ix / BinSize, 0, BinSize - 1);
@@ -528,7 +528,7 @@ public class FoliageManager : Manager<FoliageManager>
 	/// </summary>
 	public Foliage FoliageAt(TilePos to)
 	{
-		RFLib_DotNet_2018.TileIndex t = (RFLib_DotNet_2018.TileIndex)to;
+		TileIndex t = (TileIndex)to;
 		int num = t.ix / 16;
 		int num2 = t.iz / 16;
 		FoliageManager.FoliageBin foliageBin = this.bins[num + num2 * 16];

@@ -7,7 +7,7 @@ public class FoodCharacterPreference : CharacterPreference {
 		private set;
 	}
 
-	public FoodCharacterPreference(RenlarelSaveInitializer initializer) : base(initializer) {}
+	public FoodCharacterPreference(OctSaveInitializer initializer) : base(initializer) {}
 	public FoodCharacterPreference(CharacterPreferencesFacet preferences, IItemType itemType, float preference) : base(preferences, preference) {
 		this.itemType = itemType;
 	}

@@ -176,7 +176,7 @@ public class FreeCharacterCommand : Command
                         }
                         // Recruits with no primary weapon receive a new stone axe, owned by them,
                         // so they can fight or gather; skipped if that item type does not exist.
-                        if (targetCharacter.inventory.GetEquipped(EquipSlots.Primary) == null)
+                        if (targetCharacter.inventory.GetEquipped("Primary") == null)
                         {
                             var itemType = Manager<ItemManager>.Instance.GetItemType("Stone Axe") as InstancedItemType;
                             if (itemType != null)
@@ -184,7 +184,7 @@ public class FreeCharacterCommand : Command
                                 var instance = (InstancedItem)itemType.NewItem(itemType, new InstancedItemInitializer(0.15f, 0.25f));
                                 instance.SetInInventory(targetCharacter.inventory);
                                 instance.belonging.SetOwner(targetCharacter.belongings, reason: BelongingFacet.OwnerChangeReason.General);
-                                targetCharacter.inventory.Equip(EquipSlots.Primary, instance);
+                                targetCharacter.inventory.Equip("Primary", instance);
                             }
                         }
                     }

@@ -56,13 +56,13 @@ public class GatherGatherableCommand : Command
         }
 
         // Any primary item without a damage stat counts as no weapon.
-        var equippedWeapon = forExecutor.character.inventory.GetEquipped(EquipSlots.Primary) as InstancedItem;
+        var equippedWeapon = forExecutor.character.inventory.GetEquipped("Primary") as InstancedItem;
         if(equippedWeapon == null)
         {
             BlockedFor(forExecutor, COMMAND_BLOCKED_REQUIRES_WEAPON);
             return false;
         }
-        if(!equippedWeapon.HasStat(StatIds.DAMAGE))
+        if(!equippedWeapon.HasStat("Damage"))
         {
             BlockedFor(forExecutor, COMMAND_BLOCKED_REQUIRES_WEAPON);
             return false;

@@ -293,7 +293,7 @@ public class GotoVerb : Verb
                 Failed();
                 return;
               }
-              if (door.state == DoorActor.State.Closed)
+              if (door.state == DoorPropActor.State.Closed)
               {
                 // Only one walker reserves and opens a closed door; others wait and idle.
                 if (this.reservedDoor == null && door.reservedBy == null && this.reservedDoor == null && executor.actor.TryReserve((Actor) door, new System.Action<Actor>(this.CancelDoorReservation)))

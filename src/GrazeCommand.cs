@@ -35,7 +35,7 @@ public class GrazeCommand : Command
         var ec = executor.character;
 
         // Food at 90 or more ends grazing even before reaching the foliage.
-        if(ec.stats.GetStatValue(StatIds.FOOD) >= 90f)
+        if(ec.stats.GetStatValue("Food") >= 90f)
         {
             Complete();
             return;

@@ -71,7 +71,7 @@ public class HuntCharacterCommand : FightCommand
 
         // Direct orders (micro) skip the equipment checks; otherwise a damaging secondary weapon
         // and at least 10 pieces of ammo are needed.
-        var bow = forExecutor.character.inventory.GetEquipped(EquipSlots.Secondary) as InstancedItem;
+        var bow = forExecutor.character.inventory.GetEquipped("Secondary") as InstancedItem;
         if(bow == null)
         {
             if(!micro)
@@ -80,7 +80,7 @@ public class HuntCharacterCommand : FightCommand
                 return false;
             }
         }
-        else if(!bow.HasStat(StatIds.DAMAGE))
+        else if(!bow.HasStat("Damage"))
         {
             if(!micro)
             {
@@ -89,7 +89,7 @@ public class HuntCharacterCommand : FightCommand
             }
         }
 
-        var ammo = forExecutor.character.inventory.GetEquipped(EquipSlots.Ammo) as StackedItem;
+        var ammo = forExecutor.character.inventory.GetEquipped("Ammo") as StackedItem;
         if(ammo == null)
         {
             if(!micro)

@@ -15,7 +15,7 @@ public class HygieneCharacterNeed : CharacterStatNeed
         nextHygieneCheck = Manager<TimeManager>.Instance.seconds;
     }
 
-    public HygieneCharacterNeed(RenlarelSaveInitializer initializer) : base(initializer)
+    public HygieneCharacterNeed(OctSaveInitializer initializer) : base(initializer)
     {
     }
 

@@ -1,4 +1,3 @@
-using ConditionalExpressions;
 using UnityEngine;
 using HutongGames.PlayMaker;
 

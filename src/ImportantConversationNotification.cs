@@ -1,6 +1,6 @@
 using UnityEngine;
 
-public class ImportantConversationNotification : Notification, IRenlarelSavePostLoad
+public class ImportantConversationNotification : Notification, IOctSavePostLoad
 {
     public ImportantConversation conversation { get; private set; }
 
@@ -9,7 +9,7 @@ public class ImportantConversationNotification : Notification, IRenlarelSavePost
         this.conversation = conversation;
     }
 
-    public ImportantConversationNotification(RenlarelSaveInitializer initializer) : base(initializer)
+    public ImportantConversationNotification(OctSaveInitializer initializer) : base(initializer)
     {
     }
 

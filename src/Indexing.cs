@@ -25,6 +25,15 @@ public struct TileIndex : System.IEquatable<TileIndex> {
     public static TileIndex StepXNegZPos = new TileIndex(-1, 0,  1);
     public static TileIndex StepXNegZNeg = new TileIndex(-1, 0, -1);
 
+    /// <summary>
+    /// Index counts per axis (the exclusive limits of IsInBounds and the strides of index), and
+    /// the number of indices in all: 257 * 33 * 257.
+    /// </summary>
+    public const int IxCount = 257;
+    public const int IyCount = 33;
+    public const int IzCount = 257;
+    public const int IndexCount = IxCount * IyCount * IzCount;
+
     // These are all local tile positions (ie. world indexing - 128x16x128 offset)
     public TileIndex(int ix, int iy, int iz)
     {
@@ -394,6 +403,16 @@ public struct TilePos : System.IEquatable<TilePos> {
     // Common values
     public static TilePos Zero = new TilePos(0, 0, 0);
     public static TilePos Invalid = new TilePos(int.MinValue, int.MinValue, int.MinValue);
+
+    /// <summary>
+    /// Exclusive limits of IsInBounds on each axis.
+    /// </summary>
+    public const int MinX = -128;
+    public const int MaxX = 128;
+    public const int MinY = -16;
+    public const int MaxY = 16;
+    public const int MinZ = -128;
+    public const int MaxZ = 128;
 
     // Directional aliases
     public static TilePos StepXPos = new TilePos(1,  0,  0);

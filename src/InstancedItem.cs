@@ -533,7 +533,7 @@ public class InstancedItem : Item, IOctSavePostLoad {
     }
 
     /// <summary>
-    /// Dynamic stats read the stored value. All other stats are computed from quality and
+    /// None-formula stats read the stored value. All other stats are computed from quality and
     /// durability on each call.
     /// </summary>
     public float GetStat(int index)
@@ -541,7 +541,7 @@ public class InstancedItem : Item, IOctSavePostLoad {
         if (instancedType.stats != null && index < instancedType.stats.Count) {
 
             InstancedItemStatFormula formula = instancedType.stats[index].formula;
-            if (formula == InstancedItemStatFormula.Dynamic)
+            if (formula == InstancedItemStatFormula.None)
             {
                 return statValues[index];
             }

@@ -1,4 +1,3 @@
-using OctSave;
 using UnityEngine;
 
 /// <summary>

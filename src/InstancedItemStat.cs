@@ -1,5 +1,4 @@
 using System;
-using OctSave;
 
 [OctSaveData("ItemStat", Version = "40")]
 public struct InstancedItemStat

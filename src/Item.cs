@@ -1,4 +1,3 @@
-using ConditionalExpression;
 using UnityEngine;
 
 /// <summary>

@@ -1,5 +1,4 @@
 using System;
-using OctSave;
 
 [OctSaveData("ItemCount", Version = "1")]
 public struct ItemCount

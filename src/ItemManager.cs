@@ -553,9 +553,9 @@ public class ItemManager : Manager<ItemManager> {
         // actors by their own quarter tile, actors still falling by where they will land.
         foreach (ItemActor item in this.actors) {
             switch (item.storageState) {
-                case ItemActor.StorageState.InStorage:
-                case ItemActor.StorageState.InPropStorage:
-                case ItemActor.StorageState.Users:
+                case ItemActor.StorageState.Stored:
+                case ItemActor.StorageState.Misplaced:
+                case ItemActor.StorageState.Loose:
                     this.AddActorAt(item.qtrTile, item);
                     break;
                 case ItemActor.StorageState.Dropping:

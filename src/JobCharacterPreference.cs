@@ -7,7 +7,7 @@ public class JobCharacterPreference : CharacterPreference {
 		private set;
 	}
 
-	public JobCharacterPreference(RenlarelSaveInitializer initializer) : base(initializer) {}
+	public JobCharacterPreference(OctSaveInitializer initializer) : base(initializer) {}
 	public JobCharacterPreference(CharacterPreferencesFacet preferences, string job, float preference) : base(preferences, preference) {
 		this.job = job;
 	}

@@ -1,5 +1,4 @@
 using System;
-using ConditionalExpressions;
 
 public class JoinImportantConversation : ImportantConversation
 {

@@ -663,7 +663,7 @@ public class Kingdom : ISubject, IOctSavePostLoad
         for (int i = members.Count - 1; i >= 0; --i)
         {
             Pawn member = members[i];
-            if (member.character.type.genus == CharacterType.Genus.Human)
+            if (member.character.type.genus == CharacterType.Genus.Humanoid)
             {
                 member.Destroy();
             }

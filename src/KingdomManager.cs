@@ -1180,8 +1180,8 @@ public class KingdomManager : Manager<KingdomManager>
         int count = 0;
         foreach (var pawn in target.members)
         {
-            // The base size counts the target's members at Enfeoffed rank or higher.
-            if (pawn.title.type >= PawnTitleType.Enfeoffed)
+            // The base size counts the target's members at Serf rank or higher.
+            if (pawn.title.type >= PawnTitleType.Serf)
             {
                 count++;
             }
@@ -1626,8 +1626,8 @@ public class KingdomManager : Manager<KingdomManager>
 		base.Tick(dt);
 
 		var state = ManagerBehavior.Instance.state;
-		if (state != ManagerBehavior.GameState.InGame &&
-			state != ManagerBehavior.GameState.InGameStartup)
+		if (state != ManagerBehavior.GameState.Playing &&
+			state != ManagerBehavior.GameState.Simming)
 		{
 			return;
 		}

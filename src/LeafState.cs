@@ -1,4 +1,3 @@
-using OctSave;
 
 [OctSaveData("LeafState")]
 public enum LeafState

@@ -1,5 +1,4 @@
 using System;
-using ConditionalExpressions;
 using UnityEngine;
 
 public class LeaveImportantConversation : ImportantConversation

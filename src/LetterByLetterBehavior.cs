@@ -1,7 +1,6 @@
 using UnityEngine;
 using TMPro;
 
-using OctDat;
 
 /// <summary>
 /// Reveals a label one visible character at a time, plays voice blips, and can fade the text out

@@ -15,7 +15,7 @@ public class LightCharacterNeed : CharacterStatNeed
         nextLightCheck = Manager<TimeManager>.Instance.seconds;
     }
 
-    public LightCharacterNeed(RenlarelSaveInitializer initializer) : base(initializer)
+    public LightCharacterNeed(OctSaveInitializer initializer) : base(initializer)
     {
     }
 

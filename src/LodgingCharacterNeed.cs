@@ -6,7 +6,7 @@ public class LodgingCharacterNeed : CharacterStatNeed
     {
     }
 
-    public LodgingCharacterNeed(RenlarelSaveInitializer initializer) : base(initializer)
+    public LodgingCharacterNeed(OctSaveInitializer initializer) : base(initializer)
     {
     }
 
@@ -81,7 +81,7 @@ public class LodgingCharacterNeed : CharacterStatNeed
         return lodging != null;
     }
 
-    public override string GetTooltip(RenlarelScriptContext context = null, Color? color = null)
+    public override string GetTooltip(OctScriptContext context = null, Color? color = null)
     {
         string str = base.GetTooltip(context, color);
 

@@ -1,4 +1,3 @@
-using RedFernLibrary;
 using System.Collections.Generic;
 using UnityEngine;
 

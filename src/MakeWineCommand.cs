@@ -74,8 +74,8 @@ public class MakeWineCommand : ProductionCommand
             this.BlockedFor(forExecutor, 101);
             return false;
         }
-        // An incomplete winery whose rule is already satisfied gets code 100 and is not started.
-        if (this.winery.state == WineryPropActor.State.Incomplete && this.rule.IsSatisfied(true))
+        // An empty winery whose rule is already satisfied gets code 100 and is not started.
+        if (this.winery.state == WineryPropActor.State.Empty && this.rule.IsSatisfied(true))
         {
             this.BlockedFor(forExecutor, 100);
             return false;
@@ -149,7 +149,7 @@ public class MakeWineCommand : ProductionCommand
             }
             else
             {
-                if (this.winery.state != WineryPropActor.State.Incomplete)
+                if (this.winery.state != WineryPropActor.State.Empty)
                 {
                     this.Blocked();
                     return;

@@ -15,11 +15,7 @@ using MoonSharp.Interpreter.Interop.LuaStateInterop;
 using MoonSharp.Interpreter.Tree.Fast_Interface;
 
 using Knife.DeferredDecals;
-using GarvariaStudios;
 using TMPro;
-using ConditionalExpression;
-using RFLib;
-using RFLib.Extensions;
 
 using Unity.Profiling;
 
@@ -30,7 +26,7 @@ public partial class ManagerBehavior : MonoBehaviour
 
     public enum GameState { Empty, Initializing, Initialized, Reseting, CreatingMap, CreatingGame, Simming, Playing, Saving, Loading, AutoSaving }
     public string status { get; private set; }
-    public void SetStatus(string status) { this.status = status; }
+    public void SetStatus(string status = null) { this.status = status; }
     public Dictionary<string, Shader> unityShaders { get; private set; } = new Dictionary<string, Shader>();
 
     public static ManagerBehavior Instance { get; private set; }
@@ -72,6 +68,8 @@ public partial class ManagerBehavior : MonoBehaviour
     public enum Prefab { Wood, CandleLight, TileHighlight, WallPost, Wall, LowWall, Floor, Terrain, Button, Window, Label, HorizontalGroup, VerticalGroup, Roof, Outline, Toggle, PortraitCamera, Image, WorldProgressBar, FloatingIcon, IconCamera, BloodFountain, Debris, ItemIcon, HealthBar, Water, Portrait, Padding, VerticalScroll, CellHighlight, TerrainCap, WallTorchLight, TorchLight, WorldText, WeaponTrail, ProjectileTrail, FirePitLight, AbilityIcon, EffectImage, Pawn, Editor, Slider, TileImage, PopupTriggerImage, ScrollView, Line, ClickableLabel, Panel, InputBox, IconButton, NeedBar, Scene, WorldIcon, Blank, ResearchProgress, WorldArrow, Highlight, Decal, Mask, Updates, Hotkey, TerrainSkirt, ImageButton, Sprite, GoToCursor, ColorButton }
 
     public enum EffectPrefab { None = -1, Sleeping, HookLand, CatpultProjectileInAir, CatpultProjectilePunch, CatpultProjectileExplode, Breach, MagicMissile, MagicMissileLand, BreacherAttackCast, BreacherAttack, BreacherAttackLand, SealbreaCast, SealbreaImpact, BreachOpened, BreachSealed, BreachEnemySpawned, HealingAura, ChimneySmoke }
+
+    public enum InstanceColor { None = -1, Skin = 0, Edge = 1 }
 
     [Header("Other")]
     public UnityShader[] shaders;

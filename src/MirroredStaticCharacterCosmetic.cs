@@ -2,7 +2,7 @@ using UnityEngine;
 using System.Collections.Generic;
 
 public class MirroredStaticCharacterCosmetic : StaticCharacterCosmetic {
-    public MirroredStaticCharacterCosmetic(RenlarelDatGlobalInitializer initializer) : base(initializer) {
+    public MirroredStaticCharacterCosmetic(OctDatGlobalInitializer initializer) : base(initializer) {
     }
 
     /// <summary>
@@ -12,7 +12,7 @@ public class MirroredStaticCharacterCosmetic : StaticCharacterCosmetic {
     /// </summary>
     public override void SpawnBehavior(CharacterCosmeticInstance instance, CharacterBehavior charBeh, List<CharacterCosmeticBehavior> results = null) {
         {
-            CharacterCosmeticBehavior instAgain = RenlarelBehavior.InstantiatePrefab<CharacterCosmeticBehavior>(this.prefab);
+            CharacterCosmeticBehavior instAgain = OctBehavior.InstantiatePrefab<CharacterCosmeticBehavior>(this.prefab);
             if(instAgain != null) {
                 instAgain.cosmetic = this;
                 instAgain.instance = instance;
@@ -22,7 +22,7 @@ public class MirroredStaticCharacterCosmetic : StaticCharacterCosmetic {
         }
 
         {
-            CharacterCosmeticBehavior instAgainAgain = RenlarelBehavior.InstantiatePrefab<CharacterCosmeticBehavior>(this.prefab);
+            CharacterCosmeticBehavior instAgainAgain = OctBehavior.InstantiatePrefab<CharacterCosmeticBehavior>(this.prefab);
             if(instAgainAgain != null) {
                 instAgainAgain.cosmetic = this;
                 instAgainAgain.instance = instance;

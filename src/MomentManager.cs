@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using RFSave;
 using UnityEngine.Analytics;
-using RFSaveTypes;
 
 /// <summary>
 /// Paces events: heartbeats build up over time, moments spend (tap) them while alive, and a success
@@ -248,7 +246,7 @@ public class MomentManager : Manager<MomentManager>
 	public override void StartPlaying()
 	{
 		base.StartPlaying();
-		nextRoll = Manager<TimeManager>.Instance.seconds + (TimeManager.MinutesPerDay / 2) * OctoberMath.DistributedRandom(0.5f, 1.5f, 2.0f);
+		nextRoll = Manager<TimeManager>.Instance.seconds + (TimeManager.SecondsPerDay / 2) * OctoberMath.DistributedRandom(0.5f, 1.5f, 2.0f);
 	}
 
 	public override void ResetGame()
@@ -573,7 +571,7 @@ public class MomentManager : Manager<MomentManager>
 		// the moments gate is open.
 		if(Manager<TimeManager>.Instance.seconds > nextRoll)
 		{
-			nextRoll = Manager<TimeManager>.Instance.seconds + (TimeManager.MinutesPerDay / RollsPerDay) * OctoberMath.DistributedRandom(0.5f, 1.5f, 2.0f);
+			nextRoll = Manager<TimeManager>.Instance.seconds + (TimeManager.SecondsPerDay / RollsPerDay) * OctoberMath.DistributedRandom(0.5f, 1.5f, 2.0f);
 
 			if(heartbeatRate == 0.0f)
 			{

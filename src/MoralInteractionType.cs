@@ -213,6 +213,6 @@ public class MoralInteractionType : OctDatGlobal
   }
   public string GetDetails(Pawn speaker, Pawn listener, Pawn interacter, Pawn interactee)
   {
-    return NameVariant(speaker, listener, interacter, "I", "You") + " " + verb + " " + NameVariant(speaker, listener, interactee, "me", "you") + ".";
+    return Information.NameVariant(speaker, listener, interacter, "I", "You") + " " + verb + " " + Information.NameVariant(speaker, listener, interactee, "me", "you") + ".";
   }
 }

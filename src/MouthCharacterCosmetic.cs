@@ -9,6 +9,6 @@ public class MouthCharacterCosmetic : StaticCharacterCosmetic {
         private set;
     } = Vector3.one;
 
-    public MouthCharacterCosmetic(RenlarelDatGlobalInitializer initializer) : base(initializer) {
+    public MouthCharacterCosmetic(OctDatGlobalInitializer initializer) : base(initializer) {
     }
 }

@@ -18,7 +18,7 @@ public class NeedsCharacterFacet : CharacterFacet
         }
     }
 
-    public NeedsCharacterFacet(RenlarelSaveInitializer initializer) : base(initializer)
+    public NeedsCharacterFacet(OctSaveInitializer initializer) : base(initializer)
     {
     }
 

@@ -5,7 +5,7 @@ using UnityEngine;
 /// A message shown in the corner notification list; constructing one registers it with
 /// NotificationManager, and Destroy unregisters it.
 /// </summary>
-public class Notification : IRenlarelSavePostLoad
+public class Notification : IOctSavePostLoad
 {
     protected UILabelBehavior label;
     private NotificationDelegate onClick;
@@ -17,7 +17,7 @@ public class Notification : IRenlarelSavePostLoad
 
     public Actor actor { get; private set; }
     public void SetActor(Actor actor) { this.actor = actor; }
-    [field: RenlarelSaveIgnoreFieldAttribute] public TimeStamp timeout { get; private set; }
+    [field: OctSaveIgnoreField] public TimeStamp timeout { get; private set; }
     public TimeFrame timeframe { get; private set; }
     public void SetTimeFrame(TimeFrame timeframe) { this.timeframe = timeframe; }
     public bool destroyed { get; private set; }
@@ -63,7 +63,7 @@ public class Notification : IRenlarelSavePostLoad
 
         Manager<NotificationManager>.Instance.AddNotification(this);
     }
-    public Notification(RenlarelSaveInitializer initializer) { }
+    public Notification(OctSaveInitializer initializer) { }
     ~Notification() { }
 
     /// <summary>
@@ -96,7 +96,7 @@ public class Notification : IRenlarelSavePostLoad
 
     public virtual void Clicked()
     {
-        Manager<TipsManager>.Instance.PerformedAction("Renlarel.Tips.Notifications.Click");
+        Manager<TipsManager>.Instance.PerformedAction("Oct.Tips.Notifications.Click");
         if (onClick != null)
         {
             onClick(this);

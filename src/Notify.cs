@@ -1,4 +1,3 @@
-using RFLib.Audio;
 
 /**
  * Notifies are responsible for triggering events at a particular time in an animation.

@@ -6,7 +6,7 @@ using UnityEngine;
 /// One line in the objectives list; its visibility goes from Hidden to FadeIn to Visible to FadeOut
 /// and back to Hidden, paced by ObjectivesManager.
 /// </summary>
-public class Objective : IRenlarelSaveIgnore
+public class Objective : IOctSaveIgnore
 {
     public enum Visibility { Hidden, FadeIn, Visible, FadeOut }
 
@@ -183,7 +183,7 @@ public class Objective : IRenlarelSaveIgnore
         Manager<ObjectivesManager>.Instance.AddObjective(this);
     }
 
-    public Objective(RenlarelSaveInitializer initializer) { }
+    public Objective(OctSaveInitializer initializer) { }
 
     /// <summary>
     /// Children are destroyed from the end because each one detaches itself from this list while

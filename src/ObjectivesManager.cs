@@ -10,12 +10,12 @@ public class ObjectivesManager : Manager<ObjectivesManager>
     List<Objective> tickObjectives = new List<Objective>();
     List<Objective> objectives = new List<Objective>();
 
-    [RenlarelSaveIgnoreFieldAttribute] float animStagger = 0;
+    [OctSaveIgnoreField] float animStagger = 0;
 
-    [RenlarelSaveIgnoreFieldAttribute] UIObjectivesWindowContents objectivesContents;
-    [field: RenlarelSaveIgnoreFieldAttribute] public UINewObjectiveWindowContents newObjectiveContents { get; private set; }
+    [OctSaveIgnoreField] UIObjectivesWindowContents objectivesContents;
+    [field: OctSaveIgnoreField] public UINewObjectiveWindowContents newObjectiveContents { get; private set; }
     Objective lastNewObjective;
-    [RenlarelSaveIgnoreFieldAttribute] RenlarelScriptContext context = new RenlarelScriptContext();
+    [OctSaveIgnoreField] OctScriptContext context = new OctScriptContext();
 
     public ObjectivesManager() 
     {
@@ -162,7 +162,7 @@ public class ObjectivesManager : Manager<ObjectivesManager>
                             // With the guided setting on, an objective shown for the first time
                             // waits for the new-objective window outside the intro, and no fade
                             // starts during the intro.
-                            if (Manager<SettingsManager>.Instance.GetGameBoolValue("Renlarel.Settings.Game.GuidedExperience"))
+                            if (Manager<SettingsManager>.Instance.GetGameBoolValue("Oct.Settings.Game.GuidedExperience"))
                             {
                                 if (!ManagerBehavior.Instance.isIntro)
                                 {
@@ -187,10 +187,10 @@ public class ObjectivesManager : Manager<ObjectivesManager>
                                                 // The offsets are divided by the UI scale so the
                                                 // window sits at a fixed fraction of the screen
                                                 // whatever the scale.
-                                                window.SetAnchoredPosition(new Vector3(0f, Screen.height * (0.3125f / Manager<SettingsManager>.Instance.GetGlobalFloatValue("Renlarel.Settings.Global.Graphics.UIScale"))));
+                                                window.SetAnchoredPosition(new Vector3(0f, Screen.height * (0.3125f / Manager<SettingsManager>.Instance.GetGlobalFloatValue("Oct.Settings.Global.Graphics.UIScale"))));
                                                 newObjectiveContents = window.InstanceContents<UINewObjectiveWindowContents>();
                                                 newObjectiveContents.SetObjective(objectives[firstWantsShow]);
-                                                newObjectiveContents.SetTargetPosition(new Vector3(Screen.width * (0.5f / Manager<SettingsManager>.Instance.GetGlobalFloatValue("Renlarel.Settings.Global.Graphics.UIScale")), Screen.height * (0.4375f / Manager<SettingsManager>.Instance.GetGlobalFloatValue("Renlarel.Settings.Global.Graphics.UIScale"))));
+                                                newObjectiveContents.SetTargetPosition(new Vector3(Screen.width * (0.5f / Manager<SettingsManager>.Instance.GetGlobalFloatValue("Oct.Settings.Global.Graphics.UIScale")), Screen.height * (0.4375f / Manager<SettingsManager>.Instance.GetGlobalFloatValue("Oct.Settings.Global.Graphics.UIScale"))));
                                             }
                                         }
                                         else

@@ -638,7 +638,7 @@ public class OctDatManager : Manager<OctDatManager> {
 										}
 									} else if(second is OctDatList parentObjOpList && parentObjOpList.ops.Count > 0) {
 										var parentObjOp = parentObjOpList.ops[parentObjOpList.ops.Count-1];
-										if(parentObjOp.op == OctDatListOp.Value && parentObjOp.value == top) {
+										if(parentObjOp.op == OctDatListOp.Add && parentObjOp.value == top) {
 											parentObjOp.value = parentObj;
 										}
 									}

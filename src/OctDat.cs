@@ -343,7 +343,7 @@ public class OctDatObject : OctDatContainer, IOctSaveAsDataRef {
         if (animationValue is OctDatList) {
             var animations = (OctDatList)animationValue;
           foreach (var op in animations.ops) {
-            if (op.op == OctDatListOp.Append) {
+            if (op.op == OctDatListOp.Add) {
               if (op.value is OctDatObject) {
                 var animation = (OctDatObject)op.value;
                 var animPath = animation.GetProp("path");
@@ -368,7 +368,7 @@ public class OctDatObject : OctDatContainer, IOctSaveAsDataRef {
         if (children is OctDatList) {
           var pos = (OctDatList)children;
           foreach (var op in pos.ops) {
-            if (op.op == OctDatListOp.Append) {
+            if (op.op == OctDatListOp.Add) {
               var v = op.value as OctDatObject;
               if (v != null && v.type == "ChildPrefab") {
                 var cPath = v.GetProp("path");

@@ -1,5 +1,4 @@
 using System;
-using OctSave;
 using UnityEngine;
 
 [Serializable]

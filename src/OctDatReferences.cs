@@ -3,7 +3,6 @@ using System.IO;
 using System.Reflection;
 using System.Reflection.Emit;
 using JetBrains.Annotations;
-using OctPauseMenu;
 using UnityEngine;
 using UnityEngine.Assertions;
 using UnityEngine.Networking;
@@ -140,14 +139,14 @@ public static class MemberInfoExts
     /// </summary>
     public static void SetValue(this MemberInfo member, object obj, object value)
     {
-        OctTypeInfo.MemberFunctions memberFunctions =
+        OctTypeMemberInfo memberFunctions =
             Manager<OctTypeManager>.Instance.GetInfo(member.DeclaringType).GetMember(member.Name);
         memberFunctions.setter(obj, value);
     }
 
     public static object GetValue(this MemberInfo member, object obj)
     {
-        OctTypeInfo.MemberFunctions memberFunctions =
+        OctTypeMemberInfo memberFunctions =
             Manager<OctTypeManager>.Instance.GetInfo(member.DeclaringType).GetMember(member.Name);
         return memberFunctions.getter(obj);
     }

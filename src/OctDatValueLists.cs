@@ -104,7 +104,7 @@ public class OctDatList : OctDatContainer
                     Manager<OctDatManager>.Instance.LogError(context, "Can only modify objects");
                 }
             }
-            else if (op.op == OctDatListOp.Append)
+            else if (op.op == OctDatListOp.Add)
             {
                 if (list.GetType().IsGenericType)
                 {

@@ -1,4 +1,3 @@
-using OctScript;
 using UnityEngine;
 using System.Collections.Generic;
 

@@ -49,7 +49,7 @@ public class OctSaveReaderBin : OctSaveReader
                 return false;
             }
         }
-        if (ReadByteCode() != OctSaveSerializer.ByteCode.DataOffset) return false;
+        if (ReadByteCode() != OctSaveSerializer.ByteCode.ObjectsOffset) return false;
         return true;
     }
 
@@ -81,8 +81,8 @@ public class OctSaveReaderBin : OctSaveReader
             }
         }
 
-        //Data Offset
-        if (ReadByteCode() != OctSaveSerializer.ByteCode.DataOffset) throw new OctSaveException("Unexpected ByteCode");
+        //Objects Offset
+        if (ReadByteCode() != OctSaveSerializer.ByteCode.ObjectsOffset) throw new OctSaveException("Unexpected ByteCode");
         long offset = reader.ReadInt64();
         serializeOffset = reader.BaseStream.Position;
 

@@ -1,8 +1,6 @@
 using UnityEngine;
 using UnityEngine.UI;
 
-using OctDat;
-using PlayMaker;
 using TMPro;
 using Unity.Jobs;
 using UnityEngine.Events;

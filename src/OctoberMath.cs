@@ -6,6 +6,11 @@ public static class OctoberMath
     public static float FloatSlop = 0.00001f;
 
     /// <summary>
+    /// A tile is one world unit across.
+    /// </summary>
+    public const float TILE_SIZE = 1f;
+
+    /// <summary>
     /// Values within FloatSlop of a whole number snap to it, so float error such as 2.99999 gives 3
     /// instead of 2.
     /// </summary>

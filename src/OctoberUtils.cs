@@ -24,7 +24,7 @@ public static class OctoberUtils
 	public static void ReleaseAssert(bool expression)
 	{
 		if (!expression)
-			Debug.LogWarning("Release Assert Failed");
+			UnityEngine.Debug.LogWarning("Release Assert Failed");
 	}
 
 

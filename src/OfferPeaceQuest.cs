@@ -13,9 +13,9 @@ public class OfferPeaceQuest : EnvoyQuest
 	public override void CastReason()
 	{
 		Opinion opinion = from.ruler.GetOpinion(to.ruler);
-		// A reason is only set when the sender's ruler has an opinion of at least Enough toward
+		// A reason is only set when the sender's ruler has an opinion of at least Likes toward
 		// the target ruler.
-		if (opinion != null && opinion.GetStrength() >= Opinion.Strength.Enough)
+		if (opinion != null && opinion.GetStrength() >= Opinion.Strength.Likes)
 		{
 			reason = opinion.information.reason;
 		}

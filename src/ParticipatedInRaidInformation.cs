@@ -44,12 +44,12 @@ public class ParticipatedInRaidInformation : Information
     }
 
     /// <summary>
-    /// Titled members of the raided kingdom at Liege or above resent the participant most: -0.25
+    /// Titled members of the raided kingdom at Serf or above resent the participant most: -0.25
     /// toward the pawn, -0.0625 toward its ruler and kingdom. Everyone else follows the shared
     /// moral interaction rules.
     /// </summary>
     public override InformationReaction GetInitialReaction(Pawn from, ISubject target) {
-        if (from.title.type >= PawnTitleType.Liege  && from.title.kingdom == raid.raidee.kingdom) {
+        if (from.title.type >= PawnTitleType.Serf  && from.title.kingdom == raid.raidee.kingdom) {
             if (target == participant.pawn) {
                 return new InformationReaction(-0.5f * 0.5f, 0f);
             }

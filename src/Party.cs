@@ -1006,7 +1006,7 @@ public class Party : IOctSavePostLoad
                                             continue;
                                         }
 
-                                        InstinctFacet instinct = member.instincts.GetInstinctOfType<DownedInstinct>();
+                                        Instinct instinct = member.instincts.GetInstinctOfType<DownedInstinct>();
 
                                         if (instinct is DownedInstinct downed)
                                         {

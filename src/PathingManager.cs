@@ -3271,6 +3271,193 @@ public partial class PathingManager : Manager<PathingManager>
         }
     }
 
+    /// <summary>
+    /// The incremental half of reachability: a flood fill that expands at most budget cells per
+    /// call and resumes where it stopped. A pass seeds the surface cell of every column and grows
+    /// islands of at most IslandSize cells, breadth first, over the same steps the lanes search.
+    /// Cells a full island could not take wait in reachabilityOpen and start the next islands, so
+    /// islands stay contiguous; the far cells of cell links wait in reachabilitySeeds and start
+    /// islands of their own, so a link that needs a capability always joins two islands. Steps and
+    /// links between islands become island links. The pass writes the active buffer and cell
+    /// slots; when seeds and open cells run out it publishes them as the last pass and returns,
+    /// and the next call starts a new pass.
+    /// </summary>
+    public void PerformReachabilityQuery(int budget)
+    {
+        if (this.activeReachabilityQuery == this.lastReachabilityQuery)
+        {
+            ++this.activeReachabilityQuery;
+            this.activeReachabilityIslands.Clear();
+            this.activeReachableCount = 0;
+            this.activeReachabilityIslandSize = 0;
+            this.reachabilityQueue.Clear();
+            this.reachabilityOpen.Clear();
+            this.reachabilityLinks.Clear();
+            this.reachabilitySeeds.Clear();
+            for (int x = TilePos.MinX + 1; x < TilePos.MaxX; ++x)
+            {
+                for (int z = TilePos.MinZ + 1; z < TilePos.MaxZ; ++z)
+                {
+                    TilePos surface = new TilePos(x, Manager<TerrainManager>.Instance.GetHeight(x, z) + 1, z);
+                    if (surface.IsInBounds())
+                    {
+                        this.reachabilitySeeds.Add(surface);
+                    }
+                }
+            }
+        }
+
+        // Islands are filled one at a time, so the island being filled is always the last one.
+        int island = this.activeReachabilityIslands.Count - 1;
+
+        void Join(TilePos tile)
+        {
+            ref NavigationCell tileCell = ref this.cells[(TileIndex) tile];
+            tileCell.activeReachabilityQuery = this.activeReachabilityQuery;
+            tileCell.activeReachabilityIsland = island;
+            this.activeReachabilityIslands[island].AddTile(tile);
+            this.reachabilityOpen.Remove(tile);
+            this.reachabilityQueue.Add(tile);
+            ++this.activeReachabilityIslandSize;
+            ++this.activeReachableCount;
+        }
+
+        // A cell met by a step joins this island while it has room. A cell already in another
+        // island is linked at once; any other cell is linked when the pass completes.
+        void Reach(TilePos to, NavigationCellLink link)
+        {
+            ref NavigationCell toCell = ref this.cells[(TileIndex) to];
+            if (toCell.activeReachabilityQuery == this.activeReachabilityQuery)
+            {
+                if (toCell.activeReachabilityIsland != island)
+                {
+                    this.activeReachabilityIslands[island].AddLink(toCell.activeReachabilityIsland, link);
+                }
+                return;
+            }
+
+            if (link.linker == null && this.activeReachabilityIslandSize < IslandSize)
+            {
+                Join(to);
+                return;
+            }
+
+            this.reachabilityLinks.Add(link);
+            if (link.linker == null)
+            {
+                this.reachabilityOpen.Add(to);
+            }
+            else
+            {
+                this.reachabilitySeeds.Add(to);
+            }
+        }
+
+        void Step(TilePos from, StepDirection step)
+        {
+            TilePos to = from + (TilePos) step;
+            if (!to.IsInBounds())
+            {
+                return;
+            }
+
+            if (IsBlocked(null, BlockingQuery.Pathing, from, step, true, false, true).blocked)
+            {
+                return;
+            }
+
+            to = ResolveNavPos(to);
+            Reach(to, new NavigationCellLink(from, to, null));
+        }
+
+        while (budget > 0)
+        {
+            if (this.reachabilityQueue.Count > 0)
+            {
+                TilePos pos = this.reachabilityQueue[0];
+                this.reachabilityQueue.RemoveAt(0);
+                --budget;
+
+                ref NavigationCell cell = ref this.cells[(TileIndex) pos];
+                Step(pos, cell.FollowRamp(StepDirection.PosX));
+                Step(pos, cell.FollowRamp(StepDirection.NegX));
+                Step(pos, cell.FollowRamp(StepDirection.PosZ));
+                Step(pos, cell.FollowRamp(StepDirection.NegZ));
+                Step(pos, cell.FollowRamp(StepDirection.PosXPosZ));
+                Step(pos, cell.FollowRamp(StepDirection.PosXNegZ));
+                Step(pos, cell.FollowRamp(StepDirection.NegXPosZ));
+                Step(pos, cell.FollowRamp(StepDirection.NegXNegZ));
+                if (cell.links != null)
+                {
+                    foreach (NavigationCellLink link in cell.links)
+                    {
+                        TilePos linked = ResolveNavPos(link.to);
+                        if (!this.cells[(TileIndex) linked].IsBlocked(null, BlockingQuery.Pathing, pos, TilePos.Zero, true).blocked)
+                        {
+                            Reach(linked, link);
+                        }
+                    }
+                }
+                continue;
+            }
+
+            // The current island is done. The next one starts from an open cell next to a full
+            // island if there is one, else from a seed.
+            TilePos seed = TilePos.Invalid;
+            foreach (TilePos open in this.reachabilityOpen)
+            {
+                seed = open;
+                break;
+            }
+
+            if (seed != TilePos.Invalid)
+            {
+                this.reachabilityOpen.Remove(seed);
+            }
+            else if (this.reachabilitySeeds.Count > 0)
+            {
+                seed = ResolveNavPos(this.reachabilitySeeds[this.reachabilitySeeds.Count - 1]);
+                this.reachabilitySeeds.RemoveAt(this.reachabilitySeeds.Count - 1);
+            }
+            else
+            {
+                // Pass complete: links whose far cell was not yet in an island are resolved, then
+                // the active pass becomes the last one. Island numbers change with every pass, so
+                // cached island answers are dropped.
+                foreach (NavigationCellLink link in this.reachabilityLinks)
+                {
+                    ref NavigationCell fromCell = ref this.cells[(TileIndex) link.from];
+                    ref NavigationCell toCell = ref this.cells[(TileIndex) ResolveNavPos(link.to)];
+                    if (fromCell.activeReachabilityQuery == this.activeReachabilityQuery && toCell.activeReachabilityQuery == this.activeReachabilityQuery && fromCell.activeReachabilityIsland != toCell.activeReachabilityIsland)
+                    {
+                        this.activeReachabilityIslands[fromCell.activeReachabilityIsland].AddLink(toCell.activeReachabilityIsland, link);
+                    }
+                }
+                this.reachabilityLinks.Clear();
+                this.lastReachabilityQuery = this.activeReachabilityQuery;
+                this.lastReachableCount = this.activeReachableCount;
+                this.reachabilityCache.Clear();
+                return;
+            }
+
+            ref NavigationCell seedCell = ref this.cells[(TileIndex) seed];
+            if (seedCell.activeReachabilityQuery == this.activeReachabilityQuery)
+            {
+                continue;
+            }
+
+            if (!seedCell.IsWalkable(null, BlockingQuery.Movement) || seedCell.IsBlocked(null, BlockingQuery.Pathing, seed, TilePos.Zero, true).blocked)
+            {
+                continue;
+            }
+
+            this.activeReachabilityIslands.Add(new PathingReachabilityIsland());
+            island = this.activeReachabilityIslands.Count - 1;
+            this.activeReachabilityIslandSize = 0;
+            Join(seed);
+        }
+    }
+
     public void AddFloorProp(TilePos pos, PropActor floorProp)
     {
         TileIndex index = (TileIndex) pos;
@@ -3636,7 +3823,7 @@ public partial class PathingManager : Manager<PathingManager>
 
     /// <summary>
     /// Results are cached by source island, target island and capabilities. The cache is cleared
-    /// only in ClearMap.
+    /// in ClearMap and whenever a reachability pass completes.
     /// </summary>
     private bool CanReachIsland(PathingFacet pather, int from, int to)
     {

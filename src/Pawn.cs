@@ -379,7 +379,7 @@ public class Pawn : ISubject, IOctSavePostLoad, IConversationSpeaker, IGrammarIs
 
     // This is read before any memory is stored below, so it reports whether the pawn knew the
     // information before this call.
-    InformationReactionType reactionType = Knows(info) ? InformationReactionType.Remembered : InformationReactionType.Initial;
+    InformationReactionType reactionType = Knows(info) ? InformationReactionType.Reminder : InformationReactionType.Initial;
     float deltaSum = 0;
 
     for (int ri = 0; ri < reactions.Count; ++ri)
@@ -1723,7 +1723,7 @@ public class Pawn : ISubject, IOctSavePostLoad, IConversationSpeaker, IGrammarIs
 
   public void Speak(string line, Pawn listener = null, Information info = null, bool thought = false)
   {
-    if (character.type.genus == CharacterType.Genus.Beast)
+    if (character.type.genus == CharacterType.Genus.Animal)
       line = character.type.animalLine;
 
     if (!thought)
@@ -3001,8 +3001,8 @@ public class Pawn : ISubject, IOctSavePostLoad, IConversationSpeaker, IGrammarIs
             continue;
 
           // Continue unless all hold: opinion of the ruler at -1.0 or lower and both opinions with
-          // this pawn above Indifferent.
-          if (member.GetOpinionValue(from.kingdom.ruler, false) > -1.0f || GetOpinionStrength(member) <= Opinion.Strength.Indifferent || member.GetOpinionStrength(this) <= Opinion.Strength.Indifferent)
+          // this pawn above NoOpinion.
+          if (member.GetOpinionValue(from.kingdom.ruler, false) > -1.0f || GetOpinionStrength(member) <= Opinion.Strength.NoOpinion || member.GetOpinionStrength(this) <= Opinion.Strength.NoOpinion)
             continue;
 
           member.Transfer(PawnTransferReason.Deserted, null, PawnTitleType.None, party, null, silent);
@@ -3140,7 +3140,7 @@ public class Pawn : ISubject, IOctSavePostLoad, IConversationSpeaker, IGrammarIs
                     character.IssueDesertionWarning();
                     return;
                   }
-                  else if (character.desertionWarning != null && (int)GetOpinionStrength(of) >= (int)Opinion.Strength.Indifferent)
+                  else if (character.desertionWarning != null && (int)GetOpinionStrength(of) >= (int)Opinion.Strength.NoOpinion)
                   {
                     Manager<ToastManager>.Instance.QueueToast(character.GetName() + " is no longer considering desertion!", ToastStinger.Positive, 1f);
                     character.ClearDesertionWarning();
@@ -3150,7 +3150,7 @@ public class Pawn : ISubject, IOctSavePostLoad, IConversationSpeaker, IGrammarIs
                   }
                 }
               }
-              else if (character.desertionWarning != null && (int)GetOpinionStrength(of) >= (int)Opinion.Strength.Indifferent)
+              else if (character.desertionWarning != null && (int)GetOpinionStrength(of) >= (int)Opinion.Strength.NoOpinion)
               {
                 Manager<ToastManager>.Instance.QueueToast(character.GetName() + " is no longer considering desertion!", ToastStinger.Positive, 1f);
                 character.ClearDesertionWarning();

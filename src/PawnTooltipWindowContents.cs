@@ -85,7 +85,7 @@ public class PawnTooltipWindowContents : UIWindowContents
 		
 		Manager<UIManager>.Instance.AddLabel(window, "Alignment: " +
 			(knowsAlignment ? alignment.ToString() : "Unknown")).SetFontColor(
-			alignment == PawnAlignment.Fiendish ? ManagerBehavior.Instance.badUIColor
+			alignment == PawnAlignment.Evil ? ManagerBehavior.Instance.badUIColor
 				: alignment == PawnAlignment.Good ? ManagerBehavior.Instance.goodUIColor : Color.white).SizeWidthToContent();
 		
 		Manager<UIManager>.Instance.AddLabel(window, "Gender: " + pawn.character.gender).SizeWidthToContent();

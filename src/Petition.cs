@@ -1,4 +1,3 @@
-using RFUtilities;
 
 /// <summary>
 /// Runs a petition's steps in order; step is -1 when no step is active.

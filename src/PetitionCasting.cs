@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using RFUtilities;
 using System.Linq;
 
 public abstract class PetitionCasting : OctDatGlobal {

@@ -1,17 +1,16 @@
-using ConditionalExpression;
 
 /// <summary>
 /// Scores 1 only while the guided experience setting is on.
 /// </summary>
-public class TutorialEnabledRenlarelScriptCondition : RenlarelScriptCondition
+public class TutorialEnabledOctScriptCondition : OctScriptCondition
 {
-	public TutorialEnabledRenlarelScriptCondition(RenlarelDatGlobalInitializer initializer) : base(initializer)
+	public TutorialEnabledOctScriptCondition(OctDatGlobalInitializer initializer) : base(initializer)
 	{
 	}
 
-	public override float Score(RenlarelScriptContext context)
+	public override float Score(OctScriptContext context)
 	{
-		return Manager<SettingsManager>.Instance.GetGameBoolValue("Renlarel.Settings.Game.GuidedExperience") ? 1 : 0;
+		return Manager<SettingsManager>.Instance.GetGameBoolValue("Oct.Settings.Game.GuidedExperience") ? 1 : 0;
 	}
 }
 
@@ -19,15 +18,15 @@ public class TutorialEnabledRenlarelScriptCondition : RenlarelScriptCondition
 /// Fires the petition as a side effect of being scored, passing the script context through; scores
 /// 1 only if it started.
 /// </summary>
-public class TriggerPetitionRenlarelScriptCondition : RenlarelScriptCondition
+public class TriggerPetitionOctScriptCondition : OctScriptCondition
 {
-	public TriggerPetitionRenlarelScriptCondition(RenlarelDatGlobalInitializer initializer) : base(initializer)
+	public TriggerPetitionOctScriptCondition(OctDatGlobalInitializer initializer) : base(initializer)
 	{
 	}
 
 	public PetitionType petition;
 
-	public override float Score(RenlarelScriptContext context)
+	public override float Score(OctScriptContext context)
 	{
 		if (Manager<PetitionManager>.Instance.TryTriggerPetition(petition, null, context) == null)
 		{
@@ -37,15 +36,15 @@ public class TriggerPetitionRenlarelScriptCondition : RenlarelScriptCondition
 	}
 }
 
-public class PetitionHeardRenlarelScriptCondition : RenlarelScriptCondition
+public class PetitionHeardOctScriptCondition : OctScriptCondition
 {
-	public PetitionHeardRenlarelScriptCondition(RenlarelDatGlobalInitializer initializer) : base(initializer)
+	public PetitionHeardOctScriptCondition(OctDatGlobalInitializer initializer) : base(initializer)
 	{
 	}
 
 	public PetitionType petition;
 
-	public override float Score(RenlarelScriptContext context)
+	public override float Score(OctScriptContext context)
 	{
 		return Manager<PetitionManager>.Instance.HasHeardType(petition) ? 1 : 0;
 	}
@@ -54,15 +53,15 @@ public class PetitionHeardRenlarelScriptCondition : RenlarelScriptCondition
 /// <summary>
 /// Reads the type from the context under typeKey; a missing or non-PetitionType value scores 0.
 /// </summary>
-public class HasNotHeardPetitionRenlarelScriptCondition : RenlarelScriptCondition
+public class HasNotHeardPetitionOctScriptCondition : OctScriptCondition
 {
-	public HasNotHeardPetitionRenlarelScriptCondition(RenlarelDatGlobalInitializer initializer) : base(initializer)
+	public HasNotHeardPetitionOctScriptCondition(OctDatGlobalInitializer initializer) : base(initializer)
 	{
 	}
 
 	public string typeKey = "type";
 
-	public override float Score(RenlarelScriptContext context)
+	public override float Score(OctScriptContext context)
 	{
 		var type = context.GetValue(typeKey) as PetitionType;
 		if (type == null)
@@ -76,9 +75,9 @@ public class HasNotHeardPetitionRenlarelScriptCondition : RenlarelScriptConditio
 /// <summary>
 /// A null tag always passes.
 /// </summary>
-public class LastHeardPetitionRenlarelScriptCondition : RenlarelScriptCondition
+public class LastHeardPetitionOctScriptCondition : OctScriptCondition
 {
-	public LastHeardPetitionRenlarelScriptCondition(RenlarelDatGlobalInitializer initializer) : base(initializer)
+	public LastHeardPetitionOctScriptCondition(OctDatGlobalInitializer initializer) : base(initializer)
 	{
 	}
 
@@ -86,7 +85,7 @@ public class LastHeardPetitionRenlarelScriptCondition : RenlarelScriptCondition
 
 	public float days;
 
-	public override float Score(RenlarelScriptContext context)
+	public override float Score(OctScriptContext context)
 	{
 		if (tag == null)
 		{
@@ -101,9 +100,9 @@ public class LastHeardPetitionRenlarelScriptCondition : RenlarelScriptCondition
 	}
 }
 
-public class PetitionCastingRenlarelScriptCondition : RenlarelScriptCondition
+public class PetitionCastingOctScriptCondition : OctScriptCondition
 {
-	public PetitionCastingRenlarelScriptCondition(RenlarelDatGlobalInitializer initializer) : base(initializer)
+	public PetitionCastingOctScriptCondition(OctDatGlobalInitializer initializer) : base(initializer)
 	{
 	}
 
@@ -112,7 +111,7 @@ public class PetitionCastingRenlarelScriptCondition : RenlarelScriptCondition
 	/// <summary>
 	/// Casting here can write into the context as a side effect of scoring.
 	/// </summary>
-	public override float Score(RenlarelScriptContext context)
+	public override float Score(OctScriptContext context)
 	{
 		return casting.Cast(context) ? 1 : 0;
 	}

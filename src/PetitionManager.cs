@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using ConditionalExpression;
 using UnityEngine;
 
 /// <summary>
@@ -81,13 +80,13 @@ public class PetitionManager : Manager<PetitionManager>
 		nextPetition = Manager<TimeManager>.Instance.seconds + afterMinutes;
 	}
 
-	[RenlarelSaveIgnoreField]
+	[OctSaveIgnoreField]
 	List<PetitionType> types = new List<PetitionType>();
 
 	public List<QueuedPetition> petitionQueue { get; private set; } = new List<QueuedPetition>();
 
 
-	public void QueuePetition(PetitionType type, Pawn petitioner = null, RenlarelScriptContext context = null)
+	public void QueuePetition(PetitionType type, Pawn petitioner = null, OctScriptContext context = null)
 	{
 		petitionQueue.Add(new QueuedPetition(type, petitioner, context));
 	}
@@ -96,7 +95,7 @@ public class PetitionManager : Manager<PetitionManager>
 	/// Returns null without side effects when a petition is already active; otherwise runs castings
 	/// and proc conditions and fires either the proc or the proc-failed operations.
 	/// </summary>
-	public Petition TryTriggerPetition(PetitionType type, Pawn petitioner = null, RenlarelScriptContext context = null)
+	public Petition TryTriggerPetition(PetitionType type, Pawn petitioner = null, OctScriptContext context = null)
 	{
 		if (type == null)
 		{
@@ -113,7 +112,7 @@ public class PetitionManager : Manager<PetitionManager>
 			}
 			else
 			{
-				context = RenlarelScriptContext.AllocateContext();
+				context = OctScriptContext.AllocateContext();
 			}
 			context.SetValue("type", type);
 			context.SetValue("kingdom", Manager<KingdomManager>.Instance.playerKingdom);
@@ -139,7 +138,7 @@ public class PetitionManager : Manager<PetitionManager>
 			if (succeeded && type.ScoreProc(context) > 0f)
 			{
 				petition = new Petition(type, context);
-				foreach (RenlarelScriptOperation procOperation in type.procOperations)
+				foreach (OctScriptOperation procOperation in type.procOperations)
 				{
 					if (procOperation != null)
 					{
@@ -149,7 +148,7 @@ public class PetitionManager : Manager<PetitionManager>
 			}
 			else
 			{
-				foreach (RenlarelScriptOperation procFailedOperation in type.procFailedOperations)
+				foreach (OctScriptOperation procFailedOperation in type.procFailedOperations)
 				{
 					if (procFailedOperation != null)
 					{
@@ -162,11 +161,11 @@ public class PetitionManager : Manager<PetitionManager>
 		return petition;
 	}
 
-	[RenlarelSaveIgnoreField]
-	RenlarelScriptContext globalContext = new RenlarelScriptContext();
+	[OctSaveIgnoreField]
+	OctScriptContext globalContext = new OctScriptContext();
 
-	[RenlarelSaveIgnoreField]
-	List<RenlarelScriptCondition> globalConditions = new List<RenlarelScriptCondition>();
+	[OctSaveIgnoreField]
+	List<OctScriptCondition> globalConditions = new List<OctScriptCondition>();
 
 	public const bool PetitionsEnabled = true;
 	/// <summary>
@@ -221,7 +220,7 @@ public class PetitionManager : Manager<PetitionManager>
 		{
 			return false;
 		}
-		foreach (RenlarelScriptCondition global in globalConditions)
+		foreach (OctScriptCondition global in globalConditions)
 		{
 			if (global.Score(globalContext) == 0f)
 			{
@@ -307,11 +306,11 @@ public class PetitionManager : Manager<PetitionManager>
 				// Reschedules 30 to 90 game units ahead: (0.5 + [0,1]) * 60.
 				nextPetition = Manager<TimeManager>.Instance.seconds + (0.5f + Random.value) * 60f;
 				PetitionType bestType = null;
-				RenlarelScriptContext bestContext = null;
+				OctScriptContext bestContext = null;
 				var bestScore = 0f;
 				foreach (PetitionType type in types)
 				{
-					var context = RenlarelScriptContext.AllocateContext();
+					var context = OctScriptContext.AllocateContext();
 					context.SetValue("type", type);
 					context.SetValue("kingdom", Manager<KingdomManager>.Instance.playerKingdom);
 					context.SetValue("ruler", Manager<KingdomManager>.Instance.playerKingdom.ruler);
@@ -351,7 +350,7 @@ public class PetitionManager : Manager<PetitionManager>
 						// The result is not stored here, so the new Petition must register itself
 						// with the manager.
 						new Petition(bestType, bestContext);
-						foreach (RenlarelScriptOperation procOperation in bestType.procOperations)
+						foreach (OctScriptOperation procOperation in bestType.procOperations)
 						{
 							if (procOperation != null)
 							{
@@ -361,7 +360,7 @@ public class PetitionManager : Manager<PetitionManager>
 					}
 					else
 					{
-						foreach (RenlarelScriptOperation procFailedOperation in bestType.procFailedOperations)
+						foreach (OctScriptOperation procFailedOperation in bestType.procFailedOperations)
 						{
 							if (procFailedOperation != null)
 							{

@@ -1,12 +1,12 @@
-public class MarkPetitionHeardRenlarelScriptOperation : RenlarelScriptOperation
+public class MarkPetitionHeardOctScriptOperation : OctScriptOperation
 {
-	public MarkPetitionHeardRenlarelScriptOperation(RenlarelDatGlobalInitializer initializer) : base(initializer)
+	public MarkPetitionHeardOctScriptOperation(OctDatGlobalInitializer initializer) : base(initializer)
 	{
 	}
 
 	public PetitionType petition;
 
-	public override void Execute(RenlarelScriptContext context)
+	public override void Execute(OctScriptContext context)
 	{
 		base.Execute(context);
 		Manager<PetitionManager>.Instance.AddHeardType(petition);
@@ -16,15 +16,15 @@ public class MarkPetitionHeardRenlarelScriptOperation : RenlarelScriptOperation
 /// <summary>
 /// Lets a script delay the next random draw by afterMinutes.
 /// </summary>
-public class EvaluatePetitionsRenlarelScriptOperation : RenlarelScriptOperation
+public class EvaluatePetitionsOctScriptOperation : OctScriptOperation
 {
-	public EvaluatePetitionsRenlarelScriptOperation(RenlarelDatGlobalInitializer initializer) : base(initializer)
+	public EvaluatePetitionsOctScriptOperation(OctDatGlobalInitializer initializer) : base(initializer)
 	{
 	}
 
 	public float afterMinutes;
 
-	public override void Execute(RenlarelScriptContext context)
+	public override void Execute(OctScriptContext context)
 	{
 		base.Execute(context);
 		Manager<PetitionManager>.Instance.EvaluatePetitions(afterMinutes);

@@ -2,11 +2,11 @@
 /// A stage of a petition: Begin once, polled with IsComplete, then End; the base never completes by
 /// itself.
 /// </summary>
-public class PetitionStep : RenlarelDatGlobal
+public class PetitionStep : OctDatGlobal
 {
 	public string description { get; private set; }
 
-	public PetitionStep(RenlarelDatGlobalInitializer initializer) : base(initializer)
+	public PetitionStep(OctDatGlobalInitializer initializer) : base(initializer)
 	{
 	}
 
@@ -28,7 +28,7 @@ public class ConversationPetitionStep : PetitionStep
 {
 	public ScriptableConversation conversation { get; private set; }
 
-	public ConversationPetitionStep(RenlarelDatGlobalInitializer initializer) : base(initializer)
+	public ConversationPetitionStep(OctDatGlobalInitializer initializer) : base(initializer)
 	{
 	}
 
@@ -74,7 +74,7 @@ public class ImportantConversationPetitionStep : PetitionStep
 
 	public ScriptableConversationStep onTimeout;
 
-	public ImportantConversationPetitionStep(RenlarelDatGlobalInitializer initializer) : base(initializer)
+	public ImportantConversationPetitionStep(OctDatGlobalInitializer initializer) : base(initializer)
 	{
 	}
 
@@ -106,7 +106,7 @@ public class TutorialPetitionStep : PetitionStep
 {
 	public TutorialDefinition tutorial { get; private set; }
 
-	public TutorialPetitionStep(RenlarelDatGlobalInitializer initializer) : base(initializer)
+	public TutorialPetitionStep(OctDatGlobalInitializer initializer) : base(initializer)
 	{
 	}
 

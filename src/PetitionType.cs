@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-public class PetitionType : RenlarelDatGlobal
+public class PetitionType : OctDatGlobal
 {
 	public string name { get; private set; }
 
@@ -12,7 +12,7 @@ public class PetitionType : RenlarelDatGlobal
 
 	public List<PetitionStep> steps = new List<PetitionStep>();
 
-	public PetitionType(RenlarelDatGlobalInitializer initializer) : base(initializer)
+	public PetitionType(OctDatGlobalInitializer initializer) : base(initializer)
 	{
 		if (!initializer.forDefaults)
 		{
@@ -20,30 +20,30 @@ public class PetitionType : RenlarelDatGlobal
 		}
 	}
 
-	List<RenlarelScriptCondition> drawConditions = new List<RenlarelScriptCondition>();
+	List<OctScriptCondition> drawConditions = new List<OctScriptCondition>();
 
 	public List<PetitionCasting> castings = new List<PetitionCasting>();
 
-	List<RenlarelScriptCondition> procConditions = new List<RenlarelScriptCondition>();
+	List<OctScriptCondition> procConditions = new List<OctScriptCondition>();
 
-	public List<RenlarelScriptOperation> procOperations = new List<RenlarelScriptOperation>();
+	public List<OctScriptOperation> procOperations = new List<OctScriptOperation>();
 
-	public List<RenlarelScriptOperation> completeOperations = new List<RenlarelScriptOperation>();
+	public List<OctScriptOperation> completeOperations = new List<OctScriptOperation>();
 
-	public List<RenlarelScriptOperation> procFailedOperations = new List<RenlarelScriptOperation>();
+	public List<OctScriptOperation> procFailedOperations = new List<OctScriptOperation>();
 
 	/// <summary>
 	/// With no draw conditions the type is never drawn at random; it can still be triggered or
 	/// queued.
 	/// </summary>
-	public float ScoreDraw(RenlarelScriptContext context)
+	public float ScoreDraw(OctScriptContext context)
 	{
 		if (drawConditions.Count == 0)
 		{
 			return 0f;
 		}
 		var score = 1f;
-		foreach (RenlarelScriptCondition condition in drawConditions)
+		foreach (OctScriptCondition condition in drawConditions)
 		{
 			score *= condition.Score(context);
 			// Stops at the first non-positive product so later conditions are not evaluated.
@@ -58,10 +58,10 @@ public class PetitionType : RenlarelDatGlobal
 	/// <summary>
 	/// Unlike ScoreDraw, an empty condition list scores 1, so triggering always passes.
 	/// </summary>
-	public float ScoreProc(RenlarelScriptContext context)
+	public float ScoreProc(OctScriptContext context)
 	{
 		var score = 1f;
-		foreach (RenlarelScriptCondition condition in procConditions)
+		foreach (OctScriptCondition condition in procConditions)
 		{
 			score *= condition.Score(context);
 			if (score <= 0f)

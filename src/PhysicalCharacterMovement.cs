@@ -48,7 +48,7 @@ public abstract class PhysicalCharacterMovement <T> : InstancedCharacterMovement
                             return false;
                         if (!doorPropBeh.prop.buildStarted)
                             return false;
-                        if (doorPropBeh.door.state == DoorState.Closed)
+                        if (doorPropBeh.door.state == DoorPropActor.State.Closed)
                             break;
                         return false;
                     // This case must stay below the door case, which matches first for door props;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public class Place : IRenlarelSavePostLoad, ISubject
+public class Place : IOctSavePostLoad, ISubject
 {
 	public List<Party> parties = new List<Party>();
 
@@ -25,7 +25,7 @@ public class Place : IRenlarelSavePostLoad, ISubject
 		Manager<KingdomManager>.Instance.places.Add(this);
 	}
 
-	public Place(RenlarelSaveInitializer initializer)
+	public Place(OctSaveInitializer initializer)
 	{
 	}
 
@@ -53,7 +53,7 @@ public class Place : IRenlarelSavePostLoad, ISubject
 
 	void GenerateName()
 	{
-		RenlarelDatObject nameObject = Manager<RenlarelDatManager>.Instance.GetRenlarelDatObject("Renlarel.Places.Generators.Name");
+		OctDatObject nameObject = Manager<OctDatManager>.Instance.GetOctDatObject("Oct.Places.Generators.Name");
 		if (nameObject != null)
 		{
 			Generator generator;

@@ -24,7 +24,7 @@ public class PortalActor : Actor
 		audio = new AudioFacet(this);
 	}
 
-	public PortalActor(RenlarelSaveInitializer initializer) : base(initializer)
+	public PortalActor(OctSaveInitializer initializer) : base(initializer)
 	{
 	}
 

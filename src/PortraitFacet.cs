@@ -5,12 +5,12 @@ using UnityEngine;
 /// Keeps a character's portrait textures: a live feed from a camera parented under the character,
 /// and a photo-booth texture that also holds the last frozen shot.
 /// </summary>
-public class PortraitFacet : CharacterFacet, IRenlarelSavePostLoad {
+public class PortraitFacet : CharacterFacet, IOctSavePostLoad {
 	/// <summary>
 	/// Not saved, so after a load every portrait with a photo-booth texture is shot again on the
 	/// next tick.
 	/// </summary>
-	[RenlarelSaveIgnoreField]
+	[OctSaveIgnoreField]
 	private bool captured;
 
 	private RenderTexture portraitRenderTexture;
@@ -176,7 +176,7 @@ public class PortraitFacet : CharacterFacet, IRenlarelSavePostLoad {
 		return photoBoothRenderTexture;
 	}
 
-	public PortraitFacet(RenlarelSaveInitializer initializer) : base(initializer) {}
+	public PortraitFacet(OctSaveInitializer initializer) : base(initializer) {}
 	public PortraitFacet(global::Character character)
 		: base(character, null) {
 		Manager<CharacterManager>.Instance.AddPortrait(this);
@@ -204,7 +204,7 @@ public class PortraitFacet : CharacterFacet, IRenlarelSavePostLoad {
 			if (behavior == actor.behavior) {
 				// The camera exists only while live and the global live-portrait setting is on;
 				// otherwise an existing one is removed.
-				if (live && Manager<SettingsManager>.Instance.GetGlobalBoolValue("Renlarel.Settings.Global.Graphics.LivePortraits")) {
+				if (live && Manager<SettingsManager>.Instance.GetGlobalBoolValue("Oct.Settings.Global.Graphics.LivePortraits")) {
 					if (portraitCam == null) {
 						GameObject portraitCamObj = UnityEngine.Object.Instantiate(ManagerBehavior.Instance.prefabs[16]);
 						portraitCam = portraitCamObj.GetComponent<Camera>();
@@ -236,7 +236,7 @@ public class PortraitFacet : CharacterFacet, IRenlarelSavePostLoad {
 	/// used and SnapshotCaptured runs when the shot is done.
 	/// </summary>
 	void InstanceInPhotoBooth(bool forSnapshot) {
-		photoBoothBeh = RenlarelBehavior.InstantiatePrefab<CharacterBehavior>(character.type.prefab);
+		photoBoothBeh = OctBehavior.InstantiatePrefab<CharacterBehavior>(character.type.prefab);
 		photoBoothBeh.SetIsVirtual(true);
 		photoBoothBeh.transform.position = PhotoBooth.Instance.transform.position;
 		photoBoothBeh.transform.localRotation = PhotoBooth.Instance.transform.rotation;

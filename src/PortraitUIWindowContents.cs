@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using RFLib.Extensions;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;

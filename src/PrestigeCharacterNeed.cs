@@ -6,7 +6,7 @@ public class PrestigeCharacterNeed : CharacterNeed
     {
     }
 
-    public PrestigeCharacterNeed(RenlarelSaveInitializer initializer) : base(initializer)
+    public PrestigeCharacterNeed(OctSaveInitializer initializer) : base(initializer)
     {
     }
 

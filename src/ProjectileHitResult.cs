@@ -1,4 +1,3 @@
-using Sapling;
 
 using UnityEngine;
 

@@ -1,8 +1,5 @@
 using System;
 using System.Collections.Generic;
-using ConditionalExpression;
-using OctTool;
-using PlayMaker;
 using UnityEngine;
 
 public abstract class PropActor : Actor

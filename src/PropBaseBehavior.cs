@@ -261,7 +261,7 @@ public abstract class PropBaseBehavior : ActorBehavior
         foreach ( var component in components )
         {
             // Copy properties.
-            var properties = RenlarelBehavior.GetMatProps( component );
+            var properties = OctBehavior.GetMatProps( component );
 
             // Apply mat params.
             SetInstancedMatProperties( component, properties, type );
@@ -652,7 +652,7 @@ public abstract class PropBaseBehavior : ActorBehavior
         }
     }
 
-    public override void VisitSelectedBehaviors(Action<RenlarelBehavior> visitor)
+    public override void VisitSelectedBehaviors(Action<OctBehavior> visitor)
     {
         // Always show self.
         base.VisitSelectedBehaviors(visitor);

@@ -255,7 +255,7 @@ public class PropBehavior : PropBaseBehavior
         }
     }
 
-    public override void VisitSelectedBehaviors(Action<RenlarelBehavior> visitor)
+    public override void VisitSelectedBehaviors(Action<OctBehavior> visitor)
     {
         // Standard selection behaviors.
         base.VisitSelectedBehaviors(visitor);

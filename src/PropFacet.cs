@@ -16,7 +16,7 @@ public class PropFacet : Facet
     /// <summary>
     /// Restores a facet from saved data.
     /// </summary>
-    public PropFacet(RenlarelSaveInitializer initializer)
+    public PropFacet(OctSaveInitializer initializer)
         : base(initializer)
     {
 

@@ -955,3 +955,14 @@ public class ClimbOverPropPathingLinkInstance : ClimbPropPathingLinkInstance
         }
     }
 }
+
+/// <summary>
+/// Data for one pathing link of a prop type: its point in prop space and the
+/// PropPathingLinkInstance subclass built for it with (PropActor, int index).
+/// </summary>
+public class PropPathingLink
+{
+    public Vector3 pos;
+
+    public System.Type linkClass;
+}

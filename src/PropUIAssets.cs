@@ -30,13 +30,13 @@ public class PropUIAssets : UIAssets
         {
             if ( instance == null )
             {
-                instance = (Manager<UIManager>.Instance.GetAssets( "Renlarel.UI.Props" ) as PropUIAssets);
+                instance = (Manager<UIManager>.Instance.GetAssets( "Oct.UI.Props" ) as PropUIAssets);
             }
             return instance;
         }
     }
 
-    public PropUIAssets(RenlarelDatGlobalInitializer initializer)
+    public PropUIAssets(OctDatGlobalInitializer initializer)
         : base(initializer)
     {
 

@@ -349,9 +349,9 @@ public class RaidQuest : Quest {
         // The raiding faction's ruler, or the party leader when the faction has no kingdom.
         Pawn lord = executor.faction.kingdom != null ? executor.faction.kingdom.ruler : executor.leader;
         foreach (Pawn pawn in executor.place.present) {
-            // A target noble who is not the ruler defects only when the raiding lord counts them
-            // at least a Friend and they want to join.
-            if (pawn.title.kingdom == targetKingdom && pawn.title.type >= PawnTitleType.Noble && pawn != pawn.title.kingdom.ruler && lord.GetOpinionStrength(pawn) >= OpinionStrength.Friend && pawn.WantsToJoinParty(executor)) {
+            // A target noble who is not the ruler defects only when the raiding lord at least likes
+            // them and they want to join.
+            if (pawn.title.kingdom == targetKingdom && pawn.title.type >= PawnTitleType.Noble && pawn != pawn.title.kingdom.ruler && lord.GetOpinionStrength(pawn) >= Opinion.Strength.Likes && pawn.WantsToJoinParty(executor)) {
                 pawn.DeltaOpinionOfSubject(executor.leader.title.kingdom.ruler, 1.0f, "Made a great offer!");
                 Information reason;
                 // Transfers triggered by this defection are blocked only for the lifetime of the
@@ -804,7 +804,7 @@ public class RaidQuest : Quest {
                                                         break;
                                                     }
                                                     // Strictly disallow anything but plain ground
-                                                    if (Manager<TerrainManager>.Instance.TileType(bombTile) != TileType.Ground) {
+                                                    if (Manager<TerrainManager>.Instance.TileType(bombTile) != TerrainTileType.Empty) {
                                                         disallow = false;
                                                         break;
                                                     }

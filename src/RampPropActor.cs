@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using Beam.Control;
 using EPOOutline;
 using UnityEngine;
-using Slug.Extensions;
 
 /// <summary>
 /// A ramp or stair prop spanning its own tile and the tile above, registered with pathing as a ramp

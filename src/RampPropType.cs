@@ -1,6 +1,4 @@
 using System;
-using RFLib;
-using Slug.Extensions;
 using UnityEngine;
 
 /// <summary>
@@ -187,7 +185,7 @@ public class RampPropType : TilePropType
 			return false;
 
 		TerrainTileType type = Manager<TerrainManager>.Instance.TileType(under);
-		if(type == TerrainTileType.SlopeConnect || type == TerrainTileType.Slope)
+		if(type >= TerrainTileType.RampN)
 			return true;
 		
 		if(Manager<PropManager>.Instance.PropCategoryAt(tile, "Oct.Props.Categories.Floors", PropState.PlacedStartedOrCompleted) != null)

@@ -460,12 +460,12 @@ public class RelaxInstinct : Instinct
 			//Dig commands represent area where it will look like a complete floor
 			if (Manager<PathingManager>.Instance.GetFloorProp(this.instincts.character, candidate.qtr, BlockingQuery.Movement) == null) {
 				DigTerrainCommand digCommand = Manager<TerrainManager>.Instance.GetDigCommand(candidate.qtr);
-				if (digCommand != null && digCommand.goal == DigGoal.Fill)
+				if (digCommand != null && digCommand.goal == TerrainTileType.Empty)
 				{
 					return 0f;
 				}
 				DigTerrainCommand digCommandDown = Manager<TerrainManager>.Instance.GetDigCommand(candidate.qtr + TilePos.StepYNeg);
-				if (digCommandDown != null && digCommandDown.goal == DigGoal.Fill)
+				if (digCommandDown != null && digCommandDown.goal == TerrainTileType.Empty)
 				{
 					return 0f;
 				}

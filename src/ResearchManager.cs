@@ -74,7 +74,7 @@ public class ResearchManager : Manager<ResearchManager> {
 
     logUpdates = Manager<UIManager>.Instance.AddUpdates("Oct.UI.Lists.Learning");
 
-    TabTool researchTool = new TabTool(researchIcon, "Learning", "Oct.Flow.Research", true, Oct.ToolCategory.Nav);
+    TabTool researchTool = new TabTool(researchIcon, "Learning", "Oct.Flow.Research", true, -400);
     researchTool.AddActivatedCallback(ShowResearchTree).AddDeactivatedCallback(HideResearchTree);
     researchTool.SetGlobalKey("Oct.Tools.Research");
 

@@ -6,7 +6,7 @@ public class RespectCharacterNeed : CharacterNeed
     {
     }
 
-    public RespectCharacterNeed(RenlarelSaveInitializer initializer) : base(initializer)
+    public RespectCharacterNeed(OctSaveInitializer initializer) : base(initializer)
     {
     }
 

@@ -3,7 +3,6 @@ using EPOOutline;
 using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.PostProcessing;
-using Slug.Extensions;
 
 /// <summary>
 /// A roof tile that picks its prefab from neighbouring roofs and walls, and counts as a walkable

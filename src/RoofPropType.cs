@@ -1,4 +1,3 @@
-using Slug.Extensions;
 
 /// <summary>
 /// Roof placement and neighbour rules. Roofs are never placed directly above stairs or sloped
@@ -23,7 +22,7 @@ public class RoofPropType : TilePropType
 			return false;
 
 		TerrainTileType type = Manager<TerrainManager>.Instance.TileType(testBelow);
-		if(type == TerrainTileType.SlopeConnect || type == TerrainTileType.Slope)
+		if(type >= TerrainTileType.RampN)
 			return false;
 		
 		return true;

@@ -1,7 +1,7 @@
 public class RoomTypeNotification : Notification
 {
     public RoomTypeNotification(string notification, Character character, float timeout = 0.0f) : base(notification, character, timeout) { }
-    public RoomTypeNotification(RenlarelSaveInitializer initializer) : base(initializer) { }
+    public RoomTypeNotification(OctSaveInitializer initializer) : base(initializer) { }
 
     /// <summary>
     /// Does the usual click handling and then also opens the room specifications browser.

@@ -6,7 +6,7 @@ public class SnapTransformDioramaScriptableConversationStep : ScriptableConversa
 	public string transform;
 	public string to;
 
-	public SnapTransformDioramaScriptableConversationStep(RenlarelDatGlobalInitializer initializer) : base(initializer) { }
+	public SnapTransformDioramaScriptableConversationStep(OctDatGlobalInitializer initializer) : base(initializer) { }
 
 	public override void Enter(ScriptableConversationInstance instance)
 	{
@@ -34,7 +34,7 @@ public class SetCharacterTransformDioramaScriptableConversationStep : Scriptable
 	public string characterKey;
 	public string transform;
 
-	public SetCharacterTransformDioramaScriptableConversationStep(RenlarelDatGlobalInitializer initializer) : base(initializer) { }
+	public SetCharacterTransformDioramaScriptableConversationStep(OctDatGlobalInitializer initializer) : base(initializer) { }
 
 	public override void Enter(ScriptableConversationInstance instance)
 	{
@@ -65,7 +65,7 @@ public class UpdateCharacterTorchDioramaScriptableConversationStep : ScriptableC
 	public bool lit;
 	public bool drawn;
 
-	public UpdateCharacterTorchDioramaScriptableConversationStep(RenlarelDatGlobalInitializer initializer) : base(initializer) { }
+	public UpdateCharacterTorchDioramaScriptableConversationStep(OctDatGlobalInitializer initializer) : base(initializer) { }
 
 	public override void Enter(ScriptableConversationInstance instance)
 	{
@@ -104,7 +104,7 @@ public class RegenerateCharacterDioramaScriptableConversationStep : ScriptableCo
 {
 	public string key;
 
-	public RegenerateCharacterDioramaScriptableConversationStep(RenlarelDatGlobalInitializer initializer) : base(initializer) { }
+	public RegenerateCharacterDioramaScriptableConversationStep(OctDatGlobalInitializer initializer) : base(initializer) { }
 
 	public override void Enter(ScriptableConversationInstance instance)
 	{
@@ -132,7 +132,7 @@ public class PlayAnimationCharacterDioramaScriptableConversationStep : Scriptabl
 	public bool blend;
 	public bool wait;
 
-	public PlayAnimationCharacterDioramaScriptableConversationStep(RenlarelDatGlobalInitializer initializer) : base(initializer) { }
+	public PlayAnimationCharacterDioramaScriptableConversationStep(OctDatGlobalInitializer initializer) : base(initializer) { }
 
 	public override void Enter(ScriptableConversationInstance instance)
 	{
@@ -200,7 +200,7 @@ public class CharacterAnimationTimeDioramaScriptableConversationStep : Scriptabl
 	public string animation;
 	public float time;
 
-	public CharacterAnimationTimeDioramaScriptableConversationStep(RenlarelDatGlobalInitializer initializer) : base(initializer) { }
+	public CharacterAnimationTimeDioramaScriptableConversationStep(OctDatGlobalInitializer initializer) : base(initializer) { }
 
 	/// <summary>
 	/// Without an Enter override the check begins on the first tick; it passes once the clip's time
@@ -243,7 +243,7 @@ public class CharacterAnimationCompleteDioramaScriptableConversationStep : Scrip
 	public string characterKey;
 	public string animation;
 
-	public CharacterAnimationCompleteDioramaScriptableConversationStep(RenlarelDatGlobalInitializer initializer) : base(initializer) { }
+	public CharacterAnimationCompleteDioramaScriptableConversationStep(OctDatGlobalInitializer initializer) : base(initializer) { }
 
 	public override void Tick(ScriptableConversationInstance instance)
 	{
@@ -281,7 +281,7 @@ public class PlaymakerInStateDioramaScriptableConversationStep : ScriptableConve
 {
 	public string state;
 
-	public PlaymakerInStateDioramaScriptableConversationStep(RenlarelDatGlobalInitializer initializer) : base(initializer) { }
+	public PlaymakerInStateDioramaScriptableConversationStep(OctDatGlobalInitializer initializer) : base(initializer) { }
 
 	public override void Enter(ScriptableConversationInstance instance)
 	{
@@ -316,7 +316,7 @@ public class PlaymakerEventDioramaScriptableConversationStep : ScriptableConvers
 	public string eventName;
 	public string state;
 
-	public PlaymakerEventDioramaScriptableConversationStep(RenlarelDatGlobalInitializer initializer) : base(initializer) { }
+	public PlaymakerEventDioramaScriptableConversationStep(OctDatGlobalInitializer initializer) : base(initializer) { }
 
 	public override void Enter(ScriptableConversationInstance instance)
 	{
@@ -353,7 +353,7 @@ public class WaitDioramaScriptableConversationStep : ScriptableConversationStep
 	public float length;
 	private float until;
 
-	public WaitDioramaScriptableConversationStep(RenlarelDatGlobalInitializer initializer) : base(initializer) { }
+	public WaitDioramaScriptableConversationStep(OctDatGlobalInitializer initializer) : base(initializer) { }
 
 	public override void Enter(ScriptableConversationInstance instance)
 	{
@@ -375,7 +375,7 @@ public class WaitDioramaScriptableConversationStep : ScriptableConversationStep
 
 public class FadeMusicDioramaScriptableConversationStep : ScriptableConversationStep
 {
-	public FadeMusicDioramaScriptableConversationStep(RenlarelDatGlobalInitializer initializer) : base(initializer) { }
+	public FadeMusicDioramaScriptableConversationStep(OctDatGlobalInitializer initializer) : base(initializer) { }
 
 	public override void Enter(ScriptableConversationInstance instance)
     {
@@ -389,7 +389,7 @@ public class PlayMusicDioramaScriptableConversationStep : ScriptableConversation
 {
 	public string track;
 
-	public PlayMusicDioramaScriptableConversationStep(RenlarelDatGlobalInitializer initializer) : base(initializer) { }
+	public PlayMusicDioramaScriptableConversationStep(OctDatGlobalInitializer initializer) : base(initializer) { }
 
 	public override void Enter(ScriptableConversationInstance instance)
 	{
@@ -403,7 +403,7 @@ public class PlayAmbientDioramaScriptableConversationStep : ScriptableConversati
 {
 	public IAudioHandle ambient;
 
-	public PlayAmbientDioramaScriptableConversationStep(RenlarelDatGlobalInitializer initializer) : base(initializer) { }
+	public PlayAmbientDioramaScriptableConversationStep(OctDatGlobalInitializer initializer) : base(initializer) { }
 
 	public override void Enter(ScriptableConversationInstance instance)
 	{
@@ -423,7 +423,7 @@ public class PlayAmbientDioramaScriptableConversationStep : ScriptableConversati
 
 public class StopAmbientDioramaScriptableConversationStep : ScriptableConversationStep
 {
-	public StopAmbientDioramaScriptableConversationStep(RenlarelDatGlobalInitializer initializer) : base(initializer) { }
+	public StopAmbientDioramaScriptableConversationStep(OctDatGlobalInitializer initializer) : base(initializer) { }
 
 	public override void Enter(ScriptableConversationInstance instance)
 	{
@@ -438,7 +438,7 @@ public class StopAmbientDioramaScriptableConversationStep : ScriptableConversati
 
 public class RerollPlayerPartyScriptableConversationStep : ScriptableConversationStep
 {
-	public RerollPlayerPartyScriptableConversationStep(RenlarelDatGlobalInitializer initializer) : base(initializer) { }
+	public RerollPlayerPartyScriptableConversationStep(OctDatGlobalInitializer initializer) : base(initializer) { }
 
 	public override void Enter(ScriptableConversationInstance instance)
 	{

@@ -4,6 +4,7 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using TMPro;
+using Oct.Selection;
 
 public class SelectionManager : Manager<SelectionManager>
 {
@@ -532,7 +533,7 @@ public class SelectionManager : Manager<SelectionManager>
 			// Build mode, debug placement tools and the fire spawn tool own the mouse. Any drag in
 			// progress is cancelled so its release cannot select. Blocking UI only suppresses new
 			// clicks, so a drag that started in the world can still finish over UI.
-			if (Manager<PropManager>.Instance.buildMode != PropManager.BuildMode.Normal)
+			if (Manager<PropManager>.Instance.buildMode != BuildingMode.None)
 			{
 				selectionAllowed = false;
 				selecting = false;

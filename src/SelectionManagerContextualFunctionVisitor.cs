@@ -1,4 +1,5 @@
 using System;
+using Oct.Selection;
 
 public class SelectionManagerContextualFunctionVisitor : IContextFunctionVisitor
 {

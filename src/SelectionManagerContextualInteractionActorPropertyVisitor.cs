@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
+using Oct.Selection;
 
 /// <summary>
 /// Builds right-click context menus for one target actor: only command properties become menu

@@ -1,3 +1,4 @@
+using Oct.Selection;
 public class SelectionManagerContextualMicroInteractionVisitor : IMicroInteractionVisitor
 {
 	public Actor target;

@@ -1,7 +1,5 @@
 using UnityEngine;
 using UnityEngine.UI;
-using OctDat;
-using PlayMaker;
 
 public class SetTutorialEnabledOctScriptOperation : OctScriptOperation
 {

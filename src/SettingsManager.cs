@@ -1,7 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
-using JalreTor.Save;
 
 /// <summary>
 /// Keeps the setting definitions in two scopes: global ones, applied once at start-up, and game

@@ -1,5 +1,4 @@
 using UnityEngine;
-using static OctUtilFunc;
 
 /// <summary>
 /// Shared colours and sprites used across the interface; registration with UIManager happens in the

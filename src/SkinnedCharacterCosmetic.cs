@@ -11,7 +11,7 @@ public class SkinnedCharacterCosmetic : CharacterCosmetic {
         private set;
     } = new List<string>();
 
-    public SkinnedCharacterCosmetic(RenlarelDatGlobalInitializer initializer) : base(initializer) {
+    public SkinnedCharacterCosmetic(OctDatGlobalInitializer initializer) : base(initializer) {
     }
 
     public override void PostInit() {

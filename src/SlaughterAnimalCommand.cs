@@ -28,7 +28,7 @@ public class SlaughterAnimalCommand : Command
 		if (target.destroyed) return false;
 		if (target.offMap) return false;
 		// Only animals qualify; a living one must be in the command's faction.
-		if (target.type.genus != CharacterGenus.Animal) return false;
+		if (target.type.genus != CharacterType.Genus.Animal) return false;
 		// A dead target stays valid only while executing, so the command can finish; unstarted it
 		// is dropped.
 		if (target.dead) {

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using UnityEngine;
-using JalreTor.Save;
 
 /// <summary>
 /// A named group of specifications with a priority. Subclasses define how the range is calculated.

@@ -1,6 +1,6 @@
 /// <summary>
-/// Tries to start wine in an idle winery, one cooking roll per interval, and completes on success
-/// or once the winery leaves Idle.
+/// Tries to start wine in an empty winery, one cooking roll per interval, and completes on success
+/// or once the winery leaves Empty.
 /// </summary>
 public class StartWineVerb : Verb {
 	public WineryPropActor winery { get; private set; }
@@ -29,7 +29,7 @@ public class StartWineVerb : Verb {
 		base.Tick(dt);
 
 		// Another worker starting the winery ends this verb without a roll.
-		if (this.winery.state != WineryPropActor.State.Idle) {
+		if (this.winery.state != WineryPropActor.State.Empty) {
 			Complete();
 			return;
 		}
@@ -39,7 +39,7 @@ public class StartWineVerb : Verb {
 			if (this.executor.character.SuccessRoll("Cooking", 0.5f, 1.0f)) {
 				// Wine quality input is cooking stat times effort; for example 40 cooking at 0.5
 				// effort gives 20.
-				this.winery.StartWine((WineRecipe)this.makeCommand.recipe, this.executor.character.stats.GetStatValue("Cooking") * this.executor.character.GetEffort());
+				this.winery.StartWine(this.makeCommand.recipe, this.executor.character.stats.GetStatValue("Cooking") * this.executor.character.GetEffort());
 				this.executor.character.AwardExperience("Cooking", 20.0f);
 				Complete();
 			} else {

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using JalreTor.Save;
 using UnityEngine;
-using Core;
 
 /// <summary>
 /// A stat value: raw plus the summed modifiers, times the product of the multipliers, then clamped

@@ -1,4 +1,3 @@
-using JalreTor.Save;
 using UnityEngine;
 
 /// <summary>

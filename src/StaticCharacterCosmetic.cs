@@ -7,6 +7,6 @@ using System.Collections.Generic;
 public class StaticCharacterCosmetic : CharacterCosmetic {
     public List<StaticCharacterCosmeticTransform> boneTransforms = new List<StaticCharacterCosmeticTransform>();
 
-    public StaticCharacterCosmetic(RenlarelDatGlobalInitializer initializer) : base(initializer) {
+    public StaticCharacterCosmetic(OctDatGlobalInitializer initializer) : base(initializer) {
     }
 }

@@ -304,7 +304,7 @@ public class StockpileManager : OutlineManager<StockpileManager>
                 // Destroy stockpile if floors are removed
                 var floorTile = tile + TilePos.StepYNeg;
                 var floorType = Manager<TerrainManager>.Instance.TileType(floorTile);
-                if ((floorType == TerrainTileType.Solid) || (floorType == TerrainTileType.SlopeNX)) {
+                if ((floorType == TerrainTileType.Full) || (floorType >= TerrainTileType.RampN)) {
                 } else {
                     stockpile.RemoveTile(tile);
                 }

@@ -149,12 +149,12 @@ public class TabToolEntry : IOctSaveIgnore
     /// <summary>
     /// A null caption would throw inside the sibling sort comparer when this entry is added.
     /// </summary>
-    public TabToolEntry (TabTool tool, TabToolEntry parent, Texture icon, string caption, string gate = null)
+    public TabToolEntry (TabTool tool, TabToolEntry parent = null, Texture icon = null, string lo = null, string gate = null)
     {
         this.tool = tool;
         this.parent = parent;
         this.icon = icon;
-        this.caption = caption;
+        this.caption = lo;
 
         // A gate registers GateUpdated with FlowManager; nothing in this class unregisters it.
         if (gate != null)

@@ -23,13 +23,13 @@ public class TanneryPropBehavior : WorkbenchPropBehavior
 			case "Skin":
 			{
 				mat.shader = ManagerBehavior.Instance.ItemShader;
-				mat.SetInt("_InstanceColor", (int)InstanceColor.Skin);
+				mat.SetInt("_InstanceColor", (int)ManagerBehavior.InstanceColor.Skin);
 				break;
 			}
 			case "Edge":
 			{
 				mat.shader = ManagerBehavior.Instance.ItemShader;
-				mat.SetInt("_InstanceColor", (int)InstanceColor.Edge);
+				mat.SetInt("_InstanceColor", (int)ManagerBehavior.InstanceColor.Edge);
 				break;
 			}
 		}

@@ -213,7 +213,7 @@ public class TerrainManager : Manager<TerrainManager>
         // 32.
         for (int i = 0; i < numSlices; i++)
         {
-            GameObject sliceGameObj = GameObject.Instantiate(ManagerBehavior.Instance.prefabs[(int)Prefab.structure_Terrain_Slice]);
+            GameObject sliceGameObj = GameObject.Instantiate(ManagerBehavior.Instance.prefabs[(int)ManagerBehavior.Prefab.Terrain]);
             sliceGameObj.transform.parent = ManagerBehavior.Instance.transform;
             TerrainBehavior sliceBeh = sliceGameObj.GetComponent<TerrainBehavior>();
             sliceBeh.SetupMesh();
@@ -221,14 +221,14 @@ public class TerrainManager : Manager<TerrainManager>
             sliceBehs.Add(sliceBeh);
         }
 
-        GameObject capGameObj = GameObject.Instantiate(ManagerBehavior.Instance.prefabs[(int)Prefab.structure_Terrain_Cap]);
+        GameObject capGameObj = GameObject.Instantiate(ManagerBehavior.Instance.prefabs[(int)ManagerBehavior.Prefab.TerrainCap]);
         capGameObj.transform.parent = ManagerBehavior.Instance.transform;
         capBeh = capGameObj.GetComponent<TerrainBehavior>();
         // Set the cap flag before SetupMesh, in case the mesh setup depends on it.
         capBeh.SetIsCap(true);
         capBeh.SetupMesh();
 
-        GameObject skirtGameObj = GameObject.Instantiate(ManagerBehavior.Instance.prefabs[(int)Prefab.structure_Terrain_Skirt]);
+        GameObject skirtGameObj = GameObject.Instantiate(ManagerBehavior.Instance.prefabs[(int)ManagerBehavior.Prefab.TerrainSkirt]);
         skirtGameObj.transform.parent = ManagerBehavior.Instance.transform;
         skirtBeh = skirtGameObj.GetComponent<TerrainBehavior>();
         skirtBeh.SetupMesh();

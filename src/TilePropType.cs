@@ -50,21 +50,21 @@ public class TilePropType : PropType
 				return false;
 			}
 
-			if (rot == (int)Wall.NegZ)
+			if (rot == 0)
 			{
 				if (Manager<PathingManager>.Instance.GetZWallBlocker(point) != null)
 				{
 					return false;
 				}
 			}
-			else if (rot == (int)Wall.PosX)
+			else if (rot == 90)
 			{
 				if (Manager<PathingManager>.Instance.GetXWallBlocker(point) != null)
 				{
 					return false;
 				}
 			}
-			else if (rot == (int)Wall.PosZ)
+			else if (rot == 180)
 			{
 				// Walls are stored on the negative edge of a tile, so the positive Z or X side is
 				// read from the neighbouring tile.
@@ -73,7 +73,7 @@ public class TilePropType : PropType
 					return false;
 				}
 			}
-			else if (rot == (int)Wall.NegX)
+			else if (rot == 270)
 			{
 				if (Manager<PathingManager>.Instance.GetXWallBlocker(point + TilePos.StepXPos) != null)
 				{

@@ -1,5 +1,4 @@
 using UnityEngine;
-using JalreTor.Save;
 
 public class ToggleSettingDefinition : SettingDefinition
 {

@@ -193,7 +193,7 @@ public class TradePanel
 			List<SummedPawnValuation> summedValuations = new List<SummedPawnValuation> ();
 			// A ruler's or leader's own valuations and those of their kingdom's ruler each count
 			// at half weight (0.5). Any other pawn's valuations count in full (1.0).
-			if (tradeWithPawn.title.type == Title.Type.Ruler || tradeWithPawn.title.type == Title.Type.Leader) {
+			if (tradeWithPawn.title.type == PawnTitleType.Ruler || tradeWithPawn.title.type == PawnTitleType.Noble) {
 				if (tradeWithPawn.valuations != null) {
 					foreach (var valuation in tradeWithPawn.valuations) {
 						valuation.PopulateSummedValuation (summedValuations, 0.5f, valuable);
@@ -247,7 +247,7 @@ public class TradePanel
 			}
 			if (kingdom) {
 				AddMargin ("Markdown", -0.5f);
-				if (tradeWithPawn.title.type == Title.Type.Ruler || tradeWithPawn.title.type == Title.Type.Leader) {
+				if (tradeWithPawn.title.type == PawnTitleType.Ruler || tradeWithPawn.title.type == PawnTitleType.Noble) {
 					Opinion opinion = tradeWithPawn.GetOpinion (playerRulerPawn);
 					if (opinion != null) {
 						// Rulers and leaders weigh each of the two opinions at a quarter. Any
@@ -268,7 +268,7 @@ public class TradePanel
 			}
 			else {
 				AddMargin ("Markup", 0.5f);
-				if (tradeWithPawn.title.type == Title.Type.Ruler || tradeWithPawn.title.type == Title.Type.Leader) {
+				if (tradeWithPawn.title.type == PawnTitleType.Ruler || tradeWithPawn.title.type == PawnTitleType.Noble) {
 					Opinion opinion = tradeWithPawn.GetOpinion (playerRulerPawn);
 					if (opinion != null) {
 						// The discount margin is negated, so a larger discount lowers the markup

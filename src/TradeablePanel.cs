@@ -162,7 +162,7 @@ public class BelongingTradeEntry : TradeEntry {
 
 					// For ruler titles, the trader's own opinion and their kingdom ruler's opinion
 					// each contribute half the margin.
-					if(panel.contents.tradeWith.pawn.title.type >= PawnTitleType.Ruler && panel.contents.tradeWith.pawn.title.type <= PawnTitleType.Queen) {
+					if(panel.contents.tradeWith.pawn.title.type >= PawnTitleType.Ruler && panel.contents.tradeWith.pawn.title.type <= PawnTitleType.Ruler) {
 						discount -= OpinionToDiscountMargin(panel.contents.tradeWith.pawn.GetOpinionValue(Manager<FactionManager>.Instance.playerFaction.kingdom.ruler)) * .5f;
 
 						discount -= 
@@ -241,7 +241,7 @@ public class StackedTradeEntry : TradeEntry {
 			if(panel == panel.contents.with) {
 				discount += .5f;
 
-				if(panel.contents.tradeWith.pawn.title.type >= PawnTitleType.Ruler && panel.contents.tradeWith.pawn.title.type <= PawnTitleType.Queen) {
+				if(panel.contents.tradeWith.pawn.title.type >= PawnTitleType.Ruler && panel.contents.tradeWith.pawn.title.type <= PawnTitleType.Ruler) {
 					discount -= OpinionToDiscountMargin(panel.contents.tradeWith.pawn.GetOpinionValue(Manager<FactionManager>.Instance.playerFaction.kingdom.ruler)) * .5f;
 					discount -= OpinionToDiscountMargin(panel.contents.tradeWith.pawn.title.kingdom.ruler.GetOpinionValue(Manager<FactionManager>.Instance.playerFaction.kingdom.ruler)) * .5f;
 				} else {

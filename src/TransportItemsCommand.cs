@@ -264,7 +264,7 @@ public class TransportItemsCommand : Command {
 	/// <summary>
 	/// Blocks from a child are forwarded to the combinee whose action was running.
 	/// </summary>
-	public override void ChildBlocked(int code = COMMAND_BLOCKED_GENERIC, string reason = null) {
+	public override void ChildBlocked(int code = COMMAND_BLOCKED_SOFT, string reason = null) {
 		this.currentAction.command.ChildBlocked(code, reason);
 	}
 }

@@ -1,6 +1,5 @@
 using UnityEngine;
 using UnityEngine.UI;
-using OctDat;
 /// <summary>
 /// Scores 1 when the referenced tutorial has been marked complete, else 0.
 /// </summary>

@@ -2,9 +2,7 @@ using System.Collections.Generic;
 
 using UnityEngine;
 
-using OctDat;
 
-using PlayMaker;
 
 public class TutorialDefinition : OctDatGlobal
 {

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 
 using UnityEngine;
 
-using OctDat;
-using PlayMaker;
 
 /// <summary>
 /// Runtime state for one step. Each tick recomputes ready and complete, then drives the objective's

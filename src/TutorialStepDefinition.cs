@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 
-using OctDat;
 
 /// <summary>
 /// Data for one step. GetInstanceType selects the runtime TutorialStep subclass that

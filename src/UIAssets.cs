@@ -1,5 +1,4 @@
 using UnityEngine;
-using static OctUtilFunc;
 
 public class UIAssets : OctDatGlobal
 {

@@ -71,7 +71,7 @@ public class UICharacterOverviewTabWindowContents : UICharacterTabWindowContents
             case "alignment":
                 // Colour follows the alignment even when it is not known, since alignment keeps
                 // its last value (Neutral at first).
-                propertyLabels[disp].SetText(knowsAlignment ? alignment.ToString() : "Unknown").SetFontColor(alignment == PawnAlignment.Wicked ? ManagerBehavior.Instance.badUIColor : (alignment == PawnAlignment.Good ? ManagerBehavior.Instance.goodUIColor : Color.white));
+                propertyLabels[disp].SetText(knowsAlignment ? alignment.ToString() : "Unknown").SetFontColor(alignment == PawnAlignment.Evil ? ManagerBehavior.Instance.badUIColor : (alignment == PawnAlignment.Good ? ManagerBehavior.Instance.goodUIColor : Color.white));
                 break;
             case "gender":
                 propertyLabels[disp].SetText(character.gender);

@@ -232,7 +232,7 @@ public class UICharacterWindowContents : UIWindowContents
                     }
                     if(character.pawn.title.kingdom != null)
                     {
-                        if(character.pawn.title.type > TopLevelTitle.Type.NoTitle)
+                        if(character.pawn.title.type > PawnTitleType.None)
                         {
                             return true;
                         }

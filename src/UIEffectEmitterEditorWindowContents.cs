@@ -492,12 +492,6 @@ public class UIEffectEmitterVectorRangeEditorPopupWindowContents: UIWindowConten
   }
 }
 
-/// <summary>
-/// Constant ranges get no value inputs here, so only the kind can be changed from this popout.
-/// </summary>
-public class UIEffectEmitterConstantVectorRangeEditorPopupWindowContents: UIEffectEmitterVectorRangeEditorPopupWindowContents {
-}
-
 public class UIEffectEmitterRandomVectorRangeEditorPopupWindowContents: UIEffectEmitterVectorRangeEditorPopupWindowContents {
   UIInputBoxBehavior minXInput;
   UIInputBoxBehavior minYInput;
@@ -718,9 +712,6 @@ public class UIEffectEmitterFloatRangeEditorPopupWindowContents: UIWindowContent
       typeButton = Manager<UIManager>.Instance.AddButton(AddLabeledRow("Type"), range == null ? "None" : range.GetType().ToString(), TypeClicked);
     }
   }
-}
-
-public class UIEffectEmitterConstantFloatRangeEditorPopupWindowContents: UIEffectEmitterFloatRangeEditorPopupWindowContents {
 }
 
 public class UIEffectEmitterRandomFloatRangeEditorPopupWindowContents: UIEffectEmitterFloatRangeEditorPopupWindowContents {

@@ -154,7 +154,7 @@ public class UIItemRecipeWindowContents : UIWindowContents
 
                 for (int i = 0; i < instancedItemType.stats.Count; i++)
                 {
-                    if (instancedItemType.stats[i].formula != StatFormula.None)
+                    if (instancedItemType.stats[i].formula != InstancedItemStatFormula.None)
                     {
                         string postString = null;
                         Color color = Color.white;
@@ -325,7 +325,7 @@ public class UIItemRecipeWindowContents : UIWindowContents
 
                 for (int i = 0; i < instancedItemType.stats.Count; i++)
                 {
-                    if (instancedItemType.stats[i].formula != StatFormula.None)
+                    if (instancedItemType.stats[i].formula != InstancedItemStatFormula.None)
                     {
                         string postString = null;
                         Color color = Color.white;

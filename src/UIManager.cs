@@ -4,7 +4,6 @@ using UnityEngine.Audio;
 using UnityEngine.UI;
 using System;
 using UnityEngine.Timeline;
-using ConditionalExpression;
 
 /// <summary>
 /// Single owner of the UI registries (highlights, update badges and globals), the scene and popup

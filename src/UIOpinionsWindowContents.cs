@@ -36,12 +36,12 @@ public class UIOpinionsWindowContents : UIWindowContents {
 		bool hasOpinions = false;
 		if(Manager<KingdomManager>.Instance.playerKingdom != null) {
 			foreach(Pawn person in Manager<KingdomManager>.Instance.playerKingdom.members) {
-				// Keeps only members whose title type is RetiredCitizen or later in enum order.
-				if(person.title.type >= PawnTitle.Type.RetiredCitizen) {
+				// Keeps only members whose title type is Serf or later in enum order.
+				if(person.title.type >= PawnTitleType.Serf) {
 					int value = (int)person.GetOpinionStrength(subject);
-					// None opinions are skipped unless includeNone is set. The result is true once
+					// NoOpinion entries are skipped unless includeNone is set. The result is true once
 					// anyone lands in any bucket.
-					if(value != (int)OpinionStrength.None || includeNone) {
+					if(value != (int)Opinion.Strength.NoOpinion || includeNone) {
                         hasOpinions = true;
                         opinionBuckets[value].Add(person);
 					}
@@ -60,9 +60,9 @@ public class UIOpinionsWindowContents : UIWindowContents {
         UILayoutBehavior populated = null;
 		UILayoutBehavior iconCol = null;
 		UILayoutBehavior nameCol = null;
-		// Rows go from Loved down to Hate. The columns are created lazily, so nothing is added
+		// Rows go from Loves down to Hates. The columns are created lazily, so nothing is added
 		// when every bucket is empty.
-		for(int i = (int)OpinionStrength.Loved; i >= (int)OpinionStrength.Hate; --i) {
+		for(int i = (int)Opinion.Strength.Loves; i >= (int)Opinion.Strength.Hates; --i) {
 			// Only instance UI if the bucket has Pawns in it
 			if(opinionBuckets[i].Count > 0) {
 				// Only instance a row if we haven't before
@@ -75,24 +75,24 @@ public class UIOpinionsWindowContents : UIWindowContents {
 				Color color = ManagerBehavior.Instance.preferenceColors[i];
 				Texture icon = null;
 				switch(i) {
-					case (int)OpinionStrength.None:
+					case (int)Opinion.Strength.NoOpinion:
 						break;
-					case (int)OpinionStrength.Hate:
-					case (int)OpinionStrength.Dislike:
+					case (int)Opinion.Strength.Hates:
+					case (int)Opinion.Strength.Dislikes:
 						icon = ChooseRulerUIAssets.Instance.hateIcon;
 						break;
-					case (int)OpinionStrength.Like:
-					case (int)OpinionStrength.Loved:
+					case (int)Opinion.Strength.Likes:
+					case (int)Opinion.Strength.Loves:
 						icon = ChooseRulerUIAssets.Instance.loveIcon;
 						break;
 					default:
 						break;
 				}
 				if(icon != null) {
-					// Loved and Hate get an 18-wide cell with three icons stacked at offsets -8,
-					// -4 and 0. Like and Dislike get a single icon in a 12-wide cell.
-					UIPaddingBehavior iconPad = Manager<UIManager>.Instance.AddPadding(iconCol).SetWidth(i == (int)OpinionStrength.Loved || i == (int)OpinionStrength.Hate ? 18 : 12).SetHeight(18);
-					if(i == (int)OpinionStrength.Loved || i == (int)OpinionStrength.Hate) {
+					// Loves and Hates get an 18-wide cell with three icons stacked at offsets -8,
+					// -4 and 0. Likes and Dislikes get a single icon in a 12-wide cell.
+					UIPaddingBehavior iconPad = Manager<UIManager>.Instance.AddPadding(iconCol).SetWidth(i == (int)Opinion.Strength.Loves || i == (int)Opinion.Strength.Hates ? 18 : 12).SetHeight(18);
+					if(i == (int)Opinion.Strength.Loves || i == (int)Opinion.Strength.Hates) {
 						Manager<UIManager>.Instance.AddImage(iconPad, icon).SetColor(color).SizeToImage().AddOutline().SetAnchoredPositionWithAnchors(new Vector3(-8, 0, 0), new Vector2(1, 0.5f), new Vector2(1, 0.5f));
 						Manager<UIManager>.Instance.AddImage(iconPad, icon).SetColor(color).SizeToImage().AddOutline().SetAnchoredPositionWithAnchors(new Vector3(-4, 0, 0), new Vector2(1, 0.5f), new Vector2(1, 0.5f));
 					}

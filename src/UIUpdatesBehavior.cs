@@ -1,7 +1,6 @@
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
-using RFLib;
 
 /// <summary>
 /// Runs late in the frame so the badge follows its element after that element has been placed.

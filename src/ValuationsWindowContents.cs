@@ -43,8 +43,8 @@ public class ValuationsWindowContents : UIWindowContents
             // bucket sort all pawn preferences except for knights and below
             foreach (Pawn pawn in Manager<KingdomManager>.Instance.playerKingdom.members)
             {
-                // Only pawns titled Master or higher are sorted into buckets.
-                if (pawn.title.type >= PawnTitle.Type.Master)
+                // Only pawns titled Noble or higher are sorted into buckets.
+                if (pawn.title.type >= PawnTitleType.Noble)
                 {
                     float preference = pawn.GetValuation(valuable);
                     // The thresholds are: above 1.5 → 4, 1.01 to 1.5 → 3, 0.5 or less → 0, above

@@ -13,11 +13,11 @@ public class WallPostPropBehavior : PropBehavior {
             // Counts the meeting tiles whose terrain reaches up to this corner.
             int numRamp = 0;
             var t = Manager<TerrainManager>.Instance.TileType(prop.tilePos);
-            if (t == TerrainTileType.Full || t == TerrainTileType.RampW || t == TerrainTileType.NookNE || t == TerrainTileType.CornerNE) {
+            if (t == TerrainTileType.Full || t == TerrainTileType.RampW || t == TerrainTileType.NookNE || t == TerrainTileType.NookSE) {
                 numRamp++;
             }
             t = Manager<TerrainManager>.Instance.TileType(prop.tilePos + TilePos.StepXNeg);
-            if (t == TerrainTileType.Full || t == TerrainTileType.RampE || t == TerrainTileType.NookNW || t == TerrainTileType.CornerNW) {
+            if (t == TerrainTileType.Full || t == TerrainTileType.RampE || t == TerrainTileType.NookNW || t == TerrainTileType.NookSW) {
                 numRamp++;
             }
             t = Manager<TerrainManager>.Instance.TileType(prop.tilePos + TilePos.StepZNeg);
@@ -25,7 +25,7 @@ public class WallPostPropBehavior : PropBehavior {
                 numRamp++;
             }
             t = Manager<TerrainManager>.Instance.TileType(prop.tilePos + TilePos.StepXNeg + TilePos.StepZNeg);
-            if (t == TerrainTileType.Full || t == TerrainTileType.RampE || t == TerrainTileType.NookNW || t == TerrainTileType.CornerNW) {
+            if (t == TerrainTileType.Full || t == TerrainTileType.RampE || t == TerrainTileType.NookNW || t == TerrainTileType.NookSW) {
                 numRamp++;
             }
 

@@ -1,5 +1,4 @@
 using System;
-using RFLoading;
 using UnityEngine;
 
 /// <summary>

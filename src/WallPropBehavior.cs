@@ -19,11 +19,11 @@ public class WallPropBehavior : PropBehavior {
             // terrain rises to the edge.
             if (WallPropActor.OnX(this.actor.rot.iyaw)) {
                 var t = Manager<TerrainManager>.Instance.TileType(prop.tilePos);
-                if (t == TerrainTileType.Full || t == TerrainTileType.RampW || t == TerrainTileType.NookNE || t == TerrainTileType.CornerNE) {
+                if (t == TerrainTileType.Full || t == TerrainTileType.RampW || t == TerrainTileType.NookNE || t == TerrainTileType.NookSE) {
                     bothCutCornersNear = true;
                 }
                 t = Manager<TerrainManager>.Instance.TileType(prop.tilePos + TilePos.StepXNeg);
-                if (t == TerrainTileType.Full || t == TerrainTileType.RampE || t == TerrainTileType.NookNW || t == TerrainTileType.CornerNW) {
+                if (t == TerrainTileType.Full || t == TerrainTileType.RampE || t == TerrainTileType.NookNW || t == TerrainTileType.NookSW) {
                     bothCutCornersFar = true;
                 }
             } else {

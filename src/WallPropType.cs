@@ -1,4 +1,3 @@
-using RFLoading;
 using UnityEngine;
 
 /// <summary>
@@ -68,11 +67,11 @@ public class WallPropType : PropType {
         if (WallPropActor.OnX(actor.rot.iyaw)) {
             //on X
             var onTerrainNear = Manager<TerrainManager>.Instance.TileType(actor.tilePos);
-            if (onTerrainNear == TerrainTileType.Full || onTerrainNear == TerrainTileType.RampW || onTerrainNear == TerrainTileType.NookNE || onTerrainNear == TerrainTileType.CornerNE) {
+            if (onTerrainNear == TerrainTileType.Full || onTerrainNear == TerrainTileType.RampW || onTerrainNear == TerrainTileType.NookNE || onTerrainNear == TerrainTileType.NookSE) {
                 return "terrain";
             }
             var onTerrainFar = Manager<TerrainManager>.Instance.TileType(actor.tilePos + TilePos.StepXNeg);
-            if (onTerrainFar == TerrainTileType.Full || onTerrainFar == TerrainTileType.RampE || onTerrainFar == TerrainTileType.NookNW || onTerrainFar == TerrainTileType.CornerNW) {
+            if (onTerrainFar == TerrainTileType.Full || onTerrainFar == TerrainTileType.RampE || onTerrainFar == TerrainTileType.NookNW || onTerrainFar == TerrainTileType.NookSW) {
                 return "terrain";
             }
             var overExteriorAttachmentNear = Manager<PropManager>.Instance.WallAttachmentAt(new WallPos(actor.tilePos, WallPos.WallSlot.NegX), PropState.All, null);

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using RalveNia;
 using UnityEngine;
 using UObject = UnityEngine.Object;
 

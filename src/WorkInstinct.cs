@@ -81,9 +81,9 @@ public class WorkInstinct : Instinct {
 		}
 
 		if(Manager<FactionManager>.Instance.IsPlayerFaction(character.faction)) {
-			// Only titled characters from Knight upward work in the player faction; everyone below
+			// Only titled characters from Serf upward work in the player faction; everyone below
 			// never works here.
-			if(character.pawn.title.type >= CharacterTitle.Type.Knight) {
+			if(character.pawn.title.type >= PawnTitleType.Serf) {
 				//Knights get 2hr shifts
 
 				string schedule = character.GetScheduleAt(-1);
@@ -531,17 +531,17 @@ public class WorkInstinct : Instinct {
 							if(typeIndex != -1) {
 								var jobOpinion = e.commands.character.pawn.GetOpinion(job);
 								if(jobOpinion != null) {
-									// For negative base priority jobs a Positive opinion is
-									// enough; any other job needs a Strong opinion, or the command
+									// For negative base priority jobs a NoOpinion strength is
+									// enough; any other job needs Likes, or the command
 									// is refused.
 									if(job.basePriority < 0f) {
 										//Low priority jobs can be done on default
-										if(jobOpinion.GetStrength() < Opinion.Strength.Positive) {
+										if(jobOpinion.GetStrength() < Opinion.Strength.NoOpinion) {
 											//Ignore this command
 											return false;
 										}
 									}
-									else if(jobOpinion.GetStrength() < Opinion.Strength.Strong) {
+									else if(jobOpinion.GetStrength() < Opinion.Strength.Likes) {
 										//Ignore this command
 										return false;
 									}

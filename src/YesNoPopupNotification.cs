@@ -20,7 +20,7 @@ public class YesNoPopupNotification : Notification
         this.yesCaption = yesCaption;
         this.noCaption = noCaption;
     }
-    public YesNoPopupNotification(RenlarelSaveInitializer initializer) : base(initializer) { }
+    public YesNoPopupNotification(OctSaveInitializer initializer) : base(initializer) { }
 
     /// <summary>
     /// The popup is removed before the base teardown so no window is left behind after the

@@ -2,19 +2,8 @@ using System.Collections.Generic;
 using UnityEngine;
 
 
-using RFLib.Flow;
-using Oct.Logic;
-using Oct.Data;
-using Oct.Dat;
-using Oct.UI;
-using Oct.Markup;
-using Oct.Input;
-using Oct.Crises;
-using Oct.Demigods;
 
 using Object = System.Object;
-using Oct.Commands;
-using Oct.FileSystem;
 
 
 using DG.Tweening;

@@ -1,11 +1,6 @@
 using UnityEngine;
-using RFLib.Flow;
 
 
-using Oct.Data;
-using Oct.UI;
-using Oct.FileSystem;
-using Oct.Input;
 
 
 namespace Oct.Selection{

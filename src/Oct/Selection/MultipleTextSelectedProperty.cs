@@ -1,4 +1,3 @@
-using IFix;
 using System;
 using Debug = UnityEngine.Debug;
 using UnityEngine;
@@ -9,23 +8,12 @@ using System.Collections.Generic;
 using System.Linq;
 
 
-using RFLib.Flow;
 
-using Oct.Dat;
-using Oct.Markup;
-using RFLib.Impacts;
-using RFLib.Tick;
 using UnityEngine.Rendering;
-using Oct.Localization;
 using UnityEngine.Rendering.PostProcessing;
-using ShapesDemo;
-using Numbers;
-using UAI;
-using Map.AI;
 using System.Runtime.Serialization.Formatters.Binary;
 using Michsky.UI.Atom;
 using Michsky.UI.ModernUIPack;
-using Oct.Input;
 using UnityEngine.Playables;
 using UnityEngine.InputSystem.UI;
 
@@ -35,16 +23,6 @@ using Material = UnityEngine.Material;
 using random=UnityEngine.Random;
 
 using Shapes;
-using Oct.Commands;
-using Oct.UI;
-using Oct.Tips;
-using RFLib;
-using Oct.Help;
-using Oct.FileSystem;
-using Oct.Input.OctDat;
-using Oct.Data;
-using Oct.Crises;
-using Oct.Demigods;
 
 using DG.Tweening;
 namespace Oct.Selection

@@ -1,30 +1,18 @@
 using UnityEngine;
 
 
-using RFLib.Flow;
-
-using Oct.Dat;
-using Oct.Markup;
 
 
 
-using Oct.Input;
+
 
 
 using Oct.Selection;
 
 
-using Oct.Commands;
-using Oct.UI;
-using Oct.Tips;
 
 
-using Oct.Help;
-using Oct.FileSystem;
 
-using Oct.Data;
-using Oct.Crises;
-using Oct.Demigods;
 
 using DG.Tweening;
 namespace Oct.Selection

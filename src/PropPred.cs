@@ -1,0 +1,4 @@
+/// <summary>
+/// Returns true for prop actors that pass the test.
+/// </summary>
+public delegate bool PropPred(PropActor prop);

@@ -1,0 +1,4 @@
+/// <summary>
+/// Called with a UI scene, as when it closes.
+/// </summary>
+public delegate void SceneDelegate(UIScene scene);

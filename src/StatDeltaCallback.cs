@@ -1,0 +1,4 @@
+/// <summary>
+/// Called when a timed stat delta runs out. Multicast.
+/// </summary>
+public delegate void StatDeltaCallback();

@@ -1,0 +1,4 @@
+/// <summary>
+/// Fills the tooltip popup of a hovered element; UIElementBehavior.current is that element meanwhile.
+/// </summary>
+public delegate void UIElementBehaviorTooltipProvider(UIWindowBehavior popup);

@@ -1,0 +1,4 @@
+/// <summary>
+/// Called when a window closes.
+/// </summary>
+public delegate void WindowCallback();
