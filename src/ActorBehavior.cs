@@ -481,7 +481,7 @@ public class ActorBehavior : OctBehavior
     /// Plays on the AudioSource assigned to the named voice and creates one on first use. A new
     /// clip on a voice stops whatever it was playing. A null handle, path or clip is ignored.
     /// </summary>
-    public void PlayAudio(IAudioHandle audio, string voice, bool loop, float volume=1f)
+    public void PlayAudio(IAudioHandle audio, string voice, bool loop = false, float volume=1f)
     {
         if (audio == null)
             return;
@@ -600,7 +600,7 @@ public class ActorBehavior : OctBehavior
         AddRealtimeAnimation(new VectorActorBehaviorAnimation(this, anim, start, end, from, to, function));
     }
 
-    public void AnimateRealtimeFloat(Action<float> anim, float start, float end, float from, float to, EasingFunction.Ease function)
+    public void AnimateRealtimeFloat(Action<float> anim, float start, float end, float from, float to, EasingFunction.Ease function = EasingFunction.Ease.Linear)
     {
         AddRealtimeAnimation(new FloatActorBehaviorAnimation(this, anim, start, end, from, to, function));
     }

@@ -53,7 +53,7 @@ public class AteInformation : Information
         return InformationReaction.None;
     }
 
-    public override string GetDetails(Pawn speaker, Pawn listener, OctScriptContext context = null)
+    public override string GetDetails(Pawn speaker, Pawn listener = null, OctScriptContext context = null)
     {
         var drink = false;
         // Only stacked food types can mark themselves as drinks.

@@ -91,7 +91,7 @@ public struct GenericThirdPersonInteraction : IThirdPersonInteraction, IOctSaveI
 	public float priority { get; private set; }
 	public bool available { get; private set; }
 
-	public GenericThirdPersonInteraction(ThirdPersonInteractionType type, Actor target, string name, System.Action interact, float priority, bool available=true)
+	public GenericThirdPersonInteraction(ThirdPersonInteractionType type, Actor target, string name, System.Action interact, float priority = 50f, bool available=true)
 	{
 		this.type = type;
 		this.name = name;
@@ -111,7 +111,7 @@ public struct VerbThirdPersonInteraction : IThirdPersonInteraction, IOctSaveIgno
 	public float priority { get; private set; }
 	public bool available { get; private set; }
 
-	public VerbThirdPersonInteraction(ThirdPersonInteractionType type, Actor target, string name, CreateVerbDelegate createVerb, float priority, bool available=true)
+	public VerbThirdPersonInteraction(ThirdPersonInteractionType type, Actor target, string name, CreateVerbDelegate createVerb, float priority = 50f, bool available=true)
 	{
 		this.type = type;
 		this.name = name;
@@ -1015,8 +1015,8 @@ public class Actor : IOctSaveLoaded, IOctSavePostLoad, IPathingTarget
 							// ticks, while 1.20s (still slot 4) does not. tickOffset shifts the
 							// slot edges so facets of the same type need not all fire on the same
 							// frame.
-							int lastTick = System.Convert.ToInt32(System.Math.Floor((facet.lastTick + facet.tickOffset) / interval));
-							tick = System.Convert.ToInt32(System.Math.Floor((Manager<TimeManager>.Instance.seconds + facet.tickOffset) / interval)) != lastTick;
+							int lastTick = System.Convert.ToInt32(System.Math.Floor(((facet.lastTick + facet.tickOffset) / interval).value));
+							tick = System.Convert.ToInt32(System.Math.Floor(((Manager<TimeManager>.Instance.seconds + facet.tickOffset) / interval).value)) != lastTick;
 						}
 					}
 				}

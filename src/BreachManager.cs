@@ -142,9 +142,9 @@ public class BreachManager : Manager<BreachManager>
             // One search in four prefers open ground; candidates lie 3 to 5 tiles from home.
             spot = Manager<ZoneManager>.Instance.SpotNearHome(
                 filter: Walkable,
-                preferOpenSpaces: Random.value <= 0.25f,
-                minDistanceFromHome: 3,
-                maxDistanceFromHome: 5
+                includeHome: Random.value <= 0.25f,
+                minDistance: 3,
+                maxDistance: 5
             );
         }
         

@@ -340,13 +340,13 @@ public class CameraManager : Manager<CameraManager> {
 
 	public override void BeginInitialization() {
 		base.BeginInitialization();
-		reticle = Manager<UIManager>.Instance.AddWorldIcon<UIWorldIconBehavior>(null, Vector3.zero, CameraUIAssets.Instance.aimReticle);
+		reticle = Manager<UIManager>.Instance.AddWorldIcon<UIWorldIconBehavior>((Transform)null, Vector3.zero, CameraUIAssets.Instance.aimReticle);
 		reticle.SetWidth(48);
 		reticle.SetHeight(48);
 		reticle.SetColor(Manager<UIManager>.Instance.sharedAssets.defaultColor);
 		reticle.SetShowInThirdPerson(true);
 		reticle.SetActive(false);
-		thirdPersonControlWindow = Manager<UIManager>.Instance.AddWindow(ManagerBehavior.Instance.bottomCenter)
+		thirdPersonControlWindow = (UIWindowBehavior)Manager<UIManager>.Instance.AddWindow(ManagerBehavior.Instance.bottomCenter)
 			.SetChildAlignment(TextAnchor.LowerCenter);
 		thirdPersonControlWindow.SetColor(Color.clear);
 		thirdPersonControlWindow.SetActive(false);
@@ -373,7 +373,7 @@ public class CameraManager : Manager<CameraManager> {
 				.SetWidth(150)
 				.SizeHeightToContent();
 		}
-		thirdPersonGlobalControlsPadding = Manager<UIManager>.Instance.AddPadding(thirdPersonControlWindow)
+		thirdPersonGlobalControlsPadding = (UIPaddingBehavior)Manager<UIManager>.Instance.AddPadding(thirdPersonControlWindow)
 			.SetRaycastTarget(false)
 			.SetWidth(1)
 			.SetHeight(16);
@@ -390,7 +390,7 @@ public class CameraManager : Manager<CameraManager> {
 				.SetWidth(150)
 				.SizeHeightToContent();
 		}
-		UIWindowBehavior ability = Manager<UIManager>.Instance.AddWindow(ManagerBehavior.Instance.bottomCenter)
+		UIWindowBehavior ability = (UIWindowBehavior)Manager<UIManager>.Instance.AddWindow(ManagerBehavior.Instance.bottomCenter)
 			.SetChildAlignment(TextAnchor.LowerCenter);
 		ability.SetColor(Color.clear);
 		ability.SetActive(false);
@@ -398,12 +398,12 @@ public class CameraManager : Manager<CameraManager> {
 		ability.SetRaycastTarget(false);
 		thirdPersonAbilities = ability.InstanceContents<ThirdPersonAbilitiesWindowContents>();
 		thirdPersonAbilities.SetCharacter(null);
-		UIWindowBehavior inventory = Manager<UIManager>.Instance.AddWindow(ManagerBehavior.Instance.bottomLeft)
+		UIWindowBehavior inventory = (UIWindowBehavior)Manager<UIManager>.Instance.AddWindow(ManagerBehavior.Instance.bottomLeft)
 			.SetChildAlignment(TextAnchor.LowerLeft);
 		thirdPersonInventory = inventory.InstanceContents<UIThirdPersonInventoryWindowContents>();
 		thirdPersonInventory.SetCharacter(null);
 		inventory.SetActive(false);
-		UIWindowBehavior status = Manager<UIManager>.Instance.AddWindow(ManagerBehavior.Instance.bottomMidRight)
+		UIWindowBehavior status = (UIWindowBehavior)Manager<UIManager>.Instance.AddWindow(ManagerBehavior.Instance.bottomMidRight)
 			.SetChildAlignment(TextAnchor.LowerRight);
 		thirdPersonStatus = status.InstanceContents<ThirdPersonStatusWindowContents>();
 		thirdPersonStatus.window.SetActive(false);
@@ -425,7 +425,7 @@ public class CameraManager : Manager<CameraManager> {
 	public override void ResetGame() {
 		base.ResetGame();
 		for (int i = debugShapes.Count - 1; i >= 0; i--) {
-			Destroy(debugShapes[i].shape.gameObject);
+			GameObject.Destroy(debugShapes[i].shape.gameObject);
 		}
 		debugShapes.Clear();
 		deltas.Clear();
@@ -555,7 +555,7 @@ public class CameraManager : Manager<CameraManager> {
 
 		for (int i = debugShapes.Count - 1; i >= 0; i--) {
 			if (Time.realtimeSinceStartup >= debugShapes[i].until) {
-				Destroy(debugShapes[i].shape.gameObject);
+				GameObject.Destroy(debugShapes[i].shape.gameObject);
 				debugShapes.RemoveAt(i);
 			}
 		}

@@ -1203,7 +1203,7 @@ public class Character : Actor {
     public Character spokenTo { get; private set; }
     public Information spokenInformation { get; private set; }
     public TimeStamp lastSpoke { get; private set; }
-    public void Speak(string line, Character to, Information info = null, bool thought = false)
+    public void Speak(string line, Character to = null, Information info = null, bool thought = false)
     {
         // Speech is ignored outside the Playing state, including the timestamps.
         if (ManagerBehavior.Instance.state == ManagerBehavior.GameState.Playing) {
@@ -4649,7 +4649,7 @@ public class Character : Actor {
         }
         return valid;
     }
-    public override bool TryPlaceOnMap(Vector3 pos, float radius)
+    public override bool TryPlaceOnMap(Vector3 pos, float radius = 0f)
     {
         // Dead characters are placed exactly where asked, with no spawn search.
         if (!dead)

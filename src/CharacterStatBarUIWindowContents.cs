@@ -82,17 +82,17 @@ public class CharacterStatBarUIWindowContents : UIWindowContents {
 
         UILayoutBehavior layout = Manager<UIManager>.Instance.AddHorizontalGroup(window).SetSpacing(1).SetChildAlignment(TextAnchor.MiddleCenter);
 
-        background = Manager<UIManager>.Instance.AddSprite(layout, PortraitUIAssets.Instance.statBarBackground).SetWidth(64).SetHeight(10);
+        background = (UISpriteBehavior)Manager<UIManager>.Instance.AddSprite(layout, PortraitUIAssets.Instance.statBarBackground).SetWidth(64).SetHeight(10);
 
         // Left-middle anchor and pivot pin the fill to the bar's left edge, so a width change
         // grows it rightward.
-        fill = Manager<UIManager>.Instance.AddSprite(background, PortraitUIAssets.Instance.statBar)
+        fill = (UISpriteBehavior)Manager<UIManager>.Instance.AddSprite(background, PortraitUIAssets.Instance.statBar)
             .SetAnchoredPositionWithAnchors(new Vector3(0, 0, 0), new Vector2(0, 0.5f), new Vector2(0, 0.5f))
             .SetPivot(new Vector2(0, 0.5f))
             .SetWidth(25).SetHeight(10);
-        foreground = Manager<UIManager>.Instance.AddSprite(background, ManagerBehavior.Instance.BlankSprite).Stretch();
+        foreground = (UISpriteBehavior)Manager<UIManager>.Instance.AddSprite(background, ManagerBehavior.Instance.BlankSprite).Stretch();
 
-        label = Manager<UIManager>.Instance.AddLabel(background, null, false).SetFont(ManagerBehavior.Instance.texturina).SetMaterial(ManagerBehavior.Instance.texturinaSemiBold).SetFontStyle(FontStyles.SmallCaps).SetAlignment(TextAlignmentOptions.Center).Stretch();
+        label = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(background, null, false).SetFont(ManagerBehavior.Instance.texturina).SetMaterial(ManagerBehavior.Instance.texturinaSemiBold).SetFontStyle(FontStyles.SmallCaps).SetAlignment(TextAlignmentOptions.Center).Stretch();
     }
     public override void Refresh() {
         base.Refresh();

@@ -106,7 +106,7 @@ public class CleanTileCommand : Command
 			// Floor height is ignored so being one level off still counts as within reach.
 			if (OctoberMath.DiffIgnoreFloorHeight(executor.actor.pos, cleanFrom).magnitude <= 1f)
 				AttemptTransitionToVerb(new CleanDebrisVerb(target));
-			else if (!AttemptExecuteChild(new GotoCommand(executor.character, null, cleanFrom, blockable: true, pathingSkill: "Cleaning", range: 0.25f)))
+			else if (!AttemptExecuteChild(new GotoCommand(executor.character, null, cleanFrom, forWork: true, skill: "Cleaning", withinDist: 0.25f)))
 				Blocked(0);
 		}
 	}

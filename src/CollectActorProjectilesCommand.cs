@@ -79,8 +79,8 @@ public class CollectActorProjectilesCommand : Command
 			if (targetActor.GetPathingTargetDistance(executor.character) <= 0.5f)
 				AttemptTransitionToVerb(new CollectActorProjectilesVerb(targetActor));
 			else
-				AttemptTransitionToVerb(new GotoVerb(targetActor, targetActor.pos, blockable: true, pathingSkill: RelevantSkill(),
-					range: 0.5f));
+				AttemptTransitionToVerb(new GotoVerb(targetActor, targetActor.pos, forWork: true, skill: RelevantSkill(),
+					withinDist: 0.5f));
 		}
 	}
 }

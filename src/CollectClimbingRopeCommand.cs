@@ -110,8 +110,8 @@ public class CollectClimbingRopeCommand : Command
 
 		if (bodyVerb == null) {
 			if (target.pathLink.GetPathingTargetDistance(executor.character) > 0.25f)
-				AttemptTransitionToVerb(new GotoVerb(target.pathLink, target.pathLink.GetPosition(), blockable: true, pathingSkill: "Guarding",
-					range: 0.25f));
+				AttemptTransitionToVerb(new GotoVerb(target.pathLink, target.pathLink.GetPosition(), forWork: true, skill: "Guarding",
+					withinDist: 0.25f));
 			else
 				AttemptTransitionToVerb(new CollectClimbingRopeVerb(target));
 		}

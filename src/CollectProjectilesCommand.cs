@@ -112,8 +112,8 @@ public class CollectProjectilesCommand : Command
 		if (bodyVerb == null) {
 			if (OctoberMath.DiffIgnoreFloorHeight(executor.actor.pos, collectFrom).magnitude <= 1f)
 				AttemptTransitionToVerb(new CollectProjectilesVerb(target));
-			else if (!AttemptExecuteChild(new GotoCommand(executor.character, null, collectFrom, blockable: true, pathingSkill: "Cleaning",
-				range: 0.25f)))
+			else if (!AttemptExecuteChild(new GotoCommand(executor.character, null, collectFrom, forWork: true, skill: "Cleaning",
+				withinDist: 0.25f)))
 				Blocked(0);
 		}
 	}

@@ -84,7 +84,7 @@ public class Command : IOctSavePostLoad {
         private set;
     }
 
-    public void SetPrioritized(bool prioritized) {
+    public void SetPrioritized(bool prioritized = true) {
         this.prioritized = prioritized;
     }
 
@@ -445,9 +445,9 @@ public class Command : IOctSavePostLoad {
             // A default record here means no blocker was found at all.
             if (blockedRecord.blocked) {
                 if (blockedRecord.reason != null) {
-                    return new CommandStatus(blockedRecord.reason, hardBlocked: blockedRecord.code >= COMMAND_BLOCKED_HARD);
+                    return new CommandStatus(blockedRecord.reason, blocked: blockedRecord.code >= COMMAND_BLOCKED_HARD);
                 }
-                return new CommandStatus(GetBlockedReason(blockedRecord.code), hardBlocked: blockedRecord.code >= COMMAND_BLOCKED_HARD);
+                return new CommandStatus(GetBlockedReason(blockedRecord.code), blocked: blockedRecord.code >= COMMAND_BLOCKED_HARD);
             }
             return new CommandStatus("No One Assigned", false);
         }

@@ -630,7 +630,7 @@ public class ControlledInstinct : Instinct, IOctSavePostLoad {
 
               if (violenceVictim != null) {
 
-                Verb attackVerb = new MeleeAttackVerb(violenceVictim, attackAnim);
+                Verb attackVerb = new MeleeAttackVerb(violenceVictim, attackAnim, false);
                 if (this.AttemptVerb(attackVerb)) {
                   this.lastCombatAction = Manager<TimeManager>.Instance.seconds;
                   this.lastAttack = Manager<TimeManager>.Instance.seconds;

@@ -226,7 +226,7 @@ public class ConversationManager : Manager<ConversationManager>
 		this.speaker.charBeh.RefreshUI();
 
 
-		speaker.Speak(line, listener, (AudioClip)null, false);
+		speaker.Speak(line, listener, (Information)null, false);
 
 		Log(speaker, listener, (Information)null, line);
 

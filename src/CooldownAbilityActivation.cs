@@ -68,13 +68,13 @@ public class CooldownAbilityActivation : AbilityActivation
         {
             TimeStamp t = TimeStamp.Max(activeUntil - Manager<TimeManager>.Instance.seconds, TimeStamp.Zero);
             // Counts down from 1 to 0 while active; a zero lengthMinutes divides by zero here.
-            return t / (cooldownType.lengthMinutes * 1f);
+            return (float)t / (cooldownType.lengthMinutes * 1f);
         }
         else
         {
             TimeStamp t = TimeStamp.Max(cooldownUntil - Manager<TimeManager>.Instance.seconds, TimeStamp.Zero);
             // Example: 10 cooldown with 4 remaining gives 0.6; it reaches 1 once ready.
-            return 1 - t / (cooldownType.cooldownMinutes * 1f);
+            return 1 - (float)t / (cooldownType.cooldownMinutes * 1f);
         }
     }
 }

@@ -42,11 +42,11 @@ public class CornerPropToolsSelectionMode : PropToolsSelectionMode
         {
             // While dragging, corners are picked on the anchor's level; otherwise the ground
             // corner is used.
-            mouseWithinBounds = Manager<SelectionManager>.Instance.SelectCorner(out selectionCorner, anchor.y);
+            mouseWithinBounds = Manager<SelectionManager>.Instance.SelectCorner(ref selectionCorner, anchor.y);
         }
         else
         {
-            mouseWithinBounds = Manager<SelectionManager>.Instance.SelectGroundCorner(out selectionCorner);
+            mouseWithinBounds = Manager<SelectionManager>.Instance.SelectGroundCorner(ref selectionCorner);
         }
         if (mouseWithinBounds)
         {

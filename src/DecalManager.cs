@@ -174,7 +174,7 @@ public class DecalManager : Manager<DecalManager>
         for (int i = this.fading.Count - 1; i >= 0; i--)
         {
             this.fading[i].Tick();
-            if (Manager<TimeManager>.Instance.seconds > (double)this.fading[i].lifetime)
+            if ((double)Manager<TimeManager>.Instance.seconds > (double)this.fading[i].lifetime)
             {
                 this.fading[i].Recycle();
             }

@@ -48,7 +48,7 @@ public class DioramaCharacterInstance
 
 		// The three labels stack at offsets 20, 0 and -20 so the name sits above the title and the
 		// speech below.
-		nameText = Manager<UIManager>.Instance.AddWorldText(transform, new Vector3(0, 20f, 0))
+		nameText = (UIWorldText)Manager<UIManager>.Instance.AddWorldText(transform, new Vector3(0, 20f, 0))
 			.SetWorldOffset(Vector3.up)
 			.SetFontStyle(TMPro.FontStyles.SmallCaps)
 			.SetFont(ManagerBehavior.Instance.texturina)
@@ -56,14 +56,14 @@ public class DioramaCharacterInstance
 			.SetFontSize(24f)
 			.SetFontColor(DioramaBooth.Instance.dioramaBeh.GetColor(this));
 			
-		titleText = Manager<UIManager>.Instance.AddWorldText(transform, new Vector3(0, 0))
+		titleText = (UIWorldText)Manager<UIManager>.Instance.AddWorldText(transform, new Vector3(0, 0))
 			.SetWorldOffset(Vector3.up)
 			.SetFontStyle(TMPro.FontStyles.Normal)
 			.SetMaterial(ManagerBehavior.Instance.notoSerifRegular)
 			.SetFontSize(12f)
 			.SetFontColor(Color.white);
 		
-		spokenText = Manager<UIManager>.Instance.AddWorldText(transform, new Vector3(0, -20f, 0))
+		spokenText = (UIWorldText)Manager<UIManager>.Instance.AddWorldText(transform, new Vector3(0, -20f, 0))
 			.SetWorldOffset(Vector3.up)
 			.SetFontStyle(TMPro.FontStyles.Normal)
 			.SetMaterial(ManagerBehavior.Instance.notoSerifLight)

@@ -12,7 +12,7 @@ public class DaysPassedDiplomaticActionCondition : DiplomaticActionCondition {
 
 		// Elapsed seconds are divided by 1440 before the comparison, so "days" is in units of 1440
 		// seconds; e.g. 2880 seconds meets days = 2.
-		if ((Manager<TimeManager>.Instance.SecondsFromStartOfPlay () / 1440f) >= days)
+		if ((float)(Manager<TimeManager>.Instance.SecondsFromStartOfPlay () / 1440f) >= days)
 			return 1f;
 		return 0f;
 	}
@@ -22,7 +22,7 @@ public class YearsPassedDiplomaticActionCondition : DiplomaticActionCondition {
 	public float years;
 
 	protected override float Score (PawnContext from, PawnContext to) {
-		if ((Manager<TimeManager>.Instance.SecondsFromStartOfPlay () / TimeManager.SecondsPerYear) >= years)
+		if ((float)(Manager<TimeManager>.Instance.SecondsFromStartOfPlay () / TimeManager.SecondsPerYear) >= years)
 			return 1f;
 		return 0f;
 	}

@@ -23,7 +23,7 @@ public class DynamicTableQtrTilePropType : QtrTilePropType
                 {
                     return "corner";
                 }
-                PropType propType1 = Manager<PropManager>.Instance.QtrPropTypeAt(qtrActor.qtrTile + qtrDir, this);
+                PropActor propType1 = Manager<PropManager>.Instance.QtrPropTypeAt(qtrActor.qtrTile + qtrDir, this);
                 if (propType1 != null)
                 {
                     return "table";
@@ -36,7 +36,7 @@ public class DynamicTableQtrTilePropType : QtrTilePropType
                 {
                     return "corner";
                 }
-                PropType propType1 = Manager<PropManager>.Instance.QtrPropTypeAt(qtrActor.qtrTile + qtrDir, this);
+                PropActor propType1 = Manager<PropManager>.Instance.QtrPropTypeAt(qtrActor.qtrTile + qtrDir, this);
                 if (propType1 != null)
                 {
                     return "table";
@@ -49,7 +49,7 @@ public class DynamicTableQtrTilePropType : QtrTilePropType
                 {
                     return "edge";
                 }
-                PropType propType1 = Manager<PropManager>.Instance.QtrPropTypeAt(qtrActor.qtrTile + qtrDir, this);
+                PropActor propType1 = Manager<PropManager>.Instance.QtrPropTypeAt(qtrActor.qtrTile + qtrDir, this);
                 if (propType1 != null)
                 {
                     return "table";
@@ -65,7 +65,7 @@ public class DynamicTableQtrTilePropType : QtrTilePropType
                 {
                     return "corner";
                 }
-                PropType propType1 = Manager<PropManager>.Instance.QtrPropTypeAt(qtrActor.qtrTile + qtrDir, this);
+                PropActor propType1 = Manager<PropManager>.Instance.QtrPropTypeAt(qtrActor.qtrTile + qtrDir, this);
                 if (propType1 != null)
                 {
                     return "table";
@@ -78,7 +78,7 @@ public class DynamicTableQtrTilePropType : QtrTilePropType
                 {
                     return "corner";
                 }
-                PropType propType1 = Manager<PropManager>.Instance.QtrPropTypeAt(qtrActor.qtrTile + qtrDir, this);
+                PropActor propType1 = Manager<PropManager>.Instance.QtrPropTypeAt(qtrActor.qtrTile + qtrDir, this);
                 if (propType1 != null)
                 {
                     return "table";
@@ -91,7 +91,7 @@ public class DynamicTableQtrTilePropType : QtrTilePropType
                 {
                     return "edge";
                 }
-                PropType propType1 = Manager<PropManager>.Instance.QtrPropTypeAt(qtrActor.qtrTile + qtrDir, this);
+                PropActor propType1 = Manager<PropManager>.Instance.QtrPropTypeAt(qtrActor.qtrTile + qtrDir, this);
                 if (propType1 != null)
                 {
                     return "table";
@@ -107,7 +107,7 @@ public class DynamicTableQtrTilePropType : QtrTilePropType
                 {
                     return "edge";
                 }
-                PropType propType1 = Manager<PropManager>.Instance.QtrPropTypeAt(qtrActor.qtrTile + qtrDir, this);
+                PropActor propType1 = Manager<PropManager>.Instance.QtrPropTypeAt(qtrActor.qtrTile + qtrDir, this);
                 if (propType1 != null)
                 {
                     return "table";
@@ -120,7 +120,7 @@ public class DynamicTableQtrTilePropType : QtrTilePropType
                 {
                     return "edge";
                 }
-                PropType propType1 = Manager<PropManager>.Instance.QtrPropTypeAt(qtrActor.qtrTile + qtrDir, this);
+                PropActor propType1 = Manager<PropManager>.Instance.QtrPropTypeAt(qtrActor.qtrTile + qtrDir, this);
                 if (propType1 != null)
                 {
                     return "table";
@@ -140,7 +140,7 @@ public class DynamicTableQtrTilePropType : QtrTilePropType
             // check for walls that block being in the direction of exterior (or interior)
             QtrTilePos other = qtrActor.qtrTile + qtrDir;
             TilePos mine = qtrActor.tilePos;
-            TilePos diff = other - mine;
+            TilePos diff = (TilePos)other - mine;
             if (diff.x > 0)
             {
                 if (Manager<PropManager>.Instance.WallPresent(new WallPos(mine + diff, WallPos.WallSlot.NegX), WallTypes.All))

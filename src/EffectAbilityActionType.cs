@@ -20,6 +20,14 @@ public class EffectAbilityAction : AbilityAction
 {
     List<EffectActor> effects = new List<EffectActor>();
 
+    public EffectAbilityAction(EffectAbilityActionType effectType, Ability ability) : base(effectType, ability)
+    {
+        foreach (Actor target in effectType.self ? new List<Actor> { ability.abilities.character } : ability.targets)
+        {
+            PlayEffectOn(effectType, target);
+        }
+    }
+
     public EffectAbilityAction(OctSaveInitializer initializer) : base(initializer)
     {
 

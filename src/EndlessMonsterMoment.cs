@@ -78,7 +78,7 @@ public class EndlessMonsterMoment : Moment
         Manager<ToastManager>.Instance.QueueToast("Demonic Breach Sealed!", ToastStinger.Positive, 1f);
 
         // Trophy quality grows with waves reached; e.g. wave 26 gives 1.
-        BreachTrophyInstancedItem brachTrophyItem = new BreachTrophyInstancedItem(Manager<ItemManager>.Instance.GetItemType("Breach Relic"), new InstancedItemInitializer((wave-1)/25f));
+        BreachTrophyInstancedItem brachTrophyItem = new BreachTrophyInstancedItem(Manager<ItemManager>.Instance.GetItemType("Breach Relic"), new InstancedItemInitializer((wave-1)/25f, 1f));
         brachTrophyItem.SetStats(stats);
         Manager<ItemManager>.Instance.DropItem(breach.pos, brachTrophyItem, Ignored.No, Log.Added, "secured");
         Manager<FactionManager>.Instance.playerFaction.Celebrate();

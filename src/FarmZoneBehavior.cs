@@ -17,7 +17,7 @@ public class FarmZoneBehavior : ZoneBehavior
             if (iconBeh != null)
                 iconBeh.SetTexture(icon);
             else
-                iconBeh = Manager<UIManager>.Instance.AddWorldIcon<UIWorldIconBehavior>(null, Vector3.zero, icon);
+                iconBeh = Manager<UIManager>.Instance.AddWorldIcon<UIWorldIconBehavior>((Transform)null, Vector3.zero, icon);
 
             if (layerVisible)
             {

@@ -229,7 +229,7 @@ public class FeastMoment : Moment
 			bool food = true;
 			// Food is ordered only while more than 306 seconds remain; until every participant is
 			// eating at their chosen spot, feasting does not start.
-			if (notification.timeframe.At() - Manager<TimeManager>.Instance.seconds > 306.00003f)
+			if ((notification.timeframe.At() - Manager<TimeManager>.Instance.seconds).value > 306.00003f)
 				foreach (Character participant in participants)
 				{
 					if (participant.commands.command is EatCommand eatCommand)
@@ -271,7 +271,7 @@ public class FeastMoment : Moment
 		{
 			// The speech starts once fewer than about 252 seconds are left, and it happens only
 			// once.
-			if (notification.timeframe.At() - Manager<TimeManager>.Instance.seconds < 251.99998f)
+			if ((notification.timeframe.At() - Manager<TimeManager>.Instance.seconds).value < 251.99998f)
 			{
 				if (!hadSpeech)
 				{

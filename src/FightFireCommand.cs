@@ -45,7 +45,7 @@ public class FightFireCommand : Command {
 			ignoreActors.Add(foliage);
 		}
 		// Also stores fightFrom, the spot Tick walks to before fighting.
-		var success = Manager<PathingManager>.Instance.ClosestNavSpot(forExecutor.actor, tile, out fightFrom, BlockingQuery.Pathing, ignoreActors: ignoreActors);
+		var success = Manager<PathingManager>.Instance.ClosestNavSpot(forExecutor.actor, tile, ref fightFrom, BlockingQuery.Pathing, lineOfSight: true, validLineOfSightBlockers: ignoreActors);
 		Manager<PathingManager>.Instance.FreeBlockerList(ignoreActors);
 		if (!success) {
 			BlockedFor(forExecutor, COMMAND_BLOCKED_UNREACHABLE);
@@ -80,7 +80,7 @@ public class FightFireCommand : Command {
 			if (OctoberMath.DiffIgnoreFloorHeight(executor.actor.pos, fightFrom).magnitude <= 0.5f) {
 				AttemptTransitionToVerb(new FightFireVerb(tile));
 			} else {
-				if (!AttemptExecuteChild(new GotoCommand(executor.character, pos: (Vector3)fightFrom, faceOnArrival: true))) {
+				if (!AttemptExecuteChild(new GotoCommand(executor.character, null, (Vector3)fightFrom))) {
 					Blocked();
 				}
 			}

@@ -387,7 +387,7 @@ public class FireManager : Manager<FireManager>
 	}
 
 	// Token: 0x0600349D RID: 13469 RVA: 0x000445B0 File Offset: 0x000427B0
-	public FireHandle SpawnFire(FireAnchor anchor, Vector3 from, Vector3 to, float volume)
+	public FireHandle SpawnFire(FireAnchor anchor, Vector3 from, Vector3 to, float volume = 0.25f)
 	{
 		if (this.InBounds(to))
 		{

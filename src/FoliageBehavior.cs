@@ -154,7 +154,7 @@ public class FoliageBehavior : ActorBehavior {
     // A weaker shake never interrupts a running one. An equal or stronger shake restarts it with
     // the new axis and strength.
     if (shakeLerp == 0 || strength >= shakeStrength) {
-      StopAnimations(SetShakeLerp);
+      StopAnimations(new System.Action<float>(SetShakeLerp));
       shakeAxis = dir;
       shakeLerp = 0;
       shakeStrength = strength;

@@ -144,7 +144,7 @@ public class FreeCharacterCommand : Command
                 {
                     // Freeing clears the title first; the recruit branch then reads the kingdom
                     // after this transfer.
-                    targetCharacter.pawn.Transfer(PawnTransferReason.Freed, null, PawnTitleType.None, null, toSubject: ec.pawn);
+                    targetCharacter.pawn.Transfer(PawnTransferReason.Freed, null, PawnTitleType.None, null, by: ec.pawn);
                     if (recruit)
                     {
                         // Different kingdoms join the executor's as Noble: Defected if the target

@@ -250,7 +250,7 @@ public class HerdCharacterCommand : Command
                 // unassign drop then releases the animal.
                 if(OctoberMath.DiffIgnoreFloorHeight((Vector3)target, executor.character.pos).magnitude > OctoberMath.TILE_SIZE / 4)
                 {
-                    AttemptTransitionToVerb(new GotoVerb(null, (Vector3)target, forWork: true, relevantSkill: "Ranching", withinDist: OctoberMath.TILE_SIZE / 4));
+                    AttemptTransitionToVerb(new GotoVerb(null, (Vector3)target, forWork: true, skill: "Ranching", withinDist: OctoberMath.TILE_SIZE / 4));
                 }
                 else
                 {

@@ -15,7 +15,7 @@ public interface IActorPropertyVisitor
 	/// <summary>
 	/// approx marks the summed value as approximate rather than exact.
 	/// </summary>
-	void VisitSummedIntProperty(string name, int value, bool approx);
+	void VisitSummedIntProperty(string name, int value, bool approx = false);
 
 	/// <summary>
 	/// Only name, getOrIssue and existing are required; the other five default, commandType to null
@@ -30,7 +30,7 @@ public interface IActorPropertyVisitor
 	/// </summary>
 	void VisitSharedSliderProperty(string name, float value, Action<float> onChange, float min, float max, Func<float, bool, string> formatFunc = null, bool available = true);
 
-	void VisitSharedToggleProperty(string name, bool value, Action<bool> onToggle, bool available = true);
+	void VisitSharedToggleProperty(string name, bool value, Action<bool> onToggle = null, bool available = true);
 
 	void VisitSharedChoiceProperty(string name, string value, Action onClick, bool enabled = true, bool available = true);
 

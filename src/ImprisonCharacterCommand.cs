@@ -53,7 +53,7 @@ public class ImprisonCharacterCommand : Command
         }
         // Scores indoor cell rooms by inverse distance to the prisoner, so the nearest one wins;
         // any other room scores 0. A room 4 units away scores 0.25, one 2 units away 0.5.
-        RoomActor room1 = Manager<RoomManager>.Instance.HighestScoringRoom((RoomScorer)(room => room.indoors && (bool)(UnityEngine.Object)room.cell ? 1f / (room.pos - this.targetCharacter.pos).magnitude : 0.0f));
+        RoomActor room1 = Manager<RoomManager>.Instance.HighestScoringRoom((RoomScorer)(room => room.indoors && room.cell ? 1f / (room.pos - this.targetCharacter.pos).magnitude : 0.0f));
         TilePos tilePos;
         if (room1 != null)
         {

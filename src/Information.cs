@@ -63,7 +63,7 @@ public abstract class Information
 		{
 			pawn.VisitNearby(delegate(Pawn other)
 			{
-				other.AddInformation(this, pawn: spoken ? pawn : null);
+				other.AddInformation(this, speaker: spoken ? pawn : null);
 				// Speech effects happen only in a playing place.
 				if (pawn.place.playing)
 				{
@@ -199,7 +199,7 @@ public abstract class Information
 		else return GetDetails(speaker, listener, context);
 	}
 
-	public virtual string GetDetails(Pawn speaker, Pawn listener, OctScriptContext context = null) { return null; }
+	public virtual string GetDetails(Pawn speaker = null, Pawn listener = null, OctScriptContext context = null) { return null; }
 
 	public virtual bool UseCustomTooltip() { return false; }
 
@@ -222,7 +222,7 @@ public abstract class Information
 		return GetDetails(null, null, null);
 	}
 
-	public bool IncludeReason(Pawn speaker, OctScriptContext context)
+	public bool IncludeReason(Pawn speaker, OctScriptContext context = null)
 	{
 		// The reason is included only if the speaker is in a playing place and knows it. The
 		// skipreason flag suppresses it, and so does an optional condition that scores 0.
@@ -414,8 +414,8 @@ public abstract class Information
 
     public virtual string Speak(Pawn speaker, Pawn listener, OctScriptContext context = null, bool informNearby = true)
 	{
-		if (listener != null) { listener.AddInformation(this, pawn: speaker); }
-		if (listener != null && IncludeReason(speaker, context)) { listener.AddInformation(reason, pawn: speaker); }
+		if (listener != null) { listener.AddInformation(this, speaker: speaker); }
+		if (listener != null && IncludeReason(speaker, context)) { listener.AddInformation(reason, speaker: speaker); }
 
 		var lines = GetLines(speaker, listener, context);
 		speaker.Speak(lines, listener, this);

@@ -18,11 +18,11 @@ public struct InformationReaction
 	public float deltaObedience;
 	public Information reason;
 
-	public InformationReaction(float deltaOpinion, float deltaObedience = 0, Information reason = null)
+	public InformationReaction(float deltaOpinion, float deltaObedience = 0, Information information = null)
 	{
 		this.deltaOpinion = deltaOpinion;
 		this.deltaObedience = deltaObedience;
-		this.reason = reason;
+		this.reason = information;
 	}
 
 	/// <summary>

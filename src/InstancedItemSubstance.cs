@@ -39,7 +39,7 @@ public class InstancedItemSubstance : OctDatGlobal
 	/// Each new entry copies per-reference values from the reference material, so one reference
 	/// shown with different shaders or inlays gets separate entries.
 	/// </summary>
-	public Material GetMaterialInstance(Renderer renderer, Shader shader, Material reference, InstancedItemBitInlay inlay) {
+	public Material GetMaterialInstance(Renderer renderer, Shader shader, Material reference, InstancedItemBitInlay inlay = null) {
 		List<InstancedItemSubstanceMaterialInstance> existing;
 		if (!materialInstances.TryGetValue(reference, out existing)) {
 			existing = new List<InstancedItemSubstanceMaterialInstance>();

@@ -435,7 +435,7 @@ public class IntroDioramaBehavior : DioramaBehavior
 							{
 								var outcastInstance = DioramaBooth.Instance.dioramaBeh.GetSpeaker(outcast);
 								if (outcastInstance != null)
-									outcastInstance.PlayAnimation("Armature|Idle", loop: true);
+									outcastInstance.PlayAnimation("Armature|Idle");
 							}
 							ruler = null;
 							outcast = null;
@@ -464,7 +464,7 @@ public class IntroDioramaBehavior : DioramaBehavior
 					{
 						var outcastInstance = DioramaBooth.Instance.dioramaBeh.GetSpeaker(outcast);
 						if (outcastInstance != null)
-							outcastInstance.PlayAnimation("Armature|Idle", loop: true);
+							outcastInstance.PlayAnimation("Armature|Idle");
 					}
 					ruler = null;
 					outcast = null;

@@ -1452,7 +1452,7 @@ public class ItemActor : Actor
                             forCharacter.Carry(this);
 
                             return new EatUpperVerb(item);
-                        }, 50, autoReserve: true));
+                        }, 50, true));
                 }
             }
         }

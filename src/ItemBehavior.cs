@@ -214,7 +214,7 @@ public class ItemBehavior : ActorBehavior
         {
             if (ignoredIcon == null)
             {
-                ignoredIcon = Manager<UIManager>.Instance.AddWorldIcon<UIWorldIconBehavior>(this, new Vector3(), Manager<AssetManager>.Instance.ignoredTexture)
+                ignoredIcon = (UIWorldIconBehavior)Manager<UIManager>.Instance.AddWorldIcon<UIWorldIconBehavior>(this, new Vector3(), Manager<AssetManager>.Instance.ignoredTexture)
                     .SetColor(Color.red)
                     .SetWidth(24)
                     .SetHeight(24);

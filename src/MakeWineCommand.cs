@@ -47,7 +47,7 @@ public class MakeWineCommand : ProductionCommand
         if (!base.CanExecute(forExecutor, castingContext, parent, micro))
             return false;
         // A winery packed in a crate cannot be used, so it is reported as unreachable.
-        if ((UnityEngine.Object) this.winery.inCrate != (UnityEngine.Object) null)
+        if (this.winery.inCrate != null)
         {
             this.BlockedFor(forExecutor, COMMAND_BLOCKED_UNREACHABLE);
             return false;

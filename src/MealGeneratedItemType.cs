@@ -80,7 +80,7 @@ public class MealGeneratedItemType : GeneratedItemType
         }
         val /= ingredients.Count;
         val += OctoberMath.DistributedRandom(-0.5f, 0.5f, 2);
-        pawn.DeltaOpinionOfSubject(this, val);
+        pawn.DeltaOpinionOfSubject(this, val, FeelingReason.None);
         return pawn.GetOpinion(this);
     }
 

@@ -317,7 +317,7 @@ public class MomentManager : Manager<MomentManager>
 
 			float food = Manager<KingdomManager>.Instance.playerKingdom.DaysOfFood() / Manager<TimeManager>.Instance.DaysOfFoodNeeded();
 			TimeStamp timeSinceRuler = Manager<KingdomManager>.Instance.playerKingdom.rulerInfo.current ? (Manager<TimeManager>.Instance.seconds - Manager<KingdomManager>.Instance.playerKingdom.rulerInfo.timestamp) : TimeStamp.Zero;
-			float reignOnSuccess = TimeCurve(timeSinceRuler / (TimeManager.SecondsPerYear * 12));
+			float reignOnSuccess = TimeCurve((float)(timeSinceRuler / (TimeManager.SecondsPerYear * 12)));
 			float size = 0.0f;
 			float averageApproval = 0.0f;
 			float prestige = 0.0f;

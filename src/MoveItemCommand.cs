@@ -19,7 +19,7 @@ public class MoveItemCommand : Command
         // Only player-faction orders register themselves on the item as its move command.
         if (!Manager<FactionManager>.Instance.IsPlayerFaction(owner as Faction))
             return;
-        itemActor.SetMoveCommand((Command) this);
+        itemActor.SetMoveCommand(this);
     }
 
     public MoveItemCommand(OctSaveInitializer initializer) : base(initializer) { }
@@ -30,12 +30,12 @@ public class MoveItemCommand : Command
     {
         // Clears the item's move command only when it still points to this command, so a newer
         // command's link is left alone.
-        if ((UnityEngine.Object) this.itemActor != (UnityEngine.Object) null && (object) this.itemActor.moveCommand == (object) this)
+        if ((object) this.itemActor != (object) null && (object) this.itemActor.moveCommand == (object) this)
             this.itemActor.ClearMoveCommand();
         base.Destroy();
     }
 
-    public override string ToString() => (UnityEngine.Object) this.itemActor != (UnityEngine.Object) null ? "Moving " + this.itemActor.item.type.definition.GetName() : "Moving Items";
+    public override string ToString() => (object) this.itemActor != (object) null ? "Moving " + this.itemActor.item.type.definition.GetName() : "Moving Items";
 
     private bool CastTarget(CommandCharacterFacet forExecutor, ref QtrTilePos castedTarget)
     {
@@ -47,7 +47,7 @@ public class MoveItemCommand : Command
             if ((object) Manager<ItemManager>.Instance.GetActorsAt(pot) != null)
                 return false;
             StockpileActor stockpileAt = Manager<StockpileManager>.Instance.GetStockpileAt((TilePos) pot);
-            if ((UnityEngine.Object) stockpileAt != (UnityEngine.Object) null)
+            if ((object) stockpileAt != (object) null)
             {
                 return stockpileAt.GetItem(pot.qtr) == null && stockpileAt.settings.ItemIsAllowed(this.itemActor.item);
             }
@@ -57,7 +57,7 @@ public class MoveItemCommand : Command
                 int slot;
                 return storageFacet.settings != null && storageFacet.GetFreeSlot(out slot) && storageFacet.settings.ItemIsAllowed(this.itemActor.item);
             }
-            return !((UnityEngine.Object) Manager<BreachManager>.Instance.BreachAt((TilePos) pot) != (UnityEngine.Object) null) && Manager<PropManager>.Instance.ItemAllowedAt(pot);
+            return !((object) Manager<BreachManager>.Instance.BreachAt((TilePos) pot) != (object) null) && Manager<PropManager>.Instance.ItemAllowedAt(pot);
         }
         // A search result is reused for 15 seconds of real time. A cached failure also counts as
         // "no destination" for that time, without a new search.
@@ -96,12 +96,12 @@ public class MoveItemCommand : Command
             return false;
         // Any other actor's reservation blocks the move; a reservation held by this executor does
         // not.
-        if ((UnityEngine.Object) this.itemActor.reservedBy != (UnityEngine.Object) null && (object) this.itemActor.reservedBy != (object) forExecutor.actor)
+        if ((object) this.itemActor.reservedBy != (object) null && (object) this.itemActor.reservedBy != (object) forExecutor.actor)
         {
             this.BlockedFor(forExecutor, COMMAND_BLOCKED_RESERVED, "Reserved by " + this.itemActor.reservedBy.GetName());
             return false;
         }
-        if ((UnityEngine.Object) this.itemActor.attachedTo == (UnityEngine.Object) null)
+        if ((object) this.itemActor.attachedTo == (object) null)
         {
             if (!this.itemActor.CanPathTo(forExecutor.actor))
             {
@@ -165,9 +165,9 @@ public class MoveItemCommand : Command
     {
         base.Tick(dt);
         Character character = (Character) this.executor.actor;
-        if ((UnityEngine.Object) this.itemActor == (UnityEngine.Object) null || this.itemActor.destroyed)
+        if ((object) this.itemActor == (object) null || this.itemActor.destroyed)
             this.Complete();
-        else if ((UnityEngine.Object) this.itemActor.attachedTo == (UnityEngine.Object) null && this.itemActor.storageState != ItemActor.StorageState.Misplaced)
+        else if ((object) this.itemActor.attachedTo == (object) null && this.itemActor.storageState != ItemActor.StorageState.Misplaced)
         {
             this.Complete();
         }

@@ -20,7 +20,7 @@ public class MovePropCommand : Command
       System.Action<UnityEngine.Vector3> visitor)
     {
         // No path target is reported while the prop is crated or has no new placement.
-        if ((UnityEngine.Object) this.target.inCrate != (UnityEngine.Object) null || this.target.newPlacement == null)
+        if ((object) this.target.inCrate != (object) null || this.target.newPlacement == null)
             return;
         visitor((UnityEngine.Vector3) this.target.newPlacement.pos);
     }
@@ -35,7 +35,7 @@ public class MovePropCommand : Command
 
     public override bool Valid()
     {
-        return base.Valid() && !((UnityEngine.Object) this.target == (UnityEngine.Object) null) && !this.target.destroyed && this.target.newPlacement != null;
+        return base.Valid() && !((object) this.target == (object) null) && !this.target.destroyed && this.target.newPlacement != null;
     }
 
     protected override void Destroy()
@@ -45,8 +45,8 @@ public class MovePropCommand : Command
         if (this.target.newPlacement != null)
         {
             if (this.target.newPlacement.newPlacementFor != null)
-                this.target.newPlacement.SetNewPlacementFor((Actor)null);
-            this.target.SetNewPlacement((Actor)null);
+                this.target.newPlacement.SetNewPlacementFor((PropActor)null);
+            this.target.SetNewPlacement((PropActor)null);
         }
         base.Destroy();
     }
@@ -88,7 +88,7 @@ public class MovePropCommand : Command
             this.BlockedFor(forExecutor, 5000);
             return false;
         }
-        if ((UnityEngine.Object) this.target.reservedBy != (UnityEngine.Object) null && (object) this.target.reservedBy != (object) forExecutor.character)
+        if ((object) this.target.reservedBy != (object) null && (object) this.target.reservedBy != (object) forExecutor.character)
         {
             this.BlockedFor(forExecutor, COMMAND_BLOCKED_RESERVED, "Reserved by " + this.target.reservedBy.GetName());
             return false;
@@ -111,7 +111,7 @@ public class MovePropCommand : Command
     {
         base.Tick(dt);
         Character character = (Character) this.executor.actor;
-        if ((UnityEngine.Object) this.target == (UnityEngine.Object) null)
+        if ((object) this.target == (object) null)
         {
             this.Cancel();
         }

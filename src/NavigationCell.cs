@@ -482,6 +482,7 @@ public struct NavigationCell
 				return new BlockingResult(blocked: true, open: true, propActor3);
 			}
 		}
+		NavigationCell self = this;
 		// Corner mismatches are not final: a quarter-tile prop may decide the edge. With no
 		// blocking prop found, the edge is blocked.
 		if (delta.x > 0)
@@ -563,7 +564,7 @@ public struct NavigationCell
 		return BlockingResult.Clear;
 		BlockingResult CheckQtrTiles(TilePos tile)
 		{
-			Actor actor2 = Prop(actor, query, tile, delta);
+			Actor actor2 = self.Prop(actor, query, tile, delta);
 			if (actor2 != null)
 			{
 				return actor2.IsBlocking(actor, query, tile, delta);

@@ -83,7 +83,7 @@ public class OctDatObject : OctDatContainer, IOctSaveAsDataRef {
         var info = Manager<OctTypeManager>.Instance.GetInfo(typeObj);
         // The constructor receives the manager's initializer params rather than ForDefaults, which
         // lets the global tell data-based construction from defaults.
-        instance = info.globalsConstructor(Manager<OctDatManager>.Instance.initializerParams) as OctDatGlobal;
+        instance = info.globalsConstructor.Invoke(Manager<OctDatManager>.Instance.initializerParams) as OctDatGlobal;
         // The back-reference is set before Apply and PostInit, so both can reach the source
         // definition.
         instance.octDatObj = this;
@@ -160,7 +160,7 @@ public class OctDatObject : OctDatContainer, IOctSaveAsDataRef {
       obj = FormatterServices.GetUninitializedObject(typeObj);
     } else {
       var info = Manager<OctTypeManager>.Instance.GetInfo(typeObj);
-      obj = info.emptyConstructor(null);
+      obj = info.emptyConstructor.Invoke(null);
     }
     Apply(obj);
     return (T)obj;
@@ -550,7 +550,7 @@ public class OctDatObject : OctDatContainer, IOctSaveAsDataRef {
             existing = FormatterServices.GetUninitializedObject(typeObj);
           } else {
             var info = Manager<OctTypeManager>.Instance.GetInfo(typeObj);
-            existing = info.emptyConstructor(null);
+            existing = info.emptyConstructor.Invoke(null);
           }
         }
         Apply(existing);

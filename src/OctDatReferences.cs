@@ -86,7 +86,7 @@ public struct OctDatPrefabReference
     public string name;
     public bool physics;
 
-    public OctDatPrefabReference(string root, string path, string name, bool physics)
+    public OctDatPrefabReference(string root, string path, string name = null, bool physics = true)
     {
         this.root = root;
         this.path = path;

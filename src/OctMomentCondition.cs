@@ -14,7 +14,7 @@ public class LastMomentWithTagOctScriptCondition : OctScriptCondition
 	{
 		// Days since any moment with the tag was last active; when none has run, it counts from
 		// TimeStamp.Zero.
-		if((Manager<TimeManager>.Instance.seconds - Manager<MomentManager>.Instance.LastEndWithTag(tag)) * 1.0f / TimeManager.SecondsPerDay >= days)
+		if((Manager<TimeManager>.Instance.seconds - Manager<MomentManager>.Instance.LastEndWithTag(tag)).value * 1.0f / TimeManager.SecondsPerDay >= days)
 		{
 			return 1.0f;
 		}

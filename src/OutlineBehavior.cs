@@ -429,7 +429,7 @@ private Vector3 InterpPosition(TilePos tile, float x, float z)
                                         // The position is set on every update, even for a reused
                                         // piece, because the floor height under the tile may have
                                         // changed.
-                                        tileMesh.xPosZPosCorner.transform.localPosition = tilePos + Vector3.up * actualHeight;
+                                        tileMesh.xPosZPosCorner.transform.localPosition = (Vector3)tilePos + Vector3.up * actualHeight;
                                     }
 
                                     if (xPosZNeg)
@@ -446,7 +446,7 @@ private Vector3 InterpPosition(TilePos tile, float x, float z)
                                         {
                                             tileMesh.xPosZNegCorner = InstanceMesh(ms.ChooseInnerCorner(), 0f, "inner");
                                         }
-                                        tileMesh.xPosZNegCorner.transform.localPosition = tilePos + Vector3.up * actualHeight;
+                                        tileMesh.xPosZNegCorner.transform.localPosition = (Vector3)tilePos + Vector3.up * actualHeight;
                                     }
 
                                     if (xNegZPos)
@@ -463,7 +463,7 @@ private Vector3 InterpPosition(TilePos tile, float x, float z)
                                         {
                                             tileMesh.xNegZPosCorner = InstanceMesh(ms.ChooseInnerCorner(), 180f, "inner");
                                         }
-                                        tileMesh.xNegZPosCorner.transform.localPosition = tilePos + Vector3.up * actualHeight;
+                                        tileMesh.xNegZPosCorner.transform.localPosition = (Vector3)tilePos + Vector3.up * actualHeight;
                                     }
 
                                     if (xNegZNeg)
@@ -480,7 +480,7 @@ private Vector3 InterpPosition(TilePos tile, float x, float z)
                                         {
                                             tileMesh.xNegZNegCorner = InstanceMesh(ms.ChooseInnerCorner(), 90f, "inner");
                                         }
-                                        tileMesh.xNegZNegCorner.transform.localPosition = tilePos + Vector3.up * actualHeight;
+                                        tileMesh.xNegZNegCorner.transform.localPosition = (Vector3)tilePos + Vector3.up * actualHeight;
                                     }
                                 }
                                 else
@@ -511,7 +511,7 @@ private Vector3 InterpPosition(TilePos tile, float x, float z)
                                         {
                                             tileMesh.xPosZPosCorner = InstanceMesh(ms.ChooseInnerCorner(), -90f, "inner");
                                         }
-                                        tileMesh.xPosZPosCorner.transform.localPosition = tilePos + Vector3.up * actualHeight;
+                                        tileMesh.xPosZPosCorner.transform.localPosition = (Vector3)tilePos + Vector3.up * actualHeight;
                                     }
 
                                     if (xNegZPos)
@@ -528,14 +528,14 @@ private Vector3 InterpPosition(TilePos tile, float x, float z)
                                         {
                                             tileMesh.xNegZPosCorner = InstanceMesh(ms.ChooseInnerCorner(), 180f, "inner");
                                         }
-                                        tileMesh.xNegZPosCorner.transform.localPosition = tilePos + Vector3.up * actualHeight;
+                                        tileMesh.xNegZPosCorner.transform.localPosition = (Vector3)tilePos + Vector3.up * actualHeight;
                                     }
 
                                     if (tileMesh.zNegEdge == null)
                                     {
                                         tileMesh.zNegEdge = InstanceMesh(ms.ChooseEdge(), 90f, null);
                                     }
-                                    tileMesh.zNegEdge.transform.localPosition = tilePos + Vector3.up * actualHeight;
+                                    tileMesh.zNegEdge.transform.localPosition = (Vector3)tilePos + Vector3.up * actualHeight;
                                 }
                             }
                             else
@@ -568,7 +568,7 @@ private Vector3 InterpPosition(TilePos tile, float x, float z)
                                         {
                                             tileMesh.xPosZNegCorner = InstanceMesh(ms.ChooseInnerCorner(), 0f, "inner");
                                         }
-                                        tileMesh.xPosZNegCorner.transform.localPosition = tilePos + Vector3.up * actualHeight;
+                                        tileMesh.xPosZNegCorner.transform.localPosition = (Vector3)tilePos + Vector3.up * actualHeight;
                                     }
 
                                     if (xNegZNeg)
@@ -585,14 +585,14 @@ private Vector3 InterpPosition(TilePos tile, float x, float z)
                                         {
                                             tileMesh.xNegZNegCorner = InstanceMesh(ms.ChooseInnerCorner(), 90f, "inner");
                                         }
-                                        tileMesh.xNegZNegCorner.transform.localPosition = tilePos + Vector3.up * actualHeight;
+                                        tileMesh.xNegZNegCorner.transform.localPosition = (Vector3)tilePos + Vector3.up * actualHeight;
                                     }
 
                                     if (tileMesh.zPosEdge == null)
                                     {
                                         tileMesh.zPosEdge = InstanceMesh(ms.ChooseEdge(), -90f, null);
                                     }
-                                    tileMesh.zPosEdge.transform.localPosition = tilePos + Vector3.up * actualHeight;
+                                    tileMesh.zPosEdge.transform.localPosition = (Vector3)tilePos + Vector3.up * actualHeight;
                                 }
                                 else
                                 {
@@ -612,13 +612,13 @@ private Vector3 InterpPosition(TilePos tile, float x, float z)
                                     {
                                         tileMesh.zPosEdge = InstanceMesh(ms.ChooseEdge(), -90f, null);
                                     }
-                                    tileMesh.zPosEdge.transform.localPosition = tilePos + Vector3.up * actualHeight;
+                                    tileMesh.zPosEdge.transform.localPosition = (Vector3)tilePos + Vector3.up * actualHeight;
 
                                     if (tileMesh.zNegEdge == null)
                                     {
                                         tileMesh.zNegEdge = InstanceMesh(ms.ChooseEdge(), 90f, null);
                                     }
-                                    tileMesh.zNegEdge.transform.localPosition = tilePos + Vector3.up * actualHeight;
+                                    tileMesh.zNegEdge.transform.localPosition = (Vector3)tilePos + Vector3.up * actualHeight;
                                 }
                             }
                         }
@@ -653,7 +653,7 @@ private Vector3 InterpPosition(TilePos tile, float x, float z)
                                         {
                                             tileMesh.xPosZPosCorner = InstanceMesh(ms.ChooseInnerCorner(), -90f, "inner");
                                         }
-                                        tileMesh.xPosZPosCorner.transform.localPosition = tilePos + Vector3.up * actualHeight;
+                                        tileMesh.xPosZPosCorner.transform.localPosition = (Vector3)tilePos + Vector3.up * actualHeight;
                                     }
 
                                     if (xPosZNeg)
@@ -670,14 +670,14 @@ private Vector3 InterpPosition(TilePos tile, float x, float z)
                                         {
                                             tileMesh.xPosZNegCorner = InstanceMesh(ms.ChooseInnerCorner(), 0f, "inner");
                                         }
-                                        tileMesh.xPosZNegCorner.transform.localPosition = tilePos + Vector3.up * actualHeight;
+                                        tileMesh.xPosZNegCorner.transform.localPosition = (Vector3)tilePos + Vector3.up * actualHeight;
                                     }
 
                                     if (tileMesh.xNegEdge == null)
                                     {
                                         tileMesh.xNegEdge = InstanceMesh(ms.ChooseEdge(), 180f, null);
                                     }
-                                    tileMesh.xNegEdge.transform.localPosition = tilePos + Vector3.up * actualHeight;
+                                    tileMesh.xNegEdge.transform.localPosition = (Vector3)tilePos + Vector3.up * actualHeight;
                                 }
                                 else
                                 {
@@ -707,7 +707,7 @@ private Vector3 InterpPosition(TilePos tile, float x, float z)
                                         {
                                             tileMesh.xPosZPosCorner = InstanceMesh(ms.ChooseInnerCorner(), -90f, "inner");
                                         }
-                                        tileMesh.xPosZPosCorner.transform.localPosition = tilePos + Vector3.up * actualHeight;
+                                        tileMesh.xPosZPosCorner.transform.localPosition = (Vector3)tilePos + Vector3.up * actualHeight;
                                     }
 
                                     // Where the two sides meeting at this corner are both
@@ -721,7 +721,7 @@ private Vector3 InterpPosition(TilePos tile, float x, float z)
                                     {
                                         tileMesh.xNegZNegCorner = InstanceMesh(ms.ChooseOuterCorner(), 90f, "outer");
                                     }
-                                    tileMesh.xNegZNegCorner.transform.localPosition = tilePos + Vector3.up * actualHeight;
+                                    tileMesh.xNegZNegCorner.transform.localPosition = (Vector3)tilePos + Vector3.up * actualHeight;
                                 }
                             }
                             else
@@ -754,7 +754,7 @@ private Vector3 InterpPosition(TilePos tile, float x, float z)
                                         {
                                             tileMesh.xPosZNegCorner = InstanceMesh(ms.ChooseInnerCorner(), 0f, "inner");
                                         }
-                                        tileMesh.xPosZNegCorner.transform.localPosition = tilePos + Vector3.up * actualHeight;
+                                        tileMesh.xPosZNegCorner.transform.localPosition = (Vector3)tilePos + Vector3.up * actualHeight;
                                     }
 
                                     if (tileMesh.xNegZPosCorner != null && tileMesh.xNegZPosCorner.descriptor != "outer")
@@ -765,7 +765,7 @@ private Vector3 InterpPosition(TilePos tile, float x, float z)
                                     {
                                         tileMesh.xNegZPosCorner = InstanceMesh(ms.ChooseOuterCorner(), 180f, "outer");
                                     }
-                                    tileMesh.xNegZPosCorner.transform.localPosition = tilePos + Vector3.up * actualHeight;
+                                    tileMesh.xNegZPosCorner.transform.localPosition = (Vector3)tilePos + Vector3.up * actualHeight;
                                 }
                                 else
                                 {
@@ -788,7 +788,7 @@ private Vector3 InterpPosition(TilePos tile, float x, float z)
                                     {
                                         tileMesh.cup = InstanceMesh(ms.ChooseCup(), 0f, null);
                                     }
-                                    tileMesh.cup.transform.localPosition = tilePos + Vector3.up * actualHeight;
+                                    tileMesh.cup.transform.localPosition = (Vector3)tilePos + Vector3.up * actualHeight;
                                     tileMesh.cup.transform.localRotation = Quaternion.Euler(0f, 90f, 0f);
                                 }
                             }
@@ -827,7 +827,7 @@ private Vector3 InterpPosition(TilePos tile, float x, float z)
                                         {
                                             tileMesh.xNegZPosCorner = InstanceMesh(ms.ChooseInnerCorner(), 180f, "inner");
                                         }
-                                        tileMesh.xNegZPosCorner.transform.localPosition = tilePos + Vector3.up * actualHeight;
+                                        tileMesh.xNegZPosCorner.transform.localPosition = (Vector3)tilePos + Vector3.up * actualHeight;
                                     }
 
                                     if (xNegZNeg)
@@ -844,14 +844,14 @@ private Vector3 InterpPosition(TilePos tile, float x, float z)
                                         {
                                             tileMesh.xNegZNegCorner = InstanceMesh(ms.ChooseInnerCorner(), 90f, "inner");
                                         }
-                                        tileMesh.xNegZNegCorner.transform.localPosition = tilePos + Vector3.up * actualHeight;
+                                        tileMesh.xNegZNegCorner.transform.localPosition = (Vector3)tilePos + Vector3.up * actualHeight;
                                     }
 
                                     if (tileMesh.xPosEdge == null)
                                     {
                                         tileMesh.xPosEdge = InstanceMesh(ms.ChooseEdge(), 0f, null);
                                     }
-                                    tileMesh.xPosEdge.transform.localPosition = tilePos + Vector3.up * actualHeight;
+                                    tileMesh.xPosEdge.transform.localPosition = (Vector3)tilePos + Vector3.up * actualHeight;
                                 }
                                 else
                                 {
@@ -881,7 +881,7 @@ private Vector3 InterpPosition(TilePos tile, float x, float z)
                                         {
                                             tileMesh.xNegZPosCorner = InstanceMesh(ms.ChooseInnerCorner(), 180f, "inner");
                                         }
-                                        tileMesh.xNegZPosCorner.transform.localPosition = tilePos + Vector3.up * actualHeight;
+                                        tileMesh.xNegZPosCorner.transform.localPosition = (Vector3)tilePos + Vector3.up * actualHeight;
                                     }
 
                                     if (tileMesh.xPosZNegCorner != null && tileMesh.xPosZNegCorner.descriptor != "outer")
@@ -892,7 +892,7 @@ private Vector3 InterpPosition(TilePos tile, float x, float z)
                                     {
                                         tileMesh.xPosZNegCorner = InstanceMesh(ms.ChooseOuterCorner(), 0f, "outer");
                                     }
-                                    tileMesh.xPosZNegCorner.transform.localPosition = tilePos + Vector3.up * actualHeight;
+                                    tileMesh.xPosZNegCorner.transform.localPosition = (Vector3)tilePos + Vector3.up * actualHeight;
                                 }
                             }
                             else
@@ -925,7 +925,7 @@ private Vector3 InterpPosition(TilePos tile, float x, float z)
                                         {
                                             tileMesh.xNegZNegCorner = InstanceMesh(ms.ChooseInnerCorner(), 90f, "inner");
                                         }
-                                        tileMesh.xNegZNegCorner.transform.localPosition = tilePos + Vector3.up * actualHeight;
+                                        tileMesh.xNegZNegCorner.transform.localPosition = (Vector3)tilePos + Vector3.up * actualHeight;
                                     }
 
                                     if (tileMesh.xPosZPosCorner != null && tileMesh.xPosZPosCorner.descriptor != "outer")
@@ -936,7 +936,7 @@ private Vector3 InterpPosition(TilePos tile, float x, float z)
                                     {
                                         tileMesh.xPosZPosCorner = InstanceMesh(ms.ChooseOuterCorner(), -90f, "outer");
                                     }
-                                    tileMesh.xPosZPosCorner.transform.localPosition = tilePos + Vector3.up * actualHeight;
+                                    tileMesh.xPosZPosCorner.transform.localPosition = (Vector3)tilePos + Vector3.up * actualHeight;
                                 }
                                 else
                                 {
@@ -955,7 +955,7 @@ private Vector3 InterpPosition(TilePos tile, float x, float z)
                                     {
                                         tileMesh.cup = InstanceMesh(ms.ChooseCup(), 0f, null);
                                     }
-                                    tileMesh.cup.transform.localPosition = tilePos + Vector3.up * actualHeight;
+                                    tileMesh.cup.transform.localPosition = (Vector3)tilePos + Vector3.up * actualHeight;
                                     tileMesh.cup.transform.localRotation = Quaternion.Euler(0f, -90f, 0f);
                                 }
                             }
@@ -982,13 +982,13 @@ private Vector3 InterpPosition(TilePos tile, float x, float z)
                                     {
                                         tileMesh.xPosEdge = InstanceMesh(ms.ChooseEdge(), 0f, null);
                                     }
-                                    tileMesh.xPosEdge.transform.localPosition = tilePos + Vector3.up * actualHeight;
+                                    tileMesh.xPosEdge.transform.localPosition = (Vector3)tilePos + Vector3.up * actualHeight;
 
                                     if (tileMesh.xNegEdge == null)
                                     {
                                         tileMesh.xNegEdge = InstanceMesh(ms.ChooseEdge(), 180f, null);
                                     }
-                                    tileMesh.xNegEdge.transform.localPosition = tilePos + Vector3.up * actualHeight;
+                                    tileMesh.xNegEdge.transform.localPosition = (Vector3)tilePos + Vector3.up * actualHeight;
                                 }
                                 else
                                 {
@@ -1008,7 +1008,7 @@ private Vector3 InterpPosition(TilePos tile, float x, float z)
                                     {
                                         tileMesh.cup = InstanceMesh(ms.ChooseCup(), 0f, null);
                                     }
-                                    tileMesh.cup.transform.localPosition = tilePos + Vector3.up * actualHeight;
+                                    tileMesh.cup.transform.localPosition = (Vector3)tilePos + Vector3.up * actualHeight;
                                     tileMesh.cup.transform.localRotation = Quaternion.Euler(0f, 0f, 0f);
                                 }
                             }
@@ -1032,7 +1032,7 @@ private Vector3 InterpPosition(TilePos tile, float x, float z)
                                     {
                                         tileMesh.cup = InstanceMesh(ms.ChooseCup(), 0f, null);
                                     }
-                                    tileMesh.cup.transform.localPosition = tilePos + Vector3.up * actualHeight;
+                                    tileMesh.cup.transform.localPosition = (Vector3)tilePos + Vector3.up * actualHeight;
                                     tileMesh.cup.transform.localRotation = Quaternion.Euler(0f, 180f, 0f);
                                 }
                                 else
@@ -1055,7 +1055,7 @@ private Vector3 InterpPosition(TilePos tile, float x, float z)
                                     {
                                         tileMesh.box = InstanceMesh(ms.ChooseBox(), 0f, null);
                                     }
-                                    tileMesh.box.transform.localPosition = tilePos + Vector3.up * actualHeight;
+                                    tileMesh.box.transform.localPosition = (Vector3)tilePos + Vector3.up * actualHeight;
                                 }
                             }
                         }

@@ -686,7 +686,7 @@ public struct BlockingResult
         this.cost = float.MaxValue;
     }
 
-    public BlockingResult(bool blocked, bool unwalkable, Actor actor = null)
+    public BlockingResult(bool blocked, bool open, Actor actor = null)
     {
         this.blocked = blocked;
         this.actor = actor;

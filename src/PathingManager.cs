@@ -3981,7 +3981,7 @@ public partial class PathingManager : Manager<PathingManager>
                         // differences from reopening it over and over.
                         if (candidateIsland.islandHoppingQuery != islandLinkQueries || bestLink < candidateIsland.islandHoppingTotalCost - 1.0f)
                         {
-                            candidateIsland.OpenForIslandHopping(islandLinkQueries, fromIsland: island, to: bestLinkTo, bestCost1, bestCost2);
+                            candidateIsland.OpenForIslandHopping(islandLinkQueries, fromIsland: island, enterTile: bestLinkTo, bestCost1, bestCost2);
                             if (!open.Contains(candidate.Key))
                             {
                                 open.Add(candidate.Key);

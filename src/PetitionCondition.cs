@@ -93,7 +93,7 @@ public class LastHeardPetitionOctScriptCondition : OctScriptCondition
 		}
 		// Divides by 24 and 60, so the game-time units are turned into days; e.g. 2880 units is 2
 		// days.
-		return (Manager<TimeManager>.Instance.seconds - Manager<PetitionManager>.Instance.LastHeard(tag)) / 24f / 60f >=
+		return (Manager<TimeManager>.Instance.seconds - Manager<PetitionManager>.Instance.LastHeard(tag)).value / 24f / 60f >=
 		       days
 			? 1
 			: 0;

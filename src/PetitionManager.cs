@@ -75,7 +75,7 @@ public class PetitionManager : Manager<PetitionManager>
 	/// Pushes the next random draw to now plus the given minutes, e.g. 30 delays it by 30 game
 	/// minutes.
 	/// </summary>
-	public void EvaluatePetitions(float afterMinutes)
+	public void EvaluatePetitions(float afterMinutes = 0f)
 	{
 		nextPetition = Manager<TimeManager>.Instance.seconds + afterMinutes;
 	}

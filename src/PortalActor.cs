@@ -170,7 +170,7 @@ public class PortalActor : Actor
 			{
 				if (actor is Character character && character.charBeh != null)
 				{
-					character.charBeh.SetOpacityOverride((end - Manager<TimeManager>.Instance.seconds) / 0.25f);
+					character.charBeh.SetOpacityOverride((float)(end - Manager<TimeManager>.Instance.seconds) / 0.25f);
 				}
 			}
 		}

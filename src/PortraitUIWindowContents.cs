@@ -95,7 +95,7 @@ public class PortraitUIWindowContents : UIWindowContents
 				// never added.
 				if (modifier.expires.IsZero())
 				{
-					Information reason = modifier.reason;
+					Information reason = modifier.reason.info;
 					if (reason != null)
 					{
 						double delta = modifier.delta;
@@ -292,41 +292,41 @@ public class PortraitUIWindowContents : UIWindowContents
 		window.SetColor(Color.clear).SetChildAlignment(TextAnchor.MiddleCenter).SetPadding(new RectOffset())
 			.SetRaycastTarget(false);
 		UIPaddingBehavior pad = (UIPaddingBehavior)(object)Manager<UIManager>.Instance.AddPadding(window).SetWidth(68f).SetHeight(102f);
-		windowBackground = Manager<UIManager>.Instance.AddButton(pad, null, SelectCharacter).SetButton(PortraitUIAssets.Instance.background).SizeButtonToTexture()
+		windowBackground = (UIButtonBehavior)Manager<UIManager>.Instance.AddButton(pad, null, SelectCharacter).SetButton(PortraitUIAssets.Instance.background).SizeButtonToTexture()
 			.SetTooltipProvider(CharacterTooltip)
 			.SetAnchoredPositionWithAnchors(new Vector3(0f, -44f), new Vector2(0.5f, 1f), new Vector2(0.5f, 1f))
 			.SetWidth(64f);
-		windowHighlight = Manager<UIManager>.Instance.AddImage(windowBackground, PortraitUIAssets.Instance.levelUpBackground).SetColor(Color.clear).SetAnchoredPositionWithAnchors(new Vector3(0f, 2f), Vector3.zero, Vector3.one);
-		windowImage = Manager<UIManager>.Instance.AddImage(windowBackground, character.portrait.GetTexture(false), true, 0.28f).AddOutline().SetMaterial(ManagerBehavior.Instance.PortraitMaterial)
+		windowHighlight = (UIImageBehavior)Manager<UIManager>.Instance.AddImage(windowBackground, PortraitUIAssets.Instance.levelUpBackground).SetColor(Color.clear).SetAnchoredPositionWithAnchors(new Vector3(0f, 2f), Vector3.zero, Vector3.one);
+		windowImage = (UIImageBehavior)Manager<UIManager>.Instance.AddImage(windowBackground, character.portrait.GetTexture(false), true, 0.28f).AddOutline().SetMaterial(ManagerBehavior.Instance.PortraitMaterial)
 			.SetRaycastTarget(false)
 			.SetAnchoredPositionWithAnchors(new Vector3(0f, -35f), new Vector2(0.5f, 1f), new Vector2(0.5f, 1f));
-		windowLevelUp = Manager<UIManager>.Instance.AddButton(windowBackground, null, LevelUp).SetButton(PortraitUIAssets.Instance.levelUp).SizeButtonToTexture()
+		windowLevelUp = (UIButtonBehavior)Manager<UIManager>.Instance.AddButton(windowBackground, null, LevelUp).SetButton(PortraitUIAssets.Instance.levelUp).SizeButtonToTexture()
 			.SetAnchoredPositionWithAnchors(new Vector3(0f, 3f), new Vector2(0.5f, 1f), new Vector2(0.5f, 1f))
 			.SetActive(false)
 			.SetTooltipProvider(delegate(UIWindowBehavior popup)
 			{
 				TextTooltipWindowContents.InstanceTooltip(popup, "Level Up!");
 			});
-		windowControl = Manager<UIManager>.Instance.AddButton(windowBackground, null, Control).SetButton(character.pawn.mage ? PortraitUIAssets.Instance.mage : PortraitUIAssets.Instance.control).SizeButtonToTexture()
+		windowControl = (UIButtonBehavior)Manager<UIManager>.Instance.AddButton(windowBackground, null, Control).SetButton(character.pawn.mage ? PortraitUIAssets.Instance.mage : PortraitUIAssets.Instance.control).SizeButtonToTexture()
 			.SetAnchoredPositionWithAnchors(new Vector3(-33f, -13f), new Vector2(0.5f, 1f), new Vector2(0.5f, 1f))
 			.SetActive(false)
 			.SetTooltipProvider(ControlTooltip);
 		((Component)windowControl).transform.localRotation = Quaternion.Euler(0f, 0f, 50f);
-		windowAction = Manager<UIManager>.Instance.AddImage(windowBackground, ManagerBehavior.Instance.BlankTexture).SetTooltipProvider(ActionTooltip)
+		windowAction = (UIImageBehavior)Manager<UIManager>.Instance.AddImage(windowBackground, ManagerBehavior.Instance.BlankTexture).SetTooltipProvider(ActionTooltip)
 			.SetAnchoredPositionWithAnchors(new Vector3(-28f, -66f), new Vector2(0.5f, 1f), new Vector2(0.5f, 1f))
 			.SetWidth(24f)
 			.SetHeight(24f);
 		UINicerOutline outline = windowAction.GetOutline();
 		outline.effectColor = OctoberUtils.WithAlpha(Color.white, 0.5f);
 		outline.effectDistance = Vector3.one * 0.5f;
-		windowLabel = Manager<UIManager>.Instance.AddLabel(pad, character.GetShortName()).SetFont(ManagerBehavior.Instance.texturina).SetAutoSize(enable: true, 6, 14)
+		windowLabel = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(pad, character.GetShortName()).SetFont(ManagerBehavior.Instance.texturina).SetAutoSize(autosize: true, 6, 14)
 			.SetMaterial(ManagerBehavior.Instance.texturinaSemiBold)
 			.SetAlignment(TextAlignmentOptions.Center)
 			.SetFontStyle(FontStyles.SmallCaps)
-			.SetFontColor(CharacterBehavior.GetCharacterColor(character, applyArchetypeColor: false))
+			.SetFontColor(CharacterBehavior.GetCharacterColor(character))
 			.SetAnchoredPositionWithAnchors(new Vector3(0f, -92f), new Vector2(0.5f, 1f), new Vector2(0.5f, 1f))
 			.SetWidth(65f);
-		statusLayout = Manager<UIManager>.Instance.AddHorizontalGroup(windowBackground).SetChildAlignment(TextAnchor.MiddleRight).SetAnchoredPositionWithAnchors(new Vector3(-6f, -58f), new Vector2(1f, 1f), new Vector2(1f, 1f))
+		statusLayout = (UILayoutBehavior)Manager<UIManager>.Instance.AddHorizontalGroup(windowBackground).SetChildAlignment(TextAnchor.MiddleRight).SetAnchoredPositionWithAnchors(new Vector3(-6f, -58f), new Vector2(1f, 1f), new Vector2(1f, 1f))
 			.SetPivot(new Vector2(1f, 0.5f));
 		if (character.pawn.mage)
 		{
@@ -344,7 +344,7 @@ public class PortraitUIWindowContents : UIWindowContents
 		}
 		UIWindowBehavior healthWindow = Manager<UIManager>.Instance.AddWindow(window);
 		healthBar = healthWindow.InstanceContents<CharacterStatBarUIWindowContents>();
-		healthBar.SetCharacter(character).SetColor(UIHealthBarBehavior.assets.playerColor).SetShowWhenFull(v: false);
+		healthBar.SetCharacter(character).SetColor(UIHealthBarBehavior.assets.playerColor).SetShowWhenFull(false);
 		healthBar.SetTooltipProvider(HealthTooltip);
 		// Refresh runs once here so the first frame shows current state rather than the defaults.
 		Refresh();
@@ -369,18 +369,18 @@ public class PortraitUIWindowContents : UIWindowContents
 			}
 			else
 			{
-				Manager<SelectionManager>.Instance.Select(character.behavior, focus: true, doFlash: true, doPanCamera: true);
+				Manager<SelectionManager>.Instance.Select(character.behavior, addToSelection: true);
 			}
 		}
 		else if (Manager<SelectionManager>.Instance.selected.Count == 1 && Manager<SelectionManager>.Instance.selected.Contains(character.behavior))
 		{
 			Manager<TipsManager>.Instance.PerformedAction("Oct.Tips.Portraits.DoubleClick");
-			Manager<CameraManager>.Instance.FocusOn(character.pos, flash: false);
+			Manager<CameraManager>.Instance.FocusOn(character.pos);
 		}
 		else
 		{
 			Manager<TipsManager>.Instance.PerformedAction("Oct.Tips.Portraits.Click");
-			Manager<SelectionManager>.Instance.Select(character.behavior, focus: false, doFlash: true, doPanCamera: true);
+			Manager<SelectionManager>.Instance.Select(character.behavior);
 		}
 	}
 
@@ -393,7 +393,7 @@ public class PortraitUIWindowContents : UIWindowContents
 	public override void Refresh()
 	{
 		base.Refresh();
-		windowLabel.SetFontColor(CharacterBehavior.GetCharacterColor(character, applyArchetypeColor: false));
+		windowLabel.SetFontColor(CharacterBehavior.GetCharacterColor(character));
 		if (windowAction != null)
 		{
 			Texture texture = null;

@@ -636,11 +636,11 @@ public class PropManager : Manager<PropManager> {
 	/// saved data can reference a prop type by name.
 	/// </summary>
 	public PropManager() {
-		buildTool = new TabTool(null, "Build", "Oct.Flow.Build", true, -1000).SetActivatedTipAction("Oct.Tips.Building.Activated").SetDeactivatedTipAction("Oct.Tips.Building.Deactivated").SetGlobalKey("Oct.Tools.Build");
+		buildTool = (TabTool)new TabTool(null, "Build", "Oct.Flow.Build", true, -1000).SetActivatedTipAction("Oct.Tips.Building.Activated").SetDeactivatedTipAction("Oct.Tips.Building.Deactivated").SetGlobalKey("Oct.Tools.Build");
 		// Work and Stockpiles clear the build state when deactivated, so a half-made selection
 		// never carries over to another tool.
-		workTool = new TabTool(null, "Work", "Oct.Flow.Work", true, -900).AddDeactivatedCallback(None).SetGlobalKey("Oct.Tools.Work");
-		stockpilesTool = new TabTool(null, "Stockpiles", "Oct.Flow.Stockpiles", true, -800).AddDeactivatedCallback(None).SetGlobalKey("Oct.Tools.Stockpiles");
+		workTool = (TabTool)new TabTool(null, "Work", "Oct.Flow.Work", true, -900).AddDeactivatedCallback(None).SetGlobalKey("Oct.Tools.Work");
+		stockpilesTool = (TabTool)new TabTool(null, "Stockpiles", "Oct.Flow.Stockpiles", true, -800).AddDeactivatedCallback(None).SetGlobalKey("Oct.Tools.Stockpiles");
 		layer = 0;
 		Manager<OctSaveManager>.Instance.AddDataRefLookup(typeof(PropType), GetPropType);
 		Shader.SetGlobalTexture("_CrackTex", ManagerBehavior.Instance.CracksTexture);

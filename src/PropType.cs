@@ -179,7 +179,7 @@ public class PropType : OctDatGlobal, IResearchTooltipProvider
     /// Prepares a prefab: sets its layer, tags each material with its colour slot index, sets up
     /// animations and, if asked, queues demolition setup.
     /// </summary>
-    protected void SetupPrefab(PropBaseBehavior prefab, bool destruction)
+    protected void SetupPrefab(PropBaseBehavior prefab, bool destruction = false)
     {
         // Layer 0 is left alone; any other layer is applied to the whole hierarchy.
         if (layer != 0)
@@ -188,7 +188,7 @@ public class PropType : OctDatGlobal, IResearchTooltipProvider
         }
         // The first matching slot wins, so slot order decides ties. A material that matches no
         // slot keeps its existing value.
-        prefab.VisitPrefabMaterialInstances(mat =>
+        OctBehavior.VisitPrefabMaterialInstances(prefab, mat =>
         {
             for (int i = 0; i < colorSlots.Count; ++i)
             {

@@ -41,13 +41,13 @@ public class QtrTilePropToolsSelectionMode : PropToolsSelectionMode
         bool mouseWithinBounds = false;
         if (Manager<PropManager>.Instance.dragging)
         {
-            mouseWithinBounds = Manager<SelectionManager>.Instance.SelectQtrTile(out selectionQtr, anchor.y);
+            mouseWithinBounds = Manager<SelectionManager>.Instance.SelectQtrTile(ref selectionQtr, anchor.y);
         }
         else
         {
             Vector3 selectionNormal = Vector3.zero;
             TilePos selectionTile = TilePos.Invalid;
-            mouseWithinBounds = Manager<SelectionManager>.Instance.SelectGroundTile(Manager<PropManager>.Instance.CursorPos(), out selectionTile, out selectionNormal, (Manager<PropManager>.Instance.buildType as TilePropType) == null ? (SelectionManager.SelectGroundTileExpansionRule)null : (Manager<PropManager>.Instance.buildType as TilePropType).CanOverhang, Manager<PropManager>.Instance.buildMode == BuildingMode.Dig, Manager<PropManager>.Instance.buildMode == BuildingMode.Dig);
+            mouseWithinBounds = Manager<SelectionManager>.Instance.SelectGroundTile(Manager<PropManager>.Instance.CursorPos(), ref selectionTile, ref selectionNormal, (Manager<PropManager>.Instance.buildType as TilePropType) == null ? (SelectionManager.SelectGroundTileExpansionRule)null : (Manager<PropManager>.Instance.buildType as TilePropType).CanOverhang, Manager<PropManager>.Instance.buildMode == BuildingMode.Dig, Manager<PropManager>.Instance.buildMode == BuildingMode.Dig);
             if (mouseWithinBounds)
             {
                 // When not dragging, the quarter tile is taken from the ground selection's normal

@@ -183,7 +183,7 @@ public class Quest
 		{
 			pos.z = Mathf.RoundToInt(Mathf.Sign(pos.z) * 127f);
 		}
-		if (Manager<PathingManager>.Instance.ClosestNavSpot(null, pos, ref pos))
+		if (Manager<PathingManager>.Instance.ClosestNavSpot(null, pos, ref pos, BlockingQuery.Pathing))
 		{
 			return pos;
 		}

@@ -79,7 +79,7 @@ public class RaidQuest : Quest {
     }
     private TimeStamp timeout;
     private string name;
-    public RaidQuest (Pawn from, Pawn target, Party executor, DiplomaticAction action) : base(from, target, executor, action) {
+    public RaidQuest (Pawn from, Pawn target, Party executor, DiplomaticAction action = null) : base(from, target, executor, action) {
         targetKingdom = target.title.kingdom;
         targetPlace = targetKingdom.home;
         targetRuler = targetKingdom.ruler;
@@ -545,7 +545,7 @@ public class RaidQuest : Quest {
         }
 
         int livingTargets;
-        int uprightTargets;
+        int uprightTargets = 0;
         // Returning raids skip evaluation so they cannot withdraw or retreat twice.
         if (state != State.Returning && EvaluateTargetAndMaybeWithdrawOrRetreat(out livingTargets, out uprightTargets)) {
             return;

@@ -464,7 +464,7 @@ public class RelaxInstinct : Instinct
 				{
 					return 0f;
 				}
-				DigTerrainCommand digCommandDown = Manager<TerrainManager>.Instance.GetDigCommand(candidate.qtr + TilePos.StepYNeg);
+				DigTerrainCommand digCommandDown = Manager<TerrainManager>.Instance.GetDigCommand((TilePos)candidate.qtr + TilePos.StepYNeg);
 				if (digCommandDown != null && digCommandDown.goal == TerrainTileType.Empty)
 				{
 					return 0f;

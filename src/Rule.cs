@@ -175,7 +175,7 @@ public struct Rules
         rules = rulesDef?.GetValue(typeof(List<Rule>), null) as List<Rule>;
     }
 
-    public bool IsAllowed(OctScriptContext context)
+    public bool IsAllowed(OctScriptContext context = null)
     {
         if (!allowed)
         {

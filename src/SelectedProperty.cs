@@ -84,7 +84,7 @@ public class SingleSubjectSelectedProperty : LabeledSelectedProperty
     public override void AddUI(UIElementBehavior parent)
     {
         base.AddUI(parent);
-        label = Manager<UIManager>.Instance.AddLabel(horiz, text, true)
+        label = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(horiz, text, true)
             .SetFontColor(Color.white)
             .SetTooltipProvider(Tooltip)
             .SizeWidthToContent();

@@ -2690,7 +2690,7 @@ public class SelectionManager : Manager<SelectionManager>
 		}
 	}
 
-	public void AddSelectedSummedIntProperty(string name, int value, bool approx)
+	public void AddSelectedSummedIntProperty(string name, int value, bool approx = false)
 	{
 		SummedIntSelectedProperty prop = GetSelectedProperty<SummedIntSelectedProperty>(name);
 		if (prop != null)

@@ -266,7 +266,7 @@ public class SocializeInstinct : Instinct
 
 						if(newInfo != null)
 						{
-							newInfo.Speak(instincts.character.pawn, potentialPartner.pawn, speakFar: true);
+							newInfo.Speak(instincts.character.pawn, potentialPartner.pawn, informNearby: true);
 							// Speak to nearest person
 							this.nextSpeechCheck = Manager<TimeManager>.Instance.seconds + 1f * (7.5f + Random.value * 7.5f);
 						}
@@ -354,7 +354,7 @@ public class SocializeInstinct : Instinct
 					}
 				}
 
-				AttemptCommand(new SpeakToCommand(instincts.character, target, range, sit: true));
+				AttemptCommand(new SpeakToCommand(instincts.character, target, range));
 			}
 			else
 			{

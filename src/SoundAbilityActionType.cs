@@ -17,6 +17,15 @@ public class SoundAbilityAction : AbilityAction
 {
     string voice;
     List<ActorBehavior> playingOn = new List<ActorBehavior>();
+    public SoundAbilityAction(SoundAbilityActionType soundType, Ability ability) : base(soundType, ability)
+    {
+        voice = soundType.voice;
+        foreach (Actor target in soundType.self ? new List<Actor> { ability.abilities.character } : ability.targets)
+        {
+            PlaySoundOn(soundType, target);
+        }
+    }
+
     public SoundAbilityAction(OctSaveInitializer initializer) : base(initializer)
     {
 

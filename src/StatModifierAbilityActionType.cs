@@ -18,6 +18,17 @@ public class StatModifierAbilityAction : AbilityAction
 {
     List<StatModifier> modifiers = new List<StatModifier>();
 
+    public StatModifierAbilityAction(StatModifierAbilityActionType statModifierType, Ability ability) : base(statModifierType, ability)
+    {
+        foreach (Actor target in statModifierType.self ? new List<Actor> { ability.abilities.character } : ability.targets)
+        {
+            if (target is Character toCharacter)
+            {
+                AddModifierFor(ability, statModifierType, toCharacter, -1f);
+            }
+        }
+    }
+
     public StatModifierAbilityAction(OctSaveInitializer initializer) : base(initializer)
     {
 

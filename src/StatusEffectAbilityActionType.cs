@@ -16,6 +16,17 @@ public class StatusEffectAbilityAction : AbilityAction
 {
     List<StatusEffect> statusEffects = new List<StatusEffect>();
 
+    public StatusEffectAbilityAction(StatusEffectAbilityActionType statusEffectActionType, Ability ability) : base(statusEffectActionType, ability)
+    {
+        foreach (Actor target in statusEffectActionType.self ? new List<Actor> { ability.abilities.character } : ability.targets)
+        {
+            if (target is Character toChar)
+            {
+                ApplyStatusEffectTo(statusEffectActionType, ability, toChar);
+            }
+        }
+    }
+
     public StatusEffectAbilityAction(OctSaveInitializer initializer) : base(initializer)
     {
 

@@ -622,7 +622,7 @@ public class TabTool : BaseTool
         {
             bool selected = parent.activeChild == this;
 
-            uiTab = Manager<UIManager>.Instance.AddButton(ui)
+            uiTab = (UIButtonBehavior)Manager<UIManager>.Instance.AddButton(ui)
                 .SetButton(selected ? ToolsUIAssets.Instance.tabSelected : ToolsUIAssets.Instance.tab)
                 .SizeButtonToTexture()
                 .SetUpdatesOffset(new Vector2(-21, -15))
@@ -630,18 +630,18 @@ public class TabTool : BaseTool
             {
                 uiAnims = uiTab.gameObject.AddComponent<UIAnimationController>();
 
-                uiIcon = Manager<UIManager>.Instance.AddImage(uiTab, icon, true)
+                uiIcon = (UIImageBehavior)Manager<UIManager>.Instance.AddImage(uiTab, icon, true)
                     .SetColor(Manager<UIManager>.Instance.sharedAssets.defaultColor)
                     .SetAnchoredPosition(new Vector3(0, 6));
 
-                uiLabel = Manager<UIManager>.Instance.AddLabel(uiTab, caption, false)
+                uiLabel = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(uiTab, caption, false)
                     .SetAlignment(TMPro.TextAlignmentOptions.Center)
                     .SetAutoSize(true, 8, 24)
                     .SetWidth(64)
                     .SetAnchoredPosition(new Vector3(0, icon != null ? -20 : 0));
 
                 // The jewel starts hidden; UpdateUI shows it only for a selected tab with entries.
-                uiJewel = Manager<UIManager>.Instance.AddImage(uiTab, ToolsUIAssets.Instance.pointer, true).SetActive(false)
+                uiJewel = (UIImageBehavior)Manager<UIManager>.Instance.AddImage(uiTab, ToolsUIAssets.Instance.pointer, true).SetActive(false)
                     .SetAnchoredPosition(new Vector3(-1, 48));
             }
         }

@@ -1206,7 +1206,7 @@ public class TerrainManager : Manager<TerrainManager>
                                 // stored water becomes 255 * (1 - wetness): for example, 3 tiles
                                 // gives 0.5, stored as about 128. Max keeps the wettest value from
                                 // any nearby flood column.
-                                float wetness = Mathf.Clamp(((closestPoint - floodPos).magnitude - 1f) / 4f, 0f, 1f);
+                                float wetness = Mathf.Clamp(((closestPoint - (Vector3)floodPos).magnitude - 1f) / 4f, 0f, 1f);
                                 if (wetness >= 0f)
                                 {
                                     TileIndex index = new TileIndex(sx, surfaceHeightS + HalfHeight, sz);

@@ -48,11 +48,11 @@ public class TilePropToolsSelectionMode : PropToolsSelectionMode
         // otherwise the ground tile under the cursor is picked.
         if (Manager<PropManager>.Instance.dragging)
         {
-            mouseWithinBounds = Manager<SelectionManager>.Instance.SelectTile(out selectionTile, anchor.y);
+            mouseWithinBounds = Manager<SelectionManager>.Instance.SelectTile(ref selectionTile, anchor.y);
         }
         else
         {
-            mouseWithinBounds = Manager<SelectionManager>.Instance.SelectGroundTile(Manager<PropManager>.Instance.CursorPos(), out selectionTile, out selectionNormal, (Manager<PropManager>.Instance.buildType as TilePropType) == null ? (SelectionManager.SelectGroundTileExpansionRule)null : (Manager<PropManager>.Instance.buildType as TilePropType).CanOverhang, Manager<PropManager>.Instance.buildMode == BuildingMode.Dig, Manager<PropManager>.Instance.buildMode == BuildingMode.Dig);
+            mouseWithinBounds = Manager<SelectionManager>.Instance.SelectGroundTile(Manager<PropManager>.Instance.CursorPos(), ref selectionTile, ref selectionNormal, (Manager<PropManager>.Instance.buildType as TilePropType) == null ? (SelectionManager.SelectGroundTileExpansionRule)null : (Manager<PropManager>.Instance.buildType as TilePropType).CanOverhang, Manager<PropManager>.Instance.buildMode == BuildingMode.Dig, Manager<PropManager>.Instance.buildMode == BuildingMode.Dig);
         }
         if (mouseWithinBounds)
         {

@@ -15,7 +15,7 @@ public class TillSoilVerb : Verb {
 
 	protected override void Assigned(Verb previousVerb) {
 		base.Assigned(previousVerb);
-		this.executor.character.SetForward((this.tile - this.executor.actor.pos).normalized, false);
+		this.executor.character.SetForward(((UnityEngine.Vector3)this.tile - this.executor.actor.pos).normalized, false);
 		var visitee = (Character)executor.actor;
 		visitee.animations.PlayAnimation("Armature|Till");
 		// First interval rolls on Mining while later ones roll on Farming.

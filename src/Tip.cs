@@ -21,7 +21,7 @@ public class Tip
 
         // Only tips never shown before are forced into the HUD; after a load, PostLoad forces them
         // in again regardless.
-        objective = new Objective(null, definition.caption, definition.details, false, false, alwaysShowInHUD:!Manager<TipsManager>.Instance.HaveShown(definition));
+        objective = new Objective(null, definition.caption, definition.details, false, false, firstTime:!Manager<TipsManager>.Instance.HaveShown(definition));
         objective.SetWantsVisible(true);
 
         objective.AddOnShow(Shown);
@@ -46,7 +46,7 @@ public class Tip
     {
         if (!destroyed)
         {
-        objective = new Objective(null, definition.caption, definition.details, false, false, alwaysShowInHUD:true);
+        objective = new Objective(null, definition.caption, definition.details, false, false, firstTime:true);
         objective.SetWantsVisible(true);
 
         foreach (TipObjective obj in objectives)

@@ -20,7 +20,7 @@ public class TipObjective
 
         // Caption and details go through InsertKeys so the shown text reflects the current input
         // bindings, and the line hangs under the tip's own objective.
-        objective = new Objective(tip.objective, Manager<InputManager>.Instance.InsertKeys(definition.caption), Manager<InputManager>.Instance.InsertKeys(definition.details), definition.optional, initiallyComplete: false, alwaysShowInHUD: true);
+        objective = new Objective(tip.objective, Manager<InputManager>.Instance.InsertKeys(definition.caption), Manager<InputManager>.Instance.InsertKeys(definition.details), definition.optional, complete: false, firstTime: true);
         objective.SetHighlights(definition.highlights);
         objective.SetWantsVisible(true);
 
@@ -40,7 +40,7 @@ public class TipObjective
         // A destroyed objective must not bring back a HUD line after loading.
         if (!destroyed)
         {
-        objective = new Objective(tip.objective, Manager<InputManager>.Instance.InsertKeys(definition.caption), Manager<InputManager>.Instance.InsertKeys(definition.details), definition.optional, initiallyComplete: false, alwaysShowInHUD: true);
+        objective = new Objective(tip.objective, Manager<InputManager>.Instance.InsertKeys(definition.caption), Manager<InputManager>.Instance.InsertKeys(definition.details), definition.optional, complete: false, firstTime: true);
         objective.SetWantsVisible(true);
         }
     }

@@ -53,7 +53,7 @@ public class ToastManager : Manager<ToastManager>
         base.BeginInitialization();
 
 
-        toastLabel = Manager<UIManager>.Instance.AddLabel(ManagerBehavior.Instance.upperCenter, "")
+        toastLabel = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(ManagerBehavior.Instance.upperCenter, "")
             .SetAlignment(TextAlignmentOptions.Center).
             SetFontStyle(FontStyles.Bold | FontStyles.SmallCaps)
             .SetFontSize(48f).SetFontColor(ManagerBehavior.Instance.titleTextColor)

@@ -135,7 +135,7 @@ public class ToolsManager : Manager<ToolsManager>
         UILayoutBehavior group = Manager<UIManager>.Instance.AddHorizontalGroup(Manager<ToolsManager>.Instance.toolbar);
         group.SetAsFirst();
 
-        UIPaddingBehavior pad = Manager<UIManager>.Instance.AddPadding(group)
+        UIPaddingBehavior pad = (UIPaddingBehavior)Manager<UIManager>.Instance.AddPadding(group)
             .SetWidth(ToolsUIAssets.Instance.tab.texture.width * tool.parent.IndexOfChild(tool, true));
 
         UIWindowBehavior uiWindow = Manager<UIManager>.Instance.AddWindow(group);

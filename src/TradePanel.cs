@@ -552,7 +552,7 @@ public class TradePanel
 		// background panel
 		UILayoutBehavior panelLayout = Manager<UIManager>.Instance.AddVerticalGroup (parent).SetChildAlignment (TextAnchor.MiddleCenter);
 		panelLayout.SetSpacing (6.0f);
-		title = Manager<UIManager>.Instance.AddLabel (panelLayout, "From: ", false).SetFontStyle (TMPro.FontStyles.Bold).SetFontSize (20.0f).SetAlignment (TextAlignmentOptions.Center).SetFontColor (ManagerBehavior.Instance.titleTextColor).SizeWidthToContent ().SetHeight (30);
+		title = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel (panelLayout, "From: ", false).SetFontStyle (TMPro.FontStyles.Bold).SetFontSize (20.0f).SetAlignment (TextAlignmentOptions.Center).SetFontColor (ManagerBehavior.Instance.titleTextColor).SizeWidthToContent ().SetHeight (30);
 
 		UILayoutBehavior layoutGroup = Manager<UIManager>.Instance.AddVerticalGroup (panelLayout).SetChildAlignment (TextAnchor.MiddleRight);
 		panel = Manager<UIManager>.Instance.AddPanel (layoutGroup);
@@ -568,14 +568,14 @@ public class TradePanel
 		headerRow.SetChildAlignment (TextAnchor.MiddleLeft);
 		headerRow.SetSpacing (8f);
 		UILayoutBehavior itemTypeGroup = Manager<UIManager>.Instance.AddHorizontalGroup (headerRow).SetChildAlignment (TextAnchor.MiddleLeft);
-		typeFilterButton = Manager<UIManager>.Instance.AddIconButton (itemTypeGroup, null).SetWidth (20f).SetHeight (20f);
+		typeFilterButton = (UIIconButtonBehavior)Manager<UIManager>.Instance.AddIconButton (itemTypeGroup, null).SetWidth (20f).SetHeight (20f);
 		typeFilterButton.SetIcon (ManagerBehavior.Instance.filterUISprite.texture);
 		typeFilterButton.AddLeftClickHandler (ShowTypeFilter);
 		Manager<UIManager>.Instance.AddLabel (itemTypeGroup, "Belonging", false).SetFontColor (ManagerBehavior.Instance.headerTextColor).SetAlignment (TextAlignmentOptions.Left).SetWidth (246f);
 
 		if (kingdom) {
 			UILayoutBehavior junkGroup = Manager<UIManager>.Instance.AddHorizontalGroup (headerRow).SetChildAlignment (TextAnchor.MiddleLeft);
-			junkFilter = Manager<UIManager>.Instance.AddToggle (junkGroup, null).SetCycleThroughMixed (true).SetValue (UIToggleBehavior.Value.Mixed).SetWidth (20f).SetHeight (20f);
+			junkFilter = (UIToggleBehavior)Manager<UIManager>.Instance.AddToggle (junkGroup, null).SetCycleThroughMixed (true).SetValue (UIToggleBehavior.Value.Mixed).SetWidth (20f).SetHeight (20f);
 			Manager<UIManager>.Instance.AddLabel (junkGroup, "Junk", false).SetFontColor (ManagerBehavior.Instance.headerTextColor).SetAlignment (TextAlignmentOptions.Left).SetWidth (40f);
 		}
 		Manager<UIManager>.Instance.AddLabel (headerRow, "Offer", false).SetFontColor (ManagerBehavior.Instance.headerTextColor).SetAlignment (TextAlignmentOptions.Right).SetWidth (50f);
@@ -594,17 +594,17 @@ public class TradePanel
 			slot.row.SetSpacing (8f);
 			UILayoutBehavior iconLayout = Manager<UIManager>.Instance.AddHorizontalGroup (slot.row).SetChildAlignment (TextAnchor.MiddleLeft);
 			// item icon
-			slot.icon = Manager<UIManager>.Instance.AddItemIcon (iconLayout, ManagerBehavior.Instance.BlankTexture, "")
+			slot.icon = (UIItemIconBehavior)Manager<UIManager>.Instance.AddItemIcon (iconLayout, ManagerBehavior.Instance.BlankTexture, "")
 				.SetWantsShadow (false)
 				.EnableLowerText (false)
 				.EnableUpperText (false)
 				.SetWidth (28)
 				.SetHeight (28);
 			// name
-			slot.name = Manager<UIManager>.Instance.AddLabel (iconLayout, "", true).SetAlignment (TextAlignmentOptions.Left).SetWidth (238).SetHeight (20);
+			slot.name = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel (iconLayout, "", true).SetAlignment (TextAlignmentOptions.Left).SetWidth (238).SetHeight (20);
 			slot.name.SetTooltipProvider (EntryTooltipProvider);
 			// condition
-			slot.durability = Manager<UIManager>.Instance.AddImage (iconLayout, Manager<AssetManager>.Instance.durabilityIconTexture, false, 1.0f)
+			slot.durability = (UIImageBehavior)Manager<UIManager>.Instance.AddImage (iconLayout, Manager<AssetManager>.Instance.durabilityIconTexture, false, 1.0f)
 				.SetWidth (32).SetHeight (16)
 				.SetAnchoredPositionWithAnchors (new Vector3 (-16, 0), new Vector2 (1, 0.5f), new Vector2 (1, 0.5f))
 				.SetRaycastTarget (false);
@@ -618,21 +618,21 @@ public class TradePanel
 			}
 
 			// value
-			slot.value = Manager<UIManager>.Instance.AddLabel (slot.row, "", true).SetAlignment (TextAlignmentOptions.Right).SetFontColor (Color.white).SetWidth (50).SetHeight (20);
+			slot.value = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel (slot.row, "", true).SetAlignment (TextAlignmentOptions.Right).SetFontColor (Color.white).SetWidth (50).SetHeight (20);
 			slot.value.SetTooltipProvider (ValueTooltipProvider);
 
 			// quantity
-			slot.quantity = Manager<UIManager>.Instance.AddLabel (slot.row, "", false).SetAlignment (TextAlignmentOptions.Right).SetWidth (50).SetHeight (20);
+			slot.quantity = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel (slot.row, "", false).SetAlignment (TextAlignmentOptions.Right).SetWidth (50).SetHeight (20);
 
 			// included
 			UILayoutBehavior includedLayout = Manager<UIManager>.Instance.AddHorizontalGroup (slot.row).SetChildAlignment (TextAnchor.MiddleLeft);
-			slot.included = Manager<UIManager>.Instance.AddInputBox (includedLayout, "").SetContentType (TMP_InputField.ContentType.IntegerNumber).SetAlignment (TextAlignmentOptions.Right).SetWidth (60).SetHeight (28);
+			slot.included = (UIInputBoxBehavior)Manager<UIManager>.Instance.AddInputBox (includedLayout, "").SetContentType (TMP_InputField.ContentType.IntegerNumber).SetAlignment (TextAlignmentOptions.Right).SetWidth (60).SetHeight (28);
 			slot.included.AddEndEditHandler (IncludedEndEdit).AddValueChangedHandler (IncludedChanged);
-			slot.minusIncluded = Manager<UIManager>.Instance.AddIconButton (includedLayout, IncludedMinusHeld).SetIcon (ManagerBehavior.Instance.minusUISprite.texture).SetWidth (28f).SetHeight (28f).AddLeftHeldHandler (IncludedMinusHeld);
-			slot.plusIncluded = Manager<UIManager>.Instance.AddIconButton (includedLayout, IncludedPlusHeld).SetIcon (ManagerBehavior.Instance.plusUISprite.texture).SetWidth (28f).SetHeight (28f).AddLeftHeldHandler (IncludedPlusHeld);
+			slot.minusIncluded = (UIIconButtonBehavior)Manager<UIManager>.Instance.AddIconButton (includedLayout, IncludedMinusHeld).SetIcon (ManagerBehavior.Instance.minusUISprite.texture).SetWidth (28f).SetHeight (28f).AddLeftHeldHandler (IncludedMinusHeld);
+			slot.plusIncluded = (UIIconButtonBehavior)Manager<UIManager>.Instance.AddIconButton (includedLayout, IncludedPlusHeld).SetIcon (ManagerBehavior.Instance.plusUISprite.texture).SetWidth (28f).SetHeight (28f).AddLeftHeldHandler (IncludedPlusHeld);
 
 			// total
-			slot.total = Manager<UIManager>.Instance.AddLabel (slot.row, "", false).SetAlignment (TextAlignmentOptions.Right).SetFontColor (ManagerBehavior.Instance.valueColor).SetWidth (50).SetHeight (20);
+			slot.total = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel (slot.row, "", false).SetAlignment (TextAlignmentOptions.Right).SetFontColor (ManagerBehavior.Instance.valueColor).SetWidth (50).SetHeight (20);
 
 			displays[i] = slot.row;
 			slots[i] = slot;
@@ -664,16 +664,16 @@ public class TradePanel
 		Manager<UIManager>.Instance.AddPadding (coinsRow).SetWidth (40f);
 
 		// quantity
-		coinsQuantity = Manager<UIManager>.Instance.AddLabel (coinsRow, "0", false).SetAlignment (TextAlignmentOptions.Right).SetWidth (60).SetHeight (20);
+		coinsQuantity = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel (coinsRow, "0", false).SetAlignment (TextAlignmentOptions.Right).SetWidth (60).SetHeight (20);
 
 		// included
-		coinsIncluded = Manager<UIManager>.Instance.AddLabel (coinsRow, "0", false).SetAlignment (TextAlignmentOptions.Right).SetWidth (52).SetHeight (20);
-		coinsTotal = Manager<UIManager>.Instance.AddLabel (coinsRow, "0", false).SetAlignment (TextAlignmentOptions.Right).SetFontColor (ManagerBehavior.Instance.valueColor).SetWidth (114).SetHeight (20);
+		coinsIncluded = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel (coinsRow, "0", false).SetAlignment (TextAlignmentOptions.Right).SetWidth (52).SetHeight (20);
+		coinsTotal = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel (coinsRow, "0", false).SetAlignment (TextAlignmentOptions.Right).SetFontColor (ManagerBehavior.Instance.valueColor).SetWidth (114).SetHeight (20);
 		Manager<UIManager>.Instance.AddPadding (coinsRow).SetWidth (14f);
 
 		UILayoutBehavior amountRow = Manager<UIManager>.Instance.AddHorizontalGroup (layoutGroup);
 		Manager<UIManager>.Instance.AddLabel (amountRow, "Total:", false).SetAlignment (TextAlignmentOptions.Right).SetFontSize (20).SetFontColor (Manager<UIManager>.Instance.sharedAssets.accentColor).SetWidth (100).SetHeight (30);
-		totalLabel = Manager<UIManager>.Instance.AddLabel (amountRow, "0", false).SetAlignment (TextAlignmentOptions.Right).SetFontSize (20).SetFontColor (ManagerBehavior.Instance.valueColor).SetWidth (100).SetHeight (30);
+		totalLabel = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel (amountRow, "0", false).SetAlignment (TextAlignmentOptions.Right).SetFontSize (20).SetFontColor (ManagerBehavior.Instance.valueColor).SetWidth (100).SetHeight (30);
 		Manager<UIManager>.Instance.AddPadding (amountRow).SetWidth (26);
 	}
 

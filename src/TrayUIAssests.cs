@@ -53,7 +53,7 @@ public class UITrayWindowContents : UIWindowContents
     {
         // The tooltip shows the current mode plus the key bound to toggle it.
         string text = (!Manager<PropManager>.Instance.layered) ? "Full" : "Layered";
-        text = text + "\n" + Manager<InputManager>.Instance.GetBoundKeyName(unqualifiedControl: "Oct.Settings.Global.Controls.Layers.Layered", useReverse: true, useAscii: true) + " Toggle";
+        text = text + "\n" + Manager<InputManager>.Instance.GetBoundKeyName("Oct.Settings.Global.Controls.Layers.Layered") + " Toggle";
         TextTooltipWindowContents.InstanceTooltip(popup, text);
     }
 
@@ -62,7 +62,7 @@ public class UITrayWindowContents : UIWindowContents
         string text = "Layer: " + Manager<PropManager>.Instance.layer;
         text += "\n[L Click] Up";
         text += "\n[R Click] Down";
-        text = text + "\n" + Manager<InputManager>.Instance.GetBoundKeyName(unqualifiedControl: "Oct.Settings.Global.Controls.Layers.Navigate", useReverse: true, useAscii: true) + " Navigate";
+        text = text + "\n" + Manager<InputManager>.Instance.GetBoundKeyName("Oct.Settings.Global.Controls.Layers.Navigate") + " Navigate";
         TextTooltipWindowContents.InstanceTooltip(popup, text);
     }
 

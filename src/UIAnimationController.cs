@@ -141,7 +141,7 @@ public class UIAnimationController : MonoBehaviour
     {
         AddAnimation(new UIStringAnimation(this, at, anim, value));
     }
-    public void AnimateFloat(float start, float end, UIFloatAnimationDelegate anim, float from, float to, EasingFunction.Ease function)
+    public void AnimateFloat(float start, float end, UIFloatAnimationDelegate anim, float from, float to, EasingFunction.Ease function = EasingFunction.Ease.Linear)
     {
         AddAnimation(new UIFloatAnimation(this, start, end, anim, from, to, function));
     }
@@ -157,7 +157,7 @@ public class UIAnimationController : MonoBehaviour
     {
         AddAnimation(new UIVector3Animation(this, start, end, anim, from, to, function));
     }
-    public void AnimateColor(float start, float end, UIColorAnimationDelegate anim, Color from, Color to, EasingFunction.Ease function)
+    public void AnimateColor(float start, float end, UIColorAnimationDelegate anim, Color from, Color to, EasingFunction.Ease function = EasingFunction.Ease.Linear)
     {
         AddAnimation(new UIColorAnimation(this, start, end, anim, from, to, function));
     }

@@ -189,7 +189,7 @@ public class UICharacterLevelUpScene : UIScene
             .SetModifierTexture(data.modifierIcon ? data.modifierIcon : ManagerBehavior.Instance.BlankTexture);
         // Passive abilities show an empty cooldown, active ones a full one.
         uIAbilityIcon.SetCooldownProgress(uIAbilityIcon.passive ? 0f : 1f);
-        uIAbilityIcon.SetUsable(value: true);
+        uIAbilityIcon.SetUsable(true);
         // Icons only take clicks once the choice is offered, so a click while rolling cannot pick
         // a half-rolled ability.
         uIAbilityIcon.SetRaycastTarget(clickable);
@@ -300,7 +300,7 @@ public class UICharacterLevelUpScene : UIScene
         {
             UIAbilityIcon uIAbilityIcon = Manager<UIManager>.Instance.AddAbilityIcon(this).SetWidth(48f).SetHeight(48f) as UIAbilityIcon;
             uIAbilityIcon.SetAnchoredPosition(new Vector3(40 + 80 * j, 49f));
-            uIAbilityIcon.SetHidden(value: true);
+            uIAbilityIcon.SetHidden(true);
             uIAbilityIcon.AddLeftClickHandler(AbilityChosen);
             abilityIcons.Add(uIAbilityIcon);
             // No icon rolls until RollAbilities sets a start time.
@@ -337,10 +337,10 @@ public class UICharacterLevelUpScene : UIScene
             return to + " (+" + (to - from) + ")" ;
         }
         reroll.SetAnchoredPosition(new Vector3(120f, -25f)).SetHeight(32f).SetWidth(164f);
-        reroll.SetHidden(value: true);
+        reroll.SetHidden(true);
         progress = Manager<UIManager>.Instance.AddButton(this, "Continue", Progress).SetAutoSize(autosize: true, 14, 24) as UIButtonBehavior;
         progress.SetAnchoredPosition(new Vector3(0f, -150f)).SetWidth(400f).SetHeight(45f);
-        progress.SetHidden(value: true);
+        progress.SetHidden(true);
         // Stats are read before ApplyBankedLevels so the gains can be shown as differences
         // afterwards.
         if (character.xp >= character.ExperienceNeeded(character.level))
@@ -360,7 +360,7 @@ public class UICharacterLevelUpScene : UIScene
                 anims.AnimateFloat(anims.End(), anims.End() + 0.75f, portrait.SetWidth, 0f, 128f, EasingFunction.Ease.EaseInOutBack);
             }
             anims.AnimateFloat(anims.End(), anims.End() + 0.75f, nameLabel.SetWidth, 0f, 200f, EasingFunction.Ease.EaseInOutBack);
-            anims.AnimateBool(anims.End(), experienceBackground.SetActive, arg2: true);
+            anims.AnimateBool(anims.End(), experienceBackground.SetActive, true);
             // One bar fill per level gained; with two banked levels the bar fills twice and the
             // header reads "Level Up! (x2)" on the second pass.
             for (int i = 0; i < character.level - level; i++)
@@ -389,7 +389,7 @@ public class UICharacterLevelUpScene : UIScene
                     attributeDeltas.Add(new AttributeDelta(text, text + ": " + BuildDeltaString(list[j], num2)));
                 }
             }
-            anims.AnimateBool(anims.End(), experienceBackground.SetActive, arg2: false);
+            anims.AnimateBool(anims.End(), experienceBackground.SetActive, false);
             using (anims.Batch())
             {
                 anims.AnimateVector(anims.End(), anims.End() + 1f, portrait.SetAnchoredPosition, new Vector3(0f, 50f), new Vector3(-100f, 50f), EasingFunction.Ease.EaseInOutExpo);
@@ -421,8 +421,8 @@ public class UICharacterLevelUpScene : UIScene
             {
                 progress.SetText("OK");
             }
-            progress.SetUsable(value: true);
-            anims.AnimateBool(anims.End(), progress.SetHidden, arg2: false);
+            progress.SetUsable(true);
+            anims.AnimateBool(anims.End(), progress.SetHidden, false);
         }
         else if (character.abilities.choices != null)
         {
@@ -517,9 +517,9 @@ public class UICharacterLevelUpScene : UIScene
         levelLabel.SetText("");
         healthLabel.SetText("");
         skillList.Refresh(0);
-        abilityIcons[0].SetHidden(value: false);
-        abilityIcons[1].SetHidden(value: false);
-        abilityIcons[2].SetHidden(value: false);
+        abilityIcons[0].SetHidden(false);
+        abilityIcons[1].SetHidden(false);
+        abilityIcons[2].SetHidden(false);
         UpdateAbility(0, clickable: true, locked: true);
         UpdateAbility(1, clickable: true, locked: true);
         UpdateAbility(2, clickable: true, locked: true);
@@ -595,17 +595,17 @@ public class UICharacterLevelUpScene : UIScene
             abilityTypes[i] = character.abilities.ChooseRandomAbility(abilityTypes);
             UpdateAbility(i, clickable: false, locked: false);
         }
-        reroll.SetHidden(value: true);
-        progress.SetHidden(value: true);
+        reroll.SetHidden(true);
+        progress.SetHidden(true);
         levelLabel.SetText("");
         healthLabel.SetText("");
         skillList.Refresh(0);
         // Header text counts the ability about to be gained, e.g. 0 owned gives "Rolling Level 5
         // Ability!".
         anims.AnimateString(rollTime, headerLabel.SetText, "Rolling Level " + ((character.abilities.abilities.Count + 1) * 5) + " Ability!");
-        anims.AnimateBool(rollTime + 0.5f, abilityIcons[0].SetHidden, arg2: false);
-        anims.AnimateBool(rollTime + 0.5f, abilityIcons[1].SetHidden, arg2: false);
-        anims.AnimateBool(rollTime + 0.5f, abilityIcons[2].SetHidden, arg2: false);
+        anims.AnimateBool(rollTime + 0.5f, abilityIcons[0].SetHidden, false);
+        anims.AnimateBool(rollTime + 0.5f, abilityIcons[1].SetHidden, false);
+        anims.AnimateBool(rollTime + 0.5f, abilityIcons[2].SetHidden, false);
     }
 
     public override void Update()

@@ -796,22 +796,22 @@ public class UICharacterWindowContents : UIWindowContents
 
         for (int disp = 0; disp < DisplayedTabsCount; disp++)
         {
-            tabButton[disp] = Manager<UIManager>.Instance.AddButton(tabList, "", TabClicked).SetWidth(100);
+            tabButton[disp] = (UIButtonBehavior)Manager<UIManager>.Instance.AddButton(tabList, "", TabClicked).SetWidth(100);
         }
 
         UILayoutBehavior characterGroup = Manager<UIManager>.Instance.AddVerticalGroup(layout);
         {
             UILayoutBehavior characterHeader = Manager<UIManager>.Instance.AddHorizontalGroup(characterGroup);
             {
-                nameLabel = Manager<UIManager>.Instance.AddLabel(characterHeader).SetFontStyle(FontStyles.Bold | FontStyles.UpperCase).SetAutoSize(true, 16, 48).SetFont(ManagerBehavior.Instance.texturina).SetMaterial(ManagerBehavior.Instance.texturinaSemiBold).SetFontColor(ManagerBehavior.Instance.titleTextColor).SetAlignment(TextAlignmentOptions.TopLeft).SetWidth(231).SetHeight(48);
+                nameLabel = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(characterHeader).SetFontStyle(FontStyles.Bold | FontStyles.UpperCase).SetAutoSize(true, 16, 48).SetFont(ManagerBehavior.Instance.texturina).SetMaterial(ManagerBehavior.Instance.texturinaSemiBold).SetFontColor(ManagerBehavior.Instance.titleTextColor).SetAlignment(TextAlignmentOptions.TopLeft).SetWidth(231).SetHeight(48);
                 PortraitUIAssets portraitAssets = Manager<UIManager>.Instance.GetAssets("Oct.UI.Portraits") as PortraitUIAssets;
 
-                levelUpButton = Manager<UIManager>.Instance.AddIconButton(characterHeader, LevelUp).SetIcon(portraitAssets != null ? portraitAssets.levelUp.texture : null).SetIconWidth(38).SetIconHeight(28).SetText("Level Up").SetWidth(64).SetHeight(47);
+                levelUpButton = (UIIconButtonBehavior)Manager<UIManager>.Instance.AddIconButton(characterHeader, LevelUp).SetIcon(portraitAssets != null ? portraitAssets.levelUp.texture : null).SetIconWidth(38).SetIconHeight(28).SetText("Level Up").SetWidth(64).SetHeight(47);
             }
-            titleLabel = Manager<UIManager>.Instance.AddLabel(characterGroup).SetFontStyle(FontStyles.Bold).SetAutoSize(true, 8, 16).SetFontColor(ManagerBehavior.Instance.titleTextColor).SetWidth(300).SetHeight(20);
-            actionLabel = Manager<UIManager>.Instance.AddLabel(characterGroup).SetFontStyle(FontStyles.Bold).SetAutoSize(true, 8, 16).SetFontColor(Color.white).SetWidth(300).SetHeight(20);
+            titleLabel = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(characterGroup).SetFontStyle(FontStyles.Bold).SetAutoSize(true, 8, 16).SetFontColor(ManagerBehavior.Instance.titleTextColor).SetWidth(300).SetHeight(20);
+            actionLabel = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(characterGroup).SetFontStyle(FontStyles.Bold).SetAutoSize(true, 8, 16).SetFontColor(Color.white).SetWidth(300).SetHeight(20);
 
-            UIWindowBehavior overviewTabWindow = Manager<UIManager>.Instance.AddWindow(characterGroup).SetColor(Color.clear).SetPadding(new RectOffset());
+            UIWindowBehavior overviewTabWindow = (UIWindowBehavior)Manager<UIManager>.Instance.AddWindow(characterGroup).SetColor(Color.clear).SetPadding(new RectOffset());
             overviewTab = overviewTabWindow.InstanceContents<UICharacterOverviewTabWindowContents>();
             overviewTab.SetTargetHeight(204);
             overviewTab.SetTargetWidth(300);
@@ -829,7 +829,7 @@ public class UICharacterWindowContents : UIWindowContents
                     needRowDisplays[disp] = Manager<UIManager>.Instance.AddHorizontalGroup(needsScroll);
                     needRowDisplays[disp].SetChildAlignment(TextAnchor.MiddleLeft);
                     needRows[disp] = new NeedRow();
-                    needRows[disp].need = Manager<UIManager>.Instance.AddLabel(needRowDisplays[disp]).SetFontColor(ManagerBehavior.Instance.textColor).SetWidth(100).SetHeight(18);
+                    needRows[disp].need = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(needRowDisplays[disp]).SetFontColor(ManagerBehavior.Instance.textColor).SetWidth(100).SetHeight(18);
                     UINeedBar bar = Manager<UIManager>.Instance.AddNeedBar(needRowDisplays[disp]);
                     // The lambda captures this row's own bar, so each tooltip reads the need
                     // currently attached to that bar rather than to a shared one.
@@ -844,22 +844,22 @@ public class UICharacterWindowContents : UIWindowContents
             {
                 UILayoutBehavior healthPane = Manager<UIManager>.Instance.AddHorizontalGroup(vitalsTab).SetChildAlignment(TextAnchor.MiddleLeft);
                 Manager<UIManager>.Instance.AddLabel(healthPane, "Health:").SetFontSize(16).SetFontColor(ManagerBehavior.Instance.headerTextColor).SetWidth(100).SizeHeightToContent();
-                vitalsHealthBackgroundSprite = Manager<UIManager>.Instance.AddSprite(healthPane, PortraitUIAssets.Instance.statBarBackground).SetWidth(100).SetHeight(12).SetTooltipProvider(DisplayHealthTooltip).SetWantsTooltips(true);
+                vitalsHealthBackgroundSprite = (UISpriteBehavior)Manager<UIManager>.Instance.AddSprite(healthPane, PortraitUIAssets.Instance.statBarBackground).SetWidth(100).SetHeight(12).SetTooltipProvider(DisplayHealthTooltip).SetWantsTooltips(true);
                 // The fill is anchored and pivoted on the left edge, so changing its width grows
                 // the bar to the right. The 100-wide background means a width of 100 is a full
                 // bar.
-                vitalsHealthSprite = Manager<UIManager>.Instance.AddSprite(vitalsHealthBackgroundSprite, PortraitUIAssets.Instance.statBar).SetColor(Color.white).SetAnchoredPositionWithAnchors(new Vector3(0, 0, 0), new Vector2(0, 0.5f), new Vector2(0, 0.5f)).SetPivot(new Vector2(0, 0.5f)).SetWidth(25).SetHeight(12);
+                vitalsHealthSprite = (UISpriteBehavior)Manager<UIManager>.Instance.AddSprite(vitalsHealthBackgroundSprite, PortraitUIAssets.Instance.statBar).SetColor(Color.white).SetAnchoredPositionWithAnchors(new Vector3(0, 0, 0), new Vector2(0, 0.5f), new Vector2(0, 0.5f)).SetPivot(new Vector2(0, 0.5f)).SetWidth(25).SetHeight(12);
                 Manager<UIManager>.Instance.AddPadding(healthPane).SetHeight(1).SetWidth(8);
-                vitalsHealthDeathLabel = Manager<UIManager>.Instance.AddLabel(healthPane, "").SetFontColor(ManagerBehavior.Instance.badUIColor).SetWidth(92);
+                vitalsHealthDeathLabel = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(healthPane, "").SetFontColor(ManagerBehavior.Instance.badUIColor).SetWidth(92);
 
                 UILayoutBehavior painPane = Manager<UIManager>.Instance.AddHorizontalGroup(vitalsTab).SetChildAlignment(TextAnchor.MiddleLeft);
                 Manager<UIManager>.Instance.AddLabel(painPane, "Pain:").SetFontSize(16).SetFontColor(ManagerBehavior.Instance.headerTextColor).SetWidth(100).SizeHeightToContent();
                 // Later children draw over earlier ones in Unity UI. The full pain fill is drawn
                 // first, then the tolerance mark, and then the yellow part below tolerance on top.
-                vitalsPainBackgroundSprite = Manager<UIManager>.Instance.AddSprite(painPane, PortraitUIAssets.Instance.statBarBackground).SetColor(Color.white.WithAlpha(0.625f)).SetWidth(100).SetHeight(12).SetTooltipProvider(DisplayPainTooltip).SetWantsTooltips(true);
-                vitalsPainSprite = Manager<UIManager>.Instance.AddSprite(vitalsPainBackgroundSprite, PortraitUIAssets.Instance.statBar).SetColor(Color.Lerp(Color.yellow, Color.black, 0.5f)).SetAnchoredPositionWithAnchors(new Vector3(0, 0, 0), new Vector2(0, 0.5f), new Vector2(0, 0.5f)).SetPivot(new Vector2(0, 0.5f)).SetWidth(25).SetHeight(12);
-                vitalsPainThresholdSprite = Manager<UIManager>.Instance.AddSprite(vitalsPainBackgroundSprite, PortraitUIAssets.Instance.statBarBackground).SetAnchoredPositionWithAnchors(new Vector3(0, 0, 0), new Vector2(0, 0.5f), new Vector2(0, 0.5f)).SetPivot(new Vector2(0, 0.5f)).SetWidth(25).SetHeight(12);
-                vitalsPainBelowThresholdSprite = Manager<UIManager>.Instance.AddSprite(vitalsPainBackgroundSprite, PortraitUIAssets.Instance.statBar).SetColor(Color.yellow).SetAnchoredPositionWithAnchors(new Vector3(0, 0, 0), new Vector2(0, 0.5f), new Vector2(0, 0.5f)).SetPivot(new Vector2(0, 0.5f)).SetWidth(25).SetHeight(12);
+                vitalsPainBackgroundSprite = (UISpriteBehavior)Manager<UIManager>.Instance.AddSprite(painPane, PortraitUIAssets.Instance.statBarBackground).SetColor(Color.white.WithAlpha(0.625f)).SetWidth(100).SetHeight(12).SetTooltipProvider(DisplayPainTooltip).SetWantsTooltips(true);
+                vitalsPainSprite = (UISpriteBehavior)Manager<UIManager>.Instance.AddSprite(vitalsPainBackgroundSprite, PortraitUIAssets.Instance.statBar).SetColor(Color.Lerp(Color.yellow, Color.black, 0.5f)).SetAnchoredPositionWithAnchors(new Vector3(0, 0, 0), new Vector2(0, 0.5f), new Vector2(0, 0.5f)).SetPivot(new Vector2(0, 0.5f)).SetWidth(25).SetHeight(12);
+                vitalsPainThresholdSprite = (UISpriteBehavior)Manager<UIManager>.Instance.AddSprite(vitalsPainBackgroundSprite, PortraitUIAssets.Instance.statBarBackground).SetAnchoredPositionWithAnchors(new Vector3(0, 0, 0), new Vector2(0, 0.5f), new Vector2(0, 0.5f)).SetPivot(new Vector2(0, 0.5f)).SetWidth(25).SetHeight(12);
+                vitalsPainBelowThresholdSprite = (UISpriteBehavior)Manager<UIManager>.Instance.AddSprite(vitalsPainBackgroundSprite, PortraitUIAssets.Instance.statBar).SetColor(Color.yellow).SetAnchoredPositionWithAnchors(new Vector3(0, 0, 0), new Vector2(0, 0.5f), new Vector2(0, 0.5f)).SetPivot(new Vector2(0, 0.5f)).SetWidth(25).SetHeight(12);
                 UILayoutBehavior conditionsPane = Manager<UIManager>.Instance.AddHorizontalGroup(vitalsTab);
                 statusEffectsPanel = Manager<UIManager>.Instance.AddVerticalGroup(conditionsPane);
                 {
@@ -872,7 +872,7 @@ public class UICharacterWindowContents : UIWindowContents
                         statusEffectRows[disp] = Manager<UIManager>.Instance.AddHorizontalGroup(statusEffectsScroll);
                         for (int i = 0; i < DisplayedStatusEffectsPerRow; i++)
                         {
-                            statusEffectIcons[disp * DisplayedStatusEffectsPerRow + i] = Manager<UIManager>.Instance.AddImage(statusEffectRows[disp], ManagerBehavior.Instance.BlankTexture).SetHeight(32).SetWidth(32);
+                            statusEffectIcons[disp * DisplayedStatusEffectsPerRow + i] = (UIImageBehavior)Manager<UIManager>.Instance.AddImage(statusEffectRows[disp], ManagerBehavior.Instance.BlankTexture).SetHeight(32).SetWidth(32);
                             statusEffectIcons[disp * DisplayedStatusEffectsPerRow + i].SetTooltipProvider(DisplayStatusEffectTooltip);
 	                    }
                     }
@@ -883,11 +883,11 @@ public class UICharacterWindowContents : UIWindowContents
                     injuriesScroll = Manager<UIManager>.Instance.AddVerticalScrollList(injuriesPanel, DisplayedInjuryCount, DisplayInjury, DisplayBlankInjury, null);
                     for (int disp = 0; disp < DisplayedInjuryCount; disp++)
                     {
-                        injuryLabels[disp] = Manager<UIManager>.Instance.AddLabel(injuriesScroll, "").SetFontColor(ManagerBehavior.Instance.textColor).SetWidth(125).SetHeight(18);
+                        injuryLabels[disp] = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(injuriesScroll, "").SetFontColor(ManagerBehavior.Instance.textColor).SetWidth(125).SetHeight(18);
                     }
                 }
             }
-            UIWindowBehavior jobsTabWindow = Manager<UIManager>.Instance.AddWindow(characterGroup).SetColor(Color.clear).SetPadding(new RectOffset());
+            UIWindowBehavior jobsTabWindow = (UIWindowBehavior)Manager<UIManager>.Instance.AddWindow(characterGroup).SetColor(Color.clear).SetPadding(new RectOffset());
             jobsTab = jobsTabWindow.InstanceContents<UICharacterJobsTabWindowContents>();
             jobsTab.SetTargetHeight(204);
             jobsTab.SetTargetWidth(300);
@@ -896,7 +896,7 @@ public class UICharacterWindowContents : UIWindowContents
                 jobsTab.SetCharacter(character);
             }
 
-            UIWindowBehavior prestigeTabWindow = Manager<UIManager>.Instance.AddWindow(characterGroup).SetColor(Color.clear).SetPadding(new RectOffset());
+            UIWindowBehavior prestigeTabWindow = (UIWindowBehavior)Manager<UIManager>.Instance.AddWindow(characterGroup).SetColor(Color.clear).SetPadding(new RectOffset());
             prestigeTab = prestigeTabWindow.InstanceContents<UICharacterPrestigeTabWindowContents>();
             prestigeTab.SetTargetHeight(204);
             prestigeTab.SetTargetWidth(300);
@@ -907,23 +907,23 @@ public class UICharacterWindowContents : UIWindowContents
             esteemTab = Manager<UIManager>.Instance.AddHorizontalGroup(characterGroup);
             {
                 esteemPanel = Manager<UIManager>.Instance.AddVerticalGroup(esteemTab);
-                esteemLabel = Manager<UIManager>.Instance.AddLabel(esteemPanel, "Opinion: 0").SetFontStyle(FontStyles.Bold).SetFontSize(16).SetFontColor(ManagerBehavior.Instance.headerTextColor).SetWidth(250).SetHeight(24);
+                esteemLabel = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(esteemPanel, "Opinion: 0").SetFontStyle(FontStyles.Bold).SetFontSize(16).SetFontColor(ManagerBehavior.Instance.headerTextColor).SetWidth(250).SetHeight(24);
                 esteemScroll = Manager<UIManager>.Instance.AddVerticalScrollList(esteemPanel, DisplayedEsteemCount, DisplayEsteem, DisplayBlankEsteem);
                 for (int disp = 0; disp < DisplayedEsteemCount; disp++)
                 {
                     // Esteem labels use the Information-aware tooltip. Obedience and History
                     // labels only show their full text.
-                    esteemLabels[disp] = Manager<UIManager>.Instance.AddLabel(esteemScroll, "", true).SetFontColor(ManagerBehavior.Instance.textColor).SetTooltipProvider(InformationOrFullTextTooltip).SetWidth(284).SetHeight(18);
+                    esteemLabels[disp] = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(esteemScroll, "", true).SetFontColor(ManagerBehavior.Instance.textColor).SetTooltipProvider(InformationOrFullTextTooltip).SetWidth(284).SetHeight(18);
                 }
             }
             obedienceTab = Manager<UIManager>.Instance.AddHorizontalGroup(characterGroup);
             {
                 obediencePanel = Manager<UIManager>.Instance.AddVerticalGroup(obedienceTab);
-                obedienceLabel = Manager<UIManager>.Instance.AddLabel(obediencePanel, "Obedience: 0").SetFontStyle(FontStyles.Bold).SetFontSize(16).SetFontColor(ManagerBehavior.Instance.headerTextColor).SetWidth(250).SetHeight(24);
+                obedienceLabel = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(obediencePanel, "Obedience: 0").SetFontStyle(FontStyles.Bold).SetFontSize(16).SetFontColor(ManagerBehavior.Instance.headerTextColor).SetWidth(250).SetHeight(24);
                 obedienceScroll = Manager<UIManager>.Instance.AddVerticalScrollList(obediencePanel, DisplayedObedienceEffectCount, DisplayObedienceEffect, DisplayBlankObedienceEffect);
                 for (int disp = 0; disp < DisplayedObedienceEffectCount; disp++)
                 {
-                    obedienceLabels[disp] = Manager<UIManager>.Instance.AddLabel(obedienceScroll, "", true).SetFontColor(ManagerBehavior.Instance.textColor).SetTooltipProvider(FullTextTooltip).SetWidth(284).SetHeight(18);
+                    obedienceLabels[disp] = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(obedienceScroll, "", true).SetFontColor(ManagerBehavior.Instance.textColor).SetTooltipProvider(FullTextTooltip).SetWidth(284).SetHeight(18);
                 }
             }
             informationTab = Manager<UIManager>.Instance.AddHorizontalGroup(characterGroup);
@@ -934,7 +934,7 @@ public class UICharacterWindowContents : UIWindowContents
 
                 for (int disp = 0; disp < DisplayedInformationCount; disp++)
                 {
-                    infoLabels[disp] = Manager<UIManager>.Instance.AddLabel(infoScroll, "", true).SetFontColor(ManagerBehavior.Instance.textColor).SetTooltipProvider(FullTextTooltip).SetWidth(284).SetHeight(18);
+                    infoLabels[disp] = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(infoScroll, "", true).SetFontColor(ManagerBehavior.Instance.textColor).SetTooltipProvider(FullTextTooltip).SetWidth(284).SetHeight(18);
                 }
             }
             opinionsTab = Manager<UIManager>.Instance.AddHorizontalGroup(characterGroup);
@@ -945,7 +945,7 @@ public class UICharacterWindowContents : UIWindowContents
 
                 for (int disp = 0; disp < DisplayedInformationCount; disp++)
                 {
-                    opinionsLabels[disp] = Manager<UIManager>.Instance.AddLabel(opinionsScroll, "").SetFontColor(ManagerBehavior.Instance.textColor).SetWidth(284).SetHeight(18);
+                    opinionsLabels[disp] = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(opinionsScroll, "").SetFontColor(ManagerBehavior.Instance.textColor).SetWidth(284).SetHeight(18);
                 }
             }
             
@@ -956,7 +956,7 @@ public class UICharacterWindowContents : UIWindowContents
                 relationshipsScroll = Manager<UIManager>.Instance.AddVerticalScrollList(relationshipsPanel, DisplayedInformationCount, DisplayRelationship, DisplayBlankRelationship, FilterRelationship);
                 for (int disp = 0; disp < DisplayedInformationCount; disp++)
                 {
-                    relationshipsLabels[disp] = Manager<UIManager>.Instance.AddLabel(relationshipsScroll, "").SetFontColor(ManagerBehavior.Instance.textColor).SetWidth(284).SetHeight(18);
+                    relationshipsLabels[disp] = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(relationshipsScroll, "").SetFontColor(ManagerBehavior.Instance.textColor).SetWidth(284).SetHeight(18);
                 }
             }
             propertiesTab = Manager<UIManager>.Instance.AddHorizontalGroup(characterGroup);
@@ -970,13 +970,13 @@ public class UICharacterWindowContents : UIWindowContents
                 statsScroll = Manager<UIManager>.Instance.AddVerticalScrollList(debugPanel, DisplayedStatsCount, DisplayStat, DisplayBlankStat);
                 for (int disp = 0; disp < DisplayedStatsCount; disp++)
                 {
-                    statLabels[disp] = Manager<UIManager>.Instance.AddLabel(statsScroll).SetFontColor(ManagerBehavior.Instance.textColor).SetWidth(100);
+                    statLabels[disp] = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(statsScroll).SetFontColor(ManagerBehavior.Instance.textColor).SetWidth(100);
                 }
-                instinctLabel = Manager<UIManager>.Instance.AddLabel(debugPanel, "Instinct: ").SetFontColor(ManagerBehavior.Instance.textColor).SetWidth(300).SetHeight(18);
-                commandLabel = Manager<UIManager>.Instance.AddLabel(debugPanel, "Command: ").SetFontColor(ManagerBehavior.Instance.textColor).SetWidth(300).SetHeight(18);
-                verbLabel = Manager<UIManager>.Instance.AddLabel(debugPanel, "Action: ").SetFontColor(ManagerBehavior.Instance.textColor).SetWidth(300).SetHeight(18);
-                roomLabel = Manager<UIManager>.Instance.AddLabel(debugPanel, "Room: ").SetFontColor(ManagerBehavior.Instance.textColor).SetWidth(300).SetHeight(18);
-                indoorsLabel = Manager<UIManager>.Instance.AddLabel(debugPanel, "Indoors: ").SetFontColor(ManagerBehavior.Instance.textColor).SetWidth(300).SetHeight(18);
+                instinctLabel = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(debugPanel, "Instinct: ").SetFontColor(ManagerBehavior.Instance.textColor).SetWidth(300).SetHeight(18);
+                commandLabel = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(debugPanel, "Command: ").SetFontColor(ManagerBehavior.Instance.textColor).SetWidth(300).SetHeight(18);
+                verbLabel = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(debugPanel, "Action: ").SetFontColor(ManagerBehavior.Instance.textColor).SetWidth(300).SetHeight(18);
+                roomLabel = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(debugPanel, "Room: ").SetFontColor(ManagerBehavior.Instance.textColor).SetWidth(300).SetHeight(18);
+                indoorsLabel = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(debugPanel, "Indoors: ").SetFontColor(ManagerBehavior.Instance.textColor).SetWidth(300).SetHeight(18);
             }
 
             // Restores the static tab that was carried over, so each panel starts shown or hidden

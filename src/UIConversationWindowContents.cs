@@ -262,9 +262,9 @@ public class UIConversationWindowContents : UIWindowContents
     {
         base.Awake();
 
-        window.SetChildAlignment(TextAnchor.UpperCenter)
+        ((UIWindowBehavior)window.SetChildAlignment(TextAnchor.UpperCenter)
               .SetPadding(new RectOffset(8, 8, 8, 8))
-              .SetSpacing(8f)
+              .SetSpacing(8f))
               .SetSprite(Manager<UIManager>.Instance.sharedAssets.fadeWindow)
               .SetColor(Color.black.WithAlpha(0.98f));
         
@@ -436,7 +436,7 @@ public class UIConversationWindowContents : UIWindowContents
                                                      .SetMaterial(ManagerBehavior.Instance.texturinaSemiBold)
                                                      .SetAlignment(TextAlignmentOptions.Center)
                                                      .SetFontStyle(FontStyles.SmallCaps)
-                                                     .SetFontColor(pawn.character.GetCharacterColor(false))
+                                                     .SetFontColor(CharacterBehavior.GetCharacterColor(pawn.character, false))
                                                      .SetAnchoredPositionWithAnchors(
                                                          new Vector3(0, -128),
                                                          new Vector2(0.5f, 1f), new Vector2(0.5f, 1f))
@@ -500,7 +500,7 @@ public class UIConversationWindowContents : UIWindowContents
             speechPortrait.SetActive(true);
             speechPortrait.SetTexture(Manager<ConversationManager>.Instance.speaker.portrait.GetTexture(false));
             speechNameLabel.SetText(Manager<ConversationManager>.Instance.speaker.GetShortName());
-            speechNameLabel.SetFontColor(Manager<ConversationManager>.Instance.speaker.GetCharacterColor(false));
+            speechNameLabel.SetFontColor(CharacterBehavior.GetCharacterColor(Manager<ConversationManager>.Instance.speaker, false));
             speechTitleLabel.SetText(Manager<ConversationManager>.Instance.speaker.pawn.GetTitle());
             speechLineLabel.SetText(Manager<ConversationManager>.Instance.speaker.charBeh.spokenText.textMesh.text);
             speechLineLabel.SetFontStyle(Manager<ConversationManager>.Instance.speaker.charBeh.spokenText.textMesh.fontStyle);

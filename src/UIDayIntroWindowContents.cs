@@ -9,9 +9,9 @@ public class UIDayIntroWindowContents : UIWindowContents
     protected override void Awake()
     {
         base.Awake();
-        window.SetChildAlignment(TextAnchor.MiddleCenter)
+        ((UILayoutBehavior)((UIWindowBehavior)window.SetChildAlignment(TextAnchor.MiddleCenter))
               .SetSprite(ManagerBehavior.Instance.BlankSprite)
-              .SetRaycastTarget(false)
+              .SetRaycastTarget(false))
               .SetPadding(new RectOffset(0, 0, 12, 12));
 
         label = (UILabelBehavior) Manager<UIManager>.Instance.AddLabel(window, "")

@@ -66,7 +66,7 @@ public class UIEffectEditorFloatKeysPopupWindowContents : UIEffectEditorKeysPopu
         base.PopulateKey(disp);
 
         // The index given here is only a placeholder; DisplayKey replaces it with the entry index.
-        valueInput[disp] = Manager<UIManager>.Instance.AddInputBox(AddLabeledRow("Value", keyLayout[disp]), "").AddValueChangedHandler(ValueUpdated).SetIndex(disp);
+        valueInput[disp] = (UIInputBoxBehavior)Manager<UIManager>.Instance.AddInputBox(AddLabeledRow("Value", keyLayout[disp]), "").AddValueChangedHandler(ValueUpdated).SetIndex(disp);
     }
 
     protected override void DisplayKey(int disp, int entry)

@@ -24,7 +24,7 @@ public class UIEffectEditorKeysPopupWindowContents : UIWindowContents
     {
         UILayoutBehavior row = AddLabeledRow("Time", keyLayout[disp]);
         keyTimeInput[disp] = Manager<UIManager>.Instance.AddInputBox(row, "").AddValueChangedHandler(EditKeyTime).AddEndEditHandler(EndTimeEdit);
-        keyDeleteButton[disp] = Manager<UIManager>.Instance.AddIconButton(row, DeleteKey).SetIcon(ManagerBehavior.Instance.removeUISprite.texture).SetWidth(16).SetHeight(16);
+        keyDeleteButton[disp] = (UIIconButtonBehavior)Manager<UIManager>.Instance.AddIconButton(row, DeleteKey).SetIcon(ManagerBehavior.Instance.removeUISprite.texture).SetWidth(16).SetHeight(16);
     }
     /// <summary>
     /// The keys are re-sorted only when the time edit ends, so a key moves to its new place once,

@@ -183,7 +183,7 @@ public class UIEffectEditorWindowContents : UIWindowContents
         if(previewArena == null)
         {
             renderTexture = new RenderTexture(1024, 1024, 16);
-            previewArena = Instantiate(ManagerBehavior.Instance.prefabs[(int)PrefabType.PreviewArena]);
+            previewArena = Instantiate(ManagerBehavior.Instance.prefabs[(int)ManagerBehavior.Prefab.Editor]);
             // The arena is placed far from the playing area, so the preview camera sees only the
             // effect.
             previewArena.transform.position = new Vector3(-2000, -1000, -1000);
@@ -207,7 +207,7 @@ public class UIEffectEditorWindowContents : UIWindowContents
         sides.SetPadding(new RectOffset(8, 8, 8, 8));
         sides.SetSpacing(8);
         
-        preview = Manager<UIManager>.Instance.AddImage(sides, renderTexture).SetWidth(512).SetHeight(512);
+        preview = (UIImageBehavior)Manager<UIManager>.Instance.AddImage(sides, renderTexture).SetWidth(512).SetHeight(512);
 
         controls = Manager<UIManager>.Instance.AddVerticalGroup(sides);
 
@@ -227,7 +227,7 @@ public class UIEffectEditorWindowContents : UIWindowContents
         {
             effectEmitterLayout[i] = Manager<UIManager>.Instance.AddHorizontalGroup(effectEmitterList);
             effectEmitterButton[i] = Manager<UIManager>.Instance.AddButton(effectEmitterLayout[i], "", ClickedEmitter);
-            effectEmitterDeleteButton[i] = Manager<UIManager>.Instance.AddIconButton(effectEmitterLayout[i], RemoveEmitter).SetIcon(ManagerBehavior.Instance.removeUISprite.texture).SetWidth(20).SetHeight(20);
+            effectEmitterDeleteButton[i] = (UIIconButtonBehavior)Manager<UIManager>.Instance.AddIconButton(effectEmitterLayout[i], RemoveEmitter).SetIcon(ManagerBehavior.Instance.removeUISprite.texture).SetWidth(20).SetHeight(20);
         }
         // The emitter rows stay hidden until ClickedNew loads an effect.
         effectEmitterList.Refresh(0);

@@ -452,35 +452,35 @@ public class UIFoodListWindowContents : UIWindowContents
 
             newSlot.nameHoriz = Manager<UIManager>.Instance.AddHorizontalGroup(newSlot.row).SetChildAlignment(TextAnchor.MiddleLeft);
 
-            newSlot.icon = Manager<UIManager>.Instance.AddItemIcon(newSlot.nameHoriz, null).SetEffectScale(0.75f).EnableUpperText(false).EnableLowerText(false).SetWidth(28f).SetHeight(28f);
-            newSlot.name = Manager<UIManager>.Instance.AddLabel(newSlot.nameHoriz, "", true).SetAlignment(TextAlignmentOptions.Left).SetWidth(230f).SetHeight(20f);
+            newSlot.icon = (UIItemIconBehavior)Manager<UIManager>.Instance.AddItemIcon(newSlot.nameHoriz, null).SetEffectScale(0.75f).EnableUpperText(false).EnableLowerText(false).SetWidth(28f).SetHeight(28f);
+            newSlot.name = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(newSlot.nameHoriz, "", true).SetAlignment(TextAlignmentOptions.Left).SetWidth(230f).SetHeight(20f);
             newSlot.name.SetTooltipProvider(EntryTooltipProvider);
 
             //---------------------------------
 
-            newSlot.available = Manager<UIManager>.Instance.AddLabel(newSlot.row, "").SetAlignment(TextAlignmentOptions.Right).SetWidth(50f).SetHeight(20f);
+            newSlot.available = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(newSlot.row, "").SetAlignment(TextAlignmentOptions.Right).SetWidth(50f).SetHeight(20f);
 
             //---------------------------------
 
-            newSlot.rules = Manager<UIManager>.Instance.AddButton(newSlot.row, null, SetRules).SetOverflowMode(TextOverflowModes.Ellipsis).SetWidth(65f).SetTooltipProvider(RulesTooltip);
+            newSlot.rules = (UIButtonBehavior)Manager<UIManager>.Instance.AddButton(newSlot.row, null, SetRules).SetOverflowMode(TextOverflowModes.Ellipsis).SetWidth(65f).SetTooltipProvider(RulesTooltip);
 
             // Each class toggle carries its PawnTitleType so the shared SetAllowed handler knows
             // which rule to change.
-            newSlot.nobles = Manager<UIManager>.Instance.AddToggle(Manager<UIManager>.Instance.AddCenteredLayout(newSlot.row, 65f), SetAllowed).SetObject(PawnTitleType.Noble);
-            newSlot.serfs = Manager<UIManager>.Instance.AddToggle(Manager<UIManager>.Instance.AddCenteredLayout(newSlot.row, 65f), SetAllowed).SetObject(PawnTitleType.Serf);
-            newSlot.prisoners = Manager<UIManager>.Instance.AddToggle(Manager<UIManager>.Instance.AddCenteredLayout(newSlot.row, 65f), SetAllowed).SetObject(PawnTitleType.Prisoner);
+            newSlot.nobles = (UIToggleBehavior)Manager<UIManager>.Instance.AddToggle(Manager<UIManager>.Instance.AddCenteredLayout(newSlot.row, 65f), SetAllowed).SetObject(PawnTitleType.Noble);
+            newSlot.serfs = (UIToggleBehavior)Manager<UIManager>.Instance.AddToggle(Manager<UIManager>.Instance.AddCenteredLayout(newSlot.row, 65f), SetAllowed).SetObject(PawnTitleType.Serf);
+            newSlot.prisoners = (UIToggleBehavior)Manager<UIManager>.Instance.AddToggle(Manager<UIManager>.Instance.AddCenteredLayout(newSlot.row, 65f), SetAllowed).SetObject(PawnTitleType.Prisoner);
 
             newSlot.canCook = Manager<UIManager>.Instance.AddToggle(Manager<UIManager>.Instance.AddCenteredLayout(newSlot.row, 65f), SetCanCook);
             newSlot.forSale = Manager<UIManager>.Instance.AddToggle(Manager<UIManager>.Instance.AddCenteredLayout(newSlot.row, 65f), SetForSale);
 
-            newSlot.value = Manager<UIManager>.Instance.AddLabel(newSlot.row, "").SetAlignment(TextAlignmentOptions.Right).SetFontColor(ManagerBehavior.Instance.valueColor).SetWidth(50f).SetHeight(20f);
+            newSlot.value = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(newSlot.row, "").SetAlignment(TextAlignmentOptions.Right).SetFontColor(ManagerBehavior.Instance.valueColor).SetWidth(50f).SetHeight(20f);
 
             UILayoutBehavior markupHoriz = Manager<UIManager>.Instance.AddHorizontalGroup(newSlot.row).SetChildAlignment(TextAnchor.MiddleLeft);
 
-            newSlot.markupSlider = Manager<UIManager>.Instance.AddSlider(markupHoriz).AddValueChangedHandler(OnChangeMarkup).AddDoneChangingHandler(OnChangeMarkup).SetMinValue(0f).SetMaxValue(2f).SetWidth(100f);
-            newSlot.markup = Manager<UIManager>.Instance.AddLabel(markupHoriz, "").SetAlignment(TextAlignmentOptions.Center).SetWidth(50f).SetHeight(20f);
+            newSlot.markupSlider = (UISliderBehavior)Manager<UIManager>.Instance.AddSlider(markupHoriz).AddValueChangedHandler(OnChangeMarkup).AddDoneChangingHandler(OnChangeMarkup).SetMinValue(0f).SetMaxValue(2f).SetWidth(100f);
+            newSlot.markup = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(markupHoriz, "").SetAlignment(TextAlignmentOptions.Center).SetWidth(50f).SetHeight(20f);
 
-            newSlot.price = Manager<UIManager>.Instance.AddLabel(newSlot.row, "").SetAlignment(TextAlignmentOptions.Right).SetFontColor(ManagerBehavior.Instance.valueColor).SetWidth(50f).SetHeight(20f);
+            newSlot.price = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(newSlot.row, "").SetAlignment(TextAlignmentOptions.Right).SetFontColor(ManagerBehavior.Instance.valueColor).SetWidth(50f).SetHeight(20f);
 
             //---------------------------------
 
@@ -491,7 +491,7 @@ public class UIFoodListWindowContents : UIWindowContents
         //----------
 
         Manager<UIManager>.Instance.AddPadding(inventory).SetHeight(32f);
-        row = Manager<UIManager>.Instance.AddHorizontalGroup(inventory).SetChildAlignment(TextAnchor.MiddleRight).SetSpacing(6f).SizeWidthToContent().SizeHeightToContent().SetPivot(new Vector2(1f, 0f)).SetAnchoredPositionWithAnchors(new Vector3(-52f, 36f), new Vector2(1f, 0f), new Vector2(1f, 0f));
+        row = (UILayoutBehavior)Manager<UIManager>.Instance.AddHorizontalGroup(inventory).SetChildAlignment(TextAnchor.MiddleRight).SetSpacing(6f).SizeWidthToContent().SizeHeightToContent().SetPivot(new Vector2(1f, 0f)).SetAnchoredPositionWithAnchors(new Vector3(-52f, 36f), new Vector2(1f, 0f), new Vector2(1f, 0f));
         Manager<UIManager>.Instance.AddButton(row, "Reset", Reset).SetWidth(80f);
 
         //----------

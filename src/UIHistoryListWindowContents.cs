@@ -83,11 +83,11 @@ public class UIHistoryListWindowContents : UIWindowContents
         window.SetRaycastTarget(false);
         window.SetPadding(new RectOffset(6, 6, 8, 8));
 
-        logList = Manager<UIManager>.Instance.AddVerticalScrollList(window, LogDisplays, DispLogEntry, DispLogBlank, FilterLogEntry, true).SetArrowsLeft(true).SetRaycastTarget(false);
+        logList = (UIVerticalScrollList)Manager<UIManager>.Instance.AddVerticalScrollList(window, LogDisplays, DispLogEntry, DispLogBlank, FilterLogEntry, true).SetArrowsLeft(true).SetRaycastTarget(false);
 
         for (int i = 0; i < LogDisplays; i++)
         {
-            logDisplays[i] = Manager<UIManager>.Instance.AddLabel(logList, "", true).SetAlignment(TextAlignmentOptions.CaplineLeft).SetOverflowMode(TextOverflowModes.Overflow).SetWidth(200f);
+            logDisplays[i] = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(logList, "", true).SetAlignment(TextAlignmentOptions.CaplineLeft).SetOverflowMode(TextOverflowModes.Overflow).SetWidth(200f);
         }
 
         // Starts the list scrolled to the most recent entry.

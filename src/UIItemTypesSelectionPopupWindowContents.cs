@@ -329,20 +329,20 @@ public class UIItemTypesSelectionPopupWindowContents : UIWindowContents
 
 		// FilterRow drives which hierarchy entries get rows; Refresh passes the full hierarchy
 		// count.
-		rowScroll = Manager<UIManager>.Instance.AddVerticalScrollList(window, entriesToShow: DisplayedRows, entryDisplayCallback: DisplayRow, blankDisplayCallback: DisplayBlankRow, filter: FilterRow);
+		rowScroll = Manager<UIManager>.Instance.AddVerticalScrollList(window, DisplayedRows, DisplayRow, DisplayBlankRow, FilterRow);
 
 		for (int disp = 0; disp < DisplayedRows; disp++)
 		{
 			rows[disp] = Manager<UIManager>.Instance.AddHorizontalGroup(rowScroll).SetChildAlignment(TextAnchor.MiddleLeft);
-			rowPaddings[disp] = Manager<UIManager>.Instance.AddPadding(rows[disp]).SetWidth(0);
-			rowExpands[disp] = Manager<UIManager>.Instance.AddIconButton(rows[disp], ExpandRow).SetHidden(true).SetWidth(28).SetHeight(28);
-			rowLabels[disp] = Manager<UIManager>.Instance.AddLabel(rows[disp], "").SetWidth(205).SetTooltipProvider(DisplayTooltip);
+			rowPaddings[disp] = (UIPaddingBehavior)Manager<UIManager>.Instance.AddPadding(rows[disp]).SetWidth(0);
+			rowExpands[disp] = (UIIconButtonBehavior)Manager<UIManager>.Instance.AddIconButton(rows[disp], ExpandRow).SetHidden(true).SetWidth(28).SetHeight(28);
+			rowLabels[disp] = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(rows[disp], "").SetWidth(205).SetTooltipProvider(DisplayTooltip);
 			rowToggles[disp] = Manager<UIManager>.Instance.AddToggle(rows[disp], ToggleRow);
 		}
 
 		allowHoriz = Manager<UIManager>.Instance.AddHorizontalGroup(window);
-		disallowAllButton = Manager<UIManager>.Instance.AddButton(allowHoriz, "Deselect All", DeselectAll).SetWidth(140);
-		allowAllButton = Manager<UIManager>.Instance.AddButton(allowHoriz, "Select All", SelectAll).SetWidth(140);
+		disallowAllButton = (UIButtonBehavior)Manager<UIManager>.Instance.AddButton(allowHoriz, "Deselect All", DeselectAll).SetWidth(140);
+		allowAllButton = (UIButtonBehavior)Manager<UIManager>.Instance.AddButton(allowHoriz, "Select All", SelectAll).SetWidth(140);
 		Manager<UIManager>.Instance.AddButton(window, "Close", Close).SetWidth(280);
 
 		Refresh();

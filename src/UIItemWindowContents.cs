@@ -74,7 +74,7 @@ public class UIItemWindowContents : UIWindowContents
 		{
 			// When bucketing finds no opinions, the header is still drawn with a "None" line
 			// instead of a nested window.
-			if (UIOpinionsWindowContents.BucketOpinions(subject, quipping: false))
+			if (UIOpinionsWindowContents.BucketOpinions(subject))
 			{
 				Manager<UIManager>.Instance.AddPadding(window).SetHeight(8);
 				Manager<UIManager>.Instance.AddLabel(window, label)
@@ -116,7 +116,7 @@ public class UIItemWindowContents : UIWindowContents
 	private void InstanceValuations(IPawnValuable valuable)
 	{
 		// Show all idea opinions for item
-		if (ValuationsWindowContents.BucketValuations(valuable, quipping: false))
+		if (ValuationsWindowContents.BucketValuations(valuable))
 		{
 			Manager<UIManager>.Instance.AddPadding(window).SetHeight(8);
 			Manager<UIManager>.Instance.AddLabel(window, "Opinions")
@@ -164,17 +164,17 @@ public class UIItemWindowContents : UIWindowContents
 					.SizeHeightToContent()
 					.SizeWidthToContent();
 
-			progressionLabel = Manager<UIManager>.Instance.AddLabel(
+			progressionLabel = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(
 							AddLabeledRow("Progress"),
 							Mathf.RoundToInt(item.craftProgress * 100).ToString()
 						).SizeWidthToContent();
 
-			precisionLabel = Manager<UIManager>.Instance.AddLabel(
+			precisionLabel = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(
 							AddLabeledRow("Precision"),
 							Mathf.RoundToInt(item.craftPrecision).ToString()
 						).SizeWidthToContent();
 		}
-		else if (type.definition is StackedItemType)
+		else if (type.definition is StackedItemType stackedDefinition)
 		{
 			// Null when only a type is set; it is only dereferenced inside the item branch below.
 			var realItem = item as StackedItem;
@@ -214,7 +214,7 @@ public class UIItemWindowContents : UIWindowContents
 				}
 
 				// Quantity
-				quantityLabel = Manager<UIManager>.Instance.AddLabel(
+				quantityLabel = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(
 					AddLabeledRow("Quantity"),
 					realItem.instances.Count.ToString()
 				).SizeWidthToContent();
@@ -242,9 +242,9 @@ public class UIItemWindowContents : UIWindowContents
 				}
 
 				// Add stats for anything that's not Food
-				if (type.definition.consumableModifiers != null)
+				if (stackedDefinition.consumableModifiers != null)
 				{
-					foreach (StackedConsumableStatModifier mod in type.definition.consumableModifiers)
+					foreach (StackedConsumableStatModifier mod in stackedDefinition.consumableModifiers)
 					{
 						// Food is left out here; nutrition is shown through its own row above.
 						if (mod.name == "Food") continue;
@@ -256,11 +256,11 @@ public class UIItemWindowContents : UIWindowContents
 				}
 
 				// Value
-				if (type.definition.value > 0f)
+				if (stackedDefinition.value > 0f)
 				{
 					Manager<UIManager>.Instance.AddLabel(
 						AddLabeledRow("Value Per"),
-						(type.definition.value / type.definition.stackLimit).ToString("0.00") + "c"
+						(stackedDefinition.value / stackedDefinition.stackLimit).ToString("0.00") + "c"
 					)
 					.SetFontColor(ManagerBehavior.Instance.valueColor)
 					.SizeWidthToContent();
@@ -275,23 +275,23 @@ public class UIItemWindowContents : UIWindowContents
 					durability += instance.durability;
 
 				// Durability
-				durabilityLabel = Manager<UIManager>.Instance.AddLabel(
+				durabilityLabel = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(
 					AddLabeledRow("Durability"),
 					OctoberMath.CeilToInt(durability) + "/" + OctoberMath.CeilToInt(maxDurability)
 				).SizeWidthToContent();
 
 				// Decay
-				decayLabel = Manager<UIManager>.Instance.AddLabel(
+				decayLabel = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(
 					AddLabeledRow("Decays"),
 					realItem.GetDecayTimeframe()
 				).SizeWidthToContent();
 
 				// Dropping things
-				if (type.definition.dropItemType != null)
+				if (stackedDefinition.dropItemType != null)
 				{
 					Manager<UIManager>.Instance.AddLabel(
 						AddLabeledRow("Drops"),
-						type.definition.dropItemType + " (" + Mathf.RoundToInt(type.definition.dropItemChance * 100) + "%)"
+						stackedDefinition.dropItemType + " (" + Mathf.RoundToInt(stackedDefinition.dropItemChance * 100) + "%)"
 					).SizeWidthToContent();
 				}
 			}
@@ -329,9 +329,9 @@ public class UIItemWindowContents : UIWindowContents
 				}
 
 				// Add stats for anything that's not Food
-				if (type.definition.consumableModifiers != null)
+				if (stackedDefinition.consumableModifiers != null)
 				{
-					foreach (StackedConsumableStatModifier mod in type.definition.consumableModifiers)
+					foreach (StackedConsumableStatModifier mod in stackedDefinition.consumableModifiers)
 					{
 						if (mod.name == "Food") continue;
 						Manager<UIManager>.Instance.AddLabel(
@@ -342,11 +342,11 @@ public class UIItemWindowContents : UIWindowContents
 				}
 
 				// Value
-				if (type.definition.value > 0f)
+				if (stackedDefinition.value > 0f)
 				{
 					Manager<UIManager>.Instance.AddLabel(
 						AddLabeledRow("Value Per"),
-						(type.definition.value / type.definition.stackLimit).ToString("0.00") + "c"
+						(stackedDefinition.value / stackedDefinition.stackLimit).ToString("0.00") + "c"
 					)
 					.SetFontColor(ManagerBehavior.Instance.valueColor)
 					.SizeWidthToContent();
@@ -389,12 +389,12 @@ public class UIItemWindowContents : UIWindowContents
 				).SizeWidthToContent();
 
 				// Durability and value
-				durabilityLabel = Manager<UIManager>.Instance.AddLabel(
+				durabilityLabel = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(
 					AddLabeledRow("Durability"),
 					OctoberMath.CeilToInt(random.durability).ToString()
 				).SetFontColor(random.GetDurabilityColor(Color.white)).SizeWidthToContent();
 
-				decayLabel = Manager<UIManager>.Instance.AddLabel(
+				decayLabel = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(
 					AddLabeledRow("Decays in"),
 					random.GetDecayTimeframe()
 				).SizeWidthToContent();
@@ -434,11 +434,11 @@ public class UIItemWindowContents : UIWindowContents
 					OctoberMath.CeilToInt(instanced.GetQuality() * 100).ToString()
 				).SizeWidthToContent();
 
-				durabilityLabel = Manager<UIManager>.Instance.AddLabel(
+				durabilityLabel = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(
 					AddLabeledRow("Durability"),
 					OctoberMath.CeilToInt(instanced.durability).ToString()
 				).SetFontColor(instanced.GetDurabilityColor(Color.white)).SizeWidthToContent();
-				decayLabel = Manager<UIManager>.Instance.AddLabel(
+				decayLabel = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(
 					AddLabeledRow("Decays"),
 					instanced.GetDecayTimeframe()
 				).SizeWidthToContent();

@@ -90,7 +90,7 @@ public class UIItemsListWindowContents : UIWindowContents
 		ItemLogEntry entry = Manager<ItemManager>.Instance.logEntries[entryIdx];
 		// The alpha stays at 1 until 5 seconds before the entry is 120 seconds old, then fades to
 		// 0; for example it is 0.4 when 2 seconds are left.
-		logDisplays[disp].SetText(entry.ToString()).SetFontColor(new Color(1, 1, 1, Mathf.Min(1f, (entry.timestamp + 120f - Manager<TimeManager>.Instance.seconds) / 5f)));
+		logDisplays[disp].SetText(entry.ToString()).SetFontColor(new Color(1, 1, 1, Mathf.Min(1f, (float)(entry.timestamp + 120f - Manager<TimeManager>.Instance.seconds) / 5f)));
 		logDisplays[disp].SetIndex(entryIdx);
 		logDisplays[disp].SetWantsTooltips(entry.item != null);
 
@@ -171,7 +171,7 @@ public class UIItemsListWindowContents : UIWindowContents
 		window.SetSpacing(14);
 		window.SetRaycastTarget(false);
 
-		itemCountList = Manager<UIManager>.Instance.AddVerticalScrollList(
+		itemCountList = (UIVerticalScrollList)Manager<UIManager>.Instance.AddVerticalScrollList(
 				window,
 				CountDisplayRows,
 				DispItemCount,
@@ -187,10 +187,10 @@ public class UIItemsListWindowContents : UIWindowContents
 		{
 			var horiz = Manager<UIManager>.Instance.AddHorizontalGroup(itemCountList);
 			for (int col = 0; col < CountDisplaysPerRow; col++)
-				itemCountDisplays[row * CountDisplaysPerRow + col] = Manager<UIManager>.Instance.AddItemIcon(horiz, (Item)null).EnableLowerText(false).SetWidth(39).SetHeight(47).SetTooltipProvider(ItemCountTooltip);
+				itemCountDisplays[row * CountDisplaysPerRow + col] = (UIItemIconBehavior)Manager<UIManager>.Instance.AddItemIcon(horiz, (Item)null).EnableLowerText(false).SetWidth(39).SetHeight(47).SetTooltipProvider(ItemCountTooltip);
 		}
 
-		logList = Manager<UIManager>.Instance.AddVerticalScrollList(
+		logList = (UIVerticalScrollList)Manager<UIManager>.Instance.AddVerticalScrollList(
 				window,
 				LogDisplays,
 				DispLogEntry,
@@ -204,7 +204,7 @@ public class UIItemsListWindowContents : UIWindowContents
 			.SetRaycastTarget(false);
 
 		for (int row = 0; row < LogDisplays; row++)
-			logDisplays[row] = Manager<UIManager>.Instance.AddLabel(logList, "", true)
+			logDisplays[row] = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(logList, "", true)
 				.SetAlignment(TextAlignmentOptions.CaplineLeft)
 				.SetOverflowMode(TextOverflowModes.Overflow)
 				.SetTooltipProvider(DisplayLogTooltip)

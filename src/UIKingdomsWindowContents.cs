@@ -964,7 +964,7 @@ public class UIKingdomsWindowContents : UIWindowContents
         context = OctScriptContext.AllocateContext();
         context.SetValue("noTimes", true);
         
-        window.SetChildAlignment(TextAnchor.MiddleCenter).SetSpacing(6f).SetSprite(null);
+        ((UIWindowBehavior)window.SetChildAlignment(TextAnchor.MiddleCenter).SetSpacing(6f)).SetSprite(null);
 
         Manager<UIManager>.Instance.AddLabel(window, "Kingdoms").SetFontStyle(TMPro.FontStyles.Bold | TMPro.FontStyles.SmallCaps).SetFont(ManagerBehavior.Instance.texturina).SetMaterial(ManagerBehavior.Instance.texturinaSemiBold).SetFontSize(30).SetAlignment(TMPro.TextAlignmentOptions.Center).SizeWidthToContent().SizeHeightToContent();
 

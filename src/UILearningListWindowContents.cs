@@ -52,7 +52,7 @@ public class UILearningListWindowContents : UIWindowContents {
 		window.SetSpacing(14);
         window.SetRaycastTarget(false);
 		window.SetPadding(new RectOffset(6, 6, 8, 8));
-		logList = Manager<UIManager>.Instance.AddVerticalScrollList(
+		logList = (UIVerticalScrollList)Manager<UIManager>.Instance.AddVerticalScrollList(
 			window,
 			LogDisplays,
 			DispLogEntry,
@@ -64,7 +64,7 @@ public class UILearningListWindowContents : UIWindowContents {
 		).SetArrowsLeft(true)
 		.SetRaycastTarget(false);
 		for(int i = 0; i < LogDisplays; i++) {
-			logDisplays[i] = Manager<UIManager>.Instance.AddLabel(logList, "", true)
+			logDisplays[i] = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(logList, "", true)
 			.SetAlignment(TextAlignmentOptions.CaplineLeft)
 			.SetOverflowMode(TextOverflowModes.Overflow)
 			.SetTooltipProvider(DisplayLogTooltip)

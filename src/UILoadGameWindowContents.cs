@@ -184,7 +184,7 @@ public class UILoadGameWindowContents : UIWindowContents {
 		// The scene background is cleared only outside the main menu.
 		if(!ManagerBehavior.Instance.isMainMenu) window.scene.SetBackgroundColor(Color.clear);
 		window.scene.layout.SetSpacing(6);
-		header = Manager<UIManager>.Instance.AddLabel(window.scene.layout, "Load Game", false).SetFontStyle(FontStyles.Bold | FontStyles.SmallCaps).SetFont(ManagerBehavior.Instance.texturina).SetMaterial(ManagerBehavior.Instance.texturinaSemiBold).SetFontColor(Color.white).SetFontSize(30).SetAlignment(TextAlignmentOptions.Center).SizeWidthToContent().SizeHeightToContent();
+		header = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(window.scene.layout, "Load Game", false).SetFontStyle(FontStyles.Bold | FontStyles.SmallCaps).SetFont(ManagerBehavior.Instance.texturina).SetMaterial(ManagerBehavior.Instance.texturinaSemiBold).SetFontColor(Color.white).SetFontSize(30).SetAlignment(TextAlignmentOptions.Center).SizeWidthToContent().SizeHeightToContent();
 		// Moves the header to the first child of the scene layout, above the window.
 		header.SetAsFirst();
 		window.SetChildAlignment(TextAnchor.MiddleLeft);
@@ -197,16 +197,16 @@ public class UILoadGameWindowContents : UIWindowContents {
 			gamesRow[i] = Manager<UIManager>.Instance.AddVerticalGroup(gamesScroll);
 			// Name/option row
 			UILayoutBehavior subRow0 = Manager<UIManager>.Instance.AddHorizontalGroup(gamesRow[i]).SetChildAlignment(TextAnchor.MiddleLeft);
-			gameNameLabel[i] = Manager<UIManager>.Instance.AddLabel(subRow0, null, false).SetFontStyle(FontStyles.Bold | FontStyles.SmallCaps).SetAlignment(TextAlignmentOptions.BottomLeft).SetFont(ManagerBehavior.Instance.texturina).SetMaterial(ManagerBehavior.Instance.texturinaSemiBold).SetFontColor(Color.white).SetFontSize(20).SetAlignment(TextAlignmentOptions.Left).SetWidth(300).SizeHeightToContent();
+			gameNameLabel[i] = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(subRow0, null, false).SetFontStyle(FontStyles.Bold | FontStyles.SmallCaps).SetAlignment(TextAlignmentOptions.BottomLeft).SetFont(ManagerBehavior.Instance.texturina).SetMaterial(ManagerBehavior.Instance.texturinaSemiBold).SetFontColor(Color.white).SetFontSize(20).SetAlignment(TextAlignmentOptions.Left).SetWidth(300).SizeHeightToContent();
 			// Version number
-			gameNumberLabel[i] = Manager<UIManager>.Instance.AddLabel(subRow0, null, false).SetAlignment(TextAlignmentOptions.BottomRight).SetWidth(150).SizeHeightToContent();
-			gameLoadButton[i] = Manager<UIManager>.Instance.AddButton(subRow0, "Load", LoadGame).SetHidden(true).SetWidth(50);
+			gameNumberLabel[i] = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(subRow0, null, false).SetAlignment(TextAlignmentOptions.BottomRight).SetWidth(150).SizeHeightToContent();
+			gameLoadButton[i] = (UIButtonBehavior)Manager<UIManager>.Instance.AddButton(subRow0, "Load", LoadGame).SetHidden(true).SetWidth(50);
 			// Date/delete row
 			UILayoutBehavior subRow1 = Manager<UIManager>.Instance.AddHorizontalGroup(gamesRow[i]).SetChildAlignment(TextAnchor.MiddleLeft);
-			gameDeleteButton[i] = Manager<UIManager>.Instance.AddButton(subRow1, "Delete", ConfirmDelete).SetHidden(true).SetWidth(50);
+			gameDeleteButton[i] = (UIButtonBehavior)Manager<UIManager>.Instance.AddButton(subRow1, "Delete", ConfirmDelete).SetHidden(true).SetWidth(50);
 			gameDateLabel[i] = Manager<UIManager>.Instance.AddLabel(subRow1, null, false);
 			// Placed by anchor at the right edge of the date row rather than laid out in flow.
-			gameIncompatible[i] = Manager<UIManager>.Instance.AddLabel(subRow1, "Incompatible", false).SetFontColor(ManagerBehavior.Instance.badUIColor).SizeWidthToContent().SetAnchoredPositionWithAnchors(new Vector3(245, 0, 0), new Vector2(1, 0.5f), new Vector2(1, 0.5f)).SetActive(false);
+			gameIncompatible[i] = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(subRow1, "Incompatible", false).SetFontColor(ManagerBehavior.Instance.badUIColor).SizeWidthToContent().SetAnchoredPositionWithAnchors(new Vector3(245, 0, 0), new Vector2(1, 0.5f), new Vector2(1, 0.5f)).SetActive(false);
 			// Separators go only between rows, not after the last one.
 			if(i < GamesPerPage-1) {
 				Manager<UIManager>.Instance.AddPadding(gamesRow[i]).SetHeight(4);

@@ -656,7 +656,7 @@ public class UIManager : Manager<UIManager> {
         return instance.GetComponent<UIPaddingBehavior>();
     }
 
-    public UIButtonBehavior AddButton(UIElementBaseBehavior parent, string text, Action onClick) {
+    public UIButtonBehavior AddButton(UIElementBaseBehavior parent, string text = null, Action onClick = null) {
         GameObject instance = GameObject.Instantiate(ManagerBehavior.Instance.prefabs[8]);
         instance.transform.SetParent(parent.transform, false);
         UIButtonBehavior btn = instance.GetComponent<UIButtonBehavior>();
@@ -701,7 +701,7 @@ public class UIManager : Manager<UIManager> {
         return this.AddHorizontalGroup(parent).SetChildAlignment(TextAnchor.MiddleCenter).SetWidth(width) as UILayoutBehavior;
     }
     
-    public UILabelBehavior AddLabel(UIElementBaseBehavior parent, string text, bool raycastTarget = false) {
+    public UILabelBehavior AddLabel(UIElementBaseBehavior parent, string text = "", bool raycastTarget = false) {
         GameObject instance = GameObject.Instantiate(ManagerBehavior.Instance.prefabs[10]);
         instance.transform.SetParent(parent.transform, false);
         UILabelBehavior label = instance.GetComponent<UILabelBehavior>();
@@ -719,7 +719,7 @@ public class UIManager : Manager<UIManager> {
         return label;
     }
 
-    public UIInputBoxBehavior AddInputBox(UIElementBaseBehavior parent, string text) {
+    public UIInputBoxBehavior AddInputBox(UIElementBaseBehavior parent, string text = "") {
         GameObject instance = GameObject.Instantiate(ManagerBehavior.Instance.prefabs[48]);
         instance.transform.SetParent(parent.transform, false);
         UIInputBoxBehavior box = instance.GetComponent<UIInputBoxBehavior>();
@@ -727,7 +727,7 @@ public class UIManager : Manager<UIManager> {
         return box;
     }
     
-    public UIToggleBehavior AddToggle(UIElementBaseBehavior parent, UnityEngine.Events.UnityAction<UIToggleBehavior.Value> onToggle) {
+    public UIToggleBehavior AddToggle(UIElementBaseBehavior parent, UnityEngine.Events.UnityAction<UIToggleBehavior.Value> onToggle = null) {
         GameObject instance = GameObject.Instantiate(ManagerBehavior.Instance.prefabs[15]);
         instance.transform.SetParent(parent.transform, false);
         UIToggleBehavior toggle = instance.GetComponent<UIToggleBehavior>();
@@ -743,7 +743,7 @@ public class UIManager : Manager<UIManager> {
 
     // ImageBehavior
     
-    public UIImageBehavior AddImage(UIElementBaseBehavior parent, Texture texture, bool sizeToImage = false, float sizeToImageScale = 1){
+    public UIImageBehavior AddImage(UIElementBaseBehavior parent, Texture texture = null, bool sizeToImage = false, float sizeToImageScale = 1){
         GameObject instance = GameObject.Instantiate(ManagerBehavior.Instance.prefabs[17]);
         instance.transform.SetParent(parent.transform, false);
         
@@ -807,7 +807,7 @@ public class UIManager : Manager<UIManager> {
         return img;
     }
     
-    public UIAbilityIcon AddAbilityIcon(UIElementBaseBehavior parent, Texture texture, Texture modifier = null) {
+    public UIAbilityIcon AddAbilityIcon(UIElementBaseBehavior parent, Texture texture = null, Texture modifier = null) {
         GameObject instance = GameObject.Instantiate(ManagerBehavior.Instance.prefabs[37]);
         instance.transform.SetParent(parent.transform, false);
         UIAbilityIcon img = instance.GetComponent<UIAbilityIcon>();
@@ -1024,7 +1024,7 @@ public class UIManager : Manager<UIManager> {
     
     /* Updates */
     
-    public UIUpdatesBehavior AddUpdates(string elementKey, int count) {
+    public UIUpdatesBehavior AddUpdates(string elementKey, int count = 0) {
         GameObject instance = GameObject.Instantiate(ManagerBehavior.Instance.prefabs[59]);
         instance.transform.SetParent(ManagerBehavior.Instance.canvas.transform, true);
         UIUpdatesBehavior highlight = instance.GetComponent<UIUpdatesBehavior>();

@@ -40,7 +40,7 @@ public class UIMenuScene : UIScene {
 		base.Awake();
         if (ManagerBehavior.Instance.isMainMenu) {
             SetBackgroundColor(Color.black);
-            gradiantImage = Manager<UIManager>.Instance.AddImage(this, ManagerBehavior.Instance.cornerGradiant).SetRaycastTarget(false).SetWidth(1600).SetHeight(1200);
+            gradiantImage = (UIImageBehavior)Manager<UIManager>.Instance.AddImage(this, ManagerBehavior.Instance.cornerGradiant).SetRaycastTarget(false).SetWidth(1600).SetHeight(1200);
             gradiantImage.SetAnchoredPositionWithAnchors(Vector3.zero, Vector2.zero, Vector2.zero);
             gradiantImage.SetPivot(new Vector2(0.0f, 0.0f));
             gradiantImage.SetColor(OctoberUtils.WithAlpha(Color.black, 0.0f));
@@ -54,21 +54,21 @@ public class UIMenuScene : UIScene {
             panel.SetAnchoredPosition(new Vector3(-525, -275));
         }
 
-        logo = Manager<UIManager>.Instance.AddImage(panel, ManagerBehavior.Instance.logoSprite.texture).SetWidth(512).SetHeight(512);
+        logo = (UIImageBehavior)Manager<UIManager>.Instance.AddImage(panel, ManagerBehavior.Instance.logoSprite.texture).SetWidth(512).SetHeight(512);
         logo.SetAnchoredPositionWithAnchors(new Vector3(275, 410), Vector2.zero, Vector2.zero);
         logo.SetColor(OctoberUtils.WithAlpha(Color.white, 0.0f));
 
-        text = Manager<UIManager>.Instance.AddImage(panel, ManagerBehavior.Instance.whiteNameSprite.texture).SetWidth(512).SetHeight(512);
+        text = (UIImageBehavior)Manager<UIManager>.Instance.AddImage(panel, ManagerBehavior.Instance.whiteNameSprite.texture).SetWidth(512).SetHeight(512);
         text.SetAnchoredPositionWithAnchors(new Vector3(275, 150), Vector2.zero, Vector2.zero);
         text.SetColor(OctoberUtils.WithAlpha(Color.white, 0.0f));
 
-        versionLabel = Manager<UIManager>.Instance.AddLabel(panel, Application.version).SetAlignment(TextAlignmentOptions.Center);
+        versionLabel = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(panel, Application.version).SetAlignment(TextAlignmentOptions.Center);
         versionLabel.SetAnchoredPositionWithAnchors(new Vector3(275, 35), Vector2.zero, Vector2.zero);
         versionLabel.SetFontColor(OctoberUtils.WithAlpha(Color.white, 0.0f));
 
         UIElementBehavior newsPanel = Manager<UIManager>.Instance.AddBlank(this);
         newsPanel.SetAnchoredPositionWithAnchors(new Vector3(-35, -35), new Vector2(1.0f, 1.0f), new Vector2(1.0f, 1.0f));
-        newsLabel = Manager<UIManager>.Instance.AddLabel(newsPanel, UIManager.ColorText("<size=32><b>News</b></size>", ManagerBehavior.Instance.titleTextColor) + "\nNoble Fates 0.24 (The Hospitality Update) has been released!\n\n" + UIManager.ColorText("<b>NOTE:</b>", ManagerBehavior.Instance.titleTextColor) + "The Hospitality Update is incompatible with 0.23 saves.\nContinue a 0.23 save by switching to the " + UIManager.ColorText("<b>retired_0_23</b>", ManagerBehavior.Instance.titleTextColor) + " Beta on Steam.\n\nThanks for playing,\nThe Noble Fates Team").SetAlignment(TextAlignmentOptions.TopRight).SetWrapping(true);
+        newsLabel = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(newsPanel, UIManager.ColorText("<size=32><b>News</b></size>", ManagerBehavior.Instance.titleTextColor) + "\nNoble Fates 0.24 (The Hospitality Update) has been released!\n\n" + UIManager.ColorText("<b>NOTE:</b>", ManagerBehavior.Instance.titleTextColor) + "The Hospitality Update is incompatible with 0.23 saves.\nContinue a 0.23 save by switching to the " + UIManager.ColorText("<b>retired_0_23</b>", ManagerBehavior.Instance.titleTextColor) + " Beta on Steam.\n\nThanks for playing,\nThe Noble Fates Team").SetAlignment(TextAlignmentOptions.TopRight).SetWrapping(true);
         newsLabel.SetMaterial(ManagerBehavior.Instance.notoSerifLight);
         newsLabel.SetFontSize(20);
         newsLabel.SetAnchoredPositionWithAnchors(Vector3.zero, Vector2.one, Vector2.one).SetPivot(Vector2.one);
@@ -76,7 +76,7 @@ public class UIMenuScene : UIScene {
         newsLabel.SizeHeightToContent();
         newsLabel.SetActive(false);
 
-        statusLabel = Manager<UIManager>.Instance.AddLabel(this, "Loading...").SetAnchoredPosition(new Vector3(0.0f, -0.5f * Screen.height + 30)).SetWidth(600).SetHeight(60);
+        statusLabel = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(this, "Loading...").SetAnchoredPosition(new Vector3(0.0f, -0.5f * Screen.height + 30)).SetWidth(600).SetHeight(60);
         statusLabel.SetFont(ManagerBehavior.Instance.texturina).SetMaterial(ManagerBehavior.Instance.texturinaSemiBold);
         statusLabel.SetFontStyle(FontStyles.Bold | FontStyles.SmallCaps);
         statusLabel.SetAlignment(TextAlignmentOptions.Center);
@@ -84,7 +84,7 @@ public class UIMenuScene : UIScene {
         statusLabel.SetFontSize(15);
 
         if (ManagerBehavior.Instance.isMainMenu) {
-            xobermon = Manager<UIManager>.Instance.AddImage(this, ManagerBehavior.Instance.xobermon).SetRaycastTarget(false).SetWidth(768).SetHeight(768);
+            xobermon = (UIImageBehavior)Manager<UIManager>.Instance.AddImage(this, ManagerBehavior.Instance.xobermon).SetRaycastTarget(false).SetWidth(768).SetHeight(768);
             xobermon.SetAnchoredPosition(Vector3.zero);
             xobermon.SetColor(OctoberUtils.WithAlpha(Color.white, 0.0f));
 

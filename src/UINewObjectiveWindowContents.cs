@@ -39,8 +39,8 @@ public class UINewObjectiveWindowContents : UIWindowContents {
 		window.SetRaycastTarget(false);
 		window.SetChildAlignment(TextAnchor.MiddleCenter);
 		// Both labels start fully transparent, and Start fades them in.
-		toastLabel = Manager<UIManager>.Instance.AddLabel(window, "New Objective", false).SetAlignment(TextAlignmentOptions.Center).SetFontStyle(FontStyles.Bold | FontStyles.SmallCaps).SetFontSize(36).SetFontColor(ManagerBehavior.Instance.titleTextColor.WithAlpha(0)).SizeHeightToContent().SizeWidthToContent();
-		objectiveLabel = Manager<UIManager>.Instance.AddLabel(window, "", false).SetFontStyle(FontStyles.Bold).SetAlignment(TextAlignmentOptions.Center).SetFontSize(17).SetFontColor(ManagerBehavior.Instance.headerTextColor.WithAlpha(0)).SizeHeightToContent().SizeWidthToContent();
+		toastLabel = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(window, "New Objective", false).SetAlignment(TextAlignmentOptions.Center).SetFontStyle(FontStyles.Bold | FontStyles.SmallCaps).SetFontSize(36).SetFontColor(ManagerBehavior.Instance.titleTextColor.WithAlpha(0)).SizeHeightToContent().SizeWidthToContent();
+		objectiveLabel = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(window, "", false).SetFontStyle(FontStyles.Bold).SetAlignment(TextAlignmentOptions.Center).SetFontSize(17).SetFontColor(ManagerBehavior.Instance.headerTextColor.WithAlpha(0)).SizeHeightToContent().SizeWidthToContent();
 		Manager<MusicManager>.Instance.PlayStinger("/Music/neutralToast.ogg", false);
 	}
 
@@ -58,7 +58,7 @@ public class UINewObjectiveWindowContents : UIWindowContents {
 		window.anims.AnimateColor(time + 4, time + 4.75f, toastLabel.SetFontColor, toastLabel.fontColor.WithAlpha(1), toastLabel.fontColor.WithAlpha(0), EasingFunction.Ease.EaseInOutCubic);
 		window.anims.AnimateColor(time + 4, time + 4.75f, objectiveLabel.SetFontColor, objectiveLabel.fontColor.WithAlpha(1), objectiveLabel.fontColor.WithAlpha(0), EasingFunction.Ease.EaseInOutCubic);
 		RectTransform rt = transform as RectTransform;
-		window.anims.AnimateVector(time + 4, time + 5, window.SetAnchoredPosition, rt.anchoredPosition, targetPosition, EasingFunction.Ease.EaseInOutCubic);
+		window.anims.AnimateVector(time + 4, time + 5, window.SetAnchoredPosition, (Vector3)rt.anchoredPosition, targetPosition, EasingFunction.Ease.EaseInOutCubic);
 		// End() is read again after queuing, so the window closes when the slide finishes at about
 		// 5 s.
 		window.anims.AnimateAction(window.anims.End(), window.Close);

@@ -87,16 +87,16 @@ public class UIObjectivesWindowContents : UIWindowContents {
 	protected override void Awake() {
 		base.Awake();
 		window.SetColor(Color.clear).SetRaycastTarget(false);
-		objectiveScrollList = Manager<UIManager>.Instance.AddVerticalScrollList(window, DisplayedObjectives, DisplayObjective, DisplayBlankObjective, FilterObjective, true, UIVerticalScrollList.Direction.TopToBottom, 1).SetRaycastTarget(false);
+		objectiveScrollList = (UIVerticalScrollList)Manager<UIManager>.Instance.AddVerticalScrollList(window, DisplayedObjectives, DisplayObjective, DisplayBlankObjective, FilterObjective, true, UIVerticalScrollList.Direction.TopToBottom, 1).SetRaycastTarget(false);
 		for(int i = 0; i < DisplayedObjectives; i++) {
-			UIPaddingBehavior padding = Manager<UIManager>.Instance.AddPadding(objectiveScrollList).SetHeight(21).SetWidth(350).SetRaycastTarget(false);
-			objectiveLayouts[i] = Manager<UIManager>.Instance.AddHorizontalGroup(padding).SetChildAlignment(TextAnchor.MiddleRight).SetPivot(new Vector2(0, 0.5f)).SetAnchoredPositionWithAnchors(Vector3.zero, new Vector2(0, 0.5f), new Vector2(0, 0.5f));
-			objectiveIndents[i] = Manager<UIManager>.Instance.AddPadding(objectiveLayouts[i]).SetWidth(0).SetRaycastTarget(false);
-			objectiveProgress[i] = Manager<UIManager>.Instance.AddLabel(objectiveLayouts[i], "", false).SetFontColor(ManagerBehavior.Instance.headerTextColor).SetFontStyle(FontStyles.Bold).SetFontSize(17).SetHeight(21).SetWidth(42).SetRaycastTarget(false);
+			UIPaddingBehavior padding = (UIPaddingBehavior)Manager<UIManager>.Instance.AddPadding(objectiveScrollList).SetHeight(21).SetWidth(350).SetRaycastTarget(false);
+			objectiveLayouts[i] = (UILayoutBehavior)Manager<UIManager>.Instance.AddHorizontalGroup(padding).SetChildAlignment(TextAnchor.MiddleRight).SetPivot(new Vector2(0, 0.5f)).SetAnchoredPositionWithAnchors(Vector3.zero, new Vector2(0, 0.5f), new Vector2(0, 0.5f));
+			objectiveIndents[i] = (UIPaddingBehavior)Manager<UIManager>.Instance.AddPadding(objectiveLayouts[i]).SetWidth(0).SetRaycastTarget(false);
+			objectiveProgress[i] = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(objectiveLayouts[i], "", false).SetFontColor(ManagerBehavior.Instance.headerTextColor).SetFontStyle(FontStyles.Bold).SetFontSize(17).SetHeight(21).SetWidth(42).SetRaycastTarget(false);
 			// Child of the progress label and centered on it, so the check mark overlays the
 			// progress column.
-			objectiveMarks[i] = Manager<UIManager>.Instance.AddImage(objectiveProgress[i], ManagerBehavior.Instance.BlankTexture).SetWidth(21).SetHeight(21).SetAnchoredPositionWithAnchors(new Vector3(0, 0), new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f)).SetRaycastTarget(false);
-			objectiveCaptions[i] = Manager<UIManager>.Instance.AddLabel(objectiveLayouts[i], "", true).SetFontColor(ManagerBehavior.Instance.headerTextColor).SetFontStyle(FontStyles.Bold).SetFontSize(17).SetOverflowMode(TextOverflowModes.Overflow).SetHeight(21).SetWidth(307).SetTooltipProvider(ObjectiveTooltip);
+			objectiveMarks[i] = (UIImageBehavior)Manager<UIManager>.Instance.AddImage(objectiveProgress[i], ManagerBehavior.Instance.BlankTexture).SetWidth(21).SetHeight(21).SetAnchoredPositionWithAnchors(new Vector3(0, 0), new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f)).SetRaycastTarget(false);
+			objectiveCaptions[i] = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(objectiveLayouts[i], "", true).SetFontColor(ManagerBehavior.Instance.headerTextColor).SetFontStyle(FontStyles.Bold).SetFontSize(17).SetOverflowMode(TextOverflowModes.Overflow).SetHeight(21).SetWidth(307).SetTooltipProvider(ObjectiveTooltip);
 		}
 	}
 	

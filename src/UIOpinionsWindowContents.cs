@@ -91,7 +91,7 @@ public class UIOpinionsWindowContents : UIWindowContents {
 				if(icon != null) {
 					// Loves and Hates get an 18-wide cell with three icons stacked at offsets -8,
 					// -4 and 0. Likes and Dislikes get a single icon in a 12-wide cell.
-					UIPaddingBehavior iconPad = Manager<UIManager>.Instance.AddPadding(iconCol).SetWidth(i == (int)Opinion.Strength.Loves || i == (int)Opinion.Strength.Hates ? 18 : 12).SetHeight(18);
+					UIPaddingBehavior iconPad = (UIPaddingBehavior)Manager<UIManager>.Instance.AddPadding(iconCol).SetWidth(i == (int)Opinion.Strength.Loves || i == (int)Opinion.Strength.Hates ? 18 : 12).SetHeight(18);
 					if(i == (int)Opinion.Strength.Loves || i == (int)Opinion.Strength.Hates) {
 						Manager<UIManager>.Instance.AddImage(iconPad, icon).SetColor(color).SizeToImage().AddOutline().SetAnchoredPositionWithAnchors(new Vector3(-8, 0, 0), new Vector2(1, 0.5f), new Vector2(1, 0.5f));
 						Manager<UIManager>.Instance.AddImage(iconPad, icon).SetColor(color).SizeToImage().AddOutline().SetAnchoredPositionWithAnchors(new Vector3(-4, 0, 0), new Vector2(1, 0.5f), new Vector2(1, 0.5f));

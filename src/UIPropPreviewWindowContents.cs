@@ -102,16 +102,16 @@ public class UIPropPreviewWindowContents : UIWindowContents
 		base.Awake();
 		window.SetColor(Color.clear);
 		window.SetRaycastTarget(false);
-		titleLabel = Manager<UIManager>.Instance.AddLabel(window, "").SizeWidthToContent();
-		sizeLabel = Manager<UIManager>.Instance.AddLabel(window, "").SizeWidthToContent();
-		costLabel = Manager<UIManager>.Instance.AddLabel(window, "").SizeWidthToContent();
-		replacesLabel = Manager<UIManager>.Instance.AddLabel(window, "").SetFontColor(Color.yellow).SizeWidthToContent();
-		rotateImage = Manager<UIManager>.Instance.AddImage(titleLabel, PropUIAssets.Instance.rotateArrows, true, 0.375f).SetColor(Manager<UIManager>.Instance.sharedAssets.defaultColor)
+		titleLabel = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(window, "").SizeWidthToContent();
+		sizeLabel = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(window, "").SizeWidthToContent();
+		costLabel = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(window, "").SizeWidthToContent();
+		replacesLabel = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(window, "").SetFontColor(Color.yellow).SizeWidthToContent();
+		rotateImage = (UIImageBehavior)Manager<UIManager>.Instance.AddImage(titleLabel, PropUIAssets.Instance.rotateArrows, true, 0.375f).SetColor(Manager<UIManager>.Instance.sharedAssets.defaultColor)
 			.SetAnchoredPositionWithAnchors(new Vector3(0f, 8f), new Vector2(0.5f, 1f), new Vector2(0.5f, 1f));
 		// The key names are read only once, so a key rebound later will not appear here.
-		rotateLeftLabel = Manager<UIManager>.Instance.AddLabel(rotateImage, Manager<InputManager>.Instance.GetBoundKeyName("Oct.Settings.Global.Controls.Building.RotatePropLeft")).SizeWidthToContent()
+		rotateLeftLabel = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(rotateImage, Manager<InputManager>.Instance.GetBoundKeyName("Oct.Settings.Global.Controls.Building.RotatePropLeft")).SizeWidthToContent()
 			.SetAnchoredPositionWithAnchors(new Vector3(-14f, 12f), new Vector2(0.5f, 1f), new Vector2(0.5f, 1f));
-		rotateRightLabel = Manager<UIManager>.Instance.AddLabel(rotateImage, Manager<InputManager>.Instance.GetBoundKeyName("Oct.Settings.Global.Controls.Building.RotatePropRight")).SizeWidthToContent()
+		rotateRightLabel = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(rotateImage, Manager<InputManager>.Instance.GetBoundKeyName("Oct.Settings.Global.Controls.Building.RotatePropRight")).SizeWidthToContent()
 			.SetAnchoredPositionWithAnchors(new Vector3(14f, 12f), new Vector2(0.5f, 1f), new Vector2(0.5f, 1f));
 	}
 }

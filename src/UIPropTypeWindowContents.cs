@@ -158,7 +158,7 @@ public class UIPropTypeWindowContents : UIWindowContents
             string text
         )
         {
-            return manager.AddLabel(
+            return (UILabelBehavior)manager.AddLabel(
                 layout,
                 text
             ).SetFontColor(

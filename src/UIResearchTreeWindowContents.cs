@@ -624,7 +624,7 @@ public class UIResearchTreeWindowContents : UIWindowContents
                         nodeY
                     )
                 );
-                cell.sprite = Manager<UIManager>.Instance.AddSprite(
+                cell.sprite = (UISpriteBehavior)Manager<UIManager>.Instance.AddSprite(
                     cell.anchor,
                     Manager<UIManager>.Instance.sharedAssets.solidButton
                 ).SetAnchoredPosition(
@@ -634,7 +634,7 @@ public class UIResearchTreeWindowContents : UIWindowContents
                 ).SetHeight(
                     90.0f * spriteScaleFactor
                 );
-                cell.label = Manager<UIManager>.Instance.AddLabel(
+                cell.label = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(
                     cell.sprite,
                     cell.entry.name
                 ).SetAlignment(
@@ -828,16 +828,16 @@ public class UIResearchTreeWindowContents : UIWindowContents
         );
 
         // Place our research tree scroll view.
-        scrollView = Manager<UIManager>.Instance.AddScrollView(
+        scrollView = (UIScrollView)Manager<UIManager>.Instance.AddScrollView(
             window
         ).SetWidth(
-            (Screen.width * 0.66f / Manager<SettingsManager>.Instance.GetGlobalFloatValue(
+            Mathf.FloorToInt(Screen.width * 0.66f / Manager<SettingsManager>.Instance.GetGlobalFloatValue(
                 "Oct.Settings.Global.Graphics.UIScale"
-            )).FloorToInt(
+            )
         )).SetHeight(
-            (Screen.height * 0.75f / Manager<SettingsManager>.Instance.GetGlobalFloatValue(
+            Mathf.FloorToInt(Screen.height * 0.75f / Manager<SettingsManager>.Instance.GetGlobalFloatValue(
                 "Oct.Settings.Global.Graphics.UIScale"
-            )).FloorToInt(
+            )
         ));
 
         scrollView.SetColor(

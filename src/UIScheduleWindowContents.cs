@@ -169,7 +169,7 @@ public class UIScheduleWindowContents : UIWindowContents
     {
         base.Awake();
 
-        this.window.SetChildAlignment(TextAnchor.MiddleCenter).SetSpacing(6f).SetColor(Color.clear);
+        ((UIWindowBehavior)this.window.SetChildAlignment(TextAnchor.MiddleCenter).SetSpacing(6f)).SetColor(Color.clear);
         
         Manager<UIManager>.Instance.AddLabel(this.window, "Schedule")
             .SetFontStyle(FontStyles.Bold | FontStyles.SmallCaps)

@@ -19,7 +19,7 @@ public class UISelectionPopupWindowContents : UIWindowContents
 	/// A repeated caption gets a suffix starting at (2), so three "Axe" options show as "Axe", "Axe
 	/// (2)", "Axe (3)".
 	/// </summary>
-	public void AddOption(string caption, object obj, UIElementBehaviorTooltipProvider tooltipProvider = null)
+	public void AddOption(string caption, object obj = null, UIElementBehaviorTooltipProvider tooltipProvider = null)
 	{
 		if (options.ContainsKey(caption))
 		{

@@ -132,7 +132,7 @@ public class UISettingsWindowContents : UIWindowContents
         // Moves the title above the window in the scene layout.
         header.SetAsFirst();
 
-        window.SetChildAlignment(TextAnchor.MiddleLeft).SetColor(Color.white).SetSprite(ToolsUIAssets.Instance.window).SetPadding(new RectOffset(32, 32, 24, 24));
+        ((UIWindowBehavior)window.SetChildAlignment(TextAnchor.MiddleLeft)).SetColor(Color.white).SetSprite(ToolsUIAssets.Instance.window).SetPadding(new RectOffset(32, 32, 24, 24));
         settingsScroll = (UIVerticalScrollList)Manager<UIManager>.Instance.AddVerticalScrollList(window, SettingsPerPage,
             new UIVerticalScrollListEntryDisplayCallback(DispSetting), 
 			new UIVerticalScrollListBlankDisplayCallback(DispBlankSetting),

@@ -42,7 +42,7 @@ public class UISpecificationsWindowContents : UIWindowContents
     protected override void Start()
     {
         base.Start();
-        window.SetChildAlignment(TextAnchor.MiddleCenter).SetSpacing(6f).SetEscapeCloses(true);
+        ((UIWindowBehavior)window.SetChildAlignment(TextAnchor.MiddleCenter).SetSpacing(6f)).SetEscapeCloses(true);
         Manager<UIManager>.Instance.AddLabel(window, title)
             .SetFontStyle(FontStyles.Bold)
             .SetFontSize(24)

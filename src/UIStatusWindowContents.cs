@@ -80,7 +80,7 @@ public class UIStatusWindowContents : UIWindowContents
         
         // Negative offsets push the sprite past the window edges, more at the bottom, so the
         // scroll art frames the padded content.
-        backgroundSprite = Manager<UIManager>.Instance.AddSprite(window, Manager<UIManager>.Instance.sharedAssets.scroll)
+        backgroundSprite = (UISpriteBehavior)Manager<UIManager>.Instance.AddSprite(window, Manager<UIManager>.Instance.sharedAssets.scroll)
             .Stretch(new RectOffset(-6, -6, -6, -12));
         
         var topTimerGrid = Manager<UIManager>.Instance.AddHorizontalGroup(window)
@@ -88,7 +88,7 @@ public class UIStatusWindowContents : UIWindowContents
 
         // Each tooltip looks up the bound key when it is shown, so a rebinding appears without
         // rebuilding the button.
-        timePause = Manager<UIManager>.Instance.AddButton(topTimerGrid, null, Manager<TimeManager>.Instance.PauseHotkey)
+        timePause = (UIButtonBehavior)Manager<UIManager>.Instance.AddButton(topTimerGrid, null, Manager<TimeManager>.Instance.PauseHotkey)
             .SetButton(StatusUIAssets.Instance.timePauseInactive).SizeButtonToTexture().SetStateSprites(
                 StatusUIAssets.Instance.timePauseInactive, StatusUIAssets.Instance.timePauseHover, StatusUIAssets.Instance.timePauseActive)
             .SetTooltipProvider((popup) =>
@@ -99,7 +99,7 @@ public class UIStatusWindowContents : UIWindowContents
                     );
             });
 
-        timeSlow = Manager<UIManager>.Instance.AddButton(topTimerGrid, null, Manager<TimeManager>.Instance.SlowHotkey)
+        timeSlow = (UIButtonBehavior)Manager<UIManager>.Instance.AddButton(topTimerGrid, null, Manager<TimeManager>.Instance.SlowHotkey)
             .SetButton(StatusUIAssets.Instance.timeSlowInactive).SizeButtonToTexture().SetStateSprites(
                 StatusUIAssets.Instance.timeSlowInactive,
                 StatusUIAssets.Instance.timeSlowHover,
@@ -112,7 +112,7 @@ public class UIStatusWindowContents : UIWindowContents
                 );
             });
         
-        timePlay = Manager<UIManager>.Instance.AddButton(topTimerGrid, null, Manager<TimeManager>.Instance.NormalHotkey)
+        timePlay = (UIButtonBehavior)Manager<UIManager>.Instance.AddButton(topTimerGrid, null, Manager<TimeManager>.Instance.NormalHotkey)
             .SetButton(StatusUIAssets.Instance.timePlayInactive).SizeButtonToTexture().SetStateSprites(
                 StatusUIAssets.Instance.timePlayInactive, StatusUIAssets.Instance.timePlayHover, StatusUIAssets.Instance.timePlayActive)
             .SetTooltipProvider((popup) =>
@@ -123,7 +123,7 @@ public class UIStatusWindowContents : UIWindowContents
                 );
             });
         
-        timeFast = Manager<UIManager>.Instance.AddButton(topTimerGrid, null, Manager<TimeManager>.Instance.FastHotkey)
+        timeFast = (UIButtonBehavior)Manager<UIManager>.Instance.AddButton(topTimerGrid, null, Manager<TimeManager>.Instance.FastHotkey)
             .SetButton(StatusUIAssets.Instance.timeFastInactive).SizeButtonToTexture().SetStateSprites(
                 StatusUIAssets.Instance.timeFastInactive, StatusUIAssets.Instance.timeFastHover, StatusUIAssets.Instance.timeFastActive)
             .SetTooltipProvider((popup) =>
@@ -134,7 +134,7 @@ public class UIStatusWindowContents : UIWindowContents
                 );
             });
         
-        timeFastest = Manager<UIManager>.Instance.AddButton(topTimerGrid, null, Manager<TimeManager>.Instance.FastestHotkey)
+        timeFastest = (UIButtonBehavior)Manager<UIManager>.Instance.AddButton(topTimerGrid, null, Manager<TimeManager>.Instance.FastestHotkey)
             .SetButton(StatusUIAssets.Instance.timeFastestInactive).SizeButtonToTexture().SetStateSprites(
                 StatusUIAssets.Instance.timeFastestInactive, StatusUIAssets.Instance.timeFastestHover, StatusUIAssets.Instance.timeFastestActive)
             .SetTooltipProvider((popup) =>
@@ -150,7 +150,7 @@ public class UIStatusWindowContents : UIWindowContents
         
         var timeLeft = Manager<UIManager>.Instance.AddImage(clockLayout, StatusUIAssets.Instance.timeDivider);
         // The text set here is only a placeholder until the first Refresh replaces it.
-        time = Manager<UIManager>.Instance.AddLabel(clockLayout, "09:26")
+        time = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(clockLayout, "09:26")
             .SetFont(ManagerBehavior.Instance.texturina).SetAlignment(TextAlignmentOptions.Center).SetFontSize(18)
             .SetFontColor(Manager<UIManager>.Instance.sharedAssets.defaultColor)
             .SetHeight(20).SetWidth(56);
@@ -163,9 +163,9 @@ public class UIStatusWindowContents : UIWindowContents
         var dateLayout = Manager<UIManager>.Instance.AddVerticalGroup(middleLayout)
             .SetSpacing(2);
 
-        day = Manager<UIManager>.Instance.AddLabel(dateLayout, "2nd Day of").SetAlignment(TextAlignmentOptions.Center)
+        day = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(dateLayout, "2nd Day of").SetAlignment(TextAlignmentOptions.Center)
             .SetFontSize(10).SetFontColor(Manager<UIManager>.Instance.sharedAssets.accentColor).SetHeight(14).SetWidth(90);
-        year = Manager<UIManager>.Instance.AddLabel(dateLayout, "389")
+        year = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(dateLayout, "389")
             .SetFont(ManagerBehavior.Instance.texturina).SetAlignment(TextAlignmentOptions.Center)
             .SetFontSize(14).SetFontColor(Manager<UIManager>.Instance.sharedAssets.defaultColor).SetWidth(90);
 
@@ -184,7 +184,7 @@ public class UIStatusWindowContents : UIWindowContents
         
         weather = Manager<UIManager>.Instance.AddImage(weatherSplit, StatusUIAssets.Instance.weatherSun, true, 1.25f);
 
-        temperature = Manager<UIManager>.Instance.AddLabel(weatherSplit, "22°")
+        temperature = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(weatherSplit, "22°")
             .SetFont(ManagerBehavior.Instance.texturina).SetFontSize(14).SetAlignment(TextAlignmentOptions.Left)
             .SetFontColor(Manager<UIManager>.Instance.sharedAssets.defaultColor).SetOverflowMode(TextOverflowModes.Overflow)
             .SetWidth(20).SetHeight(14);
@@ -192,9 +192,9 @@ public class UIStatusWindowContents : UIWindowContents
         var cycleLayout = Manager<UIManager>.Instance.AddVerticalGroup(middleLayout)
             .SetSpacing(2);
 
-        cycleYear = Manager<UIManager>.Instance.AddLabel(cycleLayout, "1st Year of").SetAlignment(TextAlignmentOptions.Center)
+        cycleYear = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(cycleLayout, "1st Year of").SetAlignment(TextAlignmentOptions.Center)
             .SetFontSize(10).SetFontColor(Manager<UIManager>.Instance.sharedAssets.accentColor).SetHeight(14).SetWidth(90);
-        season = Manager<UIManager>.Instance.AddLabel(cycleLayout, "Harvest")
+        season = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(cycleLayout, "Harvest")
             .SetFont(ManagerBehavior.Instance.texturina).SetAlignment(TextAlignmentOptions.Center)
             .SetFontSize(14).SetFontColor(Manager<UIManager>.Instance.sharedAssets.defaultColor).SetWidth(90);
     }

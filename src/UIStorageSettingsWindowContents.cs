@@ -401,7 +401,7 @@ public class UIStorageSettingsWindowContents : UIWindowContents
     {
         base.Start();
 
-        titleLabel = Manager<UIManager>.Instance.AddLabel(window, "Stockpile")
+        titleLabel = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(window, "Stockpile")
             .SetFontStyle(TMPro.FontStyles.Bold).SetFontSize(18).SetAlignment(TMPro.TextAlignmentOptions.Center).SetFontColor(ManagerBehavior.Instance.titleTextColor)
             .SetWidth(360).SetHeight(25);
 
@@ -413,7 +413,7 @@ public class UIStorageSettingsWindowContents : UIWindowContents
         var priorityHoriz = Manager<UIManager>.Instance.AddHorizontalGroup(window)
             .SetChildAlignment(UnityEngine.TextAnchor.MiddleLeft);
         Manager<UIManager>.Instance.AddLabel(priorityHoriz, "Priority").SetWidth(100);
-        priorityButton = Manager<UIManager>.Instance.AddButton(priorityHoriz, null, null).SetWidth(28).SetHeight(28)
+        priorityButton = (UIButtonBehavior)Manager<UIManager>.Instance.AddButton(priorityHoriz, null, null).SetWidth(28).SetHeight(28)
             .AddLeftClickHandler(() => CyclePriorityUp()).AddRightClickHandler(() => CyclePriorityDown());
 
         junkHoriz = Manager<UIManager>.Instance.AddHorizontalGroup(window)
@@ -428,16 +428,16 @@ public class UIStorageSettingsWindowContents : UIWindowContents
         {
             rows[i] = Manager<UIManager>.Instance.AddHorizontalGroup(rowScroll)
                 .SetChildAlignment(UnityEngine.TextAnchor.MiddleLeft);
-            rowPaddings[i] = Manager<UIManager>.Instance.AddPadding(rows[i]).SetWidth(0);
-            rowExpands[i] = Manager<UIManager>.Instance.AddIconButton(rows[i], ExpandRow).SetHidden(true).SetWidth(28).SetHeight(28);
-            rowLabels[i] = Manager<UIManager>.Instance.AddLabel(rows[i], "", true).SetWidth(288);
+            rowPaddings[i] = (UIPaddingBehavior)Manager<UIManager>.Instance.AddPadding(rows[i]).SetWidth(0);
+            rowExpands[i] = (UIIconButtonBehavior)Manager<UIManager>.Instance.AddIconButton(rows[i], ExpandRow).SetHidden(true).SetWidth(28).SetHeight(28);
+            rowLabels[i] = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(rows[i], "", true).SetWidth(288);
             rowToggles[i] = Manager<UIManager>.Instance.AddToggle(rows[i], ToggleRow);
         }
 
         allowHoriz = Manager<UIManager>.Instance.AddHorizontalGroup(window);
         Manager<UIManager>.Instance.AddPadding(allowHoriz).SetWidth(100);
-        disallowAllButton = Manager<UIManager>.Instance.AddButton(allowHoriz, "Disallow All", PreventAll).SetWidth(130);
-        allowAllButton = Manager<UIManager>.Instance.AddButton(allowHoriz, "Allow All", AllowAll).SetWidth(130);
+        disallowAllButton = (UIButtonBehavior)Manager<UIManager>.Instance.AddButton(allowHoriz, "Disallow All", PreventAll).SetWidth(130);
+        allowAllButton = (UIButtonBehavior)Manager<UIManager>.Instance.AddButton(allowHoriz, "Allow All", AllowAll).SetWidth(130);
 
         //Add additional UI for custom properties managed by other mods:
         Manager<SelectionManager>.Instance.AddGenericPropertyUI(window);

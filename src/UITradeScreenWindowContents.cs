@@ -348,7 +348,7 @@ public class UITradeScreenWindowContents : UIWindowContents
         this.window.SetSprite(null);
 
         // trade panel
-        this.tradeWithLabel = Manager<UIManager>.Instance.AddLabel(this.window, "Trade")
+        this.tradeWithLabel = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(this.window, "Trade")
             .SetFontStyle(FontStyles.Bold | FontStyles.SmallCaps)
             .SetFont(ManagerBehavior.Instance.texturina)
             .SetMaterial(ManagerBehavior.Instance.texturinaSemiBold)
@@ -358,7 +358,7 @@ public class UITradeScreenWindowContents : UIWindowContents
             .SizeHeightToContent()
             ;
 
-        UIWindowBehavior popup = Manager<UIManager>.Instance.AddWindow(this.window)
+        UIWindowBehavior popup = (UIWindowBehavior)Manager<UIManager>.Instance.AddWindow(this.window)
             .SetSprite(ToolsUIAssets.Instance.window)
             .SetPadding(new(36, 36, 18, 18))
         ;

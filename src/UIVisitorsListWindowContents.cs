@@ -142,25 +142,25 @@ public class UIVisitorsListWindowContents : UIWindowContents {
 
 		// The scroll list reuses DisplayedVisitors rows and calls DisplayVisitor or
 		// DisplayBlankVisitor for each of them.
-		visitorsScroll = Manager<UIManager>.Instance.AddVerticalScrollList(window, DisplayedVisitors, DisplayVisitor, DisplayBlankVisitor).SetArrowsLeft(true).SetRaycastTarget(false);
+		visitorsScroll = (UIVerticalScrollList)Manager<UIManager>.Instance.AddVerticalScrollList(window, DisplayedVisitors, DisplayVisitor, DisplayBlankVisitor).SetArrowsLeft(true).SetRaycastTarget(false);
 
 		for (int i = 0; i < DisplayedVisitors; i++) {
 			VisitorSlot slot = new VisitorSlot();
 			slot.horiz = Manager<UIManager>.Instance.AddHorizontalGroup(visitorsScroll);
 			slot.horiz.SetChildAlignment(TextAnchor.MiddleLeft).SetSpacing(8);
-			slot.hover = Manager<UIManager>.Instance.AddPadding(slot.horiz).SetAnchoredPositionWithAnchors(Vector3.zero, Vector2.zero, Vector2.one);
+			slot.hover = (UIPaddingBehavior)Manager<UIManager>.Instance.AddPadding(slot.horiz).SetAnchoredPositionWithAnchors(Vector3.zero, Vector2.zero, Vector2.one);
 			slot.hover.SetTooltipProvider(VisitorTooltipProvider).AddLeftClickHandler(ClickedVisitor);
-			UIPaddingBehavior portraitPadding = Manager<UIManager>.Instance.AddPadding(slot.horiz).SetWidth(40).SetHeight(40);
-			slot.portrait = Manager<UIManager>.Instance.AddImage(portraitPadding, null).AddOutline().SetMaterial(ManagerBehavior.Instance.PortraitMaterial).SetWidth(48).SetHeight(48).SetAnchoredPosition(Vector3.zero).SetRaycastTarget(false);
+			UIPaddingBehavior portraitPadding = (UIPaddingBehavior)Manager<UIManager>.Instance.AddPadding(slot.horiz).SetWidth(40).SetHeight(40);
+			slot.portrait = (UIImageBehavior)Manager<UIManager>.Instance.AddImage(portraitPadding, null).AddOutline().SetMaterial(ManagerBehavior.Instance.PortraitMaterial).SetWidth(48).SetHeight(48).SetAnchoredPosition(Vector3.zero).SetRaycastTarget(false);
 
 			slot.vert = Manager<UIManager>.Instance.AddVerticalGroup(slot.horiz);
-			slot.name = Manager<UIManager>.Instance.AddLabel(slot.vert, "").SetAlignment(TextAlignmentOptions.TopLeft).SetWidth(130);
-			slot.faction = Manager<UIManager>.Instance.AddLabel(slot.vert, "").SetAlignment(TextAlignmentOptions.TopLeft).SetFontColor(ManagerBehavior.Instance.headerTextColor).SetAutoSize(true, DisplayedVisitors, 14).SetWidth(130);
+			slot.name = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(slot.vert, "").SetAlignment(TextAlignmentOptions.TopLeft).SetWidth(130);
+			slot.faction = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(slot.vert, "").SetAlignment(TextAlignmentOptions.TopLeft).SetFontColor(ManagerBehavior.Instance.headerTextColor).SetAutoSize(true, DisplayedVisitors, 14).SetWidth(130);
 			
-			UIPaddingBehavior lodgingPadding = Manager<UIManager>.Instance.AddPadding(slot.horiz).SetWidth(22).SetHeight(40);
-			slot.lodging = Manager<UIManager>.Instance.AddItemIcon(lodgingPadding).SetStats(true).AddLeftClickHandler(ClickedLodging).SetWidth(30).SetHeight(40);
+			UIPaddingBehavior lodgingPadding = (UIPaddingBehavior)Manager<UIManager>.Instance.AddPadding(slot.horiz).SetWidth(22).SetHeight(40);
+			slot.lodging = (UIItemIconBehavior)Manager<UIManager>.Instance.AddItemIcon(lodgingPadding, null).SetStats(true).AddLeftClickHandler(ClickedLodging).SetWidth(30).SetHeight(40);
 
-			slot.trade = Manager<UIManager>.Instance.AddButton(slot.horiz, "Trade", TradeWithVisitor).SetHidden(true).SetWidth(65);
+			slot.trade = (UIButtonBehavior)Manager<UIManager>.Instance.AddButton(slot.horiz, "Trade", TradeWithVisitor).SetHidden(true).SetWidth(65);
 			slot.trade.SetTooltipProvider(TradeTooltipProvider);
 
 			// displays and slots share an index with the rows of the scroll list, so row i always

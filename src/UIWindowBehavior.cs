@@ -73,7 +73,7 @@ public class UIWindowBehavior : UILayoutBehavior {
         return image.color.a == 0f;
     }
 
-    public bool FadeIn(float over) {
+    public bool FadeIn(float over = 0.25f) {
         // Refused while any animation runs, so a fade never overlaps another; the return value
         // says whether it started.
         if (anims.hasAnimations) { return false; }
@@ -81,7 +81,7 @@ public class UIWindowBehavior : UILayoutBehavior {
         return true;
     }
 
-    public bool FadeOut(float over) {
+    public bool FadeOut(float over = 0.25f) {
         if (anims.hasAnimations) { return false; }
         FadeTo(over, 1f, 0f);
         return true;

@@ -76,10 +76,10 @@ public class UIWorkbenchJobRuleWindowContents : UIWindowContents {
 		
 		// Empty padding, zero spacing and a clear colour let this window sit inside the job
 		// details panel without adding its own frame.
-		window.SetPadding(new RectOffset()).SetSpacing(0).SetColor(Color.clear);
+		((UIWindowBehavior)window.SetPadding(new RectOffset()).SetSpacing(0)).SetColor(Color.clear);
 
 		ruleLayout = Manager<UIManager>.Instance.AddHorizontalGroup(window).SetChildAlignment(TextAnchor.MiddleLeft);
-		ruleButton = Manager<UIManager>.Instance.AddButton(ruleLayout, caption, ChooseType).SetWidth(120);
+		ruleButton = (UIButtonBehavior)Manager<UIManager>.Instance.AddButton(ruleLayout, caption, ChooseType).SetWidth(120);
 	}
 }
 
@@ -164,18 +164,18 @@ public class UIQuantityWorkbenchJobRuleWindowContents : UIWorkbenchJobRuleWindow
 	protected override void Awake() {
 		base.Awake();
 
-		remainingInput = Manager<UIManager>.Instance.AddInputBox(ruleLayout, "").SetWidth(70);
+		remainingInput = (UIInputBoxBehavior)Manager<UIManager>.Instance.AddInputBox(ruleLayout, "").SetWidth(70);
 		remainingInput.AddEndEditHandler(RemainingEdited);
 		// The held handler repeats the step while the button is kept pressed.
-		remainingMinusButton = Manager<UIManager>.Instance.AddIconButton(ruleLayout, MinusRemaining).SetIcon(ManagerBehavior.Instance.minusUISprite.texture).SetWidth(28).SetHeight(28).AddLeftHeldHandler(MinusRemaining);
-		remainingPlusButton = Manager<UIManager>.Instance.AddIconButton(ruleLayout, PlusRemaining).SetIcon(ManagerBehavior.Instance.plusUISprite.texture).SetWidth(28).SetHeight(28).AddLeftHeldHandler(PlusRemaining);
+		remainingMinusButton = (UIIconButtonBehavior)Manager<UIManager>.Instance.AddIconButton(ruleLayout, MinusRemaining).SetIcon(ManagerBehavior.Instance.minusUISprite.texture).SetWidth(28).SetHeight(28).AddLeftHeldHandler(MinusRemaining);
+		remainingPlusButton = (UIIconButtonBehavior)Manager<UIManager>.Instance.AddIconButton(ruleLayout, PlusRemaining).SetIcon(ManagerBehavior.Instance.plusUISprite.texture).SetWidth(28).SetHeight(28).AddLeftHeldHandler(PlusRemaining);
 
 		minValueLayout = Manager<UIManager>.Instance.AddHorizontalGroup(window).SetChildAlignment(TextAnchor.MiddleLeft);
-		minValueLabel = Manager<UIManager>.Instance.AddLabel(minValueLayout, "With Value:").SetWidth(120);
-		minValueInput = Manager<UIManager>.Instance.AddInputBox(minValueLayout, "").SetWidth(70);
+		minValueLabel = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(minValueLayout, "With Value:").SetWidth(120);
+		minValueInput = (UIInputBoxBehavior)Manager<UIManager>.Instance.AddInputBox(minValueLayout, "").SetWidth(70);
 		minValueInput.AddEndEditHandler(MinValueEdited);
-		minValueMinusButton = Manager<UIManager>.Instance.AddIconButton(minValueLayout, MinusMinValue).SetIcon(ManagerBehavior.Instance.minusUISprite.texture).SetWidth(28).SetHeight(28).AddLeftHeldHandler(MinusMinValue);
-		minValuePlusButton = Manager<UIManager>.Instance.AddIconButton(minValueLayout, PlusMinValue).SetIcon(ManagerBehavior.Instance.plusUISprite.texture).SetWidth(28).SetHeight(28).AddLeftHeldHandler(PlusMinValue);
+		minValueMinusButton = (UIIconButtonBehavior)Manager<UIManager>.Instance.AddIconButton(minValueLayout, MinusMinValue).SetIcon(ManagerBehavior.Instance.minusUISprite.texture).SetWidth(28).SetHeight(28).AddLeftHeldHandler(MinusMinValue);
+		minValuePlusButton = (UIIconButtonBehavior)Manager<UIManager>.Instance.AddIconButton(minValueLayout, PlusMinValue).SetIcon(ManagerBehavior.Instance.plusUISprite.texture).SetWidth(28).SetHeight(28).AddLeftHeldHandler(PlusMinValue);
 	}
 
 	public override void Refresh() {
@@ -291,17 +291,17 @@ public class UIMaintainWorkbenchJobRuleWindowContents : UIWorkbenchJobRuleWindow
 	protected override void Awake() {
 		base.Awake();
 
-		minimumInput = Manager<UIManager>.Instance.AddInputBox(ruleLayout, "").SetWidth(70);
+		minimumInput = (UIInputBoxBehavior)Manager<UIManager>.Instance.AddInputBox(ruleLayout, "").SetWidth(70);
 		minimumInput.AddEndEditHandler(MinimumEdited);
-		minimumMinusButton = Manager<UIManager>.Instance.AddIconButton(ruleLayout, MinusMinimum).SetIcon(ManagerBehavior.Instance.minusUISprite.texture).SetWidth(28).SetHeight(28).AddLeftHeldHandler(MinusMinimum);
-		minimumPlus = Manager<UIManager>.Instance.AddIconButton(ruleLayout, PlusMinimum).SetIcon(ManagerBehavior.Instance.plusUISprite.texture).SetWidth(28).SetHeight(28).AddLeftHeldHandler(PlusMinimum);
+		minimumMinusButton = (UIIconButtonBehavior)Manager<UIManager>.Instance.AddIconButton(ruleLayout, MinusMinimum).SetIcon(ManagerBehavior.Instance.minusUISprite.texture).SetWidth(28).SetHeight(28).AddLeftHeldHandler(MinusMinimum);
+		minimumPlus = (UIIconButtonBehavior)Manager<UIManager>.Instance.AddIconButton(ruleLayout, PlusMinimum).SetIcon(ManagerBehavior.Instance.plusUISprite.texture).SetWidth(28).SetHeight(28).AddLeftHeldHandler(PlusMinimum);
 
 		minValueLayout = Manager<UIManager>.Instance.AddHorizontalGroup(window).SetChildAlignment(TextAnchor.MiddleLeft);
-		minValueLabel = Manager<UIManager>.Instance.AddLabel(minValueLayout, "With Value:").SetWidth(120);
-		minValueInput = Manager<UIManager>.Instance.AddInputBox(minValueLayout, "").SetWidth(70);
+		minValueLabel = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(minValueLayout, "With Value:").SetWidth(120);
+		minValueInput = (UIInputBoxBehavior)Manager<UIManager>.Instance.AddInputBox(minValueLayout, "").SetWidth(70);
 		minValueInput.AddEndEditHandler(MinValueEdited);
-		minValueMinusButton = Manager<UIManager>.Instance.AddIconButton(minValueLayout, MinusMinValue).SetIcon(ManagerBehavior.Instance.minusUISprite.texture).SetWidth(28).SetHeight(28).AddLeftHeldHandler(MinusMinValue);
-		minValuePlusButton = Manager<UIManager>.Instance.AddIconButton(minValueLayout, PlusMinValue).SetIcon(ManagerBehavior.Instance.plusUISprite.texture).SetWidth(28).SetHeight(28).AddLeftHeldHandler(PlusMinValue);
+		minValueMinusButton = (UIIconButtonBehavior)Manager<UIManager>.Instance.AddIconButton(minValueLayout, MinusMinValue).SetIcon(ManagerBehavior.Instance.minusUISprite.texture).SetWidth(28).SetHeight(28).AddLeftHeldHandler(MinusMinValue);
+		minValuePlusButton = (UIIconButtonBehavior)Manager<UIManager>.Instance.AddIconButton(minValueLayout, PlusMinValue).SetIcon(ManagerBehavior.Instance.plusUISprite.texture).SetWidth(28).SetHeight(28).AddLeftHeldHandler(PlusMinValue);
 	}
 
 	public override void Refresh() {

@@ -27,9 +27,9 @@ public class UIYesNoPopupWindowContents : UIWindowContents
         window.SetChildAlignment(TextAnchor.UpperCenter);
         window.SetSpacing(6);
 
-        titleLabel = Manager<UIManager>.Instance.AddLabel(window, "", false).SetFontStyle(TMPro.FontStyles.Bold).SetFontSize(24).SetAlignment(TMPro.TextAlignmentOptions.Center).SetFontColor(ManagerBehavior.Instance.titleTextColor).SetWrapping(true).SizeHeightToContent().SetWidth(400);
+        titleLabel = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(window, "", false).SetFontStyle(TMPro.FontStyles.Bold).SetFontSize(24).SetAlignment(TMPro.TextAlignmentOptions.Center).SetFontColor(ManagerBehavior.Instance.titleTextColor).SetWrapping(true).SizeHeightToContent().SetWidth(400);
 
-        textLabel = Manager<UIManager>.Instance.AddLabel(window, "", false).SetAlignment(TMPro.TextAlignmentOptions.Center).SetWrapping(true).SizeHeightToContent().SetWidth(400);
+        textLabel = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(window, "", false).SetAlignment(TMPro.TextAlignmentOptions.Center).SetWrapping(true).SizeHeightToContent().SetWidth(400);
 
         UIElementBehavior horiz = Manager<UIManager>.Instance.AddHorizontalGroup(window);
         // Both buttons always close the window; handlers from the setters are added alongside.

@@ -123,7 +123,7 @@ public class ValuationsWindowContents : UIWindowContents
                 }
                 if (texture != null)
                 {
-                    UIPaddingBehavior symbols = Manager<UIManager>.Instance.AddPadding(symbolLayout)
+                    UIPaddingBehavior symbols = (UIPaddingBehavior)Manager<UIManager>.Instance.AddPadding(symbolLayout)
                         .SetWidth((bucket == 4 || bucket == 0) ? 18f : 12f)
                         .SetHeight(18f)
                     ;

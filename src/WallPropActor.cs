@@ -254,21 +254,21 @@ public class WallPropActor : PropActor {
     /// </summary>
     public override void VisitReplaces(Action<PropActor> visitor, PropState state = PropState.PlacedStartedOrCompleted) {
         //Wall
-        var replacesRailing = Manager<PropManager>.Instance.PropCategoryAt(this.tilePos, "Oct.Props.Categories.Walls", state, OnX(rot.iyaw) ? PropYaw.NinetyOrTwoSeventy : PropYaw.ZeroOrOneEighty, exceptProp: this);
+        var replacesRailing = Manager<PropManager>.Instance.PropCategoryAt(this.tilePos, "Oct.Props.Categories.Walls", state, OnX(rot.iyaw) ? PropYaw.NinetyOrTwoSeventy : PropYaw.ZeroOrOneEighty, ignore: this);
         if (replacesRailing != null) {
             visitor(replacesRailing);
             return;
         }
 
         //Fence
-        var replacesFence = Manager<PropManager>.Instance.PropCategoryAt(this.tilePos, "Oct.Props.Categories.Fences", state, OnX(rot.iyaw) ? PropYaw.NinetyOrTwoSeventy : PropYaw.ZeroOrOneEighty, exceptProp: this);
+        var replacesFence = Manager<PropManager>.Instance.PropCategoryAt(this.tilePos, "Oct.Props.Categories.Fences", state, OnX(rot.iyaw) ? PropYaw.NinetyOrTwoSeventy : PropYaw.ZeroOrOneEighty, ignore: this);
         if (replacesFence != null) {
             visitor(replacesFence);
             return;
         }
 
         //Door
-        var replacesDoor = Manager<PropManager>.Instance.PropCategoryAt(this.tilePos, "Oct.Props.Categories.Doors", state, OnX(rot.iyaw) ? PropYaw.NinetyOrTwoSeventy : PropYaw.ZeroOrOneEighty, exceptProp: this);
+        var replacesDoor = Manager<PropManager>.Instance.PropCategoryAt(this.tilePos, "Oct.Props.Categories.Doors", state, OnX(rot.iyaw) ? PropYaw.NinetyOrTwoSeventy : PropYaw.ZeroOrOneEighty, ignore: this);
         if (replacesDoor != null) {
             visitor(replacesDoor);
             return;

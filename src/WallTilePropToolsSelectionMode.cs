@@ -22,7 +22,7 @@ public class WallTilePropToolsSelectionMode : PropToolsSelectionMode
         WallPos selectionWallPos = wall;
         // The two flags tell the selection which wall building mode is active, attached or
         // replacement.
-        if (Manager<SelectionManager>.Instance.SelectWall(out selectionWallPos, Manager<PropManager>.Instance.buildMode == BuildingMode.WallAttached, Manager<PropManager>.Instance.buildMode == BuildingMode.WallReplacement))
+        if (Manager<SelectionManager>.Instance.SelectWall(ref selectionWallPos, Manager<PropManager>.Instance.buildMode == BuildingMode.WallAttached, Manager<PropManager>.Instance.buildMode == BuildingMode.WallReplacement))
         {
             // Refreshes only on a changed wall, so hovering the same wall does no extra work.
             if (wall != selectionWallPos)

@@ -141,7 +141,7 @@ public class WorkbenchPropActor : ProductionPropActor
 		// other tile is blocked.
 		if (query == BlockingQuery.Items && from != tilePos)
 		{
-			return new BlockingResult(blocks: true, this);
+			return new BlockingResult(blocked: true, this);
 		}
 		return base.IsBlocking(actor, query, from, delta);
 	}
@@ -186,7 +186,7 @@ public class WorkbenchPropActor : ProductionPropActor
 		{
 			foreach (Command command in commands)
 			{
-				visitor.VisitSharedCommandProperty(command.type.name, null, command, show: true);
+				visitor.VisitSharedCommandProperty(command.type.name, null, command, available: true);
 			}
 		}
 	}
@@ -202,7 +202,7 @@ public class WorkbenchPropActor : ProductionPropActor
 		// block.
 		if (workbenchType.requireNearbyBurner && Manager<PropManager>.Instance.CastHeatSource(tilePos, faction, 3, 3, reservedBy) == null)
 		{
-			return new CommandStatus("Requires Nearby Heat Source", warning: true);
+			return new CommandStatus("Requires Nearby Heat Source");
 		}
 		return CommandStatus.None;
 	}

@@ -70,7 +70,7 @@ public class Zone : Actor
 		float magnitude = float.MaxValue;
 		interactPos = Vector3.negativeInfinity;
 		foreach(TilePos tilePos in this.tiles) {
-			TilePos navPos = Manager<PathingManager>.Instance.ResolveNavPos(tilePos, blockingQuery: BlockingQuery.Pathing);
+			TilePos navPos = Manager<PathingManager>.Instance.ResolveNavPos(tilePos, query: BlockingQuery.Pathing);
 			Vector3 vector = navPos;
 			if(Manager<PathingManager>.Instance.IsWalkableAndReachable(actor, navPos)) {
 				float num = OctoberMath.DiffIgnoreFloorHeight(vector, from).magnitude;

@@ -246,7 +246,7 @@ public class ZoneManager : Manager<ZoneManager> {
                             return;
                         }
                         
-                        if(Manager<PathingManager>.Instance.IsBlocked(refActor, BlockingQuery.Nearby, potTile, step, potTile == posResult, invertHighRamp: true).blocked) {
+                        if(Manager<PathingManager>.Instance.IsBlocked(refActor, BlockingQuery.Nearby, potTile, step, potTile == posResult).blocked) {
                             return;
                         }
                         

@@ -40,7 +40,7 @@ namespace Oct.Selection
 
 		public override void AddUI(UIElementBehavior parent){
 			base.AddUI(parent);
-			this.iconButton = Manager<UIManager>.Instance.AddIconButton(Manager<SelectionManager>.Instance.uiWindowContainer,this.Pressed)
+			this.iconButton = (UIIconButtonBehavior)Manager<UIManager>.Instance.AddIconButton(Manager<SelectionManager>.Instance.uiWindowContainer,this.Pressed)
 				.SetIcon(this.icon)
 				.SetIconSize(48f)
 				.SetText(this.name)

@@ -62,7 +62,7 @@ namespace Oct.Selection
 			this.layout = Manager<UIManager>.Instance.AddVerticalGroup(this.horiz);
 
 			foreach(string text in this.values){
-				this.labels.Add(Manager<UIManager>.Instance.AddLabel(this.layout,text,false).SetFontColor(ManagerBehavior.Instance.textColor).SizeWidthToContent());
+				this.labels.Add((UILabelBehavior)Manager<UIManager>.Instance.AddLabel(this.layout,text,false).SetFontColor(ManagerBehavior.Instance.textColor).SizeWidthToContent());
 			}
 
 		}
@@ -77,7 +77,7 @@ namespace Oct.Selection
 				if(lix < this.labels.Count)
 					this.labels[lix].SetText(this.values[lix]).SetActive(true);
 				else
-					this.labels.Add(Manager<UIManager>.Instance.AddLabel(this.layout,this.values[lix],false).SetFontColor(ManagerBehavior.Instance.textColor).SizeWidthToContent());
+					this.labels.Add((UILabelBehavior)Manager<UIManager>.Instance.AddLabel(this.layout,this.values[lix],false).SetFontColor(ManagerBehavior.Instance.textColor).SizeWidthToContent());
 
 			}
 			// Surplus labels from a longer earlier list are hidden, not destroyed, so they can be

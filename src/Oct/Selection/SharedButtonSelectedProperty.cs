@@ -37,7 +37,7 @@ namespace Oct.Selection
 		}
 
 		public override void AddUI(UIElementBehavior parent){
-			this.interactButton = Manager<UIManager>.Instance.AddButton(parent,this.name + (this.count > 1 ? " x" + this.count : ""),null)
+			this.interactButton = (UIButtonBehavior)Manager<UIManager>.Instance.AddButton(parent,this.name + (this.count > 1 ? " x" + this.count : ""),null)
 			.SetUsable(this.count > 0)
 			.SetWidth(200f)
 			;

@@ -54,7 +54,7 @@ namespace Oct.Selection
 		public override void AddUI(UIElementBehavior parent){
 			base.AddUI(parent);
 			
-			this.choiceButton = Manager<UIManager>.Instance.AddButton(this.horiz,this.value,null)
+			this.choiceButton = (UIButtonBehavior)Manager<UIManager>.Instance.AddButton(this.horiz,this.value,null)
 				.SetUsable(this.enabled)
 				.SetWidth(100f)
 				.SetHeight(30f)

@@ -55,7 +55,7 @@ namespace Oct.Selection
 		public override void AddUI(UIElementBehavior parent){
 			base.AddUI(parent);
 			
-			this.choiceButton = Manager<UIManager>.Instance.AddIconButton(this.horiz,this.ChooseColor)
+			this.choiceButton = (UIIconButtonBehavior)Manager<UIManager>.Instance.AddIconButton(this.horiz,this.ChooseColor)
 				.SetStretchIcon(true)
 				.SetWidth(100f)
 				.SetHeight(30f)

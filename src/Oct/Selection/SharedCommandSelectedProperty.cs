@@ -172,7 +172,7 @@ namespace Oct.Selection
 			bool anyBlock = this.AnyBlocked();
 			// Check icon means all issued, tilde means some issued, none means none issued. The
 			// button still works when all are issued, so they can be cancelled.
-			this.issueButton = Manager<UIManager>.Instance.AddIconButton(this.horiz,this.Issue)
+			this.issueButton = (UIIconButtonBehavior)Manager<UIManager>.Instance.AddIconButton(this.horiz,this.Issue)
 				.SetIcon(allIssued ? ManagerBehavior.Instance.checkUISprite.texture : (anyIssued ? ManagerBehavior.Instance.tildeUISprite.texture : null))
 				.SetUsable(allIssued || this.getOrIssue != null)
 				.SetHeight(28f)
@@ -183,7 +183,7 @@ namespace Oct.Selection
 			this.issueButton.SetTooltipProvider(this.IssueTooltip);
 			
 
-			this.prioritizeButton = Manager<UIManager>.Instance.AddIconButton(this.horiz,this.Prioritize)
+			this.prioritizeButton = (UIIconButtonBehavior)Manager<UIManager>.Instance.AddIconButton(this.horiz,this.Prioritize)
 				.SetIcon(allPrior ? ManagerBehavior.Instance.prioritizeUISprite.texture : (anyPrior ? ManagerBehavior.Instance.tildeUISprite.texture : null))
 				.SetUsable(this.existing.Count > 0)
 				.SetHeight(28f)
@@ -221,7 +221,7 @@ namespace Oct.Selection
 			// The large icon button goes in the shared window container rather than this row and
 			// takes the issue hotkey. Without it, the small issue button takes the hotkey.
 			if(this.includeIconToggle){
-				this.iconButton = Manager<UIManager>.Instance.AddIconButton(Manager<SelectionManager>.Instance.uiWindowContainer,this.Issue)
+				this.iconButton = (UIIconButtonBehavior)Manager<UIManager>.Instance.AddIconButton(Manager<SelectionManager>.Instance.uiWindowContainer,this.Issue)
 					.SetIcon((this.commandType != null && this.commandType.icon != null ? this.commandType.icon.icon : null))
 					.SetIconSize(36f)
 					.SetText(this.name)

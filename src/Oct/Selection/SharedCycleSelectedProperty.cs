@@ -46,7 +46,7 @@ namespace Oct.Selection
 		public override void AddUI(UIElementBehavior parent){
 			base.AddUI(parent);
 			
-			this.button = Manager<UIManager>.Instance.AddButton(this.horiz,this.value,null)
+			this.button = (UIButtonBehavior)Manager<UIManager>.Instance.AddButton(this.horiz,this.value,null)
 				.SetUsable(this.enabled)
 				.SetWidth(100f)
 				.SetHeight(30f)

@@ -68,7 +68,7 @@ namespace Oct.Selection
 		public override void AddUI(UIElementBehavior parent){
 			base.AddUI(parent);
 			
-			this.slider = Manager<UIManager>.Instance.AddSlider(this.horiz)
+			this.slider = (UISliderBehavior)Manager<UIManager>.Instance.AddSlider(this.horiz)
 			.SetMinValue(this.min)
 			.SetMaxValue(this.max)
 			.SetValue(this.value/this.count)
@@ -77,7 +77,7 @@ namespace Oct.Selection
 			.SetWidth(100f)
 			;
 
-			this.label = Manager<UIManager>.Instance.AddLabel(this.horiz,null,false)
+			this.label = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(this.horiz,null,false)
 			.SetWidth(50f)
 			;
 

@@ -37,7 +37,7 @@ namespace Oct.Selection
 		public override void AddUI(UIElementBehavior parent){
 			base.AddUI(parent);
 
-			this.label = Manager<UIManager>.Instance.AddLabel(this.horiz,this.value.ToString(),false)
+			this.label = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(this.horiz,this.value.ToString(),false)
 			.SetFontColor(ManagerBehavior.Instance.textColor)
 			.SizeWidthToContent()
 			;

@@ -33,7 +33,7 @@ namespace Oct.Selection
 		public override void AddUI(UIElementBehavior parent){
 			base.AddUI(parent);
 
-			this.label = Manager<UIManager>.Instance.AddLabel(this.horiz,this.text,false).SetFontColor(ManagerBehavior.Instance.textColor).SizeWidthToContent();
+			this.label = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(this.horiz,this.text,false).SetFontColor(ManagerBehavior.Instance.textColor).SizeWidthToContent();
 
 		}
 	

@@ -44,7 +44,7 @@ namespace Oct.Selection
 		public override void AddUI(UIElementBehavior parent){
 			base.AddUI(parent);
 
-			this.label = Manager<UIManager>.Instance.AddLabel(this.horiz,(this.approx ? ("~"+this.value.ToString()) : this.value.ToString()) ,false)
+			this.label = (UILabelBehavior)Manager<UIManager>.Instance.AddLabel(this.horiz,(this.approx ? ("~"+this.value.ToString()) : this.value.ToString()) ,false)
 			.SetFontColor(ManagerBehavior.Instance.textColor)
 			.SizeWidthToContent()
 			;

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine, UnityEngine.Audio): audio sources, clips, mixers and the DSP clock. Nothing is heard; settings are kept, a source plays from Play until Stop (or until its clip's length, when known, has run out), and dspTime follows Time.realtimeSinceStartup.
+// Stand-in for the Unity engine (UnityEngine, UnityEngine.Audio): audio sources, clips, mixers and the DSP clock. Nothing is heard; settings are kept, a source plays from Play until Stop (or until its clip's length has run out: a clip of unknown length (0) ends at once), and dspTime follows Time.realtimeSinceStartup.
 using System;
 using System.Collections.Generic;
 using UnityEngine.Audio;
@@ -75,7 +75,7 @@ namespace UnityEngine
 				double now = AudioSettings.dspTime;
 				if (end > 0.0 && now >= end)
 					return false;
-				return loop || clip.length <= 0f || now < start + clip.length / Math.Abs(pitch);
+				return loop || now < start + clip.length / Math.Abs(pitch);
 			}
 		}
 
