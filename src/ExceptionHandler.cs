@@ -41,9 +41,9 @@ public class ExceptionHandler : MonoBehaviour
                 // Saves ending in ".gz" are attached as they are; others are gzip-compressed in
                 // memory first.
                 if(ManagerBehavior.Instance.filename.Substring(ManagerBehavior.Instance.filename.Length - 3, 3) == ".gz") {
-                    data = File.ReadAllBytes(Application.persistentDataPath + "\\" + ManagerBehavior.Instance.filename);
+                    data = File.ReadAllBytes(Application.persistentDataPath + "/" + ManagerBehavior.Instance.filename);
                 } else {
-                    FileStream s = File.Open(Application.persistentDataPath + "\\" + ManagerBehavior.Instance.filename, System.IO.FileMode.Open);
+                    FileStream s = File.Open(Application.persistentDataPath + "/" + ManagerBehavior.Instance.filename, System.IO.FileMode.Open);
                     MemoryStream mem = new MemoryStream();
                     // leaveOpen keeps mem readable after gz.Close() writes the gzip trailer, which
                     // must happen before ToArray.

@@ -818,7 +818,7 @@ public class KingdomManager : Manager<KingdomManager>
         StreamWriter file = null;
         if (Debug.isDebugBuild)
         {
-            file = new StreamWriter(Application.persistentDataPath + "\\player.party", false, System.Text.Encoding.Default);
+            file = new StreamWriter(Application.persistentDataPath + "/player.party", false, System.Text.Encoding.Default);
         }
         using (BlockOpinionBasedTransfers())
         {

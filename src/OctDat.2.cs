@@ -111,7 +111,7 @@ public class OctDatManager : Manager<OctDatManager> {
 					list.Add(str);
 				}
 				list.Sort((string key1, string key2) => key1.CompareTo(key2));
-				StreamWriter file = new StreamWriter(Application.persistentDataPath + @"\OctDat.index");
+				StreamWriter file = new StreamWriter(Application.persistentDataPath + "/OctDat.index");
 				foreach (String str in list) {
 					file.WriteLine(str);
 				}

@@ -540,7 +540,7 @@ public class OctSaveManager : Manager<OctSaveManager>
 
 			// Appends _1, _2 and so on until the name is unused, so an existing file is never
 			// overwritten.
-			while (System.IO.File.Exists(Application.persistentDataPath + "\\" + filename + ".octdebug"))
+			while (System.IO.File.Exists(Application.persistentDataPath + "/" + filename + ".octdebug"))
 			{
 				num++;
 				filename = filenameBase + "_" + num;
@@ -548,7 +548,7 @@ public class OctSaveManager : Manager<OctSaveManager>
 
 			this.saves++;
 
-			fs = new FileStream(Application.persistentDataPath + "\\" + filename + ".octdebug", FileMode.Create);
+			fs = new FileStream(Application.persistentDataPath + "/" + filename + ".octdebug", FileMode.Create);
 
 			writer.Open(fs);
 			writer.Open(fs);
@@ -560,7 +560,7 @@ public class OctSaveManager : Manager<OctSaveManager>
 				writer.GetOrAssignObjectId(manager);
 			}
 
-			UnityEngine.Debug.Log(Application.persistentDataPath + "\\" + filename + ".octdebug");
+			UnityEngine.Debug.Log(Application.persistentDataPath + "/" + filename + ".octdebug");
 
 			writer.Serialize();
 			writer.Close();
@@ -615,7 +615,7 @@ public class OctSaveManager : Manager<OctSaveManager>
 
 			string filenameBase = filename;
 
-			while (System.IO.File.Exists(Application.persistentDataPath + "\\" + filename + ".octsav.gz"))
+			while (System.IO.File.Exists(Application.persistentDataPath + "/" + filename + ".octsav.gz"))
 			{
 				num++;
 				filename = filenameBase + "_" + num;
@@ -660,7 +660,7 @@ public class OctSaveManager : Manager<OctSaveManager>
 				throw new OctSaveException("Failed to serialize all delegates!");
 			}
 			
-			Stream file = new FileStream(Application.persistentDataPath + "\\" + filename, FileMode.Create);
+			Stream file = new FileStream(Application.persistentDataPath + "/" + filename, FileMode.Create);
 			// The leaveOpen flag stops the gzip stream from closing the file itself, so the file
 			// is closed separately after the gzip data is flushed.
 			GZipStream zipFile = new GZipStream(file, System.IO.Compression.CompressionLevel.Fastest, true);
@@ -673,7 +673,7 @@ public class OctSaveManager : Manager<OctSaveManager>
 
 			fs.Close();
 
-			Debug.Log(Application.persistentDataPath + "\\" + filename);
+			Debug.Log(Application.persistentDataPath + "/" + filename);
 
 			success = true;
 		}
@@ -738,7 +738,7 @@ public class OctSaveManager : Manager<OctSaveManager>
 			path = Application.persistentDataPath;
 		}
 
-		string filepath = path + "\\" + filename;
+		string filepath = path + "/" + filename;
 
 		if (!File.Exists(filepath))
 		{
@@ -821,7 +821,7 @@ public class OctSaveManager : Manager<OctSaveManager>
 			path = Application.persistentDataPath;
 		}
 
-		string filepath = path + "\\" + filename;
+		string filepath = path + "/" + filename;
 
 		if (!File.Exists(filepath))
 		{

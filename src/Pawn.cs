@@ -1563,7 +1563,7 @@ public class Pawn : ISubject, IOctSavePostLoad, IConversationSpeaker, IGrammarIs
     StreamWriter debugOutput = null;
 
     if (Debug.isDebugBuild && debugExtension != null)
-      debugOutput = new StreamWriter(Application.persistentDataPath + "\\" + "chooseTopic." + debugExtension, false, Encoding.Default);
+      debugOutput = new StreamWriter(Application.persistentDataPath + "/" + "chooseTopic." + debugExtension, false, Encoding.Default);
 
     // Half the time with a listener, envoys steer toward the target kingdom's ruler when home and
     // their own ruler when away; a pawn at home facing a visiting party talks about its own ruler.

@@ -175,7 +175,7 @@ public class WorkInstinct : Instinct {
 		if(Manager<TimeManager>.Instance.seconds >= nextPriorityCheck) {
 			var writer = (TextWriter)null;
 			if(Debug.isDebugBuild && LogPriorities) {
-				writer = new StreamWriter(Application.persistentDataPath + "\\" + instincts.character.GetName() + ".priorities", false, Encoding.Default);
+				writer = new StreamWriter(Application.persistentDataPath + "/" + instincts.character.GetName() + ".priorities", false, Encoding.Default);
 			}
 
 			desiredCommand = null;
