@@ -1,10 +1,51 @@
+using System.IO;
 using Xunit;
 
+/// <summary>The game's singletons are static: every test that starts the game runs in this one collection, one at a time.</summary>
+[CollectionDefinition("Game", DisableParallelization = true)]
+public class GameCollection { }
+
+[Collection("Game")]
 public class StartTests
 {
-	[Fact]
-	public void HostRuns()
+	/// <summary>Starts the game as the host does, with saves and PlayerPrefs in a fresh folder.</summary>
+	public static ManagerBehavior Start(bool skipMenu)
 	{
-		Assert.Equal(0, Program.Main(new string[0]));
+		ManagerBehavior.SkipMainMenu = skipMenu;
+		KingdomManager.SkipIntro = true;
+		string data = Path.Combine(Path.GetTempPath(), "game-tests", Path.GetRandomFileName());
+		Directory.CreateDirectory(data);
+		return GameScene.Build(data);
+	}
+
+	internal static void AssertNewWorld(ManagerBehavior game)
+	{
+		Assert.Equal(ManagerBehavior.GameState.Playing, game.state);
+		var kingdoms = Manager<KingdomManager>.Instance;
+		Assert.NotNull(kingdoms.playerKingdom);
+		Assert.True(kingdoms.playerKingdom.members.Count >= 2);
+		Assert.Equal(11, kingdoms.places.Count);
+		Assert.True(Manager<PathingManager>.Instance.lastReachableCount >= 256);
+	}
+
+	[Fact]
+	public void MainMenuNewGameReachesPlaying()
+	{
+		var game = Start(skipMenu: false);
+		GameScene.RunUntil(() => GameScene.FindClickable("New Game") != null, 2000);
+		foreach (string entry in new[] { "New Game", "Load Game", "Options", "Credits", "Exit" })
+			Assert.NotNull(GameScene.FindClickable(entry));
+
+		GameScene.FindClickable("New Game").LeftClick();
+		GameScene.RunUntil(() => !game.isMainMenu && game.state == ManagerBehavior.GameState.Playing, 3000);
+		AssertNewWorld(game);
+	}
+
+	[Fact]
+	public void SkipMenuReachesPlaying()
+	{
+		var game = Start(skipMenu: true);
+		GameScene.RunUntil(() => game.state == ManagerBehavior.GameState.Playing, 2000);
+		AssertNewWorld(game);
 	}
 }

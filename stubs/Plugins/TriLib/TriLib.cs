@@ -20,10 +20,13 @@ namespace TriLib
 
 	public class AssetLoader : IDisposable
 	{
-		/// <summary>Returns the wrapper object when one is given (nothing is added to it), else a new blank GameObject.</summary>
+		/// <summary>Returns the wrapper object when one is given, else a new blank GameObject; either carries the Animation
+		/// component that legacy animations load into (with no clips: the model is blank).</summary>
 		public GameObject LoadFromMemory(byte[] fileBytes, string filename, AssetLoaderOptions options = null, GameObject wrapperGameObject = null)
 		{
-			return wrapperGameObject != null ? wrapperGameObject : new GameObject();
+			GameObject model = wrapperGameObject != null ? wrapperGameObject : new GameObject();
+			if (model.GetComponent<Animation>() == null) model.AddComponent<Animation>();
+			return model;
 		}
 
 		public void Dispose() { }
