@@ -643,7 +643,7 @@ public class Kingdom : ISubject, IOctSavePostLoad
     }
 
     /// <summary>
-    /// Fills in founding time and ambition for saves lacking them, destroys Human members, and
+    /// Fills in founding time and ambition for saves lacking them, destroys animal members, and
     /// rebuilds the per-subject index that is not saved.
     /// </summary>
     public void PostLoad()
@@ -663,7 +663,7 @@ public class Kingdom : ISubject, IOctSavePostLoad
         for (int i = members.Count - 1; i >= 0; --i)
         {
             Pawn member = members[i];
-            if (member.character.type.genus == CharacterType.Genus.Humanoid)
+            if (member.character.type.genus == CharacterType.Genus.Animal)
             {
                 member.Destroy();
             }

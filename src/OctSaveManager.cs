@@ -435,9 +435,9 @@ public class OctSaveManager : Manager<OctSaveManager>
 				}
 			}
 
-			// saveType starts as None on a fresh entry, so this block runs only for an entry that
-			// was already changed from None.
-			if (typeInfo.saveType != OctSaveType.None)
+			// saveType starts as None on a fresh entry, so this block classifies each object type
+			// once, when its entry is first built.
+			if (typeInfo.saveType == OctSaveType.None)
 			{
 				object defaults = null;
 
