@@ -745,9 +745,10 @@ public class OctSaveFieldInfo {
 		// itself, and a setter call changes that box in place.
 		System.Linq.Expressions.Expression fieldExp = System.Linq.Expressions.Expression.Field(field.DeclaringType.IsValueType ? System.Linq.Expressions.Expression.Unbox(parameterInstance, field.DeclaringType) : System.Linq.Expressions.Expression.Convert(parameterInstance, field.DeclaringType), field);
 		System.Linq.Expressions.Expression valueExp = System.Linq.Expressions.Expression.Convert(parameterValue, field.FieldType);
-		System.Linq.Expressions.Expression assignExp = System.Linq.Expressions.Expression.Assign(fieldExp, valueExp);
+		// An expression cannot write a readonly field here (Nullable's hasValue is one), so those are set through reflection.
+		System.Linq.Expressions.Expression assignExp = field.IsInitOnly ? null : System.Linq.Expressions.Expression.Assign(fieldExp, valueExp);
 
-		this.setter = System.Linq.Expressions.Expression.Lambda<System.Action<object, object> > (assignExp, parameterInstance, parameterValue).Compile();
+		this.setter = field.IsInitOnly ? field.SetValue : System.Linq.Expressions.Expression.Lambda<System.Action<object, object> > (assignExp, parameterInstance, parameterValue).Compile();
 
 		System.Linq.Expressions.Expression getExp = System.Linq.Expressions.Expression.Convert(fieldExp, typeof (object));
 		this.getter = System.Linq.Expressions.Expression.Lambda<System.Func<object, object>>(getExp, parameterInstance).Compile();

@@ -1,0 +1,200 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Text;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.Rendering.PostProcessing;
+using UnityEngine.UI;
+using Xunit;
+using GameState = ManagerBehavior.GameState;
+
+/// <summary>
+/// Save, load, delete, autosave and settings, each started as the host starts the game (-skipmenu -skipintro, a fresh
+/// persistentDataPath) and driven through the menus and keys a player uses.
+/// </summary>
+[Collection("Game")]
+public class SaveLoadTests : IDisposable
+{
+	string dir;
+
+	public void Dispose() { if (dir != null) Directory.Delete(dir, true); }
+
+	/// <summary>Starts the game as the host does with -skipmenu -skipintro, saves and PlayerPrefs in a fresh folder, and runs to Playing.</summary>
+	ManagerBehavior Start()
+	{
+		PropManager.PlaceCompletedStructures = OctSaveManager.IgnoreVersionMismatch = false;
+		var mb = StartTests.Start(skipMenu: true);
+		dir = Application.persistentDataPath;
+		Wait(() => mb.state == GameState.Playing, 300);
+		return mb;
+	}
+
+	static void Wait(Func<bool> done, int frames = 100, float deltaTime = 1f / 30f) =>
+		Assert.True(GameScene.RunUntil(done, frames, deltaTime) < frames || done(), "timed out");
+
+	static void Press(Key key)
+	{
+		Keyboard.current[key].wasPressedThisFrame = true;
+		GameScene.RunUntil(() => false, 1);
+		Keyboard.current[key].wasPressedThisFrame = false;
+	}
+
+	/// <summary>Clicks a menu entry once it takes clicks.</summary>
+	static void Click(string entry)
+	{
+		Wait(() => GameScene.FindClickable(entry) != null);
+		GameScene.FindClickable(entry).LeftClick();
+	}
+
+	static UIButtonBehavior[] Buttons(string text) =>
+		ManagerBehavior.Instance.canvas.GetComponentsInChildren<UIButtonBehavior>().Where(b => !b.IsHidden() && b.GetText() == text).ToArray();
+
+	string[] Saves() => Directory.GetFiles(dir, "*.octsav*").Select(Path.GetFileName).OrderBy(f => f).ToArray();
+
+	/// <summary>Builds a stool (SaveLoad.octdat) by the player's ruler as the Build tool commits one, complete at once as with the Debug tool's Place Complete.</summary>
+	static PropActor PlaceStool()
+	{
+		var props = Manager<PropManager>.Instance;
+		var type = props.GetPropType("Stool");
+		PropManager.PlaceCompletedStructures = true;
+		props.Build(type);
+		var tile = Manager<KingdomManager>.Instance.playerKingdom.ruler.character.tilePos;
+		var stool = (PropActor)Activator.CreateInstance(type.actorType, type, -1, (Vector3)tile, 0, Manager<FactionManager>.Instance.playerFaction);
+		stool.Place();
+		props.None();
+		return stool;
+	}
+
+	[Fact]
+	public void SaveGameFromThePauseMenuWritesTheSave()
+	{
+		var mb = Start();
+		Press(Key.Escape);
+		Click("Save Game");
+		string name = Manager<KingdomManager>.Instance.playerKingdom.GetName() + ".Save 1.octsav.gz";
+		Assert.Equal(new[] { name }, Saves());
+		Assert.Equal(name, mb.filename);
+		Assert.Contains(mb.canvas.GetComponentsInChildren<UILabelBehavior>(), l => l.GetText() == "Game Saved!");
+	}
+
+	[Fact]
+	public void LoadGameRestoresTheSavedWorld()
+	{
+		var mb = Start();
+		var stool = PlaceStool();
+		var kingdoms = Manager<KingdomManager>.Instance;
+		var settings = Manager<SettingsManager>.Instance;
+		settings.SetGameFloatValue("Oct.Settings.Game.RaidChance", 0.8f);
+		string kingdom = kingdoms.playerKingdom.GetName(), ruler = kingdoms.playerKingdom.ruler.GetName();
+		var members = kingdoms.playerKingdom.members.Select(p => p.GetName()).ToArray();
+		var seconds = Manager<TimeManager>.Instance.seconds;
+		int pawns = kingdoms.pawns.Count;
+		Assert.True(members.Length >= 2);
+		Assert.True(mb.SaveGame(out string file));
+		settings.SetGameFloatValue("Oct.Settings.Game.RaidChance", 0.2f);
+
+		Press(Key.Escape);
+		Click("Load Game");
+		Wait(() => Buttons("Load").Length == 1);
+		Buttons("Load")[0].LeftClick();
+		Buttons("Yes")[0].LeftClick(); // Discard Progress?
+		Wait(() => mb.state == GameState.Loading);
+		Wait(() => mb.state == GameState.Playing, 300);
+
+		Assert.Equal(file, mb.filename);
+		Assert.Equal(kingdom, kingdoms.playerKingdom.GetName());
+		Assert.Equal(ruler, kingdoms.playerKingdom.ruler.GetName());
+		Assert.Equal(members, kingdoms.playerKingdom.members.Select(p => p.GetName()).ToArray());
+		Assert.Equal(pawns, kingdoms.pawns.Count);
+		Assert.Equal((double)seconds, (double)Manager<TimeManager>.Instance.seconds, 0.5);
+		PropActor loaded = null;
+		Manager<PropManager>.Instance.VisitPropsAt(p => loaded = p, stool.tilePos);
+		Assert.Equal("Stool", loaded?.type.name);
+		Assert.NotSame(stool, loaded);
+		Assert.Equal(0.8f, settings.GetGameFloatValue("Oct.Settings.Game.RaidChance"));
+	}
+
+	[Fact]
+	public void DeleteFromTheLoadWindowRemovesTheSave_AndASaveOfAnotherVersionIsMarked()
+	{
+		var mb = Start();
+		Assert.True(mb.SaveGame(out string file));
+		// The same save as written by another version of the game.
+		string version = Manager<OctSaveManager>.Instance.systemVersions[0];
+		byte[] data;
+		using (var gz = new GZipStream(File.OpenRead(Path.Combine(dir, file)), CompressionMode.Decompress))
+		using (var ms = new MemoryStream()) { gz.CopyTo(ms); data = ms.ToArray(); }
+		data = Encoding.Latin1.GetBytes(Encoding.Latin1.GetString(data).Replace(version, version.Substring(1) + "0"));
+		using (var gz = new GZipStream(File.Create(Path.Combine(dir, "Old.Save 1.octsav.gz")), CompressionLevel.Fastest))
+			gz.Write(data);
+		File.SetLastWriteTime(Path.Combine(dir, "Old.Save 1.octsav.gz"), DateTime.Now.AddDays(-1));
+
+		Press(Key.Escape);
+		Click("Load Game");
+		Wait(() => Buttons("Delete").Length == 2);
+		Assert.Equal(new[] { true, false }, Buttons("Load").Select(b => b.IsUsable()));
+		Assert.Single(mb.canvas.GetComponentsInChildren<UILabelBehavior>(), l => l.GetText() == "Incompatible");
+
+		Buttons("Delete")[1].LeftClick();
+		Buttons("Yes")[0].LeftClick();
+		Assert.Equal(new[] { file }, Saves());
+		Assert.Single(Buttons("Delete"));
+	}
+
+	[Fact]
+	public void AutosavesRunOnTheTimerAndTheKey_KeepingTheNewest()
+	{
+		var mb = Start();
+		Manager<SettingsManager>.Instance.SetGlobalFloatValue("Oct.Settings.Global.AutoSaves.Keep", 2);
+		// Autosave Every defaults to 10 minutes.
+		Wait(() => mb.state == GameState.AutoSaving, 70, 10f);
+		Wait(() => mb.state == GameState.Playing);
+		string kingdom = Manager<KingdomManager>.Instance.playerKingdom.GetName();
+		Assert.Equal(new[] { kingdom + ".Save 1 (Auto).octsav.gz" }, Saves());
+		for (int i = 0; i < 2; i++)
+		{
+			Press(Key.F5);
+			Assert.Equal(GameState.AutoSaving, mb.state);
+			Wait(() => mb.state == GameState.Playing);
+		}
+		Assert.Equal(new[] { kingdom + ".Save 2 (Auto).octsav.gz", kingdom + ".Save 3 (Auto).octsav.gz" }, Saves());
+	}
+
+	/// <summary>The control in the shown settings row of this name.</summary>
+	static T Control<T>(string setting) where T : Component =>
+		ManagerBehavior.Instance.canvas.GetComponentsInChildren<UILabelBehavior>().First(l => l.GetText() == setting).transform.parent.GetComponentInChildren<T>();
+
+	static bool DepthOfField() => ManagerBehavior.Instance.postVolume.sharedProfile.GetSetting<DepthOfField>().active;
+
+	[Fact]
+	public void OptionsChangeSettings_GlobalOnesGoToPlayerPrefsAndOutlastARestart()
+	{
+		var mb = Start();
+		var settings = Manager<SettingsManager>.Instance;
+		const string dof = "Oct.Settings.Global.Graphics.DepthOfField", raid = "Oct.Settings.Game.RaidChance";
+		Press(Key.Escape);
+		Click("Options");
+		foreach (var category in settings.gameSettingsCategories.Concat(settings.globalSettingsCategories))
+			Wait(() => GameScene.FindClickable(category.name) != null);
+		Click("Graphics");
+		Wait(() => Buttons("Back").Length == 1);
+		Control<UIClickableLabelBehavior>("Depth of Field").LeftClick();
+		Assert.Equal((0, false), (PlayerPrefs.GetInt(dof), DepthOfField()));
+		Control<UIClickableLabelBehavior>("Depth of Field").LeftClick(); // back to its default: the key goes
+		Assert.Equal((false, true), (PlayerPrefs.HasKey(dof), DepthOfField()));
+		Control<UIClickableLabelBehavior>("Depth of Field").LeftClick();
+		Buttons("Back")[0].LeftClick();
+		Click("Game");
+		Wait(() => Buttons("Back").Length == 1);
+		Control<Slider>("Raid Chance").value = 0.8f; // dragged
+		Assert.Equal(0.8f, settings.GetGameFloatValue(raid), 3);
+		Assert.False(PlayerPrefs.HasKey(raid));
+
+		GameScene.Build(dir); // restart: a new game
+		Assert.False(DepthOfField());
+		Assert.False(Manager<SettingsManager>.Instance.GetGlobalBoolValue(dof));
+		Assert.Equal(0.5f, Manager<SettingsManager>.Instance.GetGameFloatValue(raid));
+	}
+}
