@@ -18,9 +18,6 @@ using Prefab = ManagerBehavior.Prefab;
 /// </summary>
 public static class GameScene
 {
-	/// <summary>Unity's vertical layout group: the prefabs carry one, though no script names it.</summary>
-	sealed class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
-
 	static readonly Type[] Clickable = { typeof(Image), typeof(UIAnimationController), typeof(UIClickableBehavior) };
 	static Transform canvas, world;
 

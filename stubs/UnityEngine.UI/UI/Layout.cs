@@ -26,6 +26,8 @@ namespace UnityEngine.UI
 
 	public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
 
+	public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
+
 	public class ContentSizeFitter : UIBehaviour
 	{
 		public enum FitMode { Unconstrained = 0, MinSize = 1, PreferredSize = 2 }
