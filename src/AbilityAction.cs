@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using UnityEngine;
 
 public class AbilityActionType : IOctSaveIgnore
@@ -5,6 +6,12 @@ public class AbilityActionType : IOctSaveIgnore
     public bool self;
 
     public virtual AbilityAction Begin(Ability ability) { return null; }
+
+    /// <summary>The actors an action of this type acts on: the caster when self is set, else the ability's targets.</summary>
+    public List<Actor> TargetsOf(Ability ability)
+    {
+        return self ? new List<Actor> { ability.abilities.character } : ability.targets;
+    }
 }
 
 /// <summary>

@@ -22,7 +22,7 @@ public class EffectAbilityAction : AbilityAction
 
     public EffectAbilityAction(EffectAbilityActionType effectType, Ability ability) : base(effectType, ability)
     {
-        foreach (Actor target in effectType.self ? new List<Actor> { ability.abilities.character } : ability.targets)
+        foreach (Actor target in effectType.TargetsOf(ability))
         {
             PlayEffectOn(effectType, target);
         }

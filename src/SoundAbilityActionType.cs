@@ -20,7 +20,7 @@ public class SoundAbilityAction : AbilityAction
     public SoundAbilityAction(SoundAbilityActionType soundType, Ability ability) : base(soundType, ability)
     {
         voice = soundType.voice;
-        foreach (Actor target in soundType.self ? new List<Actor> { ability.abilities.character } : ability.targets)
+        foreach (Actor target in soundType.TargetsOf(ability))
         {
             PlaySoundOn(soundType, target);
         }

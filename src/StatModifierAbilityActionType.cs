@@ -20,7 +20,7 @@ public class StatModifierAbilityAction : AbilityAction
 
     public StatModifierAbilityAction(StatModifierAbilityActionType statModifierType, Ability ability) : base(statModifierType, ability)
     {
-        foreach (Actor target in statModifierType.self ? new List<Actor> { ability.abilities.character } : ability.targets)
+        foreach (Actor target in statModifierType.TargetsOf(ability))
         {
             if (target is Character toCharacter)
             {

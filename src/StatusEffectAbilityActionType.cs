@@ -18,7 +18,7 @@ public class StatusEffectAbilityAction : AbilityAction
 
     public StatusEffectAbilityAction(StatusEffectAbilityActionType statusEffectActionType, Ability ability) : base(statusEffectActionType, ability)
     {
-        foreach (Actor target in statusEffectActionType.self ? new List<Actor> { ability.abilities.character } : ability.targets)
+        foreach (Actor target in statusEffectActionType.TargetsOf(ability))
         {
             if (target is Character toChar)
             {
