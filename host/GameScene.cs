@@ -134,11 +134,12 @@ public static class GameScene
 			case Prefab.CandleLight: case Prefab.WallTorchLight: case Prefab.TorchLight: case Prefab.FirePitLight: g = World(typeof(Light)); break;
 			case Prefab.TileHighlight: case Prefab.Outline: case Prefab.EffectImage: case Prefab.TileImage: g = Shown(World()); break;
 			case Prefab.WallPost: g = World(typeof(PropBehavior)); Shown(New("post", g.transform, false)); break;
-			case Prefab.Terrain: case Prefab.TerrainCap: case Prefab.TerrainSkirt: g = Shown(World(typeof(TerrainBehavior))); break;
+			case Prefab.Terrain: case Prefab.TerrainCap: case Prefab.TerrainSkirt: g = Shown(World(typeof(MeshCollider), typeof(TerrainBehavior))); break;
 			case Prefab.Water: g = Shown(World(typeof(WaterBehavior))); break;
 			case Prefab.Pawn: g = Shown(World(typeof(PawnBehavior))); break;
 			case Prefab.PortraitCamera: g = World(typeof(Camera), typeof(PortraitCamera)); break;
 			case Prefab.IconCamera: g = World(typeof(Camera)); break;
+			case Prefab.Editor: g = World(); New("previewCamera", g.transform, false, typeof(Camera)); break;
 			case Prefab.WeaponTrail: case Prefab.ProjectileTrail: g = World(typeof(Ara.AraTrail)); break;
 			case Prefab.Decal: g = World(typeof(Decal), typeof(DecalBehavior)); break;
 			case Prefab.Button: g = Ui(Clickable.Prepend(typeof(UIButtonBehavior)).ToArray()); break;
@@ -152,7 +153,7 @@ public static class GameScene
 			case Prefab.Padding: g = Ui(typeof(UIPaddingBehavior), typeof(Image), typeof(HorizontalLayoutGroup)); break;
 			case Prefab.HorizontalGroup: g = Ui(typeof(UILayoutBehavior), typeof(HorizontalLayoutGroup)); break;
 			case Prefab.VerticalGroup: g = Ui(typeof(UILayoutBehavior), typeof(VerticalLayoutGroup)); break;
-			case Prefab.VerticalScroll: g = Ui(typeof(UIVerticalScrollList), typeof(HorizontalLayoutGroup)); break;
+			case Prefab.VerticalScroll: g = Ui(typeof(UIVerticalScrollList), typeof(HorizontalLayoutGroup)); New("arrowContainer", g.transform, true, typeof(LayoutElement)); break;
 			case Prefab.Slider: g = Ui(typeof(UISliderBehavior), typeof(Slider)); break;
 			case Prefab.Line: g = Ui(typeof(UILineBehavior), typeof(Image)); break;
 			case Prefab.Scene: g = Ui(typeof(Image), typeof(UIAnimationController)); Stretch(g.transform); break;
@@ -177,7 +178,7 @@ public static class GameScene
 			case Prefab.Updates: g = Ui(typeof(UIUpdatesBehavior)); break;
 			case Prefab.Hotkey: g = Ui(typeof(UIHotkeyBehavior)); break;
 			case Prefab.Sprite: g = Ui(typeof(UISpriteBehavior)); break;
-			default: g = World(); break; // art only: Wood, Wall, LowWall, Floor, Roof, BloodFountain, Debris, CellHighlight, Editor, ImageButton, GoToCursor
+			default: g = World(); break; // art only: Wood, Wall, LowWall, Floor, Roof, BloodFountain, Debris, CellHighlight, ImageButton, GoToCursor
 		}
 		foreach (var c in g.transform.GetComponentsInChildren<Component>(true)) Fill(c);
 		return g;

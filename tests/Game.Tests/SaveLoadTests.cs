@@ -8,6 +8,7 @@ using UnityEngine.InputSystem;
 using UnityEngine.Rendering.PostProcessing;
 using UnityEngine.UI;
 using Xunit;
+using static Play;
 using GameState = ManagerBehavior.GameState;
 
 /// <summary>
@@ -21,35 +22,12 @@ public class SaveLoadTests : IDisposable
 
 	public void Dispose() { if (dir != null) Directory.Delete(dir, true); }
 
-	/// <summary>Starts the game as the host does with -skipmenu -skipintro, saves and PlayerPrefs in a fresh folder, and runs to Playing.</summary>
 	ManagerBehavior Start()
 	{
-		PropManager.PlaceCompletedStructures = OctSaveManager.IgnoreVersionMismatch = false;
-		var mb = StartTests.Start(skipMenu: true);
+		var mb = Play.Start();
 		dir = Application.persistentDataPath;
-		Wait(() => mb.state == GameState.Playing, 300);
 		return mb;
 	}
-
-	static void Wait(Func<bool> done, int frames = 100, float deltaTime = 1f / 30f) =>
-		Assert.True(GameScene.RunUntil(done, frames, deltaTime) < frames || done(), "timed out");
-
-	static void Press(Key key)
-	{
-		Keyboard.current[key].wasPressedThisFrame = true;
-		GameScene.RunUntil(() => false, 1);
-		Keyboard.current[key].wasPressedThisFrame = false;
-	}
-
-	/// <summary>Clicks a menu entry once it takes clicks.</summary>
-	static void Click(string entry)
-	{
-		Wait(() => GameScene.FindClickable(entry) != null);
-		GameScene.FindClickable(entry).LeftClick();
-	}
-
-	static UIButtonBehavior[] Buttons(string text) =>
-		ManagerBehavior.Instance.canvas.GetComponentsInChildren<UIButtonBehavior>().Where(b => !b.IsHidden() && b.GetText() == text).ToArray();
 
 	string[] Saves() => Directory.GetFiles(dir, "*.octsav*").Select(Path.GetFileName).OrderBy(f => f).ToArray();
 

@@ -40,6 +40,38 @@ namespace UnityEngine
 		/// <summary>False when a sphere of radius r at p surely misses (a cheap test before the exact one).</summary>
 		internal virtual bool Near(Vector3 p, float r) => true;
 
+		/// <summary>The world box around the shape, or false when the collider has none to offer (every query then tests it).</summary>
+		internal virtual bool WorldBounds(out Vector3 min, out Vector3 max)
+		{
+			min = max = Vector3.zero;
+			return false;
+		}
+
+		/// <summary>True when the segment from o along the unit direction d for max units meets the box min..max (or starts in it).</summary>
+		internal static bool SegmentTouchesBox(Vector3 o, Vector3 d, float max, Vector3 min, Vector3 maxCorner)
+		{
+			float enter = 0f, leave = max;
+			for (int i = 0; i < 3; i++)
+			{
+				if (Math.Abs(Axis(d, i)) < 1e-9f)
+				{
+					if (Axis(o, i) < Axis(min, i) || Axis(o, i) > Axis(maxCorner, i))
+						return false;
+					continue;
+				}
+				float t1 = (Axis(min, i) - Axis(o, i)) / Axis(d, i), t2 = (Axis(maxCorner, i) - Axis(o, i)) / Axis(d, i);
+				if (t1 > t2) (t1, t2) = (t2, t1);
+				enter = Math.Max(enter, t1);
+				leave = Math.Min(leave, t2);
+				if (enter > leave)
+					return false;
+			}
+			return true;
+		}
+
+		internal static Vector3 Min(Vector3 a, Vector3 b) => new Vector3(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z));
+		internal static float Axis(Vector3 v, int i) => i == 0 ? v.x : i == 1 ? v.y : v.z;
+
 		internal static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
 
 		internal static Vector3 ClosestOnSegment(Vector3 p, Vector3 a, Vector3 b)
@@ -103,6 +135,15 @@ namespace UnityEngine
 			b = c + up * half;
 		}
 
+		internal override bool WorldBounds(out Vector3 min, out Vector3 max)
+		{
+			Segment(transform.position, transform.rotation, out Vector3 a, out Vector3 b, out float R);
+			Vector3 grow = Vector3.one * R;
+			min = Min(a, b) - grow;
+			max = Vector3.Max(a, b) + grow;
+			return true;
+		}
+
 		internal override float Distance(Vector3 p, Vector3 pos, Quaternion rot, out Vector3 normal)
 		{
 			Segment(pos, rot, out Vector3 a, out Vector3 b, out float R);
@@ -126,7 +167,8 @@ namespace UnityEngine
 
 	/// <summary>
 	/// A convex MeshCollider is the box around its mesh; a concave one is the mesh's triangles
-	/// (front faces only unless Physics.queriesHitBackfaces).
+	/// (front faces only unless Physics.queriesHitBackfaces), under a tree of boxes so that a query
+	/// tests only the triangles whose boxes it touches.
 	/// </summary>
 	public class MeshCollider : Collider
 	{
@@ -141,6 +183,14 @@ namespace UnityEngine
 		int cachedVersion = -1;
 		Vector3 cachedPos, cachedScale;
 		Quaternion cachedRot;
+
+		// The box tree over the triangles, built on the first query that reaches them: node i spans
+		// boxMin[i]..boxMax[i]; a leaf (count[i] > 0) holds the triangles order[first[i]..first[i]+count[i]),
+		// an inner node's children are nodes first[i] and first[i] + 1.
+		Vector3[] boxMin, boxMax;
+		int[] first, count, order;
+		bool treeBuilt;
+		const int LeafSize = 4;
 
 		void Refresh(Vector3 pos, Quaternion rot)
 		{
@@ -158,10 +208,89 @@ namespace UnityEngine
 			{
 				Vector3 w = world[i] = pos + rot * Scale(local[i], s);
 				if (i == 0) min = max = w;
-				min = new Vector3(Math.Min(min.x, w.x), Math.Min(min.y, w.y), Math.Min(min.z, w.z));
-				max = new Vector3(Math.Max(max.x, w.x), Math.Max(max.y, w.y), Math.Max(max.z, w.z));
+				min = Min(min, w);
+				max = Vector3.Max(max, w);
 			}
 			worldBox = new Bounds((min + max) * 0.5f, max - min);
+			treeBuilt = false;
+		}
+
+		void BuildTree()
+		{
+			int n = tris.Length / 3;
+			order = new int[n];
+			for (int i = 0; i < n; i++)
+				order[i] = i;
+			int size = Math.Max(1, 2 * n);
+			(boxMin, boxMax, first, count) = (new Vector3[size], new Vector3[size], new int[size], new int[size]);
+			int nodes = 1;
+			Build(0, 0, n, ref nodes);
+			treeBuilt = true;
+		}
+
+		// Fills node with the triangles order[start..end), split in halves along the widest spread of their centres.
+		void Build(int node, int start, int end, ref int nodes)
+		{
+			Vector3 min = Vector3.one * float.PositiveInfinity, max = -min, cmin = min, cmax = max;
+			for (int i = start; i < end; i++)
+			{
+				int t = order[i] * 3;
+				Vector3 a = world[tris[t]], b = world[tris[t + 1]], c = world[tris[t + 2]];
+				min = Min(min, Min(a, Min(b, c)));
+				max = Vector3.Max(max, Vector3.Max(a, Vector3.Max(b, c)));
+				Vector3 centre = (a + b + c) / 3f;
+				cmin = Min(cmin, centre);
+				cmax = Vector3.Max(cmax, centre);
+			}
+			(boxMin[node], boxMax[node]) = (min, max);
+			if (end - start <= LeafSize)
+			{
+				(first[node], count[node]) = (start, end - start);
+				return;
+			}
+			Vector3 spread = cmax - cmin;
+			int axis = spread.x >= spread.y && spread.x >= spread.z ? 0 : spread.y >= spread.z ? 1 : 2;
+			float[] keys = new float[end - start];
+			int[] range = new int[end - start];
+			for (int i = start; i < end; i++)
+			{
+				int t = (range[i - start] = order[i]) * 3;
+				keys[i - start] = Axis(world[tris[t]], axis) + Axis(world[tris[t + 1]], axis) + Axis(world[tris[t + 2]], axis);
+			}
+			Array.Sort(keys, range);
+			range.CopyTo(order, start);
+			int left = nodes;
+			nodes += 2;
+			(first[node], count[node]) = (left, 0);
+			int mid = (start + end) / 2;
+			Build(left, start, mid, ref nodes);
+			Build(left + 1, mid, end, ref nodes);
+		}
+
+		// Visits the leaves' triangles (their index into tris) whose node boxes, grown by r, pass the test.
+		void Visit(float r, Func<Vector3, Vector3, bool> touches, Action<int> triangle)
+		{
+			if (tris.Length < 3)
+				return;
+			if (!treeBuilt)
+				BuildTree();
+			Vector3 grow = Vector3.one * r;
+			Stack<int> stack = new Stack<int>();
+			stack.Push(0);
+			while (stack.Count > 0)
+			{
+				int node = stack.Pop();
+				if (!touches(boxMin[node] - grow, boxMax[node] + grow))
+					continue;
+				if (count[node] > 0)
+					for (int i = first[node]; i < first[node] + count[node]; i++)
+						triangle(order[i] * 3);
+				else
+				{
+					stack.Push(first[node] + 1);
+					stack.Push(first[node]);
+				}
+			}
 		}
 
 		// The mesh's local box, placed by pos/rot and the scale: centre, half sizes, rotation.
@@ -176,14 +305,25 @@ namespace UnityEngine
 
 		internal override bool solid => convex;
 
+		internal override bool WorldBounds(out Vector3 min, out Vector3 max)
+		{
+			min = max = Vector3.zero;
+			if (convex)
+				return false;
+			Refresh(transform.position, transform.rotation);
+			(min, max) = (worldBox.min, worldBox.center + worldBox.extents);
+			return true;
+		}
+
 		internal override bool Near(Vector3 p, float r)
 		{
 			if (convex)
 				return true;
 			Refresh(transform.position, transform.rotation);
-			Vector3 d = Vector3.Max(Vector3.Max(worldBox.min - p, p - (worldBox.center + worldBox.extents)), Vector3.zero);
-			return d.sqrMagnitude <= r * r;
+			return BoxDistanceSq(p, worldBox.min, worldBox.center + worldBox.extents) <= r * r;
 		}
+
+		static float BoxDistanceSq(Vector3 p, Vector3 min, Vector3 max) => Vector3.Max(Vector3.Max(min - p, p - max), Vector3.zero).sqrMagnitude;
 
 		internal override float Distance(Vector3 p, Vector3 pos, Quaternion rot, out Vector3 normal)
 		{
@@ -194,8 +334,9 @@ namespace UnityEngine
 			}
 			Refresh(pos, rot);
 			float best = float.PositiveInfinity;
-			normal = Vector3.up;
-			for (int i = 0; i + 2 < tris.Length; i += 3)
+			Vector3 bestNormal = Vector3.up;
+			// Boxes farther than the nearest triangle found so far can hold no nearer one.
+			Visit(0f, (min, max) => BoxDistanceSq(p, min, max) < best * best, i =>
 			{
 				Vector3 a = world[tris[i]], b = world[tris[i + 1]], c = world[tris[i + 2]];
 				Vector3 off = p - ClosestOnTriangle(p, a, b, c);
@@ -203,9 +344,10 @@ namespace UnityEngine
 				if (len < best)
 				{
 					best = len;
-					normal = len > 1e-6f ? off / len : Vector3.Cross(b - a, c - a).normalized;
+					bestNormal = len > 1e-6f ? off / len : Vector3.Cross(b - a, c - a).normalized;
 				}
-			}
+			});
+			normal = bestNormal;
 			return best;
 		}
 
@@ -221,17 +363,20 @@ namespace UnityEngine
 			Refresh(transform.position, transform.rotation);
 			if (!Near(o, r) && !SweepBox(o, d, r, max, worldBox.center, worldBox.extents, Quaternion.identity, out _, out _))
 				return false;
-			for (int i = 0; i + 2 < tris.Length; i += 3)
+			float best = float.PositiveInfinity;
+			Vector3 bestNormal = -d;
+			// Boxes the sweep enters only beyond the nearest hit so far can hold no nearer one.
+			Visit(r, (lo, hi) => SegmentTouchesBox(o, d, Math.Min(max, best), lo, hi), i =>
 			{
 				Vector3 a = world[tris[i]], b = world[tris[i + 1]], c = world[tris[i + 2]];
 				Vector3 n = Vector3.Cross(b - a, c - a);
 				float len = n.magnitude;
 				if (len < 1e-12f)
-					continue;
+					return;
 				n /= len;
 				float side = Vector3.Dot(o - a, n);
 				if (side < 0f && !Physics.queriesHitBackfaces)
-					continue;
+					return;
 				Vector3 sn = side >= 0f ? n : -n;
 				float toward = -Vector3.Dot(d, sn), ti = float.PositiveInfinity;
 				Vector3 ni = sn;
@@ -254,9 +399,10 @@ namespace UnityEngine
 						}
 					}
 				}
-				if (ti < t)
-					(t, normal) = (ti, ni);
-			}
+				if (ti < best)
+					(best, bestNormal) = (ti, ni);
+			});
+			(t, normal) = (best, bestNormal);
 			return t <= max;
 		}
 

@@ -98,6 +98,15 @@ namespace UnityEngine
 			return points;
 		}
 
+		/// <summary>The samples whose sphere of radius r, moved from it along d for up to max, meets the collider's world box: only they need the exact tests.</summary>
+		static List<Vector3> Touching(Collider c, List<Vector3> samples, Vector3 d, float max, float r)
+		{
+			if (!c.WorldBounds(out Vector3 min, out Vector3 maxCorner))
+				return samples;
+			Vector3 grow = Vector3.one * r;
+			return samples.FindAll(s => Collider.SegmentTouchesBox(s, d, max, min - grow, maxCorner + grow));
+		}
+
 		/// <summary>
 		/// Sweeps the capsule p0-p1 of radius r (a ray when r is 0). Shapes the sweep starts inside are
 		/// hit at distance 0 (point zero, normal against the sweep), except that rays skip them, as in Unity.
@@ -109,9 +118,12 @@ namespace UnityEngine
 			if (dlen <= 0f)
 				return hits;
 			Vector3 d = direction / dlen;
-			List<Vector3> samples = Samples(p0, p1, r);
+			List<Vector3> all = Samples(p0, p1, r);
 			foreach (Collider c in Live(layerMask))
 			{
+				List<Vector3> samples = Touching(c, all, d, maxDistance, r);
+				if (samples.Count == 0)
+					continue;
 				bool overlap = false, inside = false;
 				foreach (Vector3 s in samples)
 				{
@@ -141,7 +153,7 @@ namespace UnityEngine
 			List<Collider> found = new List<Collider>();
 			List<Vector3> samples = Samples(p0, p1, r);
 			foreach (Collider c in Live(layerMask))
-				foreach (Vector3 s in samples)
+				foreach (Vector3 s in Touching(c, samples, Vector3.up, 0f, r))
 					if (c.Near(s, r) && c.Distance(s, c.transform.position, c.transform.rotation, out _) <= r)
 					{
 						found.Add(c);

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine): the legacy input manager (Input, KeyCode); nothing is pressed.
+// Stand-in for the Unity engine (UnityEngine): the legacy input manager (Input, KeyCode). The mouse is a device: no button is pressed unless a driver (the host or a test) sets it.
 namespace UnityEngine
 {
 	public class Input
@@ -7,9 +7,12 @@ namespace UnityEngine
 		public static Vector3 mousePosition { get; set; }
 		public static Vector2 mouseScrollDelta { get; set; }
 
-		public static bool GetMouseButton(int button) => false;
-		public static bool GetMouseButtonDown(int button) => false;
-		public static bool GetMouseButtonUp(int button) => false;
+		/// <summary>The mouse buttons (0 left, 1 right, 2 middle): a driver sets each held, pressed this frame or released this frame.</summary>
+		public static readonly InputSystem.Controls.ButtonControl[] mouseButtons = { new InputSystem.Controls.ButtonControl(), new InputSystem.Controls.ButtonControl(), new InputSystem.Controls.ButtonControl() };
+
+		public static bool GetMouseButton(int button) => mouseButtons[button].isPressed;
+		public static bool GetMouseButtonDown(int button) => mouseButtons[button].wasPressedThisFrame;
+		public static bool GetMouseButtonUp(int button) => mouseButtons[button].wasReleasedThisFrame;
 		public static float GetAxis(string axisName) => 0f;
 		public static bool GetKey(KeyCode key) => false;
 		public static bool GetKeyDown(string name) => false;

@@ -103,8 +103,11 @@ namespace UnityEngine
 
 		public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
 
+		/// <summary>The object's own components first, active or not; then its active children's (or all with includeInactive).</summary>
 		internal T GetComponentInChildren<T>(bool includeInactive)
 		{
+			foreach (var c in m_Components)
+				if (c is T own) return own;
 			var found = new List<T>();
 			if (includeInactive || activeInHierarchy) Collect(this, includeInactive, found, true);
 			return found.Count > 0 ? found[0] : default;

@@ -9,7 +9,7 @@ namespace UnityEngine
 {
 	public class Object
 	{
-		internal string m_Name;
+		internal string m_Name = ""; // as in Unity, an object made without a name has an empty one
 		internal bool m_Destroyed;
 
 		// A component's name is its GameObject's name.

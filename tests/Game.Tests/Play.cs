@@ -1,0 +1,85 @@
+using System;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Xunit;
+
+/// <summary>
+/// Plays the started game as a user does: lets frames pass, presses and holds keys, points the mouse at a place in
+/// the world and clicks its buttons, clicks menu entries and buttons.
+/// </summary>
+public static class Play
+{
+	/// <summary>
+	/// Starts the game as the host does with -skipmenu -skipintro, saves and PlayerPrefs in a fresh folder, runs to
+	/// Playing and lets the camera settle over the ground, so what the mouse points at stays put.
+	/// </summary>
+	public static ManagerBehavior Start()
+	{
+		PropManager.PlaceCompletedStructures = OctSaveManager.IgnoreVersionMismatch = false;
+		var mb = StartTests.Start(skipMenu: true);
+		Wait(() => mb.state == ManagerBehavior.GameState.Playing, 300);
+		SettleCamera();
+		return mb;
+	}
+
+	/// <summary>Lets frames pass until the camera stops moving (it eases to where it was sent).</summary>
+	public static void SettleCamera()
+	{
+		Vector3 last = Vector3.positiveInfinity;
+		Wait(() => last == (last = CameraController.Instance.camera.transform.position), 300);
+	}
+
+	/// <summary>Runs frames until done() holds; fails after the given frames.</summary>
+	public static void Wait(Func<bool> done, int frames = 100, float deltaTime = 1f / 30f) =>
+		Assert.True(GameScene.RunUntil(done, frames, deltaTime) < frames || done(), "timed out");
+
+	public static void Frames(int frames = 1) => GameScene.RunUntil(() => false, frames);
+
+	public static void Press(Key key)
+	{
+		Keyboard.current[key].wasPressedThisFrame = true;
+		Frames();
+		Keyboard.current[key].wasPressedThisFrame = false;
+	}
+
+	/// <summary>Holds the key down for the frames, then lets it go.</summary>
+	public static void Hold(Key key, int frames)
+	{
+		var control = Keyboard.current[key];
+		control.isPressed = control.wasPressedThisFrame = true;
+		Frames();
+		control.wasPressedThisFrame = false;
+		Frames(frames - 1);
+		control.isPressed = false;
+		control.wasReleasedThisFrame = true;
+		Frames();
+		control.wasReleasedThisFrame = false;
+	}
+
+	/// <summary>Moves the mouse over the world point, as the game's camera shows it.</summary>
+	public static void PointAt(Vector3 world) => Input.mousePosition = CameraController.Instance.camera.WorldToScreenPoint(world);
+
+	/// <summary>Clicks the mouse button (0 left, 1 right) where the mouse is: down one frame, up the next.</summary>
+	public static void Click(int button)
+	{
+		var control = Input.mouseButtons[button];
+		control.isPressed = control.wasPressedThisFrame = true;
+		Frames();
+		control.isPressed = control.wasPressedThisFrame = false;
+		control.wasReleasedThisFrame = true;
+		Frames();
+		control.wasReleasedThisFrame = false;
+	}
+
+	/// <summary>Clicks a menu entry once it takes clicks.</summary>
+	public static void Click(string entry)
+	{
+		Wait(() => GameScene.FindClickable(entry) != null);
+		GameScene.FindClickable(entry).LeftClick();
+	}
+
+	/// <summary>The shown buttons with this text.</summary>
+	public static UIButtonBehavior[] Buttons(string text) =>
+		ManagerBehavior.Instance.canvas.GetComponentsInChildren<UIButtonBehavior>().Where(b => !b.IsHidden() && b.GetText() == text).ToArray();
+}
