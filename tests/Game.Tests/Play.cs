@@ -72,6 +72,47 @@ public static class Play
 		control.wasReleasedThisFrame = false;
 	}
 
+	/// <summary>Holds the mouse button down over from, moves it to to over the frames, and lets it go there.</summary>
+	public static void Drag(Vector3 from, Vector3 to, int button = 0, int frames = 10)
+	{
+		var control = Input.mouseButtons[button];
+		PointAt(from);
+		control.isPressed = control.wasPressedThisFrame = true;
+		Frames();
+		control.wasPressedThisFrame = false;
+		for (int i = 1; i <= frames; i++)
+		{
+			PointAt(Vector3.Lerp(from, to, (float)i / frames));
+			Frames();
+		}
+		control.isPressed = false;
+		control.wasReleasedThisFrame = true;
+		Frames();
+		control.wasReleasedThisFrame = false;
+	}
+
+	/// <summary>
+	/// Clicks the toolbar tab with this caption unless it is open, then each entry of the path in turn (the icon buttons
+	/// of the tab's entries window), e.g. Tool("Build", "Furniture", "Stool").
+	/// </summary>
+	public static void Tool(string tab, params string[] entries)
+	{
+		if (Manager<ToolsManager>.Instance.uiTabToolEntries?.tool.caption != tab)
+		{
+			var label = ManagerBehavior.Instance.canvas.GetComponentsInChildren<UILabelBehavior>().First(l => l.GetText() == tab && l.GetComponentInParent<UIPaddingBehavior>() != null);
+			label.GetComponentInParent<UIPaddingBehavior>().LeftClick();
+			Frames();
+		}
+		foreach (string caption in entries)
+		{
+			UIIconButtonBehavior icon = null;
+			Wait(() => (icon = Manager<ToolsManager>.Instance.uiTabToolEntries.GetComponentsInChildren<UIIconButtonBehavior>()
+				.FirstOrDefault(b => !b.IsHidden() && b.obj is TabToolEntry entry && entry.caption == caption)) != null);
+			icon.LeftClick();
+			Frames();
+		}
+	}
+
 	/// <summary>Clicks a menu entry once it takes clicks.</summary>
 	public static void Click(string entry)
 	{
