@@ -56,7 +56,7 @@ public class InputManager : Manager<InputManager>
     public string InsertKeys(string source)
     {
         var word = source;
-        for (var match = Regex.Match(source, "%.*?%"); match.Success; match = match.NextMatch())
+        for (var match = Regex.Match(source ?? "", "%.*?%"); match.Success; match = match.NextMatch())
         {
             var id = match.Value.Substring(1, match.Value.Length - 2);
             var comma = id.Split(' ');

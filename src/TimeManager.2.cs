@@ -511,8 +511,8 @@ public class TimeManager : Manager<TimeManager>
 
 	public void TimeRescaled()
 	{
-		year = YearFromTime(seconds + offset);
-		day = DayFromTime(seconds + offset) + 1;
+		year = YearFromTime(seconds);
+		day = DayFromTime(seconds) + 1;
 	}
 
 	public override void Tick(float dt)
@@ -532,10 +532,10 @@ public class TimeManager : Manager<TimeManager>
 		int previousYear = year;
 		int previousHour = hour;
 
-		year = YearFromTime(seconds + offset);
-		day = DayFromTime(seconds + offset) + 1;
-		hour = HourFromTime(seconds + offset);
-		minute = MinuteFromTime(seconds + offset);
+		year = YearFromTime(seconds);
+		day = DayFromTime(seconds) + 1;
+		hour = HourFromTime(seconds);
+		minute = MinuteFromTime(seconds);
 
 		if (ManagerBehavior.Instance.state == ManagerBehavior.GameState.Playing &&
 			!ManagerBehavior.Instance.isMainMenu &&
