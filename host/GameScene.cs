@@ -4,6 +4,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using HutongGames.PlayMaker;
+using HutongGames.PlayMaker.Actions;
 using Knife.DeferredDecals;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -39,7 +41,7 @@ public static class GameScene
 		var camera = New("Camera", Root("CameraRig", false).transform, false, typeof(Camera), typeof(GlowOverlay), typeof(CameraController), typeof(CloudPass));
 		Root("PhotoBooth", false, typeof(PhotoBooth));
 		Root("IconsBehavior", false, typeof(IconsBehavior));
-		Root("DioramaBooth", false, typeof(DioramaBooth));
+		Torchlight(Root("DioramaBooth", false, typeof(DioramaBooth)).GetComponent<DioramaBooth>(), camera);
 		var holder = New("Prefabs", null, false).transform; // stays inactive: prefabs never wake, their clones do
 		var mb = Root("ManagerBehavior", false, typeof(ManagerBehavior)).GetComponent<ManagerBehavior>();
 
@@ -87,6 +89,54 @@ public static class GameScene
 
 	/// <summary>The shown clickable label with this text that takes clicks now, or null: call LeftClick on it as a player would.</summary>
 	public static UIClickableLabelBehavior FindClickable(string text) => Clickables().FirstOrDefault(l => l.GetText() == text);
+
+	// The one example state machine (a diorama's graph is scene content, PlayMaker's part): the diorama "Torchlight",
+	// which the data's Diorama Oct.Dioramas.Torchlight names and its scriptable conversation drives by the events LIGHT
+	// and DARKEN. Idle -LIGHT-> Dusk (ambient colour, camera clear; FINISHED) -> Lit (ambient audio, the ruler's
+	// animation, his torch lit and drawn, an effect, a UI sound) -DARKEN-> Dark (audio cleared, torch out and stowed,
+	// effect stopped).
+	static void Torchlight(DioramaBooth booth, GameObject camera)
+	{
+		var diorama = New("Torchlight", booth.transform, false, typeof(UnityDiorama), typeof(DioramaBehavior), typeof(PlayMakerFSM));
+		diorama.GetComponent<UnityDiorama>().name = "Torchlight";
+		booth.unityDioramas.Add(diorama.GetComponent<UnityDiorama>());
+		New("Camera", diorama.transform, false).transform.localPosition = new Vector3(0f, 1.5f, 4f);
+		New("Ruler", diorama.transform, false);
+		var fsm = diorama.GetComponent<PlayMakerFSM>().Fsm;
+		FsmGameObject Var(string name, GameObject value = null)
+		{
+			var v = new FsmGameObject { Name = name, Value = value };
+			fsm.Variables.GameObjectVariables.Add(v);
+			return v;
+		}
+		FsmState State(string name, string onEvent, string to, params FsmStateAction[] actions)
+		{
+			var state = new FsmState { Name = name };
+			state.Actions.AddRange(actions);
+			if (onEvent != null) state.Transitions.Add(new FsmTransition { EventName = onEvent, ToState = to });
+			fsm.States.Add(state);
+			return state;
+		}
+		Var("Scene");
+		var fire = Var("Fire", New("Fire", diorama.transform, false));
+		var effect = Var("Effect");
+		var view = new FsmOwnerDefault { OwnerOption = OwnerDefaultOption.SpecifyGameObject, GameObject = Var("View", camera) };
+		fsm.StartState = "Idle";
+		State("Idle", "LIGHT", "Dusk");
+		State("Dusk", "FINISHED", "Lit",
+			new SetAmbientColor { color = new Color(0.3f, 0.2f, 0.1f), everyFrame = false },
+			new SetCameraClear { clear = new FsmEnum { Value = CameraClearFlags.SolidColor }, color = Color.black, gameObject = view, everyFrame = false });
+		State("Lit", "DARKEN", "Dark",
+			new PlayDioramaAmbientAudio { handle = "Oct.Audio.Torchlight.Crackle" },
+			new PlayDioramaCharacterAnimation { key = "ruler", animation = "Armature|Idle", randomTime = false },
+			new UpdateDioramaCharacterTorch { key = "ruler", lit = true, drawn = true },
+			new PlayOctEffect { id = "Oct.Effects.Embers", parent = fire, variable = new FsmVar(effect) },
+			new PlayUISound { handle = "Oct.Audio.Torchlight.Strike", volume = 1f });
+		State("Dark", null, null,
+			new StopDioramaAmbientAudio(),
+			new UpdateDioramaCharacterTorch { key = "ruler", lit = false, drawn = false },
+			new StopOctEffect { gameObject = effect });
+	}
 
 	// The repo's src/ folder (Unity's Assets folder): the folder holding Game.csproj, found upward from the program.
 	static string SourceFolder()

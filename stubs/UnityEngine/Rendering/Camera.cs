@@ -6,7 +6,8 @@ namespace UnityEngine
 {
 	public enum CameraClearFlags
 	{
-		Skybox = 1
+		Skybox = 1,
+		SolidColor = 2
 	}
 
 	public sealed class Camera : Behaviour
