@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
 using Xunit;
 
@@ -92,8 +93,10 @@ public static class Play
 	}
 
 	/// <summary>
-	/// Clicks the toolbar tab with this caption unless it is open, then each entry of the path in turn (the icon buttons
-	/// of the tab's entries window), e.g. Tool("Build", "Furniture", "Stool").
+	/// Clicks the toolbar tab with this caption unless it is open (else its caption in the entries' path, back to its first
+	/// row), then each entry of the path in turn (the icon buttons of the tab's entries window, whose row of eight the
+	/// mouse wheel scrolls down until the entry shows),
+	/// e.g. Tool("Build", "Furniture", "Stool").
 	/// </summary>
 	public static void Tool(string tab, params string[] entries)
 	{
@@ -103,14 +106,34 @@ public static class Play
 			label.GetComponentInParent<UIPaddingBehavior>().LeftClick();
 			Frames();
 		}
+		else if (entries.Length > 0 && Manager<ToolsManager>.Instance.uiTabToolEntries.tool.activeEntry != null)
+		{
+			// Back to the tab's first row: the tab's caption heads the entries' path.
+			Manager<ToolsManager>.Instance.uiTabToolEntries.GetComponentsInChildren<UILabelBehavior>().First(l => l.GetText() == tab).LeftClick();
+			Frames();
+		}
 		foreach (string caption in entries)
 		{
 			UIIconButtonBehavior icon = null;
 			Wait(() => (icon = Manager<ToolsManager>.Instance.uiTabToolEntries.GetComponentsInChildren<UIIconButtonBehavior>()
-				.FirstOrDefault(b => !b.IsHidden() && b.obj is TabToolEntry entry && entry.caption == caption)) != null);
+				.FirstOrDefault(b => !b.IsHidden() && b.obj is TabToolEntry entry && entry.caption == caption)) != null
+				|| Scroll(Manager<ToolsManager>.Instance.uiTabToolEntries.GetComponentInChildren<UIVerticalScrollList>(), -1) && false);
 			icon.LeftClick();
 			Frames();
 		}
+	}
+
+	/// <summary>Turns the mouse wheel by the notches (down when negative) over the list for a frame; false if it didn't move.</summary>
+	public static bool Scroll(UIVerticalScrollList list, int notches)
+	{
+		int before = list.scrollIndex;
+		var pointer = new PointerEventData(EventSystem.current);
+		list.OnPointerEnter(pointer);
+		Input.mouseScrollDelta = new Vector2(0f, notches);
+		Frames();
+		Input.mouseScrollDelta = Vector2.zero;
+		list.OnPointerExit(pointer);
+		return list.scrollIndex != before;
 	}
 
 	/// <summary>Clicks a menu entry once it takes clicks.</summary>
