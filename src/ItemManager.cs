@@ -1142,10 +1142,10 @@ public class ItemManager : Manager<ItemManager> {
         }
         ItemActor actor = new ItemActor(item, from + Vector3.up * 0.5f);
         actor.Drop();
-        // && binds tighter than ||, so this reads: No, or (AwayFromHome and the landing quarter
+        // && binds tighter than ||, so this reads: Yes, or (AwayFromHome and the landing quarter
         // tile is not home). The drop target has to be known first, which is why Drop runs before
         // this.
-        actor.SetIgnored(ignored == Ignored.No || ignored == Ignored.AwayFromHome && !Manager<ZoneManager>.Instance.IsAtHome(actor.dropTarget.qtr));
+        actor.SetIgnored(ignored == Ignored.Yes || ignored == Ignored.AwayFromHome && !Manager<ZoneManager>.Instance.IsAtHome(actor.dropTarget.qtr));
         RefreshItemBehavior(actor);
         // Only drops that end up with the ignored flag unset are written to the item log.
         if (!actor.ignored) {
@@ -1165,7 +1165,7 @@ public class ItemManager : Manager<ItemManager> {
         var item = type.NewItem(type, new InstancedItemInitializer(quality, 0.25f + UnityEngine.Random.value) { }) as InstancedItem;
         ItemActor actor = new ItemActor(item, from + Vector3.up * 0.5f);
         actor.Drop();
-        actor.SetIgnored(ignored == Ignored.No || ignored == Ignored.AwayFromHome && !Manager<ZoneManager>.Instance.IsAtHome(actor.dropTarget.qtr));
+        actor.SetIgnored(ignored == Ignored.Yes || ignored == Ignored.AwayFromHome && !Manager<ZoneManager>.Instance.IsAtHome(actor.dropTarget.qtr));
         this.RefreshItemBehavior(actor);
         if (!actor.ignored) {
             switch (log) {
@@ -1208,7 +1208,7 @@ public class ItemManager : Manager<ItemManager> {
 
             ItemActor actor = new ItemActor(item, from + Vector3.up * 0.5f);
             actor.Drop();
-            actor.SetIgnored(ignored == Ignored.No || ignored == Ignored.AwayFromHome && !Manager<ZoneManager>.Instance.IsAtHome(actor.dropTarget.qtr));
+            actor.SetIgnored(ignored == Ignored.Yes || ignored == Ignored.AwayFromHome && !Manager<ZoneManager>.Instance.IsAtHome(actor.dropTarget.qtr));
             if (callback != null) {
                 callback(actor);
             }
@@ -1234,7 +1234,7 @@ public class ItemManager : Manager<ItemManager> {
         item.AddInstance(instance);
         ItemActor actor = new ItemActor(item, from + Vector3.up * 0.5f);
         actor.Drop();
-        actor.SetIgnored(ignored == Ignored.No || ignored == Ignored.AwayFromHome && !Manager<ZoneManager>.Instance.IsAtHome(actor.dropTarget.qtr));
+        actor.SetIgnored(ignored == Ignored.Yes || ignored == Ignored.AwayFromHome && !Manager<ZoneManager>.Instance.IsAtHome(actor.dropTarget.qtr));
         this.RefreshItemBehavior(actor);
         if (!actor.ignored) {
             switch (log) {

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
 using Xunit;
 
@@ -93,7 +94,8 @@ public static class Play
 
 	/// <summary>
 	/// Clicks the toolbar tab with this caption unless it is open, then each entry of the path in turn (the icon buttons
-	/// of the tab's entries window), e.g. Tool("Build", "Furniture", "Stool").
+	/// of the tab's entries window, whose list the mouse wheel scrolls down while the entry isn't shown), e.g.
+	/// Tool("Build", "Furniture", "Stool").
 	/// </summary>
 	public static void Tool(string tab, params string[] entries)
 	{
@@ -103,11 +105,26 @@ public static class Play
 			label.GetComponentInParent<UIPaddingBehavior>().LeftClick();
 			Frames();
 		}
+		TabToolEntry parent = null;
 		foreach (string caption in entries)
 		{
-			UIIconButtonBehavior icon = null;
-			Wait(() => (icon = Manager<ToolsManager>.Instance.uiTabToolEntries.GetComponentsInChildren<UIIconButtonBehavior>()
-				.FirstOrDefault(b => !b.IsHidden() && b.obj is TabToolEntry entry && entry.caption == caption)) != null);
+			var window = Manager<ToolsManager>.Instance.uiTabToolEntries;
+			UIIconButtonBehavior Shown(Func<TabToolEntry, bool> match) => window.GetComponentsInChildren<UIIconButtonBehavior>()
+				.FirstOrDefault(b => !b.IsHidden() && b.obj is TabToolEntry entry && match(entry));
+			Wait(() => Shown(e => parent == null || e.parent == parent) != null); // the entries of the one clicked last
+			var list = window.GetComponentInChildren<UIVerticalScrollList>();
+			list.OnPointerEnter(new PointerEventData(EventSystem.current));
+			for (int index = -1; Shown(e => e.caption == caption) == null && index != list.scrollIndex;)
+			{
+				index = list.scrollIndex;
+				Input.mouseScrollDelta = new Vector2(0, -1);
+				Frames();
+				Input.mouseScrollDelta = Vector2.zero;
+			}
+			list.OnPointerExit(new PointerEventData(EventSystem.current));
+			var icon = Shown(e => e.caption == caption);
+			Assert.NotNull(icon);
+			parent = (TabToolEntry)icon.obj;
 			icon.LeftClick();
 			Frames();
 		}

@@ -31,7 +31,7 @@ public class SaveLoadTests : IDisposable
 
 	string[] Saves() => Directory.GetFiles(dir, "*.octsav*").Select(Path.GetFileName).OrderBy(f => f).ToArray();
 
-	/// <summary>Builds a stool (SaveLoad.octdat) by the player's ruler as the Build tool commits one, complete at once as with the Debug tool's Place Complete.</summary>
+	/// <summary>Builds a stool (Construction.octdat) by the player's ruler as the Build tool commits one, complete at once as with the Debug tool's Place Complete.</summary>
 	static PropActor PlaceStool()
 	{
 		var props = Manager<PropManager>.Instance;
