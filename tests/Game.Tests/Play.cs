@@ -93,10 +93,9 @@ public static class Play
 	}
 
 	/// <summary>
-	/// Clicks the toolbar tab with this caption unless it is open (else its caption in the entries' path, back to its first
-	/// row), then each entry of the path in turn (the icon buttons of the tab's entries window, whose row of eight the
-	/// mouse wheel scrolls down until the entry shows),
-	/// e.g. Tool("Build", "Furniture", "Stool").
+	/// Clicks the toolbar tab with this caption unless it is open (else its caption heading the entries' path, back to its
+	/// first entries), then each entry of the path in turn (the icon buttons of the tab's entries window, whose list the
+	/// mouse wheel scrolls down while the entry isn't shown), e.g. Tool("Build", "Furniture", "Stool").
 	/// </summary>
 	public static void Tool(string tab, params string[] entries)
 	{
@@ -108,32 +107,33 @@ public static class Play
 		}
 		else if (entries.Length > 0 && Manager<ToolsManager>.Instance.uiTabToolEntries.tool.activeEntry != null)
 		{
-			// Back to the tab's first row: the tab's caption heads the entries' path.
+			// Back to the tab's first entries: the tab's caption heads the entries' path.
 			Manager<ToolsManager>.Instance.uiTabToolEntries.GetComponentsInChildren<UILabelBehavior>().First(l => l.GetText() == tab).LeftClick();
 			Frames();
 		}
+		TabToolEntry parent = null;
 		foreach (string caption in entries)
 		{
-			UIIconButtonBehavior icon = null;
-			Wait(() => (icon = Manager<ToolsManager>.Instance.uiTabToolEntries.GetComponentsInChildren<UIIconButtonBehavior>()
-				.FirstOrDefault(b => !b.IsHidden() && b.obj is TabToolEntry entry && entry.caption == caption)) != null
-				|| Scroll(Manager<ToolsManager>.Instance.uiTabToolEntries.GetComponentInChildren<UIVerticalScrollList>(), -1) && false);
+			var window = Manager<ToolsManager>.Instance.uiTabToolEntries;
+			UIIconButtonBehavior Shown(Func<TabToolEntry, bool> match) => window.GetComponentsInChildren<UIIconButtonBehavior>()
+				.FirstOrDefault(b => !b.IsHidden() && b.obj is TabToolEntry entry && match(entry));
+			Wait(() => Shown(e => parent == null || e.parent == parent) != null); // the entries of the one clicked last
+			var list = window.GetComponentInChildren<UIVerticalScrollList>();
+			list.OnPointerEnter(new PointerEventData(EventSystem.current));
+			for (int index = -1; Shown(e => e.caption == caption) == null && index != list.scrollIndex;)
+			{
+				index = list.scrollIndex;
+				Input.mouseScrollDelta = new Vector2(0, -1);
+				Frames();
+				Input.mouseScrollDelta = Vector2.zero;
+			}
+			list.OnPointerExit(new PointerEventData(EventSystem.current));
+			var icon = Shown(e => e.caption == caption);
+			Assert.NotNull(icon);
+			parent = (TabToolEntry)icon.obj;
 			icon.LeftClick();
 			Frames();
 		}
-	}
-
-	/// <summary>Turns the mouse wheel by the notches (down when negative) over the list for a frame; false if it didn't move.</summary>
-	public static bool Scroll(UIVerticalScrollList list, int notches)
-	{
-		int before = list.scrollIndex;
-		var pointer = new PointerEventData(EventSystem.current);
-		list.OnPointerEnter(pointer);
-		Input.mouseScrollDelta = new Vector2(0f, notches);
-		Frames();
-		Input.mouseScrollDelta = Vector2.zero;
-		list.OnPointerExit(pointer);
-		return list.scrollIndex != before;
 	}
 
 	/// <summary>Clicks a menu entry once it takes clicks.</summary>
