@@ -156,7 +156,7 @@ public class OctDatManager : Manager<OctDatManager> {
 				if(fieldName.EndsWith("__BackingField", StringComparison.InvariantCultureIgnoreCase)) {
 					fieldName = fieldName.Substring(1, fieldName.Length - 17);
 				}
-				if(fieldName == "id") { // id is reserved
+				if(fieldName == "id" || fieldName == "octDatObj") { // id is reserved; the data object a loaded global came from leads back to it
 					continue;
 				}
 
