@@ -101,7 +101,7 @@ public static class GameScene
 		diorama.GetComponent<UnityDiorama>().name = "Torchlight";
 		booth.unityDioramas.Add(diorama.GetComponent<UnityDiorama>());
 		New("Camera", diorama.transform, false).transform.localPosition = new Vector3(0f, 1.5f, 4f);
-		New("Ruler", diorama.transform, false);
+		New("Keeper", diorama.transform, false);
 		var fsm = diorama.GetComponent<PlayMakerFSM>().Fsm;
 		FsmGameObject Var(string name, GameObject value = null)
 		{
@@ -128,7 +128,7 @@ public static class GameScene
 			new SetCameraClear { clear = new FsmEnum { Value = CameraClearFlags.SolidColor }, color = Color.black, gameObject = view, everyFrame = false });
 		State("Lit", "DARKEN", "Dark",
 			new PlayDioramaAmbientAudio { handle = "Oct.Audio.Torchlight.Crackle" },
-			new PlayDioramaCharacterAnimation { key = "ruler", animation = "Armature|Idle", randomTime = false },
+			new PlayDioramaCharacterAnimation { key = "ruler", animation = "Armature|Torchlight", randomTime = false },
 			new UpdateDioramaCharacterTorch { key = "ruler", lit = true, drawn = true },
 			new PlayOctEffect { id = "Oct.Effects.Embers", parent = fire, variable = new FsmVar(effect) },
 			new PlayUISound { handle = "Oct.Audio.Torchlight.Strike", volume = 1f });
@@ -203,7 +203,10 @@ public static class GameScene
 			case Prefab.Padding: g = Ui(typeof(UIPaddingBehavior), typeof(Image), typeof(HorizontalLayoutGroup)); break;
 			case Prefab.HorizontalGroup: g = Ui(typeof(UILayoutBehavior), typeof(HorizontalLayoutGroup)); break;
 			case Prefab.VerticalGroup: g = Ui(typeof(UILayoutBehavior), typeof(VerticalLayoutGroup)); break;
-			case Prefab.VerticalScroll: g = Ui(typeof(UIVerticalScrollList), typeof(HorizontalLayoutGroup)); New("arrowContainer", g.transform, true, typeof(LayoutElement)); break;
+			case Prefab.VerticalScroll: // its arrows' container is the child, not the list's own LayoutElement (hiding the arrows hid the list)
+				g = Ui(typeof(UIVerticalScrollList), typeof(HorizontalLayoutGroup));
+				g.GetComponent<UIVerticalScrollList>().arrowContainer = New("arrowContainer", g.transform, true, typeof(LayoutElement)).GetComponent<LayoutElement>();
+				break;
 			case Prefab.Slider: g = Ui(typeof(UISliderBehavior), typeof(Slider)); break;
 			case Prefab.Line: g = Ui(typeof(UILineBehavior), typeof(Image)); break;
 			case Prefab.Scene: g = Ui(typeof(Image), typeof(UIAnimationController)); Stretch(g.transform); break;
