@@ -39,7 +39,7 @@ public static class GameScene
 		var camera = New("Camera", Root("CameraRig", false).transform, false, typeof(Camera), typeof(GlowOverlay), typeof(CameraController), typeof(CloudPass));
 		Root("PhotoBooth", false, typeof(PhotoBooth));
 		Root("IconsBehavior", false, typeof(IconsBehavior));
-		Root("DioramaBooth", false, typeof(DioramaBooth));
+		IntroDiorama(Root("DioramaBooth", false, typeof(DioramaBooth)).GetComponent<DioramaBooth>());
 		var holder = New("Prefabs", null, false).transform; // stays inactive: prefabs never wake, their clones do
 		var mb = Root("ManagerBehavior", false, typeof(ManagerBehavior)).GetComponent<ManagerBehavior>();
 
@@ -87,6 +87,21 @@ public static class GameScene
 
 	/// <summary>The shown clickable label with this text that takes clicks now, or null: call LeftClick on it as a player would.</summary>
 	public static UIClickableLabelBehavior FindClickable(string text) => Clickables().FirstOrDefault(l => l.GetText() == text);
+
+	// The intro's diorama as the scene keeps it under the booth, inactive and away from the map: four places for the
+	// party in a row, the camera facing them and the anchor of the ruler popup above them.
+	static void IntroDiorama(DioramaBooth booth)
+	{
+		var g = New("Intro", booth.transform, false, typeof(UnityDiorama), typeof(IntroDioramaBehavior));
+		g.SetActive(false);
+		g.transform.position = new Vector3(-1000f, 0f, -1000f);
+		for (int i = 1; i <= 4; i++) New("Pawn" + i, g.transform, false).transform.localPosition = new Vector3(i * 1.5f - 3.75f, 0f, 0f);
+		New("Camera", g.transform, false).transform.localPosition = new Vector3(0f, 1f, -6f);
+		New("UI", g.transform, false).transform.localPosition = new Vector3(0f, 2f, 0f);
+		var diorama = g.GetComponent<UnityDiorama>();
+		diorama.name = "Intro";
+		booth.unityDioramas.Add(diorama);
+	}
 
 	// The repo's src/ folder (Unity's Assets folder): the folder holding Game.csproj, found upward from the program.
 	static string SourceFolder()
@@ -153,7 +168,10 @@ public static class GameScene
 			case Prefab.Padding: g = Ui(typeof(UIPaddingBehavior), typeof(Image), typeof(HorizontalLayoutGroup)); break;
 			case Prefab.HorizontalGroup: g = Ui(typeof(UILayoutBehavior), typeof(HorizontalLayoutGroup)); break;
 			case Prefab.VerticalGroup: g = Ui(typeof(UILayoutBehavior), typeof(VerticalLayoutGroup)); break;
-			case Prefab.VerticalScroll: g = Ui(typeof(UIVerticalScrollList), typeof(HorizontalLayoutGroup)); New("arrowContainer", g.transform, true, typeof(LayoutElement)); break;
+			case Prefab.VerticalScroll: // the arrows' container is its child (the list's own LayoutElement would switch the list off with them)
+				g = Ui(typeof(UIVerticalScrollList), typeof(HorizontalLayoutGroup));
+				g.GetComponent<UIVerticalScrollList>().arrowContainer = New("arrowContainer", g.transform, true, typeof(LayoutElement)).GetComponent<LayoutElement>();
+				break;
 			case Prefab.Slider: g = Ui(typeof(UISliderBehavior), typeof(Slider)); break;
 			case Prefab.Line: g = Ui(typeof(UILineBehavior), typeof(Image)); break;
 			case Prefab.Scene: g = Ui(typeof(Image), typeof(UIAnimationController)); Stretch(g.transform); break;

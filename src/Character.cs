@@ -1209,7 +1209,7 @@ public class Character : Actor {
         if (ManagerBehavior.Instance.state == ManagerBehavior.GameState.Playing) {
             spokenInformation = info;
             if (charBeh != null && charBeh.letterByLetter != null) { 
-                charBeh.letterByLetter.SetLine(line, thought, false);
+                charBeh.letterByLetter.SetLine(line, thought, false, true);
             }
             lastSpoke = Manager<TimeManager>.Instance.seconds;
             if (!thought) { 

@@ -72,7 +72,7 @@ public class FoundKingdomScriptableConversationStep : ScriptableConversationStep
 				partyValue.RemoveMember(rulerValue, true);
 
 				//Establish the Kingdom, making the player character its ruler.
-				Kingdom kingdom = new Kingdom(partyValue.place, rulerValue);
+				Kingdom kingdom = new Kingdom(partyValue.place, rulerValue, true);
 				kingdom.SetNamed(false);
 
 				Manager<KingdomManager>.Instance.Log("Kingdoms", kingdom.ruler.GetLogName() + ": founded " + kingdom.GetLogName() + " at " + kingdom.home.GetLogName());
