@@ -2674,7 +2674,7 @@ public class Character : Actor {
             if (charBeh.character.type.genus == CharacterType.Genus.Humanoid && !forCharacter.AreEnemies(this, true))
             {
                 visitor.Invoke(new GenericThirdPersonInteraction(ThirdPersonInteractionType.Interact, this, "Speak To", ()=>{
-                    forCharacter.commands.AttemptExecute(new SpeakToCommand(forCharacter, this));
+                    forCharacter.commands.AttemptExecute(new SpeakToCommand(forCharacter, this, controlled: true));
                 }));
             }
         }
@@ -2740,7 +2740,7 @@ public class Character : Actor {
     }
     public Command IssueSpeakCommand(Character owner)
     {
-        return new SpeakToCommand(owner, this);
+        return new SpeakToCommand(owner, this, controlled: true);
     }
     public void PayPlayer(int coins, string reason = null)
     {
@@ -5547,8 +5547,8 @@ public class Character : Actor {
     public bool IsInBattleWith(Character other, bool includePrisoners = true)
     {
         // Aggro above 25 from the other character counts as being in battle, even without faction
-        // hostility.
-        return Manager<FactionManager>.Instance.IsInBattleWith(this, other, includePrisoners) || other.perception != null && other.perception.GetAggro(this) > 25;
+        // hostility: its own aggro, without the threat a battle adds (that threat asks this again).
+        return Manager<FactionManager>.Instance.IsInBattleWith(this, other, includePrisoners) || other.perception != null && other.perception.GetAggro(this, false) > 25;
     }
     public bool AreEnemies(Character other, bool includePrisoners = true)
     {

@@ -683,7 +683,8 @@ public class UIConversationWindowContents : UIWindowContents
             }
         }
 
-        if (pawnPanel != null && pawnPanel.active)
+        // The pawn is gone from the frame the conversation ends in (the window goes at the frame's end).
+        if (pawnPanel != null && pawnPanel.active && pawn != null)
         {
             // The gauge stays hidden until the esteem flow gate is open, and for a dead pawn.
             pawnEsteemBackground.SetActive(Manager<FlowManager>.Instance.IsGateOpen("Oct.Flow.Esteem") && !pawn.character.dead);

@@ -1,16 +1,14 @@
+using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using Xunit;
-using Xunit.Abstractions;
 using static Play;
 
-/// <summary>The intro a new game plays without -skipintro: choosing the ruler in the diorama, founding and naming the kingdom.</summary>
+/// <summary>The intro a new game plays without -skipintro: the ruler chosen by a click in the diorama, the kingdom founded and named.</summary>
 [Collection("Game")]
 public class StoryIntroTests
 {
-	readonly ITestOutputHelper output;
-	public StoryIntroTests(ITestOutputHelper output) => this.output = output;
-
 	[Fact]
 	public void NewGameIntroChoosesTheRulerByAClickFoundsAndNamesTheKingdom()
 	{
@@ -20,42 +18,168 @@ public class StoryIntroTests
 		Click("New Game");
 		var conversations = Manager<ConversationManager>.Instance;
 		Wait(() => conversations.scriptableInstance?.step is ChooseRulerScriptableConversationStep, 3000);
-		var diorama = (IntroDioramaBehavior)DioramaBooth.Instance.dioramaBeh;
-		output.WriteLine("characters " + diorama.characters.Count);
-		Frames(5);
-		var chosen = diorama.characters[1];
+		Assert.True(game.isIntro);
+		Assert.Null(Manager<KingdomManager>.Instance.playerKingdom);
+
+		// The party stands in the diorama; the mouse over one of them shows the popup, a click makes them the ruler.
+		var diorama = Assert.IsType<IntroDioramaBehavior>(DioramaBooth.Instance.dioramaBeh);
+		Assert.Equal(4, diorama.characters.Count);
+		var chosen = diorama.characters[2];
 		PointAt(chosen.behavior.transform.position + Vector3.up * 0.4f);
 		Wait(() => diorama.popup != null, 300);
-		var ruler = (Pawn)chosen.speaker;
 		Click(0);
-		Wait(() => Buttons("So be it").Length > 0, 300);
+
+		// Founded unnamed, then named: another name is drawn until the player takes one.
 		var kingdoms = Manager<KingdomManager>.Instance;
-		output.WriteLine("kingdom " + kingdoms.playerKingdom);
-		string first = kingdoms.playerKingdom.GetName();
-		Frames(10);
-		var sc0 = conversations.scriptableInstance.scriptableScene;
-		var listField = typeof(UIScriptableConversationScene).GetField("choiceList", System.Reflection.BindingFlags.NonPublic|System.Reflection.BindingFlags.Instance);
-		output.WriteLine("list before " + ((Component)listField.GetValue(sc0)).gameObject.activeSelf);
-		Buttons("Another name")[0].LeftClick();
-		output.WriteLine("list after " + ((Component)listField.GetValue(sc0)).gameObject.activeSelf);
-		Frames(1);
-		output.WriteLine("list after1 " + ((Component)listField.GetValue(sc0)).gameObject.activeSelf);
-		var sc = conversations.scriptableInstance.scriptableScene;
-		output.WriteLine("state " + typeof(UIScriptableConversationScene).GetField("state", System.Reflection.BindingFlags.NonPublic|System.Reflection.BindingFlags.Instance).GetValue(sc) + " layout " + sc.choiceLayout.gameObject.activeSelf);
-		Frames(30);
-		foreach (var b in (UIButtonBehavior[])typeof(UIScriptableConversationScene).GetField("choiceButtons", System.Reflection.BindingFlags.NonPublic|System.Reflection.BindingFlags.Instance).GetValue(sc))
-		{
-			output.WriteLine("button '" + b.GetText() + "' hidden " + b.IsHidden() + " active " + b.gameObject.activeInHierarchy);
-			for (var t = b.transform; t != null; t = t.parent) output.WriteLine("  " + t.name + " " + t.gameObject.activeSelf);
-		}
-		output.WriteLine("state " + typeof(UIScriptableConversationScene).GetField("state", System.Reflection.BindingFlags.NonPublic|System.Reflection.BindingFlags.Instance).GetValue(sc) + " layout " + sc.choiceLayout.gameObject.activeSelf);
-		output.WriteLine("step " + conversations.scriptableInstance?.step + " " + conversations.scriptableInstance?.step?.id + " buttons " + string.Join(",", game.canvas.GetComponentsInChildren<UIButtonBehavior>().Select(b => b.GetText() + (b.IsHidden() ? "(h)" : ""))));
 		Wait(() => Buttons("So be it").Length > 0, 300);
-		output.WriteLine("kingdom " + kingdoms.playerKingdom);
-		Frames(10);
+		var kingdom = kingdoms.playerKingdom;
+		Assert.Same(chosen.speaker, kingdom.ruler);
+		Assert.True(kingdom.named);
+		Wait(() => Buttons("Another name").Any(b => b.usable), 30);
+		Buttons("Another name")[0].LeftClick();
+		Wait(() => Buttons("So be it").Any(b => b.usable), 30);
 		Buttons("So be it")[0].LeftClick();
+
+		// The dissenter's parting words on the map end the intro, and play begins.
 		Wait(() => !game.isIntro, 3000);
-		output.WriteLine("state " + game.state + " " + Time.frameCount + " scenes " + Manager<UIManager>.Instance.sceneStack.Count);
-		output.WriteLine("ruler " + kingdoms.playerKingdom.ruler + " chosen " + ruler + " members " + kingdoms.playerKingdom.members.Count);
+		Assert.Equal(ManagerBehavior.GameState.Playing, game.state);
+		Assert.Null(DioramaBooth.Instance.dioramaBeh);
+		Assert.DoesNotContain(Manager<UIManager>.Instance.sceneStack, s => s is UIMenuScene || s is UIScriptableConversationScene);
+		Assert.Same(kingdom, kingdoms.playerKingdom);
+		Assert.NotEqual("???", kingdom.GetName());
+		Assert.Equal(3, kingdom.members.Count);
+		Assert.All(kingdom.members, m => Assert.False(m.character.offMap));
+		Assert.False(Time.timeScale == 0f);
+	}
+}
+
+/// <summary>One started game (with -skipintro) for the story jobs that don't disturb each other.</summary>
+public class StoryWorld
+{
+	public readonly ManagerBehavior game;
+	public StoryWorld() { game = Start(); }
+}
+
+/// <summary>Speaking to a character and the ruler's speech, as the player reaches them on the map.</summary>
+[Collection("Game")]
+public class StoryConversationTests : IClassFixture<StoryWorld>
+{
+	readonly ManagerBehavior game;
+	public StoryConversationTests(StoryWorld world) => game = world.game;
+
+	static Kingdom Kingdom => Manager<KingdomManager>.Instance.playerKingdom;
+	static ConversationManager Conversations => Manager<ConversationManager>.Instance;
+
+	/// <summary>Clicks the portrait of the character twice: selected, and the camera brought over them.</summary>
+	void SelectByPortrait(Character character)
+	{
+		var portrait = game.canvas.GetComponentsInChildren<PortraitUIWindowContents>().Single(p => p.character == character);
+		portrait.GetComponentInChildren<UIButtonBehavior>().LeftClick();
+		portrait.GetComponentInChildren<UIButtonBehavior>().LeftClick();
+		SettleCamera();
+	}
+
+	/// <summary>Right-clicks the character (it may be walking: tried again a few times) and returns the context menu's entry.</summary>
+	static UIButtonBehavior RightClickEntry(Character character, string entry)
+	{
+		for (int i = 0; i < 5; i++)
+		{
+			PointAt(character.pos + Vector3.up * 0.4f);
+			Click(1);
+			if (Buttons(entry).Length > 0) return Buttons(entry).Single();
+			if (Manager<UIManager>.Instance.popupStack.Count > 0) Press(Key.Escape);
+		}
+		throw new Xunit.Sdk.XunitException("no " + entry + " on " + character.GetName());
+	}
+
+	/// <summary>Waits until the last line is spoken and the ruler's replies are offered.</summary>
+	static void WaitForTheAnswer() =>
+		Wait(() => Conversations.speaker == null && Conversations.topic == Conversations.responseTopic && Buttons("Back").Length > 0, 900);
+
+	/// <summary>Records the opinion changes the game reports while the action runs.</summary>
+	static List<(Pawn pawn, ISubject of, float delta)> OpinionChanges(System.Action action, int frames)
+	{
+		var changes = new List<(Pawn, ISubject, float)>();
+		PawnOpinionDeltaCallback record = (pawn, of, delta, reason) => { if (reason.info != null) changes.Add((pawn, of, delta)); };
+		Manager<PawnManager>.Instance.RegisterDeltaCallback(record);
+		try { action(); Frames(frames); }
+		finally { Manager<PawnManager>.Instance.DeregisterDeltaCallback(record); }
+		return changes;
+	}
+
+	[Fact]
+	public void SpeakToOpensTheConversationWhereAnAnswerInWordsChangesAnOpinion()
+	{
+		var ruler = Kingdom.ruler.character;
+		var other = Kingdom.members.Select(m => m.character).First(c => c != ruler);
+		SelectByPortrait(ruler);
+		RightClickEntry(other, "Speak To " + other.GetName()).LeftClick();
+		Assert.IsType<SpeakToCommand>(ruler.commands.command);
+		Wait(() => Conversations.inConversation, 900);
+		Assert.Same(other.pawn, Conversations.pawn);
+		Frames();
+		Assert.NotNull(game.canvas.GetComponentInChildren<UIConversationWindowContents>());
+
+		// Asked about the ruler, the other answers in words; what is said changes what one of them thinks (the
+		// ruler replies, or asks on, until it does).
+		var changes = new List<(Pawn pawn, ISubject of, float delta)>();
+		PawnOpinionDeltaCallback record = (pawn, of, delta, reason) => { if (reason.info != null) changes.Add((pawn, of, delta)); };
+		Manager<PawnManager>.Instance.RegisterDeltaCallback(record);
+		try
+		{
+			Buttons("Advanced Topics...").Single().LeftClick();
+			Frames();
+			Buttons("Ask about...").Single().LeftClick();
+			Frames();
+			Buttons("Ask about me").Single().LeftClick();
+			WaitForTheAnswer();
+			var answer = Enumerable.Range(0, Conversations.GetLogCount()).Select(Conversations.GetLogEntry).Last(w => w.speaker == other.pawn);
+			Assert.Matches("^[A-Z\"].*[a-z].*[.!?\"]$", answer.lines);
+			Assert.DoesNotContain("<", answer.lines);
+			for (int round = 0; round < 4 && !changes.Any(c => c.pawn == other.pawn || c.pawn == Kingdom.ruler); round++)
+			{
+				var options = game.canvas.GetComponentInChildren<UIConversationWindowContents>().GetComponentsInChildren<UIButtonBehavior>()
+					.Where(b => !b.IsHidden() && !new[] { "", "...", "Back", "End Conversation" }.Contains(b.GetText())).ToList();
+				(options.FirstOrDefault(b => !b.GetText().EndsWith("?")) ?? options.First()).LeftClick();
+				WaitForTheAnswer();
+			}
+		}
+		finally { Manager<PawnManager>.Instance.DeregisterDeltaCallback(record); }
+		Assert.Contains(changes, c => c.pawn == other.pawn || c.pawn == Kingdom.ruler);
+
+		// The Back key ends it and the window goes (its last frame runs without the pawn).
+		Press(Key.Escape);
+		Frames(2);
+		Assert.False(Conversations.inConversation);
+		Assert.Null(game.canvas.GetComponentInChildren<UIConversationWindowContents>());
+	}
+
+	[Fact]
+	public void TheRulersSpeechRecognizingAMemberChangesOpinions()
+	{
+		// Debug tab, Characters, Toggle Debug: the ruler's context menu offers the speech.
+		var ruler = Kingdom.ruler.character;
+		if (!Manager<FlowManager>.Instance.IsGateOpen("Oct.Flow.Debug")) Press(Key.Backquote);
+		Tool("Debug", "Characters", "Toggle Debug");
+		Assert.True(Manager<CharacterManager>.Instance.debugEnabled);
+		for (int i = 0; i < 3 && Manager<ToolsManager>.Instance.root.activeChild != null; i++) Press(Key.Escape);
+		SelectByPortrait(ruler);
+		Press(Key.Escape);
+		Assert.Empty(Manager<SelectionManager>.Instance.selected);
+		RightClickEntry(ruler, "Debug: Begin Speech").LeftClick();
+		Frames();
+		Assert.True(Conversations.inSpeech);
+
+		var member = Kingdom.members.Where(m => m != Kingdom.ruler).OrderBy(m => m.GetShortName()).First();
+		Buttons("Recognize Accomplishments...").Single().LeftClick();
+		Frames();
+		var changes = OpinionChanges(() => Buttons("Recognize Accomplishments of " + member.GetName()).Single().LeftClick(), 1);
+		Assert.Contains(changes, c => c.pawn != Kingdom.ruler && (c.of == Kingdom.ruler || c.of == member));
+
+		// Finishing it: the ruler's closing lines, the celebration, and the speech ends.
+		Wait(() => Buttons("Finish Speech").Length > 0, 900);
+		Buttons("Finish Speech").Single().LeftClick();
+		Wait(() => !Conversations.inSpeech, 900);
+		Assert.Null(game.canvas.GetComponentInChildren<UIConversationWindowContents>());
 	}
 }
