@@ -105,12 +105,27 @@ public static class Play
 		}
 		foreach (string caption in entries)
 		{
-			UIIconButtonBehavior icon = null;
-			Wait(() => (icon = Manager<ToolsManager>.Instance.uiTabToolEntries.GetComponentsInChildren<UIIconButtonBehavior>()
-				.FirstOrDefault(b => !b.IsHidden() && b.obj is TabToolEntry entry && entry.caption == caption)) != null);
-			icon.LeftClick();
+			UIIconButtonBehavior Icon() => Manager<ToolsManager>.Instance.uiTabToolEntries.GetComponentsInChildren<UIIconButtonBehavior>()
+				.FirstOrDefault(b => !b.IsHidden() && b.obj is TabToolEntry entry && entry.caption == caption);
+			Frames();
+			// An entry below the shown rows: the wheel over the list scrolls down to it.
+			for (int rows = 0; rows < 20 && Icon() == null; rows++)
+				Wheel(Manager<ToolsManager>.Instance.uiTabToolEntries.GetComponentInChildren<UIVerticalScrollList>(), -1);
+			Assert.NotNull(Icon());
+			Icon().LeftClick();
 			Frames();
 		}
+	}
+
+	/// <summary>Turns the mouse wheel by notches (negative: down) over the element for a frame.</summary>
+	public static void Wheel(UIElementBehavior over, int notches)
+	{
+		var pointer = new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current);
+		over.OnPointerEnter(pointer);
+		Input.mouseScrollDelta = new Vector2(0f, notches);
+		Frames();
+		Input.mouseScrollDelta = Vector2.zero;
+		over.OnPointerExit(pointer);
 	}
 
 	/// <summary>Clicks a menu entry once it takes clicks.</summary>

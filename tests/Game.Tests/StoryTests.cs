@@ -21,6 +21,8 @@ public class StoryIntroTests
 		Assert.True(game.isIntro);
 		Assert.Null(Manager<KingdomManager>.Instance.playerKingdom);
 
+		var intro = Assert.IsType<IntroQuest>(Manager<KingdomManager>.Instance.playerParty.quest);
+
 		// The party stands in the diorama; the mouse over one of them shows the popup, a click makes them the ruler.
 		var diorama = Assert.IsType<IntroDioramaBehavior>(DioramaBooth.Instance.dioramaBeh);
 		Assert.Equal(4, diorama.characters.Count);
@@ -49,6 +51,7 @@ public class StoryIntroTests
 		Assert.NotEqual("???", kingdom.GetName());
 		Assert.Equal(3, kingdom.members.Count);
 		Assert.All(kingdom.members, m => Assert.False(m.character.offMap));
+		Assert.Null(intro.executor);
 		Assert.False(Time.timeScale == 0f);
 	}
 }
@@ -60,12 +63,15 @@ public class StoryWorld
 	public StoryWorld() { game = Start(); }
 }
 
-/// <summary>Speaking to a character and the ruler's speech, as the player reaches them on the map.</summary>
+/// <summary>
+/// Speaking to a character, the ruler's speech, a moment drawn at random and a quest it starts, as the player reaches
+/// them on the map (the Debug tab where the game offers no other way).
+/// </summary>
 [Collection("Game")]
-public class StoryConversationTests : IClassFixture<StoryWorld>
+public class StoryWorldTests : IClassFixture<StoryWorld>
 {
 	readonly ManagerBehavior game;
-	public StoryConversationTests(StoryWorld world) => game = world.game;
+	public StoryWorldTests(StoryWorld world) => game = world.game;
 
 	static Kingdom Kingdom => Manager<KingdomManager>.Instance.playerKingdom;
 	static ConversationManager Conversations => Manager<ConversationManager>.Instance;
@@ -90,6 +96,23 @@ public class StoryConversationTests : IClassFixture<StoryWorld>
 			if (Manager<UIManager>.Instance.popupStack.Count > 0) Press(Key.Escape);
 		}
 		throw new Xunit.Sdk.XunitException("no " + entry + " on " + character.GetName());
+	}
+
+	/// <summary>Opens the Debug tab (its key, unless open) and clicks the entries.</summary>
+	static void Debug(params string[] entries)
+	{
+		if (!Manager<FlowManager>.Instance.IsGateOpen("Oct.Flow.Debug")) Press(Key.Backquote);
+		Tool("Debug", entries);
+	}
+
+	/// <summary>Debug, Moments, Draw until a moment of the type runs (a draw picks a type by weight, or none).</summary>
+	static T DrawUntil<T>() where T : Moment
+	{
+		var moments = Manager<MomentManager>.Instance;
+		Debug("Moments", "Draw");
+		for (int i = 0; i < 60 && moments.MomentOfType<T>() == null; i++) Debug("Draw");
+		for (int i = 0; i < 3 && Manager<ToolsManager>.Instance.root.activeChild != null; i++) Press(Key.Escape);
+		return Assert.IsAssignableFrom<T>(moments.MomentOfType<T>());
 	}
 
 	/// <summary>Waits until the last line is spoken and the ruler's replies are offered.</summary>
@@ -159,8 +182,7 @@ public class StoryConversationTests : IClassFixture<StoryWorld>
 	{
 		// Debug tab, Characters, Toggle Debug: the ruler's context menu offers the speech.
 		var ruler = Kingdom.ruler.character;
-		if (!Manager<FlowManager>.Instance.IsGateOpen("Oct.Flow.Debug")) Press(Key.Backquote);
-		Tool("Debug", "Characters", "Toggle Debug");
+		if (!Manager<CharacterManager>.Instance.debugEnabled) Debug("Characters", "Toggle Debug");
 		Assert.True(Manager<CharacterManager>.Instance.debugEnabled);
 		for (int i = 0; i < 3 && Manager<ToolsManager>.Instance.root.activeChild != null; i++) Press(Key.Escape);
 		SelectByPortrait(ruler);
@@ -181,5 +203,64 @@ public class StoryConversationTests : IClassFixture<StoryWorld>
 		Buttons("Finish Speech").Single().LeftClick();
 		Wait(() => !Conversations.inSpeech, 900);
 		Assert.Null(game.canvas.GetComponentInChildren<UIConversationWindowContents>());
+	}
+
+	[Fact]
+	public void AFeastDrawnAtRandomRunsToItsEnd()
+	{
+		var feast = DrawUntil<FeastMoment>();
+		Assert.Same(Kingdom.ruler, feast.host);
+		Press(Key.F4);
+		Wait(() => feast.ended, 3000);
+		Assert.True(feast.hadSpeech);
+		Assert.False(Conversations.inSpeech);
+		Assert.Null(Manager<MomentManager>.Instance.MomentOfType<FeastMoment>());
+	}
+
+	[Fact]
+	public void RecruitsWanderAtHomeUntilSentOnTheirWay()
+	{
+		// Newcomers drawn at random walk in and visit (a wander quest to the player's home).
+		var recruits = DrawUntil<RecruitsMoment>();
+		var party = recruits.party;
+		var wander = Assert.IsType<WanderQuest>(party.quest);
+		Assert.Same(Kingdom.home, wander.target);
+		Press(Key.F4);
+		Wait(() => wander.discovered && wander.went, 900);
+
+		// Sent on their way (Debug: Leave on one of them); one asking to join is told "Not now" first.
+		if (!Manager<CharacterManager>.Instance.debugEnabled) Debug("Characters", "Toggle Debug");
+		if (Manager<SelectionManager>.Instance.selected.Count > 0) Press(Key.Escape);
+		var visitor = party.leader.character;
+		RightClickEntry(visitor, "Debug: Leave").LeftClick();
+		Wait(() => wander.executor == null || Conversations.importantConversations.Count > 0, 300);
+		foreach (var asking in Conversations.importantConversations.ToList())
+			AnswerNotNow(asking);
+		Wait(() => wander.executor == null, 900);
+
+		// Gone from home, the moment ends; the party takes up its next quest elsewhere.
+		Wait(() => recruits.ended, 3000);
+		Wait(() => party.quest != null && party.quest != wander, 300);
+		Assert.NotSame(Kingdom.home, party.place);
+	}
+
+	/// <summary>Speaks to the one asking, chooses their request among the topics and answers "Not now".</summary>
+	void AnswerNotNow(ImportantConversation asking)
+	{
+		SelectByPortrait(Kingdom.ruler.character);
+		RightClickEntry(asking.pawn.character, "Speak To " + asking.pawn.GetName()).LeftClick();
+		Wait(() => Conversations.inConversation, 900);
+		Frames();
+		Buttons(asking.GetCaption()).Single().LeftClick();
+		// Their line first: a click on the scene moves on once it is written out.
+		Wait(() =>
+		{
+			if (Buttons("Not now").Length == 0 && Time.frameCount % 10 == 0) Conversations.scriptableInstance?.scriptableScene?.LeftClick();
+			return Buttons("Not now").Length > 0;
+		}, 600);
+		Wait(() => Buttons("Not now").Any(b => b.usable), 30);
+		Buttons("Not now").Single().LeftClick();
+		Wait(() => asking.destroyed, 300);
+		Press(Key.Escape);
 	}
 }
