@@ -41,7 +41,9 @@ public static class GameScene
 		var camera = New("Camera", Root("CameraRig", false).transform, false, typeof(Camera), typeof(GlowOverlay), typeof(CameraController), typeof(CloudPass));
 		Root("PhotoBooth", false, typeof(PhotoBooth));
 		Root("IconsBehavior", false, typeof(IconsBehavior));
-		Torchlight(Root("DioramaBooth", false, typeof(DioramaBooth)).GetComponent<DioramaBooth>(), camera);
+		var booth = Root("DioramaBooth", false, typeof(DioramaBooth)).GetComponent<DioramaBooth>();
+		Torchlight(booth, camera);
+		IntroDiorama(booth);
 		var holder = New("Prefabs", null, false).transform; // stays inactive: prefabs never wake, their clones do
 		var mb = Root("ManagerBehavior", false, typeof(ManagerBehavior)).GetComponent<ManagerBehavior>();
 
@@ -136,6 +138,21 @@ public static class GameScene
 			new StopDioramaAmbientAudio(),
 			new UpdateDioramaCharacterTorch { key = "ruler", lit = false, drawn = false },
 			new StopOctEffect { gameObject = effect });
+	}
+
+	// The intro's diorama as the scene keeps it under the booth, inactive and away from the map: four places for the
+	// party in a row, the camera facing them and the anchor of the ruler popup above them.
+	static void IntroDiorama(DioramaBooth booth)
+	{
+		var g = New("Intro", booth.transform, false, typeof(UnityDiorama), typeof(IntroDioramaBehavior));
+		g.SetActive(false);
+		g.transform.position = new Vector3(-1000f, 0f, -1000f);
+		for (int i = 1; i <= 4; i++) New("Pawn" + i, g.transform, false).transform.localPosition = new Vector3(i * 1.5f - 3.75f, 0f, 0f);
+		New("Camera", g.transform, false).transform.localPosition = new Vector3(0f, 1f, -6f);
+		New("UI", g.transform, false).transform.localPosition = new Vector3(0f, 2f, 0f);
+		var diorama = g.GetComponent<UnityDiorama>();
+		diorama.name = "Intro";
+		booth.unityDioramas.Add(diorama);
 	}
 
 	// The repo's src/ folder (Unity's Assets folder): the folder holding Game.csproj, found upward from the program.

@@ -119,21 +119,28 @@ public static class Play
 				.FirstOrDefault(b => !b.IsHidden() && b.obj is TabToolEntry entry && match(entry));
 			Wait(() => Shown(e => parent == null || e.parent == parent) != null); // the entries of the one clicked last
 			var list = window.GetComponentInChildren<UIVerticalScrollList>();
-			list.OnPointerEnter(new PointerEventData(EventSystem.current));
 			for (int index = -1; Shown(e => e.caption == caption) == null && index != list.scrollIndex;)
 			{
 				index = list.scrollIndex;
-				Input.mouseScrollDelta = new Vector2(0, -1);
-				Frames();
-				Input.mouseScrollDelta = Vector2.zero;
+				Wheel(list, -1); // an entry below the shown rows
 			}
-			list.OnPointerExit(new PointerEventData(EventSystem.current));
 			var icon = Shown(e => e.caption == caption);
 			Assert.NotNull(icon);
 			parent = (TabToolEntry)icon.obj;
 			icon.LeftClick();
 			Frames();
 		}
+	}
+
+	/// <summary>Turns the mouse wheel by notches (negative: down) over the element for a frame.</summary>
+	public static void Wheel(UIElementBehavior over, int notches)
+	{
+		var pointer = new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current);
+		over.OnPointerEnter(pointer);
+		Input.mouseScrollDelta = new Vector2(0f, notches);
+		Frames();
+		Input.mouseScrollDelta = Vector2.zero;
+		over.OnPointerExit(pointer);
 	}
 
 	/// <summary>Clicks a menu entry once it takes clicks.</summary>

@@ -1,0 +1,266 @@
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Xunit;
+using static Play;
+
+/// <summary>The intro a new game plays without -skipintro: the ruler chosen by a click in the diorama, the kingdom founded and named.</summary>
+[Collection("Game")]
+public class StoryIntroTests
+{
+	[Fact]
+	public void NewGameIntroChoosesTheRulerByAClickFoundsAndNamesTheKingdom()
+	{
+		var game = StartTests.Start(skipMenu: false);
+		KingdomManager.SkipIntro = false;
+		Wait(() => GameScene.FindClickable("New Game") != null, 2000);
+		Click("New Game");
+		var conversations = Manager<ConversationManager>.Instance;
+		Wait(() => conversations.scriptableInstance?.step is ChooseRulerScriptableConversationStep, 3000);
+		Assert.True(game.isIntro);
+		Assert.Null(Manager<KingdomManager>.Instance.playerKingdom);
+
+		var intro = Assert.IsType<IntroQuest>(Manager<KingdomManager>.Instance.playerParty.quest);
+
+		// The party stands in the diorama; the mouse over one of them shows the popup, a click makes them the ruler.
+		var diorama = Assert.IsType<IntroDioramaBehavior>(DioramaBooth.Instance.dioramaBeh);
+		Assert.Equal(4, diorama.characters.Count);
+		var chosen = diorama.characters[2];
+		PointAt(chosen.behavior.transform.position + Vector3.up * 0.4f);
+		Wait(() => diorama.popup != null, 300);
+		Click(0);
+
+		// Founded unnamed, then named: another name is drawn until the player takes one.
+		var kingdoms = Manager<KingdomManager>.Instance;
+		Wait(() => Buttons("So be it").Length > 0, 300);
+		var kingdom = kingdoms.playerKingdom;
+		Assert.Same(chosen.speaker, kingdom.ruler);
+		Assert.True(kingdom.named);
+		Wait(() => Buttons("Another name").Any(b => b.usable), 30);
+		Buttons("Another name")[0].LeftClick();
+		Wait(() => Buttons("So be it").Any(b => b.usable), 30);
+		Buttons("So be it")[0].LeftClick();
+
+		// The dissenter's parting words on the map end the intro, and play begins.
+		Wait(() => !game.isIntro, 3000);
+		Assert.Equal(ManagerBehavior.GameState.Playing, game.state);
+		Assert.Null(DioramaBooth.Instance.dioramaBeh);
+		Assert.DoesNotContain(Manager<UIManager>.Instance.sceneStack, s => s is UIMenuScene || s is UIScriptableConversationScene);
+		Assert.Same(kingdom, kingdoms.playerKingdom);
+		Assert.NotEqual("???", kingdom.GetName());
+		Assert.Equal(3, kingdom.members.Count);
+		Assert.All(kingdom.members, m => Assert.False(m.character.offMap));
+		Assert.Null(intro.executor);
+		Assert.False(Time.timeScale == 0f);
+	}
+}
+
+/// <summary>One started game (with -skipintro) for the story jobs that don't disturb each other.</summary>
+public class StoryWorld
+{
+	public readonly ManagerBehavior game;
+	public StoryWorld() { game = Start(); }
+}
+
+/// <summary>
+/// Speaking to a character, the ruler's speech, a moment drawn at random and a quest it starts, as the player reaches
+/// them on the map (the Debug tab where the game offers no other way).
+/// </summary>
+[Collection("Game")]
+public class StoryWorldTests : IClassFixture<StoryWorld>
+{
+	readonly ManagerBehavior game;
+	public StoryWorldTests(StoryWorld world) => game = world.game;
+
+	static Kingdom Kingdom => Manager<KingdomManager>.Instance.playerKingdom;
+	static ConversationManager Conversations => Manager<ConversationManager>.Instance;
+
+	/// <summary>Clicks the portrait of the character twice: selected, and the camera brought over them.</summary>
+	void SelectByPortrait(Character character)
+	{
+		var portrait = game.canvas.GetComponentsInChildren<PortraitUIWindowContents>().Single(p => p.character == character);
+		portrait.GetComponentInChildren<UIButtonBehavior>().LeftClick();
+		portrait.GetComponentInChildren<UIButtonBehavior>().LeftClick();
+		SettleCamera();
+	}
+
+	/// <summary>Right-clicks the character (it may be walking: tried again a few times) and returns the context menu's entry.</summary>
+	static UIButtonBehavior RightClickEntry(Character character, string entry)
+	{
+		for (int i = 0; i < 5; i++)
+		{
+			PointAt(character.pos + Vector3.up * 0.4f);
+			Click(1);
+			if (Buttons(entry).Length > 0) return Buttons(entry).Single();
+			if (Manager<UIManager>.Instance.popupStack.Count > 0) Press(Key.Escape);
+		}
+		throw new Xunit.Sdk.XunitException("no " + entry + " on " + character.GetName());
+	}
+
+	/// <summary>Opens the Debug tab (its key, unless open) and clicks the entries.</summary>
+	static void Debug(params string[] entries)
+	{
+		if (!Manager<FlowManager>.Instance.IsGateOpen("Oct.Flow.Debug")) Press(Key.Backquote);
+		Tool("Debug", entries);
+	}
+
+	/// <summary>Debug, Moments, Draw until a moment of the type runs (a draw picks a type by weight, or none).</summary>
+	static T DrawUntil<T>() where T : Moment
+	{
+		var moments = Manager<MomentManager>.Instance;
+		Debug("Moments", "Draw");
+		for (int i = 0; i < 60 && moments.MomentOfType<T>() == null; i++) Debug("Draw");
+		for (int i = 0; i < 3 && Manager<ToolsManager>.Instance.root.activeChild != null; i++) Press(Key.Escape);
+		return Assert.IsAssignableFrom<T>(moments.MomentOfType<T>());
+	}
+
+	/// <summary>Waits until the last line is spoken and the ruler's replies are offered.</summary>
+	static void WaitForTheAnswer() =>
+		Wait(() => Conversations.speaker == null && Conversations.topic == Conversations.responseTopic && Buttons("Back").Length > 0, 900);
+
+	/// <summary>Records the opinion changes the game reports while the action runs.</summary>
+	static List<(Pawn pawn, ISubject of, float delta)> OpinionChanges(System.Action action, int frames)
+	{
+		var changes = new List<(Pawn, ISubject, float)>();
+		PawnOpinionDeltaCallback record = (pawn, of, delta, reason) => { if (reason.info != null) changes.Add((pawn, of, delta)); };
+		Manager<PawnManager>.Instance.RegisterDeltaCallback(record);
+		try { action(); Frames(frames); }
+		finally { Manager<PawnManager>.Instance.DeregisterDeltaCallback(record); }
+		return changes;
+	}
+
+	[Fact]
+	public void SpeakToOpensTheConversationWhereAnAnswerInWordsChangesAnOpinion()
+	{
+		var ruler = Kingdom.ruler.character;
+		var other = Kingdom.members.Select(m => m.character).First(c => c != ruler);
+		SelectByPortrait(ruler);
+		RightClickEntry(other, "Speak To " + other.GetName()).LeftClick();
+		Assert.IsType<SpeakToCommand>(ruler.commands.command);
+		Wait(() => Conversations.inConversation, 900);
+		Assert.Same(other.pawn, Conversations.pawn);
+		Frames();
+		Assert.NotNull(game.canvas.GetComponentInChildren<UIConversationWindowContents>());
+
+		// Asked about the ruler, the other answers in words; what is said changes what one of them thinks (the
+		// ruler replies, or asks on, until it does).
+		var changes = new List<(Pawn pawn, ISubject of, float delta)>();
+		PawnOpinionDeltaCallback record = (pawn, of, delta, reason) => { if (reason.info != null) changes.Add((pawn, of, delta)); };
+		Manager<PawnManager>.Instance.RegisterDeltaCallback(record);
+		try
+		{
+			Buttons("Advanced Topics...").Single().LeftClick();
+			Frames();
+			Buttons("Ask about...").Single().LeftClick();
+			Frames();
+			Buttons("Ask about me").Single().LeftClick();
+			WaitForTheAnswer();
+			var answer = Enumerable.Range(0, Conversations.GetLogCount()).Select(Conversations.GetLogEntry).Last(w => w.speaker == other.pawn);
+			Assert.Matches("^[A-Z\"].*[a-z].*[.!?\"]$", answer.lines);
+			Assert.DoesNotContain("<", answer.lines);
+			for (int round = 0; round < 4 && !changes.Any(c => c.pawn == other.pawn || c.pawn == Kingdom.ruler); round++)
+			{
+				var options = game.canvas.GetComponentInChildren<UIConversationWindowContents>().GetComponentsInChildren<UIButtonBehavior>()
+					.Where(b => !b.IsHidden() && !new[] { "", "...", "Back", "End Conversation" }.Contains(b.GetText())).ToList();
+				(options.FirstOrDefault(b => !b.GetText().EndsWith("?")) ?? options.First()).LeftClick();
+				WaitForTheAnswer();
+			}
+		}
+		finally { Manager<PawnManager>.Instance.DeregisterDeltaCallback(record); }
+		Assert.Contains(changes, c => c.pawn == other.pawn || c.pawn == Kingdom.ruler);
+
+		// The Back key ends it and the window goes (its last frame runs without the pawn).
+		Press(Key.Escape);
+		Frames(2);
+		Assert.False(Conversations.inConversation);
+		Assert.Null(game.canvas.GetComponentInChildren<UIConversationWindowContents>());
+	}
+
+	[Fact]
+	public void TheRulersSpeechRecognizingAMemberChangesOpinions()
+	{
+		// Debug tab, Characters, Toggle Debug: the ruler's context menu offers the speech.
+		var ruler = Kingdom.ruler.character;
+		if (!Manager<CharacterManager>.Instance.debugEnabled) Debug("Characters", "Toggle Debug");
+		Assert.True(Manager<CharacterManager>.Instance.debugEnabled);
+		for (int i = 0; i < 3 && Manager<ToolsManager>.Instance.root.activeChild != null; i++) Press(Key.Escape);
+		SelectByPortrait(ruler);
+		Press(Key.Escape);
+		Assert.Empty(Manager<SelectionManager>.Instance.selected);
+		RightClickEntry(ruler, "Debug: Begin Speech").LeftClick();
+		Frames();
+		Assert.True(Conversations.inSpeech);
+
+		var member = Kingdom.members.Where(m => m != Kingdom.ruler).OrderBy(m => m.GetShortName()).First();
+		Buttons("Recognize Accomplishments...").Single().LeftClick();
+		Frames();
+		var changes = OpinionChanges(() => Buttons("Recognize Accomplishments of " + member.GetName()).Single().LeftClick(), 1);
+		Assert.Contains(changes, c => c.pawn != Kingdom.ruler && (c.of == Kingdom.ruler || c.of == member));
+
+		// Finishing it: the ruler's closing lines, the celebration, and the speech ends.
+		Wait(() => Buttons("Finish Speech").Length > 0, 900);
+		Buttons("Finish Speech").Single().LeftClick();
+		Wait(() => !Conversations.inSpeech, 900);
+		Assert.Null(game.canvas.GetComponentInChildren<UIConversationWindowContents>());
+	}
+
+	[Fact]
+	public void AFeastDrawnAtRandomRunsToItsEnd()
+	{
+		var feast = DrawUntil<FeastMoment>();
+		Assert.Same(Kingdom.ruler, feast.host);
+		Press(Key.F4);
+		Wait(() => feast.ended, 3000);
+		Assert.True(feast.hadSpeech);
+		Assert.False(Conversations.inSpeech);
+		Assert.Null(Manager<MomentManager>.Instance.MomentOfType<FeastMoment>());
+	}
+
+	[Fact]
+	public void RecruitsWanderAtHomeUntilSentOnTheirWay()
+	{
+		// Newcomers drawn at random walk in and visit (a wander quest to the player's home).
+		var recruits = DrawUntil<RecruitsMoment>();
+		var party = recruits.party;
+		var wander = Assert.IsType<WanderQuest>(party.quest);
+		Assert.Same(Kingdom.home, wander.target);
+		Press(Key.F4);
+		Wait(() => wander.discovered && wander.went, 900);
+
+		// Sent on their way (Debug: Leave on one of them); one asking to join is told "Not now" first.
+		if (!Manager<CharacterManager>.Instance.debugEnabled) Debug("Characters", "Toggle Debug");
+		if (Manager<SelectionManager>.Instance.selected.Count > 0) Press(Key.Escape);
+		var visitor = party.leader.character;
+		RightClickEntry(visitor, "Debug: Leave").LeftClick();
+		Wait(() => wander.executor == null || Conversations.importantConversations.Count > 0, 300);
+		foreach (var asking in Conversations.importantConversations.ToList())
+			AnswerNotNow(asking);
+		Wait(() => wander.executor == null, 900);
+
+		// Gone from home, the moment ends; the party takes up its next quest elsewhere.
+		Wait(() => recruits.ended, 3000);
+		Wait(() => party.quest != null && party.quest != wander, 300);
+		Assert.NotSame(Kingdom.home, party.place);
+	}
+
+	/// <summary>Speaks to the one asking, chooses their request among the topics and answers "Not now".</summary>
+	void AnswerNotNow(ImportantConversation asking)
+	{
+		SelectByPortrait(Kingdom.ruler.character);
+		RightClickEntry(asking.pawn.character, "Speak To " + asking.pawn.GetName()).LeftClick();
+		Wait(() => Conversations.inConversation, 900);
+		Frames();
+		Buttons(asking.GetCaption()).Single().LeftClick();
+		// Their line first: a click on the scene moves on once it is written out.
+		Wait(() =>
+		{
+			if (Buttons("Not now").Length == 0 && Time.frameCount % 10 == 0) Conversations.scriptableInstance?.scriptableScene?.LeftClick();
+			return Buttons("Not now").Length > 0;
+		}, 600);
+		Wait(() => Buttons("Not now").Any(b => b.usable), 30);
+		Buttons("Not now").Single().LeftClick();
+		Wait(() => asking.destroyed, 300);
+		Press(Key.Escape);
+	}
+}
