@@ -92,22 +92,37 @@ public static class Play
 	}
 
 	/// <summary>
-	/// Clicks the toolbar tab with this caption unless it is open, then each entry of the path in turn (the icon buttons
-	/// of the tab's entries window), e.g. Tool("Build", "Furniture", "Stool").
+	/// Clicks the toolbar tab with this caption unless it is open (then the tab's own caption in the window's path, back
+	/// to its first entries), then each entry of the path in turn (the icon buttons of the tab's entries window, whose row
+	/// the mouse wheel scrolls down over it until the entry shows), e.g. Tool("Build", "Furniture", "Stool").
 	/// </summary>
 	public static void Tool(string tab, params string[] entries)
 	{
-		if (Manager<ToolsManager>.Instance.uiTabToolEntries?.tool.caption != tab)
+		var window = Manager<ToolsManager>.Instance.uiTabToolEntries;
+		if (window?.tool.caption != tab)
 		{
 			var label = ManagerBehavior.Instance.canvas.GetComponentsInChildren<UILabelBehavior>().First(l => l.GetText() == tab && l.GetComponentInParent<UIPaddingBehavior>() != null);
 			label.GetComponentInParent<UIPaddingBehavior>().LeftClick();
 			Frames();
 		}
+		else if (window.tool.activeEntry != null)
+		{
+			window.GetComponentsInChildren<UILabelBehavior>().First(l => l.obj == window.tool).LeftClick();
+			Frames();
+		}
 		foreach (string caption in entries)
 		{
 			UIIconButtonBehavior icon = null;
-			Wait(() => (icon = Manager<ToolsManager>.Instance.uiTabToolEntries.GetComponentsInChildren<UIIconButtonBehavior>()
-				.FirstOrDefault(b => !b.IsHidden() && b.obj is TabToolEntry entry && entry.caption == caption)) != null);
+			var row = Manager<ToolsManager>.Instance.uiTabToolEntries.GetComponentInChildren<UIVerticalScrollList>();
+			row.OnPointerEnter(null);
+			Wait(() =>
+			{
+				icon = Manager<ToolsManager>.Instance.uiTabToolEntries.GetComponentsInChildren<UIIconButtonBehavior>()
+					.FirstOrDefault(b => !b.IsHidden() && b.obj is TabToolEntry entry && entry.caption == caption);
+				Input.mouseScrollDelta = icon == null ? new Vector2(0f, -1f) : Vector2.zero;
+				return icon != null;
+			});
+			row.OnPointerExit(null);
 			icon.LeftClick();
 			Frames();
 		}
