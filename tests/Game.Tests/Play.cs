@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
 using Xunit;
 
@@ -93,36 +94,43 @@ public static class Play
 
 	/// <summary>
 	/// Clicks the toolbar tab with this caption unless it is open (then the tab's own caption in the window's path, back
-	/// to its first entries), then each entry of the path in turn (the icon buttons of the tab's entries window, whose row
-	/// the mouse wheel scrolls down over it until the entry shows), e.g. Tool("Build", "Furniture", "Stool").
+	/// to its first entries), then each entry of the path in turn (the icon buttons of the tab's entries window, whose
+	/// list the mouse wheel scrolls down while the entry isn't shown), e.g. Tool("Build", "Furniture", "Stool").
 	/// </summary>
 	public static void Tool(string tab, params string[] entries)
 	{
-		var window = Manager<ToolsManager>.Instance.uiTabToolEntries;
-		if (window?.tool.caption != tab)
+		var open = Manager<ToolsManager>.Instance.uiTabToolEntries;
+		if (open?.tool.caption != tab)
 		{
 			var label = ManagerBehavior.Instance.canvas.GetComponentsInChildren<UILabelBehavior>().First(l => l.GetText() == tab && l.GetComponentInParent<UIPaddingBehavior>() != null);
 			label.GetComponentInParent<UIPaddingBehavior>().LeftClick();
 			Frames();
 		}
-		else if (window.tool.activeEntry != null)
+		else if (open.tool.activeEntry != null)
 		{
-			window.GetComponentsInChildren<UILabelBehavior>().First(l => l.obj == window.tool).LeftClick();
+			open.GetComponentsInChildren<UILabelBehavior>().First(l => l.obj == open.tool).LeftClick();
 			Frames();
 		}
+		TabToolEntry parent = null;
 		foreach (string caption in entries)
 		{
-			UIIconButtonBehavior icon = null;
-			var row = Manager<ToolsManager>.Instance.uiTabToolEntries.GetComponentInChildren<UIVerticalScrollList>();
-			row.OnPointerEnter(null);
-			Wait(() =>
+			var window = Manager<ToolsManager>.Instance.uiTabToolEntries;
+			UIIconButtonBehavior Shown(Func<TabToolEntry, bool> match) => window.GetComponentsInChildren<UIIconButtonBehavior>()
+				.FirstOrDefault(b => !b.IsHidden() && b.obj is TabToolEntry entry && match(entry));
+			Wait(() => Shown(e => parent == null || e.parent == parent) != null); // the entries of the one clicked last
+			var list = window.GetComponentInChildren<UIVerticalScrollList>();
+			list.OnPointerEnter(new PointerEventData(EventSystem.current));
+			for (int index = -1; Shown(e => e.caption == caption) == null && index != list.scrollIndex;)
 			{
-				icon = Manager<ToolsManager>.Instance.uiTabToolEntries.GetComponentsInChildren<UIIconButtonBehavior>()
-					.FirstOrDefault(b => !b.IsHidden() && b.obj is TabToolEntry entry && entry.caption == caption);
-				Input.mouseScrollDelta = icon == null ? new Vector2(0f, -1f) : Vector2.zero;
-				return icon != null;
-			});
-			row.OnPointerExit(null);
+				index = list.scrollIndex;
+				Input.mouseScrollDelta = new Vector2(0, -1);
+				Frames();
+				Input.mouseScrollDelta = Vector2.zero;
+			}
+			list.OnPointerExit(new PointerEventData(EventSystem.current));
+			var icon = Shown(e => e.caption == caption);
+			Assert.NotNull(icon);
+			parent = (TabToolEntry)icon.obj;
 			icon.LeftClick();
 			Frames();
 		}
