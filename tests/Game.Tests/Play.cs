@@ -93,22 +93,22 @@ public static class Play
 	}
 
 	/// <summary>
-	/// Clicks the toolbar tab with this caption unless it is open (else its caption heading the entries' path, back to its
-	/// first entries), then each entry of the path in turn (the icon buttons of the tab's entries window, whose list the
-	/// mouse wheel scrolls down while the entry isn't shown), e.g. Tool("Build", "Furniture", "Stool").
+	/// Clicks the toolbar tab with this caption unless it is open (then the tab's own caption in the window's path, back
+	/// to its first entries), then each entry of the path in turn (the icon buttons of the tab's entries window, whose
+	/// list the mouse wheel scrolls down while the entry isn't shown), e.g. Tool("Build", "Furniture", "Stool").
 	/// </summary>
 	public static void Tool(string tab, params string[] entries)
 	{
-		if (Manager<ToolsManager>.Instance.uiTabToolEntries?.tool.caption != tab)
+		var open = Manager<ToolsManager>.Instance.uiTabToolEntries;
+		if (open?.tool.caption != tab)
 		{
 			var label = ManagerBehavior.Instance.canvas.GetComponentsInChildren<UILabelBehavior>().First(l => l.GetText() == tab && l.GetComponentInParent<UIPaddingBehavior>() != null);
 			label.GetComponentInParent<UIPaddingBehavior>().LeftClick();
 			Frames();
 		}
-		else if (entries.Length > 0 && Manager<ToolsManager>.Instance.uiTabToolEntries.tool.activeEntry != null)
+		else if (open.tool.activeEntry != null)
 		{
-			// Back to the tab's first entries: the tab's caption heads the entries' path.
-			Manager<ToolsManager>.Instance.uiTabToolEntries.GetComponentsInChildren<UILabelBehavior>().First(l => l.GetText() == tab).LeftClick();
+			open.GetComponentsInChildren<UILabelBehavior>().First(l => l.obj == open.tool).LeftClick();
 			Frames();
 		}
 		TabToolEntry parent = null;
