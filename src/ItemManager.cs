@@ -281,6 +281,8 @@ public class ItemManager : Manager<ItemManager> {
                 recipe.type.recipes.Add(recipe);
             }
         }
+        // Budgets count a pawn's coins by this type.
+        this.coinsType = this.GetItemType("Coins");
         this.foodTool = new TabTool(this.foodAndDrinkIcon, "Food", "Oct.Flow.FoodList", false, -650);
         this.foodTool.AddActivatedCallback(this.ShowFoodList);
         this.foodTool.AddDeactivatedCallback(this.HideFoodList);
