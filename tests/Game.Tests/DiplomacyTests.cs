@@ -23,6 +23,9 @@ public static class DiplomacyPlay
 	/// </summary>
 	public static void Pass(Func<bool> done, int frames) => Wait(done, frames, 0.1f);
 
+	/// <summary>Lets this many game seconds pass (as Pass does, a frame each).</summary>
+	public static void Pass(int seconds) => GameScene.RunUntil(() => false, seconds, 0.1f);
+
 	/// <summary>
 	/// Free ground tiles at this distance (in tiles, the square ring) from the ruler that the mouse can point at, the ruler
 	/// can reach and a prop may be built on; each is marked taken.
@@ -117,6 +120,18 @@ public static class DiplomacyPlay
 		Frames(2);
 	}
 
+	/// <summary>The button with this text on the same row of a list as the element (in its nearest enclosing group that has one).</summary>
+	public static UIButtonBehavior RowButton(Component inRow, string text)
+	{
+		for (var t = inRow.transform; t != null; t = t.parent)
+		{
+			var button = t.GetComponentsInChildren<UIButtonBehavior>().FirstOrDefault(b => !b.IsHidden() && b.GetText() == text);
+			if (button != null)
+				return button;
+		}
+		return null;
+	}
+
 	public static int Count(Item item) => (item as StackedItem)?.instances.Count ?? 1;
 }
 
@@ -134,10 +149,12 @@ public class DayAttribute : FactAttribute
 	public DayAttribute([System.Runtime.CompilerServices.CallerLineNumber] int line = 0) { }
 }
 
-/// <summary>One new game for the diplomacy class: a bed is built for visitors to rent, then the days run at the fastest speed.</summary>
+/// <summary>One new game for the class, run at the fastest time speed (F4); tiles the tests have taken for props and drops.</summary>
 public class DiplomacyWorld
 {
 	public readonly HashSet<TilePos> taken = new HashSet<TilePos>();
+	public PropActor bed;
+
 	public DiplomacyWorld()
 	{
 		Start();
@@ -146,8 +163,9 @@ public class DiplomacyWorld
 }
 
 /// <summary>
-/// A new kingdom's first two days, played as a user does: a petition on the first day, neighbours' envoys (received
-/// from their notification), a visitor who trades and rents a bed, and the rival's raid on the second day.
+/// A new kingdom's first days, played as a user does: the side lists, the Belongings tab, a food rule, the Learning
+/// tab and a bed whose building needs learning; then a petition on the second day, neighbours' envoys (received from
+/// their notification), a visitor who trades and rents the bed, and the rival's raid on the third day.
 /// </summary>
 [Collection("Game")]
 [TestCaseOrderer("WrittenOrder", "Game.Tests")]
@@ -157,6 +175,125 @@ public class DiplomacyTests : IClassFixture<DiplomacyWorld>
 	public DiplomacyTests(DiplomacyWorld world) => this.world = world;
 
 	static ConversationManager Conversations => Manager<ConversationManager>.Instance;
+
+	[Day]
+	public void EachListButtonOpensItsList()
+	{
+		var lists = Manager<ListsManager>.Instance;
+		var expected = new Dictionary<string, Type>
+		{
+			["Oct.Lists.Visitors"] = typeof(UIVisitorsListWindowContents),
+			["Oct.Lists.Animals"] = typeof(UIAnimalsListWindowContents),
+			["Oct.Lists.History"] = typeof(UIHistoryListWindowContents),
+			["Oct.Lists.Items"] = typeof(UIItemsListWindowContents),
+			["Oct.Lists.Learning"] = typeof(UILearningListWindowContents),
+		};
+		Assert.Equal(expected.Keys.OrderBy(k => k), lists.lists.Select(l => l.id).OrderBy(k => k));
+		foreach (var list in lists.lists)
+		{
+			Assert.True(list.button.active);
+			list.button.LeftClick();
+			Frames();
+			Assert.Same(list, lists.currentList);
+			Assert.IsType(expected[list.id], lists.listWindow.contents);
+		}
+		lists.currentList.button.LeftClick();
+		Frames();
+		Assert.Null(lists.currentList);
+	}
+
+	[Day]
+	public void TheBelongingsTabGivesAKingdomsBelongingToTheRuler()
+	{
+		DiplomacyPlay.Spawn(1, DiplomacyPlay.FreeTiles(world.taken, 2).First(), "Old Crown");
+		var crown = Manager<ItemManager>.Instance.actors.Select(a => a.item).OfType<InstancedItem>().Last(i => i.type.definition.GetName() == "Old Crown");
+		Assert.Same(DiplomacyPlay.Player.faction.belongings, crown.belonging.owner);
+
+		Tool("Belongings");
+		var screen = Manager<BelongingsManager>.Instance.belongingsList;
+		Assert.Same(DiplomacyPlay.Ruler, screen.character);
+		// The kingdom's list on the left: the crown's row, and its Give button.
+		UIItemIconBehavior Icon() => screen.GetComponentsInChildren<UIItemIconBehavior>().First(i => i.belonging == crown.belonging);
+		DiplomacyPlay.RowButton(Icon(), "Give").LeftClick();
+		Frames();
+		Assert.Same(DiplomacyPlay.Ruler.belongings, crown.belonging.owner);
+		Assert.NotNull(DiplomacyPlay.RowButton(Icon(), "Take")); // now on the ruler's list
+		Manager<ToolsManager>.Instance.DeactivateAll();
+		Frames();
+	}
+
+	[Day]
+	public void BuildingABedNeedsLearningWhichABuilderStudiesUntilItUnlocks()
+	{
+		var beds = Manager<ResearchManager>.Instance.GetEntryByID("Oct.Research.Beds");
+		Tool("Learning");
+		var tree = Manager<ResearchManager>.Instance.researchTree;
+		Assert.Contains(tree.GetComponentsInChildren<UILabelBehavior>(), l => l.GetText() == "Beds");
+		Manager<ToolsManager>.Instance.DeactivateAll();
+		Frames();
+		Assert.False(DiplomacyPlay.Player.ResearchUnlocked(beds));
+
+		var tiles = DiplomacyPlay.FreeTiles(world.taken, 3).Take(2).ToArray();
+		DiplomacyPlay.Spawn(2, tiles[1], "Wood");
+		world.bed = DiplomacyPlay.Build("Furniture", "Wooden Bed", tiles[0])[0];
+		Character student = null;
+		DiplomacyPlay.Pass(() =>
+		{
+			student ??= DiplomacyPlay.Player.faction.characters.FirstOrDefault(c => c.commands.command is ResearchCommand r && r.GetEntry() == beds);
+			return world.bed.buildComplete;
+		}, 1000);
+		Assert.NotNull(student);
+		Assert.True(student.pawn.ResearchUnlocked(beds));
+		Assert.True(DiplomacyPlay.Player.ResearchUnlocked(beds));
+		Assert.Contains(Manager<ResearchManager>.Instance.researchLog, e => e is LearnedResearchLogEntry);
+	}
+
+	[Day]
+	public void AFoodRuleNarrowedInItsRulesWindowKeepsTheHungryFromThatFood()
+	{
+		var tile = DiplomacyPlay.FreeTiles(world.taken, 2).First();
+		DiplomacyPlay.Spawn(10, tile, "Food", "Travel Meals");
+		DiplomacyPlay.Spawn(10, tile, "Food", "Octoberberries");
+		var people = DiplomacyPlay.Player.faction.characters.Where(c => !c.offMap).ToArray();
+		void Hungry()
+		{
+			Press(Key.Backquote);
+			Tool("Debug", "Characters", "Hungry");
+			Manager<ToolsManager>.Instance.DeactivateAll();
+			Press(Key.Backquote);
+		}
+		// The food someone hungry goes for, by name (the command reads "Eating" and the food).
+		string Eating() => people.Select(c => c.commands.command).OfType<EatCommand>().Select(e => e.ToString()).FirstOrDefault(e => e != "Eating")?.Substring("Eating ".Length);
+		Hungry();
+		string first = null;
+		DiplomacyPlay.Pass(() => (first = Eating()) != null, 300);
+
+		// The Food tab: that food's row, its rules button, and in the rules window the hours' From button.
+		Tool("Food");
+		var list = Manager<ItemManager>.Instance.foodList;
+		DiplomacyPlay.RowButton(list.GetComponentsInChildren<UILabelBehavior>().First(l => l.GetText() == first), "From 0 To 0").LeftClick();
+		Frames();
+		var window = UIRulesWindowContents.Instance;
+		window.GetRuleControl<UIButtonBehavior>(window.rules.rules[0], "from").LeftClick();
+		Frames();
+		var food = Manager<ItemManager>.Instance.GetItemType(first);
+		Assert.Equal("From 23 To 0", DiplomacyPlay.Player.faction.GetItemRules(food).ToString());
+		Manager<ToolsManager>.Instance.DeactivateAll();
+		Frames();
+
+		// Once the bites begun are eaten, and hungry again, they eat the other food and leave this one.
+		DiplomacyPlay.Pass(() => Eating() != first, 100);
+		int left = DiplomacyPlay.Loose(first);
+		Hungry();
+		string then = null;
+		DiplomacyPlay.Pass(() =>
+		{
+			Assert.NotEqual(first, Eating());
+			return (then = Eating()) != null;
+		}, 300);
+		Assert.Equal(first == "Travel Meals" ? "Octoberberries" : "Travel Meals", then);
+		Assert.Equal(left, DiplomacyPlay.Loose(first));
+	}
 
 	[Day]
 	public void OnTheSecondDayAPetitionIsRaisedAndItsRefusalTellsOnThePetitioner()
@@ -191,6 +328,14 @@ public class DiplomacyTests : IClassFixture<DiplomacyWorld>
 		Assert.Equal("Welcomed", envoy.outcome.caption);
 		Assert.Null(Conversations.scriptableInstance);
 		Assert.True(theirs.GetOpinionValue(ours) > before);
+
+		// The Kingdoms tab: the map of the realms the kingdom knows.
+		Tool("Kingdoms");
+		var kingdoms = Manager<KingdomManager>.Instance.kingdomsWindow;
+		Assert.Contains(kingdoms.GetComponentsInChildren<UILabelBehavior>(), l => l.GetText() == DiplomacyPlay.Player.GetName());
+		Manager<ToolsManager>.Instance.DeactivateAll();
+		Frames();
+		Assert.Null(Manager<KingdomManager>.Instance.kingdomsWindow);
 	}
 
 	/// <summary>The first visitor the Visitors list shows (Lists → Visitors), once one does.</summary>
@@ -223,12 +368,21 @@ public class DiplomacyTests : IClassFixture<DiplomacyWorld>
 		Frames(2);
 		var screen = (UITradeScreenWindowContents)Manager<FactionManager>.Instance.tradeScreen.contents;
 		Assert.Same(visitor.character, screen.tradeWith);
-		// One of the visitor's dearest goods, with the coins to pay for it offered by the balance.
-		var plus = screen.GetComponentsInChildren<UIIconButtonBehavior>().First(b => b.obj is TradeEntrySlot slot && slot.plusIncluded == b && slot.entry?.panel == screen.with);
-		var bought = ((TradeEntrySlot)plus.obj).entry;
-		plus.LeftClick();
-		Frames();
-		Assert.Equal(1, bought.included);
+		// The visitor's dearest goods, enough to be worth a coin, with the coins to pay for them offered by the balance.
+		var bought = new List<TradeEntry>();
+		foreach (var plus in screen.GetComponentsInChildren<UIIconButtonBehavior>().Where(b => b.obj is TradeEntrySlot slot && slot.plusIncluded == b && slot.entry?.panel == screen.with).ToArray())
+		{
+			var entry = ((TradeEntrySlot)plus.obj).entry;
+			while (screen.with.total < 1 && entry.included < entry.GetQuantity())
+			{
+				plus.LeftClick();
+				Frames();
+			}
+			if (entry.included > 0)
+				bought.Add(entry);
+			if (screen.with.total >= 1)
+				break;
+		}
 		int paid = screen.from.includedCoins;
 		Assert.True(paid > 0);
 		Buttons("Offer Trade")[0].LeftClick();
@@ -239,21 +393,18 @@ public class DiplomacyTests : IClassFixture<DiplomacyWorld>
 		Assert.Null(Manager<FactionManager>.Instance.tradeScreen);
 		Assert.Equal(ourCoins - paid, Coins(ours));
 		Assert.Equal(theirCoins + paid, Coins(theirs));
-		if (bought is BelongingTradeEntry item)
-			Assert.Same(ours.belongings, item.belonging.owner);
-		else
-			Assert.Contains(ours.belongings.belongings, b => b is ItemBelongingFacet i && i.item.type == ((StackedTradeEntry)bought).type && i.item.inActor != null);
+		foreach (var entry in bought)
+			if (entry is BelongingTradeEntry item)
+				Assert.Same(ours.belongings, item.belonging.owner);
+			else
+				Assert.Contains(ours.belongings.belongings, b => b is ItemBelongingFacet i && i.item.type == ((StackedTradeEntry)entry).type && i.item.inActor != null);
 	}
 
 	[Day]
-	public void AVisitorRentsABedTheKingdomSetsForRent()
+	public void AVisitorRentsTheBedTheKingdomSetsForRent()
 	{
-		var tiles = DiplomacyPlay.FreeTiles(world.taken, 3).Take(2).ToArray();
-		DiplomacyPlay.Spawn(2, tiles[1], "Wood");
-		var bed = DiplomacyPlay.Build("Furniture", "Wooden Bed", tiles[0])[0];
-		DiplomacyPlay.Pass(() => bed.buildComplete, 1000);
+		var bed = world.bed;
 		Assert.Same(DiplomacyPlay.Player.faction.belongings, bed.belonging.owner);
-
 		DiplomacyPlay.Select(bed);
 		DiplomacyPlay.Toggle("For Rent").LeftClick();
 		Frames();
