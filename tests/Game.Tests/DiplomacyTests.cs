@@ -1,0 +1,433 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Xunit;
+using Xunit.Abstractions;
+using Xunit.Sdk;
+using static Play;
+
+/// <summary>
+/// What the diplomacy jobs' tests do as the player: let days pass at the fastest speed, build, select with a dragged box,
+/// answer notifications and conversations.
+/// </summary>
+public static class DiplomacyPlay
+{
+	public static Kingdom Player => Manager<KingdomManager>.Instance.playerKingdom;
+	public static Character Ruler => Player.ruler.character;
+
+	/// <summary>
+	/// Lets game time pass (the fastest speed, F4, is on) until done() holds, at ten frames a second, so a game second
+	/// passes each frame.
+	/// </summary>
+	public static void Pass(Func<bool> done, int frames) => Wait(done, frames, 0.1f);
+
+	/// <summary>Lets this many game seconds pass (as Pass does, a frame each).</summary>
+	public static void Pass(int seconds) => GameScene.RunUntil(() => false, seconds, 0.1f);
+
+	/// <summary>
+	/// Free ground tiles at this distance (in tiles, the square ring) from the ruler that the mouse can point at, the ruler
+	/// can reach and a prop may be built on; each is marked taken.
+	/// </summary>
+	public static IEnumerable<TilePos> FreeTiles(HashSet<TilePos> taken, int distance)
+	{
+		var terrain = Manager<TerrainManager>.Instance;
+		TilePos at = Ruler.tilePos;
+		foreach (var (dx, dz) in Enumerable.Range(-distance, 2 * distance + 1).SelectMany(dx => Enumerable.Range(-distance, 2 * distance + 1), (dx, dz) => (dx, dz))
+			.Where(d => Math.Max(Math.Abs(d.dx), Math.Abs(d.dz)) == distance))
+		{
+			var t = new TilePos(at.x + dx, terrain.GetHeight(at.x + dx, at.z + dz) + 1, at.z + dz);
+			if (taken.Contains(t) || Manager<PropManager>.Instance.PropAt(t, PropState.All) != null || !Manager<PropManager>.Instance.CanBuildAt(t)
+				|| Manager<FoliageManager>.Instance.FoliageAt(t) != null || !Manager<PathingManager>.Instance.IsWalkableAndReachable(Ruler, t))
+				continue;
+			PointAt(t);
+			TilePos under = TilePos.Invalid;
+			Vector3 exact = Vector3.zero;
+			if (!Manager<SelectionManager>.Instance.SelectGroundTile(Input.mousePosition, ref under, ref exact) || under != t)
+				continue;
+			taken.Add(t);
+			yield return t;
+		}
+	}
+
+	/// <summary>How many of the item lie on the ground.</summary>
+	public static int Loose(string item) =>
+		Manager<ItemManager>.Instance.actors.Where(a => a.item.type.definition.GetName() == item).Sum(a => (a.item as StackedItem)?.instances.Count ?? 1);
+
+	/// <summary>Drops this many or more of the item on the tile with the Debug tab's item tool (Debug → Items → path), a click at a time.</summary>
+	public static void Spawn(int count, TilePos tile, params string[] path)
+	{
+		string item = path[path.Length - 1];
+		int goal = Loose(item) + count;
+		Press(Key.Backquote);
+		Tool("Debug", new[] { "Items" }.Concat(path).ToArray());
+		PointAt(tile);
+		while (Loose(item) < goal)
+			Click(0);
+		Manager<ToolsManager>.Instance.DeactivateAll();
+		Press(Key.Backquote);
+	}
+
+	/// <summary>Places the prop from the Build tab on each tile; returns the props placed.</summary>
+	public static PropActor[] Build(string category, string type, params TilePos[] tiles)
+	{
+		Tool("Build", category, type);
+		foreach (var tile in tiles)
+		{
+			PointAt(tile);
+			Frames(2);
+			Click(0);
+		}
+		Manager<ToolsManager>.Instance.DeactivateAll();
+		return tiles.Select(t =>
+		{
+			PropActor found = null;
+			Manager<PropManager>.Instance.VisitPropsAt(p => { if (p.type.name == type) found = p; }, t, PropState.All);
+			return found;
+		}).ToArray();
+	}
+
+	/// <summary>
+	/// Selects the actor as the player does with a box dragged over it (the placeholder art takes no clicks); where the box
+	/// holds others too, picks it from the popup.
+	/// </summary>
+	public static void Select(Actor actor)
+	{
+		Drag(actor.pos + new Vector3(-0.45f, 0, -0.45f), actor.pos + new Vector3(0.45f, 0, 0.45f));
+		Frames();
+		if (!Manager<SelectionManager>.Instance.selected.Any(s => s.actor == actor))
+		{
+			ManagerBehavior.Instance.canvas.GetComponentsInChildren<UIClickableLabelBehavior>().First(l => l.GetText() == "Select " + actor.GetName()).LeftClick();
+			Frames();
+		}
+		Assert.Contains(Manager<SelectionManager>.Instance.selected, s => s.actor == actor);
+	}
+
+	/// <summary>The toggle on the selection panel's row with this caption.</summary>
+	public static UIToggleBehavior Toggle(string caption) =>
+		ManagerBehavior.Instance.canvas.GetComponentsInChildren<UILabelBehavior>().First(l => l.GetText() == caption).transform.parent.GetComponentInChildren<UIToggleBehavior>();
+
+	/// <summary>The notification's clickable line at the bottom right.</summary>
+	public static UIClickableLabelBehavior Note(Func<Notification, bool> which) =>
+		ManagerBehavior.Instance.canvas.GetComponentsInChildren<UIClickableLabelBehavior>().First(l => l.obj is Notification n && which(n));
+
+	/// <summary>Clicks the conversation's choice with this caption once the choices take clicks.</summary>
+	public static void Choose(string caption)
+	{
+		Wait(() => Buttons(caption).Any(b => b.usable), 100);
+		Buttons(caption)[0].LeftClick();
+		Frames(2);
+	}
+
+	/// <summary>The button with this text on the same row of a list as the element (in its nearest enclosing group that has one).</summary>
+	public static UIButtonBehavior RowButton(Component inRow, string text)
+	{
+		for (var t = inRow.transform; t != null; t = t.parent)
+		{
+			var button = t.GetComponentsInChildren<UIButtonBehavior>().FirstOrDefault(b => !b.IsHidden() && b.GetText() == text);
+			if (button != null)
+				return button;
+		}
+		return null;
+	}
+
+	public static int Count(Item item) => (item as StackedItem)?.instances.Count ?? 1;
+}
+
+/// <summary>Runs a class's tests in the order they are written (they follow one game's days).</summary>
+public class WrittenOrder : ITestCaseOrderer
+{
+	public IEnumerable<TTestCase> OrderTestCases<TTestCase>(IEnumerable<TTestCase> testCases) where TTestCase : ITestCase =>
+		testCases.OrderBy(t => t.TestMethod.Method.GetCustomAttributes(typeof(DayAttribute).AssemblyQualifiedName).First().GetConstructorArguments().Cast<int>().First());
+}
+
+/// <summary>A test of a class run in WrittenOrder, placed by the line it is written on.</summary>
+[XunitTestCaseDiscoverer("Xunit.Sdk.FactDiscoverer", "xunit.execution.{Platform}")]
+public class DayAttribute : FactAttribute
+{
+	public DayAttribute([System.Runtime.CompilerServices.CallerLineNumber] int line = 0) { }
+}
+
+/// <summary>One new game for the class, run at the fastest time speed (F4); tiles the tests have taken for props and drops.</summary>
+public class DiplomacyWorld
+{
+	public readonly HashSet<TilePos> taken = new HashSet<TilePos>();
+	public PropActor bed;
+
+	public DiplomacyWorld()
+	{
+		Start();
+		Press(Key.F4);
+	}
+}
+
+/// <summary>
+/// A new kingdom's first days, played as a user does: the side lists, the Belongings tab, a food rule, the Learning
+/// tab and a bed whose building needs learning; then a petition on the second day, neighbours' envoys (received from
+/// their notification), a visitor who trades and rents the bed, and the rival's raid on the third day.
+/// </summary>
+[Collection("Game")]
+[TestCaseOrderer("WrittenOrder", "Game.Tests")]
+public class DiplomacyTests : IClassFixture<DiplomacyWorld>
+{
+	readonly DiplomacyWorld world;
+	public DiplomacyTests(DiplomacyWorld world) => this.world = world;
+
+	static ConversationManager Conversations => Manager<ConversationManager>.Instance;
+
+	[Day]
+	public void EachListButtonOpensItsList()
+	{
+		var lists = Manager<ListsManager>.Instance;
+		var expected = new Dictionary<string, Type>
+		{
+			["Oct.Lists.Visitors"] = typeof(UIVisitorsListWindowContents),
+			["Oct.Lists.Animals"] = typeof(UIAnimalsListWindowContents),
+			["Oct.Lists.History"] = typeof(UIHistoryListWindowContents),
+			["Oct.Lists.Items"] = typeof(UIItemsListWindowContents),
+			["Oct.Lists.Learning"] = typeof(UILearningListWindowContents),
+		};
+		Assert.Equal(expected.Keys.OrderBy(k => k), lists.lists.Select(l => l.id).OrderBy(k => k));
+		foreach (var list in lists.lists)
+		{
+			Assert.True(list.button.active);
+			list.button.LeftClick();
+			Frames();
+			Assert.Same(list, lists.currentList);
+			Assert.IsType(expected[list.id], lists.listWindow.contents);
+		}
+		lists.currentList.button.LeftClick();
+		Frames();
+		Assert.Null(lists.currentList);
+	}
+
+	[Day]
+	public void TheBelongingsTabGivesAKingdomsBelongingToTheRuler()
+	{
+		DiplomacyPlay.Spawn(1, DiplomacyPlay.FreeTiles(world.taken, 2).First(), "Old Crown");
+		var crown = Manager<ItemManager>.Instance.actors.Select(a => a.item).OfType<InstancedItem>().Last(i => i.type.definition.GetName() == "Old Crown");
+		Assert.Same(DiplomacyPlay.Player.faction.belongings, crown.belonging.owner);
+
+		Tool("Belongings");
+		var screen = Manager<BelongingsManager>.Instance.belongingsList;
+		Assert.Same(DiplomacyPlay.Ruler, screen.character);
+		// The kingdom's list on the left: the crown's row, and its Give button.
+		UIItemIconBehavior Icon() => screen.GetComponentsInChildren<UIItemIconBehavior>().First(i => i.belonging == crown.belonging);
+		DiplomacyPlay.RowButton(Icon(), "Give").LeftClick();
+		Frames();
+		Assert.Same(DiplomacyPlay.Ruler.belongings, crown.belonging.owner);
+		Assert.NotNull(DiplomacyPlay.RowButton(Icon(), "Take")); // now on the ruler's list
+		Manager<ToolsManager>.Instance.DeactivateAll();
+		Frames();
+	}
+
+	[Day]
+	public void BuildingABedNeedsLearningWhichABuilderStudiesUntilItUnlocks()
+	{
+		var beds = Manager<ResearchManager>.Instance.GetEntryByID("Oct.Research.Beds");
+		Tool("Learning");
+		var tree = Manager<ResearchManager>.Instance.researchTree;
+		Assert.Contains(tree.GetComponentsInChildren<UILabelBehavior>(), l => l.GetText() == "Beds");
+		Manager<ToolsManager>.Instance.DeactivateAll();
+		Frames();
+		Assert.False(DiplomacyPlay.Player.ResearchUnlocked(beds));
+
+		var tiles = DiplomacyPlay.FreeTiles(world.taken, 3).Take(2).ToArray();
+		DiplomacyPlay.Spawn(2, tiles[1], "Wood");
+		world.bed = DiplomacyPlay.Build("Furniture", "Wooden Bed", tiles[0])[0];
+		Character student = null;
+		DiplomacyPlay.Pass(() =>
+		{
+			student ??= DiplomacyPlay.Player.faction.characters.FirstOrDefault(c => c.commands.command is ResearchCommand r && r.GetEntry() == beds);
+			return world.bed.buildComplete;
+		}, 1000);
+		Assert.NotNull(student);
+		Assert.True(student.pawn.ResearchUnlocked(beds));
+		Assert.True(DiplomacyPlay.Player.ResearchUnlocked(beds));
+		Assert.Contains(Manager<ResearchManager>.Instance.researchLog, e => e is LearnedResearchLogEntry);
+	}
+
+	[Day]
+	public void AFoodRuleNarrowedInItsRulesWindowKeepsTheHungryFromThatFood()
+	{
+		var tile = DiplomacyPlay.FreeTiles(world.taken, 2).First();
+		DiplomacyPlay.Spawn(10, tile, "Food", "Travel Meals");
+		DiplomacyPlay.Spawn(10, tile, "Food", "Octoberberries");
+		var people = DiplomacyPlay.Player.faction.characters.Where(c => !c.offMap).ToArray();
+		void Hungry()
+		{
+			Press(Key.Backquote);
+			Tool("Debug", "Characters", "Hungry");
+			Manager<ToolsManager>.Instance.DeactivateAll();
+			Press(Key.Backquote);
+		}
+		// The food someone hungry goes for, by name (the command reads "Eating" and the food).
+		string Eating() => people.Select(c => c.commands.command).OfType<EatCommand>().Select(e => e.ToString()).FirstOrDefault(e => e != "Eating")?.Substring("Eating ".Length);
+		Hungry();
+		string first = null;
+		DiplomacyPlay.Pass(() => (first = Eating()) != null, 300);
+
+		// The Food tab: that food's row, its rules button, and in the rules window the hours' From button.
+		Tool("Food");
+		var list = Manager<ItemManager>.Instance.foodList;
+		DiplomacyPlay.RowButton(list.GetComponentsInChildren<UILabelBehavior>().First(l => l.GetText() == first), "From 0 To 0").LeftClick();
+		Frames();
+		var window = UIRulesWindowContents.Instance;
+		window.GetRuleControl<UIButtonBehavior>(window.rules.rules[0], "from").LeftClick();
+		Frames();
+		var food = Manager<ItemManager>.Instance.GetItemType(first);
+		Assert.Equal("From 23 To 0", DiplomacyPlay.Player.faction.GetItemRules(food).ToString());
+		Manager<ToolsManager>.Instance.DeactivateAll();
+		Frames();
+
+		// Once the bites begun are eaten, and hungry again, they eat the other food and leave this one.
+		DiplomacyPlay.Pass(() => Eating() != first, 100);
+		int left = DiplomacyPlay.Loose(first);
+		Hungry();
+		string then = null;
+		DiplomacyPlay.Pass(() =>
+		{
+			Assert.NotEqual(first, Eating());
+			return (then = Eating()) != null;
+		}, 300);
+		Assert.Equal(first == "Travel Meals" ? "Octoberberries" : "Travel Meals", then);
+		Assert.Equal(left, DiplomacyPlay.Loose(first));
+	}
+
+	[Day]
+	public void OnTheSecondDayAPetitionIsRaisedAndItsRefusalTellsOnThePetitioner()
+	{
+		var petitions = Manager<PetitionManager>.Instance;
+		DiplomacyPlay.Pass(() => petitions.petition != null, 2000);
+		Assert.True(Manager<TimeManager>.Instance.SecondsFromStartOfPlay().value >= TimeManager.SecondsPerDay);
+		var petitioner = (Pawn)petitions.petition.context.GetValue("petitioner");
+		Assert.Same(DiplomacyPlay.Player, petitioner.title.kingdom);
+		float before = petitioner.GetOpinionValue(DiplomacyPlay.Player.ruler);
+
+		DiplomacyPlay.Choose("Refuse");
+		Assert.Null(petitions.petition);
+		Assert.Null(Conversations.scriptableInstance);
+		Assert.True(petitioner.GetOpinionValue(DiplomacyPlay.Player.ruler) < before);
+	}
+
+	[Day]
+	public void EnvoysArriveAndWelcomingThemFromTheirNotificationWarmsTheirRulerToTheRuler()
+	{
+		EnvoyQuest envoy = null;
+		DiplomacyPlay.Pass(() => (envoy = Manager<KingdomManager>.Instance.parties.Select(p => p.quest).OfType<EnvoyQuest>()
+			.FirstOrDefault(q => q.discovered && q.outcome == null && q.to.kingdom == DiplomacyPlay.Player)) != null, 1500);
+		Assert.Contains(envoy.executor.members, m => !m.character.offMap);
+		Pawn theirs = envoy.from.ruler, ours = DiplomacyPlay.Player.ruler;
+		float before = theirs.GetOpinionValue(ours);
+
+		DiplomacyPlay.Note(n => n is DiplomaticActionPopupNotification d && d.quest == envoy).LeftClick();
+		Frames(2);
+		Assert.Same(envoy, (Conversations.scriptableInstance as DiplomaticActionScriptableConversationInstance)?.quest);
+		DiplomacyPlay.Choose("Welcome them");
+		Assert.Equal("Welcomed", envoy.outcome.caption);
+		Assert.Null(Conversations.scriptableInstance);
+		Assert.True(theirs.GetOpinionValue(ours) > before);
+
+		// The Kingdoms tab: the map of the realms the kingdom knows.
+		Tool("Kingdoms");
+		var kingdoms = Manager<KingdomManager>.Instance.kingdomsWindow;
+		Assert.Contains(kingdoms.GetComponentsInChildren<UILabelBehavior>(), l => l.GetText() == DiplomacyPlay.Player.GetName());
+		Manager<ToolsManager>.Instance.DeactivateAll();
+		Frames();
+		Assert.Null(Manager<KingdomManager>.Instance.kingdomsWindow);
+	}
+
+	/// <summary>The first visitor the Visitors list shows (Lists → Visitors), once one does.</summary>
+	static Pawn ListedVisitor(out UIVisitorsListWindowContents list)
+	{
+		var lists = Manager<ListsManager>.Instance;
+		var visitors = lists.GetListType("Oct.Lists.Visitors");
+		if (lists.currentList != visitors)
+			visitors.button.LeftClick();
+		Frames(2);
+		var shown = (UIVisitorsListWindowContents)lists.listWindow.contents;
+		list = shown;
+		DiplomacyPlay.Pass(() => shown.visitors.Count > 0, 300);
+		return shown.visitors[0];
+	}
+
+	[Day]
+	public void AListedVisitorTradesAnItemForTheKingdomsCoinsOnTheTradeScreen()
+	{
+		var tile = DiplomacyPlay.FreeTiles(world.taken, 2).First();
+		DiplomacyPlay.Spawn(100, tile, "Coins");
+		var visitor = ListedVisitor(out var list);
+		Assert.NotSame(DiplomacyPlay.Player, visitor.title.kingdom);
+		Faction theirs = visitor.character.faction, ours = DiplomacyPlay.Player.faction;
+		int Coins(Faction f) => f.belongings.belongings.OfType<ItemBelongingFacet>().Where(b => b.item.type.definition.GetName() == "Coins").Sum(b => DiplomacyPlay.Count(b.item));
+		int theirCoins = Coins(theirs), ourCoins = Coins(ours);
+
+		// The visitor's row in the list: its Trade button opens the trade screen with the visitor.
+		list.GetComponentsInChildren<UIButtonBehavior>().First(b => b.GetText() == "Trade" && b.obj == visitor).LeftClick();
+		Frames(2);
+		var screen = (UITradeScreenWindowContents)Manager<FactionManager>.Instance.tradeScreen.contents;
+		Assert.Same(visitor.character, screen.tradeWith);
+		// The visitor's dearest goods, enough to be worth a coin, with the coins to pay for them offered by the balance.
+		var bought = new List<TradeEntry>();
+		foreach (var plus in screen.GetComponentsInChildren<UIIconButtonBehavior>().Where(b => b.obj is TradeEntrySlot slot && slot.plusIncluded == b && slot.entry?.panel == screen.with).ToArray())
+		{
+			var entry = ((TradeEntrySlot)plus.obj).entry;
+			while (screen.with.total < 1 && entry.included < entry.GetQuantity())
+			{
+				plus.LeftClick();
+				Frames();
+			}
+			if (entry.included > 0)
+				bought.Add(entry);
+			if (screen.with.total >= 1)
+				break;
+		}
+		int paid = screen.from.includedCoins;
+		Assert.True(paid > 0);
+		Buttons("Offer Trade")[0].LeftClick();
+		Frames();
+		Buttons("Yes")[0].LeftClick();
+		Frames(2);
+
+		Assert.Null(Manager<FactionManager>.Instance.tradeScreen);
+		Assert.Equal(ourCoins - paid, Coins(ours));
+		Assert.Equal(theirCoins + paid, Coins(theirs));
+		foreach (var entry in bought)
+			if (entry is BelongingTradeEntry item)
+				Assert.Same(ours.belongings, item.belonging.owner);
+			else
+				Assert.Contains(ours.belongings.belongings, b => b is ItemBelongingFacet i && i.item.type == ((StackedTradeEntry)entry).type && i.item.inActor != null);
+	}
+
+	[Day]
+	public void AVisitorRentsTheBedTheKingdomSetsForRent()
+	{
+		var bed = world.bed;
+		Assert.Same(DiplomacyPlay.Player.faction.belongings, bed.belonging.owner);
+		DiplomacyPlay.Select(bed);
+		DiplomacyPlay.Toggle("For Rent").LeftClick();
+		Frames();
+		Assert.True(bed.belonging.forRent);
+		DiplomacyPlay.Pass(() => bed.belonging.renter != null, 300);
+		var renter = (Character)bed.belonging.renter.actor;
+		Assert.NotSame(DiplomacyPlay.Player, renter.pawn.title.kingdom);
+		Assert.Contains(bed.belonging, renter.belongings.rentals);
+		ListedVisitor(out var list);
+		Assert.Contains(renter.pawn, list.visitors);
+	}
+
+	[Day]
+	public void OnTheThirdDayTheRivalsRaidersComeAndWarIsDeclared()
+	{
+		var rival = Manager<KingdomManager>.Instance.playerRival;
+		RaidQuest raid = null;
+		DiplomacyPlay.Pass(() => (raid = Manager<KingdomManager>.Instance.parties.Select(p => p.quest).OfType<RaidQuest>().FirstOrDefault(q => q.discovered)) != null, 2500);
+		Assert.Same(rival, raid.from.kingdom);
+		Assert.Same(DiplomacyPlay.Player, raid.targetKingdom);
+		Assert.Same(raid.targetPlace, raid.executor.place);
+		Assert.Contains(raid.executor.members, m => !m.character.offMap);
+		Assert.True(DiplomacyPlay.Player.AtWar(rival));
+		Assert.True(Manager<FactionManager>.Instance.IsPlayerEnemy(raid.executor.faction));
+	}
+}
