@@ -132,7 +132,8 @@ public static class GameScene
 		switch (p)
 		{
 			case Prefab.CandleLight: case Prefab.WallTorchLight: case Prefab.TorchLight: case Prefab.FirePitLight: g = World(typeof(Light)); break;
-			case Prefab.TileHighlight: case Prefab.Outline: case Prefab.EffectImage: case Prefab.TileImage: g = Shown(World()); break;
+			case Prefab.TileHighlight: case Prefab.EffectImage: case Prefab.TileImage: g = Shown(World()); break;
+			case Prefab.Outline: g = Shown(World(typeof(MeshCollider))); break; // zones and stockpiles are clicked on their outline's collision mesh
 			case Prefab.WallPost: g = World(typeof(PropBehavior)); Shown(New("post", g.transform, false)); break;
 			case Prefab.Terrain: case Prefab.TerrainCap: case Prefab.TerrainSkirt: g = Shown(World(typeof(MeshCollider), typeof(TerrainBehavior))); break;
 			case Prefab.Water: g = Shown(World(typeof(WaterBehavior))); break;
