@@ -1519,11 +1519,11 @@ public class Party : IOctSavePostLoad
 
                                     Manager<CharacterManager>.Instance.VisitCharacterTypes((CharacterType potType) =>
                                     {
-                                        // Weighted reservoir pick: each animal type the budget
+                                        // Weighted reservoir pick: each humanoid type the budget
                                         // can afford, with positive total opinion, replaces the
                                         // choice with probability score / running total. The loop
                                         // stops when nothing fits.
-                                        if (potType.genus == CharacterType.Genus.Animal && potType.value <= balance)
+                                        if (potType.genus == CharacterType.Genus.Humanoid && potType.value <= balance)
                                         {
                                             float opinionValue = 0.0f;
 
