@@ -109,8 +109,7 @@ public class StoryWorldTests : IClassFixture<StoryWorld>
 	static T DrawUntil<T>() where T : Moment
 	{
 		var moments = Manager<MomentManager>.Instance;
-		Debug("Moments", "Draw");
-		for (int i = 0; i < 60 && moments.MomentOfType<T>() == null; i++) Debug("Draw");
+		for (int i = 0; i < 60 && moments.MomentOfType<T>() == null; i++) Debug("Moments", "Draw");
 		for (int i = 0; i < 3 && Manager<ToolsManager>.Instance.root.activeChild != null; i++) Press(Key.Escape);
 		return Assert.IsAssignableFrom<T>(moments.MomentOfType<T>());
 	}
