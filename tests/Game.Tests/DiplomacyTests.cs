@@ -154,6 +154,7 @@ public class DiplomacyWorld
 {
 	public readonly HashSet<TilePos> taken = new HashSet<TilePos>();
 	public PropActor bed;
+	public IItemType ruledFood;
 
 	public DiplomacyWorld()
 	{
@@ -276,7 +277,7 @@ public class DiplomacyTests : IClassFixture<DiplomacyWorld>
 		var window = UIRulesWindowContents.Instance;
 		window.GetRuleControl<UIButtonBehavior>(window.rules.rules[0], "from").LeftClick();
 		Frames();
-		var food = Manager<ItemManager>.Instance.GetItemType(first);
+		var food = world.ruledFood = Manager<ItemManager>.Instance.GetItemType(first);
 		Assert.Equal("From 23 To 0", DiplomacyPlay.Player.faction.GetItemRules(food).ToString());
 		Manager<ToolsManager>.Instance.DeactivateAll();
 		Frames();
@@ -293,6 +294,45 @@ public class DiplomacyTests : IClassFixture<DiplomacyWorld>
 		}, 300);
 		Assert.Equal(first == "Travel Meals" ? "Octoberberries" : "Travel Meals", then);
 		Assert.Equal(left, DiplomacyPlay.Loose(first));
+	}
+
+	[Day]
+	public void AFoodsOwnRuleOutweighsItsCategorysAndItsHoursRunPastMidnightUpToTheToHour()
+	{
+		var faction = DiplomacyPlay.Player.faction;
+		var food = (StackedFoodItemType)world.ruledFood; // From 23 To 0
+		var other = Manager<ItemManager>.Instance.GetItemType(food.GetName() == "Travel Meals" ? "Octoberberries" : "Travel Meals");
+		var time = Manager<TimeManager>.Instance;
+		bool AllowedAt(int hour)
+		{
+			DiplomacyPlay.Pass(() => time.hour == hour, 1500);
+			return faction.IsAllowed(food);
+		}
+		Assert.False(AllowedAt(22));
+		Assert.True(AllowedAt(23));
+		// The category kept from everyone: each food's own rule still decides.
+		faction.SetItemRules(food.category, Rules.Disallowed);
+		Assert.True(faction.IsAllowed(food));
+		Assert.True(faction.IsAllowed(other));
+		faction.SetItemRules(food.category, Rules.Allowed);
+		Assert.False(AllowedAt(0));
+	}
+
+	[Day]
+	public void LearningWhatTheKingdomKnowsGoesFasterAndPartLearnedIsNotUnlocked()
+	{
+		var beds = Manager<ResearchManager>.Instance.GetEntryByID("Oct.Research.Beds");
+		var pupil = DiplomacyPlay.Player.members.First(p => !p.ResearchUnlocked(beds) && !p.HasResearched(beds));
+		Assert.True(DiplomacyPlay.Player.ResearchUnlocked(beds));
+		pupil.ProgressResearch(beds, beds.research / 3f);
+		Assert.True(pupil.HasResearched(beds));
+		Assert.False(pupil.ResearchUnlocked(beds));
+		Assert.Equal(0.5f, pupil.ResearchProgress(beds), 3);
+		int learned = Manager<ResearchManager>.Instance.researchLog.Count(e => e is LearnedResearchLogEntry);
+		pupil.ProgressResearch(beds, beds.research);
+		Assert.True(pupil.ResearchUnlocked(beds));
+		Assert.Equal(1f, pupil.ResearchProgress(beds));
+		Assert.Equal(learned + 1, Manager<ResearchManager>.Instance.researchLog.Count(e => e is LearnedResearchLogEntry));
 	}
 
 	[Day]
