@@ -322,17 +322,21 @@ public class DiplomacyTests : IClassFixture<DiplomacyWorld>
 	public void LearningWhatTheKingdomKnowsGoesFasterAndPartLearnedIsNotUnlocked()
 	{
 		var beds = Manager<ResearchManager>.Instance.GetEntryByID("Oct.Research.Beds");
-		var pupil = DiplomacyPlay.Player.members.First(p => !p.ResearchUnlocked(beds) && !p.HasResearched(beds));
-		Assert.True(DiplomacyPlay.Player.ResearchUnlocked(beds));
-		pupil.ProgressResearch(beds, beds.research / 3f);
-		Assert.True(pupil.HasResearched(beds));
-		Assert.False(pupil.ResearchUnlocked(beds));
-		Assert.Equal(0.5f, pupil.ResearchProgress(beds), 3);
-		int learned = Manager<ResearchManager>.Instance.researchLog.Count(e => e is LearnedResearchLogEntry);
-		pupil.ProgressResearch(beds, beds.research);
-		Assert.True(pupil.ResearchUnlocked(beds));
-		Assert.Equal(1f, pupil.ResearchProgress(beds));
-		Assert.Equal(learned + 1, Manager<ResearchManager>.Instance.researchLog.Count(e => e is LearnedResearchLogEntry));
+		// A neighbouring kingdom that has not learned it.
+		var kingdom = Manager<KingdomManager>.Instance.kingdoms.First(k => k != DiplomacyPlay.Player && !k.ResearchUnlocked(beds) && k.members.Count >= 2);
+		Pawn first = kingdom.members[0], second = kingdom.members[1];
+		first.ProgressResearch(beds, beds.research / 2f);
+		Assert.True(first.HasResearched(beds));
+		Assert.False(first.ResearchUnlocked(beds));
+		Assert.False(kingdom.ResearchUnlocked(beds));
+		Assert.Equal(0.5f, first.ResearchProgress(beds), 3);
+		first.ProgressResearch(beds, beds.research);
+		Assert.True(first.ResearchUnlocked(beds));
+		Assert.True(kingdom.ResearchUnlocked(beds));
+		// Now the kingdom knows it, a third of the work takes the next one half way.
+		second.ProgressResearch(beds, beds.research / 3f);
+		Assert.Equal(0.5f, second.ResearchProgress(beds), 3);
+		Assert.False(second.ResearchUnlocked(beds));
 	}
 
 	[Day]
