@@ -154,6 +154,7 @@ public class DiplomacyWorld
 {
 	public readonly HashSet<TilePos> taken = new HashSet<TilePos>();
 	public PropActor bed;
+	public IItemType ruledFood;
 
 	public DiplomacyWorld()
 	{
@@ -276,7 +277,7 @@ public class DiplomacyTests : IClassFixture<DiplomacyWorld>
 		var window = UIRulesWindowContents.Instance;
 		window.GetRuleControl<UIButtonBehavior>(window.rules.rules[0], "from").LeftClick();
 		Frames();
-		var food = Manager<ItemManager>.Instance.GetItemType(first);
+		var food = world.ruledFood = Manager<ItemManager>.Instance.GetItemType(first);
 		Assert.Equal("From 23 To 0", DiplomacyPlay.Player.faction.GetItemRules(food).ToString());
 		Manager<ToolsManager>.Instance.DeactivateAll();
 		Frames();
@@ -293,6 +294,49 @@ public class DiplomacyTests : IClassFixture<DiplomacyWorld>
 		}, 300);
 		Assert.Equal(first == "Travel Meals" ? "Octoberberries" : "Travel Meals", then);
 		Assert.Equal(left, DiplomacyPlay.Loose(first));
+	}
+
+	[Day]
+	public void AFoodsOwnRuleOutweighsItsCategorysAndItsHoursRunPastMidnightUpToTheToHour()
+	{
+		var faction = DiplomacyPlay.Player.faction;
+		var food = (StackedFoodItemType)world.ruledFood; // From 23 To 0
+		var other = Manager<ItemManager>.Instance.GetItemType(food.GetName() == "Travel Meals" ? "Octoberberries" : "Travel Meals");
+		var time = Manager<TimeManager>.Instance;
+		bool AllowedAt(int hour)
+		{
+			DiplomacyPlay.Pass(() => time.hour == hour, 1500);
+			return faction.IsAllowed(food);
+		}
+		Assert.False(AllowedAt(22));
+		Assert.True(AllowedAt(23));
+		// The category kept from everyone: each food's own rule still decides.
+		faction.SetItemRules(food.category, Rules.Disallowed);
+		Assert.True(faction.IsAllowed(food));
+		Assert.True(faction.IsAllowed(other));
+		faction.SetItemRules(food.category, Rules.Allowed);
+		Assert.False(AllowedAt(0));
+	}
+
+	[Day]
+	public void LearningWhatTheKingdomKnowsGoesFasterAndPartLearnedIsNotUnlocked()
+	{
+		var beds = Manager<ResearchManager>.Instance.GetEntryByID("Oct.Research.Beds");
+		// A neighbouring kingdom that has not learned it.
+		var kingdom = Manager<KingdomManager>.Instance.kingdoms.First(k => k != DiplomacyPlay.Player && !k.ResearchUnlocked(beds) && k.members.Count >= 2);
+		Pawn first = kingdom.members[0], second = kingdom.members[1];
+		first.ProgressResearch(beds, beds.research / 2f);
+		Assert.True(first.HasResearched(beds));
+		Assert.False(first.ResearchUnlocked(beds));
+		Assert.False(kingdom.ResearchUnlocked(beds));
+		Assert.Equal(0.5f, first.ResearchProgress(beds), 3);
+		first.ProgressResearch(beds, beds.research);
+		Assert.True(first.ResearchUnlocked(beds));
+		Assert.True(kingdom.ResearchUnlocked(beds));
+		// Now the kingdom knows it, a third of the work takes the next one half way.
+		second.ProgressResearch(beds, beds.research / 3f);
+		Assert.Equal(0.5f, second.ResearchProgress(beds), 3);
+		Assert.False(second.ResearchUnlocked(beds));
 	}
 
 	[Day]
