@@ -34,9 +34,9 @@ public class ConstructionTests : IClassFixture<ConstructionWorld>
 
 	/// <summary>
 	/// Free ground tiles at this distance (in tiles, the square ring) from the ruler that the mouse can point at, the
-	/// ruler can reach and a prop may be built on, nearest the ruler's row first; each is marked taken.
+	/// ruler can reach and a prop may be built on; each is marked taken unless asked not to.
 	/// </summary>
-	IEnumerable<TilePos> FreeTiles(int distance)
+	IEnumerable<TilePos> FreeTiles(int distance, bool take = true)
 	{
 		var terrain = Manager<TerrainManager>.Instance;
 		TilePos at = Ruler.tilePos;
@@ -52,7 +52,8 @@ public class ConstructionTests : IClassFixture<ConstructionWorld>
 			Vector3 exact = Vector3.zero;
 			if (!Manager<SelectionManager>.Instance.SelectGroundTile(Input.mousePosition, ref under, ref exact) || under != t)
 				continue;
-			world.taken.Add(t);
+			if (take)
+				world.taken.Add(t);
 			yield return t;
 		}
 	}
@@ -71,7 +72,7 @@ public class ConstructionTests : IClassFixture<ConstructionWorld>
 		int goal = Loose(item) + count;
 		if (!Manager<FlowManager>.Instance.IsGateOpen("Oct.Flow.Debug"))
 			Press(Key.Backquote);
-		Tool("Debug", "Items", item);
+		Tool("Debug", "Items", "Materials", item);
 		PointAt(tile);
 		while (Loose(item) < goal)
 			Click(0);
@@ -105,5 +106,75 @@ public class ConstructionTests : IClassFixture<ConstructionWorld>
 
 		Wait(() => stool.buildComplete, 3000);
 		Assert.Equal(wood - 2, Total("Wood")); // its cost, used up
+	}
+
+	/// <summary>
+	/// A free tile on flat ground whose four neighbours are free too, the ruler can reach them all and the mouse can
+	/// point at it and its corners: room for a one-tile house. All five are marked taken.
+	/// </summary>
+	TilePos HouseSite()
+	{
+		var terrain = Manager<TerrainManager>.Instance;
+		for (int d = 2; d < 20; d++)
+			foreach (var t in FreeTiles(d, false))
+			{
+				var ring = new[] { (0, 0), (1, 0), (-1, 0), (0, 1), (0, -1) }.Select(d => new TilePos(t.x + d.Item1, t.y, t.z + d.Item2)).ToArray();
+				if (ring.All(n => n == t || terrain.GetHeight(n.x, n.z) + 1 == t.y && terrain.TileType(n + TilePos.StepYNeg) == TerrainTileType.Full
+					&& !world.taken.Contains(n) && Manager<PropManager>.Instance.PropAt(n, PropState.All) == null
+					&& Manager<FoliageManager>.Instance.FoliageAt(n) == null && Manager<PathingManager>.Instance.IsWalkableAndReachable(Ruler, n))
+					&& new[] { (0, 0), (1, 0), (0, 1), (1, 1) }.All(c =>
+					{
+						PointAt(new Vector3(t.x + c.Item1, t.y, t.z + c.Item2));
+						CornerPos under = CornerPos.Invalid;
+						return Manager<SelectionManager>.Instance.SelectGroundCorner(ref under) && (Vector3)under == new Vector3(t.x + c.Item1, t.y, t.z + c.Item2);
+					}))
+				{
+					world.taken.UnionWith(ring);
+					return t;
+				}
+			}
+		throw new Exception("no flat ground near the ruler");
+	}
+
+	[Fact]
+	public void WallsADoorAFloorAndARoofDraggedAndClickedOnAreBuiltIntoARoomOfAHouse()
+	{
+		var t = HouseSite();
+		Spawn("Wood", 14, FreeTiles(3).First());
+		Vector3 Corner(int dx, int dz) => new Vector3(t.x + dx, t.y, t.z + dz);
+
+		Tool("Build", "Walls", "Wooden Wall");
+		Drag(Corner(0, 0), Corner(1, 0)); // the south side, along x
+		Drag(Corner(0, 1), Corner(1, 1)); // the north side
+		Drag(Corner(0, 0), Corner(0, 1)); // the west and east sides, along z
+		Drag(Corner(1, 0), Corner(1, 1));
+		Tool("Build", "Doors", "Wooden Door");
+		PointAt(new Vector3(t.x + 0.5f, t.y + 1, t.z)); // the top of the south wall
+		Frames(2);
+		Click(0);
+		Tool("Build", "Floors", "Wooden Floor");
+		PointAt(new Vector3(t.x + 0.3f, t.y, t.z + 0.3f)); // near its near corner: the ray meets no tile above the walls first
+		Frames(2);
+		Click(0);
+		Tool("Build", "Roofs", "Thatch Roof");
+		PointAt(new Vector3(t.x, t.y, t.z) + new Vector3(0.5f, 1, 0.5f)); // over the room, held up by its walls
+		Frames(2);
+		Click(0);
+		Manager<ToolsManager>.Instance.DeactivateAll();
+
+		List<PropActor> Site()
+		{
+			var props = new List<PropActor>();
+			foreach (var at in new[] { t, t + new TilePos(1, 0, 0), t + new TilePos(0, 0, 1), t + new TilePos(0, 1, 0) })
+				Manager<PropManager>.Instance.VisitPropsAt(props.Add, at, PropState.All);
+			return props.Distinct().ToList();
+		}
+		Wait(() => Site().All(p => p.buildComplete) && Manager<RoomManager>.Instance.GetRoomAt(t)?.building != null, 9000);
+
+		// the door took the place of the south wall; the room and its house stand
+		Assert.Equal(new[] { "Thatch Roof", "Wooden Door", "Wooden Floor", "Wooden Wall", "Wooden Wall", "Wooden Wall" }, Site().Select(p => p.type.name).OrderBy(n => n));
+		var room = Manager<RoomManager>.Instance.GetRoomAt(t);
+		Assert.Equal("Room", room.type?.name);
+		Assert.Equal("House", room.building.type?.name);
 	}
 }

@@ -95,14 +95,20 @@ public static class Play
 	/// <summary>
 	/// Clicks the toolbar tab with this caption unless it is open, then each entry of the path in turn (the icon buttons
 	/// of the tab's entries window, whose list the mouse wheel scrolls down while the entry isn't shown), e.g.
-	/// Tool("Build", "Furniture", "Stool").
+	/// Tool("Build", "Furniture", "Stool"). An open tab is first taken back to its first entries.
 	/// </summary>
 	public static void Tool(string tab, params string[] entries)
 	{
-		if (Manager<ToolsManager>.Instance.uiTabToolEntries?.tool.caption != tab)
+		var open = Manager<ToolsManager>.Instance.uiTabToolEntries;
+		if (open?.tool.caption != tab)
 		{
 			var label = ManagerBehavior.Instance.canvas.GetComponentsInChildren<UILabelBehavior>().First(l => l.GetText() == tab && l.GetComponentInParent<UIPaddingBehavior>() != null);
 			label.GetComponentInParent<UIPaddingBehavior>().LeftClick();
+			Frames();
+		}
+		else // back to the tab's first entries: the tab's caption in the entries' path
+		{
+			open.GetComponentsInChildren<UILabelBehavior>().First(l => l.obj is TabTool && l.GetText() == tab).LeftClick();
 			Frames();
 		}
 		TabToolEntry parent = null;
@@ -123,7 +129,7 @@ public static class Play
 			}
 			list.OnPointerExit(new PointerEventData(EventSystem.current));
 			var icon = Shown(e => e.caption == caption);
-			Assert.NotNull(icon);
+			Assert.True(icon != null, caption + " not among " + string.Join(", ", window.GetComponentsInChildren<UIIconButtonBehavior>().Where(b => !b.IsHidden()).Select(b => (b.obj as TabToolEntry)?.caption)));
 			parent = (TabToolEntry)icon.obj;
 			icon.LeftClick();
 			Frames();
