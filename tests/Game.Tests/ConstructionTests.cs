@@ -112,6 +112,14 @@ public class ConstructionTests : IClassFixture<ConstructionWorld>
 	/// A free tile on flat ground whose four neighbours are free too, the ruler can reach them all and the mouse can
 	/// point at it and its corners: room for a one-tile house. All five are marked taken.
 	/// </summary>
+	static bool PointsAtTile(Vector3 at, TilePos t)
+	{
+		PointAt(at);
+		TilePos under = TilePos.Invalid;
+		Vector3 exact = Vector3.zero;
+		return Manager<SelectionManager>.Instance.SelectGroundTile(Input.mousePosition, ref under, ref exact) && under == t;
+	}
+
 	TilePos HouseSite()
 	{
 		var terrain = Manager<TerrainManager>.Instance;
@@ -122,6 +130,7 @@ public class ConstructionTests : IClassFixture<ConstructionWorld>
 				if (ring.All(n => n == t || terrain.GetHeight(n.x, n.z) + 1 == t.y && terrain.TileType(n + TilePos.StepYNeg) == TerrainTileType.Full
 					&& !world.taken.Contains(n) && Manager<PropManager>.Instance.PropAt(n, PropState.All) == null
 					&& Manager<FoliageManager>.Instance.FoliageAt(n) == null && Manager<PathingManager>.Instance.IsWalkableAndReachable(Ruler, n))
+					&& PointsAtTile(new Vector3(t.x + 0.5f, t.y, t.z + 0.5f), t)
 					&& new[] { (0, 0), (1, 0), (0, 1), (1, 1) }.All(c =>
 					{
 						PointAt(new Vector3(t.x + c.Item1, t.y, t.z + c.Item2));
@@ -143,17 +152,17 @@ public class ConstructionTests : IClassFixture<ConstructionWorld>
 		Spawn("Wood", 14, FreeTiles(3).First());
 		Vector3 Corner(int dx, int dz) => new Vector3(t.x + dx, t.y, t.z + dz);
 
+		Tool("Build", "Floors", "Wooden Floor"); // first: a floor may overhang onto walls, a level up
+		PointAt(new Vector3(t.x + 0.5f, t.y, t.z + 0.5f));
+		Frames(2);
+		Click(0);
 		Tool("Build", "Walls", "Wooden Wall");
 		Drag(Corner(0, 0), Corner(1, 0)); // the south side, along x
 		Drag(Corner(0, 1), Corner(1, 1)); // the north side
 		Drag(Corner(0, 0), Corner(0, 1)); // the west and east sides, along z
 		Drag(Corner(1, 0), Corner(1, 1));
 		Tool("Build", "Doors", "Wooden Door");
-		PointAt(new Vector3(t.x + 0.5f, t.y + 1, t.z)); // the top of the south wall
-		Frames(2);
-		Click(0);
-		Tool("Build", "Floors", "Wooden Floor");
-		PointAt(new Vector3(t.x + 0.3f, t.y, t.z + 0.3f)); // near its near corner: the ray meets no tile above the walls first
+		PointAt(new Vector3(t.x + 0.5f, t.y + 0.6f, t.z)); // the south wall, below the place of one stacked on it
 		Frames(2);
 		Click(0);
 		Tool("Build", "Roofs", "Thatch Roof");
