@@ -186,4 +186,49 @@ public class ConstructionTests : IClassFixture<ConstructionWorld>
 		Assert.Equal("Room", room.type?.name);
 		Assert.Equal("House", room.building.type?.name);
 	}
+
+	[Fact]
+	public void ATileDugFromTheWorkTabIsEmptiedByTheCharacters()
+	{
+		var terrain = Manager<TerrainManager>.Instance;
+		var t = Enumerable.Range(2, 10).SelectMany(d => FreeTiles(d, false)).First(c => terrain.TileType(c + TilePos.StepYNeg) == TerrainTileType.Full
+			&& new[] { (1, 0), (-1, 0), (0, 1), (0, -1) }.All(d => terrain.GetHeight(c.x + d.Item1, c.z + d.Item2) + 1 == c.y) // flat: no slope nearer the mouse
+			&& PointsAtTile(new Vector3(c.x + 0.5f, c.y, c.z + 0.5f), c));
+		world.taken.Add(t);
+		var below = t + TilePos.StepYNeg;
+
+		Tool("Work", "Dig");
+		PointAt(new Vector3(t.x + 0.5f, t.y, t.z + 0.5f));
+		Frames(2);
+		Click(0);
+		Manager<ToolsManager>.Instance.DeactivateAll();
+		Assert.IsType<DigTerrainCommand>(terrain.GetDigCommand(below));
+
+		Wait(() => terrain.TileType(below) == TerrainTileType.Empty, 3000);
+	}
+
+	[Fact]
+	public void TheLayerKeysChangeTheShownLevel()
+	{
+		var props = Manager<PropManager>.Instance;
+		Assert.False(props.layered);
+		Press(Key.Tab); // Layers.Layered: show the levels up to one
+		Assert.True(props.layered);
+		int layer = props.layer;
+
+		var ctrl = Keyboard.current[Key.LeftCtrl]; // Layers.Navigate: held, the mouse wheel goes up and down the levels
+		ctrl.isPressed = ctrl.wasPressedThisFrame = true;
+		Input.mouseScrollDelta = new Vector2(0, -1);
+		Frames();
+		ctrl.wasPressedThisFrame = false;
+		Input.mouseScrollDelta = Vector2.zero;
+		ctrl.isPressed = false;
+		Frames();
+		Assert.Equal(layer + 1, props.layer);
+		Assert.True(props.LayerHidden(new TilePos(Ruler.tilePos.x, layer + 3, Ruler.tilePos.z)));
+
+		Press(Key.Tab); // back to every level shown, for the other tests
+		Assert.False(props.layered);
+		Assert.False(props.LayerHidden(new TilePos(Ruler.tilePos.x, layer + 3, Ruler.tilePos.z)));
+	}
 }
