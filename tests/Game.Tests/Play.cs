@@ -125,7 +125,7 @@ public static class Play
 				Wheel(list, -1); // an entry below the shown rows
 			}
 			var icon = Shown(e => e.caption == caption);
-			Assert.NotNull(icon);
+			Assert.True(icon != null, caption + " not among " + string.Join(", ", window.GetComponentsInChildren<UIIconButtonBehavior>().Where(b => !b.IsHidden()).Select(b => (b.obj as TabToolEntry)?.caption)));
 			parent = (TabToolEntry)icon.obj;
 			icon.LeftClick();
 			Frames();
