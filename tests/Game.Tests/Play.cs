@@ -31,6 +31,34 @@ public static class Play
 		Wait(() => last == (last = CameraController.Instance.camera.transform.position), 300);
 	}
 
+	/// <summary>
+	/// Pans the camera with the movement keys (W, A, S, D) until the point it looks at settles within a tile of the
+	/// world point.
+	/// </summary>
+	public static void LookAt(Vector3 world)
+	{
+		Vector2 Off()
+		{
+			var view = CameraController.Instance.camera.transform;
+			Vector3 delta = world - Manager<CameraManager>.Instance.pos, forward = view.forward, right = view.right;
+			forward.y = right.y = delta.y = 0f;
+			return new Vector2(Vector3.Dot(delta, right.normalized), Vector3.Dot(delta, forward.normalized));
+		}
+		for (int tries = 0; tries < 20 && Off().magnitude > 1f; tries++)
+		{
+			// The camera eases on after the keys are let go: hold them for a frame per tile still to go, then let it settle.
+			var off = Off();
+			Keyboard.current[Key.D].isPressed = off.x > 0.5f;
+			Keyboard.current[Key.A].isPressed = off.x < -0.5f;
+			Keyboard.current[Key.W].isPressed = off.y > 0.5f;
+			Keyboard.current[Key.S].isPressed = off.y < -0.5f;
+			Frames(Mathf.Max(1, (int)(off.magnitude * 0.5f)));
+			foreach (var key in new[] { Key.W, Key.A, Key.S, Key.D }) Keyboard.current[key].isPressed = false;
+			SettleCamera();
+		}
+		Assert.True(Off().magnitude <= 1f, "the camera did not get there");
+	}
+
 	/// <summary>Runs frames until done() holds; fails after the given frames.</summary>
 	public static void Wait(Func<bool> done, int frames = 100, float deltaTime = 1f / 30f) =>
 		Assert.True(GameScene.RunUntil(done, frames, deltaTime) < frames || done(), "timed out");
@@ -60,6 +88,25 @@ public static class Play
 
 	/// <summary>Moves the mouse over the world point, as the game's camera shows it.</summary>
 	public static void PointAt(Vector3 world) => Input.mousePosition = CameraController.Instance.camera.WorldToScreenPoint(world);
+
+	/// <summary>Moves the mouse over a point of the actor's body that no other actor in front of it hides.</summary>
+	public static void PointAt(Actor actor)
+	{
+		var camera = CameraController.Instance.camera;
+		foreach (float height in new[] { 0.4f, 0.2f, 0.6f, 0.1f })
+			foreach (var side in new[] { Vector3.zero, Vector3.left, Vector3.right, Vector3.forward, Vector3.back })
+			{
+				Vector3 point = actor.pos + Vector3.up * height + side * 0.1f;
+				var nearest = Physics.RaycastAll(camera.ScreenPointToRay(camera.WorldToScreenPoint(point)))
+					.Where(hit => hit.transform.GetComponentInParent<ActorBehavior>() != null).OrderBy(hit => hit.distance).FirstOrDefault();
+				if (nearest.transform != null && nearest.transform.GetComponentInParent<ActorBehavior>().actor == actor)
+				{
+					PointAt(point);
+					return;
+				}
+			}
+		Assert.Fail("nothing of " + actor.GetName() + " shows");
+	}
 
 	/// <summary>Clicks the mouse button (0 left, 1 right) where the mouse is: down one frame, up the next.</summary>
 	public static void Click(int button)
