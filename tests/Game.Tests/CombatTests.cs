@@ -36,6 +36,21 @@ public class CombatTests
 		}
 	}
 
+	/// <summary>
+	/// Lets frames pass at this time speed key until done() holds, pressing it again whenever the game pauses itself (as
+	/// it does when raiders are discovered); fails after the given frames.
+	/// </summary>
+	static void Run(Key speed, Func<bool> done, int frames)
+	{
+		Press(speed);
+		Wait(() =>
+		{
+			if (Manager<TimeManager>.Instance.currentSpeed == 0)
+				Press(speed);
+			return done();
+		}, frames);
+	}
+
 	/// <summary>Selects the character by a click on its portrait.</summary>
 	static void SelectByPortrait(ManagerBehavior game, Character character)
 	{
@@ -51,28 +66,34 @@ public class CombatTests
 		return all;
 	}
 
-	/// <summary>
-	/// Opens the Debug tab (`), picks the entry under Characters, Spawn, and clicks the ground on the first tile at this
-	/// distance from the ruler where something new appears; returns the characters that came.
-	/// </summary>
+	/// <summary>Spawns by the Debug entry on the first tile at this distance from the ruler where someone appears.</summary>
 	static List<Character> DebugSpawn(int distance, params string[] entry)
+	{
+		var before = Characters();
+		return DebugSpawnAt(new[] { distance }, () => Characters().Except(before).Any(), entry);
+	}
+
+	/// <summary>
+	/// Opens the Debug tab (`), picks the entry under Characters, Spawn, and clicks the ground on tiles at these
+	/// distances from the ruler until came() holds; returns the characters that came.
+	/// </summary>
+	internal static List<Character> DebugSpawnAt(int[] distances, Func<bool> came, params string[] entry)
 	{
 		var before = Characters();
 		Press(Key.Backquote);
 		Tool("Debug", new[] { "Characters", "Spawn" }.Concat(entry).ToArray());
-		List<Character> came = new List<Character>();
-		foreach (var t in Tiles(Ruler, distance))
+		foreach (var t in distances.SelectMany(d => Tiles(Ruler, d)))
 		{
 			PointAt(t);
 			Click(0);
-			came = Characters().Except(before).ToList();
-			if (came.Count > 0)
+			if (came())
 				break;
 		}
+		Assert.True(came());
 		Press(Key.Escape);
 		Press(Key.Escape);
 		Press(Key.Backquote);
-		return came;
+		return Characters().Except(before).ToList();
 	}
 
 	[Fact]
@@ -84,9 +105,55 @@ public class CombatTests
 		SelectByPortrait(game, Ruler);
 		Press(Key.G);
 		Assert.True(Ruler.enlisted);
-		Press(Key.F3);
 		var battles = Manager<FactionManager>.Instance.activeBattles;
-		Wait(() => battles.Count > 0, 1500);
-		Wait(() => raider.downed || raider.dead || Ruler.downed || Ruler.dead, 6000);
+		Run(Key.F3, () => battles.Count > 0, 1500);
+		Run(Key.F3, () => raider.downed || raider.dead || Ruler.downed || Ruler.dead, 6000);
+	}
+
+	[Fact]
+	public void TheDebugCatapultIsRaisedByItsRaidersAndFires()
+	{
+		Start();
+		CatapultPropActor catapult = null;
+		var crew = DebugSpawnAt(new[] { 30, 27, 24, 21, 18 }, () =>
+		{
+			Manager<PropManager>.Instance.VisitProps(p => catapult = p as CatapultPropActor ?? catapult, PropState.PlacedStartedOrCompleted);
+			return catapult != null;
+		}, "Hostile", "Catapult");
+		Assert.All(crew, c => Assert.IsType<RaidQuest>(c.pawn.party.quest));
+		Run(Key.F4, () => catapult.buildComplete || crew.All(c => c.downed || c.dead), 3000);
+		Assert.True(catapult.buildComplete, "the crew fell before the catapult stood");
+		var stones = (List<ProjectileActor>)typeof(ProjectileManager).GetField("actors", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+			.GetValue(Manager<ProjectileManager>.Instance);
+		Run(Key.F4, () => stones.OfType<CatapultProjectileActor>().Any(s => s.owner == catapult) || crew.All(c => c.downed || c.dead), 3000);
+		Assert.Contains(stones, s => s is CatapultProjectileActor && s.owner == catapult);
+	}
+
+	[Fact]
+	public void F6TakesControlOfTheRulerAndF7OfAVisitingMageWhoseAbilityKeyCastsItsSpell()
+	{
+		Start();
+		var camera = Manager<CameraManager>.Instance;
+		Press(Key.F6);
+		Assert.Same(Ruler, camera.thirdPersonTarget);
+		Press(Key.F6);
+		Assert.Null(camera.thirdPersonTarget);
+
+		// The Debug tab's Moments, Draw until the wandering mage comes; he lends a hand once met.
+		Press(Key.Backquote);
+		for (int draws = 0; draws < 20 && Manager<KingdomManager>.Instance.localMage == null; draws++)
+			Tool("Debug", "Moments", "Draw");
+		Press(Key.Escape);
+		Press(Key.Backquote);
+		var mage = Manager<KingdomManager>.Instance.localMage.character;
+		Run(Key.F3, () => mage.controllableAlly && mage.CanControl(false), 3000);
+		Press(Key.F2);
+		Press(Key.F7);
+		Assert.Same(mage, camera.thirdPersonTarget);
+		var spell = mage.abilities.abilities.Single(a => a.activation is ActiveAbilityActivation);
+		float mana = mage.stats.GetStatValue("Mana");
+		Press(Key.Numpad1);
+		Wait(() => spell.active, 100);
+		Assert.True(mage.stats.GetStatValue("Mana") < mana);
 	}
 }
