@@ -51,6 +51,14 @@ public class CombatTests
 		}, frames);
 	}
 
+	/// <summary>Clicks the button with this text in the popup a right click opened, once it shows.</summary>
+	static void PopupButton(string text)
+	{
+		Wait(() => Buttons(text).Length > 0);
+		Buttons(text).Single().LeftClick();
+		Frames();
+	}
+
 	/// <summary>Selects the character by a click on its portrait.</summary>
 	static void SelectByPortrait(ManagerBehavior game, Character character)
 	{
@@ -155,5 +163,30 @@ public class CombatTests
 		Press(Key.Numpad1);
 		Wait(() => spell.active, 100);
 		Assert.True(mage.stats.GetStatValue("Mana") < mana);
+	}
+
+	[Fact]
+	public void ADebugBreachOpensAndItsMonstersComeOutAndFight()
+	{
+		Start();
+		var breaches = Manager<BreachManager>.Instance.breaches;
+		DebugSpawnAt(new[] { 6, 7, 8 }, () => breaches.Count > 0, "Hostile", "Breach");
+		var breach = breaches.Single();
+		// The Debug tab stays on (`): a right click on the carbuncle with no one selected shows its debug functions.
+		Press(Key.Backquote);
+		Assert.Empty(Manager<SelectionManager>.Instance.selected);
+		PointAt(breach);
+		Click(1);
+		PopupButton("Debug: Open");
+		Press(Key.Backquote);
+		Assert.True(breach.open);
+		var monsters = new List<Character>();
+		Run(Key.F3, () =>
+		{
+			monsters = Characters().Where(c => c.type.genus == CharacterType.Genus.Monster).ToList();
+			return monsters.Any(m => m.commands.command is FightCommand);
+		}, 3000);
+		Run(Key.F3, () => monsters.Any(m => m.downed || m.dead || m.stats.GetStatValue("Health") < m.stats.GetStatValue("MaxHealth"))
+			|| Characters().Any(c => c.faction == Ruler.faction && c.stats.GetStatValue("Health") < c.stats.GetStatValue("MaxHealth")), 3000);
 	}
 }
