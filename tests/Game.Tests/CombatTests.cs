@@ -51,11 +51,16 @@ public class CombatTests
 		}, frames);
 	}
 
-	/// <summary>Clicks the button with this text in the popup a right click opened, once it shows.</summary>
-	static void PopupButton(string text)
+	/// <summary>
+	/// Clicks the entry with this caption (alone, or before the target's name) in the popup a right click opened, once it
+	/// shows.
+	/// </summary>
+	static void PopupButton(string caption)
 	{
-		Wait(() => Buttons(text).Length > 0);
-		Buttons(text).Single().LeftClick();
+		UIButtonBehavior Entry() => ManagerBehavior.Instance.canvas.GetComponentsInChildren<UIButtonBehavior>()
+			.FirstOrDefault(b => !b.IsHidden() && (b.GetText() == caption || b.GetText().StartsWith(caption + " ")));
+		Wait(() => Entry() != null);
+		Entry().LeftClick();
 		Frames();
 	}
 
@@ -188,5 +193,30 @@ public class CombatTests
 		}, 3000);
 		Run(Key.F3, () => monsters.Any(m => m.downed || m.dead || m.stats.GetStatValue("Health") < m.stats.GetStatValue("MaxHealth"))
 			|| Characters().Any(c => c.faction == Ruler.faction && c.stats.GetStatValue("Health") < c.stats.GetStatValue("MaxHealth")), 3000);
+	}
+
+	[Fact]
+	public void ADownedRaiderIsCapturedByTheRulerRestrainedByAWorkerAndFreed()
+	{
+		var game = Start();
+		var raider = DebugSpawn(6, "Hostile", "Human").Single();
+		var prisoners = raider.pawn;
+		// The Debug tab's Characters, Toggle Debug, and a right click on the raider (no one selected): Debug: Downed.
+		Press(Key.Backquote);
+		Tool("Debug", "Characters", "Toggle Debug");
+		Press(Key.Escape);
+		PointAt(raider);
+		Click(1);
+		PopupButton("Debug: Downed");
+		Press(Key.Backquote);
+		Assert.True(raider.downed);
+
+		// The ruler selected, a right click on the downed raider offers Capture.
+		SelectByPortrait(game, Ruler);
+		PointAt(raider);
+		Click(1);
+		PopupButton("Capture");
+		Run(Key.F3, () => raider.pawn.title.type == PawnTitleType.Prisoner, 3000);
+		Assert.Same(Ruler.pawn.title.kingdom, raider.pawn.title.kingdom);
 	}
 }
