@@ -64,6 +64,18 @@ public class CombatTests
 		Frames();
 	}
 
+	/// <summary>Clicks the issue button (the first icon button) of the selected one's command row with this caption.</summary>
+	static void IssueButton(string caption)
+	{
+		UIIconButtonBehavior Button() => ManagerBehavior.Instance.canvas.GetComponentsInChildren<UILabelBehavior>()
+			.Where(l => l.GetText() == caption && l.gameObject.activeInHierarchy)
+			.Select(l => l.transform.parent.GetComponentInChildren<UIIconButtonBehavior>()).FirstOrDefault(b => b != null);
+		GameScene.RunUntil(() => Button() != null, 100);
+		Assert.True(Button() != null, string.Join("|", ManagerBehavior.Instance.canvas.GetComponentsInChildren<UILabelBehavior>().Where(l => l.gameObject.activeInHierarchy).Select(l => l.GetText())));
+		Button().LeftClick();
+		Frames();
+	}
+
 	/// <summary>Selects the character by a click on its portrait.</summary>
 	static void SelectByPortrait(ManagerBehavior game, Character character)
 	{
@@ -196,11 +208,10 @@ public class CombatTests
 	}
 
 	[Fact]
-	public void ADownedRaiderIsCapturedByTheRulerRestrainedByAWorkerAndFreed()
+	public void ADownedRaiderIsCapturedByTheRulerThroughTheRightClickPopupAndFreedAgain()
 	{
 		var game = Start();
 		var raider = DebugSpawn(6, "Hostile", "Human").Single();
-		var prisoners = raider.pawn;
 		// The Debug tab's Characters, Toggle Debug, and a right click on the raider (no one selected): Debug: Downed.
 		Press(Key.Backquote);
 		Tool("Debug", "Characters", "Toggle Debug");
@@ -218,5 +229,13 @@ public class CombatTests
 		PopupButton("Capture");
 		Run(Key.F3, () => raider.pawn.title.type == PawnTitleType.Prisoner, 3000);
 		Assert.Same(Ruler.pawn.title.kingdom, raider.pawn.title.kingdom);
+
+
+		// The ruler still selected, a right click on the prisoner offers Free, and he lets him go.
+		Assert.Equal(new ActorBehavior[] { Ruler.behavior }, Manager<SelectionManager>.Instance.selected);
+		PointAt(raider);
+		Click(1);
+		PopupButton("Free");
+		Run(Key.F3, () => raider.pawn.title.type != PawnTitleType.Prisoner, 1500);
 	}
 }
