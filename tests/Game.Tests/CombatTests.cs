@@ -238,4 +238,37 @@ public class CombatTests
 		PopupButton("Free");
 		Run(Key.F3, () => raider.pawn.title.type != PawnTitleType.Prisoner, 1500);
 	}
+
+	[Fact]
+	public void TheRightClickPopupOnAFellowOffersItsEntriesAndEachIssuesItsCommand()
+	{
+		var game = Start();
+		var fellow = Characters().Where(c => c != Ruler && c.faction == Ruler.faction && c.pawn != null)
+			.OrderBy(c => (c.pos - Ruler.pos).sqrMagnitude).First();
+		SelectByPortrait(game, Ruler);
+		string[] Entries() => ManagerBehavior.Instance.canvas.GetComponentsInChildren<UIButtonBehavior>()
+			.Where(b => !b.IsHidden() && b.GetText().EndsWith(" " + fellow.GetName())).Select(b => b.GetText()).ToArray();
+		// A right click on a fellow near the ruler (his aggro asked whether they fight: it once asked back for ever); again
+		// while the ruler in front of him takes it.
+		void RightClickFellow()
+		{
+			for (int clicks = 0; clicks < 4 && Entries().Length == 0; clicks++)
+			{
+				PointAt(fellow);
+				Click(1);
+				GameScene.RunUntil(() => Entries().Length > 0, 15);
+			}
+			Assert.NotEmpty(Entries());
+		}
+		RightClickFellow();
+		var entries = Entries();
+		Assert.Contains("Go To " + fellow.GetName(), entries);
+		foreach (string entry in entries)
+		{
+			RightClickFellow();
+			Command before = Ruler.commands.command;
+			PopupButton(entry);
+			Assert.True(Ruler.commands.command != null && Ruler.commands.command != before, entry + " issued nothing");
+		}
+	}
 }
