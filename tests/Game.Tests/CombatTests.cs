@@ -52,27 +52,21 @@ public class CombatTests
 	}
 
 	/// <summary>
-	/// Clicks the entry with this caption (alone, or before the target's name) in the popup a right click opened, once it
-	/// shows.
+	/// Right-clicks the actor and clicks the entry with this caption (alone, or before the target's name) in the popup
+	/// that opens; clicks again while another actor in front of it takes the click.
 	/// </summary>
-	static void PopupButton(string caption)
+	static void RightClick(Actor actor, string caption)
 	{
 		UIButtonBehavior Entry() => ManagerBehavior.Instance.canvas.GetComponentsInChildren<UIButtonBehavior>()
 			.FirstOrDefault(b => !b.IsHidden() && (b.GetText() == caption || b.GetText().StartsWith(caption + " ")));
-		Wait(() => Entry() != null);
+		for (int clicks = 0; clicks < 4 && Entry() == null; clicks++)
+		{
+			PointAt(actor);
+			Click(1);
+			GameScene.RunUntil(() => Entry() != null, 15);
+		}
+		Assert.NotNull(Entry());
 		Entry().LeftClick();
-		Frames();
-	}
-
-	/// <summary>Clicks the issue button (the first icon button) of the selected one's command row with this caption.</summary>
-	static void IssueButton(string caption)
-	{
-		UIIconButtonBehavior Button() => ManagerBehavior.Instance.canvas.GetComponentsInChildren<UILabelBehavior>()
-			.Where(l => l.GetText() == caption && l.gameObject.activeInHierarchy)
-			.Select(l => l.transform.parent.GetComponentInChildren<UIIconButtonBehavior>()).FirstOrDefault(b => b != null);
-		GameScene.RunUntil(() => Button() != null, 100);
-		Assert.True(Button() != null, string.Join("|", ManagerBehavior.Instance.canvas.GetComponentsInChildren<UILabelBehavior>().Where(l => l.gameObject.activeInHierarchy).Select(l => l.GetText())));
-		Button().LeftClick();
 		Frames();
 	}
 
@@ -192,9 +186,7 @@ public class CombatTests
 		// The Debug tab stays on (`): a right click on the carbuncle with no one selected shows its debug functions.
 		Press(Key.Backquote);
 		Assert.Empty(Manager<SelectionManager>.Instance.selected);
-		PointAt(breach);
-		Click(1);
-		PopupButton("Debug: Open");
+		RightClick(breach, "Debug: Open");
 		Press(Key.Backquote);
 		Assert.True(breach.open);
 		var monsters = new List<Character>();
@@ -216,26 +208,20 @@ public class CombatTests
 		Press(Key.Backquote);
 		Tool("Debug", "Characters", "Toggle Debug");
 		Press(Key.Escape);
-		PointAt(raider);
-		Click(1);
-		PopupButton("Debug: Downed");
+		RightClick(raider, "Debug: Downed");
 		Press(Key.Backquote);
 		Assert.True(raider.downed);
 
 		// The ruler selected, a right click on the downed raider offers Capture.
 		SelectByPortrait(game, Ruler);
-		PointAt(raider);
-		Click(1);
-		PopupButton("Capture");
+		RightClick(raider, "Capture");
 		Run(Key.F3, () => raider.pawn.title.type == PawnTitleType.Prisoner, 3000);
 		Assert.Same(Ruler.pawn.title.kingdom, raider.pawn.title.kingdom);
 
 
 		// The ruler still selected, a right click on the prisoner offers Free, and he lets him go.
 		Assert.Equal(new ActorBehavior[] { Ruler.behavior }, Manager<SelectionManager>.Instance.selected);
-		PointAt(raider);
-		Click(1);
-		PopupButton("Free");
+		RightClick(raider, "Free");
 		Run(Key.F3, () => raider.pawn.title.type != PawnTitleType.Prisoner, 1500);
 	}
 
@@ -265,9 +251,8 @@ public class CombatTests
 		Assert.Contains("Go To " + fellow.GetName(), entries);
 		foreach (string entry in entries)
 		{
-			RightClickFellow();
 			Command before = Ruler.commands.command;
-			PopupButton(entry);
+			RightClick(fellow, entry);
 			Assert.True(Ruler.commands.command != null && Ruler.commands.command != before, entry + " issued nothing");
 		}
 	}

@@ -31,34 +31,6 @@ public static class Play
 		Wait(() => last == (last = CameraController.Instance.camera.transform.position), 300);
 	}
 
-	/// <summary>
-	/// Pans the camera with the movement keys (W, A, S, D) until the point it looks at settles within a tile of the
-	/// world point.
-	/// </summary>
-	public static void LookAt(Vector3 world)
-	{
-		Vector2 Off()
-		{
-			var view = CameraController.Instance.camera.transform;
-			Vector3 delta = world - Manager<CameraManager>.Instance.pos, forward = view.forward, right = view.right;
-			forward.y = right.y = delta.y = 0f;
-			return new Vector2(Vector3.Dot(delta, right.normalized), Vector3.Dot(delta, forward.normalized));
-		}
-		for (int tries = 0; tries < 20 && Off().magnitude > 1f; tries++)
-		{
-			// The camera eases on after the keys are let go: hold them for a frame per tile still to go, then let it settle.
-			var off = Off();
-			Keyboard.current[Key.D].isPressed = off.x > 0.5f;
-			Keyboard.current[Key.A].isPressed = off.x < -0.5f;
-			Keyboard.current[Key.W].isPressed = off.y > 0.5f;
-			Keyboard.current[Key.S].isPressed = off.y < -0.5f;
-			Frames(Mathf.Max(1, (int)(off.magnitude * 0.5f)));
-			foreach (var key in new[] { Key.W, Key.A, Key.S, Key.D }) Keyboard.current[key].isPressed = false;
-			SettleCamera();
-		}
-		Assert.True(Off().magnitude <= 1f, "the camera did not get there");
-	}
-
 	/// <summary>Runs frames until done() holds; fails after the given frames.</summary>
 	public static void Wait(Func<bool> done, int frames = 100, float deltaTime = 1f / 30f) =>
 		Assert.True(GameScene.RunUntil(done, frames, deltaTime) < frames || done(), "timed out");
