@@ -61,6 +61,25 @@ public static class Play
 	/// <summary>Moves the mouse over the world point, as the game's camera shows it.</summary>
 	public static void PointAt(Vector3 world) => Input.mousePosition = CameraController.Instance.camera.WorldToScreenPoint(world);
 
+	/// <summary>Moves the mouse over a point of the actor's body that no other actor in front of it hides.</summary>
+	public static void PointAt(Actor actor)
+	{
+		var camera = CameraController.Instance.camera;
+		foreach (float height in new[] { 0.4f, 0.2f, 0.6f, 0.1f })
+			foreach (var side in new[] { Vector3.zero, Vector3.left, Vector3.right, Vector3.forward, Vector3.back })
+			{
+				Vector3 point = actor.pos + Vector3.up * height + side * 0.1f;
+				var nearest = Physics.RaycastAll(camera.ScreenPointToRay(camera.WorldToScreenPoint(point)))
+					.Where(hit => hit.transform.GetComponentInParent<ActorBehavior>() != null).OrderBy(hit => hit.distance).FirstOrDefault();
+				if (nearest.transform != null && nearest.transform.GetComponentInParent<ActorBehavior>().actor == actor)
+				{
+					PointAt(point);
+					return;
+				}
+			}
+		Assert.Fail("nothing of " + actor.GetName() + " shows");
+	}
+
 	/// <summary>Clicks the mouse button (0 left, 1 right) where the mouse is: down one frame, up the next.</summary>
 	public static void Click(int button)
 	{

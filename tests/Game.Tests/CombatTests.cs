@@ -1,0 +1,259 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Xunit;
+using static Play;
+
+/// <summary>
+/// Combat, prisoners and care, taking control, breaches and the catapult, played as a user does: the Debug tab spawns
+/// the foes, the tactics and control keys and the mouse give the orders, and the characters do the rest.
+/// </summary>
+[Collection("Game")]
+public class CombatTests
+{
+	static Character Ruler => Manager<KingdomManager>.Instance.playerKingdom.ruler.character;
+
+	/// <summary>
+	/// Ground tiles on the square ring at this distance from the character that the mouse can point at and the
+	/// character can reach.
+	/// </summary>
+	static IEnumerable<TilePos> Tiles(Character from, int distance)
+	{
+		var terrain = Manager<TerrainManager>.Instance;
+		TilePos at = from.tilePos;
+		foreach (var (dx, dz) in Enumerable.Range(-distance, 2 * distance + 1).SelectMany(dx => Enumerable.Range(-distance, 2 * distance + 1), (dx, dz) => (dx, dz))
+			.Where(d => Math.Max(Math.Abs(d.dx), Math.Abs(d.dz)) == distance))
+		{
+			var t = new TilePos(at.x + dx, terrain.GetHeight(at.x + dx, at.z + dz) + 1, at.z + dz);
+			PointAt(t);
+			TilePos under = TilePos.Invalid;
+			Vector3 exact = Vector3.zero;
+			if (Manager<SelectionManager>.Instance.SelectGroundTile(Input.mousePosition, ref under, ref exact) && under == t
+				&& Manager<PathingManager>.Instance.IsWalkableAndReachable(from, t))
+				yield return t;
+		}
+	}
+
+	/// <summary>
+	/// Lets frames pass at this time speed key until done() holds, pressing it again whenever the game pauses itself (as
+	/// it does when raiders are discovered); fails after the given frames.
+	/// </summary>
+	static void Run(Key speed, Func<bool> done, int frames)
+	{
+		Press(speed);
+		Wait(() =>
+		{
+			if (Manager<TimeManager>.Instance.currentSpeed == 0)
+				Press(speed);
+			return done();
+		}, frames);
+	}
+
+	/// <summary>
+	/// Right-clicks the actor and clicks the entry with this caption (alone, or before the target's name) in the popup
+	/// that opens; clicks again while another actor in front of it takes the click.
+	/// </summary>
+	static void RightClick(Actor actor, string caption)
+	{
+		UIButtonBehavior Entry() => ManagerBehavior.Instance.canvas.GetComponentsInChildren<UIButtonBehavior>()
+			.FirstOrDefault(b => !b.IsHidden() && (b.GetText() == caption || b.GetText().StartsWith(caption + " ")));
+		for (int clicks = 0; clicks < 4 && Entry() == null; clicks++)
+		{
+			PointAt(actor);
+			Click(1);
+			GameScene.RunUntil(() => Entry() != null, 15);
+		}
+		Assert.NotNull(Entry());
+		Entry().LeftClick();
+		Frames();
+	}
+
+	/// <summary>Selects the character by a click on its portrait.</summary>
+	static void SelectByPortrait(ManagerBehavior game, Character character)
+	{
+		var portrait = game.canvas.GetComponentsInChildren<PortraitUIWindowContents>().Single(p => p.character == character);
+		portrait.GetComponentInChildren<UIButtonBehavior>().LeftClick();
+		Assert.Contains(character.behavior, Manager<SelectionManager>.Instance.selected);
+	}
+
+	static List<Character> Characters()
+	{
+		var all = new List<Character>();
+		Manager<CharacterManager>.Instance.VisitCharacters(c => all.Add(c));
+		return all;
+	}
+
+	/// <summary>Spawns by the Debug entry on the first tile at this distance from the ruler where someone appears.</summary>
+	static List<Character> DebugSpawn(int distance, params string[] entry)
+	{
+		var before = Characters();
+		return DebugSpawnAt(new[] { distance }, () => Characters().Except(before).Any(), entry);
+	}
+
+	/// <summary>
+	/// Opens the Debug tab (`), picks the entry under Characters, Spawn, and clicks the ground on tiles at these
+	/// distances from the ruler until came() holds; returns the characters that came.
+	/// </summary>
+	internal static List<Character> DebugSpawnAt(int[] distances, Func<bool> came, params string[] entry)
+	{
+		var before = Characters();
+		Press(Key.Backquote);
+		Tool("Debug", new[] { "Characters", "Spawn" }.Concat(entry).ToArray());
+		foreach (var t in distances.SelectMany(d => Tiles(Ruler, d)))
+		{
+			PointAt(t);
+			Click(0);
+			if (came())
+				break;
+		}
+		Assert.True(came());
+		Press(Key.Escape);
+		Press(Key.Escape);
+		Press(Key.Backquote);
+		return Characters().Except(before).ToList();
+	}
+
+	[Fact]
+	public void AHostileRaiderAndTheEnlistedFightUntilOneSideIsDown()
+	{
+		var game = Start();
+		var raider = DebugSpawn(6, "Hostile", "Human").Single();
+		Assert.IsType<RaidQuest>(raider.pawn.party.quest);
+		SelectByPortrait(game, Ruler);
+		Press(Key.G);
+		Assert.True(Ruler.enlisted);
+		var battles = Manager<FactionManager>.Instance.activeBattles;
+		Run(Key.F3, () => battles.Count > 0, 1500);
+		Run(Key.F3, () => raider.downed || raider.dead || Ruler.downed || Ruler.dead, 6000);
+	}
+
+	[Fact]
+	public void TheDebugCatapultIsRaisedByItsRaidersAndFires()
+	{
+		Start();
+		CatapultPropActor catapult = null;
+		var crew = DebugSpawnAt(new[] { 30, 27, 24, 21, 18 }, () =>
+		{
+			Manager<PropManager>.Instance.VisitProps(p => catapult = p as CatapultPropActor ?? catapult, PropState.PlacedStartedOrCompleted);
+			return catapult != null;
+		}, "Hostile", "Catapult");
+		Assert.All(crew, c => Assert.IsType<RaidQuest>(c.pawn.party.quest));
+		Run(Key.F4, () => catapult.buildComplete || crew.All(c => c.downed || c.dead), 3000);
+		Assert.True(catapult.buildComplete, "the crew fell before the catapult stood");
+		var stones = (List<ProjectileActor>)typeof(ProjectileManager).GetField("actors", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+			.GetValue(Manager<ProjectileManager>.Instance);
+		Run(Key.F4, () => stones.OfType<CatapultProjectileActor>().Any(s => s.owner == catapult) || crew.All(c => c.downed || c.dead), 3000);
+		Assert.Contains(stones, s => s is CatapultProjectileActor && s.owner == catapult);
+	}
+
+	[Fact]
+	public void F6TakesControlOfTheRulerAndF7OfAVisitingMageWhoseAbilityKeyCastsItsSpell()
+	{
+		Start();
+		var camera = Manager<CameraManager>.Instance;
+		Press(Key.F6);
+		Assert.Same(Ruler, camera.thirdPersonTarget);
+		Press(Key.F6);
+		Assert.Null(camera.thirdPersonTarget);
+
+		// The Debug tab's Moments, Draw until the wandering mage comes; he lends a hand once met.
+		Press(Key.Backquote);
+		for (int draws = 0; draws < 20 && Manager<KingdomManager>.Instance.localMage == null; draws++)
+			Tool("Debug", "Moments", "Draw");
+		Press(Key.Escape);
+		Press(Key.Backquote);
+		var mage = Manager<KingdomManager>.Instance.localMage.character;
+		Run(Key.F3, () => mage.controllableAlly && mage.CanControl(false), 3000);
+		Press(Key.F2);
+		Press(Key.F7);
+		Assert.Same(mage, camera.thirdPersonTarget);
+		var spell = mage.abilities.abilities.Single(a => a.activation is ActiveAbilityActivation);
+		float mana = mage.stats.GetStatValue("Mana");
+		Press(Key.Numpad1);
+		Wait(() => spell.active, 100);
+		Assert.True(mage.stats.GetStatValue("Mana") < mana);
+	}
+
+	[Fact]
+	public void ADebugBreachOpensAndItsMonstersComeOutAndFight()
+	{
+		Start();
+		var breaches = Manager<BreachManager>.Instance.breaches;
+		DebugSpawnAt(new[] { 6, 7, 8 }, () => breaches.Count > 0, "Hostile", "Breach");
+		var breach = breaches.Single();
+		// The Debug tab stays on (`): a right click on the carbuncle with no one selected shows its debug functions.
+		Press(Key.Backquote);
+		Assert.Empty(Manager<SelectionManager>.Instance.selected);
+		RightClick(breach, "Debug: Open");
+		Press(Key.Backquote);
+		Assert.True(breach.open);
+		var monsters = new List<Character>();
+		Run(Key.F3, () =>
+		{
+			monsters = Characters().Where(c => c.type.genus == CharacterType.Genus.Monster).ToList();
+			return monsters.Any(m => m.commands.command is FightCommand);
+		}, 3000);
+		Run(Key.F3, () => monsters.Any(m => m.downed || m.dead || m.stats.GetStatValue("Health") < m.stats.GetStatValue("MaxHealth"))
+			|| Characters().Any(c => c.faction == Ruler.faction && c.stats.GetStatValue("Health") < c.stats.GetStatValue("MaxHealth")), 3000);
+	}
+
+	[Fact]
+	public void ADownedRaiderIsCapturedByTheRulerThroughTheRightClickPopupAndFreedAgain()
+	{
+		var game = Start();
+		var raider = DebugSpawn(6, "Hostile", "Human").Single();
+		// The Debug tab's Characters, Toggle Debug, and a right click on the raider (no one selected): Debug: Downed.
+		Press(Key.Backquote);
+		Tool("Debug", "Characters", "Toggle Debug");
+		Press(Key.Escape);
+		RightClick(raider, "Debug: Downed");
+		Press(Key.Backquote);
+		Assert.True(raider.downed);
+
+		// The ruler selected, a right click on the downed raider offers Capture.
+		SelectByPortrait(game, Ruler);
+		RightClick(raider, "Capture");
+		Run(Key.F3, () => raider.pawn.title.type == PawnTitleType.Prisoner, 3000);
+		Assert.Same(Ruler.pawn.title.kingdom, raider.pawn.title.kingdom);
+
+
+		// The ruler still selected, a right click on the prisoner offers Free, and he lets him go.
+		Assert.Equal(new ActorBehavior[] { Ruler.behavior }, Manager<SelectionManager>.Instance.selected);
+		RightClick(raider, "Free");
+		Run(Key.F3, () => raider.pawn.title.type != PawnTitleType.Prisoner, 1500);
+	}
+
+	[Fact]
+	public void TheRightClickPopupOnAFellowOffersItsEntriesAndEachIssuesItsCommand()
+	{
+		var game = Start();
+		var fellow = Characters().Where(c => c != Ruler && c.faction == Ruler.faction && c.pawn != null)
+			.OrderBy(c => (c.pos - Ruler.pos).sqrMagnitude).First();
+		SelectByPortrait(game, Ruler);
+		string[] Entries() => ManagerBehavior.Instance.canvas.GetComponentsInChildren<UIButtonBehavior>()
+			.Where(b => !b.IsHidden() && b.GetText().EndsWith(" " + fellow.GetName())).Select(b => b.GetText()).ToArray();
+		// A right click on a fellow near the ruler (his aggro asked whether they fight: it once asked back for ever); again
+		// while the ruler in front of him takes it.
+		void RightClickFellow()
+		{
+			for (int clicks = 0; clicks < 4 && Entries().Length == 0; clicks++)
+			{
+				PointAt(fellow);
+				Click(1);
+				GameScene.RunUntil(() => Entries().Length > 0, 15);
+			}
+			Assert.NotEmpty(Entries());
+		}
+		RightClickFellow();
+		var entries = Entries();
+		Assert.Contains("Go To " + fellow.GetName(), entries);
+		foreach (string entry in entries)
+		{
+			Command before = Ruler.commands.command;
+			RightClick(fellow, entry);
+			Assert.True(Ruler.commands.command != null && Ruler.commands.command != before, entry + " issued nothing");
+		}
+	}
+}
