@@ -83,6 +83,37 @@ public class ToolsTests : IClassFixture<ToolsGame>
 		Tool("Debug", "Time", "Skip Day");
 		Frames(2);
 		Assert.Equal((days + 1, "12:00"), (Days(), Clock()));
+		// Seasons: the chosen season turns into the one after it.
+		var seasons = Manager<TimeManager>.Instance.seasons;
+		Tool("Debug", "Time", "Seasons", seasons[1].name);
+		Assert.Same(seasons[2], Manager<TimeManager>.Instance.NextSeason());
+		CloseTools();
+	}
+
+	[Fact]
+	public void DebugSpawnsACharacterAndItemsByClickAndOpensTheCharacterTypeEditor()
+	{
+		var ruler = Manager<KingdomManager>.Instance.playerKingdom.ruler.character;
+		var characters = Manager<CharacterManager>.Instance.behaviors;
+		var items = Manager<ItemManager>.Instance.items;
+		OpenDebug();
+		SettleCamera();
+		var tiles = GrassAround(ruler, 2);
+		int count = characters.Count;
+		Tool("Debug", "Characters", "Spawn", "Kingdom", "Human");
+		PointAt(tiles[0]);
+		Click(0);
+		Wait(() => characters.Count == count + 1);
+		Assert.Equal("Oct.Characters.Types.Human", characters.Last().character.type.id);
+		Tool("Debug", "Items", "Wood");
+		PointAt(tiles[1]);
+		Click(0);
+		Wait(() => items.Any(i => i.type == Manager<ItemManager>.Instance.GetItemType("Wood") && i.tilePos.x == tiles[1].x && i.tilePos.z == tiles[1].z));
+		Tool("Debug", "Characters", "Character Type Editor");
+		Assert.NotNull(game.canvas.GetComponentInChildren<UICharacterTypeEditorWindowContents>());
+		Buttons("Close")[0].LeftClick();
+		Frames();
+		Assert.Null(game.canvas.GetComponentInChildren<UICharacterTypeEditorWindowContents>());
 		CloseTools();
 	}
 
