@@ -56,6 +56,10 @@ public class ToolsTutorialTests
 		Wait(() => tutorials.tutorial?.definition.id == "Oct.Tutorials.Time" && flow.IsGateOpen("Oct.Flow.Time.Speed"), 200);
 		Wait(() => ManagerBehavior.Instance.canvas.GetComponentsInChildren<UILabelBehavior>().Any(l => l.GetText() == "Speed time up"), 300);
 		Wait(() => Manager<UIManager>.Instance.sceneStack.Count == 0);
+		// A game saved during the tutorial keeps it (its step is saved by reference).
+		PauseMenu("Save Game");
+		Assert.Contains(ManagerBehavior.Instance.canvas.GetComponentsInChildren<UILabelBehavior>(), l => l.GetText() == "Game Saved!");
+		CloseMenus();
 		Press(Key.F3);
 		Assert.Equal(3, time.currentSpeed);
 		Wait(() => tutorials.IsComplete("Oct.Tutorials.Time"));
