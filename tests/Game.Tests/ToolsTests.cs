@@ -98,7 +98,7 @@ public class ToolsTests : IClassFixture<ToolsGame>
 		var items = Manager<ItemManager>.Instance.items;
 		OpenDebug();
 		SettleCamera();
-		var tiles = GrassAround(ruler, 2);
+		var tiles = GrassAround(ruler, 2, 3);
 		int count = characters.Count;
 		Tool("Debug", "Characters", "Spawn", "Kingdom", "Human");
 		PointAt(tiles[0]);
@@ -301,8 +301,8 @@ public class ToolsTests : IClassFixture<ToolsGame>
 			Assert.NotEmpty(lit);
 			spread = GameScene.RunUntil(() => Burning(ruler.tilePos, 10).Except(lit).Any(), 600) < 600;
 		}
-		Assert.True(spread);
 		Press(Key.F2);
+		Assert.True(spread);
 		CloseTools();
 
 		// The ruler, selected, is ordered by a right click on a burning tile to fight the fire there.
