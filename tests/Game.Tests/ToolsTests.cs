@@ -286,6 +286,7 @@ public class ToolsTests : IClassFixture<ToolsGame>
 		var ruler = Manager<KingdomManager>.Instance.playerKingdom.ruler.character;
 		var fires = Manager<FireManager>.Instance;
 		OpenDebug();
+		Tool("Debug", "Weather", "Dry"); // no rain nor snow to put the fires out
 		Tool("Debug", "Fire", "Spawn");
 		SettleCamera();
 		// Fires on four tiles of grass at a time; at the fastest speed they grow and throw embers that set more grass
@@ -303,6 +304,7 @@ public class ToolsTests : IClassFixture<ToolsGame>
 		}
 		Press(Key.F2);
 		Assert.True(spread);
+		Tool("Debug", "Weather", "Normal");
 		CloseTools();
 
 		// The ruler, selected, is ordered by a right click on a burning tile to fight the fire there.
