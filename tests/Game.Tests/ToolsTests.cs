@@ -293,6 +293,7 @@ public class ToolsTests : IClassFixture<ToolsGame>
 		// alight (a fire may go out first: then four more).
 		var grass = GrassAround(ruler, 3, 4, 5, 6);
 		bool spread = false;
+		TilePos target = TilePos.Invalid, fought = TilePos.Invalid;
 		Press(Key.F4);
 		Assert.Equal(4, Manager<TimeManager>.Instance.currentSpeed);
 		for (int round = 0; round < 3 && !spread && grass.Count >= 4 * round + 4; round++)
@@ -301,6 +302,15 @@ public class ToolsTests : IClassFixture<ToolsGame>
 			var lit = Burning(ruler.tilePos, 10);
 			Assert.NotEmpty(lit);
 			spread = GameScene.RunUntil(() => Burning(ruler.tilePos, 10).Except(lit).Any(), 600) < 600;
+			// A burning tile the mouse can point at, to fight it (a fire on wet ground may go out first: then four more).
+			target = spread ? Burning(ruler.tilePos, 10).FirstOrDefault(t =>
+			{
+				PointAt(t);
+				TilePos under = TilePos.Invalid;
+				Vector3 exact = Vector3.zero;
+				return Manager<SelectionManager>.Instance.SelectGroundTile(Input.mousePosition, ref under, ref exact) && fires.NearbyFire(under, out fought);
+			}, TilePos.Invalid) : TilePos.Invalid;
+			spread = target != TilePos.Invalid;
 		}
 		Press(Key.F2);
 		Assert.True(spread);
@@ -311,14 +321,6 @@ public class ToolsTests : IClassFixture<ToolsGame>
 		var portrait = game.canvas.GetComponentsInChildren<PortraitUIWindowContents>().Single(p => p.character == ruler);
 		if (!Manager<SelectionManager>.Instance.selected.Contains(ruler.behavior)) portrait.GetComponentInChildren<UIButtonBehavior>().LeftClick();
 		SettleCamera();
-		TilePos fought = TilePos.Invalid;
-		var target = Burning(ruler.tilePos, 10).First(t =>
-		{
-			PointAt(t);
-			TilePos under = TilePos.Invalid;
-			Vector3 exact = Vector3.zero;
-			return Manager<SelectionManager>.Instance.SelectGroundTile(Input.mousePosition, ref under, ref exact) && fires.NearbyFire(under, out fought);
-		});
 		PointAt(target);
 		Click(1);
 		Buttons("Fight Fire At")[0].LeftClick();
