@@ -1,0 +1,152 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Xunit;
+using static Play;
+
+/// <summary>One new game for the class, run at the fastest time speed (F4) as a player waiting on the work would.</summary>
+public class FarmingWorld
+{
+	/// <summary>Tiles a test has taken, so tests sharing the world stay apart.</summary>
+	public readonly HashSet<TilePos> taken = new HashSet<TilePos>();
+
+	public FarmingWorld()
+	{
+		Start();
+		Press(Key.F4);
+	}
+}
+
+/// <summary>
+/// Work orders, farming, crafting and processing, jobs and schedules played as a user does: orders given from the
+/// selection's buttons and hotkeys, props built from the Build tab, windows' buttons clicked; the characters do the
+/// work themselves.
+/// </summary>
+[Collection("Game")]
+public class FarmingTests : IClassFixture<FarmingWorld>
+{
+	readonly FarmingWorld world;
+
+	public FarmingTests(FarmingWorld world) => this.world = world;
+
+	static Character Ruler => Manager<KingdomManager>.Instance.playerKingdom.ruler.character;
+
+	static void Log(string s) => System.IO.File.AppendAllText("/tmp/p15/log", s + "\n");
+
+	/// <summary>
+	/// Free ground tiles at this distance (in tiles, the square ring) from the ruler that the mouse can point at, the
+	/// ruler can reach and a prop may be built on; each is marked taken.
+	/// </summary>
+	IEnumerable<TilePos> FreeTiles(int distance)
+	{
+		var terrain = Manager<TerrainManager>.Instance;
+		TilePos at = Ruler.tilePos;
+		foreach (var (dx, dz) in Enumerable.Range(-distance, 2 * distance + 1).SelectMany(dx => Enumerable.Range(-distance, 2 * distance + 1), (dx, dz) => (dx, dz))
+			.Where(d => Math.Max(Math.Abs(d.dx), Math.Abs(d.dz)) == distance))
+		{
+			var t = new TilePos(at.x + dx, terrain.GetHeight(at.x + dx, at.z + dz) + 1, at.z + dz);
+			if (world.taken.Contains(t) || Manager<PropManager>.Instance.PropAt(t, PropState.All) != null || !Manager<PropManager>.Instance.CanBuildAt(t)
+				|| Manager<FoliageManager>.Instance.FoliageAt(t) != null || !Manager<PathingManager>.Instance.IsWalkableAndReachable(Ruler, t) || !Pointable(t))
+				continue;
+			world.taken.Add(t);
+			yield return t;
+		}
+	}
+
+	/// <summary>Whether the mouse put over the tile points at that tile.</summary>
+	static bool Pointable(TilePos t)
+	{
+		PointAt(t);
+		TilePos under = TilePos.Invalid;
+		Vector3 exact = Vector3.zero;
+		return Manager<SelectionManager>.Instance.SelectGroundTile(Input.mousePosition, ref under, ref exact) && under == t;
+	}
+
+	static int Count(Item i) => (i as StackedItem)?.instances.Count ?? 1;
+
+	/// <summary>How many of the item lie on the ground.</summary>
+	static int Loose(string item) => Manager<ItemManager>.Instance.actors.Where(a => a.item.type.definition.GetName() == item).Sum(a => Count(a.item));
+
+	/// <summary>How many whole items of the name there are anywhere (on the ground, carried, in props).</summary>
+	static int Total(string item) => Manager<ItemManager>.Instance.items.Where(i => i.type.definition.GetName() == item && !i.partial).Sum(Count);
+
+	/// <summary>Drops this many or more of the item on the tile with the Debug tab's item tool, a click at a time.</summary>
+	static void Spawn(string item, int count, TilePos tile)
+	{
+		int goal = Loose(item) + count;
+		if (!Manager<FlowManager>.Instance.IsGateOpen("Oct.Flow.Debug"))
+			Press(Key.Backquote);
+		Tool("Debug", "Items", item);
+		PointAt(tile);
+		while (Loose(item) < goal)
+			Click(0);
+		Manager<ToolsManager>.Instance.DeactivateAll();
+		Press(Key.Backquote);
+	}
+
+	/// <summary>The prop of this type on the tile in any state, or null.</summary>
+	static PropActor PropAt(TilePos tile, string type)
+	{
+		PropActor found = null;
+		Manager<PropManager>.Instance.VisitPropsAt(p => { if (p.type.name == type) found = p; }, tile, PropState.All);
+		return found;
+	}
+
+	/// <summary>Places the prop from the Build tab's Workshops on the first tile, with its wood dropped on the second, and waits until the characters have built it.</summary>
+	T Build<T>(string type) where T : PropActor
+	{
+		var tiles = FreeTiles(3).Take(2).ToArray();
+		Spawn("Wood", 2, tiles[1]);
+		Tool("Build", "Workshops", type);
+		PointAt(tiles[0]);
+		Frames(2);
+		Click(0);
+		Manager<ToolsManager>.Instance.DeactivateAll();
+		var prop = (T)PropAt(tiles[0], type);
+		Wait(() => prop.buildComplete, 3000);
+		return prop;
+	}
+
+	/// <summary>A marquee of the left mouse button drawn around the point, selecting what stands there.</summary>
+	static void BoxSelect(Vector3 world)
+	{
+		Vector3 at = CameraController.Instance.camera.WorldToScreenPoint(world);
+		var control = Input.mouseButtons[0];
+		Input.mousePosition = at - new Vector3(15, 15, 0);
+		control.isPressed = control.wasPressedThisFrame = true;
+		Frames();
+		control.wasPressedThisFrame = false;
+		Input.mousePosition = at + new Vector3(15, 15, 0);
+		Frames();
+		control.isPressed = false;
+		control.wasReleasedThisFrame = true;
+		Frames();
+		control.wasReleasedThisFrame = false;
+	}
+
+	static List<Character> Characters()
+	{
+		var all = new List<Character>();
+		Manager<CharacterManager>.Instance.VisitCharacters(c => all.Add(c), true, true);
+		return all;
+	}
+
+	[Fact]
+	public void ATreeGivenTheCutOrderIsCutDownAndGivesWood()
+	{
+		var tree = Manager<FoliageManager>.Instance.ClosestFoliageByPred(Ruler.pos, f => f.type.name == "Evergreen Tree" && !Manager<PropManager>.Instance.LayerHidden(f.tilePos)
+			&& new[] { (1, 0), (-1, 0), (0, 1), (0, -1) }.Any(d => Manager<PathingManager>.Instance.IsWalkableAndReachable(Ruler, new TilePos(f.tilePos.x + d.Item1, f.tilePos.y, f.tilePos.z + d.Item2))), 60f);
+		int wood = Total("Wood");
+		Press(Key.Escape);
+		BoxSelect(tree.pos);
+		Assert.Contains(tree.behavior, Manager<SelectionManager>.Instance.selected);
+		Press(Key.C); // Selected Primary: Cut
+		Assert.NotNull(tree.cutCommand);
+		Press(Key.Escape);
+
+		Wait(() => tree.destroyed, 3000);
+		Assert.True(Total("Wood") > wood);
+	}
+}
