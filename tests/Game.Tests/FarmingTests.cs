@@ -149,4 +149,49 @@ public class FarmingTests : IClassFixture<FarmingWorld>
 		Wait(() => tree.destroyed, 3000);
 		Assert.True(Total("Wood") > wood);
 	}
+
+	/// <summary>The nearest 2 x 2 square of free tiles (see FreeTiles) at one height, by its corners; its tiles are taken.</summary>
+	(TilePos, TilePos) FreeSquare()
+	{
+		for (int distance = 3; distance < 12; distance++)
+			foreach (var t in FreeTiles(distance).ToList())
+			{
+				world.taken.Remove(t);
+				var square = new[] { t, new TilePos(t.x + 1, t.y, t.z), new TilePos(t.x, t.y, t.z + 1), new TilePos(t.x + 1, t.y, t.z + 1) };
+				if (square.All(q => !world.taken.Contains(q) && Manager<TerrainManager>.Instance.GetHeight(q.x, q.z) + 1 == q.y && Manager<PropManager>.Instance.PropAt(q, PropState.All) == null
+					&& Manager<FoliageManager>.Instance.FoliageAt(q) == null && Manager<PathingManager>.Instance.IsWalkableAndReachable(Ruler, q) && Pointable(q)))
+				{
+					world.taken.UnionWith(square);
+					return (square[0], square[3]);
+				}
+			}
+		throw new InvalidOperationException("no free square near the ruler");
+	}
+
+	[Fact]
+	public void AFarmDraggedWithACropChosenIsTilledPlantedGrownAndHarvested()
+	{
+		var (from, to) = FreeSquare();
+		int corn = Total("Corn");
+		Tool("Work", "Farm", "Add");
+		Drag(from, to);
+		Manager<ToolsManager>.Instance.DeactivateAll();
+		var farm = (FarmZone)Manager<ZoneManager>.Instance.GetZone(from, Manager<ZoneManager>.Instance.GetType("Farms"));
+		Assert.NotNull(farm);
+		Press(Key.Escape);
+		PointAt(from);
+		Click(0);
+		Buttons("None").First().LeftClick(); // its crop, none yet
+		Frames();
+		Buttons("Corn").First().LeftClick();
+		Frames();
+		Assert.Equal("Corn", farm.foliageType.farmName);
+		Press(Key.Escape);
+
+		var substance = Manager<FarmingManager>.Instance.tilledSoil;
+		Wait(() => Manager<TerrainManager>.Instance.TileSubstance(new TilePos(from.x, from.y - 1, from.z)) == substance, 3000);
+		var square = new[] { from, new TilePos(to.x, from.y, from.z), new TilePos(from.x, from.y, to.z), to };
+		Wait(() => square.Any(t => Manager<FoliageManager>.Instance.FoliageAt(t)?.type == farm.foliageType), 3000);
+		Wait(() => Total("Corn") > corn, 6000, 1f / 3f); // ripe within hours, picked into Corn
+	}
 }
