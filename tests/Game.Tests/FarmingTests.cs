@@ -194,4 +194,29 @@ public class FarmingTests : IClassFixture<FarmingWorld>
 		Wait(() => square.Any(t => Manager<FoliageManager>.Instance.FoliageAt(t)?.type == farm.foliageType), 3000);
 		Wait(() => Total("Corn") > corn, 6000, 1f / 3f); // ripe within hours, picked into Corn
 	}
+
+	[Fact]
+	public void AWorkbenchBuiltByTheCharactersMakesTwoBowlsForAQuantityOfTwo()
+	{
+		var bench = Build<WorkbenchPropActor>("Workbench");
+		Spawn("Wood", 2, FreeTiles(3).First());
+		int bowls = Total("Wooden Bowl");
+		Press(Key.Escape);
+		BoxSelect(bench.pos);
+		Buttons("Add Task").First().LeftClick();
+		Frames();
+		Buttons("Wooden Bowl").First().LeftClick(); // UIWorkbenchAddJobWindowContents.ClickedRecipe: queued, its details shown
+		Frames();
+		var job = (CraftItemCommand)bench.commands.Single();
+		var rule = ManagerBehavior.Instance.canvas.GetComponentInChildren<UIQuantityWorkbenchJobRuleWindowContents>();
+		rule.GetComponentsInChildren<UIIconButtonBehavior>()[1].LeftClick(); // the quantity's plus: 1 → 2
+		Frames();
+		Assert.Equal(2, ((QuantityProductionRule)job.rule).remaining);
+		Buttons("Close").Last().LeftClick();
+		Press(Key.Escape);
+
+		Wait(() => Total("Wooden Bowl") >= bowls + 2, 4000);
+		Frames(300);
+		Assert.Equal(bowls + 2, Total("Wooden Bowl"));
+	}
 }
