@@ -29,7 +29,11 @@ public class FarmingTests : IClassFixture<FarmingWorld>
 {
 	readonly FarmingWorld world;
 
-	public FarmingTests(FarmingWorld world) => this.world = world;
+	public FarmingTests(FarmingWorld world)
+	{
+		this.world = world;
+		Log("test: speed " + Manager<TimeManager>.Instance.currentSpeed + " scenes " + Manager<UIManager>.Instance.sceneStack.Count + " s " + Manager<TimeManager>.Instance.seconds + " sel " + Manager<SelectionManager>.Instance.selected.Count + " tool " + Manager<ToolsManager>.Instance.uiTabToolEntries?.tool.caption);
+	}
 
 	static Character Ruler => Manager<KingdomManager>.Instance.playerKingdom.ruler.character;
 
@@ -126,6 +130,13 @@ public class FarmingTests : IClassFixture<FarmingWorld>
 		control.wasReleasedThisFrame = false;
 	}
 
+	/// <summary>Escape, when something is selected: it drops the selection (with nothing selected it opens the menu).</summary>
+	static void Deselect()
+	{
+		if (Manager<SelectionManager>.Instance.selected.Count > 0)
+			Press(Key.Escape);
+	}
+
 	static List<Character> Characters()
 	{
 		var all = new List<Character>();
@@ -133,18 +144,22 @@ public class FarmingTests : IClassFixture<FarmingWorld>
 		return all;
 	}
 
+	/// <summary>The nearest evergreen on a shown layer that the ruler can walk up to.</summary>
+	static Foliage Tree() =>
+		Manager<FoliageManager>.Instance.ClosestFoliageByPred(Ruler.pos, f => f.type.name == "Evergreen Tree" && !Manager<PropManager>.Instance.LayerHidden(f.tilePos)
+			&& new[] { (1, 0), (-1, 0), (0, 1), (0, -1) }.Any(d => Manager<PathingManager>.Instance.IsWalkableAndReachable(Ruler, new TilePos(f.tilePos.x + d.Item1, f.tilePos.y, f.tilePos.z + d.Item2))), 60f);
+
 	[Fact]
 	public void ATreeGivenTheCutOrderIsCutDownAndGivesWood()
 	{
-		var tree = Manager<FoliageManager>.Instance.ClosestFoliageByPred(Ruler.pos, f => f.type.name == "Evergreen Tree" && !Manager<PropManager>.Instance.LayerHidden(f.tilePos)
-			&& new[] { (1, 0), (-1, 0), (0, 1), (0, -1) }.Any(d => Manager<PathingManager>.Instance.IsWalkableAndReachable(Ruler, new TilePos(f.tilePos.x + d.Item1, f.tilePos.y, f.tilePos.z + d.Item2))), 60f);
+		var tree = Tree();
 		int wood = Total("Wood");
-		Press(Key.Escape);
+		Deselect();
 		BoxSelect(tree.pos);
 		Assert.Contains(tree.behavior, Manager<SelectionManager>.Instance.selected);
 		Press(Key.C); // Selected Primary: Cut
 		Assert.NotNull(tree.cutCommand);
-		Press(Key.Escape);
+		Deselect();
 
 		Wait(() => tree.destroyed, 3000);
 		Assert.True(Total("Wood") > wood);
@@ -178,19 +193,25 @@ public class FarmingTests : IClassFixture<FarmingWorld>
 		Manager<ToolsManager>.Instance.DeactivateAll();
 		var farm = (FarmZone)Manager<ZoneManager>.Instance.GetZone(from, Manager<ZoneManager>.Instance.GetType("Farms"));
 		Assert.NotNull(farm);
-		Press(Key.Escape);
-		PointAt(from);
-		Click(0);
+		Deselect();
+		var square = new[] { from, new TilePos(to.x, from.y, from.z), new TilePos(from.x, from.y, to.z), to };
+		foreach (var tile in square) // a click on the farm selects it, unless someone stands in the way
+		{
+			PointAt(tile);
+			Click(0);
+			if (Manager<SelectionManager>.Instance.selected.Contains(farm.behavior))
+				break;
+			Deselect();
+		}
 		Buttons("None").First().LeftClick(); // its crop, none yet
 		Frames();
 		Buttons("Corn").First().LeftClick();
 		Frames();
 		Assert.Equal("Corn", farm.foliageType.farmName);
-		Press(Key.Escape);
+		Deselect();
 
 		var substance = Manager<FarmingManager>.Instance.tilledSoil;
 		Wait(() => Manager<TerrainManager>.Instance.TileSubstance(new TilePos(from.x, from.y - 1, from.z)) == substance, 3000);
-		var square = new[] { from, new TilePos(to.x, from.y, from.z), new TilePos(from.x, from.y, to.z), to };
 		Wait(() => square.Any(t => Manager<FoliageManager>.Instance.FoliageAt(t)?.type == farm.foliageType), 3000);
 		Wait(() => Total("Corn") > corn, 6000, 1f / 3f); // ripe within hours, picked into Corn
 	}
@@ -201,7 +222,7 @@ public class FarmingTests : IClassFixture<FarmingWorld>
 		var bench = Build<WorkbenchPropActor>("Workbench");
 		Spawn("Wood", 2, FreeTiles(3).First());
 		int bowls = Total("Wooden Bowl");
-		Press(Key.Escape);
+		Deselect();
 		BoxSelect(bench.pos);
 		Buttons("Add Task").First().LeftClick();
 		Frames();
@@ -213,10 +234,83 @@ public class FarmingTests : IClassFixture<FarmingWorld>
 		Frames();
 		Assert.Equal(2, ((QuantityProductionRule)job.rule).remaining);
 		Buttons("Close").Last().LeftClick();
-		Press(Key.Escape);
+		Deselect();
 
 		Wait(() => Total("Wooden Bowl") >= bowls + 2, 4000);
 		Frames(300);
 		Assert.Equal(bowls + 2, Total("Wooden Bowl"));
+	}
+
+	/// <summary>The ruler's priority button of the job in the open job matrix.</summary>
+	static UIButtonBehavior JobButton(string job)
+	{
+		var matrix = ManagerBehavior.Instance.canvas.GetComponentInChildren<UIJobMatrixWindowContents>();
+		var row = matrix.GetComponentsInChildren<UILabelBehavior>().First(l => l.GetText() == Ruler.GetShortName()).transform.parent;
+		return row.GetComponentsInChildren<UIButtonBehavior>().First(b => b.obj is Job j && j.name == job);
+	}
+
+	[Fact]
+	public void AJobPriorityChangedInTheJobMatrixChangesWhatWorkACharacterTakes()
+	{
+		var tree = Tree();
+		Deselect();
+		Tool("Jobs");
+		var matrix = ManagerBehavior.Instance.canvas.GetComponentInChildren<UIJobMatrixWindowContents>();
+		if (Manager<CommandManager>.Instance.autoAssignJobs)
+			matrix.GetComponentInChildren<UIToggleBehavior>().LeftClick(); // auto-assign off
+		Buttons("Clear All").Single().LeftClick(); // nobody takes any work
+		Buttons("Close").Last().LeftClick();
+		Frames();
+		BoxSelect(tree.pos);
+		Press(Key.C);
+		Deselect();
+		var cut = tree.cutCommand;
+		Frames(200);
+		Assert.Null(cut.executor);
+
+		Tool("Jobs");
+		JobButton("Logging").RightClick(); // the ruler's Logging, from none to the first
+		Frames();
+		Assert.Equal(0, Ruler.commands.JobIndex(Manager<CommandManager>.Instance.GetJob("Logging")));
+		Buttons("Close").Last().LeftClick();
+		Frames();
+		Wait(() => cut.executor?.character == Ruler, 1000);
+		Wait(() => tree.destroyed, 3000);
+
+		Tool("Jobs"); // auto-assign again, for the other tests
+		ManagerBehavior.Instance.canvas.GetComponentInChildren<UIJobMatrixWindowContents>().GetComponentInChildren<UIToggleBehavior>().LeftClick();
+		Buttons("Close").Last().LeftClick();
+		Frames();
+		Assert.True(Manager<CommandManager>.Instance.autoAssignJobs);
+	}
+}
+
+/// <summary>The schedule, in a game of its own: a ruler sent to sleep would slow the work the other tests wait on.</summary>
+[Collection("Game")]
+public class FarmingScheduleTests
+{
+	static Character Ruler => Manager<KingdomManager>.Instance.playerKingdom.ruler.character;
+
+	[Fact]
+	public void AScheduleSetToSleepForTheCurrentHourSendsTheCharacterToSleep()
+	{
+		Start();
+		Press(Key.F4);
+		Assert.IsNotType<RestVerb>(Ruler.bodyVerbs.verb);
+		Tool("Schedule");
+		var schedule = ManagerBehavior.Instance.canvas.GetComponentInChildren<UIScheduleWindowContents>();
+		schedule.GetComponentInChildren<UIToggleBehavior>().LeftClick(); // Autonomous off: the player paints the hours
+		Frames();
+		Assert.False(Manager<CharacterManager>.Instance.autonomousSchedule);
+		Buttons("Sleep").Single().LeftClick();
+		int hour = Manager<TimeManager>.Instance.hour;
+		foreach (int h in new[] { hour, (hour + 1) % 24 }) // the next hour too, should the hour turn meanwhile
+			schedule.GetComponentsInChildren<UIColorButtonBehavior>().Single(c => c.obj == Ruler && c.index == h)
+				.OnPointerDown(new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current) { button = UnityEngine.EventSystems.PointerEventData.InputButton.Left });
+		Assert.Equal("sleep", Ruler.GetScheduleAt(hour));
+		Buttons("Close").Last().LeftClick();
+		Frames();
+
+		Wait(() => Ruler.bodyVerbs.verb is RestVerb, 1500);
 	}
 }
