@@ -5547,8 +5547,9 @@ public class Character : Actor {
     public bool IsInBattleWith(Character other, bool includePrisoners = true)
     {
         // Aggro above 25 from the other character counts as being in battle, even without faction
-        // hostility.
-        return Manager<FactionManager>.Instance.IsInBattleWith(this, other, includePrisoners) || other.perception != null && other.perception.GetAggro(this) > 25;
+        // hostility. Only the aggro itself: the threat part asks this question back the other
+        // way round.
+        return Manager<FactionManager>.Instance.IsInBattleWith(this, other, includePrisoners) || other.perception != null && other.perception.GetAggro(this, false, false) > 25;
     }
     public bool AreEnemies(Character other, bool includePrisoners = true)
     {

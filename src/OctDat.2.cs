@@ -56,6 +56,10 @@ public class OctDatManager : Manager<OctDatManager> {
 			if(files.Count == 0) {
 				DirectoryInfo directory = new DirectoryInfo(fullRoot);
 				this.files.AddRange(directory.GetFiles("*.octdat", SearchOption.AllDirectories));
+				// A later file overrides what an earlier one set on a shared id, so the files are
+				// read in path order: which value wins must not depend on how the platform lists
+				// a directory.
+				this.files.Sort((a, b) => string.Compare(a.FullName, b.FullName, StringComparison.OrdinalIgnoreCase));
 				if(files.Count == 0) {
 					this.fileRootIter++;
 					continue;

@@ -283,6 +283,50 @@ public class FarmingTests : IClassFixture<FarmingWorld>
 		Frames();
 		Assert.True(Manager<CommandManager>.Instance.autoAssignJobs);
 	}
+
+	/// <summary>A deer put on the tile with the Debug tab's spawn tool (Debug → Characters → Spawn → Hostile: an animal comes wild).</summary>
+	static Character SpawnDeer(TilePos tile)
+	{
+		int deer = Characters().Count(c => c.type.name == "Deer");
+		if (!Manager<FlowManager>.Instance.IsGateOpen("Oct.Flow.Debug"))
+			Press(Key.Backquote);
+		Tool("Debug", "Characters", "Spawn", "Hostile", "Deer");
+		PointAt(tile);
+		Click(0);
+		Manager<ToolsManager>.Instance.DeactivateAll();
+		Press(Key.Backquote);
+		Assert.Equal(deer + 1, Characters().Count(c => c.type.name == "Deer"));
+		return Characters().Last(c => c.type.name == "Deer");
+	}
+
+	[Fact]
+	public void ADeerGivenTheHuntOrderIsKilledAndItsCorpseButchered()
+	{
+		var deer = SpawnDeer(FreeTiles(5).First());
+		int venison = Total("Venison"), hides = Total("Hide");
+		// The hunt job wants a bow and arrows (none yet): the ruler, selected, is ordered to hunt it directly.
+		Deselect();
+		ManagerBehavior.Instance.canvas.GetComponentsInChildren<PortraitUIWindowContents>().Single(p => p.character == Ruler).GetComponentInChildren<UIButtonBehavior>().LeftClick();
+		PointAt(deer.pos + Vector3.up * 0.5f);
+		Click(1);
+		Frames(2);
+		ManagerBehavior.Instance.canvas.GetComponentsInChildren<UIButtonBehavior>().First(b => !b.IsHidden() && (b.GetText() ?? "").StartsWith("Hunt")).LeftClick();
+		Frames();
+		Assert.IsType<HuntCharacterCommand>(Ruler.commands.command);
+		Deselect();
+		Wait(() => deer.dead, 3000);
+
+		for (int i = 0; i < 10 && deer.butcherCommand == null; i++) // a marquee around the corpse, once nobody stands over it
+		{
+			Deselect();
+			Frames(30);
+			BoxSelect(deer.corpseItem.inActor.pos);
+			Press(Key.V); // Selected Secondary: Butcher
+		}
+		Assert.NotNull(deer.butcherCommand);
+		Deselect();
+		Wait(() => Total("Venison") > venison && Total("Hide") > hides, 3000); // its meat, then its hide
+	}
 }
 
 /// <summary>The schedule, in a game of its own: a ruler sent to sleep would slow the work the other tests wait on.</summary>
