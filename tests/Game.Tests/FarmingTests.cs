@@ -137,6 +137,17 @@ public class FarmingTests : IClassFixture<FarmingWorld>
 			Press(Key.Escape);
 	}
 
+	/// <summary>A marquee around the prop until it is what is selected (a character standing over it is picked first).</summary>
+	static void Select(PropActor prop)
+	{
+		for (int i = 0; i < 10 && !Manager<SelectionManager>.Instance.selected.Contains(prop.behavior); i++)
+		{
+			Deselect();
+			Frames(30);
+			BoxSelect(prop.pos);
+		}
+	}
+
 	static List<Character> Characters()
 	{
 		var all = new List<Character>();
@@ -222,8 +233,8 @@ public class FarmingTests : IClassFixture<FarmingWorld>
 		var bench = Build<WorkbenchPropActor>("Workbench");
 		Spawn("Wood", 2, FreeTiles(3).First());
 		int bowls = Total("Wooden Bowl");
-		Deselect();
-		BoxSelect(bench.pos);
+		Select(bench);
+		Frames(2); // its window
 		Buttons("Add Task").First().LeftClick();
 		Frames();
 		Buttons("Wooden Bowl").First().LeftClick(); // UIWorkbenchAddJobWindowContents.ClickedRecipe: queued, its details shown
@@ -300,7 +311,7 @@ public class FarmingTests : IClassFixture<FarmingWorld>
 	}
 
 	[Fact]
-	public void ADeerGivenTheHuntOrderIsKilledAndItsCorpseButchered()
+	public void ADeerIsHuntedButcheredAndItsHideTannedIntoLeatherAtATannery()
 	{
 		var deer = SpawnDeer(FreeTiles(5).First());
 		int venison = Total("Venison"), hides = Total("Hide");
@@ -326,6 +337,17 @@ public class FarmingTests : IClassFixture<FarmingWorld>
 		Assert.NotNull(deer.butcherCommand);
 		Deselect();
 		Wait(() => Total("Venison") > venison && Total("Hide") > hides, 3000); // its meat, then its hide
+
+		var tannery = Build<TanneryPropActor>("Tannery");
+		int leather = Total("Leather");
+		Select(tannery);
+		Frames(2); // its window
+		Buttons("Add Task").First().LeftClick(); // UIProcessingPropWindowContents: a Tan Hides task, its details shown
+		Frames();
+		Assert.IsType<TanHidesCommand>(tannery.QueuedCommand(0));
+		Buttons("Close").Last().LeftClick();
+		Deselect();
+		Wait(() => Total("Leather") > leather, 3000, 1f); // a day a hide, then taken off its frame
 	}
 }
 
