@@ -29,15 +29,9 @@ public class FarmingTests : IClassFixture<FarmingWorld>
 {
 	readonly FarmingWorld world;
 
-	public FarmingTests(FarmingWorld world)
-	{
-		this.world = world;
-		Log("test: speed " + Manager<TimeManager>.Instance.currentSpeed + " scenes " + Manager<UIManager>.Instance.sceneStack.Count + " s " + Manager<TimeManager>.Instance.seconds + " sel " + Manager<SelectionManager>.Instance.selected.Count + " tool " + Manager<ToolsManager>.Instance.uiTabToolEntries?.tool.caption);
-	}
+	public FarmingTests(FarmingWorld world) => this.world = world;
 
 	static Character Ruler => Manager<KingdomManager>.Instance.playerKingdom.ruler.character;
-
-	static void Log(string s) => System.IO.File.AppendAllText("/tmp/p15/log", s + "\n");
 
 	/// <summary>
 	/// Free ground tiles at this distance (in tiles, the square ring) from the ruler that the mouse can point at, the
@@ -347,7 +341,26 @@ public class FarmingTests : IClassFixture<FarmingWorld>
 		Assert.IsType<TanHidesCommand>(tannery.QueuedCommand(0));
 		Buttons("Close").Last().LeftClick();
 		Deselect();
-		Wait(() => Total("Leather") > leather, 3000, 1f); // a day a hide, then taken off its frame
+		Wait(() => tannery.SlotFull(0), 1000); // the hide fetched and stretched
+		Wait(() => Total("Leather") > leather && !tannery.SlotFull(0), 3000, 1f); // a day a hide, then taken off its frame
+	}
+
+	[Fact]
+	public void AWineryTheCharactersBuildFermentsBerriesIntoWine()
+	{
+		var winery = Build<WineryPropActor>("Winery");
+		Spawn("Octoberberries", 5, FreeTiles(3).First());
+		int wine = Total("Wine");
+		Select(winery);
+		Frames(2); // its window
+		Buttons("Add Task").First().LeftClick(); // UIProcessingPropWindowContents: a Make Wine task
+		Frames();
+		Assert.IsType<MakeWineCommand>(winery.QueuedCommand(0));
+		Buttons("Close").Last().LeftClick();
+		Deselect();
+		Wait(() => winery.recipe != null, 1000); // the berries fetched and put in
+		Wait(() => winery.recipe == null, 3000, 1f); // four days, then drawn off
+		Assert.True(Total("Wine") > wine);
 	}
 }
 
