@@ -34,24 +34,26 @@ public class FarmingTests : IClassFixture<FarmingWorld>
 	static Character Ruler => Manager<KingdomManager>.Instance.playerKingdom.ruler.character;
 
 	/// <summary>
-	/// Free ground tiles at this distance (in tiles, the square ring) from the ruler that the mouse can point at, the
+	/// Free ground tiles at this distance or a little farther (in tiles, the square rings) from the ruler that the mouse can point at, the
 	/// ruler can reach and a prop may be built on; each is marked taken.
 	/// </summary>
 	IEnumerable<TilePos> FreeTiles(int distance)
 	{
-		var terrain = Manager<TerrainManager>.Instance;
 		TilePos at = Ruler.tilePos;
-		foreach (var (dx, dz) in Enumerable.Range(-distance, 2 * distance + 1).SelectMany(dx => Enumerable.Range(-distance, 2 * distance + 1), (dx, dz) => (dx, dz))
-			.Where(d => Math.Max(Math.Abs(d.dx), Math.Abs(d.dz)) == distance))
+		foreach (var (dx, dz) in Enumerable.Range(distance, 10).SelectMany(r => Enumerable.Range(-r, 2 * r + 1).SelectMany(dx => Enumerable.Range(-r, 2 * r + 1), (dx, dz) => (dx, dz))
+			.Where(d => Math.Max(Math.Abs(d.dx), Math.Abs(d.dz)) == r)))
 		{
-			var t = new TilePos(at.x + dx, terrain.GetHeight(at.x + dx, at.z + dz) + 1, at.z + dz);
-			if (world.taken.Contains(t) || Manager<PropManager>.Instance.PropAt(t, PropState.All) != null || !Manager<PropManager>.Instance.CanBuildAt(t)
-				|| Manager<FoliageManager>.Instance.FoliageAt(t) != null || !Manager<PathingManager>.Instance.IsWalkableAndReachable(Ruler, t) || !Pointable(t))
+			var t = new TilePos(at.x + dx, Manager<TerrainManager>.Instance.GetHeight(at.x + dx, at.z + dz) + 1, at.z + dz);
+			if (!Free(t))
 				continue;
 			world.taken.Add(t);
 			yield return t;
 		}
 	}
+
+	/// <summary>Whether nothing stands on the ground tile (by its height) and nobody took it, and the ruler can reach it and the mouse point at it.</summary>
+	bool Free(TilePos t) => !world.taken.Contains(t) && Manager<TerrainManager>.Instance.GetHeight(t.x, t.z) + 1 == t.y && Manager<PropManager>.Instance.PropAt(t, PropState.All) == null
+		&& Manager<PropManager>.Instance.CanBuildAt(t) && Manager<FoliageManager>.Instance.FoliageAt(t) == null && Manager<PathingManager>.Instance.IsWalkableAndReachable(Ruler, t) && Pointable(t);
 
 	/// <summary>Whether the mouse put over the tile points at that tile.</summary>
 	static bool Pointable(TilePos t)
@@ -152,7 +154,7 @@ public class FarmingTests : IClassFixture<FarmingWorld>
 	/// <summary>The nearest evergreen on a shown layer that the ruler can walk up to.</summary>
 	static Foliage Tree() =>
 		Manager<FoliageManager>.Instance.ClosestFoliageByPred(Ruler.pos, f => f.type.name == "Evergreen Tree" && !Manager<PropManager>.Instance.LayerHidden(f.tilePos)
-			&& new[] { (1, 0), (-1, 0), (0, 1), (0, -1) }.Any(d => Manager<PathingManager>.Instance.IsWalkableAndReachable(Ruler, new TilePos(f.tilePos.x + d.Item1, f.tilePos.y, f.tilePos.z + d.Item2))), 60f);
+			&& new[] { (1, 0), (-1, 0), (0, 1), (0, -1) }.Any(d => Manager<PathingManager>.Instance.IsWalkableAndReachable(Ruler, new TilePos(f.tilePos.x + d.Item1, f.tilePos.y, f.tilePos.z + d.Item2))), 100f);
 
 	[Fact]
 	public void ATreeGivenTheCutOrderIsCutDownAndGivesWood()
@@ -173,18 +175,19 @@ public class FarmingTests : IClassFixture<FarmingWorld>
 	/// <summary>The nearest 2 x 2 square of free tiles (see FreeTiles) at one height, by its corners; its tiles are taken.</summary>
 	(TilePos, TilePos) FreeSquare()
 	{
+		TilePos at = Ruler.tilePos;
 		for (int distance = 3; distance < 12; distance++)
-			foreach (var t in FreeTiles(distance).ToList())
-			{
-				world.taken.Remove(t);
-				var square = new[] { t, new TilePos(t.x + 1, t.y, t.z), new TilePos(t.x, t.y, t.z + 1), new TilePos(t.x + 1, t.y, t.z + 1) };
-				if (square.All(q => !world.taken.Contains(q) && Manager<TerrainManager>.Instance.GetHeight(q.x, q.z) + 1 == q.y && Manager<PropManager>.Instance.PropAt(q, PropState.All) == null
-					&& Manager<FoliageManager>.Instance.FoliageAt(q) == null && Manager<PathingManager>.Instance.IsWalkableAndReachable(Ruler, q) && Pointable(q)))
+			for (int dx = -distance; dx <= distance; dx++)
+				for (int dz = -distance; dz <= distance; dz++)
 				{
-					world.taken.UnionWith(square);
-					return (square[0], square[3]);
+					var t = new TilePos(at.x + dx, Manager<TerrainManager>.Instance.GetHeight(at.x + dx, at.z + dz) + 1, at.z + dz);
+					var square = new[] { t, new TilePos(t.x + 1, t.y, t.z), new TilePos(t.x, t.y, t.z + 1), new TilePos(t.x + 1, t.y, t.z + 1) };
+					if (Math.Max(Math.Abs(dx), Math.Abs(dz)) == distance && square.All(Free))
+					{
+						world.taken.UnionWith(square);
+						return (square[0], square[3]);
+					}
 				}
-			}
 		throw new InvalidOperationException("no free square near the ruler");
 	}
 
@@ -312,11 +315,14 @@ public class FarmingTests : IClassFixture<FarmingWorld>
 		// The hunt job wants a bow and arrows (none yet): the ruler, selected, is ordered to hunt it directly.
 		Deselect();
 		ManagerBehavior.Instance.canvas.GetComponentsInChildren<PortraitUIWindowContents>().Single(p => p.character == Ruler).GetComponentInChildren<UIButtonBehavior>().LeftClick();
-		PointAt(deer.pos + Vector3.up * 0.5f);
-		Click(1);
-		Frames(2);
-		ManagerBehavior.Instance.canvas.GetComponentsInChildren<UIButtonBehavior>().First(b => !b.IsHidden() && (b.GetText() ?? "").StartsWith("Hunt")).LeftClick();
-		Frames();
+		for (int i = 0; i < 5 && !(Ruler.commands.command is HuntCharacterCommand); i++) // a right-click on the deer (it may step aside), then its Hunt
+		{
+			PointAt(deer.pos + Vector3.up * 0.5f);
+			Click(1);
+			Frames(2);
+			ManagerBehavior.Instance.canvas.GetComponentsInChildren<UIButtonBehavior>().FirstOrDefault(b => !b.IsHidden() && (b.GetText() ?? "").StartsWith("Hunt"))?.LeftClick();
+			Frames();
+		}
 		Assert.IsType<HuntCharacterCommand>(Ruler.commands.command);
 		Deselect();
 		Wait(() => deer.dead, 3000);
@@ -361,6 +367,30 @@ public class FarmingTests : IClassFixture<FarmingWorld>
 		Wait(() => winery.recipe != null, 1000); // the berries fetched and put in
 		Wait(() => winery.recipe == null, 3000, 1f); // four days, then drawn off
 		Assert.True(Total("Wine") > wine);
+	}
+
+	/// <summary>
+	/// Tilled soil is a third terrain substance made only by tilling: map generation paints the others over the ground's
+	/// top, and once painted it everywhere. No generated top tile is tilled soil outside a farm, and the ground is not
+	/// all one substance.
+	/// </summary>
+	[Fact]
+	public void TheGeneratedGroundHasNoTilledSoilOutsideFarms()
+	{
+		var terrain = Manager<TerrainManager>.Instance;
+		var soil = Manager<FarmingManager>.Instance.tilledSoil;
+		var farms = Manager<ZoneManager>.Instance.GetType("Farms");
+		var seen = new HashSet<TerrainSubstance>();
+		for (int x = -TerrainManager.Radius; x < TerrainManager.Radius; x += 2)
+			for (int z = -TerrainManager.Radius; z < TerrainManager.Radius; z += 2)
+			{
+				var top = new TilePos(x, terrain.GetHeight(x, z), z);
+				var substance = terrain.TileSubstance(top);
+				seen.Add(substance);
+				if (substance == soil)
+					Assert.NotNull(Manager<ZoneManager>.Instance.GetZone(new TilePos(x, top.y + 1, z), farms));
+			}
+		Assert.True(seen.Count > 1);
 	}
 }
 
