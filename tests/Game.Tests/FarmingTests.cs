@@ -110,7 +110,7 @@ public class FarmingTests : IClassFixture<FarmingWorld>
 	}
 
 	/// <summary>A marquee of the left mouse button drawn around the point, selecting what stands there.</summary>
-	static void BoxSelect(Vector3 world)
+	internal static void BoxSelect(Vector3 world)
 	{
 		Vector3 at = CameraController.Instance.camera.WorldToScreenPoint(world);
 		var control = Input.mouseButtons[0];
@@ -133,6 +133,14 @@ public class FarmingTests : IClassFixture<FarmingWorld>
 			Press(Key.Escape);
 	}
 
+	/// <summary>A new game at the fastest speed, its tiles free again.</summary>
+	void NewGame()
+	{
+		Start();
+		Press(Key.F4);
+		world.taken.Clear();
+	}
+
 	/// <summary>A marquee around the prop until it is what is selected (a character standing over it is picked first).</summary>
 	static void Select(PropActor prop)
 	{
@@ -152,7 +160,7 @@ public class FarmingTests : IClassFixture<FarmingWorld>
 	}
 
 	/// <summary>The nearest evergreen on a shown layer that the ruler can walk up to.</summary>
-	static Foliage Tree() =>
+	internal static Foliage Tree() =>
 		Manager<FoliageManager>.Instance.ClosestFoliageByPred(Ruler.pos, f => f.type.name == "Evergreen Tree" && !Manager<PropManager>.Instance.LayerHidden(f.tilePos)
 			&& new[] { (1, 0), (-1, 0), (0, 1), (0, -1) }.Any(d => Manager<PathingManager>.Instance.IsWalkableAndReachable(Ruler, new TilePos(f.tilePos.x + d.Item1, f.tilePos.y, f.tilePos.z + d.Item2))), 100f);
 
@@ -194,6 +202,7 @@ public class FarmingTests : IClassFixture<FarmingWorld>
 	[Fact]
 	public void AFarmDraggedWithACropChosenIsTilledPlantedGrownAndHarvested()
 	{
+		NewGame(); // world clicks on a farm or a deer miss once other tests have run in the game (seen, not yet understood)
 		var (from, to) = FreeSquare();
 		int corn = Total("Corn");
 		Tool("Work", "Farm", "Add");
@@ -249,48 +258,6 @@ public class FarmingTests : IClassFixture<FarmingWorld>
 		Assert.Equal(bowls + 2, Total("Wooden Bowl"));
 	}
 
-	/// <summary>The ruler's priority button of the job in the open job matrix.</summary>
-	static UIButtonBehavior JobButton(string job)
-	{
-		var matrix = ManagerBehavior.Instance.canvas.GetComponentInChildren<UIJobMatrixWindowContents>();
-		var row = matrix.GetComponentsInChildren<UILabelBehavior>().First(l => l.GetText() == Ruler.GetShortName()).transform.parent;
-		return row.GetComponentsInChildren<UIButtonBehavior>().First(b => b.obj is Job j && j.name == job);
-	}
-
-	[Fact]
-	public void AJobPriorityChangedInTheJobMatrixChangesWhatWorkACharacterTakes()
-	{
-		var tree = Tree();
-		Deselect();
-		Tool("Jobs");
-		var matrix = ManagerBehavior.Instance.canvas.GetComponentInChildren<UIJobMatrixWindowContents>();
-		if (Manager<CommandManager>.Instance.autoAssignJobs)
-			matrix.GetComponentInChildren<UIToggleBehavior>().LeftClick(); // auto-assign off
-		Buttons("Clear All").Single().LeftClick(); // nobody takes any work
-		Buttons("Close").Last().LeftClick();
-		Frames();
-		BoxSelect(tree.pos);
-		Press(Key.C);
-		Deselect();
-		var cut = tree.cutCommand;
-		Frames(200);
-		Assert.Null(cut.executor);
-
-		Tool("Jobs");
-		JobButton("Logging").RightClick(); // the ruler's Logging, from none to the first
-		Frames();
-		Assert.Equal(0, Ruler.commands.JobIndex(Manager<CommandManager>.Instance.GetJob("Logging")));
-		Buttons("Close").Last().LeftClick();
-		Frames();
-		Wait(() => cut.executor?.character == Ruler, 1000);
-		Wait(() => tree.destroyed, 3000);
-
-		Tool("Jobs"); // auto-assign again, for the other tests
-		ManagerBehavior.Instance.canvas.GetComponentInChildren<UIJobMatrixWindowContents>().GetComponentInChildren<UIToggleBehavior>().LeftClick();
-		Buttons("Close").Last().LeftClick();
-		Frames();
-		Assert.True(Manager<CommandManager>.Instance.autoAssignJobs);
-	}
 
 	/// <summary>A deer put on the tile with the Debug tab's spawn tool (Debug → Characters → Spawn → Hostile: an animal comes wild).</summary>
 	static Character SpawnDeer(TilePos tile)
@@ -310,6 +277,7 @@ public class FarmingTests : IClassFixture<FarmingWorld>
 	[Fact]
 	public void ADeerIsHuntedButcheredAndItsHideTannedIntoLeatherAtATannery()
 	{
+		NewGame(); // world clicks on a farm or a deer miss once other tests have run in the game (seen, not yet understood)
 		var deer = SpawnDeer(FreeTiles(5).First());
 		int venison = Total("Venison"), hides = Total("Hide");
 		// The hunt job wants a bow and arrows (none yet): the ruler, selected, is ordered to hunt it directly.
@@ -391,6 +359,51 @@ public class FarmingTests : IClassFixture<FarmingWorld>
 					Assert.NotNull(Manager<ZoneManager>.Instance.GetZone(new TilePos(x, top.y + 1, z), farms));
 			}
 		Assert.True(seen.Count > 1);
+	}
+}
+
+/// <summary>The job matrix, in a game of its own: clearing everyone's jobs would stop the work the other tests wait on.</summary>
+[Collection("Game")]
+public class FarmingJobMatrixTests
+{
+	static Character Ruler => Manager<KingdomManager>.Instance.playerKingdom.ruler.character;
+
+	/// <summary>The ruler's priority button of the job in the open job matrix.</summary>
+	static UIButtonBehavior JobButton(string job)
+	{
+		var matrix = ManagerBehavior.Instance.canvas.GetComponentInChildren<UIJobMatrixWindowContents>();
+		var row = matrix.GetComponentsInChildren<UILabelBehavior>().First(l => l.GetText() == Ruler.GetShortName()).transform.parent;
+		return row.GetComponentsInChildren<UIButtonBehavior>().First(b => b.obj is Job j && j.name == job);
+	}
+
+	[Fact]
+	public void AJobPriorityChangedInTheJobMatrixChangesWhatWorkACharacterTakes()
+	{
+		Start();
+		Press(Key.F4);
+		var tree = FarmingTests.Tree();
+		Tool("Jobs");
+		var matrix = ManagerBehavior.Instance.canvas.GetComponentInChildren<UIJobMatrixWindowContents>();
+		if (Manager<CommandManager>.Instance.autoAssignJobs)
+			matrix.GetComponentInChildren<UIToggleBehavior>().LeftClick(); // auto-assign off
+		Buttons("Clear All").Single().LeftClick(); // nobody takes any work
+		Buttons("Close").Last().LeftClick();
+		Frames();
+		FarmingTests.BoxSelect(tree.pos);
+		Press(Key.C);
+		Press(Key.Escape);
+		var cut = tree.cutCommand;
+		Frames(200);
+		Assert.Null(cut.executor);
+
+		Tool("Jobs");
+		JobButton("Logging").RightClick(); // the ruler's Logging, from none to the first
+		Frames();
+		Assert.Equal(0, Ruler.commands.JobIndex(Manager<CommandManager>.Instance.GetJob("Logging")));
+		Buttons("Close").Last().LeftClick();
+		Frames();
+		Wait(() => cut.executor?.character == Ruler, 1000);
+		Wait(() => tree.destroyed, 3000);
 	}
 }
 
