@@ -1,0 +1,438 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Xunit;
+using static Play;
+
+/// <summary>One new game for the class, run at the fastest time speed (F4) as a player waiting on the work would.</summary>
+public class FarmingWorld
+{
+	/// <summary>Tiles a test has taken, so tests sharing the world stay apart.</summary>
+	public readonly HashSet<TilePos> taken = new HashSet<TilePos>();
+
+	public FarmingWorld()
+	{
+		Start();
+		Press(Key.F4);
+	}
+}
+
+/// <summary>
+/// Work orders, farming, crafting and processing, jobs and schedules played as a user does: orders given from the
+/// selection's buttons and hotkeys, props built from the Build tab, windows' buttons clicked; the characters do the
+/// work themselves.
+/// </summary>
+[Collection("Game")]
+public class FarmingTests : IClassFixture<FarmingWorld>
+{
+	readonly FarmingWorld world;
+
+	public FarmingTests(FarmingWorld world) => this.world = world;
+
+	static Character Ruler => Manager<KingdomManager>.Instance.playerKingdom.ruler.character;
+
+	/// <summary>
+	/// Free ground tiles at this distance or a little farther (in tiles, the square rings) from the ruler that the mouse can point at, the
+	/// ruler can reach and a prop may be built on; each is marked taken.
+	/// </summary>
+	IEnumerable<TilePos> FreeTiles(int distance)
+	{
+		TilePos at = Ruler.tilePos;
+		foreach (var (dx, dz) in Enumerable.Range(distance, 10).SelectMany(r => Enumerable.Range(-r, 2 * r + 1).SelectMany(dx => Enumerable.Range(-r, 2 * r + 1), (dx, dz) => (dx, dz))
+			.Where(d => Math.Max(Math.Abs(d.dx), Math.Abs(d.dz)) == r)))
+		{
+			var t = new TilePos(at.x + dx, Manager<TerrainManager>.Instance.GetHeight(at.x + dx, at.z + dz) + 1, at.z + dz);
+			if (!Free(t))
+				continue;
+			world.taken.Add(t);
+			yield return t;
+		}
+	}
+
+	/// <summary>Whether nothing stands on the ground tile (by its height) and nobody took it, and the ruler can reach it and the mouse point at it.</summary>
+	bool Free(TilePos t) => !world.taken.Contains(t) && Manager<TerrainManager>.Instance.GetHeight(t.x, t.z) + 1 == t.y && Manager<PropManager>.Instance.PropAt(t, PropState.All) == null
+		&& Manager<PropManager>.Instance.CanBuildAt(t) && Manager<FoliageManager>.Instance.FoliageAt(t) == null && Manager<PathingManager>.Instance.IsWalkableAndReachable(Ruler, t) && Pointable(t);
+
+	/// <summary>Whether the mouse put over the tile points at that tile.</summary>
+	static bool Pointable(TilePos t)
+	{
+		PointAt(t);
+		TilePos under = TilePos.Invalid;
+		Vector3 exact = Vector3.zero;
+		return Manager<SelectionManager>.Instance.SelectGroundTile(Input.mousePosition, ref under, ref exact) && under == t;
+	}
+
+	static int Count(Item i) => (i as StackedItem)?.instances.Count ?? 1;
+
+	/// <summary>How many of the item lie on the ground.</summary>
+	static int Loose(string item) => Manager<ItemManager>.Instance.actors.Where(a => a.item.type.definition.GetName() == item).Sum(a => Count(a.item));
+
+	/// <summary>How many whole items of the name there are anywhere (on the ground, carried, in props).</summary>
+	static int Total(string item) => Manager<ItemManager>.Instance.items.Where(i => i.type.definition.GetName() == item && !i.partial).Sum(Count);
+
+	/// <summary>Drops this many or more of the item on the tile with the Debug tab's item tool, a click at a time.</summary>
+	static void Spawn(string item, int count, TilePos tile)
+	{
+		int goal = Loose(item) + count;
+		if (!Manager<FlowManager>.Instance.IsGateOpen("Oct.Flow.Debug"))
+			Press(Key.Backquote);
+		Tool("Debug", "Items", item);
+		PointAt(tile);
+		while (Loose(item) < goal)
+			Click(0);
+		Manager<ToolsManager>.Instance.DeactivateAll();
+		Press(Key.Backquote);
+	}
+
+	/// <summary>The prop of this type on the tile in any state, or null.</summary>
+	static PropActor PropAt(TilePos tile, string type)
+	{
+		PropActor found = null;
+		Manager<PropManager>.Instance.VisitPropsAt(p => { if (p.type.name == type) found = p; }, tile, PropState.All);
+		return found;
+	}
+
+	/// <summary>Places the prop from the Build tab's Workshops on the first tile, with its wood dropped on the second, and waits until the characters have built it.</summary>
+	T Build<T>(string type) where T : PropActor
+	{
+		var tiles = FreeTiles(3).Take(2).ToArray();
+		Spawn("Wood", 2, tiles[1]);
+		Tool("Build", "Workshops", type);
+		PointAt(tiles[0]);
+		Frames(2);
+		Click(0);
+		Manager<ToolsManager>.Instance.DeactivateAll();
+		var prop = (T)PropAt(tiles[0], type);
+		Wait(() => prop.buildComplete, 3000);
+		return prop;
+	}
+
+	/// <summary>A marquee of the left mouse button drawn around the point, selecting what stands there.</summary>
+	internal static void BoxSelect(Vector3 world)
+	{
+		Vector3 at = CameraController.Instance.camera.WorldToScreenPoint(world);
+		var control = Input.mouseButtons[0];
+		Input.mousePosition = at - new Vector3(15, 15, 0);
+		control.isPressed = control.wasPressedThisFrame = true;
+		Frames();
+		control.wasPressedThisFrame = false;
+		Input.mousePosition = at + new Vector3(15, 15, 0);
+		Frames();
+		control.isPressed = false;
+		control.wasReleasedThisFrame = true;
+		Frames();
+		control.wasReleasedThisFrame = false;
+	}
+
+	/// <summary>Escape, when something is selected: it drops the selection (with nothing selected it opens the menu).</summary>
+	static void Deselect()
+	{
+		if (Manager<SelectionManager>.Instance.selected.Count > 0)
+			Press(Key.Escape);
+	}
+
+	/// <summary>A new game at the fastest speed, its tiles free again.</summary>
+	void NewGame()
+	{
+		Start();
+		Press(Key.F4);
+		world.taken.Clear();
+	}
+
+	/// <summary>A marquee around the prop until it is what is selected (a character standing over it is picked first).</summary>
+	static void Select(PropActor prop)
+	{
+		for (int i = 0; i < 10 && !Manager<SelectionManager>.Instance.selected.Contains(prop.behavior); i++)
+		{
+			Deselect();
+			Frames(30);
+			BoxSelect(prop.pos);
+		}
+	}
+
+	static List<Character> Characters()
+	{
+		var all = new List<Character>();
+		Manager<CharacterManager>.Instance.VisitCharacters(c => all.Add(c), true, true);
+		return all;
+	}
+
+	/// <summary>The nearest evergreen on a shown layer that the ruler can walk up to.</summary>
+	internal static Foliage Tree() =>
+		Manager<FoliageManager>.Instance.ClosestFoliageByPred(Ruler.pos, f => f.type.name == "Evergreen Tree" && !Manager<PropManager>.Instance.LayerHidden(f.tilePos)
+			&& new[] { (1, 0), (-1, 0), (0, 1), (0, -1) }.Any(d => Manager<PathingManager>.Instance.IsWalkableAndReachable(Ruler, new TilePos(f.tilePos.x + d.Item1, f.tilePos.y, f.tilePos.z + d.Item2))), 100f);
+
+	[Fact]
+	public void ATreeGivenTheCutOrderIsCutDownAndGivesWood()
+	{
+		var tree = Tree();
+		int wood = Total("Wood");
+		Deselect();
+		BoxSelect(tree.pos);
+		Assert.Contains(tree.behavior, Manager<SelectionManager>.Instance.selected);
+		Press(Key.C); // Selected Primary: Cut
+		Assert.NotNull(tree.cutCommand);
+		Deselect();
+
+		Wait(() => tree.destroyed, 3000);
+		Assert.True(Total("Wood") > wood);
+	}
+
+	/// <summary>The nearest 2 x 2 square of free tiles (see FreeTiles) at one height, by its corners; its tiles are taken.</summary>
+	(TilePos, TilePos) FreeSquare()
+	{
+		TilePos at = Ruler.tilePos;
+		for (int distance = 3; distance < 12; distance++)
+			for (int dx = -distance; dx <= distance; dx++)
+				for (int dz = -distance; dz <= distance; dz++)
+				{
+					var t = new TilePos(at.x + dx, Manager<TerrainManager>.Instance.GetHeight(at.x + dx, at.z + dz) + 1, at.z + dz);
+					var square = new[] { t, new TilePos(t.x + 1, t.y, t.z), new TilePos(t.x, t.y, t.z + 1), new TilePos(t.x + 1, t.y, t.z + 1) };
+					if (Math.Max(Math.Abs(dx), Math.Abs(dz)) == distance && square.All(Free))
+					{
+						world.taken.UnionWith(square);
+						return (square[0], square[3]);
+					}
+				}
+		throw new InvalidOperationException("no free square near the ruler");
+	}
+
+	[Fact]
+	public void AFarmDraggedWithACropChosenIsTilledPlantedGrownAndHarvested()
+	{
+		NewGame(); // world clicks on a farm or a deer miss once other tests have run in the game (seen, not yet understood)
+		var (from, to) = FreeSquare();
+		int corn = Total("Corn");
+		Tool("Work", "Farm", "Add");
+		Drag(from, to);
+		Manager<ToolsManager>.Instance.DeactivateAll();
+		var farm = (FarmZone)Manager<ZoneManager>.Instance.GetZone(from, Manager<ZoneManager>.Instance.GetType("Farms"));
+		Assert.NotNull(farm);
+		Deselect();
+		var square = new[] { from, new TilePos(to.x, from.y, from.z), new TilePos(from.x, from.y, to.z), to };
+		foreach (var tile in square) // a click on the farm selects it, unless someone stands in the way
+		{
+			PointAt(tile);
+			Click(0);
+			if (Manager<SelectionManager>.Instance.selected.Contains(farm.behavior))
+				break;
+			Deselect();
+		}
+		Buttons("None").First().LeftClick(); // its crop, none yet
+		Frames();
+		Buttons("Corn").First().LeftClick();
+		Frames();
+		Assert.Equal("Corn", farm.foliageType.farmName);
+		Deselect();
+
+		var substance = Manager<FarmingManager>.Instance.tilledSoil;
+		Wait(() => Manager<TerrainManager>.Instance.TileSubstance(new TilePos(from.x, from.y - 1, from.z)) == substance, 3000);
+		Wait(() => square.Any(t => Manager<FoliageManager>.Instance.FoliageAt(t)?.type == farm.foliageType), 3000);
+		Wait(() => Total("Corn") > corn, 6000, 1f / 3f); // ripe within hours, picked into Corn
+	}
+
+	[Fact]
+	public void AWorkbenchBuiltByTheCharactersMakesTwoBowlsForAQuantityOfTwo()
+	{
+		var bench = Build<WorkbenchPropActor>("Workbench");
+		Spawn("Wood", 2, FreeTiles(3).First());
+		int bowls = Total("Wooden Bowl");
+		Select(bench);
+		Frames(2); // its window
+		Buttons("Add Task").First().LeftClick();
+		Frames();
+		Buttons("Wooden Bowl").First().LeftClick(); // UIWorkbenchAddJobWindowContents.ClickedRecipe: queued, its details shown
+		Frames();
+		var job = (CraftItemCommand)bench.commands.Single();
+		var rule = ManagerBehavior.Instance.canvas.GetComponentInChildren<UIQuantityWorkbenchJobRuleWindowContents>();
+		rule.GetComponentsInChildren<UIIconButtonBehavior>()[1].LeftClick(); // the quantity's plus: 1 → 2
+		Frames();
+		Assert.Equal(2, ((QuantityProductionRule)job.rule).remaining);
+		Buttons("Close").Last().LeftClick();
+		Deselect();
+
+		Wait(() => Total("Wooden Bowl") >= bowls + 2, 4000);
+		Frames(300);
+		Assert.Equal(bowls + 2, Total("Wooden Bowl"));
+	}
+
+
+	/// <summary>A deer put on the tile with the Debug tab's spawn tool (Debug → Characters → Spawn → Hostile: an animal comes wild).</summary>
+	static Character SpawnDeer(TilePos tile)
+	{
+		int deer = Characters().Count(c => c.type.name == "Deer");
+		if (!Manager<FlowManager>.Instance.IsGateOpen("Oct.Flow.Debug"))
+			Press(Key.Backquote);
+		Tool("Debug", "Characters", "Spawn", "Hostile", "Deer");
+		PointAt(tile);
+		Click(0);
+		Manager<ToolsManager>.Instance.DeactivateAll();
+		Press(Key.Backquote);
+		Assert.Equal(deer + 1, Characters().Count(c => c.type.name == "Deer"));
+		return Characters().Last(c => c.type.name == "Deer");
+	}
+
+	[Fact]
+	public void ADeerIsHuntedButcheredAndItsHideTannedIntoLeatherAtATannery()
+	{
+		NewGame(); // world clicks on a farm or a deer miss once other tests have run in the game (seen, not yet understood)
+		var deer = SpawnDeer(FreeTiles(5).First());
+		int venison = Total("Venison"), hides = Total("Hide");
+		// The hunt job wants a bow and arrows (none yet): the ruler, selected, is ordered to hunt it directly.
+		Deselect();
+		ManagerBehavior.Instance.canvas.GetComponentsInChildren<PortraitUIWindowContents>().Single(p => p.character == Ruler).GetComponentInChildren<UIButtonBehavior>().LeftClick();
+		for (int i = 0; i < 5 && !(Ruler.commands.command is HuntCharacterCommand); i++) // a right-click on the deer (it may step aside), then its Hunt
+		{
+			PointAt(deer.pos + Vector3.up * 0.5f);
+			Click(1);
+			Frames(2);
+			ManagerBehavior.Instance.canvas.GetComponentsInChildren<UIButtonBehavior>().FirstOrDefault(b => !b.IsHidden() && (b.GetText() ?? "").StartsWith("Hunt"))?.LeftClick();
+			Frames();
+		}
+		Assert.IsType<HuntCharacterCommand>(Ruler.commands.command);
+		Deselect();
+		Wait(() => deer.dead, 3000);
+
+		for (int i = 0; i < 10 && deer.butcherCommand == null; i++) // a marquee around the corpse, once nobody stands over it
+		{
+			Deselect();
+			Frames(30);
+			BoxSelect(deer.corpseItem.inActor.pos);
+			Press(Key.V); // Selected Secondary: Butcher
+		}
+		Assert.NotNull(deer.butcherCommand);
+		Deselect();
+		Wait(() => Total("Venison") > venison && Total("Hide") > hides, 3000); // its meat, then its hide
+
+		var tannery = Build<TanneryPropActor>("Tannery");
+		int leather = Total("Leather");
+		Select(tannery);
+		Frames(2); // its window
+		Buttons("Add Task").First().LeftClick(); // UIProcessingPropWindowContents: a Tan Hides task, its details shown
+		Frames();
+		Assert.IsType<TanHidesCommand>(tannery.QueuedCommand(0));
+		Buttons("Close").Last().LeftClick();
+		Deselect();
+		Wait(() => tannery.SlotFull(0), 1000); // the hide fetched and stretched
+		Wait(() => Total("Leather") > leather && !tannery.SlotFull(0), 3000, 1f); // a day a hide, then taken off its frame
+	}
+
+	[Fact]
+	public void AWineryTheCharactersBuildFermentsBerriesIntoWine()
+	{
+		var winery = Build<WineryPropActor>("Winery");
+		Spawn("Octoberberries", 5, FreeTiles(3).First());
+		int wine = Total("Wine");
+		Select(winery);
+		Frames(2); // its window
+		Buttons("Add Task").First().LeftClick(); // UIProcessingPropWindowContents: a Make Wine task
+		Frames();
+		Assert.IsType<MakeWineCommand>(winery.QueuedCommand(0));
+		Buttons("Close").Last().LeftClick();
+		Deselect();
+		Wait(() => winery.recipe != null, 1000); // the berries fetched and put in
+		Wait(() => winery.recipe == null, 3000, 1f); // four days, then drawn off
+		Assert.True(Total("Wine") > wine);
+	}
+
+	/// <summary>
+	/// Tilled soil is a third terrain substance made only by tilling: map generation paints the others over the ground's
+	/// top, and once painted it everywhere. No generated top tile is tilled soil outside a farm, and the ground is not
+	/// all one substance.
+	/// </summary>
+	[Fact]
+	public void TheGeneratedGroundHasNoTilledSoilOutsideFarms()
+	{
+		var terrain = Manager<TerrainManager>.Instance;
+		var soil = Manager<FarmingManager>.Instance.tilledSoil;
+		var farms = Manager<ZoneManager>.Instance.GetType("Farms");
+		var seen = new HashSet<TerrainSubstance>();
+		for (int x = -TerrainManager.Radius; x < TerrainManager.Radius; x += 2)
+			for (int z = -TerrainManager.Radius; z < TerrainManager.Radius; z += 2)
+			{
+				var top = new TilePos(x, terrain.GetHeight(x, z), z);
+				var substance = terrain.TileSubstance(top);
+				seen.Add(substance);
+				if (substance == soil)
+					Assert.NotNull(Manager<ZoneManager>.Instance.GetZone(new TilePos(x, top.y + 1, z), farms));
+			}
+		Assert.True(seen.Count > 1);
+	}
+}
+
+/// <summary>The job matrix, in a game of its own: clearing everyone's jobs would stop the work the other tests wait on.</summary>
+[Collection("Game")]
+public class FarmingJobMatrixTests
+{
+	static Character Ruler => Manager<KingdomManager>.Instance.playerKingdom.ruler.character;
+
+	/// <summary>The ruler's priority button of the job in the open job matrix.</summary>
+	static UIButtonBehavior JobButton(string job)
+	{
+		var matrix = ManagerBehavior.Instance.canvas.GetComponentInChildren<UIJobMatrixWindowContents>();
+		var row = matrix.GetComponentsInChildren<UILabelBehavior>().First(l => l.GetText() == Ruler.GetShortName()).transform.parent;
+		return row.GetComponentsInChildren<UIButtonBehavior>().First(b => b.obj is Job j && j.name == job);
+	}
+
+	[Fact]
+	public void AJobPriorityChangedInTheJobMatrixChangesWhatWorkACharacterTakes()
+	{
+		Start();
+		Press(Key.F4);
+		var tree = FarmingTests.Tree();
+		Tool("Jobs");
+		var matrix = ManagerBehavior.Instance.canvas.GetComponentInChildren<UIJobMatrixWindowContents>();
+		if (Manager<CommandManager>.Instance.autoAssignJobs)
+			matrix.GetComponentInChildren<UIToggleBehavior>().LeftClick(); // auto-assign off
+		Buttons("Clear All").Single().LeftClick(); // nobody takes any work
+		Buttons("Close").Last().LeftClick();
+		Frames();
+		FarmingTests.BoxSelect(tree.pos);
+		Press(Key.C);
+		Press(Key.Escape);
+		var cut = tree.cutCommand;
+		Frames(200);
+		Assert.Null(cut.executor);
+
+		Tool("Jobs");
+		JobButton("Logging").RightClick(); // the ruler's Logging, from none to the first
+		Frames();
+		Assert.Equal(0, Ruler.commands.JobIndex(Manager<CommandManager>.Instance.GetJob("Logging")));
+		Buttons("Close").Last().LeftClick();
+		Frames();
+		Wait(() => cut.executor?.character == Ruler, 1000);
+		Wait(() => tree.destroyed, 3000);
+	}
+}
+
+/// <summary>The schedule, in a game of its own: a ruler sent to sleep would slow the work the other tests wait on.</summary>
+[Collection("Game")]
+public class FarmingScheduleTests
+{
+	static Character Ruler => Manager<KingdomManager>.Instance.playerKingdom.ruler.character;
+
+	[Fact]
+	public void AScheduleSetToSleepForTheCurrentHourSendsTheCharacterToSleep()
+	{
+		Start();
+		Press(Key.F4);
+		Assert.IsNotType<RestVerb>(Ruler.bodyVerbs.verb);
+		Tool("Schedule");
+		var schedule = ManagerBehavior.Instance.canvas.GetComponentInChildren<UIScheduleWindowContents>();
+		schedule.GetComponentInChildren<UIToggleBehavior>().LeftClick(); // Autonomous off: the player paints the hours
+		Frames();
+		Assert.False(Manager<CharacterManager>.Instance.autonomousSchedule);
+		Buttons("Sleep").Single().LeftClick();
+		int hour = Manager<TimeManager>.Instance.hour;
+		foreach (int h in new[] { hour, (hour + 1) % 24 }) // the next hour too, should the hour turn meanwhile
+			schedule.GetComponentsInChildren<UIColorButtonBehavior>().Single(c => c.obj == Ruler && c.index == h)
+				.OnPointerDown(new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current) { button = UnityEngine.EventSystems.PointerEventData.InputButton.Left });
+		Assert.Equal("sleep", Ruler.GetScheduleAt(hour));
+		Buttons("Close").Last().LeftClick();
+		Frames();
+
+		Wait(() => Ruler.bodyVerbs.verb is RestVerb, 1500);
+	}
+}
