@@ -141,6 +141,11 @@ public static class Play
 			for (int index = -1; Shown(e => e.caption == caption) == null && index != list.scrollIndex;)
 			{
 				index = list.scrollIndex;
+				Wheel(list, 1); // an entry above the shown rows (the list keeps where it was scrolled to)
+			}
+			for (int index = -1; Shown(e => e.caption == caption) == null && index != list.scrollIndex;)
+			{
+				index = list.scrollIndex;
 				Wheel(list, -1); // an entry below the shown rows
 			}
 			var icon = Shown(e => e.caption == caption);
