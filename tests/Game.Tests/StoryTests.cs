@@ -192,7 +192,9 @@ public class StoryWorldTests : IClassFixture<StoryWorld>
 		Frames();
 		Assert.True(Conversations.inSpeech);
 
+		// (A feast drawn at random may have begun the speech already: its calls for a speech come first.)
 		var member = Kingdom.members.Where(m => m != Kingdom.ruler).OrderBy(m => m.GetShortName()).First();
+		Wait(() => Buttons("Recognize Accomplishments...").Length > 0, 900);
 		Buttons("Recognize Accomplishments...").Single().LeftClick();
 		Frames();
 		var changes = OpinionChanges(() => Buttons("Recognize Accomplishments of " + member.GetName()).Single().LeftClick(), 1);
