@@ -105,6 +105,13 @@ public class StoryWorldTests : IClassFixture<StoryWorld>
 		Tool("Debug", entries);
 	}
 
+	/// <summary>Debug, Time, Toggle Ludicrous: the time speed four times over (or back); the tab closes again.</summary>
+	static void ToggleLudicrous()
+	{
+		Debug("Time", "Toggle Ludicrous");
+		for (int i = 0; i < 3 && Manager<ToolsManager>.Instance.root.activeChild != null; i++) Press(Key.Escape);
+	}
+
 	/// <summary>Debug, Moments, Draw until a moment of the type runs (a draw picks a type by weight, or none).</summary>
 	static T DrawUntil<T>() where T : Moment
 	{
@@ -244,6 +251,37 @@ public class StoryWorldTests : IClassFixture<StoryWorld>
 		Wait(() => recruits.ended, 3000);
 		Wait(() => party.quest != null && party.quest != wander, 300);
 		Assert.NotSame(Kingdom.home, party.place);
+	}
+
+	[Fact]
+	public void EnvoysOfPeaceFromAKingdomAtWarAreAnsweredAndGoHome()
+	{
+		// The war a raid declares when its raiders are seen (the raid is the diplomacy part's): the same
+		// war between the player's rival and the player.
+		var kingdoms = Manager<KingdomManager>.Instance;
+		var enemy = kingdoms.playerRival ?? kingdoms.kingdoms.First(k => k != Kingdom);
+		var war = new DeclaredWarInformation(enemy.ruler, enemy.ruler, Kingdom.ruler).war;
+		enemy.AddWar(war);
+		Kingdom.AddWar(war);
+
+		// The daily diplomacy sends envoys of peace; at the fastest speed they arrive and are seen.
+		Press(Key.F4);
+		ToggleLudicrous();
+		try
+		{
+			OfferPeaceQuest quest = null;
+			Wait(() => (quest = kingdoms.parties.Select(p => p.quest).OfType<OfferPeaceQuest>().FirstOrDefault(q => q.from.kingdom == enemy)) != null, 3000);
+			Wait(() => Buttons("Make peace").Any(b => b.usable), 3000);
+			Assert.True(quest.discovered);
+			Buttons("Make peace").Single().LeftClick();
+			Wait(() => !Kingdom.AtWar(enemy), 60);
+			Assert.IsType<AcceptedPeaceInformation>(war.resolution);
+
+			// They leave at once, reach home and the quest ends.
+			Wait(() => quest.executor == null, 3000);
+			Assert.True(quest.returned);
+		}
+		finally { ToggleLudicrous(); }
 	}
 
 	/// <summary>Speaks to the one asking, chooses their request among the topics and answers "Not now".</summary>
