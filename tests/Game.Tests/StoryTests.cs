@@ -244,13 +244,48 @@ public class StoryWorldTests : IClassFixture<StoryWorld>
 		RightClickEntry(visitor, "Debug: Leave").LeftClick();
 		Wait(() => wander.executor == null || Conversations.importantConversations.Count > 0, 300);
 		foreach (var asking in Conversations.importantConversations.ToList())
-			AnswerNotNow(asking);
+			Answer(asking, "Not now");
 		Wait(() => wander.executor == null, 900);
 
 		// Gone from home, the moment ends; the party takes up its next quest elsewhere.
 		Wait(() => recruits.ended, 3000);
 		Wait(() => party.quest != null && party.quest != wander, 300);
 		Assert.NotSame(Kingdom.home, party.place);
+	}
+
+	[Fact]
+	public void AnEscapeeTakenInIsPursuedAndThePursuersSentHome()
+	{
+		// A moment drawn at random: someone fled from another kingdom walks to the player's home (a moment quest).
+		var escapee = DrawUntil<EscapeeMoment>();
+		var fled = escapee.escapee;
+		var walk = Assert.IsType<MomentQuest>(fled.party.quest);
+		Press(Key.F4);
+
+		// Seen at home, they ask for refuge (the petition opens their conversation): the ruler takes them in.
+		Wait(() => Conversations.importantConversations.Any(c => c.pawn == fled), 3000);
+		Choose(Conversations.importantConversations.Single(c => c.pawn == fled), "Take them in");
+		Assert.Same(Kingdom, fled.title.kingdom);
+		Assert.Null(walk.executor);
+
+		// The pursuers come (a moment quest of their own) and are sent away; the moment ends and they go home.
+		Wait(() => escapee.pursuingParty != null, 300);
+		var pursuers = escapee.pursuingParty;
+		var pursuit = Assert.IsType<MomentQuest>(pursuers.quest);
+		ToggleLudicrous();
+		try
+		{
+			Wait(() => Conversations.importantConversations.Any(c => c.pawn.party == pursuers), 3000);
+			Choose(Conversations.importantConversations.First(c => c.pawn.party == pursuers), "Send them away");
+			Wait(() => escapee.ended, 300);
+			Assert.Null(pursuit.executor);
+			Wait(() => pursuers.quest is GoHomeQuest, 300);
+			var home = (GoHomeQuest)pursuers.quest;
+			var leader = pursuers.leader;
+			Wait(() => home.executor == null, 3000);
+			Assert.Contains(leader, escapee.pursuingKingdom.home.present);
+		}
+		finally { ToggleLudicrous(); }
 	}
 
 	[Fact]
@@ -284,23 +319,29 @@ public class StoryWorldTests : IClassFixture<StoryWorld>
 		finally { ToggleLudicrous(); }
 	}
 
-	/// <summary>Speaks to the one asking, chooses their request among the topics and answers "Not now".</summary>
-	void AnswerNotNow(ImportantConversation asking)
+	/// <summary>Speaks to the one asking, chooses their request among the topics and gives the answer.</summary>
+	void Answer(ImportantConversation asking, string answer)
 	{
 		SelectByPortrait(Kingdom.ruler.character);
 		RightClickEntry(asking.pawn.character, "Speak To " + asking.pawn.GetName()).LeftClick();
 		Wait(() => Conversations.inConversation, 900);
 		Frames();
 		Buttons(asking.GetCaption()).Single().LeftClick();
+		Choose(asking, answer);
+		Press(Key.Escape);
+	}
+
+	/// <summary>Gives the answer in the open conversation of the one asking.</summary>
+	static void Choose(ImportantConversation asking, string answer)
+	{
 		// Their line first: a click on the scene moves on once it is written out.
 		Wait(() =>
 		{
-			if (Buttons("Not now").Length == 0 && Time.frameCount % 10 == 0) Conversations.scriptableInstance?.scriptableScene?.LeftClick();
-			return Buttons("Not now").Length > 0;
+			if (Buttons(answer).Length == 0 && Time.frameCount % 10 == 0) Conversations.scriptableInstance?.scriptableScene?.LeftClick();
+			return Buttons(answer).Length > 0;
 		}, 600);
-		Wait(() => Buttons("Not now").Any(b => b.usable), 30);
-		Buttons("Not now").Single().LeftClick();
+		Wait(() => Buttons(answer).Any(b => b.usable), 30);
+		Buttons(answer).Single().LeftClick();
 		Wait(() => asking.destroyed, 300);
-		Press(Key.Escape);
 	}
 }
