@@ -299,15 +299,18 @@ public class StoryWorldTests : IClassFixture<StoryWorld>
 		enemy.AddWar(war);
 		Kingdom.AddWar(war);
 
-		// The daily diplomacy sends envoys of peace; at the fastest speed they arrive and are seen.
+		// The daily diplomacy sends envoys of peace; at the fastest speed they arrive and are seen, and their
+		// notification opens the conversation.
 		Press(Key.F4);
 		ToggleLudicrous();
 		try
 		{
 			OfferPeaceQuest quest = null;
 			Wait(() => (quest = kingdoms.parties.Select(p => p.quest).OfType<OfferPeaceQuest>().FirstOrDefault(q => q.from.kingdom == enemy)) != null, 3000);
-			Wait(() => Buttons("Make peace").Any(b => b.usable), 3000);
-			Assert.True(quest.discovered);
+			Wait(() => quest.discovered, 3000);
+			ManagerBehavior.Instance.canvas.GetComponentsInChildren<UIClickableLabelBehavior>()
+				.Single(l => l.obj is DiplomaticActionPopupNotification n && n.quest == quest).LeftClick();
+			Wait(() => Buttons("Make peace").Any(b => b.usable), 300);
 			Buttons("Make peace").Single().LeftClick();
 			Wait(() => !Kingdom.AtWar(enemy), 60);
 			Assert.IsType<AcceptedPeaceInformation>(war.resolution);
