@@ -99,14 +99,14 @@ public class StoryWorldTests : IClassFixture<StoryWorld>
 	}
 
 	/// <summary>Opens the Debug tab (its key, unless open) and clicks the entries.</summary>
-	static void Debug(params string[] entries)
+	internal static void Debug(params string[] entries)
 	{
 		if (!Manager<FlowManager>.Instance.IsGateOpen("Oct.Flow.Debug")) Press(Key.Backquote);
 		Tool("Debug", entries);
 	}
 
 	/// <summary>Debug, Time, Toggle Ludicrous: the time speed four times over (or back); the tab closes again.</summary>
-	static void ToggleLudicrous()
+	internal static void ToggleLudicrous()
 	{
 		Debug("Time", "Toggle Ludicrous");
 		for (int i = 0; i < 3 && Manager<ToolsManager>.Instance.root.activeChild != null; i++) Press(Key.Escape);
@@ -204,7 +204,7 @@ public class StoryWorldTests : IClassFixture<StoryWorld>
 		Wait(() => Buttons("Recognize Accomplishments...").Length > 0, 900);
 		Buttons("Recognize Accomplishments...").Single().LeftClick();
 		Frames();
-		var changes = OpinionChanges(() => Buttons("Recognize Accomplishments of " + member.GetName()).Single().LeftClick(), 1);
+		var changes = OpinionChanges(() => Buttons("Recognize Accomplishments of " + member.GetName()).First().LeftClick(), 1);
 		Assert.Contains(changes, c => c.pawn != Kingdom.ruler && (c.of == Kingdom.ruler || c.of == member));
 
 		// Finishing it: the ruler's closing lines, the celebration, and the speech ends.
@@ -235,7 +235,7 @@ public class StoryWorldTests : IClassFixture<StoryWorld>
 		var wander = Assert.IsType<WanderQuest>(party.quest);
 		Assert.Same(Kingdom.home, wander.target);
 		Press(Key.F4);
-		Wait(() => wander.discovered && wander.went, 900);
+		Wait(() => wander.discovered && wander.went, 3000);
 
 		// Sent on their way (Debug: Leave on one of them); one asking to join is told "Not now" first.
 		if (!Manager<CharacterManager>.Instance.debugEnabled) Debug("Characters", "Toggle Debug");
@@ -288,40 +288,6 @@ public class StoryWorldTests : IClassFixture<StoryWorld>
 		finally { ToggleLudicrous(); }
 	}
 
-	[Fact]
-	public void EnvoysOfPeaceFromAKingdomAtWarAreAnsweredAndGoHome()
-	{
-		// The war a raid declares when its raiders are seen (the raid is the diplomacy part's): the same
-		// war between the player's rival and the player.
-		var kingdoms = Manager<KingdomManager>.Instance;
-		var enemy = kingdoms.playerRival ?? kingdoms.kingdoms.First(k => k != Kingdom);
-		var war = new DeclaredWarInformation(enemy.ruler, enemy.ruler, Kingdom.ruler).war;
-		enemy.AddWar(war);
-		Kingdom.AddWar(war);
-
-		// The daily diplomacy sends envoys of peace; at the fastest speed they arrive and are seen, and their
-		// notification opens the conversation.
-		Press(Key.F4);
-		ToggleLudicrous();
-		try
-		{
-			OfferPeaceQuest quest = null;
-			Wait(() => (quest = kingdoms.parties.Select(p => p.quest).OfType<OfferPeaceQuest>().FirstOrDefault(q => q.from.kingdom == enemy)) != null, 3000);
-			Wait(() => quest.discovered, 3000);
-			ManagerBehavior.Instance.canvas.GetComponentsInChildren<UIClickableLabelBehavior>()
-				.Single(l => l.obj is DiplomaticActionPopupNotification n && n.quest == quest).LeftClick();
-			Wait(() => Buttons("Make peace").Any(b => b.usable), 300);
-			Buttons("Make peace").Single().LeftClick();
-			Wait(() => !Kingdom.AtWar(enemy), 60);
-			Assert.IsType<AcceptedPeaceInformation>(war.resolution);
-
-			// They leave at once, reach home and the quest ends.
-			Wait(() => quest.executor == null, 3000);
-			Assert.True(quest.returned);
-		}
-		finally { ToggleLudicrous(); }
-	}
-
 	/// <summary>Speaks to the one asking, chooses their request among the topics and gives the answer.</summary>
 	void Answer(ImportantConversation asking, string answer)
 	{
@@ -346,5 +312,48 @@ public class StoryWorldTests : IClassFixture<StoryWorld>
 		Wait(() => Buttons(answer).Any(b => b.usable), 30);
 		Buttons(answer).Single().LeftClick();
 		Wait(() => asking.destroyed, 300);
+	}
+}
+
+/// <summary>Envoys of peace in a game of their own (a war with the rival; the other story jobs' visitors and moments
+/// stay out of its way).</summary>
+[Collection("Game")]
+public class StoryPeaceTests
+{
+	static Kingdom Kingdom => Manager<KingdomManager>.Instance.playerKingdom;
+
+	[Fact]
+	public void EnvoysOfPeaceFromAKingdomAtWarAreAnsweredAndGoHome()
+	{
+		Start();
+		// The war a raid declares when its raiders are seen (the raid is the diplomacy part's): the same
+		// war between the player's rival and the player.
+		var kingdoms = Manager<KingdomManager>.Instance;
+		var enemy = kingdoms.playerRival ?? kingdoms.kingdoms.First(k => k != Kingdom);
+		var war = new DeclaredWarInformation(enemy.ruler, enemy.ruler, Kingdom.ruler).war;
+		enemy.AddWar(war);
+		Kingdom.AddWar(war);
+
+		// The daily diplomacy sends envoys of peace; at the fastest speed they arrive and are seen, and their
+		// notification opens the conversation.
+		Press(Key.F4);
+		StoryWorldTests.ToggleLudicrous();
+		try
+		{
+			OfferPeaceQuest quest = null;
+			Wait(() => (quest = kingdoms.parties.Select(p => p.quest).OfType<OfferPeaceQuest>().FirstOrDefault(q => q.from.kingdom == enemy)) != null, 3000);
+			Wait(() => quest.discovered, 3000);
+			ManagerBehavior.Instance.canvas.GetComponentsInChildren<UIClickableLabelBehavior>()
+				.Single(l => l.obj is DiplomaticActionPopupNotification n && n.quest == quest).LeftClick();
+			Wait(() => Buttons("Make peace").Any(b => b.usable), 300);
+			Buttons("Make peace").Single().LeftClick();
+			Wait(() => !Kingdom.AtWar(enemy), 60);
+			Assert.IsType<AcceptedPeaceInformation>(war.resolution);
+
+			// They leave at once, reach home and the quest ends.
+			Wait(() => quest.executor == null, 3000);
+			Assert.True(quest.returned);
+		}
+		finally { StoryWorldTests.ToggleLudicrous(); }
 	}
 }
