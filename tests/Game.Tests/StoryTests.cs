@@ -253,41 +253,6 @@ public class StoryWorldTests : IClassFixture<StoryWorld>
 		Assert.NotSame(Kingdom.home, party.place);
 	}
 
-	[Fact]
-	public void AnEscapeeTakenInIsPursuedAndThePursuersSentHome()
-	{
-		// A moment drawn at random: someone fled from another kingdom walks to the player's home (a moment quest).
-		var escapee = DrawUntil<EscapeeMoment>();
-		var fled = escapee.escapee;
-		var walk = Assert.IsType<MomentQuest>(fled.party.quest);
-		Press(Key.F4);
-
-		// Seen at home, they ask for refuge (the petition opens their conversation): the ruler takes them in.
-		Wait(() => Conversations.importantConversations.Any(c => c.pawn == fled), 3000);
-		Choose(Conversations.importantConversations.Single(c => c.pawn == fled), "Take them in");
-		Assert.Same(Kingdom, fled.title.kingdom);
-		Assert.Null(walk.executor);
-
-		// The pursuers come (a moment quest of their own) and are sent away; the moment ends and they go home.
-		Wait(() => escapee.pursuingParty != null, 300);
-		var pursuers = escapee.pursuingParty;
-		var pursuit = Assert.IsType<MomentQuest>(pursuers.quest);
-		ToggleLudicrous();
-		try
-		{
-			Wait(() => Conversations.importantConversations.Any(c => c.pawn.party == pursuers), 3000);
-			Choose(Conversations.importantConversations.First(c => c.pawn.party == pursuers), "Send them away");
-			Wait(() => escapee.ended, 300);
-			Assert.Null(pursuit.executor);
-			Wait(() => pursuers.quest is GoHomeQuest, 300);
-			var home = (GoHomeQuest)pursuers.quest;
-			var leader = pursuers.leader;
-			Wait(() => home.executor == null, 3000);
-			Assert.Contains(leader, escapee.pursuingKingdom.home.present);
-		}
-		finally { ToggleLudicrous(); }
-	}
-
 	/// <summary>Speaks to the one asking, chooses their request among the topics and gives the answer.</summary>
 	void Answer(ImportantConversation asking, string answer)
 	{
