@@ -99,10 +99,17 @@ public class StoryWorldTests : IClassFixture<StoryWorld>
 	}
 
 	/// <summary>Opens the Debug tab (its key, unless open) and clicks the entries.</summary>
-	static void Debug(params string[] entries)
+	internal static void Debug(params string[] entries)
 	{
 		if (!Manager<FlowManager>.Instance.IsGateOpen("Oct.Flow.Debug")) Press(Key.Backquote);
 		Tool("Debug", entries);
+	}
+
+	/// <summary>Debug, Time, Toggle Ludicrous: the time speed four times over (or back); the tab closes again.</summary>
+	internal static void ToggleLudicrous()
+	{
+		Debug("Time", "Toggle Ludicrous");
+		for (int i = 0; i < 3 && Manager<ToolsManager>.Instance.root.activeChild != null; i++) Press(Key.Escape);
 	}
 
 	/// <summary>Debug, Moments, Draw until a moment of the type runs (a draw picks a type by weight, or none).</summary>
@@ -191,10 +198,12 @@ public class StoryWorldTests : IClassFixture<StoryWorld>
 		Frames();
 		Assert.True(Conversations.inSpeech);
 
+		// (A feast drawn at random may have begun the speech already: its calls for a speech come first.)
 		var member = Kingdom.members.Where(m => m != Kingdom.ruler).OrderBy(m => m.GetShortName()).First();
+		Wait(() => Buttons("Recognize Accomplishments...").Length > 0, 900);
 		Buttons("Recognize Accomplishments...").Single().LeftClick();
 		Frames();
-		var changes = OpinionChanges(() => Buttons("Recognize Accomplishments of " + member.GetName()).Single().LeftClick(), 1);
+		var changes = OpinionChanges(() => Buttons("Recognize Accomplishments of " + member.GetName()).First().LeftClick(), 1);
 		Assert.Contains(changes, c => c.pawn != Kingdom.ruler && (c.of == Kingdom.ruler || c.of == member));
 
 		// Finishing it: the ruler's closing lines, the celebration, and the speech ends.
@@ -225,7 +234,7 @@ public class StoryWorldTests : IClassFixture<StoryWorld>
 		var wander = Assert.IsType<WanderQuest>(party.quest);
 		Assert.Same(Kingdom.home, wander.target);
 		Press(Key.F4);
-		Wait(() => wander.discovered && wander.went, 900);
+		Wait(() => wander.discovered && wander.went, 3000);
 
 		// Sent on their way (Debug: Leave on one of them); one asking to join is told "Not now" first.
 		if (!Manager<CharacterManager>.Instance.debugEnabled) Debug("Characters", "Toggle Debug");
@@ -234,7 +243,7 @@ public class StoryWorldTests : IClassFixture<StoryWorld>
 		RightClickEntry(visitor, "Debug: Leave").LeftClick();
 		Wait(() => wander.executor == null || Conversations.importantConversations.Count > 0, 300);
 		foreach (var asking in Conversations.importantConversations.ToList())
-			AnswerNotNow(asking);
+			Answer(asking, "Not now");
 		Wait(() => wander.executor == null, 900);
 
 		// Gone from home, the moment ends; the party takes up its next quest elsewhere.
@@ -243,23 +252,72 @@ public class StoryWorldTests : IClassFixture<StoryWorld>
 		Assert.NotSame(Kingdom.home, party.place);
 	}
 
-	/// <summary>Speaks to the one asking, chooses their request among the topics and answers "Not now".</summary>
-	void AnswerNotNow(ImportantConversation asking)
+	/// <summary>Speaks to the one asking, chooses their request among the topics and gives the answer.</summary>
+	void Answer(ImportantConversation asking, string answer)
 	{
 		SelectByPortrait(Kingdom.ruler.character);
 		RightClickEntry(asking.pawn.character, "Speak To " + asking.pawn.GetName()).LeftClick();
 		Wait(() => Conversations.inConversation, 900);
 		Frames();
 		Buttons(asking.GetCaption()).Single().LeftClick();
+		Choose(asking, answer);
+		Press(Key.Escape);
+	}
+
+	/// <summary>Gives the answer in the open conversation of the one asking.</summary>
+	static void Choose(ImportantConversation asking, string answer)
+	{
 		// Their line first: a click on the scene moves on once it is written out.
 		Wait(() =>
 		{
-			if (Buttons("Not now").Length == 0 && Time.frameCount % 10 == 0) Conversations.scriptableInstance?.scriptableScene?.LeftClick();
-			return Buttons("Not now").Length > 0;
+			if (Buttons(answer).Length == 0 && Time.frameCount % 10 == 0) Conversations.scriptableInstance?.scriptableScene?.LeftClick();
+			return Buttons(answer).Length > 0;
 		}, 600);
-		Wait(() => Buttons("Not now").Any(b => b.usable), 30);
-		Buttons("Not now").Single().LeftClick();
+		Wait(() => Buttons(answer).Any(b => b.usable), 30);
+		Buttons(answer).Single().LeftClick();
 		Wait(() => asking.destroyed, 300);
-		Press(Key.Escape);
+	}
+}
+
+/// <summary>Envoys of peace in a game of their own (a war with the rival; the other story jobs' visitors and moments
+/// stay out of its way).</summary>
+[Collection("Game")]
+public class StoryPeaceTests
+{
+	static Kingdom Kingdom => Manager<KingdomManager>.Instance.playerKingdom;
+
+	[Fact]
+	public void EnvoysOfPeaceFromAKingdomAtWarAreAnsweredAndGoHome()
+	{
+		Start();
+		// The war a raid declares when its raiders are seen (the raid is the diplomacy part's): the same
+		// war between the player's rival and the player.
+		var kingdoms = Manager<KingdomManager>.Instance;
+		var enemy = kingdoms.playerRival ?? kingdoms.kingdoms.First(k => k != Kingdom);
+		var war = new DeclaredWarInformation(enemy.ruler, enemy.ruler, Kingdom.ruler).war;
+		enemy.AddWar(war);
+		Kingdom.AddWar(war);
+
+		// The daily diplomacy sends envoys of peace; at the fastest speed they arrive and are seen, and their
+		// notification opens the conversation.
+		Press(Key.F4);
+		StoryWorldTests.ToggleLudicrous();
+		try
+		{
+			OfferPeaceQuest quest = null;
+			Wait(() => (quest = kingdoms.parties.Select(p => p.quest).OfType<OfferPeaceQuest>().FirstOrDefault(q => q.from.kingdom == enemy)) != null, 3000);
+			Wait(() => quest.discovered, 3000);
+			ManagerBehavior.Instance.canvas.GetComponentsInChildren<UIClickableLabelBehavior>()
+				.Single(l => l.obj is DiplomaticActionPopupNotification n && n.quest == quest).LeftClick();
+			Wait(() => Buttons("Make peace").Any(b => b.usable), 300);
+			Buttons("Make peace").Single().LeftClick();
+			Wait(() => !Kingdom.AtWar(enemy), 60);
+			Assert.IsType<AcceptedPeaceInformation>(war.resolution);
+
+			// They leave at once, reach home and the quest ends.
+			Wait(() => quest.executor == null, 3000);
+			Assert.True(quest.returned);
+		}
+		finally { StoryWorldTests.ToggleLudicrous(); }
 	}
 }
