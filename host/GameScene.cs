@@ -27,6 +27,10 @@ public static class GameScene
 	public static ManagerBehavior Build(string persistentDataPath = null)
 	{
 		EngineLoop.Reset();
+		// Unity starts each play in a fresh domain: the terrain's mask and details counters (static, one index per
+		// TerrainManager's defaults, into arrays of 16) start again, else the 17th game in one process throws.
+		foreach (var type in new[] { typeof(TerrainMask), typeof(TerrainDetails) })
+			type.GetField("nextIndex", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, 0);
 		Application.isQuitRequested = false;
 		Application.dataPath = SourceFolder();
 		if (persistentDataPath != null) Application.persistentDataPath = persistentDataPath;

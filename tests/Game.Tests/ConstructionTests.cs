@@ -72,7 +72,7 @@ public class ConstructionTests : IClassFixture<ConstructionWorld>
 		int goal = Loose(item) + count;
 		if (!Manager<FlowManager>.Instance.IsGateOpen("Oct.Flow.Debug"))
 			Press(Key.Backquote);
-		Tool("Debug", "Items", "Materials", item);
+		Tool("Debug", ItemPath(item));
 		PointAt(tile);
 		while (Loose(item) < goal)
 			Click(0);

@@ -61,7 +61,7 @@ public static class DiplomacyPlay
 		string item = path[path.Length - 1];
 		int goal = Loose(item) + count;
 		Press(Key.Backquote);
-		Tool("Debug", new[] { "Items" }.Concat(path).ToArray());
+		Tool("Debug", ItemPath(item));
 		PointAt(tile);
 		while (Loose(item) < goal)
 			Click(0);

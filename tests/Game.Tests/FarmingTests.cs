@@ -78,7 +78,7 @@ public class FarmingTests : IClassFixture<FarmingWorld>
 		int goal = Loose(item) + count;
 		if (!Manager<FlowManager>.Instance.IsGateOpen("Oct.Flow.Debug"))
 			Press(Key.Backquote);
-		Tool("Debug", "Items", item);
+		Tool("Debug", ItemPath(item));
 		PointAt(tile);
 		while (Loose(item) < goal)
 			Click(0);

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -154,6 +155,16 @@ public static class Play
 			icon.LeftClick();
 			Frames();
 		}
+	}
+
+	/// <summary>The Debug tab's entries to an item type: Items, its categories from the top, its name.</summary>
+	public static string[] ItemPath(string item)
+	{
+		var path = new List<string> { item };
+		for (var category = ((ItemType)Manager<ItemManager>.Instance.GetItemType(item)).category; category != null; category = category.parent)
+			path.Insert(0, category.name);
+		path.Insert(0, "Items");
+		return path.ToArray();
 	}
 
 	/// <summary>Turns the mouse wheel by notches (negative: down) over the element for a frame.</summary>

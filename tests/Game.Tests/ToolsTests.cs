@@ -105,7 +105,7 @@ public class ToolsTests : IClassFixture<ToolsGame>
 		Click(0);
 		Wait(() => characters.Count == count + 1);
 		Assert.Equal("Oct.Characters.Types.Human", characters.Last().character.type.id);
-		Tool("Debug", "Items", "Wood");
+		Tool("Debug", ItemPath("Wood"));
 		PointAt(tiles[1]);
 		Click(0);
 		Wait(() => items.Any(i => i.type == Manager<ItemManager>.Instance.GetItemType("Wood") && i.tilePos.x == tiles[1].x && i.tilePos.z == tiles[1].z));
