@@ -32,61 +32,19 @@ public class ConstructionTests : IClassFixture<ConstructionWorld>
 
 	static Character Ruler => Manager<KingdomManager>.Instance.playerKingdom.ruler.character;
 
-	/// <summary>
-	/// Free ground tiles at this distance (in tiles, the square ring) from the ruler that the mouse can point at, the
-	/// ruler can reach and a prop may be built on; each is marked taken unless asked not to.
-	/// </summary>
+	/// <summary>Free ground tiles at this distance from the ruler (Play.FreeGround) no test took; each is marked taken unless asked not to.</summary>
 	IEnumerable<TilePos> FreeTiles(int distance, bool take = true)
 	{
-		var terrain = Manager<TerrainManager>.Instance;
-		TilePos at = Ruler.tilePos;
-		foreach (var (dx, dz) in Enumerable.Range(-distance, 2 * distance + 1).SelectMany(dx => Enumerable.Range(-distance, 2 * distance + 1), (dx, dz) => (dx, dz))
-			.Where(d => Math.Max(Math.Abs(d.dx), Math.Abs(d.dz)) == distance))
+		foreach (var t in FreeGround(Ruler, distance).Where(t => !world.taken.Contains(t)))
 		{
-			var t = new TilePos(at.x + dx, terrain.GetHeight(at.x + dx, at.z + dz) + 1, at.z + dz);
-			if (world.taken.Contains(t) || Manager<PropManager>.Instance.PropAt(t, PropState.All) != null || !Manager<PropManager>.Instance.CanBuildAt(t)
-				|| Manager<FoliageManager>.Instance.FoliageAt(t) != null || !Manager<PathingManager>.Instance.IsWalkableAndReachable(Ruler, t))
-				continue;
-			PointAt(t);
-			TilePos under = TilePos.Invalid;
-			Vector3 exact = Vector3.zero;
-			if (!Manager<SelectionManager>.Instance.SelectGroundTile(Input.mousePosition, ref under, ref exact) || under != t)
-				continue;
 			if (take)
 				world.taken.Add(t);
 			yield return t;
 		}
 	}
 
-	static int Count(Item i) => (i as StackedItem)?.instances.Count ?? 1;
-
-	/// <summary>How many of the item lie on the ground.</summary>
-	static int Loose(string item) => Manager<ItemManager>.Instance.actors.Where(a => a.item.type.definition.GetName() == item).Sum(a => Count(a.item));
-
 	/// <summary>How many of the item there are anywhere (on the ground, carried, in props).</summary>
 	static int Total(string item) => Manager<ItemManager>.Instance.items.Where(i => i.type.definition.GetName() == item).Sum(Count);
-
-	/// <summary>Drops this many or more of the item on the tile with the Debug tab's item tool (Debug → Items → the item), a click at a time.</summary>
-	static void Spawn(string item, int count, TilePos tile)
-	{
-		int goal = Loose(item) + count;
-		if (!Manager<FlowManager>.Instance.IsGateOpen("Oct.Flow.Debug"))
-			Press(Key.Backquote);
-		Tool("Debug", ItemPath(item));
-		PointAt(tile);
-		while (Loose(item) < goal)
-			Click(0);
-		Manager<ToolsManager>.Instance.DeactivateAll();
-		Press(Key.Backquote);
-	}
-
-	/// <summary>The prop of this type on the tile in any state, or null.</summary>
-	static PropActor PropAt(TilePos tile, string type)
-	{
-		PropActor found = null;
-		Manager<PropManager>.Instance.VisitPropsAt(p => { if (p.type.name == type) found = p; }, tile, PropState.All);
-		return found;
-	}
 
 	[Fact]
 	public void AStoolPlacedFromTheBuildTabIsBuiltByTheCharactersFromWoodTheyFetch()

@@ -26,47 +26,14 @@ public static class DiplomacyPlay
 	/// <summary>Lets this many game seconds pass (as Pass does, a frame each).</summary>
 	public static void Pass(int seconds) => GameScene.RunUntil(() => false, seconds, 0.1f);
 
-	/// <summary>
-	/// Free ground tiles at this distance (in tiles, the square ring) from the ruler that the mouse can point at, the ruler
-	/// can reach and a prop may be built on; each is marked taken.
-	/// </summary>
+	/// <summary>Free ground tiles at this distance from the ruler (Play.FreeGround) not taken yet; each is marked taken.</summary>
 	public static IEnumerable<TilePos> FreeTiles(HashSet<TilePos> taken, int distance)
 	{
-		var terrain = Manager<TerrainManager>.Instance;
-		TilePos at = Ruler.tilePos;
-		foreach (var (dx, dz) in Enumerable.Range(-distance, 2 * distance + 1).SelectMany(dx => Enumerable.Range(-distance, 2 * distance + 1), (dx, dz) => (dx, dz))
-			.Where(d => Math.Max(Math.Abs(d.dx), Math.Abs(d.dz)) == distance))
+		foreach (var t in FreeGround(Ruler, distance).Where(t => !taken.Contains(t)))
 		{
-			var t = new TilePos(at.x + dx, terrain.GetHeight(at.x + dx, at.z + dz) + 1, at.z + dz);
-			if (taken.Contains(t) || Manager<PropManager>.Instance.PropAt(t, PropState.All) != null || !Manager<PropManager>.Instance.CanBuildAt(t)
-				|| Manager<FoliageManager>.Instance.FoliageAt(t) != null || !Manager<PathingManager>.Instance.IsWalkableAndReachable(Ruler, t))
-				continue;
-			PointAt(t);
-			TilePos under = TilePos.Invalid;
-			Vector3 exact = Vector3.zero;
-			if (!Manager<SelectionManager>.Instance.SelectGroundTile(Input.mousePosition, ref under, ref exact) || under != t)
-				continue;
 			taken.Add(t);
 			yield return t;
 		}
-	}
-
-	/// <summary>How many of the item lie on the ground.</summary>
-	public static int Loose(string item) =>
-		Manager<ItemManager>.Instance.actors.Where(a => a.item.type.definition.GetName() == item).Sum(a => (a.item as StackedItem)?.instances.Count ?? 1);
-
-	/// <summary>Drops this many or more of the item on the tile with the Debug tab's item tool (Debug → Items → path), a click at a time.</summary>
-	public static void Spawn(int count, TilePos tile, params string[] path)
-	{
-		string item = path[path.Length - 1];
-		int goal = Loose(item) + count;
-		Press(Key.Backquote);
-		Tool("Debug", ItemPath(item));
-		PointAt(tile);
-		while (Loose(item) < goal)
-			Click(0);
-		Manager<ToolsManager>.Instance.DeactivateAll();
-		Press(Key.Backquote);
 	}
 
 	/// <summary>Places the prop from the Build tab on each tile; returns the props placed.</summary>
@@ -132,7 +99,6 @@ public static class DiplomacyPlay
 		return null;
 	}
 
-	public static int Count(Item item) => (item as StackedItem)?.instances.Count ?? 1;
 }
 
 /// <summary>Runs a class's tests in the order they are written (they follow one game's days).</summary>
@@ -206,7 +172,7 @@ public class DiplomacyTests : IClassFixture<DiplomacyWorld>
 	[Day]
 	public void TheBelongingsTabGivesAKingdomsBelongingToTheRuler()
 	{
-		DiplomacyPlay.Spawn(1, DiplomacyPlay.FreeTiles(world.taken, 2).First(), "Old Crown");
+		Spawn("Old Crown", 1, DiplomacyPlay.FreeTiles(world.taken, 2).First());
 		var crown = Manager<ItemManager>.Instance.actors.Select(a => a.item).OfType<InstancedItem>().Last(i => i.type.definition.GetName() == "Old Crown");
 		Assert.Same(DiplomacyPlay.Player.faction.belongings, crown.belonging.owner);
 
@@ -235,7 +201,7 @@ public class DiplomacyTests : IClassFixture<DiplomacyWorld>
 		Assert.False(DiplomacyPlay.Player.ResearchUnlocked(beds));
 
 		var tiles = DiplomacyPlay.FreeTiles(world.taken, 3).Take(2).ToArray();
-		DiplomacyPlay.Spawn(2, tiles[1], "Wood");
+		Spawn("Wood", 2, tiles[1]);
 		world.bed = DiplomacyPlay.Build("Furniture", "Wooden Bed", tiles[0])[0];
 		Character student = null;
 		DiplomacyPlay.Pass(() =>
@@ -253,8 +219,8 @@ public class DiplomacyTests : IClassFixture<DiplomacyWorld>
 	public void AFoodRuleNarrowedInItsRulesWindowKeepsTheHungryFromThatFood()
 	{
 		var tile = DiplomacyPlay.FreeTiles(world.taken, 2).First();
-		DiplomacyPlay.Spawn(10, tile, "Food", "Travel Meals");
-		DiplomacyPlay.Spawn(10, tile, "Food", "Octoberberries");
+		Spawn("Travel Meals", 10, tile);
+		Spawn("Octoberberries", 10, tile);
 		var people = DiplomacyPlay.Player.faction.characters.Where(c => !c.offMap).ToArray();
 		void Hungry()
 		{
@@ -284,7 +250,7 @@ public class DiplomacyTests : IClassFixture<DiplomacyWorld>
 
 		// Once the bites begun are eaten, and hungry again, they eat the other food and leave this one.
 		DiplomacyPlay.Pass(() => Eating() != first, 100);
-		int left = DiplomacyPlay.Loose(first);
+		int left = Loose(first);
 		Hungry();
 		string then = null;
 		DiplomacyPlay.Pass(() =>
@@ -293,7 +259,7 @@ public class DiplomacyTests : IClassFixture<DiplomacyWorld>
 			return (then = Eating()) != null;
 		}, 300);
 		Assert.Equal(first == "Travel Meals" ? "Octoberberries" : "Travel Meals", then);
-		Assert.Equal(left, DiplomacyPlay.Loose(first));
+		Assert.Equal(left, Loose(first));
 	}
 
 	[Day]
@@ -400,11 +366,11 @@ public class DiplomacyTests : IClassFixture<DiplomacyWorld>
 	public void AListedVisitorTradesAnItemForTheKingdomsCoinsOnTheTradeScreen()
 	{
 		var tile = DiplomacyPlay.FreeTiles(world.taken, 2).First();
-		DiplomacyPlay.Spawn(100, tile, "Coins");
+		Spawn("Coins", 100, tile);
 		var visitor = ListedVisitor(out var list);
 		Assert.NotSame(DiplomacyPlay.Player, visitor.title.kingdom);
 		Faction theirs = visitor.character.faction, ours = DiplomacyPlay.Player.faction;
-		int Coins(Faction f) => f.belongings.belongings.OfType<ItemBelongingFacet>().Where(b => b.item.type.definition.GetName() == "Coins").Sum(b => DiplomacyPlay.Count(b.item));
+		int Coins(Faction f) => f.belongings.belongings.OfType<ItemBelongingFacet>().Where(b => b.item.type.definition.GetName() == "Coins").Sum(b => Count(b.item));
 		int theirCoins = Coins(theirs), ourCoins = Coins(ours);
 
 		// The visitor's row in the list: its Trade button opens the trade screen with the visitor.

@@ -33,66 +33,18 @@ public class FarmingTests : IClassFixture<FarmingWorld>
 
 	static Character Ruler => Manager<KingdomManager>.Instance.playerKingdom.ruler.character;
 
-	/// <summary>
-	/// Free ground tiles at this distance or a little farther (in tiles, the square rings) from the ruler that the mouse can point at, the
-	/// ruler can reach and a prop may be built on; each is marked taken.
-	/// </summary>
+	/// <summary>Free ground tiles (Play.FreeGround) at this distance or a little farther from the ruler that no test took; each is marked taken.</summary>
 	IEnumerable<TilePos> FreeTiles(int distance)
 	{
-		TilePos at = Ruler.tilePos;
-		foreach (var (dx, dz) in Enumerable.Range(distance, 10).SelectMany(r => Enumerable.Range(-r, 2 * r + 1).SelectMany(dx => Enumerable.Range(-r, 2 * r + 1), (dx, dz) => (dx, dz))
-			.Where(d => Math.Max(Math.Abs(d.dx), Math.Abs(d.dz)) == r)))
+		foreach (var t in Enumerable.Range(distance, 10).SelectMany(r => FreeGround(Ruler, r)).Where(t => !world.taken.Contains(t)))
 		{
-			var t = new TilePos(at.x + dx, Manager<TerrainManager>.Instance.GetHeight(at.x + dx, at.z + dz) + 1, at.z + dz);
-			if (!Free(t))
-				continue;
 			world.taken.Add(t);
 			yield return t;
 		}
 	}
 
-	/// <summary>Whether nothing stands on the ground tile (by its height) and nobody took it, and the ruler can reach it and the mouse point at it.</summary>
-	bool Free(TilePos t) => !world.taken.Contains(t) && Manager<TerrainManager>.Instance.GetHeight(t.x, t.z) + 1 == t.y && Manager<PropManager>.Instance.PropAt(t, PropState.All) == null
-		&& Manager<PropManager>.Instance.CanBuildAt(t) && Manager<FoliageManager>.Instance.FoliageAt(t) == null && Manager<PathingManager>.Instance.IsWalkableAndReachable(Ruler, t) && Pointable(t);
-
-	/// <summary>Whether the mouse put over the tile points at that tile.</summary>
-	static bool Pointable(TilePos t)
-	{
-		PointAt(t);
-		TilePos under = TilePos.Invalid;
-		Vector3 exact = Vector3.zero;
-		return Manager<SelectionManager>.Instance.SelectGroundTile(Input.mousePosition, ref under, ref exact) && under == t;
-	}
-
-	static int Count(Item i) => (i as StackedItem)?.instances.Count ?? 1;
-
-	/// <summary>How many of the item lie on the ground.</summary>
-	static int Loose(string item) => Manager<ItemManager>.Instance.actors.Where(a => a.item.type.definition.GetName() == item).Sum(a => Count(a.item));
-
 	/// <summary>How many whole items of the name there are anywhere (on the ground, carried, in props).</summary>
 	static int Total(string item) => Manager<ItemManager>.Instance.items.Where(i => i.type.definition.GetName() == item && !i.partial).Sum(Count);
-
-	/// <summary>Drops this many or more of the item on the tile with the Debug tab's item tool, a click at a time.</summary>
-	static void Spawn(string item, int count, TilePos tile)
-	{
-		int goal = Loose(item) + count;
-		if (!Manager<FlowManager>.Instance.IsGateOpen("Oct.Flow.Debug"))
-			Press(Key.Backquote);
-		Tool("Debug", ItemPath(item));
-		PointAt(tile);
-		while (Loose(item) < goal)
-			Click(0);
-		Manager<ToolsManager>.Instance.DeactivateAll();
-		Press(Key.Backquote);
-	}
-
-	/// <summary>The prop of this type on the tile in any state, or null.</summary>
-	static PropActor PropAt(TilePos tile, string type)
-	{
-		PropActor found = null;
-		Manager<PropManager>.Instance.VisitPropsAt(p => { if (p.type.name == type) found = p; }, tile, PropState.All);
-		return found;
-	}
 
 	/// <summary>Places the prop from the Build tab's Workshops on the first tile, with its wood dropped on the second, and waits until the characters have built it.</summary>
 	T Build<T>(string type) where T : PropActor

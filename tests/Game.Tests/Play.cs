@@ -157,6 +157,57 @@ public static class Play
 		}
 	}
 
+	/// <summary>
+	/// Ground tiles on the square ring at this distance (in tiles) around the character that nothing stands on, a prop
+	/// may be built on, the character can reach and the mouse points at.
+	/// </summary>
+	public static IEnumerable<TilePos> FreeGround(Character around, int distance)
+	{
+		var terrain = Manager<TerrainManager>.Instance;
+		TilePos at = around.tilePos;
+		foreach (var (dx, dz) in Enumerable.Range(-distance, 2 * distance + 1).SelectMany(dx => Enumerable.Range(-distance, 2 * distance + 1), (dx, dz) => (dx, dz))
+			.Where(d => Math.Max(Math.Abs(d.dx), Math.Abs(d.dz)) == distance))
+		{
+			var t = new TilePos(at.x + dx, terrain.GetHeight(at.x + dx, at.z + dz) + 1, at.z + dz);
+			if (Manager<PropManager>.Instance.PropAt(t, PropState.All) != null || !Manager<PropManager>.Instance.CanBuildAt(t)
+				|| Manager<FoliageManager>.Instance.FoliageAt(t) != null || !Manager<PathingManager>.Instance.IsWalkableAndReachable(around, t))
+				continue;
+			PointAt(t);
+			TilePos under = TilePos.Invalid;
+			Vector3 exact = Vector3.zero;
+			if (Manager<SelectionManager>.Instance.SelectGroundTile(Input.mousePosition, ref under, ref exact) && under == t)
+				yield return t;
+		}
+	}
+
+	/// <summary>How many items the stack holds (1 for an item not stacked).</summary>
+	public static int Count(Item item) => (item as StackedItem)?.instances.Count ?? 1;
+
+	/// <summary>How many of the item lie on the ground.</summary>
+	public static int Loose(string item) => Manager<ItemManager>.Instance.actors.Where(a => a.item.type.definition.GetName() == item).Sum(a => Count(a.item));
+
+	/// <summary>Drops this many or more of the item on the tile with the Debug tab's item tool (its key opens the tab), a click at a time.</summary>
+	public static void Spawn(string item, int count, TilePos tile)
+	{
+		int goal = Loose(item) + count;
+		if (!Manager<FlowManager>.Instance.IsGateOpen("Oct.Flow.Debug"))
+			Press(Key.Backquote);
+		Tool("Debug", ItemPath(item));
+		PointAt(tile);
+		while (Loose(item) < goal)
+			Click(0);
+		Manager<ToolsManager>.Instance.DeactivateAll();
+		Press(Key.Backquote);
+	}
+
+	/// <summary>The prop of this type on the tile in any state, or null.</summary>
+	public static PropActor PropAt(TilePos tile, string type)
+	{
+		PropActor found = null;
+		Manager<PropManager>.Instance.VisitPropsAt(p => { if (p.type.name == type) found = p; }, tile, PropState.All);
+		return found;
+	}
+
 	/// <summary>The Debug tab's entries to an item type: Items, its categories from the top, its name.</summary>
 	public static string[] ItemPath(string item)
 	{
