@@ -43,6 +43,9 @@ public class FarmingTests : IClassFixture<FarmingWorld>
 		}
 	}
 
+	/// <summary>Whether the tile is free ground (Play.IsFreeGround) for the ruler that no test took.</summary>
+	bool Free(TilePos t) => !world.taken.Contains(t) && IsFreeGround(Ruler, t);
+
 	/// <summary>How many whole items of the name there are anywhere (on the ground, carried, in props).</summary>
 	static int Total(string item) => Manager<ItemManager>.Instance.items.Where(i => i.type.definition.GetName() == item && !i.partial).Sum(Count);
 

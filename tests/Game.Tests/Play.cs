@@ -158,26 +158,28 @@ public static class Play
 	}
 
 	/// <summary>
-	/// Ground tiles on the square ring at this distance (in tiles) around the character that nothing stands on, a prop
-	/// may be built on, the character can reach and the mouse points at.
+	/// Ground tiles on the square ring at this distance (in tiles) around the character that are free (IsFreeGround).
 	/// </summary>
-	public static IEnumerable<TilePos> FreeGround(Character around, int distance)
+	public static IEnumerable<TilePos> FreeGround(Character around, int distance) =>
+		Enumerable.Range(-distance, 2 * distance + 1).SelectMany(dx => Enumerable.Range(-distance, 2 * distance + 1), (dx, dz) => (dx, dz))
+			.Where(d => Math.Max(Math.Abs(d.dx), Math.Abs(d.dz)) == distance)
+			.Select(d => new TilePos(around.tilePos.x + d.dx, Manager<TerrainManager>.Instance.GetHeight(around.tilePos.x + d.dx, around.tilePos.z + d.dz) + 1, around.tilePos.z + d.dz))
+			.Where(t => IsFreeGround(around, t));
+
+	/// <summary>
+	/// Whether the tile is on the ground (just above its height), nothing stands on it, a prop may be built on it, the
+	/// character can reach it and the mouse put over it points at it.
+	/// </summary>
+	public static bool IsFreeGround(Character around, TilePos t)
 	{
-		var terrain = Manager<TerrainManager>.Instance;
-		TilePos at = around.tilePos;
-		foreach (var (dx, dz) in Enumerable.Range(-distance, 2 * distance + 1).SelectMany(dx => Enumerable.Range(-distance, 2 * distance + 1), (dx, dz) => (dx, dz))
-			.Where(d => Math.Max(Math.Abs(d.dx), Math.Abs(d.dz)) == distance))
-		{
-			var t = new TilePos(at.x + dx, terrain.GetHeight(at.x + dx, at.z + dz) + 1, at.z + dz);
-			if (Manager<PropManager>.Instance.PropAt(t, PropState.All) != null || !Manager<PropManager>.Instance.CanBuildAt(t)
-				|| Manager<FoliageManager>.Instance.FoliageAt(t) != null || !Manager<PathingManager>.Instance.IsWalkableAndReachable(around, t))
-				continue;
-			PointAt(t);
-			TilePos under = TilePos.Invalid;
-			Vector3 exact = Vector3.zero;
-			if (Manager<SelectionManager>.Instance.SelectGroundTile(Input.mousePosition, ref under, ref exact) && under == t)
-				yield return t;
-		}
+		if (Manager<TerrainManager>.Instance.GetHeight(t.x, t.z) + 1 != t.y || Manager<PropManager>.Instance.PropAt(t, PropState.All) != null
+			|| !Manager<PropManager>.Instance.CanBuildAt(t) || Manager<FoliageManager>.Instance.FoliageAt(t) != null
+			|| !Manager<PathingManager>.Instance.IsWalkableAndReachable(around, t))
+			return false;
+		PointAt(t);
+		TilePos under = TilePos.Invalid;
+		Vector3 exact = Vector3.zero;
+		return Manager<SelectionManager>.Instance.SelectGroundTile(Input.mousePosition, ref under, ref exact) && under == t;
 	}
 
 	/// <summary>How many items the stack holds (1 for an item not stacked).</summary>
