@@ -37,21 +37,6 @@ public class CombatTests
 	}
 
 	/// <summary>
-	/// Lets frames pass at this time speed key until done() holds, pressing it again whenever the game pauses itself (as
-	/// it does when raiders are discovered); fails after the given frames.
-	/// </summary>
-	static void Run(Key speed, Func<bool> done, int frames)
-	{
-		Press(speed);
-		Wait(() =>
-		{
-			if (Manager<TimeManager>.Instance.currentSpeed == 0)
-				Press(speed);
-			return done();
-		}, frames);
-	}
-
-	/// <summary>
 	/// Right-clicks the actor and clicks the entry with this caption (alone, or before the target's name) in the popup
 	/// that opens; clicks again while another actor in front of it takes the click.
 	/// </summary>

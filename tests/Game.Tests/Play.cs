@@ -36,6 +36,21 @@ public static class Play
 	public static void Wait(Func<bool> done, int frames = 100, float deltaTime = 1f / 30f) =>
 		Assert.True(GameScene.RunUntil(done, frames, deltaTime) < frames || done(), "timed out");
 
+	/// <summary>
+	/// Lets frames pass at this time speed key until done() holds, pressing it again whenever the game pauses itself (as
+	/// it does when raiders are discovered); fails after the given frames.
+	/// </summary>
+	public static void Run(Key speed, Func<bool> done, int frames)
+	{
+		Press(speed);
+		Wait(() =>
+		{
+			if (Manager<TimeManager>.Instance.currentSpeed == 0)
+				Press(speed);
+			return done();
+		}, frames);
+	}
+
 	public static void Frames(int frames = 1) => GameScene.RunUntil(() => false, frames);
 
 	public static void Press(Key key)

@@ -306,7 +306,7 @@ public class StoryPeaceTests
 		{
 			OfferPeaceQuest quest = null;
 			Wait(() => (quest = kingdoms.parties.Select(p => p.quest).OfType<OfferPeaceQuest>().FirstOrDefault(q => q.from.kingdom == enemy)) != null, 3000);
-			Wait(() => quest.discovered, 3000);
+			Run(Key.F4, () => quest.discovered, 3000);
 			ManagerBehavior.Instance.canvas.GetComponentsInChildren<UIClickableLabelBehavior>()
 				.Single(l => l.obj is DiplomaticActionPopupNotification n && n.quest == quest).LeftClick();
 			Wait(() => Buttons("Make peace").Any(b => b.usable), 300);

@@ -327,6 +327,6 @@ public class ToolsTests : IClassFixture<ToolsGame>
 		Assert.Equal(fought, Assert.IsType<FightFireCommand>(ruler.commands.command).tile);
 		Wait(() => ruler.bodyVerbs.verb is FightFireVerb, 600);
 		Wait(() => !fires.OnFire(fought), 900);
-		Wait(() => ruler.commands.command == null);
+		Wait(() => !(ruler.commands.command is FightFireCommand command && command.tile == fought), 300); // done there (fires left near it may follow)
 	}
 }
