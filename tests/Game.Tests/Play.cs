@@ -19,6 +19,10 @@ public static class Play
 	public static ManagerBehavior Start()
 	{
 		PropManager.PlaceCompletedStructures = OctSaveManager.IgnoreVersionMismatch = false;
+		// Nothing held over from a test before (one that failed may have left a key or button down).
+		foreach (var button in Keyboard.current.allKeys.Concat(Input.mouseButtons))
+			button.isPressed = button.wasPressedThisFrame = button.wasReleasedThisFrame = false;
+		Input.mouseScrollDelta = Vector2.zero;
 		var mb = StartTests.Start(skipMenu: true);
 		Wait(() => mb.state == ManagerBehavior.GameState.Playing, 300);
 		SettleCamera();
