@@ -102,7 +102,7 @@ public class PathingRulesTests : IClassFixture<PathingWorld>
 		Assert.NotEqual(-1, Pm.GetPathingIsland(floor));
 		Assert.False(Pm.IsWalkableAndReachable(ruler, floor));
 		TilePos spot = TilePos.Invalid;
-		Assert.True(Pm.ClosestNavSpot(ruler, floor, ref spot, BlockingQuery.Movement));
+		Assert.True(Pm.ClosestNavSpot(ruler, floor, ref spot, BlockingQuery.Movement, cellLimit: 1000)); // flat ground 3 up lies past the 100 cells nearest the floor
 		Assert.NotEqual(floor, spot);
 		Assert.True(Pm.IsWalkableAndReachable(ruler, spot));
 	}
