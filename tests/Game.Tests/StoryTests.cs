@@ -90,6 +90,11 @@ public class StoryWorldTests : IClassFixture<StoryWorld>
 	{
 		for (int i = 0; i < 5; i++)
 		{
+			if (i > 0)
+			{
+				Manager<CameraManager>.Instance.FocusOn(character.pos); // the camera panned over them, as a player would
+				SettleCamera();
+			}
 			PointAt(character.pos + Vector3.up * 0.4f);
 			Click(1);
 			if (Buttons(entry).Length > 0) return Buttons(entry).Single();
