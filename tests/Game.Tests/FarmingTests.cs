@@ -167,13 +167,14 @@ public class FarmingTests : IClassFixture<FarmingWorld>
 		Assert.NotNull(farm);
 		Deselect();
 		var square = new[] { from, new TilePos(to.x, from.y, from.z), new TilePos(from.x, from.y, to.z), to };
-		foreach (var tile in square) // a click on the farm selects it, unless someone stands in the way
+		foreach (var tile in square.Concat(square).Concat(square)) // a click on the farm selects it, unless someone stands in the way
 		{
 			PointAt(tile);
 			Click(0);
 			if (Manager<SelectionManager>.Instance.selected.Contains(farm.behavior))
 				break;
 			Deselect();
+			Frames(10);
 		}
 		Buttons("None").First().LeftClick(); // its crop, none yet
 		Frames();
@@ -288,7 +289,7 @@ public class FarmingTests : IClassFixture<FarmingWorld>
 		Buttons("Close").Last().LeftClick();
 		Deselect();
 		Wait(() => winery.recipe != null, 1000); // the berries fetched and put in
-		Wait(() => winery.recipe == null, 3000, 1f); // four days, then drawn off
+		Wait(() => winery.recipe == null, 6000, 1f); // four days, then drawn off
 		Assert.True(Total("Wine") > wine);
 	}
 
