@@ -81,22 +81,33 @@ public static class Play
 	/// <summary>Moves the mouse over the world point, as the game's camera shows it.</summary>
 	public static void PointAt(Vector3 world) => Input.mousePosition = CameraController.Instance.camera.WorldToScreenPoint(world);
 
-	/// <summary>Moves the mouse over a point of the actor's body that no other actor in front of it hides.</summary>
+	/// <summary>
+	/// Moves the mouse over a point of the actor's body that no other actor in front of it hides; where none shows, the
+	/// camera is panned over the actor first, as a player would.
+	/// </summary>
 	public static void PointAt(Actor actor)
 	{
 		var camera = CameraController.Instance.camera;
-		foreach (float height in new[] { 0.4f, 0.2f, 0.6f, 0.1f })
-			foreach (var side in new[] { Vector3.zero, Vector3.left, Vector3.right, Vector3.forward, Vector3.back })
+		for (int pan = 0; pan < 2; pan++)
+		{
+			if (pan > 0)
 			{
-				Vector3 point = actor.pos + Vector3.up * height + side * 0.1f;
-				var nearest = Physics.RaycastAll(camera.ScreenPointToRay(camera.WorldToScreenPoint(point)))
-					.Where(hit => hit.transform.GetComponentInParent<ActorBehavior>() != null).OrderBy(hit => hit.distance).FirstOrDefault();
-				if (nearest.transform != null && nearest.transform.GetComponentInParent<ActorBehavior>().actor == actor)
-				{
-					PointAt(point);
-					return;
-				}
+				Manager<CameraManager>.Instance.FocusOn(actor.pos);
+				SettleCamera();
 			}
+			foreach (float height in new[] { 0.4f, 0.2f, 0.6f, 0.1f })
+				foreach (var side in new[] { Vector3.zero, Vector3.left, Vector3.right, Vector3.forward, Vector3.back })
+				{
+					Vector3 point = actor.pos + Vector3.up * height + side * 0.1f;
+					var nearest = Physics.RaycastAll(camera.ScreenPointToRay(camera.WorldToScreenPoint(point)))
+						.Where(hit => hit.transform.GetComponentInParent<ActorBehavior>() != null).OrderBy(hit => hit.distance).FirstOrDefault();
+					if (nearest.transform != null && nearest.transform.GetComponentInParent<ActorBehavior>().actor == actor)
+					{
+						PointAt(point);
+						return;
+					}
+				}
+		}
 		Assert.Fail("nothing of " + actor.GetName() + " shows");
 	}
 
