@@ -241,7 +241,7 @@ public class FarmingTests : IClassFixture<FarmingWorld>
 		ManagerBehavior.Instance.canvas.GetComponentsInChildren<PortraitUIWindowContents>().Single(p => p.character == Ruler).GetComponentInChildren<UIButtonBehavior>().LeftClick();
 		for (int i = 0; i < 5 && !(Ruler.commands.command is HuntCharacterCommand); i++) // a right-click on the deer (it may step aside), then its Hunt
 		{
-			PointAt(deer.pos + Vector3.up * 0.5f);
+			PointAt(deer);
 			Click(1);
 			Frames(2);
 			ManagerBehavior.Instance.canvas.GetComponentsInChildren<UIButtonBehavior>().FirstOrDefault(b => !b.IsHidden() && (b.GetText() ?? "").StartsWith("Hunt"))?.LeftClick();

@@ -82,7 +82,7 @@ public static class Play
 	public static void PointAt(Vector3 world) => Input.mousePosition = CameraController.Instance.camera.WorldToScreenPoint(world);
 
 	/// <summary>
-	/// Moves the mouse over a point of the actor's body that no other actor in front of it hides; where none shows, the
+	/// Moves the mouse over a point of the actor's body that no other actor or the ground in front of it hides; where none shows, the
 	/// camera is panned over the actor first, as a player would.
 	/// </summary>
 	public static void PointAt(Actor actor)
@@ -100,8 +100,9 @@ public static class Play
 				{
 					Vector3 point = actor.pos + Vector3.up * height + side * 0.1f;
 					var nearest = Physics.RaycastAll(camera.ScreenPointToRay(camera.WorldToScreenPoint(point)))
-						.Where(hit => hit.transform.GetComponentInParent<ActorBehavior>() != null).OrderBy(hit => hit.distance).FirstOrDefault();
-					if (nearest.transform != null && nearest.transform.GetComponentInParent<ActorBehavior>().actor == actor)
+						.Where(hit => hit.transform.GetComponentInParent<ActorBehavior>() != null || hit.transform.GetComponentInParent<TerrainBehavior>() != null)
+						.OrderBy(hit => hit.distance).FirstOrDefault(); // nor the ground
+					if (nearest.transform != null && nearest.transform.GetComponentInParent<ActorBehavior>()?.actor == actor)
 					{
 						PointAt(point);
 						return;
