@@ -83,19 +83,22 @@ public static class Play
 
 	/// <summary>
 	/// Moves the mouse over a point of the actor's body that no other actor or the ground in front of it hides; where none shows, the
-	/// camera is panned over the actor first, as a player would.
+	/// camera is panned over the actor and turned, as a player would.
 	/// </summary>
 	public static void PointAt(Actor actor)
 	{
 		var camera = CameraController.Instance.camera;
-		for (int pan = 0; pan < 2; pan++)
+		var cameras = Manager<CameraManager>.Instance;
+		for (int pan = 0; pan < 4; pan++)
 		{
 			if (pan > 0)
 			{
-				Manager<CameraManager>.Instance.FocusOn(actor.pos);
+				cameras.FocusOn(actor.pos);
+				if (pan > 1)
+					cameras.SetEuler(cameras.euler + new Vector3(0f, 90f, 0f)); // turned, where the ground hides it
 				SettleCamera();
 			}
-			foreach (float height in new[] { 0.4f, 0.2f, 0.6f, 0.1f })
+			foreach (float height in new[] { 0.4f, 0.2f, 0.6f, 0.75f, 0.1f })
 				foreach (var side in new[] { Vector3.zero, Vector3.left, Vector3.right, Vector3.forward, Vector3.back })
 				{
 					Vector3 point = actor.pos + Vector3.up * height + side * 0.1f;
