@@ -215,7 +215,7 @@ public class CombatTests
 	{
 		var game = Start();
 		var fellow = Characters().Where(c => c != Ruler && c.faction == Ruler.faction && c.pawn != null)
-			.OrderBy(c => (c.pos - Ruler.pos).sqrMagnitude).First();
+			.OrderBy(c => (c.pos - Ruler.pos).sqrMagnitude).First(TryPointAt); // the nearest the camera shows
 		SelectByPortrait(game, Ruler);
 		string[] Entries() => ManagerBehavior.Instance.canvas.GetComponentsInChildren<UIButtonBehavior>()
 			.Where(b => !b.IsHidden() && b.GetText().EndsWith(" " + fellow.GetName())).Select(b => b.GetText()).ToArray();

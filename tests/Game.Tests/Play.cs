@@ -85,7 +85,10 @@ public static class Play
 	/// Moves the mouse over a point of the actor's body that no other actor or the ground in front of it hides; where none shows, the
 	/// camera is panned over the actor and turned, as a player would.
 	/// </summary>
-	public static void PointAt(Actor actor)
+	public static void PointAt(Actor actor) => Assert.True(TryPointAt(actor), "nothing of " + actor.GetName() + " shows");
+
+	/// <summary>PointAt(actor), or false where nothing of the actor shows from any of the camera's turns.</summary>
+	public static bool TryPointAt(Actor actor)
 	{
 		var camera = CameraController.Instance.camera;
 		var cameras = Manager<CameraManager>.Instance;
@@ -108,11 +111,11 @@ public static class Play
 					if (nearest.transform != null && nearest.transform.GetComponentInParent<ActorBehavior>()?.actor == actor)
 					{
 						PointAt(point);
-						return;
+						return true;
 					}
 				}
 		}
-		Assert.Fail("nothing of " + actor.GetName() + " shows");
+		return false;
 	}
 
 	/// <summary>Clicks the mouse button (0 left, 1 right) where the mouse is: down one frame, up the next.</summary>

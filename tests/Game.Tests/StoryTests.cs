@@ -90,12 +90,7 @@ public class StoryWorldTests : IClassFixture<StoryWorld>
 	{
 		for (int i = 0; i < 5; i++)
 		{
-			if (i > 0)
-			{
-				Manager<CameraManager>.Instance.FocusOn(character.pos); // the camera panned over them, as a player would
-				SettleCamera();
-			}
-			PointAt(character.pos + Vector3.up * 0.4f);
+			TryPointAt(character);
 			Click(1);
 			if (Buttons(entry).Length > 0) return Buttons(entry).Single();
 			if (Manager<UIManager>.Instance.popupStack.Count > 0) Press(Key.Escape);
@@ -145,7 +140,7 @@ public class StoryWorldTests : IClassFixture<StoryWorld>
 	public void SpeakToOpensTheConversationWhereAnAnswerInWordsChangesAnOpinion()
 	{
 		var ruler = Kingdom.ruler.character;
-		var other = Kingdom.members.Select(m => m.character).First(c => c != ruler);
+		var other = Kingdom.members.Select(m => m.character).First(c => c != ruler && TryPointAt(c)); // one the camera shows
 		SelectByPortrait(ruler);
 		RightClickEntry(other, "Speak To " + other.GetName()).LeftClick();
 		Assert.IsType<SpeakToCommand>(ruler.commands.command);
