@@ -132,7 +132,7 @@ public class FarmingTests : IClassFixture<FarmingWorld>
 		Deselect();
 
 		Wait(() => tree.destroyed, 3000);
-		Assert.True(Total("Wood") > wood);
+		Wait(() => Total("Wood") > wood, 600); // its logs, once they drop
 	}
 
 	/// <summary>The nearest 2 x 2 square of free tiles (see FreeTiles) at one height, by its corners; its tiles are taken.</summary>
