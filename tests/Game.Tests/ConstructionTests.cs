@@ -6,29 +6,16 @@ using UnityEngine.InputSystem;
 using Xunit;
 using static Play;
 
-/// <summary>One new game for the class, run at the fastest time speed (F4) as a player waiting on the work would.</summary>
-public class ConstructionWorld
-{
-	/// <summary>Tiles a test has taken for its props, so tests sharing the world stay apart.</summary>
-	public readonly HashSet<TilePos> taken = new HashSet<TilePos>();
-
-	public ConstructionWorld()
-	{
-		Start();
-		Press(Key.F4);
-	}
-}
-
 /// <summary>
 /// Construction played as a user does (Place Complete off): the Build tab and a click on the ground place a prop, and
 /// the characters fetch its materials and build it themselves.
 /// </summary>
 [Collection("Game")]
-public class ConstructionTests : IClassFixture<ConstructionWorld>
+public class ConstructionTests : IClassFixture<FastWorld>
 {
-	readonly ConstructionWorld world;
+	readonly FastWorld world;
 
-	public ConstructionTests(ConstructionWorld world) => this.world = world;
+	public ConstructionTests(FastWorld world) => this.world = world;
 
 	static Character Ruler => Manager<KingdomManager>.Instance.playerKingdom.ruler.character;
 

@@ -6,30 +6,17 @@ using UnityEngine.InputSystem;
 using Xunit;
 using static Play;
 
-/// <summary>One new game for the class, run at the fastest time speed (F4) as a player waiting on the work would.</summary>
-public class FarmingWorld
-{
-	/// <summary>Tiles a test has taken, so tests sharing the world stay apart.</summary>
-	public readonly HashSet<TilePos> taken = new HashSet<TilePos>();
-
-	public FarmingWorld()
-	{
-		Start();
-		Press(Key.F4);
-	}
-}
-
 /// <summary>
 /// Work orders, farming, crafting and processing, jobs and schedules played as a user does: orders given from the
 /// selection's buttons and hotkeys, props built from the Build tab, windows' buttons clicked; the characters do the
 /// work themselves.
 /// </summary>
 [Collection("Game")]
-public class FarmingTests : IClassFixture<FarmingWorld>
+public class FarmingTests : IClassFixture<FastWorld>
 {
-	readonly FarmingWorld world;
+	readonly FastWorld world;
 
-	public FarmingTests(FarmingWorld world) => this.world = world;
+	public FarmingTests(FastWorld world) => this.world = world;
 
 	static Character Ruler => Manager<KingdomManager>.Instance.playerKingdom.ruler.character;
 

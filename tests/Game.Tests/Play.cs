@@ -279,3 +279,16 @@ public static class Play
 	public static UIButtonBehavior[] Buttons(string text) =>
 		ManagerBehavior.Instance.canvas.GetComponentsInChildren<UIButtonBehavior>().Where(b => !b.IsHidden() && b.GetText() == text).ToArray();
 }
+
+/// <summary>One new game for a test class, run at the fastest time speed (F4) as a player waiting on the work would.</summary>
+public class FastWorld
+{
+	/// <summary>Tiles a test has taken for its props, so tests sharing the world stay apart.</summary>
+	public readonly HashSet<TilePos> taken = new HashSet<TilePos>();
+
+	public FastWorld()
+	{
+		Play.Start();
+		Play.Press(Key.F4);
+	}
+}
