@@ -1749,9 +1749,8 @@ public abstract class PropActor : Actor
 		// crossed by this call.
 		float num = this.dismantleProgress;
 		// Each call adds progress scaled by quality, from 0.25x at quality 0 to 0.75x at quality
-		// 1, but the cap is 0.75 minus the current progress, not a fixed 0.75. Example: at 0.5 the
-		// cap is 0.25, so the value can drop back to 0.25.
-		this.dismantleProgress = Mathf.Min(this.dismantleProgress + progress * (0.25f + 0.5f * quality), 0.75f - this.dismantleProgress);
+		// 1, up to 0.75 in all.
+		this.dismantleProgress = Mathf.Min(this.dismantleProgress + progress * (0.25f + 0.5f * quality), 0.75f);
 		float num2 = this.dismantleProgress;
 		this.Damage(by, progress * (float)this.GetMaxHealth());
 		if (this.health <= 0f)

@@ -1,0 +1,147 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Xunit;
+using static Play;
+
+/// <summary>
+/// A built prop handled as a user does (Place Complete off): selected with a click on it, then moved, repaired and
+/// dismantled through its buttons in the selection panel, the characters doing the work; and stairs built.
+/// </summary>
+[Collection("Game")]
+public class ConstructionPropTests : IClassFixture<FastWorld>
+{
+	readonly FastWorld world;
+
+	public ConstructionPropTests(FastWorld world) => this.world = world;
+
+	static Character Ruler => Manager<KingdomManager>.Instance.playerKingdom.ruler.character;
+
+	/// <summary>Free ground tiles at this distance from the ruler (Play.FreeGround) no test took; each is marked taken.</summary>
+	IEnumerable<TilePos> FreeTiles(int distance)
+	{
+		foreach (var t in FreeGround(Ruler, distance).Where(t => !world.taken.Contains(t)))
+		{
+			world.taken.Add(t);
+			yield return t;
+		}
+	}
+
+	/// <summary>A stool placed from the Build tab on a free tile and built by the characters from wood dropped beside it.</summary>
+	PropActor BuiltStool()
+	{
+		var tiles = FreeTiles(3).Take(2).ToArray();
+		Spawn("Wood", 2, tiles[1]);
+		Tool("Build", "Furniture", "Stool");
+		PointAt(tiles[0]);
+		Frames(2);
+		Click(0);
+		Manager<ToolsManager>.Instance.DeactivateAll();
+		var stool = PropAt(tiles[0], "Stool");
+		Wait(() => stool.buildComplete, 3000);
+		return stool;
+	}
+
+	/// <summary>
+	/// Clicks the prop where it shows and no character stands in front of it (the click would select the character),
+	/// again after a while until it is the one selected.
+	/// </summary>
+	static void Select(PropActor prop)
+	{
+		var selected = Manager<SelectionManager>.Instance.selected;
+		Wait(() =>
+		{
+			if (TryPointAt(prop))
+				Click(0);
+			Frames(10);
+			return selected.Count == 1 && selected[0].actor == prop;
+		}, 200);
+	}
+
+	/// <summary>Clicks the issue button of the selection panel's command row with this name (e.g. "Repair").</summary>
+	static void Issue(string command)
+	{
+		var label = ManagerBehavior.Instance.canvas.GetComponentsInChildren<UILabelBehavior>()
+			.Single(l => l.GetText() == command && l.gameObject.activeInHierarchy && l.transform.parent.GetComponentInChildren<UIIconButtonBehavior>() != null);
+		var button = label.transform.parent.GetComponentInChildren<UIIconButtonBehavior>();
+		Assert.True(button.IsUsable(), command + " can't be issued");
+		button.LeftClick();
+		Frames();
+	}
+
+	[Fact]
+	public void ABuiltStoolIsMovedByTheCharactersCratedCarriedAndPlacedAtTheSpotClicked()
+	{
+		var stool = BuiltStool();
+		var to = FreeTiles(4).First();
+		Select(stool);
+		Buttons("Move").Single().LeftClick(); // PropManager.Place: the stool's ghost follows the mouse
+		PointAt(to);
+		Frames(2);
+		Click(0);
+		Manager<ToolsManager>.Instance.DeactivateAll();
+		Assert.IsType<MovePropCommand>(stool.constructionCommand);
+
+		Wait(() => stool.inCrate != null, 3000); // crated where it stood
+		Wait(() => stool.inCrate == null && stool.tilePos == to, 3000);
+		Assert.True(stool.buildComplete);
+		Assert.Same(stool, PropAt(to, "Stool"));
+	}
+	[Fact]
+	public void ADamagedStoolIsRepairedByTheCharactersWithWoodTheyFetch()
+	{
+		var stool = BuiltStool();
+		Spawn("Wood", 2, FreeTiles(3).First());
+		stool.Damage(null, stool.GetMaxHealth() * 0.5f); // as a blow in a fight: half its health, above where repair is issued by itself
+		Assert.Null(stool.constructionCommand);
+		Select(stool);
+		Issue("Repair");
+		Assert.IsType<RepairPropCommand>(stool.constructionCommand);
+
+		Wait(() => stool.constructionCommand == null, 3000);
+		Assert.True(Mathf.RoundToInt(stool.health) >= Mathf.RoundToInt(stool.GetMaxHealth() * 0.75f));
+	}
+
+	[Fact]
+	public void ADismantledStoolIsTakenApartByTheCharacters()
+	{
+		var stool = BuiltStool();
+		Select(stool);
+		Issue("Dismantle");
+		Assert.IsType<DismantlePropCommand>(stool.constructionCommand);
+
+		Wait(() => stool.destroyed, 3000);
+		Assert.Null(PropAt(stool.tilePos, "Stool"));
+	}
+
+	[Fact]
+	public void ARebuiltStoolIsTakenApartAndBuiltAgainByTheCharacters()
+	{
+		var stool = BuiltStool();
+		Spawn("Wood", 2, FreeTiles(3).First());
+		Select(stool);
+		Issue("Rebuild");
+		Assert.IsType<RebuildPropCommand>(stool.constructionCommand);
+
+		Wait(() => !stool.buildComplete, 3000); // taken apart first
+		Wait(() => stool.buildComplete && stool.constructionCommand == null, 3000);
+		Assert.False(stool.destroyed);
+	}
+	[Fact]
+	public void ADismantleAtFullSkillGivesBackItsShareOfTheBuildItemsOnce()
+	{
+		var stool = BuiltStool();
+		int wood = Loose("Wood");
+		var progress = new List<float>();
+		while (stool.buildStarted && progress.Count < 10) // DismantlePropVerb's steps, a fifth of its health each, until it breaks to its blueprint
+		{
+			progress.Add(stool.dismantleProgress);
+			stool.Dismantle(Ruler, 0.2f, 1f);
+		}
+		Assert.False(stool.buildStarted);
+		Assert.Equal(progress.OrderBy(p => p), progress); // never back
+		Assert.Equal(wood + 1, Loose("Wood")); // three quarters of its two, floored
+	}
+}
