@@ -144,4 +144,29 @@ public class ConstructionPropTests : IClassFixture<FastWorld>
 		Assert.Equal(progress.OrderBy(p => p), progress); // never back
 		Assert.Equal(wood + 1, Loose("Wood")); // three quarters of its two, floored
 	}
+	[Fact]
+	public void StairsBuiltFromTheBuildTabBesideAFloorLeadALevelUp()
+	{
+		var terrain = Manager<TerrainManager>.Instance;
+		var tiles = Enumerable.Range(2, 10).SelectMany(d => FreeGround(Ruler, d)).Where(t => !world.taken.Contains(t)).ToList();
+		var t = tiles.First(c => tiles.Contains(c + TilePos.StepZPos) && !world.taken.Contains(c + TilePos.StepZPos)); // the stairs' foot, a floor on the ground beside it
+		world.taken.UnionWith(new[] { t, t + TilePos.StepZPos });
+		Spawn("Wood", 4, FreeTiles(3).First());
+
+		Tool("Build", "Floors", "Wooden Floor");
+		PointAt(t + TilePos.StepZPos);
+		Frames(2);
+		Click(0);
+		Tool("Build", "Stairs", "Wooden Stairs"); // as turned at first: climbing from the floor's side toward -z
+		PointAt(t);
+		Frames(2);
+		Click(0);
+		Manager<ToolsManager>.Instance.DeactivateAll();
+		var stairs = PropAt(t, "Wooden Stairs");
+		Assert.Equal(0, stairs.rot.iyaw);
+
+		Wait(() => stairs.buildComplete && PropAt(t + TilePos.StepZPos, "Wooden Floor").buildComplete, 3000);
+		Assert.Equal(PathingManager.RampFromDelta(TilePos.StepZNeg + TilePos.StepYPos), Manager<PathingManager>.Instance.GetRamp(t));
+		Assert.Equal(t.y + 1.1f, stairs.FloorHeight(new Vector3(t.x + 0.5f, t.y, t.z)), 3); // its top, a level up
+	}
 }
