@@ -7,8 +7,8 @@ using Xunit;
 using static Play;
 
 /// <summary>
-/// A built prop handled as a user does (Place Complete off): selected with a click on it, then moved, repaired and
-/// dismantled through its buttons in the selection panel, the characters doing the work; and stairs built.
+/// A built prop handled as a user does (Place Complete off): selected with a click on it, then moved, repaired,
+/// dismantled and rebuilt through its buttons in the selection panel, the characters doing the work; and stairs built.
 /// </summary>
 [Collection("Game")]
 public class ConstructionPropTests : IClassFixture<FastWorld>
@@ -40,7 +40,7 @@ public class ConstructionPropTests : IClassFixture<FastWorld>
 		Click(0);
 		Manager<ToolsManager>.Instance.DeactivateAll();
 		var stool = PropAt(tiles[0], "Stool");
-		Wait(() => stool.buildComplete, 3000);
+		Run(Key.F4, () => stool.buildComplete, 3000);
 		return stool;
 	}
 
@@ -51,13 +51,13 @@ public class ConstructionPropTests : IClassFixture<FastWorld>
 	static void Select(PropActor prop)
 	{
 		var selected = Manager<SelectionManager>.Instance.selected;
-		Wait(() =>
+		for (int tries = 0; tries < 20 && !(selected.Count == 1 && selected[0].actor == prop); tries++)
 		{
 			if (TryPointAt(prop))
 				Click(0);
 			Frames(10);
-			return selected.Count == 1 && selected[0].actor == prop;
-		}, 200);
+		}
+		Assert.True(selected.Count == 1 && selected[0].actor == prop, prop.GetName() + " not selected");
 	}
 
 	/// <summary>Clicks the issue button of the selection panel's command row with this name (e.g. "Repair").</summary>
@@ -84,8 +84,8 @@ public class ConstructionPropTests : IClassFixture<FastWorld>
 		Manager<ToolsManager>.Instance.DeactivateAll();
 		Assert.IsType<MovePropCommand>(stool.constructionCommand);
 
-		Wait(() => stool.inCrate != null, 3000); // crated where it stood
-		Wait(() => stool.inCrate == null && stool.tilePos == to, 3000);
+		Run(Key.F4, () => stool.inCrate != null, 3000); // crated where it stood
+		Run(Key.F4, () => stool.inCrate == null && stool.tilePos == to, 3000);
 		Assert.True(stool.buildComplete);
 		Assert.Same(stool, PropAt(to, "Stool"));
 	}
@@ -100,7 +100,7 @@ public class ConstructionPropTests : IClassFixture<FastWorld>
 		Issue("Repair");
 		Assert.IsType<RepairPropCommand>(stool.constructionCommand);
 
-		Wait(() => stool.constructionCommand == null, 3000);
+		Run(Key.F4, () => stool.constructionCommand == null, 3000);
 		Assert.True(Mathf.RoundToInt(stool.health) >= Mathf.RoundToInt(stool.GetMaxHealth() * 0.75f));
 	}
 
@@ -112,7 +112,7 @@ public class ConstructionPropTests : IClassFixture<FastWorld>
 		Issue("Dismantle");
 		Assert.IsType<DismantlePropCommand>(stool.constructionCommand);
 
-		Wait(() => stool.destroyed, 3000);
+		Run(Key.F4, () => stool.destroyed, 3000);
 		Assert.Null(PropAt(stool.tilePos, "Stool"));
 	}
 
@@ -125,8 +125,8 @@ public class ConstructionPropTests : IClassFixture<FastWorld>
 		Issue("Rebuild");
 		Assert.IsType<RebuildPropCommand>(stool.constructionCommand);
 
-		Wait(() => !stool.buildComplete, 3000); // taken apart first
-		Wait(() => stool.buildComplete && stool.constructionCommand == null, 3000);
+		Run(Key.F4, () => !stool.buildComplete, 3000); // taken apart first
+		Run(Key.F4, () => stool.buildComplete && stool.constructionCommand == null, 3000);
 		Assert.False(stool.destroyed);
 	}
 	[Fact]
@@ -165,7 +165,7 @@ public class ConstructionPropTests : IClassFixture<FastWorld>
 		var stairs = PropAt(t, "Wooden Stairs");
 		Assert.Equal(0, stairs.rot.iyaw);
 
-		Wait(() => stairs.buildComplete && PropAt(t + TilePos.StepZPos, "Wooden Floor").buildComplete, 3000);
+		Run(Key.F4, () => stairs.buildComplete && PropAt(t + TilePos.StepZPos, "Wooden Floor").buildComplete, 3000);
 		Assert.Equal(PathingManager.RampFromDelta(TilePos.StepZNeg + TilePos.StepYPos), Manager<PathingManager>.Instance.GetRamp(t));
 		Assert.Equal(t.y + 1.1f, stairs.FloorHeight(new Vector3(t.x + 0.5f, t.y, t.z)), 3); // its top, a level up
 	}
