@@ -50,7 +50,8 @@ public class CombatTests
 			Click(1);
 			GameScene.RunUntil(() => Entry() != null, 15);
 		}
-		Assert.NotNull(Entry());
+		Assert.True(Entry() != null, caption + " not among: " + string.Join(", ", ManagerBehavior.Instance.canvas.GetComponentsInChildren<UIButtonBehavior>()
+			.Where(b => !b.IsHidden()).Select(b => b.GetText())) + " (selected: " + string.Join(", ", Manager<SelectionManager>.Instance.selected.Select(s => s.actor?.GetName())) + ")");
 		Entry().LeftClick();
 		Frames();
 	}
@@ -71,7 +72,7 @@ public class CombatTests
 	}
 
 	/// <summary>Spawns by the Debug entry on the first tile at this distance from the ruler where someone appears.</summary>
-	static List<Character> DebugSpawn(int distance, params string[] entry)
+	internal static List<Character> DebugSpawn(int distance, params string[] entry)
 	{
 		var before = Characters();
 		return DebugSpawnAt(new[] { distance }, () => Characters().Except(before).Any(), entry);
@@ -100,7 +101,7 @@ public class CombatTests
 		return Characters().Except(before).ToList();
 	}
 
-	[Fact(Skip = "in the whole suite the fight did not end in time on one map; not yet traced")]
+	[Fact]
 	public void AHostileRaiderAndTheEnlistedFightUntilOneSideIsDown()
 	{
 		var game = Start();
@@ -184,15 +185,20 @@ public class CombatTests
 			|| Characters().Any(c => c.faction == Ruler.faction && c.stats.GetStatValue("Health") < c.stats.GetStatValue("MaxHealth")), 3000);
 	}
 
-	[Fact(Skip = "fails on some random maps or after other parts' tests; not yet made reliable")]
+	[Fact]
 	public void ADownedRaiderIsCapturedByTheRulerThroughTheRightClickPopupAndFreedAgain()
 	{
 		var game = Start();
-		var raider = DebugSpawn(6, "Hostile", "Human").Single();
-		// The Debug tab's Characters, Toggle Debug, and a right click on the raider (no one selected): Debug: Downed.
+		// The Debug tab's Characters, Toggle Debug; the raider spawned, the game paused (Space) before he walks off (into a
+		// cave, on some maps) and a right click on him (no one selected): Debug: Downed.
 		Press(Key.Backquote);
 		Tool("Debug", "Characters", "Toggle Debug");
 		Press(Key.Escape);
+		Press(Key.Backquote);
+		var raider = DebugSpawn(6, "Hostile", "Human").Single();
+		if (Manager<TimeManager>.Instance.currentSpeed != 0)
+			Press(Key.Space);
+		Press(Key.Backquote);
 		RightClick(raider, "Debug: Downed");
 		Press(Key.Backquote);
 		Assert.True(raider.downed);
@@ -210,7 +216,7 @@ public class CombatTests
 		Run(Key.F3, () => raider.pawn.title.type != PawnTitleType.Prisoner, 1500);
 	}
 
-	[Fact(Skip = "fails on some random maps or after other parts' tests; not yet made reliable")]
+	[Fact]
 	public void TheRightClickPopupOnAFellowOffersItsEntriesAndEachIssuesItsCommand()
 	{
 		var game = Start();
@@ -239,6 +245,14 @@ public class CombatTests
 			Command before = Ruler.commands.command;
 			RightClick(fellow, entry);
 			Assert.True(Ruler.commands.command != null && Ruler.commands.command != before, entry + " issued nothing");
+			if (entry.StartsWith("Speak To "))
+			{
+				// The talk opens once the ruler reaches him; ended, the ruler is selected again for the next entry.
+				Wait(() => Buttons("End Conversation").Length > 0, 1500);
+				Buttons("End Conversation").Single().LeftClick();
+				Frames();
+				SelectByPortrait(game, Ruler);
+			}
 		}
 	}
 }

@@ -83,7 +83,7 @@ public static class Play
 
 	/// <summary>
 	/// Moves the mouse over a point of the actor's body that no other actor or the ground in front of it hides; where none shows, the
-	/// camera is panned over the actor and turned, as a player would.
+	/// camera is panned over the actor, turned all four ways and at last tilted to look down on it, as a player would.
 	/// </summary>
 	public static void PointAt(Actor actor) => Assert.True(TryPointAt(actor), "nothing of " + actor.GetName() + " shows");
 
@@ -92,13 +92,15 @@ public static class Play
 	{
 		var camera = CameraController.Instance.camera;
 		var cameras = Manager<CameraManager>.Instance;
-		for (int pan = 0; pan < 4; pan++)
+		for (int pan = 0; pan < 6; pan++)
 		{
 			if (pan > 0)
 			{
 				cameras.FocusOn(actor.pos);
 				if (pan > 1)
 					cameras.SetEuler(cameras.euler + new Vector3(0f, 90f, 0f)); // turned, where the ground hides it
+				if (pan > 4)
+					cameras.SetEuler(new Vector3(85f, cameras.euler.y, 0f)); // looking down, into a deep valley
 				SettleCamera();
 			}
 			foreach (float height in new[] { 0.4f, 0.2f, 0.6f, 0.75f, 0.1f })
