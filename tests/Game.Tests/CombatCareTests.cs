@@ -1,0 +1,121 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Xunit;
+using static Play;
+
+/// <summary>
+/// Prisoners and care played as a user does: a raider the Debug tab spawns is downed and captured through the
+/// right-click popup; his bonds and the care of a downed fellow are faction commands the workers take up themselves.
+/// </summary>
+[Collection("Game")]
+public class CombatCareTests : IClassFixture<FastWorld>
+{
+	static Character Ruler => Manager<KingdomManager>.Instance.playerKingdom.ruler.character;
+
+	static List<Character> Characters()
+	{
+		var all = new List<Character>();
+		Manager<CharacterManager>.Instance.VisitCharacters(c => all.Add(c));
+		return all;
+	}
+
+	/// <summary>Right-clicks the actor and clicks the popup entry with this caption (alone or before the target's name).</summary>
+	static void RightClick(Actor actor, string caption)
+	{
+		UIButtonBehavior Entry() => ManagerBehavior.Instance.canvas.GetComponentsInChildren<UIButtonBehavior>()
+			.FirstOrDefault(b => !b.IsHidden() && (b.GetText() == caption || b.GetText().StartsWith(caption + " ")));
+		for (int clicks = 0; clicks < 6 && Entry() == null; clicks++)
+		{
+			PointAt(actor);
+			Click(1);
+			GameScene.RunUntil(() => Entry() != null, 15);
+		}
+		Assert.True(Entry() != null, caption + " not among " + string.Join(", ", ManagerBehavior.Instance.canvas.GetComponentsInChildren<UIButtonBehavior>().Where(b => !b.IsHidden()).Select(b => b.GetText()))
+			+ "; selected " + string.Join(", ", Manager<SelectionManager>.Instance.selected.Select(s => s.actor.GetName())));
+		Entry().LeftClick();
+		Frames();
+	}
+
+	/// <summary>Selects the character by a click on its portrait.</summary>
+	static void SelectByPortrait(Character character)
+	{
+		var portrait = ManagerBehavior.Instance.canvas.GetComponentsInChildren<PortraitUIWindowContents>().Single(p => p.character == character);
+		portrait.GetComponentInChildren<UIButtonBehavior>().LeftClick();
+		Assert.Contains(character.behavior, Manager<SelectionManager>.Instance.selected);
+	}
+
+	/// <summary>
+	/// A deep cut (as a blow may leave: pain 15) and a blow of nearly all its health (pain 93 from the loss of blood)
+	/// down the character, over any tolerance (at most 100).
+	/// </summary>
+	static void Down(Character character)
+	{
+		character.AddInjury("Deep Cut");
+		character.Damage(Ruler, character.stats.GetStatValue("Health") * 0.95f);
+		Run(Key.F4, () => character.downed, 300);
+	}
+
+	/// <summary>A hostile raider spawned by the Debug tab near the ruler, downed and captured by the ruler (right-click, Capture).</summary>
+	static Character CapturedRaider()
+	{
+		var before = Characters();
+		var raider = CombatTests.DebugSpawnAt(new[] { 6, 7, 8 }, () => Characters().Except(before).Any(c => c.pawn != null), "Hostile", "Human").Single(c => c.pawn != null);
+		Down(raider);
+		SelectByPortrait(Ruler);
+		RightClick(raider, "Capture");
+		Run(Key.F4, () => raider.pawn.title.type == PawnTitleType.Prisoner, 3000);
+		return raider;
+	}
+
+	/// <summary>A fellow of the ruler's who holds none of these jobs, downed.</summary>
+	static Character DownedFellow(params string[] notJobs)
+	{
+		var fellow = Characters().First(c => c != Ruler && c.faction == Ruler.faction && c.pawn != null && !c.downed
+			&& !c.commands.jobs.Any(j => notJobs.Contains(j.name)));
+		Down(fellow);
+		return fellow;
+	}
+
+	[Fact]
+	public void ACapturedRaiderIsRestrainedByAWorkerAndFreedAgain()
+	{
+		var raider = CapturedRaider();
+		Assert.True(raider.GetRestrained()); // bound when taken
+		// The ruler still selected, the popup's Unrestrain and Restrain are commands for whoever of his people takes them up.
+		foreach (bool restrain in new[] { false, true })
+		{
+			RightClick(raider, restrain ? "Restrain" : "Unrestrain");
+			var command = raider.restrainCommand;
+			Assert.Equal(restrain, command.restrain);
+			Character worker = null;
+			Run(Key.F4, () => (worker ??= command.executor?.character) != null && command.complete, 3000);
+			Assert.Equal(restrain, raider.GetRestrained());
+		}
+
+		RightClick(raider, "Free");
+		Run(Key.F4, () => raider.pawn.title.type != PawnTitleType.Prisoner, 3000);
+	}
+
+	[Fact]
+	public void ADownedFellowIsTreatedAndFedByTheNurse()
+	{
+		Spawn("Travel Meals", 2, FreeGround(Ruler, 2).First(t => Manager<PathingManager>.Instance.IsWalkableAndReachable(Ruler, t)));
+		var fellow = DownedFellow("Nursing");
+		var treat = fellow.factionTreatWoundsCommand;
+		Assert.NotNull(treat);
+		Character nurse = null;
+		Run(Key.F4, () => (nurse ??= treat.executor?.character) != null && fellow.TreatableInjuryCount() == 0, 4000);
+		Assert.NotSame(fellow, nurse);
+
+		fellow.stats.SetStat("Food", -50); // a long while down
+		Run(Key.F4, () => fellow.factionFeedCommand != null, 300);
+		var feed = fellow.factionFeedCommand;
+		nurse = null;
+		Run(Key.F4, () => (nurse ??= feed.executor?.character) != null && fellow.stats.GetStatValue("Food") > -25, 4000);
+		Assert.NotSame(fellow, nurse);
+		Assert.True(fellow.downed);
+	}
+}
