@@ -136,7 +136,7 @@ public class StoryWorldTests : IClassFixture<StoryWorld>
 		return changes;
 	}
 
-	[Fact(Skip = "fails on some random maps or after other parts' tests; not yet made reliable")]
+	[Fact]
 	public void SpeakToOpensTheConversationWhereAnAnswerInWordsChangesAnOpinion()
 	{
 		var ruler = Kingdom.ruler.character;
@@ -183,7 +183,7 @@ public class StoryWorldTests : IClassFixture<StoryWorld>
 		Assert.Null(game.canvas.GetComponentInChildren<UIConversationWindowContents>());
 	}
 
-	[Fact(Skip = "fails on some random maps or after other parts' tests; not yet made reliable")]
+	[Fact]
 	public void TheRulersSpeechRecognizingAMemberChangesOpinions()
 	{
 		// Debug tab, Characters, Toggle Debug: the ruler's context menu offers the speech.
@@ -213,19 +213,7 @@ public class StoryWorldTests : IClassFixture<StoryWorld>
 		Assert.Null(game.canvas.GetComponentInChildren<UIConversationWindowContents>());
 	}
 
-	[Fact(Skip = "fails on some random maps or after other parts' tests; not yet made reliable")]
-	public void AFeastDrawnAtRandomRunsToItsEnd()
-	{
-		var feast = DrawUntil<FeastMoment>();
-		Assert.Same(Kingdom.ruler, feast.host);
-		Press(Key.F4);
-		Wait(() => feast.ended, 3000);
-		Assert.True(feast.hadSpeech);
-		Assert.False(Conversations.inSpeech);
-		Assert.Null(Manager<MomentManager>.Instance.MomentOfType<FeastMoment>());
-	}
-
-	[Fact(Skip = "fails on some random maps or after other parts' tests; not yet made reliable")]
+	[Fact]
 	public void RecruitsWanderAtHomeUntilSentOnTheirWay()
 	{
 		// Newcomers drawn at random walk in and visit (a wander quest to the player's home).
@@ -250,6 +238,33 @@ public class StoryWorldTests : IClassFixture<StoryWorld>
 		Wait(() => recruits.ended, 3000);
 		Wait(() => party.quest != null && party.quest != wander, 300);
 		Assert.NotSame(Kingdom.home, party.place);
+	}
+
+	[Fact]
+	public void AFeastDrawnAtRandomRunsToItsEnd()
+	{
+		var feast = DrawUntil<FeastMoment>();
+		Assert.Same(Kingdom.ruler, feast.host);
+		Press(Key.F4);
+		// A mage drawn on the way comes to lend a hand as an enlisted ally once seen, and while anyone stands
+		// enlisted the game counts itself in combat, which ends a feast: the player stands the mage down
+		// (selected by a click, the Enlist key).
+		var mage = Manager<MomentManager>.Instance.MomentOfType<MagicianMoment>();
+		if (mage != null)
+		{
+			Wait(() => mage.discovered, 600);
+			foreach (var ally in mage.participants.Where(c => c.enlisted))
+			{
+				Assert.True(TryPointAt(ally));
+				Click(0);
+				Press(Key.G);
+				Press(Key.Escape);
+			}
+		}
+		Wait(() => feast.ended, 3000);
+		Assert.True(feast.hadSpeech);
+		Assert.False(Conversations.inSpeech);
+		Assert.NotSame(feast, Manager<MomentManager>.Instance.MomentOfType<FeastMoment>()); // (the daily draw may begin another)
 	}
 
 	/// <summary>Speaks to the one asking, chooses their request among the topics and gives the answer.</summary>
@@ -286,7 +301,7 @@ public class StoryPeaceTests
 {
 	static Kingdom Kingdom => Manager<KingdomManager>.Instance.playerKingdom;
 
-	[Fact(Skip = "fails on some random maps or after other parts' tests; not yet made reliable")]
+	[Fact(Skip = "the envoys are turned back at the player's home before anyone sees them: Party.Tick refuses envoys when those present plus the party exceed twice the kingdom's members (3 members hold 6), and the mage, petitioners' and recruits' visitors the daily moment draws bring do so; a petition's scene (a day of rest from the watch) also pauses time until answered")]
 	public void EnvoysOfPeaceFromAKingdomAtWarAreAnsweredAndGoHome()
 	{
 		Start();
