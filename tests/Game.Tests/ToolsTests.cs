@@ -275,12 +275,12 @@ public class ToolsTests : IClassFixture<ToolsGame>
 		var burning = new List<TilePos>();
 		for (int x = -radius; x <= radius; x++)
 			for (int z = -radius; z <= radius; z++)
-				for (int y = -3; y <= 3; y++)
+				for (int y = -6; y <= 6; y++)
 					if (fires.OnFire(new TilePos(around.x + x, around.y + y, around.z + z))) burning.Add(new TilePos(around.x + x, around.y + y, around.z + z));
 		return burning;
 	}
 
-	[Fact(Skip = "fails on some random maps or after other parts' tests; not yet made reliable")]
+	[Fact]
 	public void DebugFireSpawnsAFireThatSpreadsOverTheGrassAndTheRulerPutsItOut()
 	{
 		var ruler = Manager<KingdomManager>.Instance.playerKingdom.ruler.character;
@@ -291,19 +291,25 @@ public class ToolsTests : IClassFixture<ToolsGame>
 		SettleCamera();
 		// Fires on four tiles of grass at a time; at the fastest speed they grow and throw embers that set more grass
 		// alight (a fire may go out first: then four more).
+		var terrain = Manager<TerrainManager>.Instance;
 		var grass = GrassAround(ruler, 3, 4, 5, 6);
+		var around = ruler.tilePos; // the ruler walks off while the fires burn
 		bool spread = false;
 		TilePos target = TilePos.Invalid, fought = TilePos.Invalid;
 		Press(Key.F4);
 		Assert.Equal(4, Manager<TimeManager>.Instance.currentSpeed);
+		// Grass still wet from rain puts a small fire out at once: the fires go on grass that has dried.
+		bool Dry(TilePos t) => terrain.TileWetness(t + TilePos.StepYNeg) == 0f;
+		GameScene.RunUntil(() => grass.Count(Dry) >= Math.Min(12, grass.Count), 900);
+		grass = grass.Where(Dry).ToList();
 		for (int round = 0; round < 3 && !spread && grass.Count >= 4 * round + 4; round++)
 		{
 			foreach (var tile in grass.Skip(4 * round).Take(4)) { PointAt(tile); Click(0); }
-			var lit = Burning(ruler.tilePos, 10);
-			Assert.NotEmpty(lit);
-			spread = GameScene.RunUntil(() => Burning(ruler.tilePos, 10).Except(lit).Any(), 600) < 600;
+			var lit = Burning(around, 12);
+			// A fire on ground the mouse missed, or that went out at once, lights nothing: then four more.
+			spread = lit.Count > 0 && GameScene.RunUntil(() => Burning(around, 12).Except(lit).Any(), 600) < 600;
 			// A burning tile the mouse can point at, to fight it (a fire on wet ground may go out first: then four more).
-			target = spread ? Burning(ruler.tilePos, 10).FirstOrDefault(t =>
+			target = spread ? Burning(around, 12).FirstOrDefault(t =>
 			{
 				PointAt(t);
 				TilePos under = TilePos.Invalid;
