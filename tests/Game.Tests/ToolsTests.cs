@@ -295,7 +295,15 @@ public class ToolsTests : IClassFixture<ToolsGame>
 		var grass = GrassAround(ruler, 3, 4, 5, 6);
 		var around = ruler.tilePos; // the ruler walks off while the fires burn
 		bool spread = false;
-		TilePos target = TilePos.Invalid, fought = TilePos.Invalid;
+		TilePos fought = TilePos.Invalid;
+		// A burning tile the mouse can point at, to fight it (a fire may go out first: then four more).
+		TilePos Target() => Burning(around, 12).FirstOrDefault(t =>
+		{
+			PointAt(t);
+			TilePos under = TilePos.Invalid;
+			Vector3 exact = Vector3.zero;
+			return Manager<SelectionManager>.Instance.SelectGroundTile(Input.mousePosition, ref under, ref exact) && fires.NearbyFire(under, out fought);
+		}, TilePos.Invalid);
 		Press(Key.F4);
 		Assert.Equal(4, Manager<TimeManager>.Instance.currentSpeed);
 		// Grass still wet from rain puts a small fire out at once: the fires go on grass that has dried.
@@ -308,15 +316,7 @@ public class ToolsTests : IClassFixture<ToolsGame>
 			var lit = Burning(around, 12);
 			// A fire on ground the mouse missed, or that went out at once, lights nothing: then four more.
 			spread = lit.Count > 0 && GameScene.RunUntil(() => Burning(around, 12).Except(lit).Any(), 600) < 600;
-			// A burning tile the mouse can point at, to fight it (a fire on wet ground may go out first: then four more).
-			target = spread ? Burning(around, 12).FirstOrDefault(t =>
-			{
-				PointAt(t);
-				TilePos under = TilePos.Invalid;
-				Vector3 exact = Vector3.zero;
-				return Manager<SelectionManager>.Instance.SelectGroundTile(Input.mousePosition, ref under, ref exact) && fires.NearbyFire(under, out fought);
-			}, TilePos.Invalid) : TilePos.Invalid;
-			spread = target != TilePos.Invalid;
+			spread = spread && Target() != TilePos.Invalid;
 		}
 		Press(Key.F2);
 		Assert.True(spread);
@@ -327,7 +327,7 @@ public class ToolsTests : IClassFixture<ToolsGame>
 		var portrait = game.canvas.GetComponentsInChildren<PortraitUIWindowContents>().Single(p => p.character == ruler);
 		if (!Manager<SelectionManager>.Instance.selected.Contains(ruler.behavior)) portrait.GetComponentInChildren<UIButtonBehavior>().LeftClick();
 		SettleCamera();
-		PointAt(target);
+		Assert.NotEqual(TilePos.Invalid, Target()); // still burning there, or another fire the mouse points at
 		Click(1);
 		Buttons("Fight Fire At")[0].LeftClick();
 		Assert.Equal(fought, Assert.IsType<FightFireCommand>(ruler.commands.command).tile);
