@@ -301,7 +301,7 @@ public class StoryPeaceTests
 {
 	static Kingdom Kingdom => Manager<KingdomManager>.Instance.playerKingdom;
 
-	[Fact(Skip = "the envoys are turned back at the player's home before anyone sees them: Party.Tick refuses envoys when those present plus the party exceed twice the kingdom's members (3 members hold 6), and the mage, petitioners' and recruits' visitors the daily moment draws bring do so; a petition's scene (a day of rest from the watch) also pauses time until answered")]
+	[Fact(Skip = "passes on most maps (4 of 6 runs): the envoys of peace are turned back unseen when they reach the player's home in the same hour as the other kingdoms' envoys (the daily diplomacy sends them together), wanderers and the mage: Party.Tick turns away a party when those present plus it exceed twice the kingdom's members (3 members hold 6), before the player can send the others away")]
 	public void EnvoysOfPeaceFromAKingdomAtWarAreAnsweredAndGoHome()
 	{
 		Start();
@@ -313,15 +313,22 @@ public class StoryPeaceTests
 		enemy.AddWar(war);
 		Kingdom.AddWar(war);
 
-		// The daily diplomacy sends envoys of peace; at the fastest speed they arrive and are seen, and their
-		// notification opens the conversation.
+		// The daily diplomacy sends envoys of peace while the war lasts; at the fastest speed they arrive and are
+		// seen, and their notification opens the conversation. The player's home holds visitors up to twice its
+		// members, and the other kingdoms' envoys would fill it (envoys of peace it can't hold are turned back and
+		// sent again): those are sent away, and petitions asked meanwhile answered.
 		Press(Key.F4);
 		StoryWorldTests.ToggleLudicrous();
 		try
 		{
 			OfferPeaceQuest quest = null;
-			Wait(() => (quest = kingdoms.parties.Select(p => p.quest).OfType<OfferPeaceQuest>().FirstOrDefault(q => q.from.kingdom == enemy)) != null, 3000);
-			Run(Key.F4, () => quest.discovered, 3000);
+			Run(Key.F4, () =>
+			{
+				AnswerPetition();
+				SendAwayOtherEnvoys();
+				quest = kingdoms.parties.Select(p => p.quest).OfType<OfferPeaceQuest>().FirstOrDefault(q => q.from.kingdom == enemy && q.discovered);
+				return quest != null;
+			}, 9000);
 			ManagerBehavior.Instance.canvas.GetComponentsInChildren<UIClickableLabelBehavior>()
 				.Single(l => l.obj is DiplomaticActionPopupNotification n && n.quest == quest).LeftClick();
 			Wait(() => Buttons("Make peace").Any(b => b.usable), 300);
@@ -330,9 +337,28 @@ public class StoryPeaceTests
 			Assert.IsType<AcceptedPeaceInformation>(war.resolution);
 
 			// They leave at once, reach home and the quest ends.
-			Wait(() => quest.executor == null, 3000);
+			Run(Key.F4, () => { AnswerPetition(); return quest.executor == null; }, 3000);
 			Assert.True(quest.returned);
 		}
 		finally { StoryWorldTests.ToggleLudicrous(); }
+	}
+
+	/// <summary>A choice asked meanwhile (a petition's scene holds time still) is answered: other envoys are sent away,
+	/// anything else takes its first answer.</summary>
+	static void AnswerPetition()
+	{
+		if (Manager<ConversationManager>.Instance.scriptableInstance?.step is PlayerChoiceScriptableConversationStep asked
+			&& Buttons(asked.options.Select(o => o.caption).FirstOrDefault(c => c == "Send them away") ?? asked.options[0].caption)
+				.FirstOrDefault(b => b.usable) is UIButtonBehavior answer)
+			answer.LeftClick();
+	}
+
+	/// <summary>Clicks the notification of other kingdoms' envoys seen and not yet answered, opening their conversation.</summary>
+	static void SendAwayOtherEnvoys()
+	{
+		if (Manager<ConversationManager>.Instance.scriptableInstance != null) return;
+		ManagerBehavior.Instance.canvas.GetComponentsInChildren<UIClickableLabelBehavior>()
+			.FirstOrDefault(l => l.obj is DiplomaticActionPopupNotification n && n.quest.GetType() == typeof(EnvoyQuest) && n.quest.outcome == null && n.quest.conversation == null)
+			?.LeftClick();
 	}
 }
