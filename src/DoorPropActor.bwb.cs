@@ -205,7 +205,7 @@ public class DoorPropActor : WallPropActor
     {
         if (this.buildStarted)
         {
-            if (query == BlockingQuery.Navigation)
+            if (query == BlockingQuery.Movement)
             {
                 // Only horizontal movement is checked, so a diagonal step (magnitude over 1)
                 // cannot cut through the door.

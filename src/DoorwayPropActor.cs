@@ -26,7 +26,7 @@ public class DoorwayPropActor : WallPropActor
     {
         if (this.buildStarted)
         {
-            if (query == BlockingQuery.Navigation)
+            if (query == BlockingQuery.Movement)
             {
                 TilePos d = delta;
                 d.y = 0;

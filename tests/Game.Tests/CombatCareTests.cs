@@ -118,4 +118,103 @@ public class CombatCareTests : IClassFixture<FastWorld>
 		Assert.NotSame(fellow, nurse);
 		Assert.True(fellow.downed);
 	}
+
+	/// <summary>The mouse over this point points at tile t.</summary>
+	static bool PointsAtTile(Vector3 at, TilePos t)
+	{
+		PointAt(at);
+		TilePos under = TilePos.Invalid;
+		Vector3 exact = Vector3.zero;
+		return Manager<SelectionManager>.Instance.SelectGroundTile(Input.mousePosition, ref under, ref exact) && under == t;
+	}
+
+	/// <summary>
+	/// A free tile on flat ground near the ruler whose four neighbours are free too and reachable, the mouse pointing
+	/// at it and its corners: room for a one-tile cell (as ConstructionTests' house).
+	/// </summary>
+	static TilePos CellSite()
+	{
+		var terrain = Manager<TerrainManager>.Instance;
+		for (int d = 3; d < 20; d++)
+			foreach (var t in FreeGround(Ruler, d))
+			{
+				var ring = new[] { (0, 0), (1, 0), (-1, 0), (0, 1), (0, -1) }.Select(d => new TilePos(t.x + d.Item1, t.y, t.z + d.Item2)).ToArray();
+				if (ring.All(n => n == t || terrain.GetHeight(n.x, n.z) + 1 == t.y && terrain.TileType(n + TilePos.StepYNeg) == TerrainTileType.Full
+					&& Manager<PropManager>.Instance.PropAt(n, PropState.All) == null
+					&& Manager<FoliageManager>.Instance.FoliageAt(n) == null && Manager<PathingManager>.Instance.IsWalkableAndReachable(Ruler, n))
+					&& PointsAtTile(new Vector3(t.x + 0.5f, t.y, t.z + 0.5f), t)
+					&& new[] { (0, 0), (1, 0), (0, 1), (1, 1) }.All(c =>
+					{
+						PointAt(new Vector3(t.x + c.Item1, t.y, t.z + c.Item2));
+						CornerPos under = CornerPos.Invalid;
+						return Manager<SelectionManager>.Instance.SelectGroundCorner(ref under) && (Vector3)under == new Vector3(t.x + c.Item1, t.y, t.z + c.Item2);
+					}))
+					return t;
+			}
+		throw new Exception("no flat ground near the ruler");
+	}
+
+	[Fact]
+	public void APrisonerIsCarriedIntoTheCellByAWorker()
+	{
+		// A one-tile room put up complete (Debug tab, Props, Place Blueprints: now Place Complete), marked a cell from
+		// its selection.
+		var t = CellSite();
+		Press(Key.Backquote);
+		Tool("Debug", "Props", "Place Blueprints");
+		Press(Key.Escape);
+		Press(Key.Backquote);
+		Assert.True(PropManager.PlaceCompletedStructures);
+		Vector3 Corner(int dx, int dz) => new Vector3(t.x + dx, t.y, t.z + dz);
+		Tool("Build", "Floors", "Wooden Floor");
+		PointAt(new Vector3(t.x + 0.5f, t.y, t.z + 0.5f));
+		Frames(2);
+		Click(0);
+		Tool("Build", "Walls", "Wooden Wall");
+		Drag(Corner(0, 0), Corner(1, 0));
+		Drag(Corner(0, 1), Corner(1, 1));
+		Drag(Corner(0, 0), Corner(0, 1));
+		Drag(Corner(1, 0), Corner(1, 1));
+		Tool("Build", "Doors", "Cell Door");
+		PointAt(new Vector3(t.x + 0.5f, t.y + 0.6f, t.z));
+		Frames(2);
+		Click(0);
+		Tool("Build", "Roofs", "Thatch Roof");
+		foreach (float at in new[] { 0.5f, 0.3f, 0.7f, 0.2f, 0.8f }) // over the room, held up by its walls; again where a wall took the click
+		{
+			PointAt(new Vector3(t.x + at, t.y + 1, t.z + at));
+			Frames(2);
+			Click(0);
+			Frames(2);
+			if (Manager<PropManager>.Instance.PropAt(t + new TilePos(0, 1, 0), PropState.All)?.type.name == "Thatch Roof")
+				break;
+		}
+		Manager<ToolsManager>.Instance.DeactivateAll();
+		Press(Key.Backquote);
+		Tool("Debug", "Props", "Place Complete");
+		Press(Key.Escape);
+		Press(Key.Backquote);
+		RoomActor room = null;
+		Wait(() => (room = Manager<RoomManager>.Instance.GetRoomAt(t)) != null && room.indoors, 600); // walled, roofed, the door shut
+		for (int clicks = 0; clicks < 6 && !Manager<SelectionManager>.Instance.selected.Contains(room.behavior); clicks++)
+		{
+			PointAt(new Vector3(t.x + 0.5f, t.y, t.z + 0.5f)); // again and again on the tile: the next thing on it
+			Click(0);
+			Frames(20);
+		}
+		Assert.True(Manager<SelectionManager>.Instance.selected.Contains(room.behavior), "selected " + string.Join(", ", Manager<SelectionManager>.Instance.selected.Select(s => s.actor.GetName())));
+		DiplomacyPlay.Toggle("Cell").LeftClick();
+		Frames();
+		Assert.True(room.cell);
+		Press(Key.Escape);
+
+		var raider = CapturedRaider();
+		var escape = raider.instincts.GetInstinctOfType<EscapeInstinct>();
+		Run(Key.F4, () => escape.imprisonCommand != null, 3000);
+		var command = escape.imprisonCommand;
+		Character worker = null;
+		Run(Key.F4, () => (worker ??= command.executor?.character) != null && command.complete, 3000);
+		Assert.NotSame(raider, worker);
+		Assert.Same(room, raider.GetCell());
+	}
 }
