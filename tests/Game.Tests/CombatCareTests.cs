@@ -176,9 +176,17 @@ public class CombatCareTests : IClassFixture<FastWorld>
 		Drag(Corner(0, 0), Corner(0, 1));
 		Drag(Corner(1, 0), Corner(1, 1));
 		Tool("Build", "Doors", "Cell Door");
-		PointAt(new Vector3(t.x + 0.5f, t.y + 0.6f, t.z));
-		Frames(2);
-		Click(0);
+		foreach (float at in new[] { 0.6f, 0.4f, 0.8f, 0.2f }) // the south wall; again where something in front took the click
+		{
+			PointAt(new Vector3(t.x + 0.5f, t.y + at, t.z));
+			Frames(2);
+			Click(0);
+			Frames(2);
+			var placed = new List<PropActor>();
+			Manager<PropManager>.Instance.VisitPropsAt(placed.Add, t, PropState.All);
+			if (placed.Any(p => p.type.name == "Cell Door"))
+				break;
+		}
 		Tool("Build", "Roofs", "Thatch Roof");
 		foreach (float at in new[] { 0.5f, 0.3f, 0.7f, 0.2f, 0.8f }) // over the room, held up by its walls; again where a wall took the click
 		{
@@ -195,7 +203,11 @@ public class CombatCareTests : IClassFixture<FastWorld>
 		Press(Key.Escape);
 		Press(Key.Backquote);
 		RoomActor room = null;
-		Wait(() => (room = Manager<RoomManager>.Instance.GetRoomAt(t)) != null && room.indoors, 600); // walled, roofed, the door shut
+		GameScene.RunUntil(() => (room = Manager<RoomManager>.Instance.GetRoomAt(t)) != null && room.indoors, 600); // walled, roofed, the door shut
+		var site = new List<PropActor>();
+		foreach (var at in new[] { t, t + new TilePos(1, 0, 0), t + new TilePos(0, 0, 1), t + new TilePos(0, 1, 0) })
+			Manager<PropManager>.Instance.VisitPropsAt(site.Add, at, PropState.All);
+		Assert.True(room != null && room.indoors, "room " + room?.tileIndex.Count + " props " + string.Join(", ", site.Distinct().Select(p => p.type.name + " " + p.tilePos)));
 		for (int clicks = 0; clicks < 6 && !Manager<SelectionManager>.Instance.selected.Contains(room.behavior); clicks++)
 		{
 			PointAt(new Vector3(t.x + 0.5f, t.y, t.z + 0.5f)); // again and again on the tile: the next thing on it
