@@ -11,40 +11,69 @@ using static Play;
 /// shows its storage settings, whose toggles choose what the characters haul into it from the ground.
 /// </summary>
 [Collection("Game")]
-public class ConstructionStockpileTests : IClassFixture<FastWorld>
+public class ConstructionStockpileTests
 {
-	readonly FastWorld world;
+	/// <summary>Tiles a test has taken in its game.</summary>
+	readonly HashSet<TilePos> taken = new HashSet<TilePos>();
 
-	public ConstructionStockpileTests(FastWorld world) => this.world = world;
+	/// <summary>
+	/// A new game at the fastest speed: the founders' supplies lie on the ground, and no stockpile another test made
+	/// takes them.
+	/// </summary>
+	void NewGame()
+	{
+		Start();
+		Press(Key.F4);
+		taken.Clear();
+	}
 
 	static Character Ruler => Manager<KingdomManager>.Instance.playerKingdom.ruler.character;
 
-	bool Free(TilePos t) => !world.taken.Contains(t) && IsFreeGround(Ruler, t);
+	bool Free(TilePos t) => !taken.Contains(t) && IsFreeGround(Ruler, t);
 
-	/// <summary>The nearest 2 x 2 square of free tiles at one height no test took, as its four tiles; they are taken.</summary>
-	TilePos[] FreeSquare()
+	/// <summary>Whether the mouse over the tile's middle is on the screen and points at the tile first, not at ground in front of it.</summary>
+	static bool Shows(TilePos t)
+	{
+		PointAt(new Vector3(t.x + 0.5f, t.y, t.z + 0.5f));
+		var mouse = Input.mousePosition;
+		return mouse.x > 0 && mouse.y > 0 && mouse.x < Screen.width && mouse.y < Screen.height
+			&& Physics.Raycast(CameraController.Instance.camera.ScreenPointToRay(mouse), out RaycastHit hit)
+			&& Mathf.FloorToInt(hit.point.x) == t.x && Mathf.FloorToInt(hit.point.z) == t.z && Mathf.Abs(hit.point.y - t.y) < 0.5f;
+	}
+
+	/// <summary>
+	/// The nearest 3 x 3 square of free tiles at one height no test took (on hilly ground 2 x 2), its tiles row by row,
+	/// with the camera panned over it so that each of them shows; they are taken.
+	/// </summary>
+	TilePos[] FreeSquare() => FreeSquare(3) ?? FreeSquare(2) ?? throw new InvalidOperationException("no free square near the ruler");
+
+	TilePos[] FreeSquare(int size)
 	{
 		TilePos at = Ruler.tilePos;
-		for (int distance = 3; distance < 12; distance++)
+		for (int distance = 2; distance < 12; distance++)
 			for (int dx = -distance; dx <= distance; dx++)
 				for (int dz = -distance; dz <= distance; dz++)
 				{
 					var t = new TilePos(at.x + dx, Manager<TerrainManager>.Instance.GetHeight(at.x + dx, at.z + dz) + 1, at.z + dz);
-					var square = new[] { t, new TilePos(t.x + 1, t.y, t.z), new TilePos(t.x, t.y, t.z + 1), new TilePos(t.x + 1, t.y, t.z + 1) };
-					if (Math.Max(Math.Abs(dx), Math.Abs(dz)) == distance && square.All(Free))
+					var square = Enumerable.Range(0, size * size).Select(i => new TilePos(t.x + i % size, t.y, t.z + i / size)).ToArray();
+					if (Math.Max(Math.Abs(dx), Math.Abs(dz)) != distance || !square.All(Free))
+						continue;
+					Manager<CameraManager>.Instance.FocusOn(new Vector3(t.x + size / 2f, t.y, t.z + size / 2f));
+					SettleCamera();
+					if (square.All(Shows))
 					{
-						world.taken.UnionWith(square);
+						taken.UnionWith(square);
 						return square;
 					}
 				}
-		throw new InvalidOperationException("no free square near the ruler");
+		return null;
 	}
 
 	/// <summary>A free tile near the ruler no test took; it is taken.</summary>
 	TilePos FreeTile()
 	{
-		var t = Enumerable.Range(2, 10).SelectMany(d => FreeGround(Ruler, d)).First(t => !world.taken.Contains(t));
-		world.taken.Add(t);
+		var t = Enumerable.Range(2, 10).SelectMany(d => FreeGround(Ruler, d)).First(t => !taken.Contains(t));
+		taken.Add(t);
 		return t;
 	}
 
@@ -58,7 +87,7 @@ public class ConstructionStockpileTests : IClassFixture<FastWorld>
 	static StockpileActor MakeAndSelect(TilePos[] square)
 	{
 		Tool("Stockpiles", "Add");
-		Drag(square[0], square[3]);
+		Drag(square[0], square.Last());
 		Manager<ToolsManager>.Instance.DeactivateAll();
 		var stockpile = Manager<StockpileManager>.Instance.GetStockpileAt(square[0]);
 		Assert.NotNull(stockpile);
@@ -83,9 +112,13 @@ public class ConstructionStockpileTests : IClassFixture<FastWorld>
 	static int StoredIn(StockpileActor stockpile, string item) => Manager<ItemManager>.Instance.actors
 		.Where(a => a.item.type.definition.GetName() == item && a.storageState == ItemActor.StorageState.Stored && a.storageSlot.storage == stockpile).Sum(a => Count(a.item));
 
+	/// <summary>Whether every item of this name on the ground is stored in the stockpile.</summary>
+	static bool AllStoredIn(StockpileActor stockpile, string item) => StoredIn(stockpile, item) == Loose(item);
+
 	[Fact]
 	public void AStockpileDraggedOverFreeGroundAndAllowedAllIsFilledByTheCharactersWithItemsOnTheGround()
 	{
+		NewGame();
 		Spawn("Wood", 3, FreeTile());
 		var stockpile = MakeAndSelect(FreeSquare());
 		Buttons("Allow All").Single().LeftClick();
@@ -93,6 +126,46 @@ public class ConstructionStockpileTests : IClassFixture<FastWorld>
 		Assert.True(stockpile.settings.IsAllowed(Manager<ItemManager>.Instance.GetItemType("Wood")));
 		Deselect();
 
-		Wait(() => StoredIn(stockpile, "Wood") >= 3, 3000);
+		Wait(() => AllStoredIn(stockpile, "Wood") && AllStoredIn(stockpile, "Cotton"), 6000); // the wood dropped and the founders' cotton
+	}
+
+	[Fact]
+	public void ACategorySwitchedOffInTheStockpilesSettingsIsNoLongerStoredThere()
+	{
+		NewGame();
+		var stockpile = MakeAndSelect(FreeSquare());
+		Buttons("Allow All").Single().LeftClick();
+		Frames();
+		var settings = ManagerBehavior.Instance.canvas.GetComponentInChildren<UIStorageSettingsWindowContents>();
+		settings.GetComponentsInChildren<UIToggleBehavior>().Single(t => !t.IsHidden() && (t.obj as ItemCategory)?.name == "Materials").LeftClick();
+		Frames();
+		Assert.False(stockpile.settings.IsAllowed(Manager<ItemManager>.Instance.GetItemType("Cotton")));
+		Assert.True(stockpile.settings.IsAllowed(Manager<ItemManager>.Instance.GetItemType("Corn Seeds")));
+		Deselect();
+
+		Wait(() => StoredIn(stockpile, "Corn Seeds") > 0 && AllStoredIn(stockpile, "Corn Seeds"), 6000); // the founders' seeds, lying beside their cotton
+		Frames(300);
+		Assert.True(Loose("Cotton") > 0);
+		Assert.Equal(0, StoredIn(stockpile, "Cotton"));
+	}
+
+	[Fact]
+	public void StockpilesRemoveDraggedOverAStockpileTakesItAwayAndLeavesItsItemsLoose()
+	{
+		NewGame();
+		var square = FreeSquare();
+		var stockpile = MakeAndSelect(square);
+		Buttons("Allow All").Single().LeftClick();
+		Frames();
+		Deselect();
+		Wait(() => StoredIn(stockpile, "Cotton") > 0, 6000);
+		var stored = Manager<ItemManager>.Instance.actors.Where(a => a.storageSlot.storage == stockpile).ToList();
+
+		Tool("Stockpiles", "Remove");
+		Drag(square[0], square.Last());
+		Manager<ToolsManager>.Instance.DeactivateAll();
+		Assert.True(stockpile.destroyed);
+		Assert.All(square, t => Assert.Null(Manager<StockpileManager>.Instance.GetStockpileAt(t)));
+		Assert.All(stored, a => Assert.True(a.storageSlot.IsNone()));
 	}
 }
