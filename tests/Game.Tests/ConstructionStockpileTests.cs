@@ -31,14 +31,39 @@ public class ConstructionStockpileTests
 
 	bool Free(TilePos t) => !taken.Contains(t) && IsFreeGround(Ruler, t);
 
-	/// <summary>Whether the mouse over the tile's middle is on the screen and points at the tile first, not at ground in front of it.</summary>
+	/// <summary>
+	/// Whether the mouse over the tile's middle is on the screen and points at the tile first, not at ground in front of
+	/// it (nor at ground above the shown level, which layered view cuts away).
+	/// </summary>
 	static bool Shows(TilePos t)
 	{
 		PointAt(new Vector3(t.x + 0.5f, t.y, t.z + 0.5f));
 		var mouse = Input.mousePosition;
-		return mouse.x > 0 && mouse.y > 0 && mouse.x < Screen.width && mouse.y < Screen.height
-			&& Physics.Raycast(CameraController.Instance.camera.ScreenPointToRay(mouse), out RaycastHit hit)
+		var props = Manager<PropManager>.Instance;
+		var hit = Physics.RaycastAll(CameraController.Instance.camera.ScreenPointToRay(mouse)).OrderBy(h => h.distance)
+			.FirstOrDefault(h => !props.layered || h.transform.GetComponentInParent<TerrainBehavior>() == null || Mathf.FloorToInt(h.point.y) <= props.layer);
+		return mouse.x > 0 && mouse.y > 0 && mouse.x < Screen.width && mouse.y < Screen.height && hit.transform != null
 			&& Mathf.FloorToInt(hit.point.x) == t.x && Mathf.FloorToInt(hit.point.z) == t.z && Mathf.Abs(hit.point.y - t.y) < 0.5f;
+	}
+
+	/// <summary>Layered view (Layers.Layered) shown up to the level, gone to with Layers.Navigate and the mouse wheel, as a player looks into a deep valley.</summary>
+	static void ShowLevel(int level)
+	{
+		var props = Manager<PropManager>.Instance;
+		if (!props.layered)
+			Press(Key.Tab);
+		var ctrl = Keyboard.current[Key.LeftCtrl];
+		for (int tries = 0; props.layer != level && tries < 40; tries++)
+		{
+			ctrl.isPressed = ctrl.wasPressedThisFrame = true;
+			Input.mouseScrollDelta = new Vector2(0, props.layer < level ? -1 : 1);
+			Frames();
+			ctrl.wasPressedThisFrame = false;
+			Input.mouseScrollDelta = Vector2.zero;
+			ctrl.isPressed = false;
+			Frames();
+		}
+		Assert.Equal(level, props.layer);
 	}
 
 	/// <summary>
@@ -58,13 +83,23 @@ public class ConstructionStockpileTests
 					var square = Enumerable.Range(0, size * size).Select(i => new TilePos(t.x + i % size, t.y, t.z + i / size)).ToArray();
 					if (Math.Max(Math.Abs(dx), Math.Abs(dz)) != distance || !square.All(Free))
 						continue;
-					Manager<CameraManager>.Instance.FocusOn(new Vector3(t.x + size / 2f, t.y, t.z + size / 2f));
-					SettleCamera();
-					if (square.All(Shows))
+					var cameras = Manager<CameraManager>.Instance;
+					cameras.FocusOn(new Vector3(t.x + size / 2f, t.y, t.z + size / 2f));
+					for (int turn = 0; turn < 5; turn++) // turned, where the ground hides it (a deep valley); last, the levels above it cut away
 					{
-						taken.UnionWith(square);
-						return square;
+						if (turn == 4)
+							ShowLevel(t.y);
+						else if (turn > 0)
+							cameras.SetEuler(cameras.euler + new Vector3(0f, 90f, 0f));
+						SettleCamera();
+						if (square.All(Shows))
+						{
+							taken.UnionWith(square);
+							return square;
+						}
 					}
+					if (Manager<PropManager>.Instance.layered)
+						Press(Key.Tab); // every level shown again
 				}
 		return null;
 	}
