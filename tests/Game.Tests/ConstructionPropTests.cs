@@ -48,7 +48,7 @@ public class ConstructionPropTests : IClassFixture<FastWorld>
 	/// Clicks the prop where it shows and no character stands in front of it (the click would select the character),
 	/// again after a while until it is the one selected.
 	/// </summary>
-	static void Select(PropActor prop)
+	static void Select(Actor prop)
 	{
 		var selected = Manager<SelectionManager>.Instance.selected;
 		for (int tries = 0; tries < 20 && !(selected.Count == 1 && selected[0].actor == prop); tries++)
@@ -168,5 +168,26 @@ public class ConstructionPropTests : IClassFixture<FastWorld>
 		Run(Key.F4, () => stairs.buildComplete && PropAt(t + TilePos.StepZPos, "Wooden Floor").buildComplete, 3000);
 		Assert.Equal(PathingManager.RampFromDelta(TilePos.StepZNeg + TilePos.StepYPos), Manager<PathingManager>.Instance.GetRamp(t));
 		Assert.Equal(t.y + 1.1f, stairs.FloorHeight(new Vector3(t.x + 0.5f, t.y, t.z)), 3); // its top, a level up
+	}
+	[Fact]
+	public void ACratedStoolIsUncratedByTheCharactersWhereItsCrateIsPlaced()
+	{
+		var stool = BuiltStool();
+		var to = FreeTiles(4).First();
+		Select(stool);
+		Issue("Crate");
+		Assert.IsType<CratePropCommand>(stool.constructionCommand);
+		Run(Key.F4, () => stool.inCrate?.inActor != null, 3000); // packed into a crate dropped where it stood
+
+		Select(stool.inCrate.inActor);
+		Buttons("Uncrate").Single().LeftClick(); // PropCrateInstancedItem.Place: the stool's ghost follows the mouse
+		PointAt(to);
+		Frames(2);
+		Click(0);
+		Manager<ToolsManager>.Instance.DeactivateAll();
+		Assert.IsType<UncratePropCommand>(stool.newPlacement.constructionCommand);
+
+		Run(Key.F4, () => stool.inCrate == null && stool.tilePos == to, 3000);
+		Assert.True(stool.buildComplete);
 	}
 }
