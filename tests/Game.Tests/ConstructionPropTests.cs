@@ -35,11 +35,8 @@ public class ConstructionPropTests : IClassFixture<FastWorld>
 		var tiles = FreeTiles(3).Take(2).ToArray();
 		Spawn("Wood", 2, tiles[1]);
 		Tool("Build", "Furniture", "Stool");
-		PointAt(tiles[0]);
-		Frames(2);
-		Click(0);
+		var stool = ClickUntilPlaced(tiles[0], "Stool");
 		Manager<ToolsManager>.Instance.DeactivateAll();
-		var stool = PropAt(tiles[0], "Stool");
 		Run(Key.F4, () => stool.buildComplete, 3000);
 		return stool;
 	}
@@ -71,6 +68,22 @@ public class ConstructionPropTests : IClassFixture<FastWorld>
 		Frames();
 	}
 
+	/// <summary>
+	/// Clicks the tile with the Build tab's type chosen until a prop of it is placed there (a click the moment a
+	/// character walks in front of the tile misses, and a player clicks again); the prop placed.
+	/// </summary>
+	static PropActor ClickUntilPlaced(TilePos tile, string type)
+	{
+		for (int tries = 0; tries < 5 && PropAt(tile, type) == null; tries++)
+		{
+			PointAt(tile);
+			Frames(2);
+			Click(0);
+		}
+		Assert.True(PropAt(tile, type) != null, type + " not placed at " + tile);
+		return PropAt(tile, type);
+	}
+
 	[Fact]
 	public void ABuiltStoolIsMovedByTheCharactersCratedCarriedAndPlacedAtTheSpotClicked()
 	{
@@ -89,6 +102,7 @@ public class ConstructionPropTests : IClassFixture<FastWorld>
 		Assert.True(stool.buildComplete);
 		Assert.Same(stool, PropAt(to, "Stool"));
 	}
+
 	[Fact]
 	public void ADamagedStoolIsRepairedByTheCharactersWithWoodTheyFetch()
 	{
@@ -129,6 +143,7 @@ public class ConstructionPropTests : IClassFixture<FastWorld>
 		Run(Key.F4, () => stool.buildComplete && stool.constructionCommand == null, 3000);
 		Assert.False(stool.destroyed);
 	}
+
 	[Fact]
 	public void ADismantleAtFullSkillGivesBackItsShareOfTheBuildItemsOnce()
 	{
@@ -144,31 +159,27 @@ public class ConstructionPropTests : IClassFixture<FastWorld>
 		Assert.Equal(progress.OrderBy(p => p), progress); // never back
 		Assert.Equal(wood + 1, Loose("Wood")); // three quarters of its two, floored
 	}
+
 	[Fact]
 	public void StairsBuiltFromTheBuildTabBesideAFloorLeadALevelUp()
 	{
-		var terrain = Manager<TerrainManager>.Instance;
 		var tiles = Enumerable.Range(2, 10).SelectMany(d => FreeGround(Ruler, d)).Where(t => !world.taken.Contains(t)).ToList();
 		var t = tiles.First(c => tiles.Contains(c + TilePos.StepZPos) && !world.taken.Contains(c + TilePos.StepZPos)); // the stairs' foot, a floor on the ground beside it
 		world.taken.UnionWith(new[] { t, t + TilePos.StepZPos });
 		Spawn("Wood", 4, FreeTiles(3).First());
 
 		Tool("Build", "Floors", "Wooden Floor");
-		PointAt(t + TilePos.StepZPos);
-		Frames(2);
-		Click(0);
+		ClickUntilPlaced(t + TilePos.StepZPos, "Wooden Floor");
 		Tool("Build", "Stairs", "Wooden Stairs"); // as turned at first: climbing from the floor's side toward -z
-		PointAt(t);
-		Frames(2);
-		Click(0);
+		var stairs = ClickUntilPlaced(t, "Wooden Stairs");
 		Manager<ToolsManager>.Instance.DeactivateAll();
-		var stairs = PropAt(t, "Wooden Stairs");
 		Assert.Equal(0, stairs.rot.iyaw);
 
 		Run(Key.F4, () => stairs.buildComplete && PropAt(t + TilePos.StepZPos, "Wooden Floor").buildComplete, 3000);
 		Assert.Equal(PathingManager.RampFromDelta(TilePos.StepZNeg + TilePos.StepYPos), Manager<PathingManager>.Instance.GetRamp(t));
 		Assert.Equal(t.y + 1.1f, stairs.FloorHeight(new Vector3(t.x + 0.5f, t.y, t.z)), 3); // its top, a level up
 	}
+
 	[Fact]
 	public void ACratedStoolIsUncratedByTheCharactersWhereItsCrateIsPlaced()
 	{
