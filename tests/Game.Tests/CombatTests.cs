@@ -105,14 +105,47 @@ public class CombatTests
 	public void AHostileRaiderAndTheEnlistedFightUntilOneSideIsDown()
 	{
 		var game = Start();
+		// A bow and arrows dropped by the ruler (the Debug tab): a free fellow takes them up.
+		var at = FreeGround(Ruler, 2).First();
+		Spawn("Short Bow", 1, at);
+		Spawn("Wooden Arrows", 20, at);
+		Character bowman = null;
+		Run(Key.F3, () => (bowman = Characters().FirstOrDefault(c => c.faction == Ruler.faction && c.inventory?.GetEquipped("Secondary")?.type.definition.GetName() == "Short Bow"
+			&& c.inventory.GetEquipped("Ammo") != null)) != null, 3000);
+		Press(Key.F2);
+		int Arrows() => bowman.inventory.GetEquipped("Ammo") is Item ammo ? Count(ammo) : 0;
+		int arrows = Arrows();
 		var raider = DebugSpawn(6, "Hostile", "Human").Single();
 		Assert.IsType<RaidQuest>(raider.pawn.party.quest);
-		SelectByPortrait(game, Ruler);
-		Press(Key.G);
-		Assert.True(Ruler.enlisted);
+		// Each of the player's own enlisted by his portrait (G), the bowman told to shoot too.
+		foreach (var fellow in game.canvas.GetComponentsInChildren<PortraitUIWindowContents>().Select(p => p.character).Where(c => c.faction == Ruler.faction).ToList())
+		{
+			SelectByPortrait(game, fellow);
+			Press(Key.G);
+			Assert.True(fellow.enlisted);
+		}
+		SelectByPortrait(game, bowman);
+		if (!bowman.rangedAllowed)
+			Press(Key.J);
+		Assert.True(bowman.enlisted && bowman.rangedAllowed);
 		var battles = Manager<FactionManager>.Instance.activeBattles;
 		Run(Key.F3, () => battles.Count > 0, 1500);
-		Run(Key.F3, () => raider.downed || raider.dead || Ruler.downed || Ruler.dead, 6000);
+		// Melee blows and shots in the battle, until one side is down.
+		bool melee = false, ranged = false;
+		int frames = 0;
+		Run(Key.F3, () =>
+		{
+			Manager<CharacterManager>.Instance.VisitCharacters(c =>
+			{
+				melee |= c.bodyVerbs?.verb is MeleeAttackVerb && battles.Count > 0;
+				ranged |= (c.bodyVerbs?.verb is RangedAttackVerb || c.upperVerbs?.verb is RangedAttackUpperVerb) && battles.Count > 0;
+			});
+			return raider.downed || raider.dead || bowman.downed || bowman.dead || ++frames == 5900;
+		}, 6000);
+		string State(Character c) => $"{c.GetName()} at {c.pos} {c.commands.command?.GetType().Name}/{c.bodyVerbs.verb?.GetType().Name} health {c.stats.GetStatValue("Health")}";
+		Assert.True(raider.downed || raider.dead || bowman.downed || bowman.dead, "no side down: " + State(raider) + "; " + State(bowman) + "; battles " + battles.Count);
+		Assert.True(melee, "no melee blow");
+		Assert.True(ranged && Arrows() < arrows, $"no shot: ranged verb {ranged}, arrows {arrows} -> {Arrows()}");
 	}
 
 	[Fact]
