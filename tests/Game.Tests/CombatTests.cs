@@ -118,7 +118,8 @@ public class CombatTests
 		var raider = DebugSpawn(6, "Hostile", "Human").Single();
 		Assert.IsType<RaidQuest>(raider.pawn.party.quest);
 		// Each of the player's own enlisted by his portrait (G), the bowman told to shoot too.
-		foreach (var fellow in game.canvas.GetComponentsInChildren<PortraitUIWindowContents>().Select(p => p.character).Where(c => c.faction == Ruler.faction).ToList())
+		var side = game.canvas.GetComponentsInChildren<PortraitUIWindowContents>().Select(p => p.character).Where(c => c.faction == Ruler.faction).ToList();
+		foreach (var fellow in side)
 		{
 			SelectByPortrait(game, fellow);
 			Press(Key.G);
@@ -140,10 +141,10 @@ public class CombatTests
 				melee |= c.bodyVerbs?.verb is MeleeAttackVerb && battles.Count > 0;
 				ranged |= (c.bodyVerbs?.verb is RangedAttackVerb || c.upperVerbs?.verb is RangedAttackUpperVerb) && battles.Count > 0;
 			});
-			return raider.downed || raider.dead || bowman.downed || bowman.dead || ++frames == 5900;
+			return raider.downed || raider.dead || side.All(c => c.downed || c.dead) || ++frames == 5900;
 		}, 6000);
 		string State(Character c) => $"{c.GetName()} at {c.pos} {c.commands.command?.GetType().Name}/{c.bodyVerbs.verb?.GetType().Name} health {c.stats.GetStatValue("Health")}";
-		Assert.True(raider.downed || raider.dead || bowman.downed || bowman.dead, "no side down: " + State(raider) + "; " + State(bowman) + "; battles " + battles.Count);
+		Assert.True(raider.downed || raider.dead || side.All(c => c.downed || c.dead), "no side down: " + string.Join("; ", side.Prepend(raider).Select(State)) + "; battles " + battles.Count);
 		Assert.True(melee, "no melee blow");
 		Assert.True(ranged && Arrows() < arrows, $"no shot: ranged verb {ranged}, arrows {arrows} -> {Arrows()}");
 	}
@@ -153,7 +154,7 @@ public class CombatTests
 	{
 		Start();
 		CatapultPropActor catapult = null;
-		var crew = DebugSpawnAt(new[] { 30, 27, 24, 21, 18 }, () =>
+		var crew = DebugSpawnAt(new[] { 30, 27, 24, 21, 18, 33, 15, 36 }, () =>
 		{
 			Manager<PropManager>.Instance.VisitProps(p => catapult = p as CatapultPropActor ?? catapult, PropState.PlacedStartedOrCompleted);
 			return catapult != null;
@@ -200,8 +201,9 @@ public class CombatTests
 	{
 		Start();
 		var breaches = Manager<BreachManager>.Instance.breaches;
-		DebugSpawnAt(new[] { 6, 7, 8 }, () => breaches.Count > 0, "Hostile", "Breach");
-		var breach = breaches.Single();
+		// Another is placed where the camera shows none from any turn (on some maps the ground over the focus hides it).
+		DebugSpawnAt(new[] { 6, 7, 8 }, () => breaches.Any(TryPointAt), "Hostile", "Breach");
+		var breach = breaches.First(TryPointAt);
 		// The Debug tab stays on (`): a right click on the carbuncle with no one selected shows its debug functions.
 		Press(Key.Backquote);
 		Assert.Empty(Manager<SelectionManager>.Instance.selected);
