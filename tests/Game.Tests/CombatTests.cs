@@ -201,9 +201,8 @@ public class CombatTests
 	{
 		Start();
 		var breaches = Manager<BreachManager>.Instance.breaches;
-		// Another is placed where the camera shows none from any turn (on some maps the ground over the focus hides it).
-		DebugSpawnAt(new[] { 6, 7, 8 }, () => breaches.Any(TryPointAt), "Hostile", "Breach");
-		var breach = breaches.First(TryPointAt);
+		DebugSpawnAt(new[] { 6, 7, 8 }, () => breaches.Count > 0, "Hostile", "Breach");
+		var breach = breaches.Single();
 		// The Debug tab stays on (`): a right click on the carbuncle with no one selected shows its debug functions.
 		Press(Key.Backquote);
 		Assert.Empty(Manager<SelectionManager>.Instance.selected);
