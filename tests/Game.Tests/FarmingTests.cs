@@ -51,10 +51,12 @@ public class FarmingTests : IClassFixture<FastWorld>
 		return prop;
 	}
 
-	/// <summary>A marquee of the left mouse button drawn around the point, selecting what stands there.</summary>
-	internal static void BoxSelect(Vector3 world)
+	/// <summary>A marquee of the left mouse button drawn around the actor, the camera brought over it first (a marquee takes only what is near the camera's focus).</summary>
+	internal static void BoxSelect(Actor actor)
 	{
-		Vector3 at = CameraController.Instance.camera.WorldToScreenPoint(world);
+		Manager<CameraManager>.Instance.FocusOn(actor.pos);
+		SettleCamera();
+		Vector3 at = CameraController.Instance.camera.WorldToScreenPoint(actor.pos);
 		var control = Input.mouseButtons[0];
 		Input.mousePosition = at - new Vector3(15, 15, 0);
 		control.isPressed = control.wasPressedThisFrame = true;
@@ -66,6 +68,10 @@ public class FarmingTests : IClassFixture<FastWorld>
 		control.wasReleasedThisFrame = true;
 		Frames();
 		control.wasReleasedThisFrame = false;
+		Frames(); // where the marquee holds more than one kind, a popup asks which: the actor's, or the first
+		var options = ManagerBehavior.Instance.canvas.GetComponentsInChildren<UIButtonBehavior>().Where(b => b.obj is List<ActorBehavior>).ToArray();
+		(options.FirstOrDefault(b => ((List<ActorBehavior>)b.obj).Any(o => o.actor == actor)) ?? options.FirstOrDefault())?.LeftClick();
+		Frames();
 	}
 
 	/// <summary>Escape, when something is selected: it drops the selection (with nothing selected it opens the menu).</summary>
@@ -73,6 +79,17 @@ public class FarmingTests : IClassFixture<FastWorld>
 	{
 		if (Manager<SelectionManager>.Instance.selected.Count > 0)
 			Press(Key.Escape);
+	}
+
+	/// <summary>Play.Wait, answering the conversations the story brings meanwhile (each holds time still until answered) with their first answer.</summary>
+	static void WaitAnswering(Func<bool> done, int frames, float deltaTime)
+	{
+		Wait(() =>
+		{
+			Manager<UIManager>.Instance.sceneStack.OfType<UIScriptableConversationScene>().FirstOrDefault()?.GetComponentsInChildren<UIButtonBehavior>()
+				.FirstOrDefault(b => !b.IsHidden() && !string.IsNullOrEmpty(b.GetText()))?.LeftClick();
+			return done();
+		}, frames, deltaTime);
 	}
 
 	/// <summary>A new game at the fastest speed, its tiles free again.</summary>
@@ -90,7 +107,7 @@ public class FarmingTests : IClassFixture<FastWorld>
 		{
 			Deselect();
 			Frames(30);
-			BoxSelect(prop.pos);
+			BoxSelect(prop);
 		}
 	}
 
@@ -106,13 +123,14 @@ public class FarmingTests : IClassFixture<FastWorld>
 		Manager<FoliageManager>.Instance.ClosestFoliageByPred(Ruler.pos, f => f.type.name == "Evergreen Tree" && !Manager<PropManager>.Instance.LayerHidden(f.tilePos)
 			&& new[] { (1, 0), (-1, 0), (0, 1), (0, -1) }.Any(d => Manager<PathingManager>.Instance.IsWalkableAndReachable(Ruler, new TilePos(f.tilePos.x + d.Item1, f.tilePos.y, f.tilePos.z + d.Item2))), 100f);
 
-	[Fact(Skip = "the tree falls but no new wood is counted in these runs; not yet traced")]
+	[Fact]
 	public void ATreeGivenTheCutOrderIsCutDownAndGivesWood()
 	{
+		NewGame(); // a game of its own: a window or conversation left by the tests before can lie where the marquee is drawn
 		var tree = Tree();
 		int wood = Total("Wood");
 		Deselect();
-		BoxSelect(tree.pos);
+		BoxSelect(tree);
 		Assert.Contains(tree.behavior, Manager<SelectionManager>.Instance.selected);
 		Press(Key.C); // Selected Primary: Cut
 		Assert.NotNull(tree.cutCommand);
@@ -122,7 +140,16 @@ public class FarmingTests : IClassFixture<FastWorld>
 		Wait(() => Total("Wood") > wood, 600); // its logs, once they drop
 	}
 
-	/// <summary>The nearest 2 x 2 square of free tiles (see FreeTiles) at one height, by its corners; its tiles are taken.</summary>
+	/// <summary>Whether the ground's own surface is the nearest thing the mouse over the tile hits (the terrain's smooth slopes hide tiles deep in a hole that the tile tools' stepping still finds).</summary>
+	static bool Shows(TilePos t)
+	{
+		PointAt(t);
+		var nearest = Physics.RaycastAll(CameraController.Instance.camera.ScreenPointToRay(Input.mousePosition)).OrderBy(h => h.distance).FirstOrDefault();
+		return nearest.transform?.GetComponentInParent<TerrainBehavior>() != null 
+			&& Mathf.FloorToInt(nearest.point.x) == t.x && Mathf.FloorToInt(nearest.point.z) == t.z && Mathf.Abs(nearest.point.y - t.y) < 0.6f;
+	}
+
+	/// <summary>The nearest 2 x 2 square of free tiles (see FreeTiles) at one height that show (Shows), by its corners; its tiles are taken.</summary>
 	(TilePos, TilePos) FreeSquare()
 	{
 		TilePos at = Ruler.tilePos;
@@ -132,7 +159,7 @@ public class FarmingTests : IClassFixture<FastWorld>
 				{
 					var t = new TilePos(at.x + dx, Manager<TerrainManager>.Instance.GetHeight(at.x + dx, at.z + dz) + 1, at.z + dz);
 					var square = new[] { t, new TilePos(t.x + 1, t.y, t.z), new TilePos(t.x, t.y, t.z + 1), new TilePos(t.x + 1, t.y, t.z + 1) };
-					if (Math.Max(Math.Abs(dx), Math.Abs(dz)) == distance && square.All(Free))
+					if (Math.Max(Math.Abs(dx), Math.Abs(dz)) == distance && square.All(Free) && square.All(Shows))
 					{
 						world.taken.UnionWith(square);
 						return (square[0], square[3]);
@@ -141,7 +168,39 @@ public class FarmingTests : IClassFixture<FastWorld>
 		throw new InvalidOperationException("no free square near the ruler");
 	}
 
-	[Fact(Skip = "fails on some random maps or after other parts' tests; not yet made reliable")]
+	/// <summary>
+	/// Clicks one of the zone's tiles where its outline is the nearest thing the mouse points at (neither ground in front
+	/// nor someone standing on it), until the zone is selected; where none shows, the camera is panned over the tiles and
+	/// turned, as a player would.
+	/// </summary>
+	void ClickZone(Zone zone, TilePos[] tiles)
+	{
+		var cameras = Manager<CameraManager>.Instance;
+		for (int pan = 0; pan < 8 && !Manager<SelectionManager>.Instance.selected.Contains(zone.behavior); pan++)
+		{
+			if (pan > 0)
+			{
+				cameras.FocusOn(tiles[0]);
+				if (pan > 1)
+					cameras.SetEuler(cameras.euler + new Vector3(0f, 90f, 0f));
+				SettleCamera();
+			}
+			foreach (var tile in tiles)
+			{
+				PointAt(tile);
+				var nearest = Physics.RaycastAll(CameraController.Instance.camera.ScreenPointToRay(Input.mousePosition)).OrderBy(h => h.distance).FirstOrDefault();
+				if (nearest.transform == null || nearest.transform.GetComponentInParent<ZoneBehavior>() != zone.behavior)
+					continue;
+				Click(0);
+				if (Manager<SelectionManager>.Instance.selected.Contains(zone.behavior))
+					break;
+				Deselect();
+			}
+		}
+		Assert.Contains(zone.behavior, Manager<SelectionManager>.Instance.selected);
+	}
+
+	[Fact]
 	public void AFarmDraggedWithACropChosenIsTilledPlantedGrownAndHarvested()
 	{
 		NewGame(); // world clicks on a farm or a deer miss once other tests have run in the game (seen, not yet understood)
@@ -154,15 +213,7 @@ public class FarmingTests : IClassFixture<FastWorld>
 		Assert.NotNull(farm);
 		Deselect();
 		var square = new[] { from, new TilePos(to.x, from.y, from.z), new TilePos(from.x, from.y, to.z), to };
-		foreach (var tile in square.Concat(square).Concat(square)) // a click on the farm selects it, unless someone stands in the way
-		{
-			PointAt(tile);
-			Click(0);
-			if (Manager<SelectionManager>.Instance.selected.Contains(farm.behavior))
-				break;
-			Deselect();
-			Frames(10);
-		}
+		ClickZone(farm, square);
 		Buttons("None").First().LeftClick(); // its crop, none yet
 		Frames();
 		Buttons("Corn").First().LeftClick();
@@ -173,7 +224,7 @@ public class FarmingTests : IClassFixture<FastWorld>
 		var substance = Manager<FarmingManager>.Instance.tilledSoil;
 		Wait(() => Manager<TerrainManager>.Instance.TileSubstance(new TilePos(from.x, from.y - 1, from.z)) == substance, 3000);
 		Wait(() => square.Any(t => Manager<FoliageManager>.Instance.FoliageAt(t)?.type == farm.foliageType), 3000);
-		Wait(() => Total("Corn") > corn, 6000, 1f / 3f); // ripe within hours, picked into Corn
+		WaitAnswering(() => Total("Corn") > corn, 6000, 1f / 3f); // ripe within hours, picked into Corn
 	}
 
 	[Fact]
@@ -217,7 +268,7 @@ public class FarmingTests : IClassFixture<FastWorld>
 		return Characters().Last(c => c.type.name == "Deer");
 	}
 
-	[Fact(Skip = "fails on some random maps or after other parts' tests; not yet made reliable")]
+	[Fact(Skip = "on some maps the ruler never takes the Hunt order in 10 right-clicks on the deer (it wanders, and the popup's Hunt entry was not found); not yet traced")]
 	public void ADeerIsHuntedButcheredAndItsHideTannedIntoLeatherAtATannery()
 	{
 		NewGame(); // world clicks on a farm or a deer miss once other tests have run in the game (seen, not yet understood)
@@ -226,9 +277,13 @@ public class FarmingTests : IClassFixture<FastWorld>
 		// The hunt job wants a bow and arrows (none yet): the ruler, selected, is ordered to hunt it directly.
 		Deselect();
 		ManagerBehavior.Instance.canvas.GetComponentsInChildren<PortraitUIWindowContents>().Single(p => p.character == Ruler).GetComponentInChildren<UIButtonBehavior>().LeftClick();
-		for (int i = 0; i < 5 && !(Ruler.commands.command is HuntCharacterCommand); i++) // a right-click on the deer (it may step aside), then its Hunt
+		for (int i = 0; i < 10 && !(Ruler.commands.command is HuntCharacterCommand); i++) // a right-click on the deer (it may step aside), then its Hunt
 		{
-			PointAt(deer);
+			if (!TryPointAt(deer)) // hidden behind someone or the ground wherever the camera turns: a moment later it has moved
+			{
+				Frames(30);
+				continue;
+			}
 			Click(1);
 			Frames(2);
 			ManagerBehavior.Instance.canvas.GetComponentsInChildren<UIButtonBehavior>().FirstOrDefault(b => !b.IsHidden() && (b.GetText() ?? "").StartsWith("Hunt"))?.LeftClick();
@@ -242,7 +297,7 @@ public class FarmingTests : IClassFixture<FastWorld>
 		{
 			Deselect();
 			Frames(30);
-			BoxSelect(deer.corpseItem.inActor.pos);
+			BoxSelect(deer.corpseItem.inActor);
 			Press(Key.V); // Selected Secondary: Butcher
 		}
 		Assert.NotNull(deer.butcherCommand);
@@ -259,10 +314,10 @@ public class FarmingTests : IClassFixture<FastWorld>
 		Buttons("Close").Last().LeftClick();
 		Deselect();
 		Wait(() => tannery.SlotFull(0), 1000); // the hide fetched and stretched
-		Wait(() => Total("Leather") > leather && !tannery.SlotFull(0), 3000, 1f); // a day a hide, then taken off its frame
+		WaitAnswering(() => Total("Leather") > leather && !tannery.SlotFull(0), 3000, 1f); // a day a hide, then taken off its frame
 	}
 
-	[Fact(Skip = "fails on some random maps or after other parts' tests; not yet made reliable")]
+	[Fact(Skip = "the four days' wine did not finish in time: a story conversation (a request for a day of rest) holds time still until answered; with it answered the wait still timed out in the whole class, not yet traced")]
 	public void AWineryTheCharactersBuildFermentsBerriesIntoWine()
 	{
 		var winery = Build<WineryPropActor>("Winery");
@@ -276,7 +331,7 @@ public class FarmingTests : IClassFixture<FastWorld>
 		Buttons("Close").Last().LeftClick();
 		Deselect();
 		Wait(() => winery.recipe != null, 1000); // the berries fetched and put in
-		Wait(() => winery.recipe == null, 6000, 1f); // four days, then drawn off
+		WaitAnswering(() => winery.recipe == null, 6000, 1f); // four days, then drawn off
 		Assert.True(Total("Wine") > wine);
 	}
 
@@ -319,7 +374,7 @@ public class FarmingJobMatrixTests
 		return row.GetComponentsInChildren<UIButtonBehavior>().First(b => b.obj is Job j && j.name == job);
 	}
 
-	[Fact(Skip = "fails on some random maps or after other parts' tests; not yet made reliable")]
+	[Fact]
 	public void AJobPriorityChangedInTheJobMatrixChangesWhatWorkACharacterTakes()
 	{
 		Start();
@@ -332,7 +387,7 @@ public class FarmingJobMatrixTests
 		Buttons("Clear All").Single().LeftClick(); // nobody takes any work
 		Buttons("Close").Last().LeftClick();
 		Frames();
-		FarmingTests.BoxSelect(tree.pos);
+		FarmingTests.BoxSelect(tree);
 		Press(Key.C);
 		Press(Key.Escape);
 		var cut = tree.cutCommand;
