@@ -81,11 +81,13 @@ public class FarmingTests : IClassFixture<FastWorld>
 			Press(Key.Escape);
 	}
 
-	/// <summary>Play.Wait, answering the conversations the story brings meanwhile (each holds time still until answered) with their first answer.</summary>
+	/// <summary>Play.Wait, answering the conversations the story brings meanwhile (each holds time still until answered) with their first answer, and pressing the fastest speed again when raiders pause the game (as Play.Run).</summary>
 	static void WaitAnswering(Func<bool> done, int frames, float deltaTime)
 	{
 		Wait(() =>
 		{
+			if (Manager<TimeManager>.Instance.currentSpeed == 0)
+				Press(Key.F4);
 			Manager<UIManager>.Instance.sceneStack.OfType<UIScriptableConversationScene>().FirstOrDefault()?.GetComponentsInChildren<UIButtonBehavior>()
 				.FirstOrDefault(b => !b.IsHidden() && !string.IsNullOrEmpty(b.GetText()))?.LeftClick();
 			return done();
@@ -100,14 +102,14 @@ public class FarmingTests : IClassFixture<FastWorld>
 		world.taken.Clear();
 	}
 
-	/// <summary>A marquee around the prop until it is what is selected (a character standing over it is picked first).</summary>
-	static void Select(PropActor prop)
+	/// <summary>A marquee around the actor until it is what is selected (a character standing over it is picked first).</summary>
+	static void Select(Actor actor)
 	{
-		for (int i = 0; i < 10 && !Manager<SelectionManager>.Instance.selected.Contains(prop.behavior); i++)
+		for (int i = 0; i < 10 && !Manager<SelectionManager>.Instance.selected.Contains(actor.behavior); i++)
 		{
 			Deselect();
 			Frames(30);
-			BoxSelect(prop);
+			BoxSelect(actor);
 		}
 	}
 
@@ -129,8 +131,7 @@ public class FarmingTests : IClassFixture<FastWorld>
 		NewGame(); // a game of its own: a window or conversation left by the tests before can lie where the marquee is drawn
 		var tree = Tree();
 		int wood = Total("Wood");
-		Deselect();
-		BoxSelect(tree);
+		Select(tree);
 		Assert.Contains(tree.behavior, Manager<SelectionManager>.Instance.selected);
 		Press(Key.C); // Selected Primary: Cut
 		Assert.NotNull(tree.cutCommand);
@@ -153,18 +154,20 @@ public class FarmingTests : IClassFixture<FastWorld>
 	(TilePos, TilePos) FreeSquare()
 	{
 		TilePos at = Ruler.tilePos;
-		for (int distance = 3; distance < 12; distance++)
-			for (int dx = -distance; dx <= distance; dx++)
-				for (int dz = -distance; dz <= distance; dz++)
-				{
-					var t = new TilePos(at.x + dx, Manager<TerrainManager>.Instance.GetHeight(at.x + dx, at.z + dz) + 1, at.z + dz);
-					var square = new[] { t, new TilePos(t.x + 1, t.y, t.z), new TilePos(t.x, t.y, t.z + 1), new TilePos(t.x + 1, t.y, t.z + 1) };
-					if (Math.Max(Math.Abs(dx), Math.Abs(dz)) == distance && square.All(Free) && square.All(Shows))
+		var cameras = Manager<CameraManager>.Instance;
+		for (int turn = 0; turn < 4; turn++, cameras.SetEuler(cameras.euler + new Vector3(0f, 90f, 0f)), SettleCamera()) // where none shows, the camera turned
+			for (int distance = 3; distance < 12; distance++)
+				for (int dx = -distance; dx <= distance; dx++)
+					for (int dz = -distance; dz <= distance; dz++)
 					{
-						world.taken.UnionWith(square);
-						return (square[0], square[3]);
+						var t = new TilePos(at.x + dx, Manager<TerrainManager>.Instance.GetHeight(at.x + dx, at.z + dz) + 1, at.z + dz);
+						var square = new[] { t, new TilePos(t.x + 1, t.y, t.z), new TilePos(t.x, t.y, t.z + 1), new TilePos(t.x + 1, t.y, t.z + 1) };
+						if (Math.Max(Math.Abs(dx), Math.Abs(dz)) == distance && square.All(Free) && square.All(Shows))
+						{
+							world.taken.UnionWith(square);
+							return (square[0], square[3]);
+						}
 					}
-				}
 		throw new InvalidOperationException("no free square near the ruler");
 	}
 
@@ -203,7 +206,7 @@ public class FarmingTests : IClassFixture<FastWorld>
 	[Fact]
 	public void AFarmDraggedWithACropChosenIsTilledPlantedGrownAndHarvested()
 	{
-		NewGame(); // world clicks on a farm or a deer miss once other tests have run in the game (seen, not yet understood)
+		NewGame(); // a game of its own: windows and conversations the tests before leave can lie where the clicks go
 		var (from, to) = FreeSquare();
 		int corn = Total("Corn");
 		Tool("Work", "Farm", "Add");
@@ -271,7 +274,7 @@ public class FarmingTests : IClassFixture<FastWorld>
 	[Fact(Skip = "on some maps the ruler never takes the Hunt order in 10 right-clicks on the deer (it wanders, and the popup's Hunt entry was not found); not yet traced")]
 	public void ADeerIsHuntedButcheredAndItsHideTannedIntoLeatherAtATannery()
 	{
-		NewGame(); // world clicks on a farm or a deer miss once other tests have run in the game (seen, not yet understood)
+		NewGame(); // a game of its own: windows and conversations the tests before leave can lie where the clicks go
 		var deer = SpawnDeer(FreeTiles(5).First());
 		int venison = Total("Venison"), hides = Total("Hide");
 		// The hunt job wants a bow and arrows (none yet): the ruler, selected, is ordered to hunt it directly.
@@ -317,7 +320,7 @@ public class FarmingTests : IClassFixture<FastWorld>
 		WaitAnswering(() => Total("Leather") > leather && !tannery.SlotFull(0), 3000, 1f); // a day a hide, then taken off its frame
 	}
 
-	[Fact(Skip = "the four days' wine did not finish in time: a story conversation (a request for a day of rest) holds time still until answered; with it answered the wait still timed out in the whole class, not yet traced")]
+	[Fact]
 	public void AWineryTheCharactersBuildFermentsBerriesIntoWine()
 	{
 		var winery = Build<WineryPropActor>("Winery");
