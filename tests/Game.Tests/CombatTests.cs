@@ -102,7 +102,7 @@ public class CombatTests
 	}
 
 	[Fact]
-	public void AHostileRaiderAndTheEnlistedFightUntilOneSideIsDown()
+	public void HostileRaidersAndTheEnlistedFightUntilOneSideIsDown()
 	{
 		var game = Start();
 		// A bow and arrows dropped by the ruler (the Debug tab): a free fellow takes them up.
@@ -115,8 +115,9 @@ public class CombatTests
 		Press(Key.F2);
 		int Arrows() => bowman.inventory.GetEquipped("Ammo") is Item ammo ? Count(ammo) : 0;
 		int arrows = Arrows();
-		var raider = DebugSpawn(6, "Hostile", "Human").Single();
-		Assert.IsType<RaidQuest>(raider.pawn.party.quest);
+		// Two raiders, so that the fight lasts past the first shots and comes to blows too.
+		var raiders = DebugSpawn(6, "Hostile", "Human").Concat(DebugSpawn(7, "Hostile", "Human")).ToList();
+		Assert.All(raiders, raider => Assert.IsType<RaidQuest>(raider.pawn.party.quest));
 		// Each of the player's own enlisted by his portrait (G), the bowman told to shoot too.
 		var side = game.canvas.GetComponentsInChildren<PortraitUIWindowContents>().Select(p => p.character).Where(c => c.faction == Ruler.faction).ToList();
 		foreach (var fellow in side)
@@ -141,10 +142,10 @@ public class CombatTests
 				melee |= c.bodyVerbs?.verb is MeleeAttackVerb && battles.Count > 0;
 				ranged |= (c.bodyVerbs?.verb is RangedAttackVerb || c.upperVerbs?.verb is RangedAttackUpperVerb) && battles.Count > 0;
 			});
-			return raider.downed || raider.dead || side.All(c => c.downed || c.dead) || ++frames == 5900;
+			return raiders.All(c => c.downed || c.dead) || side.All(c => c.downed || c.dead) || ++frames == 5900;
 		}, 6000);
 		string State(Character c) => $"{c.GetName()} at {c.pos} {c.commands.command?.GetType().Name}/{c.bodyVerbs.verb?.GetType().Name} health {c.stats.GetStatValue("Health")}";
-		Assert.True(raider.downed || raider.dead || side.All(c => c.downed || c.dead), "no side down: " + string.Join("; ", side.Prepend(raider).Select(State)) + "; battles " + battles.Count);
+		Assert.True(raiders.All(c => c.downed || c.dead) || side.All(c => c.downed || c.dead), "no side down: " + string.Join("; ", side.Concat(raiders).Select(State)) + "; battles " + battles.Count);
 		Assert.True(melee, "no melee blow");
 		Assert.True(ranged && Arrows() < arrows, $"no shot: ranged verb {ranged}, arrows {arrows} -> {Arrows()}");
 	}
@@ -178,9 +179,10 @@ public class CombatTests
 		Press(Key.F6);
 		Assert.Null(camera.thirdPersonTarget);
 
-		// The Debug tab's Moments, Draw until the wandering mage comes; he lends a hand once met.
+		// The Debug tab's Moments, Draw until the wandering mage comes (about one draw in twenty brings him); he lends a
+		// hand once met.
 		Press(Key.Backquote);
-		for (int draws = 0; draws < 20 && Manager<KingdomManager>.Instance.localMage == null; draws++)
+		for (int draws = 0; draws < 150 && Manager<KingdomManager>.Instance.localMage == null; draws++)
 			Tool("Debug", "Moments", "Draw");
 		Press(Key.Escape);
 		Press(Key.Backquote);
