@@ -141,34 +141,78 @@ public class FarmingTests : IClassFixture<FastWorld>
 		Wait(() => Total("Wood") > wood, 600); // its logs, once they drop
 	}
 
+	/// <summary>The nearest hit of the ray under the mouse, past ground that layered view cuts away (the game's selection skips it too).</summary>
+	static RaycastHit Nearest(Func<RaycastHit, bool> pred)
+	{
+		var props = Manager<PropManager>.Instance;
+		return Physics.RaycastAll(CameraController.Instance.camera.ScreenPointToRay(Input.mousePosition)).OrderBy(h => h.distance)
+			.FirstOrDefault(h => pred(h) && (!props.layered || h.transform.GetComponentInParent<TerrainBehavior>() == null || Mathf.FloorToInt(h.point.y) <= props.layer));
+	}
+
 	/// <summary>Whether the tile's own surface is the nearest ground the mouse over it hits (the terrain's smooth slopes hide tiles deep in a hole that the tile tools' stepping still finds).</summary>
 	static bool Shows(TilePos t)
 	{
-		PointAt(t);
-		var nearest = Physics.RaycastAll(CameraController.Instance.camera.ScreenPointToRay(Input.mousePosition))
-			.Where(h => h.transform.GetComponentInParent<TerrainBehavior>() != null).OrderBy(h => h.distance).FirstOrDefault(); // those standing in front move, see ClickZone
-		return nearest.transform != null 
+		PointAt(new Vector3(t.x + 0.5f, t.y, t.z + 0.5f));
+		var mouse = Input.mousePosition;
+		var nearest = Nearest(h => h.transform.GetComponentInParent<TerrainBehavior>() != null); // those standing in front move, see ClickZone
+		return mouse.x > 0 && mouse.y > 0 && mouse.x < Screen.width && mouse.y < Screen.height && nearest.transform != null
 			&& Mathf.FloorToInt(nearest.point.x) == t.x && Mathf.FloorToInt(nearest.point.z) == t.z && Mathf.Abs(nearest.point.y - t.y) < 0.6f;
 	}
 
-	/// <summary>The nearest 2 x 2 square of free tiles (see FreeTiles) at one height that show (Shows), by its corners; its tiles are taken.</summary>
+	/// <summary>Layered view (Tab) shown down to the level with Ctrl and the mouse wheel, as a player looks into a deep valley.</summary>
+	static void ShowLevel(int level)
+	{
+		var props = Manager<PropManager>.Instance;
+		if (!props.layered)
+			Press(Key.Tab);
+		var ctrl = Keyboard.current[Key.LeftCtrl];
+		for (int tries = 0; props.layer != level && tries < 40; tries++)
+		{
+			ctrl.isPressed = ctrl.wasPressedThisFrame = true;
+			Input.mouseScrollDelta = new Vector2(0, props.layer < level ? -1 : 1);
+			Frames();
+			ctrl.wasPressedThisFrame = false;
+			Input.mouseScrollDelta = Vector2.zero;
+			ctrl.isPressed = false;
+			Frames();
+		}
+		Assert.Equal(level, props.layer);
+	}
+
+	/// <summary>
+	/// The nearest 2 x 2 square of free tiles (see FreeTiles) at one height, by its corners, with the camera panned over
+	/// it and turned until its tiles show (Shows), last with the levels above it cut away (layered view stays on then);
+	/// its tiles are taken.
+	/// </summary>
 	(TilePos, TilePos) FreeSquare()
 	{
 		TilePos at = Ruler.tilePos;
 		var cameras = Manager<CameraManager>.Instance;
-		for (int turn = 0; turn < 4; turn++, cameras.SetEuler(cameras.euler + new Vector3(0f, 90f, 0f)), SettleCamera()) // where none shows, the camera turned
-			for (int distance = 3; distance < 12; distance++)
-				for (int dx = -distance; dx <= distance; dx++)
-					for (int dz = -distance; dz <= distance; dz++)
+		for (int distance = 3; distance < 20; distance++)
+			for (int dx = -distance; dx <= distance; dx++)
+				for (int dz = -distance; dz <= distance; dz++)
+				{
+					var t = new TilePos(at.x + dx, Manager<TerrainManager>.Instance.GetHeight(at.x + dx, at.z + dz) + 1, at.z + dz);
+					var square = new[] { t, new TilePos(t.x + 1, t.y, t.z), new TilePos(t.x, t.y, t.z + 1), new TilePos(t.x + 1, t.y, t.z + 1) };
+					if (Math.Max(Math.Abs(dx), Math.Abs(dz)) != distance || !square.All(Free))
+						continue;
+					cameras.FocusOn(new Vector3(t.x + 1f, t.y, t.z + 1f));
+					for (int turn = 0; turn < 5; turn++)
 					{
-						var t = new TilePos(at.x + dx, Manager<TerrainManager>.Instance.GetHeight(at.x + dx, at.z + dz) + 1, at.z + dz);
-						var square = new[] { t, new TilePos(t.x + 1, t.y, t.z), new TilePos(t.x, t.y, t.z + 1), new TilePos(t.x + 1, t.y, t.z + 1) };
-						if (Math.Max(Math.Abs(dx), Math.Abs(dz)) == distance && square.All(Free) && square.All(Shows))
+						if (turn == 4)
+							ShowLevel(t.y);
+						else if (turn > 0)
+							cameras.SetEuler(cameras.euler + new Vector3(0f, 90f, 0f));
+						SettleCamera();
+						if (square.All(Shows))
 						{
 							world.taken.UnionWith(square);
 							return (square[0], square[3]);
 						}
 					}
+					if (Manager<PropManager>.Instance.layered)
+						Press(Key.Tab);
+				}
 		throw new InvalidOperationException("no free square near the ruler");
 	}
 
@@ -192,7 +236,7 @@ public class FarmingTests : IClassFixture<FastWorld>
 			foreach (var tile in tiles)
 			{
 				PointAt(tile);
-				var nearest = Physics.RaycastAll(CameraController.Instance.camera.ScreenPointToRay(Input.mousePosition)).OrderBy(h => h.distance).FirstOrDefault();
+				var nearest = Nearest(h => true);
 				if (nearest.transform == null || nearest.transform.GetComponentInParent<ZoneBehavior>() != zone.behavior)
 					continue;
 				Click(0);
@@ -204,7 +248,7 @@ public class FarmingTests : IClassFixture<FastWorld>
 		Assert.Contains(zone.behavior, Manager<SelectionManager>.Instance.selected);
 	}
 
-	[Fact(Skip = "passed in 7 of 10 class runs: on some maps FreeSquare finds no 2 x 2 square of free tiles within 11 of the ruler whose own surface is the nearest ground under the mouse from any of the camera's four turns (the smooth terrain hides hollows), and once the planting wait ran out; not yet made reliable")]
+	[Fact]
 	public void AFarmDraggedWithACropChosenIsTilledPlantedGrownAndHarvested()
 	{
 		NewGame(); // a game of its own: windows and conversations the tests before leave can lie where the clicks go
@@ -224,6 +268,8 @@ public class FarmingTests : IClassFixture<FastWorld>
 		Frames();
 		Assert.Equal("Corn", farm.foliageType.farmName);
 		Deselect();
+		if (Manager<PropManager>.Instance.layered)
+			Press(Key.Tab); // every level shown again
 
 		var substance = Manager<FarmingManager>.Instance.tilledSoil;
 		WaitAnswering(() => Manager<TerrainManager>.Instance.TileSubstance(new TilePos(from.x, from.y - 1, from.z)) == substance, 3000, 1f / 30f);
@@ -272,7 +318,27 @@ public class FarmingTests : IClassFixture<FastWorld>
 		return Characters().Last(c => c.type.name == "Deer");
 	}
 
-	[Fact(Skip = "on some maps the ruler never takes the Hunt order in 10 right-clicks on the deer (it wanders, and the popup's Hunt entry was not found); not yet traced")]
+	/// <summary>
+	/// Where the ground hides the actor from every turn (deep in a valley under a hillside), layered view is brought down to
+	/// its level and the mouse put over it from one of the camera's turns, as a player looks into the valley; true if it shows.
+	/// </summary>
+	static bool TryPointAtBelow(Actor actor)
+	{
+		ShowLevel(actor.tilePos.y);
+		var cameras = Manager<CameraManager>.Instance;
+		cameras.FocusOn(actor.pos);
+		for (int turn = 0; turn < 4; turn++, cameras.SetEuler(cameras.euler + new Vector3(0f, 90f, 0f)))
+		{
+			SettleCamera();
+			PointAt(actor.pos + Vector3.up * 0.4f);
+			if (Nearest(h => h.transform.GetComponentInParent<ActorBehavior>() != null || h.transform.GetComponentInParent<TerrainBehavior>() != null)
+				.transform?.GetComponentInParent<ActorBehavior>()?.actor == actor)
+				return true;
+		}
+		return false;
+	}
+
+	[Fact]
 	public void ADeerIsHuntedButcheredAndItsHideTannedIntoLeatherAtATannery()
 	{
 		NewGame(); // a game of its own: windows and conversations the tests before leave can lie where the clicks go
@@ -283,7 +349,7 @@ public class FarmingTests : IClassFixture<FastWorld>
 		ManagerBehavior.Instance.canvas.GetComponentsInChildren<PortraitUIWindowContents>().Single(p => p.character == Ruler).GetComponentInChildren<UIButtonBehavior>().LeftClick();
 		for (int i = 0; i < 10 && !(Ruler.commands.command is HuntCharacterCommand); i++) // a right-click on the deer (it may step aside), then its Hunt
 		{
-			if (!TryPointAt(deer)) // hidden behind someone or the ground wherever the camera turns: a moment later it has moved
+			if (!TryPointAt(deer) && !TryPointAtBelow(deer)) // hidden behind someone or the ground wherever the camera turns: a moment later it has moved
 			{
 				Frames(30);
 				continue;
@@ -295,6 +361,8 @@ public class FarmingTests : IClassFixture<FastWorld>
 		}
 		Assert.IsType<HuntCharacterCommand>(Ruler.commands.command);
 		Deselect();
+		if (Manager<PropManager>.Instance.layered)
+			Press(Key.Tab); // every level shown again
 		Wait(() => deer.dead, 3000);
 
 		for (int i = 0; i < 10 && deer.butcherCommand == null; i++) // a marquee around the corpse, once nobody stands over it
