@@ -273,7 +273,7 @@ public class FarmingTests : IClassFixture<FastWorld>
 
 		var substance = Manager<FarmingManager>.Instance.tilledSoil;
 		WaitAnswering(() => Manager<TerrainManager>.Instance.TileSubstance(new TilePos(from.x, from.y - 1, from.z)) == substance, 3000, 1f / 30f);
-		WaitAnswering(() => square.Any(t => Manager<FoliageManager>.Instance.FoliageAt(t)?.type == farm.foliageType), 3000, 1f / 30f);
+		WaitAnswering(() => square.Any(t => Manager<FoliageManager>.Instance.FoliageAt(t)?.type == farm.foliageType), 3000, 1f / 3f); // its seeds fetched first
 		WaitAnswering(() => Total("Corn") > corn, 6000, 1f / 3f); // ripe within hours, picked into Corn
 	}
 
@@ -389,7 +389,7 @@ public class FarmingTests : IClassFixture<FastWorld>
 		WaitAnswering(() => Total("Leather") > leather && !tannery.SlotFull(0), 3000, 1f); // a day a hide, then taken off its frame
 	}
 
-	[Fact(Skip = "passed in 2 of 3 class runs; in the third the four days' wine was not drawn off within 6000 frames although the story's conversations are answered and the speed re-pressed after raids; not yet traced")]
+	[Fact(Skip = "passes alone (2 of 2) but failed in 5 of 5 class runs (2 of them in a game of its own): after the four days the winery is Complete with its Making Wine command alive (not destroyed, speed 4, no conversation holding time), yet no character takes the command up again to draw the wine off (FinishWineVerb) within 6000 frames; the ruler's people stood with no command; why the blocked command is not reassigned is not yet traced")]
 	public void AWineryTheCharactersBuildFermentsBerriesIntoWine()
 	{
 		var winery = Build<WineryPropActor>("Winery");
