@@ -32,41 +32,6 @@ public class ConstructionStockpileTests
 	bool Free(TilePos t) => !taken.Contains(t) && IsFreeGround(Ruler, t);
 
 	/// <summary>
-	/// Whether the mouse over the tile's middle is on the screen and points at the tile first, not at ground in front of
-	/// it (nor at ground above the shown level, which layered view cuts away).
-	/// </summary>
-	static bool Shows(TilePos t)
-	{
-		PointAt(new Vector3(t.x + 0.5f, t.y, t.z + 0.5f));
-		var mouse = Input.mousePosition;
-		var props = Manager<PropManager>.Instance;
-		var hit = Physics.RaycastAll(CameraController.Instance.camera.ScreenPointToRay(mouse)).OrderBy(h => h.distance)
-			.FirstOrDefault(h => !props.layered || h.transform.GetComponentInParent<TerrainBehavior>() == null || Mathf.FloorToInt(h.point.y) <= props.layer);
-		return mouse.x > 0 && mouse.y > 0 && mouse.x < Screen.width && mouse.y < Screen.height && hit.transform != null
-			&& Mathf.FloorToInt(hit.point.x) == t.x && Mathf.FloorToInt(hit.point.z) == t.z && Mathf.Abs(hit.point.y - t.y) < 0.5f;
-	}
-
-	/// <summary>Layered view (Layers.Layered) shown up to the level, gone to with Layers.Navigate and the mouse wheel, as a player looks into a deep valley.</summary>
-	static void ShowLevel(int level)
-	{
-		var props = Manager<PropManager>.Instance;
-		if (!props.layered)
-			Press(Key.Tab);
-		var ctrl = Keyboard.current[Key.LeftCtrl];
-		for (int tries = 0; props.layer != level && tries < 40; tries++)
-		{
-			ctrl.isPressed = ctrl.wasPressedThisFrame = true;
-			Input.mouseScrollDelta = new Vector2(0, props.layer < level ? -1 : 1);
-			Frames();
-			ctrl.wasPressedThisFrame = false;
-			Input.mouseScrollDelta = Vector2.zero;
-			ctrl.isPressed = false;
-			Frames();
-		}
-		Assert.Equal(level, props.layer);
-	}
-
-	/// <summary>
 	/// The nearest 3 x 3 square of free tiles at one height no test took (on hilly ground 2 x 2), its tiles row by row,
 	/// with the camera panned over it so that each of them shows; they are taken.
 	/// </summary>

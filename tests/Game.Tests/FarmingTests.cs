@@ -142,43 +142,6 @@ public class FarmingTests : IClassFixture<FastWorld>
 	}
 
 	/// <summary>The nearest hit of the ray under the mouse, past ground that layered view cuts away (the game's selection skips it too).</summary>
-	static RaycastHit Nearest(Func<RaycastHit, bool> pred)
-	{
-		var props = Manager<PropManager>.Instance;
-		return Physics.RaycastAll(CameraController.Instance.camera.ScreenPointToRay(Input.mousePosition)).OrderBy(h => h.distance)
-			.FirstOrDefault(h => pred(h) && (!props.layered || h.transform.GetComponentInParent<TerrainBehavior>() == null || Mathf.FloorToInt(h.point.y) <= props.layer));
-	}
-
-	/// <summary>Whether the tile's own surface is the nearest ground the mouse over it hits (the terrain's smooth slopes hide tiles deep in a hole that the tile tools' stepping still finds).</summary>
-	static bool Shows(TilePos t)
-	{
-		PointAt(new Vector3(t.x + 0.5f, t.y, t.z + 0.5f));
-		var mouse = Input.mousePosition;
-		var nearest = Nearest(h => h.transform.GetComponentInParent<TerrainBehavior>() != null); // those standing in front move, see ClickZone
-		return mouse.x > 0 && mouse.y > 0 && mouse.x < Screen.width && mouse.y < Screen.height && nearest.transform != null
-			&& Mathf.FloorToInt(nearest.point.x) == t.x && Mathf.FloorToInt(nearest.point.z) == t.z && Mathf.Abs(nearest.point.y - t.y) < 0.6f;
-	}
-
-	/// <summary>Layered view (Tab) shown down to the level with Ctrl and the mouse wheel, as a player looks into a deep valley.</summary>
-	static void ShowLevel(int level)
-	{
-		var props = Manager<PropManager>.Instance;
-		if (!props.layered)
-			Press(Key.Tab);
-		var ctrl = Keyboard.current[Key.LeftCtrl];
-		for (int tries = 0; props.layer != level && tries < 40; tries++)
-		{
-			ctrl.isPressed = ctrl.wasPressedThisFrame = true;
-			Input.mouseScrollDelta = new Vector2(0, props.layer < level ? -1 : 1);
-			Frames();
-			ctrl.wasPressedThisFrame = false;
-			Input.mouseScrollDelta = Vector2.zero;
-			ctrl.isPressed = false;
-			Frames();
-		}
-		Assert.Equal(level, props.layer);
-	}
-
 	/// <summary>
 	/// The nearest 2 x 2 square of free tiles (see FreeTiles) at one height, by its corners, with the camera panned over
 	/// it and turned until its tiles show (Shows), last with the levels above it cut away (layered view stays on then);
