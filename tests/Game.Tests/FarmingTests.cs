@@ -103,7 +103,7 @@ public class FarmingTests : IClassFixture<FastWorld>
 	}
 
 	/// <summary>A marquee around the actor until it is what is selected (a character standing over it is picked first).</summary>
-	static void Select(Actor actor)
+	internal static void Select(Actor actor)
 	{
 		for (int i = 0; i < 10 && !Manager<SelectionManager>.Instance.selected.Contains(actor.behavior); i++)
 		{
@@ -141,7 +141,6 @@ public class FarmingTests : IClassFixture<FastWorld>
 		Wait(() => Total("Wood") > wood, 600); // its logs, once they drop
 	}
 
-	/// <summary>The nearest hit of the ray under the mouse, past ground that layered view cuts away (the game's selection skips it too).</summary>
 	/// <summary>
 	/// The nearest 2 x 2 square of free tiles (see FreeTiles) at one height, by its corners, with the camera panned over
 	/// it and turned until its tiles show (Shows), last with the levels above it cut away (layered view stays on then);
@@ -422,7 +421,7 @@ public class FarmingJobMatrixTests
 		Buttons("Clear All").Single().LeftClick(); // nobody takes any work
 		Buttons("Close").Last().LeftClick();
 		Frames();
-		FarmingTests.BoxSelect(tree);
+		FarmingTests.Select(tree);
 		Press(Key.C);
 		Press(Key.Escape);
 		var cut = tree.cutCommand;
