@@ -1463,7 +1463,7 @@ public class KingdomManager : Manager<KingdomManager>
                     // Don't start a new visit if already visiting that target
                     if (member.party.quest is EnvoyQuest envoyQuest)
                     {
-                        if (envoyQuest.targetPlace == target.home)
+                        if (envoyQuest.targetPlace == target?.home)
                         {
                             action = null;
                             break;
