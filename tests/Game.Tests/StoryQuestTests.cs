@@ -1,0 +1,111 @@
+using System.Linq;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.UI;
+using Xunit;
+using static Play;
+
+/// <summary>
+/// Quests seen from their start to their end in a game of their own: an escapee's and their pursuers' moment quests,
+/// and the pursuers' way home (a GoHomeQuest) once sent away.
+/// </summary>
+[Collection("Game")]
+public class StoryQuestTests
+{
+	static Kingdom Kingdom => Manager<KingdomManager>.Instance.playerKingdom;
+	static ConversationManager Conversations => Manager<ConversationManager>.Instance;
+
+	[Fact]
+	public void AnEscapeeTakenInIsPursuedAndThePursuersSentAwayGoHome()
+	{
+		Start();
+		// Options → Game: the raid chance down to nothing (the rival's raiders would fight the household while days pass).
+		Press(Key.Escape);
+		Wait(() => GameScene.FindClickable("Options") != null);
+		Click("Options");
+		Wait(() => GameScene.FindClickable("Game") != null);
+		Click("Game");
+		Wait(() => Buttons("Back").Length == 1);
+		ManagerBehavior.Instance.canvas.GetComponentsInChildren<UILabelBehavior>().First(l => l.GetText() == "Raid Chance")
+			.transform.parent.GetComponentInChildren<Slider>().value = 0f; // dragged
+		Buttons("Back")[0].LeftClick();
+		Wait(() => GameScene.FindClickable("Back") != null);
+		Click("Back");
+		Wait(() => GameScene.FindClickable("Resume") != null);
+		Click("Resume");
+		Wait(() => !Manager<UIManager>.Instance.sceneStack.Any(s => s is UIMenuScene), 300);
+
+		// Escapees flee only to a kingdom that has stood four days: the days pass at the fastest speed, what is asked
+		// meanwhile answered; then the Debug tab's Moments → Draw until one flees here (a moment quest to the home).
+		Press(Key.F4);
+		StoryWorldTests.ToggleLudicrous();
+		try
+		{
+			var moments = Manager<MomentManager>.Instance;
+			Run(Key.F4, () => { AnswerAsked(); return (double)Manager<TimeManager>.Instance.SecondsFromStartOfPlay() >= 4 * TimeManager.SecondsPerDay; }, 12000);
+			for (int i = 0; i < 100 && moments.MomentOfType<EscapeeMoment>() == null; i++)
+			{
+				AnswerAsked();
+				StoryWorldTests.Debug("Moments", "Draw");
+			}
+			for (int i = 0; i < 3 && Manager<ToolsManager>.Instance.root.activeChild != null; i++) Press(Key.Escape);
+			var escapee = Assert.IsAssignableFrom<EscapeeMoment>(moments.MomentOfType<EscapeeMoment>());
+			var fled = escapee.escapee;
+			var walk = Assert.IsType<MomentQuest>(fled.party.quest);
+
+			// Seen at home, they ask for refuge (the petition opens their conversation): the ruler takes them in, and
+			// their walk ends.
+			Run(Key.F4, () => { AnswerAsked(fled); return Conversations.importantConversations.Any(c => c.pawn == fled); }, 6000);
+			Choose(Conversations.importantConversations.Single(c => c.pawn == fled), "Take them in");
+			Assert.Same(Kingdom, fled.title.kingdom);
+			Assert.Null(walk.executor);
+
+			// The pursuers come (a moment quest of their own) and are sent away: the moment and their quest end, and they
+			// go home.
+			Wait(() => escapee.pursuingParty != null, 300);
+			var pursuers = escapee.pursuingParty;
+			var pursuit = Assert.IsType<MomentQuest>(pursuers.quest);
+			Run(Key.F4, () => { AnswerAsked(pursuers.leader); return Conversations.importantConversations.Any(c => c.pawn.party == pursuers); }, 6000);
+			Choose(Conversations.importantConversations.First(c => c.pawn.party == pursuers), "Send them away");
+			Wait(() => escapee.ended, 300);
+			Assert.Null(pursuit.executor);
+			Wait(() => pursuers.quest is GoHomeQuest, 300);
+			var home = (GoHomeQuest)pursuers.quest;
+			var leader = pursuers.leader;
+			Run(Key.F4, () => { AnswerAsked(); return home.executor == null; }, 6000);
+			Assert.Contains(leader, escapee.pursuingKingdom.home.present);
+		}
+		finally { StoryWorldTests.ToggleLudicrous(); }
+	}
+
+	/// <summary>
+	/// Answers what holds time still meanwhile (a scene's choice takes its first answer, a line moves on with a click, a
+	/// feast's speech is finished), except the conversation of the one awaited.
+	/// </summary>
+	static void AnswerAsked(Pawn awaited = null)
+	{
+		if (Conversations.inSpeech && Buttons("Finish Speech").FirstOrDefault(b => b.usable) is UIButtonBehavior finish)
+			finish.LeftClick();
+		var asked = Conversations.scriptableInstance;
+		if (asked == null || (awaited != null && asked is ImportantConversation important && important.pawn == awaited))
+			return;
+		if (asked.step is PlayerChoiceScriptableConversationStep choice)
+			Buttons(choice.options[0].caption).FirstOrDefault(b => b.usable)?.LeftClick();
+		else if (Time.frameCount % 10 == 0)
+			asked.scriptableScene?.LeftClick();
+	}
+
+	/// <summary>Gives the answer in the open conversation of the one asking.</summary>
+	static void Choose(ImportantConversation asking, string answer)
+	{
+		// Their line first: a click on the scene moves on once it is written out.
+		Wait(() =>
+		{
+			if (Buttons(answer).Length == 0 && Time.frameCount % 10 == 0) Conversations.scriptableInstance?.scriptableScene?.LeftClick();
+			return Buttons(answer).Length > 0;
+		}, 600);
+		Wait(() => Buttons(answer).Any(b => b.usable), 30);
+		Buttons(answer).Single().LeftClick();
+		Wait(() => asking.destroyed, 300);
+	}
+}
