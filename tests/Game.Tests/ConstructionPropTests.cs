@@ -74,14 +74,30 @@ public class ConstructionPropTests : IClassFixture<FastWorld>
 	/// </summary>
 	static PropActor ClickUntilPlaced(TilePos tile, string type)
 	{
-		for (int tries = 0; tries < 5 && PropAt(tile, type) == null; tries++)
+		for (int tries = 0; tries < 5 && Placed(tile, type) == null; tries++)
 		{
 			PointAt(tile);
 			Frames(2);
 			Click(0);
 		}
-		Assert.True(PropAt(tile, type) != null, type + " not placed at " + tile);
-		return PropAt(tile, type);
+		Assert.True(Placed(tile, type) != null, type + " not placed at " + tile);
+		return Placed(tile, type);
+	}
+
+	/// <summary>The prop of this type placed on the tile (not the tool's ghost under the mouse), or null.</summary>
+	static PropActor Placed(TilePos tile, string type)
+	{
+		PropActor found = null;
+		Manager<PropManager>.Instance.VisitPropsAt(p => { if (p.type.name == type) found = p; }, tile, PropState.PlacedStartedOrCompleted);
+		return found;
+	}
+
+	/// <summary>Whether the chosen build tool's ghost shows on the tile with the mouse over it.</summary>
+	static bool GhostOn(TilePos tile)
+	{
+		PointAt(tile);
+		Frames(2);
+		return Manager<PropManager>.Instance.previewActors.Any(a => a.tilePos == tile);
 	}
 
 	[Fact]
@@ -163,12 +179,14 @@ public class ConstructionPropTests : IClassFixture<FastWorld>
 	[Fact]
 	public void StairsBuiltFromTheBuildTabBesideAFloorLeadALevelUp()
 	{
-		var tiles = Enumerable.Range(2, 10).SelectMany(d => FreeGround(Ruler, d)).Where(t => !world.taken.Contains(t)).ToList();
-		var t = tiles.First(c => tiles.Contains(c + TilePos.StepZPos) && !world.taken.Contains(c + TilePos.StepZPos)); // the stairs' foot, a floor on the ground beside it
-		world.taken.UnionWith(new[] { t, t + TilePos.StepZPos });
+		var tiles = Enumerable.Range(2, 10).SelectMany(d => FreeGround(Ruler, d)).ToList();
 		Spawn("Wood", 4, FreeTiles(3).First());
 
+		// The stairs' foot, a floor on the ground beside it where the floor's ghost shows under the mouse: the floor tool
+		// also takes the tile above a slope in front of the one pointed at (a floor may overhang a slope).
 		Tool("Build", "Floors", "Wooden Floor");
+		var t = tiles.First(c => tiles.Contains(c + TilePos.StepZPos) && !world.taken.Contains(c) && !world.taken.Contains(c + TilePos.StepZPos) && GhostOn(c + TilePos.StepZPos));
+		world.taken.UnionWith(new[] { t, t + TilePos.StepZPos });
 		ClickUntilPlaced(t + TilePos.StepZPos, "Wooden Floor");
 		Tool("Build", "Stairs", "Wooden Stairs"); // as turned at first: climbing from the floor's side toward -z
 		var stairs = ClickUntilPlaced(t, "Wooden Stairs");
