@@ -203,16 +203,19 @@ public class DiplomacyTests : IClassFixture<DiplomacyWorld>
 		var tiles = DiplomacyPlay.FreeTiles(world.taken, 3).Take(2).ToArray();
 		Spawn("Wood", 2, tiles[1]);
 		world.bed = DiplomacyPlay.Build("Furniture", "Wooden Bed", tiles[0])[0];
-		Character student = null;
+		// Each character learns for themselves (Pawn.ResearchUnlocked); one may leave the study for other work and another
+		// take it up from the start, so those who learned it are among those seen studying, not always the first.
+		var students = new HashSet<Character>();
 		DiplomacyPlay.Pass(() =>
 		{
-			student ??= DiplomacyPlay.Player.faction.characters.FirstOrDefault(c => c.commands.command is ResearchCommand r && r.GetEntry() == beds);
+			students.UnionWith(DiplomacyPlay.Player.faction.characters.Where(c => c.commands.command is ResearchCommand r && r.GetEntry() == beds));
 			return world.bed.buildComplete;
 		}, 1000);
-		Assert.NotNull(student);
-		Assert.True(student.pawn.ResearchUnlocked(beds));
+		var learned = Manager<ResearchManager>.Instance.researchLog.OfType<LearnedResearchLogEntry>().Where(e => e.entry == beds).Select(e => e.pawn.character).ToArray();
+		Assert.NotEmpty(learned);
+		Assert.All(learned, c => Assert.Contains(c, students));
+		Assert.All(learned, c => Assert.True(c.pawn.ResearchUnlocked(beds)));
 		Assert.True(DiplomacyPlay.Player.ResearchUnlocked(beds));
-		Assert.Contains(Manager<ResearchManager>.Instance.researchLog, e => e is LearnedResearchLogEntry);
 	}
 
 	[Day]
