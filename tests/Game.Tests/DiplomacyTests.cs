@@ -203,8 +203,8 @@ public class DiplomacyTests : IClassFixture<DiplomacyWorld>
 		var tiles = DiplomacyPlay.FreeTiles(world.taken, 3).Take(2).ToArray();
 		Spawn("Wood", 2, tiles[1]);
 		world.bed = DiplomacyPlay.Build("Furniture", "Wooden Bed", tiles[0])[0];
-		// Each character learns for themselves (Pawn.ResearchUnlocked); one may leave the study for other work and another
-		// take it up from the start, so those who learned it are among those seen studying, not always the first.
+		// Each character learns for themselves (Pawn.ResearchUnlocked): several builders study at once, each from their own
+		// start, and whoever finishes first learns it, so those who learned it are among those seen studying, not always the first.
 		var students = new HashSet<Character>();
 		DiplomacyPlay.Pass(() =>
 		{
