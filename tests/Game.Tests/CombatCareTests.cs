@@ -153,13 +153,135 @@ public class CombatCareTests : IClassFixture<FastWorld>
 		throw new Exception("no flat ground near the ruler");
 	}
 
-	/// <summary>The props on the one-tile cell at t: its floor, walls, door and roof.</summary>
+	/// <summary>The props on the one-tile cell at t: its floor, walls and door (each kept on the tile whose south or west edge it is), roof.</summary>
 	static List<PropActor> Site(TilePos t)
 	{
 		var props = new List<PropActor>();
 		foreach (var at in new[] { t, t + new TilePos(1, 0, 0), t + new TilePos(0, 0, 1), t + new TilePos(0, 1, 0) })
 			Manager<PropManager>.Instance.VisitPropsAt(props.Add, at, PropState.All);
 		return props.Distinct().ToList();
+	}
+
+	/// <summary>What took nothing while the cell was built (for the message where it is not indoors).</summary>
+	static readonly List<string> notes = new List<string>();
+
+	/// <summary>
+	/// The mouse over this point is on the screen and over no window that keeps clicks from the world; a conversation
+	/// of the story's in the way is answered (its first answer), as a player does before he goes on building.
+	/// </summary>
+	static bool Reaches(Vector3 at)
+	{
+		PointAt(at);
+		Frames();
+		var mouse = Input.mousePosition;
+		bool onScreen = mouse.x >= 0 && mouse.y >= 0 && mouse.x < Screen.width && mouse.y < Screen.height && mouse.z > 0;
+		bool blocked = Manager<SelectionManager>.Instance.MouseOverBlockingUI();
+		if (blocked)
+		{
+			notes.Add(at + " under a window");
+			Manager<UIManager>.Instance.sceneStack.OfType<UIScriptableConversationScene>().FirstOrDefault()?.GetComponentsInChildren<UIButtonBehavior>()
+				.FirstOrDefault(b => !b.IsHidden() && !string.IsNullOrEmpty(b.GetText()))?.LeftClick();
+		}
+		return onScreen && !blocked;
+	}
+
+	/// <summary>
+	/// Whether ok() holds as the camera stands, or else once it is panned over the point and turned each of the four
+	/// ways, as a player turns the view where the spot is off the screen or a window hides it.
+	/// </summary>
+	static bool Aim(Vector3 over, Func<bool> ok)
+	{
+		var cameras = Manager<CameraManager>.Instance;
+		for (int turn = 0; turn < 6; turn++)
+		{
+			if (turn > 0)
+			{
+				cameras.FocusOn(over);
+				if (turn > 1)
+					cameras.SetEuler(cameras.euler + new Vector3(0f, 90f, 0f));
+				Frames(2); // the camera starts to ease a frame later
+				SettleCamera();
+			}
+			if (ok())
+				return true;
+		}
+		return false;
+	}
+
+	/// <summary>
+	/// Aims (the mouse left where aimed() holds) and acts, again while the piece is not placed; notes a piece that
+	/// took nothing.
+	/// </summary>
+	static void Put(string piece, Vector3 over, Func<bool> aimed, Action act, Func<bool> placed)
+	{
+		for (int tries = 0; tries < 3 && !placed(); tries++)
+		{
+			if (!Aim(over, aimed))
+				notes.Add(piece + " not shown from any turn");
+			act();
+			Frames(2);
+		}
+		if (!placed())
+			notes.Add(piece + " took nothing");
+	}
+
+	/// <summary>The wall, door or doorway placed on this edge, or null (the tool's preview of one is none).</summary>
+	static PropActor WallOn(WallPos wall) => Manager<PropManager>.Instance.WallAt(wall, WallTypes.All, PropState.PlacedStartedOrCompleted);
+
+	/// <summary>The prop of this type placed on the tile, or null (the tool's preview of one is none).</summary>
+	static PropActor Placed(TilePos tile, string type) =>
+		Manager<PropManager>.Instance.PropTypeAt(tile, Manager<PropManager>.Instance.GetPropType(type), PropState.PlacedStartedOrCompleted);
+
+	/// <summary>
+	/// A one-tile room at t built with the Build tab (the Debug tab's Place Complete on): the floor clicked, each wall
+	/// dragged corner to corner, the cell door clicked on the south wall, the roof clicked over the room. Each piece
+	/// is checked where the game keeps it, not by its preview under the mouse (which once passed for a roof).
+	/// </summary>
+	static void BuildCell(TilePos t)
+	{
+		notes.Clear();
+		var middle = new Vector3(t.x + 0.5f, t.y, t.z + 0.5f);
+		var select = Manager<SelectionManager>.Instance;
+		Tool("Build", "Floors", "Wooden Floor");
+		Put("floor", middle, () =>
+		{
+			TilePos under = TilePos.Invalid;
+			Vector3 exact = Vector3.zero;
+			return Reaches(middle) && select.SelectGroundTile(Input.mousePosition, ref under, ref exact) && under == t;
+		}, () => Click(0), () => Placed(t, "Wooden Floor") != null);
+
+		Tool("Build", "Walls", "Wooden Wall");
+		foreach (var side in new[] { WallPos.WallSlot.NegZ, WallPos.WallSlot.PosZ, WallPos.WallSlot.NegX, WallPos.WallSlot.PosX })
+		{
+			var wall = new WallPos(t, side);
+			Vector3 from = (Vector3)wall.corner1, to = (Vector3)wall.corner2;
+			Put("wall " + side, middle, () =>
+			{
+				CornerPos under = CornerPos.Invalid, end = CornerPos.Invalid;
+				return Reaches(from) && select.SelectGroundCorner(ref under) && (Vector3)under == from
+					&& Reaches(to) && select.SelectCorner(ref end, t.y) && (Vector3)end == to; // the level of a drag
+			}, () => Drag(from, to), () => WallOn(wall) != null);
+		}
+
+		Tool("Build", "Doors", "Cell Door");
+		var south = new WallPos(t, WallPos.WallSlot.NegZ);
+		var door = new Vector3(t.x + 0.5f, t.y + 0.5f, t.z);
+		Put("door", middle, () =>
+		{
+			var under = WallPos.Invalid;
+			return Reaches(door) && select.SelectWall(ref under, false, true) && under.wallTilePos == south.wallTilePos && under.wallYaw == south.wallYaw;
+		}, () => Click(0), () => WallOn(south)?.type.name == "Cell Door");
+
+		Tool("Build", "Roofs", "Thatch Roof");
+		var above = t + new TilePos(0, 1, 0);
+		var roof = (TilePropType)Manager<PropManager>.Instance.GetPropType("Thatch Roof");
+		Put("roof", middle, () =>
+		{
+			TilePos under = TilePos.Invalid;
+			Vector3 exact = Vector3.zero;
+			return Reaches(middle + Vector3.up) && select.SelectGroundTile(Input.mousePosition, ref under, ref exact, roof.CanOverhang) && under == above; // held up by the walls
+		}, () => Click(0), () => Placed(above, "Thatch Roof") != null);
+		Manager<ToolsManager>.Instance.DeactivateAll();
 	}
 
 	[Fact]
@@ -173,47 +295,15 @@ public class CombatCareTests : IClassFixture<FastWorld>
 		Press(Key.Escape);
 		Press(Key.Backquote);
 		Assert.True(PropManager.PlaceCompletedStructures);
-		Vector3 Corner(int dx, int dz) => new Vector3(t.x + dx, t.y, t.z + dz);
-		Tool("Build", "Floors", "Wooden Floor");
-		PointAt(new Vector3(t.x + 0.5f, t.y, t.z + 0.5f));
-		Frames(2);
-		Click(0);
-		Tool("Build", "Walls", "Wooden Wall");
-		for (int tries = 0; tries < 3 && Site(t).Count(p => p.type.name == "Wooden Wall") < 4; tries++) // again where a drag took nothing
-		{
-			Drag(Corner(0, 0), Corner(1, 0));
-			Drag(Corner(0, 1), Corner(1, 1));
-			Drag(Corner(0, 0), Corner(0, 1));
-			Drag(Corner(1, 0), Corner(1, 1));
-		}
-		Tool("Build", "Doors", "Cell Door");
-		foreach (float at in new[] { 0.6f, 0.4f, 0.8f, 0.2f }) // the south wall; again where something in front took the click
-		{
-			PointAt(new Vector3(t.x + 0.5f, t.y + at, t.z));
-			Frames(2);
-			Click(0);
-			Frames(2);
-			if (Site(t).Any(p => p.type.name == "Cell Door"))
-				break;
-		}
-		Tool("Build", "Roofs", "Thatch Roof");
-		foreach (float at in new[] { 0.5f, 0.3f, 0.7f, 0.2f, 0.8f }) // over the room, held up by its walls; again where a wall took the click
-		{
-			PointAt(new Vector3(t.x + at, t.y + 1, t.z + at));
-			Frames(2);
-			Click(0);
-			Frames(2);
-			if (Site(t).Any(p => p.type.name == "Thatch Roof"))
-				break;
-		}
-		Manager<ToolsManager>.Instance.DeactivateAll();
+		BuildCell(t);
 		Press(Key.Backquote);
 		Tool("Debug", "Props", "Place Complete");
 		Press(Key.Escape);
 		Press(Key.Backquote);
 		RoomActor room = null;
-		GameScene.RunUntil(() => (room = Manager<RoomManager>.Instance.GetRoomAt(t)) != null && room.indoors, 600); // walled, roofed, the door shut
-		Assert.True(room != null && room.indoors, "room " + room?.tileIndex.Count + " props " + string.Join(", ", Site(t).Select(p => p.type.name + " " + p.tilePos)));
+		GameScene.RunUntil(() => (room = Manager<RoomManager>.Instance.GetRoomAt(t)) != null && room.indoors, 1500); // walled, roofed, the door shut
+		Assert.True(room != null && room.indoors, "room " + room?.tileIndex.Count + " props " + string.Join(", ", Site(t).Select(p => p.type.name + " " + p.tilePos))
+			+ "; " + string.Join("; ", notes));
 		for (int clicks = 0; clicks < 6 && !Manager<SelectionManager>.Instance.selected.Contains(room.behavior); clicks++)
 		{
 			PointAt(new Vector3(t.x + 0.5f, t.y, t.z + 0.5f)); // again and again on the tile: the next thing on it
