@@ -280,7 +280,9 @@ public class CombatTests
 		{
 			Command before = Ruler.commands.command;
 			RightClick(fellow, entry);
-			Assert.True(Ruler.commands.command != null && Ruler.commands.command != before, entry + " issued nothing");
+			// A capture may be done within the frame: the ruler stands beside him after their talk, and a won Melee roll takes him at once.
+			bool captured = entry.StartsWith("Capture ") && fellow.pawn.title.type == PawnTitleType.Prisoner;
+			Assert.True(Ruler.commands.command != null && Ruler.commands.command != before || captured, entry + " issued nothing");
 			if (entry.StartsWith("Speak To "))
 			{
 				// The talk opens once the ruler reaches him; ended, the ruler is selected again for the next entry.
