@@ -147,7 +147,8 @@ public class CombatTests
 		string State(Character c) => $"{c.GetName()} at {c.pos} {c.commands.command?.GetType().Name}/{c.bodyVerbs.verb?.GetType().Name} health {c.stats.GetStatValue("Health")}";
 		Assert.True(raiders.All(c => c.downed || c.dead) || side.All(c => c.downed || c.dead), "no side down: " + string.Join("; ", side.Concat(raiders).Select(State)) + "; battles " + battles.Count);
 		Assert.True(melee, "no melee blow");
-		Assert.True(ranged && Arrows() < arrows, $"no shot: ranged verb {ranged}, arrows {arrows} -> {Arrows()}");
+		Assert.True(ranged && Arrows() < arrows, $"no shot: ranged verb {ranged}, arrows {arrows} -> {Arrows()}, after {frames} frames; bowman {State(bowman)}; "
+			+ string.Join("; ", side.Concat(raiders).Select(c => State(c) + (c.downed ? " downed" : ""))));
 	}
 
 	[Fact]
