@@ -147,7 +147,8 @@ public class CombatTests
 		string State(Character c) => $"{c.GetName()} at {c.pos} {c.commands.command?.GetType().Name}/{c.bodyVerbs.verb?.GetType().Name} health {c.stats.GetStatValue("Health")}";
 		Assert.True(raiders.All(c => c.downed || c.dead) || side.All(c => c.downed || c.dead), "no side down: " + string.Join("; ", side.Concat(raiders).Select(State)) + "; battles " + battles.Count);
 		Assert.True(melee, "no melee blow");
-		Assert.True(ranged && Arrows() < arrows, $"no shot: ranged verb {ranged}, arrows {arrows} -> {Arrows()}");
+		Assert.True(ranged && Arrows() < arrows, $"no shot: ranged verb {ranged}, arrows {arrows} -> {Arrows()}, after {frames} frames; bowman {State(bowman)}; "
+			+ string.Join("; ", side.Concat(raiders).Select(c => State(c) + (c.downed ? " downed" : ""))));
 	}
 
 	[Fact]
@@ -280,7 +281,9 @@ public class CombatTests
 		{
 			Command before = Ruler.commands.command;
 			RightClick(fellow, entry);
-			Assert.True(Ruler.commands.command != null && Ruler.commands.command != before, entry + " issued nothing");
+			// A capture may be done within the frame: the ruler stands beside him after their talk, and a won Melee roll takes him at once.
+			bool captured = entry.StartsWith("Capture ") && fellow.pawn.title.type == PawnTitleType.Prisoner;
+			Assert.True(Ruler.commands.command != null && Ruler.commands.command != before || captured, entry + " issued nothing");
 			if (entry.StartsWith("Speak To "))
 			{
 				// The talk opens once the ruler reaches him; ended, the ruler is selected again for the next entry.
