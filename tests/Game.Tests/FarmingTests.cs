@@ -389,11 +389,12 @@ public class FarmingTests : IClassFixture<FastWorld>
 		WaitAnswering(() => Total("Leather") > leather && !tannery.SlotFull(0), 3000, 1f); // a day a hide, then taken off its frame
 	}
 
-	[Fact(Skip = "passes alone (2 of 2) but failed in 5 of 5 class runs (2 of them in a game of its own): after the four days the winery is Complete with its Making Wine command alive (not destroyed, speed 4, no conversation holding time), yet no character takes the command up again to draw the wine off (FinishWineVerb) within 6000 frames; the ruler's people stood with no command; why the blocked command is not reassigned is not yet traced")]
+	[Fact]
 	public void AWineryTheCharactersBuildFermentsBerriesIntoWine()
 	{
 		var winery = Build<WineryPropActor>("Winery");
 		Spawn("Octoberberries", 5, FreeTiles(3).First());
+		Spawn("Travel Meals", 30, FreeTiles(3).First()); // food for the four days: the founders' 18 meals last about three, and starving characters lie resting, none left to draw the wine off
 		int wine = Total("Wine");
 		Select(winery);
 		Frames(2); // its window
