@@ -392,6 +392,22 @@ public class FarmingTests : IClassFixture<FastWorld>
 	[Fact]
 	public void AWineryTheCharactersBuildFermentsBerriesIntoWine()
 	{
+		var settings = Manager<SettingsManager>.Instance;
+		float raidChance = settings.GetGameFloatValue("Oct.Settings.Game.RaidChance");
+		settings.SetGameFloatValue("Oct.Settings.Game.RaidChance", 0f); // raiders turn away (Party, below 0.1): the rival's raid around the third day downed or killed the band during the four days
+		try
+		{
+			MakeWine();
+		}
+		finally
+		{
+			settings.SetGameFloatValue("Oct.Settings.Game.RaidChance", raidChance);
+		}
+	}
+
+	/// <summary>A winery built, berries put down, a Make Wine task added from its window; the characters fill it, and after four days draw the wine off.</summary>
+	void MakeWine()
+	{
 		var winery = Build<WineryPropActor>("Winery");
 		Spawn("Octoberberries", 5, FreeTiles(3).First());
 		Spawn("Travel Meals", 30, FreeTiles(3).First()); // food for the four days: the founders' 18 meals last about three, and starving characters lie resting, none left to draw the wine off
