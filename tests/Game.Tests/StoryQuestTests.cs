@@ -82,7 +82,7 @@ public class StoryQuestTests
 	/// Answers what holds time still meanwhile (a scene's choice takes its first answer, a line moves on with a click, a
 	/// feast's speech is finished), except the conversation of the one awaited.
 	/// </summary>
-	static void AnswerAsked(Pawn awaited = null)
+	internal static void AnswerAsked(Pawn awaited = null)
 	{
 		if (Conversations.inSpeech && Buttons("Finish Speech").FirstOrDefault(b => b.usable) is UIButtonBehavior finish)
 			finish.LeftClick();

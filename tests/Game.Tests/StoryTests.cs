@@ -70,8 +70,8 @@ public class StoryWorld
 [Collection("Game")]
 public class StoryWorldTests : IClassFixture<StoryWorld>
 {
-	readonly ManagerBehavior game;
-	public StoryWorldTests(StoryWorld world) => game = world.game;
+	public StoryWorldTests(StoryWorld world) { }
+	static ManagerBehavior game => ManagerBehavior.Instance;
 
 	static Kingdom Kingdom => Manager<KingdomManager>.Instance.playerKingdom;
 	static ConversationManager Conversations => Manager<ConversationManager>.Instance;
@@ -243,6 +243,7 @@ public class StoryWorldTests : IClassFixture<StoryWorld>
 	[Fact]
 	public void AFeastDrawnAtRandomRunsToItsEnd()
 	{
+		Start(); // a game of its own: a feast the draws of the tests before brought may have come and gone, and the next waits its turn
 		var feast = DrawUntil<FeastMoment>();
 		Assert.Same(Kingdom.ruler, feast.host);
 		Press(Key.F4);
@@ -252,16 +253,20 @@ public class StoryWorldTests : IClassFixture<StoryWorld>
 		var mage = Manager<MomentManager>.Instance.MomentOfType<MagicianMoment>();
 		if (mage != null)
 		{
-			Wait(() => mage.discovered, 600);
+			Wait(() => { StoryQuestTests.AnswerAsked(); return mage.discovered; }, 600);
 			foreach (var ally in mage.participants.Where(c => c.enlisted))
 			{
-				Assert.True(TryPointAt(ally));
+				for (int tries = 0; !TryPointAt(ally); tries++) // hidden where it stands: a moment later it has moved
+				{
+					Assert.True(tries < 20, "nothing of the mage shows");
+					Frames(30);
+				}
 				Click(0);
 				Press(Key.G);
 				Press(Key.Escape);
 			}
 		}
-		Wait(() => feast.ended, 3000);
+		Wait(() => { StoryQuestTests.AnswerAsked(); return feast.ended; }, 3000); // what is asked meanwhile answered (a scene holds time), the speech it calls for finished
 		Assert.True(feast.hadSpeech);
 		Assert.False(Conversations.inSpeech);
 		Assert.NotSame(feast, Manager<MomentManager>.Instance.MomentOfType<FeastMoment>()); // (the daily draw may begin another)
