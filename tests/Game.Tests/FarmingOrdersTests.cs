@@ -72,4 +72,110 @@ public class FarmingOrdersTests : IClassFixture<FastWorld>
 		Deselect();
 		WaitAnswering(() => Total("Octoberberries") > berries, 3000);
 	}
+
+	/// <summary>A right click on the actor (nothing selected: its context functions) until the popup offers the entry, then a click on it.</summary>
+	static void RightClick(Actor actor, string caption)
+	{
+		UIButtonBehavior Entry() => ManagerBehavior.Instance.canvas.GetComponentsInChildren<UIButtonBehavior>().FirstOrDefault(b => !b.IsHidden() && b.GetText() == caption);
+		for (int clicks = 0; clicks < 4 && Entry() == null; clicks++)
+		{
+			PointAt(actor);
+			Click(1);
+			GameScene.RunUntil(() => Entry() != null, 15);
+		}
+		Assert.True(Entry() != null, caption + " not offered");
+		Entry().LeftClick();
+		Frames();
+	}
+
+	static List<Character> Characters()
+	{
+		var all = new List<Character>();
+		Manager<CharacterManager>.Instance.VisitCharacters(c => all.Add(c), true, true);
+		return all;
+	}
+
+	/// <summary>
+	/// One of the type spawned by the Debug tab's Characters, Spawn and the kind (Hostile, Kingdom) on free ground a few
+	/// tiles from the ruler (the Debug tab opened with its key, shut again after).
+	/// </summary>
+	static Character DebugSpawn(string kind, string type)
+	{
+		Deselect();
+		var before = Characters();
+		if (!Manager<FlowManager>.Instance.IsGateOpen("Oct.Flow.Debug"))
+			Press(Key.Backquote);
+		Tool("Debug", "Characters", "Spawn", kind, type);
+		foreach (var t in Enumerable.Range(4, 8).SelectMany(d => FreeGround(Ruler, d)))
+		{
+			PointAt(t);
+			Click(0);
+			if (Characters().Except(before).Any())
+				break;
+		}
+		Manager<ToolsManager>.Instance.DeactivateAll();
+		Press(Key.Backquote);
+		return Characters().Except(before).Single();
+	}
+
+	/// <summary>
+	/// A hostile raider spawned from the Debug tab near the ruler and killed there with the context function Debug: Kill
+	/// (the Debug tab's Characters, Toggle Debug offers it; his corpse left once he has fallen), the game paused
+	/// meanwhile so he stays where he came.
+	/// </summary>
+	static Character DeadRaider()
+	{
+		if (!Manager<CharacterManager>.Instance.debugEnabled)
+		{
+			if (!Manager<FlowManager>.Instance.IsGateOpen("Oct.Flow.Debug"))
+				Press(Key.Backquote);
+			Tool("Debug", "Characters", "Toggle Debug");
+			Manager<ToolsManager>.Instance.DeactivateAll();
+			Press(Key.Backquote);
+		}
+		var raider = DebugSpawn("Hostile", "Human");
+		if (Manager<TimeManager>.Instance.currentSpeed != 0)
+			Press(Key.Space);
+		RightClick(raider, "Debug: Kill");
+		Assert.True(raider.dead);
+		WaitAnswering(() => raider.corpseItem?.inActor != null, 600);
+		return raider;
+	}
+
+	[Fact]
+	public void ADeadRaiderToldToBeLootedHasHisBelongingsTaken()
+	{
+		var raider = DeadRaider();
+		var belongings = raider.inventory.items.ToList();
+		Assert.NotEmpty(belongings);
+		Select(raider); // his body, where the corpse lies
+		CommandButton("Loot").LeftClick();
+		Frames();
+		Assert.NotNull(raider.lootCommand);
+		Deselect();
+		WaitAnswering(() => raider.inventory.items.Count == 0, 3000);
+		Assert.All(belongings, item => Assert.False(item.inInventory?.actor == raider));
+	}
+
+	[Fact]
+	public void ACorpseToldToBeBuriedIsCarriedIntoAGraveTheCharactersDug()
+	{
+		var tiles = Enumerable.Range(3, 10).SelectMany(r => FreeGround(Ruler, r)).Where(t => world.taken.Add(t)).Take(2).ToArray();
+		Spawn("Wood", 1, tiles[1]);
+		Tool("Build", "Burial", "Grave");
+		PointAt(tiles[0]);
+		Frames(2);
+		Click(0);
+		Manager<ToolsManager>.Instance.DeactivateAll();
+		var grave = (GravePropActor)PropAt(tiles[0], "Grave");
+		WaitAnswering(() => grave.buildComplete, 3000);
+
+		var raider = DeadRaider();
+		Select(raider); // his body, where the corpse lies
+		CommandButton("Bury").LeftClick();
+		Frames();
+		Assert.NotNull(raider.buryCommand);
+		Deselect();
+		WaitAnswering(() => grave.corpse == raider.corpseItem, 3000);
+	}
 }
