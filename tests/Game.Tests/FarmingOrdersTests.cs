@@ -45,14 +45,22 @@ public class FarmingOrdersTests : IClassFixture<FastWorld>
 	static UIIconButtonBehavior CommandButton(string caption) =>
 		ManagerBehavior.Instance.canvas.GetComponentsInChildren<UIIconButtonBehavior>().FirstOrDefault(b => !b.IsHidden() && b.GetText() == caption);
 
-	/// <summary>Play.Run at the fastest speed, answering the conversations the story brings meanwhile (each holds time still) with their first answer.</summary>
-	static void WaitAnswering(Func<bool> done, int frames) =>
-		Run(Key.F4, () =>
+	/// <summary>
+	/// Play.Wait at the fastest speed, pressed again when raiders pause the game (as Play.Run), answering the conversations
+	/// the story brings meanwhile (each holds time still) with their first answer; frames of deltaTime (longer for long work).
+	/// </summary>
+	static void WaitAnswering(Func<bool> done, int frames, float deltaTime = 1f / 30f)
+	{
+		Press(Key.F4);
+		Wait(() =>
 		{
+			if (Manager<TimeManager>.Instance.currentSpeed == 0)
+				Press(Key.F4);
 			Manager<UIManager>.Instance.sceneStack.OfType<UIScriptableConversationScene>().FirstOrDefault()?.GetComponentsInChildren<UIButtonBehavior>()
 				.FirstOrDefault(b => !b.IsHidden() && !string.IsNullOrEmpty(b.GetText()))?.LeftClick();
 			return done();
-		}, frames);
+		}, frames, deltaTime);
+	}
 
 	/// <summary>Whether the ruler can walk up beside the tile.</summary>
 	static bool NextToReachable(TilePos t) =>
@@ -176,6 +184,41 @@ public class FarmingOrdersTests : IClassFixture<FastWorld>
 		Frames();
 		Assert.NotNull(raider.buryCommand);
 		Deselect();
-		WaitAnswering(() => grave.corpse == raider.corpseItem, 3000);
+		WaitAnswering(() => grave.corpse == raider.corpseItem, 3000, 1f / 6f); // by the nurse, once free
+	}
+
+	/// <summary>The Milk command's issue button: the one in the selection window's row named Milk (the row of how much milk there is has none).</summary>
+	static UIIconButtonBehavior MilkButton() =>
+		ManagerBehavior.Instance.canvas.GetComponentsInChildren<UILabelBehavior>().Where(l => l.GetText() == "Milk")
+			.SelectMany(l => l.transform.parent.GetComponentsInChildren<UIIconButtonBehavior>()).FirstOrDefault();
+
+	[Fact]
+	public void AWildGoatGivenTheTameOrderIsTamedIntoThePlayersOwn()
+	{
+		Deselect();
+		var goat = DebugSpawn("Hostile", "Goat"); // an animal comes wild
+		Assert.Null(goat.faction);
+		Select(goat);
+		CommandButton("Tame").LeftClick();
+		Frames();
+		Assert.NotNull(goat.tameCommand);
+		Deselect();
+		WaitAnswering(() => goat.faction == Manager<FactionManager>.Instance.playerFaction, 4000, 1f / 6f); // roll by roll, about a thousand of these frames
+	}
+
+	[Fact]
+	public void AGoatOfThePlayersToldToBeMilkedGivesMilk()
+	{
+		Deselect();
+		var goat = DebugSpawn("Kingdom", "Goat"); // one of the player's own
+		Assert.Same(Manager<FactionManager>.Instance.playerFaction, goat.faction);
+		int milk = Total("Milk");
+		WaitAnswering(() => goat.stats.GetStatValue("Milk") >= 5, 3000, 1f / 6f); // five built up (ten a day)
+		Select(goat);
+		MilkButton().LeftClick();
+		Frames();
+		Assert.NotNull(goat.milkCommand);
+		Deselect();
+		WaitAnswering(() => Total("Milk") > milk, 3000, 1f / 6f);
 	}
 }
