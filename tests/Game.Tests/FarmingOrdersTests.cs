@@ -221,4 +221,80 @@ public class FarmingOrdersTests : IClassFixture<FastWorld>
 		Deselect();
 		WaitAnswering(() => Total("Milk") > milk, 3000, 1f / 6f);
 	}
+
+	/// <summary>Free ground tiles (Play.FreeGround) three or more tiles from the ruler that no test took; each is marked taken.</summary>
+	IEnumerable<TilePos> FreeTiles() => Enumerable.Range(3, 10).SelectMany(r => FreeGround(Ruler, r)).Where(t => world.taken.Add(t));
+
+	/// <summary>
+	/// A workbench placed from the Build tab's Workshops with its wood dropped beside it and built by the characters, then
+	/// selected, a Wooden Bowl task added (Add Task) and its rule switched from Quantity to the one named (its button,
+	/// then the popup's option); the task's details stay open.
+	/// </summary>
+	CraftItemCommand BowlTask(string rule)
+	{
+		var tiles = FreeTiles().Take(2).ToArray();
+		Spawn("Wood", 2, tiles[1]);
+		Tool("Build", "Workshops", "Workbench");
+		PointAt(tiles[0]);
+		Frames(2);
+		Click(0);
+		Manager<ToolsManager>.Instance.DeactivateAll();
+		var bench = (WorkbenchPropActor)PropAt(tiles[0], "Workbench");
+		WaitAnswering(() => bench.buildComplete, 3000);
+		Select(bench);
+		Frames(2); // its window
+		Buttons("Add Task").First().LeftClick();
+		Frames();
+		Buttons("Wooden Bowl").First().LeftClick(); // queued, its details shown
+		Frames();
+		var job = (CraftItemCommand)bench.commands.Single();
+		ManagerBehavior.Instance.canvas.GetComponentInChildren<UIWorkbenchJobRuleWindowContents>().ruleButton.LeftClick();
+		Frames();
+		Buttons(rule).Last().LeftClick();
+		Frames();
+		return job;
+	}
+
+	[Fact]
+	public void AWorkbenchTaskSetToMaintainKeepsItsCountOfBowls()
+	{
+		var job = BowlTask("Maintain");
+		var maintain = Assert.IsType<MaintainProductionRule>(job.rule);
+		int goal = Total("Wooden Bowl") + 2;
+		var rule = ManagerBehavior.Instance.canvas.GetComponentInChildren<UIMaintainWorkbenchJobRuleWindowContents>();
+		while (maintain.minimum < goal)
+		{
+			rule.GetComponentsInChildren<UIIconButtonBehavior>()[1].LeftClick(); // the minimum's plus
+			Frames();
+		}
+		Buttons("Close").Last().LeftClick();
+		Deselect();
+		Spawn("Wood", 3, FreeTiles().First()); // one more than it needs
+		WaitAnswering(() => Total("Wooden Bowl") >= goal, 4000);
+		Frames(300);
+		Assert.True(goal == Total("Wooden Bowl"), Total("Wooden Bowl") + " bowls for " + goal + ": " + string.Join(", ", Manager<ItemManager>.Instance.items.Where(i => i.type.definition.GetName() == "Wooden Bowl")
+			.Select(i => (i.partial ? "partial " : "") + (i.inActor != null ? "lying" : i.inInventory?.actor?.GetName())))); // no more made while the count is kept
+		Assert.False(job.destroyed); // the task stays, to make more should the count fall
+	}
+
+	[Fact]
+	public void AWorkbenchTaskSetToInfiniteGoesOnMakingBowlsUntilRemoved()
+	{
+		var job = BowlTask("Infinite");
+		Assert.IsType<InfiniteProductionRule>(job.rule);
+		Buttons("Close").Last().LeftClick();
+		Deselect();
+		int bowls = Total("Wooden Bowl");
+		Spawn("Wood", 3, FreeTiles().First());
+		WaitAnswering(() => Total("Wooden Bowl") >= bowls + 3, 6000); // one after another, past any quantity set
+		Assert.False(job.destroyed);
+		Select(job.workbench);
+		Frames(2);
+		ManagerBehavior.Instance.canvas.GetComponentsInChildren<UIItemIconBehavior>().First(i => i.obj == job).LeftClick(); // its details
+		Frames();
+		Buttons("Remove").Last().LeftClick();
+		Frames();
+		Assert.True(job.destroyed);
+		Deselect();
+	}
 }
