@@ -104,6 +104,22 @@ public class FarmingOrdersTests : IClassFixture<FastWorld>
 	}
 
 	/// <summary>
+	/// The Debug tab shown or hidden with its key, pressed again a moment later (answering a conversation meanwhile) where a
+	/// press went unheard.
+	/// </summary>
+	static void DebugTab(bool shown)
+	{
+		for (int tries = 0; tries < 10 && Manager<FlowManager>.Instance.IsGateOpen("Oct.Flow.Debug") != shown; tries++)
+		{
+			Press(Key.Backquote);
+			int frames = 0;
+			if (Manager<FlowManager>.Instance.IsGateOpen("Oct.Flow.Debug") != shown)
+				WaitAnswering(() => ++frames == 15, 30);
+		}
+		Assert.Equal(shown, Manager<FlowManager>.Instance.IsGateOpen("Oct.Flow.Debug"));
+	}
+
+	/// <summary>
 	/// One of the type spawned by the Debug tab's Characters, Spawn and the kind (Hostile, Kingdom) on free ground a few
 	/// tiles from the ruler (the Debug tab opened with its key, shut again after).
 	/// </summary>
@@ -111,8 +127,7 @@ public class FarmingOrdersTests : IClassFixture<FastWorld>
 	{
 		Deselect();
 		var before = Characters();
-		if (!Manager<FlowManager>.Instance.IsGateOpen("Oct.Flow.Debug"))
-			Press(Key.Backquote);
+		DebugTab(true);
 		Tool("Debug", "Characters", "Spawn", kind, type);
 		foreach (var t in Enumerable.Range(4, 8).SelectMany(d => FreeGround(Ruler, d)))
 		{
@@ -122,7 +137,7 @@ public class FarmingOrdersTests : IClassFixture<FastWorld>
 				break;
 		}
 		Manager<ToolsManager>.Instance.DeactivateAll();
-		Press(Key.Backquote);
+		DebugTab(false);
 		return Characters().Except(before).Single();
 	}
 
@@ -135,11 +150,10 @@ public class FarmingOrdersTests : IClassFixture<FastWorld>
 	{
 		if (!Manager<CharacterManager>.Instance.debugEnabled)
 		{
-			if (!Manager<FlowManager>.Instance.IsGateOpen("Oct.Flow.Debug"))
-				Press(Key.Backquote);
+			DebugTab(true);
 			Tool("Debug", "Characters", "Toggle Debug");
 			Manager<ToolsManager>.Instance.DeactivateAll();
-			Press(Key.Backquote);
+			DebugTab(false);
 		}
 		var raider = DebugSpawn("Hostile", "Human");
 		if (Manager<TimeManager>.Instance.currentSpeed != 0)
@@ -214,7 +228,12 @@ public class FarmingOrdersTests : IClassFixture<FastWorld>
 		Assert.Same(Manager<FactionManager>.Instance.playerFaction, goat.faction);
 		int milk = Total("Milk");
 		WaitAnswering(() => goat.stats.GetStatValue("Milk") >= 5, 3000, 1f / 6f); // five built up (ten a day)
-		Select(goat);
+		for (int tries = 0; tries < 5 && MilkButton() == null; tries++)
+		{
+			Select(goat);
+			GameScene.RunUntil(() => MilkButton() != null, 15); // its window, shown
+		}
+		Assert.True(MilkButton() != null, "no Milk button; selected: " + string.Join(", ", Manager<SelectionManager>.Instance.selected.Select(b => b.actor?.GetName())));
 		MilkButton().LeftClick();
 		Frames();
 		Assert.NotNull(goat.milkCommand);
@@ -255,6 +274,19 @@ public class FarmingOrdersTests : IClassFixture<FastWorld>
 		return job;
 	}
 
+	/// <summary>The task removed from its workbench: the bench selected, the task's icon in its queue clicked (its details), Remove.</summary>
+	static void RemoveTask(CraftItemCommand job)
+	{
+		Select(job.workbench);
+		Frames(2);
+		ManagerBehavior.Instance.canvas.GetComponentsInChildren<UIItemIconBehavior>().First(i => i.obj == job).LeftClick(); // its details
+		Frames();
+		Buttons("Remove").Last().LeftClick();
+		Frames();
+		Assert.True(job.destroyed);
+		Deselect();
+	}
+
 	[Fact]
 	public void AWorkbenchTaskSetToMaintainKeepsItsCountOfBowls()
 	{
@@ -269,12 +301,19 @@ public class FarmingOrdersTests : IClassFixture<FastWorld>
 		}
 		Buttons("Close").Last().LeftClick();
 		Deselect();
-		Spawn("Wood", 3, FreeTiles().First()); // one more than it needs
-		WaitAnswering(() => Total("Wooden Bowl") >= goal, 4000);
-		Frames(300);
-		Assert.True(goal == Total("Wooden Bowl"), Total("Wooden Bowl") + " bowls for " + goal + ": " + string.Join(", ", Manager<ItemManager>.Instance.items.Where(i => i.type.definition.GetName() == "Wooden Bowl")
-			.Select(i => (i.partial ? "partial " : "") + (i.inActor != null ? "lying" : i.inInventory?.actor?.GetName())))); // no more made while the count is kept
-		Assert.False(job.destroyed); // the task stays, to make more should the count fall
+		try
+		{
+			Spawn("Wood", 3, FreeTiles().First()); // one more than it needs
+			WaitAnswering(() => Total("Wooden Bowl") >= goal, 4000, 1f / 6f);
+			Frames(300);
+			Assert.True(goal == Total("Wooden Bowl"), Total("Wooden Bowl") + " bowls for " + goal + ": " + string.Join(", ", Manager<ItemManager>.Instance.items.Where(i => i.type.definition.GetName() == "Wooden Bowl")
+				.Select(i => (i.partial ? "partial " : "") + (i.inActor != null ? "lying" : i.inInventory?.actor?.GetName())))); // no more made while the count is kept
+			Assert.False(job.destroyed); // the task stays, to make more should the count fall
+		}
+		finally
+		{
+			RemoveTask(job); // (else it would take the wood the other tests drop)
+		}
 	}
 
 	[Fact]
@@ -285,16 +324,15 @@ public class FarmingOrdersTests : IClassFixture<FastWorld>
 		Buttons("Close").Last().LeftClick();
 		Deselect();
 		int bowls = Total("Wooden Bowl");
-		Spawn("Wood", 3, FreeTiles().First());
-		WaitAnswering(() => Total("Wooden Bowl") >= bowls + 3, 6000); // one after another, past any quantity set
-		Assert.False(job.destroyed);
-		Select(job.workbench);
-		Frames(2);
-		ManagerBehavior.Instance.canvas.GetComponentsInChildren<UIItemIconBehavior>().First(i => i.obj == job).LeftClick(); // its details
-		Frames();
-		Buttons("Remove").Last().LeftClick();
-		Frames();
-		Assert.True(job.destroyed);
-		Deselect();
+		Spawn("Wood", 5, FreeTiles().First());
+		try
+		{
+			WaitAnswering(() => Total("Wooden Bowl") >= bowls + 3, 4000, 1f / 6f); // one after another, past any quantity set
+			Assert.False(job.destroyed);
+		}
+		finally
+		{
+			RemoveTask(job); // (else it goes on taking the wood the other tests drop)
+		}
 	}
 }
