@@ -78,6 +78,25 @@ public class StoryQuestTests
 		finally { StoryWorldTests.ToggleLudicrous(); }
 	}
 
+	[Fact]
+	public void TheRulerDeadTheHeirRulesAndTheSuccessionIsTold()
+	{
+		// Debug tab, Characters, Toggle Debug: the ruler's context menu offers Debug: Kill.
+		Start();
+		var old = Kingdom.ruler;
+		if (!Manager<CharacterManager>.Instance.debugEnabled) StoryWorldTests.Debug("Characters", "Toggle Debug");
+		for (int i = 0; i < 3 && Manager<ToolsManager>.Instance.root.activeChild != null; i++) Press(Key.Escape);
+		StoryWorldTests.RightClickEntry(old.character, "Debug: Kill").LeftClick();
+		Assert.True(old.character.dead);
+
+		// Some seconds later a noble of the household rules, and the player is told (a scene a click moves on).
+		Press(Key.F4);
+		Wait(() => Conversations.scriptableInstance?.conversation.caption == "Succession", 3000);
+		Assert.NotSame(old, Kingdom.ruler);
+		Assert.False(Kingdom.ruler.character.dead);
+		Wait(() => { AnswerAsked(); return Conversations.scriptableInstance == null; }, 600);
+	}
+
 	/// <summary>
 	/// Answers what holds time still meanwhile (a scene's choice takes its first answer, a line moves on with a click, a
 	/// feast's speech is finished), except the conversation of the one awaited.

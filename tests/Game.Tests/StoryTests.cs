@@ -86,7 +86,7 @@ public class StoryWorldTests : IClassFixture<StoryWorld>
 	}
 
 	/// <summary>Right-clicks the character (it may be walking: tried again a few times) and returns the context menu's entry.</summary>
-	static UIButtonBehavior RightClickEntry(Character character, string entry)
+	internal static UIButtonBehavior RightClickEntry(Character character, string entry)
 	{
 		for (int i = 0; i < 5; i++)
 		{
