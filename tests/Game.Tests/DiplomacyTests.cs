@@ -329,7 +329,7 @@ public class DiplomacyTests : IClassFixture<DiplomacyWorld>
 	{
 		EnvoyQuest envoy = null;
 		DiplomacyPlay.Pass(() => (envoy = Manager<KingdomManager>.Instance.parties.Select(p => p.quest).OfType<EnvoyQuest>()
-			.FirstOrDefault(q => q.discovered && q.outcome == null && q.to.kingdom == DiplomacyPlay.Player)) != null, 6000); // each kingdom at peace sends its envoys on about one day in four
+			.FirstOrDefault(q => q.discovered && q.outcome == null && q.to.kingdom == DiplomacyPlay.Player)) != null, 1500);
 		Assert.Contains(envoy.executor.members, m => !m.character.offMap);
 		Pawn theirs = envoy.from.ruler, ours = DiplomacyPlay.Player.ruler;
 		float before = theirs.GetOpinionValue(ours);
