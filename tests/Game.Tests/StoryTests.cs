@@ -306,7 +306,7 @@ public class StoryPeaceTests
 {
 	static Kingdom Kingdom => Manager<KingdomManager>.Instance.playerKingdom;
 
-	[Fact(Skip = "fails on some maps (3 of 4 runs in one try, 2 of 6 in another): every day the other nine kingdoms' envoys are sent to the player's home with the envoys of peace (the daily diplomacy draws the player for each), and on those maps they arrive first; a probe at Party.Tick saw the peace envoys turned away on each of 7 days with present = 6 (3 members hold 6: Party.Tick refuses envoys when those present plus the party exceed twice the members, a meant rule), so sending away other envoys once seen, answering petitions and waiting for the peace envoys sent again did not get them seen; no slip found in the sending or turning away")]
+	[Fact(Skip = "fails on some maps (3 of 4 runs in one try, 2 of 6 in another): every day the other nine kingdoms' envoys are sent to the player's home with the envoys of peace (the daily diplomacy draws the player for each), and on those maps they arrive first; a probe at Party.Tick saw the peace envoys turned away on each of 7 days with present = 6 (3 members hold 6: Party.Tick refuses envoys when those present plus the party exceed twice the members, a meant rule), so sending away other envoys once seen, answering petitions and waiting for the peace envoys sent again did not get them seen; a RandomChance draw condition on Oct.Diplomacy.Envoy (one day in four) let it pass 5 of 5, but then envoys and visitors came too seldom for DiplomacyTests' envoy, trade and rent tests, so it was taken back")]
 	public void EnvoysOfPeaceFromAKingdomAtWarAreAnsweredAndGoHome()
 	{
 		Start();
