@@ -5,6 +5,7 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
 using static Play;
+using static FarmingTests;
 
 /// <summary>
 /// Work orders on the wild, the dead and the tame, and a workbench's order rules, played as a user does: the order
@@ -19,25 +20,10 @@ public class FarmingOrdersTests : IClassFixture<FastWorld>
 
 	static Character Ruler => Manager<KingdomManager>.Instance.playerKingdom.ruler.character;
 
-	/// <summary>How many whole items of the name there are anywhere (on the ground, carried, in props).</summary>
-	static int Total(string item) => Manager<ItemManager>.Instance.items.Where(i => i.type.definition.GetName() == item && !i.partial).Sum(Count);
-
-	/// <summary>Escape, when something is selected: it drops the selection (with nothing selected it opens the menu).</summary>
-	static void Deselect()
-	{
-		if (Manager<SelectionManager>.Instance.selected.Count > 0)
-			Press(Key.Escape);
-	}
-
 	/// <summary>A marquee around the actor until it is what is selected (a character standing over it is picked first).</summary>
 	static void Select(Actor actor)
 	{
-		for (int i = 0; i < 10 && !Manager<SelectionManager>.Instance.selected.Contains(actor.behavior); i++)
-		{
-			Deselect();
-			Frames(30);
-			FarmingTests.BoxSelect(actor);
-		}
+		FarmingTests.Select(actor);
 		Assert.Contains(actor.behavior, Manager<SelectionManager>.Instance.selected);
 	}
 
@@ -52,14 +38,7 @@ public class FarmingOrdersTests : IClassFixture<FastWorld>
 	static void WaitAnswering(Func<bool> done, int frames, float deltaTime = 1f / 30f)
 	{
 		Press(Key.F4);
-		Wait(() =>
-		{
-			if (Manager<TimeManager>.Instance.currentSpeed == 0)
-				Press(Key.F4);
-			Manager<UIManager>.Instance.sceneStack.OfType<UIScriptableConversationScene>().FirstOrDefault()?.GetComponentsInChildren<UIButtonBehavior>()
-				.FirstOrDefault(b => !b.IsHidden() && !string.IsNullOrEmpty(b.GetText()))?.LeftClick();
-			return done();
-		}, frames, deltaTime);
+		FarmingTests.WaitAnswering(done, frames, deltaTime);
 	}
 
 	/// <summary>Whether the ruler can walk up beside the tile.</summary>
@@ -94,13 +73,6 @@ public class FarmingOrdersTests : IClassFixture<FastWorld>
 		Assert.True(Entry() != null, caption + " not offered");
 		Entry().LeftClick();
 		Frames();
-	}
-
-	static List<Character> Characters()
-	{
-		var all = new List<Character>();
-		Manager<CharacterManager>.Instance.VisitCharacters(c => all.Add(c), true, true);
-		return all;
 	}
 
 	/// <summary>

@@ -34,7 +34,7 @@ public class FarmingTests : IClassFixture<FastWorld>
 	bool Free(TilePos t) => !world.taken.Contains(t) && IsFreeGround(Ruler, t);
 
 	/// <summary>How many whole items of the name there are anywhere (on the ground, carried, in props).</summary>
-	static int Total(string item) => Manager<ItemManager>.Instance.items.Where(i => i.type.definition.GetName() == item && !i.partial).Sum(Count);
+	internal static int Total(string item) => Manager<ItemManager>.Instance.items.Where(i => i.type.definition.GetName() == item && !i.partial).Sum(Count);
 
 	/// <summary>Places the prop from the Build tab's Workshops on the first tile, with its wood dropped on the second, and waits until the characters have built it.</summary>
 	T Build<T>(string type) where T : PropActor
@@ -75,14 +75,14 @@ public class FarmingTests : IClassFixture<FastWorld>
 	}
 
 	/// <summary>Escape, when something is selected: it drops the selection (with nothing selected it opens the menu).</summary>
-	static void Deselect()
+	internal static void Deselect()
 	{
 		if (Manager<SelectionManager>.Instance.selected.Count > 0)
 			Press(Key.Escape);
 	}
 
 	/// <summary>Play.Wait, answering the conversations the story brings meanwhile (each holds time still until answered) with their first answer, and pressing the fastest speed again when raiders pause the game (as Play.Run).</summary>
-	static void WaitAnswering(Func<bool> done, int frames, float deltaTime)
+	internal static void WaitAnswering(Func<bool> done, int frames, float deltaTime)
 	{
 		Wait(() =>
 		{
@@ -113,7 +113,7 @@ public class FarmingTests : IClassFixture<FastWorld>
 		}
 	}
 
-	static List<Character> Characters()
+	internal static List<Character> Characters()
 	{
 		var all = new List<Character>();
 		Manager<CharacterManager>.Instance.VisitCharacters(c => all.Add(c), true, true);

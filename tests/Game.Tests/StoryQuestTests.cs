@@ -56,7 +56,7 @@ public class StoryQuestTests
 			// Seen at home, they ask for refuge (the petition opens their conversation): the ruler takes them in, and
 			// their walk ends.
 			Run(Key.F4, () => { AnswerAsked(fled); return Conversations.importantConversations.Any(c => c.pawn == fled); }, 6000);
-			Choose(Conversations.importantConversations.Single(c => c.pawn == fled), "Take them in");
+			StoryWorldTests.Choose(Conversations.importantConversations.Single(c => c.pawn == fled), "Take them in");
 			Assert.Same(Kingdom, fled.title.kingdom);
 			Assert.Null(walk.executor);
 
@@ -66,7 +66,7 @@ public class StoryQuestTests
 			var pursuers = escapee.pursuingParty;
 			var pursuit = Assert.IsType<MomentQuest>(pursuers.quest);
 			Run(Key.F4, () => { AnswerAsked(pursuers.leader); return Conversations.importantConversations.Any(c => c.pawn.party == pursuers); }, 6000);
-			Choose(Conversations.importantConversations.First(c => c.pawn.party == pursuers), "Send them away");
+			StoryWorldTests.Choose(Conversations.importantConversations.First(c => c.pawn.party == pursuers), "Send them away");
 			Wait(() => escapee.ended, 300);
 			Assert.Null(pursuit.executor);
 			Wait(() => pursuers.quest is GoHomeQuest, 300);
@@ -112,19 +112,5 @@ public class StoryQuestTests
 			Buttons(choice.options[0].caption).FirstOrDefault(b => b.usable)?.LeftClick();
 		else if (Time.frameCount % 10 == 0)
 			asked.scriptableScene?.LeftClick();
-	}
-
-	/// <summary>Gives the answer in the open conversation of the one asking.</summary>
-	static void Choose(ImportantConversation asking, string answer)
-	{
-		// Their line first: a click on the scene moves on once it is written out.
-		Wait(() =>
-		{
-			if (Buttons(answer).Length == 0 && Time.frameCount % 10 == 0) Conversations.scriptableInstance?.scriptableScene?.LeftClick();
-			return Buttons(answer).Length > 0;
-		}, 600);
-		Wait(() => Buttons(answer).Any(b => b.usable), 30);
-		Buttons(answer).Single().LeftClick();
-		Wait(() => asking.destroyed, 300);
 	}
 }

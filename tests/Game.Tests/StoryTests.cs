@@ -285,7 +285,7 @@ public class StoryWorldTests : IClassFixture<StoryWorld>
 	}
 
 	/// <summary>Gives the answer in the open conversation of the one asking.</summary>
-	static void Choose(ImportantConversation asking, string answer)
+	internal static void Choose(ImportantConversation asking, string answer)
 	{
 		// Their line first: a click on the scene moves on once it is written out.
 		Wait(() =>
