@@ -91,6 +91,10 @@ public class SaveLoadTests : IDisposable
 		Manager<PropManager>.Instance.VisitPropsAt(p => loaded = p, stool.tilePos);
 		Assert.Equal("Stool", loaded?.type.name);
 		Assert.NotSame(stool, loaded);
+		// Generated item types (each crateable prop's crate) are re-linked on load, none made twice.
+		var items = Manager<ItemManager>.Instance;
+		Assert.All(items.generatedTypes, t => Assert.Contains(t, items.types));
+		Assert.Same(items.generatedTypes.Single(t => t.name == "Stool Crate"), loaded.type.crateType);
 		Assert.Equal(0.8f, settings.GetGameFloatValue("Oct.Settings.Game.RaidChance"));
 	}
 
