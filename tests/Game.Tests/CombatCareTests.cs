@@ -102,7 +102,8 @@ public class CombatCareTests : IClassFixture<FastWorld>
 	[Fact]
 	public void ADownedFellowIsTreatedAndFedByTheNurse()
 	{
-		Spawn("Travel Meals", 2, FreeGround(Ruler, 2).First(t => Manager<PathingManager>.Instance.IsWalkableAndReachable(Ruler, t)));
+		// The meals go on the nearest free ground the ruler reaches (the ring two tiles out had none on one map).
+		Spawn("Travel Meals", 2, Enumerable.Range(2, 19).SelectMany(d => FreeGround(Ruler, d)).First());
 		var fellow = DownedFellow("Nursing");
 		var treat = fellow.factionTreatWoundsCommand;
 		Assert.NotNull(treat);
