@@ -8,8 +8,8 @@ using static Play;
 using static FarmingTests;
 
 /// <summary>
-/// Work orders on the wild, the dead and the tame, and a workbench's order rules, played as a user does: the order
-/// given from the selection's buttons or a right-click's popup, the characters doing the work themselves.
+/// Work orders on the wild, the dead and the tame, played as a user does: the order given from the selection's buttons
+/// or a right-click's popup, the characters doing the work themselves (a workbench's order rules: FarmingWorkbenchRulesTests).
 /// </summary>
 [Collection("Game")]
 public class FarmingOrdersTests : IClassFixture<FastWorld>
@@ -219,100 +219,5 @@ public class FarmingOrdersTests : IClassFixture<FastWorld>
 		Assert.NotNull(goat.milkCommand);
 		Deselect();
 		WaitAnswering(() => Total("Milk") > milk, 3000, 1f / 6f);
-	}
-
-	/// <summary>Free ground tiles (Play.FreeGround) three or more tiles from the ruler that no test took; each is marked taken.</summary>
-	IEnumerable<TilePos> FreeTiles() => Enumerable.Range(3, 10).SelectMany(r => FreeGround(Ruler, r)).Where(t => world.taken.Add(t));
-
-	/// <summary>
-	/// A workbench placed from the Build tab's Workshops with its wood dropped beside it and built by the characters, then
-	/// selected, a Wooden Bowl task added (Add Task) and its rule switched from Quantity to the one named (its button,
-	/// then the popup's option); the task's details stay open.
-	/// </summary>
-	CraftItemCommand BowlTask(string rule)
-	{
-		var tiles = FreeTiles().Take(2).ToArray();
-		Spawn("Wood", 2, tiles[1]);
-		Tool("Build", "Workshops", "Workbench");
-		PointAt(tiles[0]);
-		Frames(2);
-		Click(0);
-		Manager<ToolsManager>.Instance.DeactivateAll();
-		var bench = (WorkbenchPropActor)PropAt(tiles[0], "Workbench");
-		WaitAnswering(() => bench.buildComplete, 3000);
-		Select(bench);
-		Frames(2); // its window
-		Buttons("Add Task").First().LeftClick();
-		Frames();
-		Buttons("Wooden Bowl").First().LeftClick(); // queued, its details shown
-		Frames();
-		var job = (CraftItemCommand)bench.commands.Single();
-		ManagerBehavior.Instance.canvas.GetComponentInChildren<UIWorkbenchJobRuleWindowContents>().ruleButton.LeftClick();
-		Frames();
-		Buttons(rule).Last().LeftClick();
-		Frames();
-		return job;
-	}
-
-	/// <summary>The task removed from its workbench: the bench selected, the task's icon in its queue clicked (its details), Remove.</summary>
-	static void RemoveTask(CraftItemCommand job)
-	{
-		Select(job.workbench);
-		Frames(2);
-		ManagerBehavior.Instance.canvas.GetComponentsInChildren<UIItemIconBehavior>().First(i => i.obj == job).LeftClick(); // its details
-		Frames();
-		Buttons("Remove").Last().LeftClick();
-		Frames();
-		Assert.True(job.destroyed);
-		Deselect();
-	}
-
-	[Fact(Skip = "passed in 4 of 6 class runs and alone; one run ended with 9 bowls for 8 (one carried by a hauler, three lying, one partial): the rule counts only items lying in the world (MaintainProductionRule.IsSatisfied skips items with no inActor), so a bowl being carried is not counted and one more is made")]
-	public void AWorkbenchTaskSetToMaintainKeepsItsCountOfBowls()
-	{
-		var job = BowlTask("Maintain");
-		var maintain = Assert.IsType<MaintainProductionRule>(job.rule);
-		int goal = Total("Wooden Bowl") + 2;
-		var rule = ManagerBehavior.Instance.canvas.GetComponentInChildren<UIMaintainWorkbenchJobRuleWindowContents>();
-		while (maintain.minimum < goal)
-		{
-			rule.GetComponentsInChildren<UIIconButtonBehavior>()[1].LeftClick(); // the minimum's plus
-			Frames();
-		}
-		Buttons("Close").Last().LeftClick();
-		Deselect();
-		try
-		{
-			Spawn("Wood", 3, FreeTiles().First()); // one more than it needs
-			WaitAnswering(() => Total("Wooden Bowl") >= goal, 4000, 1f / 6f);
-			Frames(300);
-			Assert.True(goal == Total("Wooden Bowl"), Total("Wooden Bowl") + " bowls for " + goal + ": " + string.Join(", ", Manager<ItemManager>.Instance.items.Where(i => i.type.definition.GetName() == "Wooden Bowl")
-				.Select(i => (i.partial ? "partial " : "") + (i.inActor != null ? "lying" : i.inInventory?.actor?.GetName())))); // no more made while the count is kept
-			Assert.False(job.destroyed); // the task stays, to make more should the count fall
-		}
-		finally
-		{
-			RemoveTask(job); // (else it would take the wood the other tests drop)
-		}
-	}
-
-	[Fact(Skip = "passed in 4 of 6 class runs and alone; in the others the wait for three more bowls from five planks timed out (4000 frames of 1/6 s): where the planks went (another bench's task, a hauler, a partial bowl) is not yet traced")]
-	public void AWorkbenchTaskSetToInfiniteGoesOnMakingBowlsUntilRemoved()
-	{
-		var job = BowlTask("Infinite");
-		Assert.IsType<InfiniteProductionRule>(job.rule);
-		Buttons("Close").Last().LeftClick();
-		Deselect();
-		int bowls = Total("Wooden Bowl");
-		Spawn("Wood", 5, FreeTiles().First());
-		try
-		{
-			WaitAnswering(() => Total("Wooden Bowl") >= bowls + 3, 4000, 1f / 6f); // one after another, past any quantity set
-			Assert.False(job.destroyed);
-		}
-		finally
-		{
-			RemoveTask(job); // (else it goes on taking the wood the other tests drop)
-		}
 	}
 }
