@@ -306,22 +306,32 @@ public class StoryPeaceTests
 {
 	static Kingdom Kingdom => Manager<KingdomManager>.Instance.playerKingdom;
 
-	[Fact(Skip = "fails on some maps (3 of 4 runs in one try, 2 of 6 in another): every day the other nine kingdoms' envoys are sent to the player's home with the envoys of peace (the daily diplomacy draws the player for each), and on those maps they arrive first; a probe at Party.Tick saw the peace envoys turned away on each of 7 days with present = 6 (3 members hold 6: Party.Tick refuses envoys when those present plus the party exceed twice the members, a meant rule), so sending away other envoys once seen, answering petitions and waiting for the peace envoys sent again did not get them seen; a RandomChance draw condition on Oct.Diplomacy.Envoy (one day in four) let it pass 5 of 5, but then envoys and visitors came too seldom for DiplomacyTests' envoy, trade and rent tests, so it was taken back")]
+	[Fact]
 	public void EnvoysOfPeaceFromAKingdomAtWarAreAnsweredAndGoHome()
 	{
 		Start();
-		// The war a raid declares when its raiders are seen (the raid is the diplomacy part's): the same
-		// war between the player's rival and the player.
+		// The war a raid declares when its raiders are seen (the raid is the diplomacy part's), with the kingdom
+		// nearest the player's home: parties cross the world map straight at one pace, so each day its envoys are
+		// the first to reach the player's home, which holds visitors up to twice its members and turns back the rest
+		// (the other kingdoms' envoys, sent the same day, fill it). The rival is at war too, so it sends no raids.
 		var kingdoms = Manager<KingdomManager>.Instance;
-		var enemy = kingdoms.playerRival ?? kingdoms.kingdoms.First(k => k != Kingdom);
-		var war = new DeclaredWarInformation(enemy.ruler, enemy.ruler, Kingdom.ruler).war;
-		enemy.AddWar(war);
-		Kingdom.AddWar(war);
+		var enemy = kingdoms.kingdoms.Where(k => k != Kingdom && !k.ruler.character.dead)
+			.OrderBy(k => (k.home.pos - Kingdom.home.pos).magnitude).First();
+		WarInformation Declare(Kingdom k)
+		{
+			var declared = new DeclaredWarInformation(k.ruler, k.ruler, Kingdom.ruler).war;
+			k.AddWar(declared);
+			Kingdom.AddWar(declared);
+			return declared;
+		}
+		var war = Declare(enemy);
+		if (kingdoms.playerRival != null && kingdoms.playerRival != enemy)
+			Declare(kingdoms.playerRival);
 
 		// The daily diplomacy sends envoys of peace while the war lasts; at the fastest speed they arrive and are
-		// seen, and their notification opens the conversation. The player's home holds visitors up to twice its
-		// members, and the other kingdoms' envoys would fill it (envoys of peace it can't hold are turned back and
-		// sent again): those are sent away, and petitions asked meanwhile answered.
+		// seen, and their notification opens the conversation. Other envoys seen are sent away (wanderers staying
+		// may still fill the home on a day: the envoys of peace are turned back and sent again the next), and
+		// petitions asked meanwhile answered.
 		Press(Key.F4);
 		StoryWorldTests.ToggleLudicrous();
 		try
