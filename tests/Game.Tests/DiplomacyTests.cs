@@ -23,6 +23,15 @@ public static class DiplomacyPlay
 	/// </summary>
 	public static void Pass(Func<bool> done, int frames) => Wait(done, frames, 0.1f);
 
+	/// <summary>Pass, pressing the fastest speed again whenever the game pauses itself (as it does when the rival's raiders
+	/// are seen), for waits that may run into the third day.</summary>
+	public static void Run(Func<bool> done, int frames) => Pass(() =>
+	{
+		if (Manager<TimeManager>.Instance.currentSpeed == 0)
+			Press(Key.F4);
+		return done();
+	}, frames);
+
 	/// <summary>Lets this many game seconds pass (as Pass does, a frame each).</summary>
 	public static void Pass(int seconds) => GameScene.RunUntil(() => false, seconds, 0.1f);
 
@@ -328,8 +337,9 @@ public class DiplomacyTests : IClassFixture<DiplomacyWorld>
 	public void EnvoysArriveAndWelcomingThemFromTheirNotificationWarmsTheirRulerToTheRuler()
 	{
 		EnvoyQuest envoy = null;
-		DiplomacyPlay.Pass(() => (envoy = Manager<KingdomManager>.Instance.parties.Select(p => p.quest).OfType<EnvoyQuest>()
-			.FirstOrDefault(q => q.discovered && q.outcome == null && q.to.kingdom == DiplomacyPlay.Player)) != null, 1500);
+		// Up to two days: a home full of visitors (it holds twice its members) turns back a day's envoys.
+		DiplomacyPlay.Run(() => (envoy = Manager<KingdomManager>.Instance.parties.Select(p => p.quest).OfType<EnvoyQuest>()
+			.FirstOrDefault(q => q.discovered && q.outcome == null && q.to.kingdom == DiplomacyPlay.Player)) != null, 3000);
 		Assert.Contains(envoy.executor.members, m => !m.character.offMap);
 		Pawn theirs = envoy.from.ruler, ours = DiplomacyPlay.Player.ruler;
 		float before = theirs.GetOpinionValue(ours);
@@ -422,7 +432,7 @@ public class DiplomacyTests : IClassFixture<DiplomacyWorld>
 		DiplomacyPlay.Toggle("For Rent").LeftClick();
 		Frames();
 		Assert.True(bed.belonging.forRent);
-		DiplomacyPlay.Pass(() => bed.belonging.renter != null, 300);
+		DiplomacyPlay.Run(() => bed.belonging.renter != null, 1500);
 		var renter = (Character)bed.belonging.renter.actor;
 		Assert.NotSame(DiplomacyPlay.Player, renter.pawn.title.kingdom);
 		Assert.Contains(bed.belonging, renter.belongings.rentals);
