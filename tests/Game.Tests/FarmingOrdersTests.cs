@@ -157,9 +157,21 @@ public class FarmingOrdersTests : IClassFixture<FastWorld>
 		Assert.All(belongings, item => Assert.False(item.inInventory?.actor == raider));
 	}
 
-	[Fact(Skip = "passes alone and in 3 of 7 class runs; in the others a wait timed out after the grave was placed and a raider killed (the grave built from its plank, or the corpse carried in by a nurse: which of the two waits is not yet traced); people enlisted when the raider came take no work, yet standing them down by their portraits did not mend it")]
+	/// <summary>
+	/// A new game at the fastest speed, its tiles free again: by the time the bury and milk tests came, a rival's raid
+	/// may be under way in the shared game (in a probed class run it had downed the band and killed the goats).
+	/// </summary>
+	void NewGame()
+	{
+		Start();
+		Press(Key.F4);
+		world.taken.Clear();
+	}
+
+	[Fact]
 	public void ACorpseToldToBeBuriedIsCarriedIntoAGraveTheCharactersDug()
 	{
+		NewGame();
 		var tiles = Enumerable.Range(3, 10).SelectMany(r => FreeGround(Ruler, r)).Where(t => world.taken.Add(t)).Take(2).ToArray();
 		Spawn("Wood", 1, tiles[1]);
 		Tool("Build", "Burial", "Grave");
@@ -198,10 +210,10 @@ public class FarmingOrdersTests : IClassFixture<FastWorld>
 		WaitAnswering(() => goat.faction == Manager<FactionManager>.Instance.playerFaction, 4000, 1f / 6f); // roll by roll, about a thousand of these frames
 	}
 
-	[Fact(Skip = "passes alone and in 6 of 9 class runs; in the others, after the raider tests, the goat of the player's was enlisted with the others (its window then tactical, with no Milk button), and once stood down (Enlist key) the wait for milk timed out; why no rancher takes the Milk command then is not yet traced")]
+	[Fact]
 	public void AGoatOfThePlayersToldToBeMilkedGivesMilk()
 	{
-		Deselect();
+		NewGame();
 		var goat = DebugSpawn("Kingdom", "Goat"); // one of the player's own
 		Assert.Same(Manager<FactionManager>.Instance.playerFaction, goat.faction);
 		int milk = Total("Milk");
@@ -209,8 +221,6 @@ public class FarmingOrdersTests : IClassFixture<FastWorld>
 		for (int tries = 0; tries < 5 && MilkButton() == null; tries++)
 		{
 			Select(goat);
-			if (goat.enlisted)
-				Press(Key.G); // enlisted with the others when a raider came: stood down (an enlisted one's window has no work orders)
 			GameScene.RunUntil(() => MilkButton() != null, 15); // its window, shown
 		}
 		Assert.True(MilkButton() != null, "no Milk button; selected: " + string.Join(", ", Manager<SelectionManager>.Instance.selected.Select(b => b.actor?.GetName())));
