@@ -241,8 +241,10 @@ public class DiplomacyTests : IClassFixture<DiplomacyWorld>
 			Manager<ToolsManager>.Instance.DeactivateAll();
 			Press(Key.Backquote);
 		}
-		// The food someone hungry goes for, by name (the command reads "Eating" and the food).
-		string Eating() => people.Select(c => c.commands.command).OfType<EatCommand>().Select(e => e.ToString()).FirstOrDefault(e => e != "Eating")?.Substring("Eating ".Length);
+		// The kingdom's own food each is eating now, by name, or null (a bite lasts 15 game seconds or more, a frame passes
+		// one: every bite is seen). Food of no one's, as the supplies the founders carry, and food bought are not the kingdom's.
+		string Eats(Character c) => (c.commands.command as EatCommand)?.upperVerb is EatUpperVerb e && e.item.belonging?.owner == DiplomacyPlay.Player.faction.belongings ? e.item.type.definition.GetName() : null;
+		string Eating() => people.Select(Eats).FirstOrDefault(f => f != null);
 		Hungry();
 		string first = null;
 		DiplomacyPlay.Pass(() => (first = Eating()) != null, 300);
@@ -257,21 +259,24 @@ public class DiplomacyTests : IClassFixture<DiplomacyWorld>
 		Frames();
 		var food = world.ruledFood = Manager<ItemManager>.Instance.GetItemType(first);
 		Assert.Equal("From 23 To 0", DiplomacyPlay.Player.faction.GetItemRules(food).ToString());
+		Assert.False(DiplomacyPlay.Player.faction.IsAllowed(food)); // the first morning: hour 23, when it is allowed, is far off
 		Manager<ToolsManager>.Instance.DeactivateAll();
 		Frames();
 
-		// Once the bites begun are eaten, and hungry again, they eat the other food and leave this one.
-		DiplomacyPlay.Pass(() => Eating() != first, 100);
-		int left = Loose(first);
+		// Once everyone's bites begun are eaten and what is left of it put down, and hungry again, none of the player's people
+		// eats it: they eat the other food.
+		bool Holds(Character c) => c.carrying.OfType<ItemActor>().Any(a => a.item.type == food);
+		DiplomacyPlay.Pass(() => people.All(c => Eats(c) != first && !Holds(c)), 600);
 		Hungry();
 		string then = null;
 		DiplomacyPlay.Pass(() =>
 		{
-			Assert.NotEqual(first, Eating());
+			Assert.DoesNotContain(first, people.Select(Eats));
 			return (then = Eating()) != null;
 		}, 300);
 		Assert.Equal(first == "Travel Meals" ? "Octoberberries" : "Travel Meals", then);
-		Assert.Equal(left, Loose(first));
+		GameScene.RunUntil(() => people.Select(Eats).Contains(first), 120, 0.1f); // nor in the two game hours after
+		Assert.DoesNotContain(first, people.Select(Eats));
 	}
 
 	[Day]
