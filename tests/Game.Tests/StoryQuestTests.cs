@@ -7,7 +7,7 @@ using static Play;
 
 /// <summary>
 /// Quests seen from their start to their end in a game of their own: an escapee's and their pursuers' moment quests,
-/// and the pursuers' way home (a GoHomeQuest) once sent away.
+/// the pursuers' way home (a GoHomeQuest) once sent away, and a kingdomless party's settling (a SettleQuest).
 /// </summary>
 [Collection("Game")]
 public class StoryQuestTests
@@ -95,6 +95,54 @@ public class StoryQuestTests
 		Assert.NotSame(old, Kingdom.ruler);
 		Assert.False(Kingdom.ruler.character.dead);
 		Wait(() => { AnswerAsked(); return Conversations.scriptableInstance == null; }, 600);
+	}
+
+	[Fact]
+	public void KingdomsEndedAKingdomlessPartySettlesTheFreePlaceAndFoundsAKingdom()
+	{
+		// The world starts with a kingdom in every place; a party settles only where places outnumber the kingdoms by
+		// more than one. Debug tab, Characters, Toggle Debug: two visiting envoys' kingdoms are ended from their context
+		// menu (Debug: Dissolve Kingdom), and their members, now kingdomless, go their own ways.
+		Start();
+		var kingdoms = Manager<KingdomManager>.Instance;
+		if (!Manager<CharacterManager>.Instance.debugEnabled) StoryWorldTests.Debug("Characters", "Toggle Debug");
+		for (int i = 0; i < 3 && Manager<ToolsManager>.Instance.root.activeChild != null; i++) Press(Key.Escape);
+		var before = kingdoms.kingdoms.ToList();
+		var settlers = new System.Collections.Generic.List<(SettleQuest quest, Pawn leader)>();
+		Press(Key.F4);
+		StoryWorldTests.ToggleLudicrous();
+		try
+		{
+			var tried = new System.Collections.Generic.HashSet<Pawn>();
+			System.Collections.Generic.IEnumerable<Pawn> Envoys() => kingdoms.parties
+				.Where(p => p.place == Kingdom.home && p.leader?.title.kingdom is Kingdom k && k != Kingdom).SelectMany(p => p.members)
+				.Where(m => !m.character.offMap && m.character.observed && !m.character.dead && !tried.Contains(m));
+			for (int i = 0; i < 10 && kingdoms.kingdoms.Count > kingdoms.places.Count - 2; i++)
+			{
+				Run(Key.F4, () => { AnswerAsked(); return Envoys().Any(); }, 6000);
+				if (Manager<TimeManager>.Instance.currentSpeed != 0) Press(Key.Space); // paused, they stand still to be pointed at
+				var envoy = Envoys().FirstOrDefault(m => tried.Add(m) && TryPointAt(m.character));
+				if (envoy == null) continue;
+				StoryWorldTests.RightClickEntry(envoy.character, "Debug: Dissolve Kingdom").LeftClick();
+				Assert.Null(envoy.title.kingdom);
+			}
+			Assert.True(kingdoms.kingdoms.Count <= kingdoms.places.Count - 2, "two envoys' kingdoms not ended");
+
+			// One of those who settle walks to a free place and founds a kingdom there, the rest of the party its nobles;
+			// the party, all gone into it, disbands and the quest ends.
+			Run(Key.F4, () =>
+			{
+				AnswerAsked();
+				foreach (var quest in kingdoms.parties.Select(p => p.quest).OfType<SettleQuest>().Where(q => !settlers.Any(s => s.quest == q)))
+					settlers.Add((quest, quest.executor.leader));
+				return settlers.Any(s => s.quest.executor == null && s.quest.target.kingdom?.ruler == s.leader);
+			}, 20000);
+			var (settled, founder) = settlers.First(s => s.quest.executor == null && s.quest.target.kingdom?.ruler == s.leader);
+			Assert.DoesNotContain(settled.target.kingdom, before);
+			Assert.Same(settled.target, founder.place);
+			Assert.Null(founder.party);
+		}
+		finally { StoryWorldTests.ToggleLudicrous(); }
 	}
 
 	/// <summary>
