@@ -94,7 +94,8 @@ public class CombatTests
 			if (came())
 				break;
 		}
-		Assert.True(came());
+		Assert.True(came(), "nothing came on the rings " + string.Join(", ", distances) + " (scene: " + Manager<ConversationManager>.Instance.scriptableInstance?.conversation.caption
+			+ ", moments: " + Manager<MomentManager>.Instance.MomentOfType<Moment>()?.type.id + ")");
 		Press(Key.Escape);
 		Press(Key.Escape);
 		Press(Key.Backquote);
