@@ -48,6 +48,17 @@ public class FarmingWorkbenchRulesTests : IClassFixture<FastWorld>
 	/// </summary>
 	CraftItemCommand BowlTask(string rule)
 	{
+		var job = Task("Wooden Bowl");
+		ManagerBehavior.Instance.canvas.GetComponentInChildren<UIWorkbenchJobRuleWindowContents>().ruleButton.LeftClick();
+		Frames();
+		Buttons(rule).Last().LeftClick();
+		Frames();
+		return job;
+	}
+
+	/// <summary>A workbench built (see BowlTask), selected, and the recipe named queued from its window: Add Task, the recipe.</summary>
+	CraftItemCommand Task(string recipe)
+	{
 		var tiles = FreeTiles().Take(2).ToArray();
 		Spawn("Wood", 2, tiles[1]);
 		Tool("Build", "Workshops", "Workbench");
@@ -61,14 +72,9 @@ public class FarmingWorkbenchRulesTests : IClassFixture<FastWorld>
 		Frames(2); // its window
 		Buttons("Add Task").First().LeftClick();
 		Frames();
-		Buttons("Wooden Bowl").First().LeftClick(); // queued, its details shown
+		Buttons(recipe).First().LeftClick(); // queued, its details shown
 		Frames();
-		var job = (CraftItemCommand)bench.commands.Single();
-		ManagerBehavior.Instance.canvas.GetComponentInChildren<UIWorkbenchJobRuleWindowContents>().ruleButton.LeftClick();
-		Frames();
-		Buttons(rule).Last().LeftClick();
-		Frames();
-		return job;
+		return (CraftItemCommand)bench.commands.Single();
 	}
 
 	/// <summary>The task removed from its workbench: the bench selected, the task's icon in its queue clicked (its details), Remove.</summary>
@@ -87,11 +93,33 @@ public class FarmingWorkbenchRulesTests : IClassFixture<FastWorld>
 	/// <summary>Whether it is a whole bowl of the player's.</summary>
 	static bool IsOurs(Item i) => i.type.definition.GetName() == "Wooden Bowl" && !i.partial && i.belonging?.owner == Manager<FactionManager>.Instance.playerFaction.belongings;
 
+	/// <summary>Whether it is a whole Travel Meals stack of the player's (wanderers' wares are not).</summary>
+	static bool IsOurMeal(Item i) => i.type.definition.GetName() == "Travel Meals" && !i.partial && i.belonging?.owner == Manager<FactionManager>.Instance.playerFaction.belongings;
+
 	/// <summary>The player's own bowls, lying or carried (a wanderer's wares come and go with him).</summary>
 	static int Bowls() => Manager<ItemManager>.Instance.items.Where(IsOurs).Sum(Count);
 
 	/// <summary>The player's bowls by stacks, lying or carried by whom.</summary>
 	static string BowlsShown() => string.Join(", ", Manager<ItemManager>.Instance.items.Where(IsOurs).Select(i => Count(i) + (i.inActor != null ? " lying" : " carried by " + i.inInventory?.actor?.GetName())));
+
+	[Fact]
+	public void ATravelMealsTaskAtAWorkbenchIsCookedFromBerries()
+	{
+		var job = Assert.IsType<CookItemCommand>(Task("Travel Meals"));
+		var commands = Manager<CommandManager>.Instance;
+		Assert.Equal("Cooking", commands.GetJob(commands.GetCommandType(job))?.name); // the job that takes it
+		Buttons("Close").Last().LeftClick();
+		Deselect();
+		Spawn("Octoberberries", 3, FreeTiles().First()); // (more than it needs: some may be eaten)
+		string cook = null;
+		WaitAnswering(() =>
+		{
+			if (job.executor?.command == job)
+				cook = job.executor.character.GetName(); // a character cooking
+			return job.workbench.item?.item is Item meal && IsOurMeal(meal); // a whole meal of the player's on the bench
+		}, 6000, 1f / 6f);
+		Assert.NotNull(cook);
+	}
 
 	[Fact]
 	public void AWorkbenchTaskSetToMaintainKeepsItsCountOfBowls()
