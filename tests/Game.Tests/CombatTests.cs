@@ -133,11 +133,13 @@ public class CombatTests
 		Assert.True(bowman.enlisted && bowman.rangedAllowed);
 		var battles = Manager<FactionManager>.Instance.activeBattles;
 		Run(Key.F3, () => battles.Count > 0, 1500);
-		// Melee blows and shots in the battle, until one side is down.
+		// Melee blows and shots in the battle, until one side is down (what is asked meanwhile answered: a visiting mage's
+		// greeting holds time).
 		bool melee = false, ranged = false;
 		int frames = 0;
 		Run(Key.F3, () =>
 		{
+			StoryQuestTests.AnswerAsked();
 			Manager<CharacterManager>.Instance.VisitCharacters(c =>
 			{
 				melee |= c.bodyVerbs?.verb is MeleeAttackVerb && battles.Count > 0;
@@ -172,7 +174,7 @@ public class CombatTests
 	}
 
 	[Fact]
-	public void F6TakesControlOfTheRulerAndF7OfAVisitingMageWhoseAbilityKeyCastsItsSpell()
+	public void F6TakesControlOfTheRulerAndF7OfAVisitingMageWhoseAbilityKeyCastsItsSpellUntilTheVisitEnds()
 	{
 		Start();
 		var camera = Manager<CameraManager>.Instance;
@@ -189,6 +191,11 @@ public class CombatTests
 		Press(Key.Escape);
 		Press(Key.Backquote);
 		var mage = Manager<KingdomManager>.Instance.localMage.character;
+		var visit = Manager<MomentManager>.Instance.MomentOfType<MagicianMoment>();
+		// Met, the mage greets the ruler (a scene that holds time) and is welcomed.
+		var conversations = Manager<ConversationManager>.Instance;
+		Run(Key.F3, () => { StoryQuestTests.AnswerAsked(mage.pawn); return conversations.importantConversations.Any(c => c.pawn == mage.pawn); }, 3000);
+		StoryWorldTests.Choose(conversations.importantConversations.Single(c => c.pawn == mage.pawn), "Welcome the mage");
 		Run(Key.F3, () => mage.controllableAlly && mage.CanControl(false), 3000);
 		Press(Key.F2);
 		Press(Key.F7);
@@ -198,6 +205,15 @@ public class CombatTests
 		Press(Key.Numpad1);
 		Wait(() => spell.active, 100);
 		Assert.True(mage.stats.GetStatValue("Mana") < mana);
+
+		// Control given back (F7), the mage leaves half a day to a day and a half after the greeting, and the visit ends.
+		Press(Key.F7);
+		Assert.Null(camera.thirdPersonTarget);
+		StoryWorldTests.ToggleLudicrous();
+		int frames = 0;
+		try { Run(Key.F4, () => { StoryQuestTests.AnswerAsked(); return visit.ended || ++frames == 11900; }, 12000); }
+		finally { StoryWorldTests.ToggleLudicrous(); }
+		Assert.True(visit.ended, $"the visit goes on: mage's party {mage.pawn.party?.place?.GetName()} leaving {mage.pawn.party?.leaving}");
 	}
 
 	[Fact]
