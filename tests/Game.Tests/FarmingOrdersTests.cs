@@ -21,7 +21,7 @@ public class FarmingOrdersTests : IClassFixture<FastWorld>
 	static Character Ruler => Manager<KingdomManager>.Instance.playerKingdom.ruler.character;
 
 	/// <summary>A marquee around the actor until it is what is selected (a character standing over it is picked first).</summary>
-	static void Select(Actor actor)
+	internal static void Select(Actor actor)
 	{
 		FarmingTests.Select(actor);
 		Assert.Contains(actor.behavior, Manager<SelectionManager>.Instance.selected);
@@ -35,7 +35,7 @@ public class FarmingOrdersTests : IClassFixture<FastWorld>
 	/// Play.Wait at the fastest speed, pressed again when raiders pause the game (as Play.Run), answering the conversations
 	/// the story brings meanwhile (each holds time still) with their first answer; frames of deltaTime (longer for long work).
 	/// </summary>
-	static void WaitAnswering(Func<bool> done, int frames, float deltaTime = 1f / 30f)
+	internal static void WaitAnswering(Func<bool> done, int frames, float deltaTime = 1f / 30f)
 	{
 		Press(Key.F4);
 		FarmingTests.WaitAnswering(done, frames, deltaTime);

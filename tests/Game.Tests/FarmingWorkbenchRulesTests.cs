@@ -20,23 +20,9 @@ public class FarmingWorkbenchRulesTests : IClassFixture<FastWorld>
 
 	static Character Ruler => Manager<KingdomManager>.Instance.playerKingdom.ruler.character;
 
-	/// <summary>A marquee around the actor until it is what is selected (a character standing over it is picked first).</summary>
-	static void Select(Actor actor)
-	{
-		FarmingTests.Select(actor);
-		Assert.Contains(actor.behavior, Manager<SelectionManager>.Instance.selected);
-	}
-
-	/// <summary>FarmingTests.WaitAnswering at the fastest speed.</summary>
-	static void WaitAnswering(Func<bool> done, int frames, float deltaTime = 1f / 30f)
-	{
-		Press(Key.F4);
-		FarmingTests.WaitAnswering(done, frames, deltaTime);
-	}
-
-	/// <summary>The frames (of 1/6 s) all let pass as WaitAnswering does, watch called on each.</summary>
+	/// <summary>The frames (of 1/6 s) all let pass as FarmingOrdersTests.WaitAnswering does, watch called on each.</summary>
 	static void Pass(int frames, Action watch) =>
-		Assert.Throws<Xunit.Sdk.TrueException>(() => WaitAnswering(() => { watch(); return false; }, frames, 1f / 6f)); // (it times out)
+		Assert.Throws<Xunit.Sdk.TrueException>(() => FarmingOrdersTests.WaitAnswering(() => { watch(); return false; }, frames, 1f / 6f)); // (it times out)
 
 	/// <summary>Free ground tiles (Play.FreeGround) three or more tiles from the ruler that no test took; each is marked taken.</summary>
 	IEnumerable<TilePos> FreeTiles() => Enumerable.Range(3, 10).SelectMany(r => FreeGround(Ruler, r)).Where(t => world.taken.Add(t));
@@ -67,8 +53,8 @@ public class FarmingWorkbenchRulesTests : IClassFixture<FastWorld>
 		Click(0);
 		Manager<ToolsManager>.Instance.DeactivateAll();
 		var bench = (WorkbenchPropActor)PropAt(tiles[0], "Workbench");
-		WaitAnswering(() => bench.buildComplete, 3000);
-		Select(bench);
+		FarmingOrdersTests.WaitAnswering(() => bench.buildComplete, 3000);
+		FarmingOrdersTests.Select(bench);
 		Frames(2); // its window
 		Buttons("Add Task").First().LeftClick();
 		Frames();
@@ -80,7 +66,7 @@ public class FarmingWorkbenchRulesTests : IClassFixture<FastWorld>
 	/// <summary>The task removed from its workbench: the bench selected, the task's icon in its queue clicked (its details), Remove.</summary>
 	static void RemoveTask(CraftItemCommand job)
 	{
-		Select(job.workbench);
+		FarmingOrdersTests.Select(job.workbench);
 		Frames(2);
 		ManagerBehavior.Instance.canvas.GetComponentsInChildren<UIItemIconBehavior>().First(i => i.obj == job).LeftClick(); // its details
 		Frames();
@@ -112,7 +98,7 @@ public class FarmingWorkbenchRulesTests : IClassFixture<FastWorld>
 		Deselect();
 		Spawn("Octoberberries", 3, FreeTiles().First()); // (more than it needs: some may be eaten)
 		string cook = null;
-		WaitAnswering(() =>
+		FarmingOrdersTests.WaitAnswering(() =>
 		{
 			if (job.executor?.command == job)
 				cook = job.executor.character.GetName(); // a character cooking
@@ -141,7 +127,7 @@ public class FarmingWorkbenchRulesTests : IClassFixture<FastWorld>
 		try
 		{
 			Spawn("Wood", 3, FreeTiles().First()); // one more than it needs
-			WaitAnswering(() => Bowls() >= goal && stopped(), 6000, 1f / 6f);
+			FarmingOrdersTests.WaitAnswering(() => Bowls() >= goal && stopped(), 6000, 1f / 6f);
 			// No more made while it is kept: the rule keeps the count at or above its minimum, so one more may be made only
 			// when a recount comes while a bowl is being carried (those are not counted).
 			int made = Bowls(), carried = 0;
@@ -152,7 +138,7 @@ public class FarmingWorkbenchRulesTests : IClassFixture<FastWorld>
 			int gone = Count(used);
 			used.Destroy();
 			Spawn("Wood", gone, FreeTiles().First());
-			WaitAnswering(() => Bowls() >= goal, 6000, 1f / 6f);
+			FarmingOrdersTests.WaitAnswering(() => Bowls() >= goal, 6000, 1f / 6f);
 			Assert.False(job.destroyed); // the task stays, to make more should the count fall
 		}
 		finally
@@ -172,7 +158,7 @@ public class FarmingWorkbenchRulesTests : IClassFixture<FastWorld>
 		Spawn("Wood", 5, FreeTiles().First());
 		try
 		{
-			WaitAnswering(() => Bowls() >= bowls + 3, 6000, 1f / 6f); // one after another, past any quantity set
+			FarmingOrdersTests.WaitAnswering(() => Bowls() >= bowls + 3, 6000, 1f / 6f); // one after another, past any quantity set
 			Assert.False(job.destroyed);
 		}
 		finally
