@@ -147,14 +147,15 @@ public class StoryQuestTests
 
 	/// <summary>
 	/// Answers what holds time still meanwhile (a scene's choice takes its first answer, a line moves on with a click, a
-	/// feast's speech is finished), except the conversation of the one awaited.
+	/// feast's speech is finished), except the conversations of the one awaited and their party.
 	/// </summary>
 	internal static void AnswerAsked(Pawn awaited = null)
 	{
 		if (Conversations.inSpeech && Buttons("Finish Speech").FirstOrDefault(b => b.usable) is UIButtonBehavior finish)
 			finish.LeftClick();
 		var asked = Conversations.scriptableInstance;
-		if (asked == null || (awaited != null && asked is ImportantConversation important && important.pawn == awaited))
+		if (asked == null || (awaited != null && asked is ImportantConversation important
+			&& (important.pawn == awaited || (awaited.party != null && important.pawn.party == awaited.party))))
 			return;
 		if (asked.step is PlayerChoiceScriptableConversationStep choice)
 			Buttons(choice.options[0].caption).FirstOrDefault(b => b.usable)?.LeftClick();

@@ -64,8 +64,8 @@ public class StoryWorld
 }
 
 /// <summary>
-/// Speaking to a character, the ruler's speech, a moment drawn at random and a quest it starts, as the player reaches
-/// them on the map (the Debug tab where the game offers no other way).
+/// Speaking to a character and the ruler's speech, as the player reaches them on the map (the Debug tab where the game
+/// offers no other way).
 /// </summary>
 [Collection("Game")]
 public class StoryWorldTests : IClassFixture<StoryWorld>
@@ -77,7 +77,7 @@ public class StoryWorldTests : IClassFixture<StoryWorld>
 	static ConversationManager Conversations => Manager<ConversationManager>.Instance;
 
 	/// <summary>Clicks the portrait of the character twice: selected, and the camera brought over them.</summary>
-	void SelectByPortrait(Character character)
+	internal static void SelectByPortrait(Character character)
 	{
 		var portrait = game.canvas.GetComponentsInChildren<PortraitUIWindowContents>().Single(p => p.character == character);
 		portrait.GetComponentInChildren<UIButtonBehavior>().LeftClick();
@@ -113,7 +113,7 @@ public class StoryWorldTests : IClassFixture<StoryWorld>
 	}
 
 	/// <summary>Debug, Moments, Draw until a moment of the type runs (a draw picks a type by weight, or none).</summary>
-	static T DrawUntil<T>() where T : Moment
+	internal static T DrawUntil<T>() where T : Moment
 	{
 		var moments = Manager<MomentManager>.Instance;
 		for (int i = 0; i < 60 && moments.MomentOfType<T>() == null; i++) Debug("Moments", "Draw");
@@ -213,67 +213,8 @@ public class StoryWorldTests : IClassFixture<StoryWorld>
 		Assert.Null(game.canvas.GetComponentInChildren<UIConversationWindowContents>());
 	}
 
-	[Fact]
-	public void RecruitsWanderAtHomeUntilSentOnTheirWay()
-	{
-		// Newcomers drawn at random walk in and visit (a wander quest to the player's home).
-		var recruits = DrawUntil<RecruitsMoment>();
-		var party = recruits.party;
-		var wander = Assert.IsType<WanderQuest>(party.quest);
-		Assert.Same(Kingdom.home, wander.target);
-		Press(Key.F4);
-		Wait(() => wander.discovered && wander.went, 3000);
-
-		// Sent on their way (Debug: Leave on one of them); one asking to join is told "Not now" first.
-		if (!Manager<CharacterManager>.Instance.debugEnabled) Debug("Characters", "Toggle Debug");
-		if (Manager<SelectionManager>.Instance.selected.Count > 0) Press(Key.Escape);
-		var visitor = party.leader.character;
-		RightClickEntry(visitor, "Debug: Leave").LeftClick();
-		Wait(() => wander.executor == null || Conversations.importantConversations.Count > 0, 300);
-		foreach (var asking in Conversations.importantConversations.ToList())
-			Answer(asking, "Not now");
-		Wait(() => wander.executor == null, 900);
-
-		// Gone from home, the moment ends; the party takes up its next quest elsewhere.
-		Wait(() => recruits.ended, 3000);
-		Wait(() => party.quest != null && party.quest != wander, 300);
-		Assert.NotSame(Kingdom.home, party.place);
-	}
-
-	[Fact]
-	public void AFeastDrawnAtRandomRunsToItsEnd()
-	{
-		Start(); // a game of its own: a feast the draws of the tests before brought may have come and gone, and the next waits its turn
-		var feast = DrawUntil<FeastMoment>();
-		Assert.Same(Kingdom.ruler, feast.host);
-		Press(Key.F4);
-		// A mage drawn on the way comes to lend a hand as an enlisted ally once seen, and while anyone stands
-		// enlisted the game counts itself in combat, which ends a feast: the player stands the mage down
-		// (selected by a click, the Enlist key).
-		var mage = Manager<MomentManager>.Instance.MomentOfType<MagicianMoment>();
-		if (mage != null)
-		{
-			Wait(() => { StoryQuestTests.AnswerAsked(); return mage.discovered; }, 600);
-			foreach (var ally in mage.participants.Where(c => c.enlisted))
-			{
-				for (int tries = 0; !TryPointAt(ally); tries++) // hidden where it stands: a moment later it has moved
-				{
-					Assert.True(tries < 20, "nothing of the mage shows");
-					Frames(30);
-				}
-				Click(0);
-				Press(Key.G);
-				Press(Key.Escape);
-			}
-		}
-		Wait(() => { StoryQuestTests.AnswerAsked(); return feast.ended; }, 3000); // what is asked meanwhile answered (a scene holds time), the speech it calls for finished
-		Assert.True(feast.hadSpeech);
-		Assert.False(Conversations.inSpeech);
-		Assert.NotSame(feast, Manager<MomentManager>.Instance.MomentOfType<FeastMoment>()); // (the daily draw may begin another)
-	}
-
 	/// <summary>Speaks to the one asking, chooses their request among the topics and gives the answer.</summary>
-	void Answer(ImportantConversation asking, string answer)
+	internal static void Answer(ImportantConversation asking, string answer)
 	{
 		SelectByPortrait(Kingdom.ruler.character);
 		RightClickEntry(asking.pawn.character, "Speak To " + asking.pawn.GetName()).LeftClick();
@@ -296,6 +237,77 @@ public class StoryWorldTests : IClassFixture<StoryWorld>
 		Wait(() => Buttons(answer).Any(b => b.usable), 30);
 		Buttons(answer).Single().LeftClick();
 		Wait(() => asking.destroyed, 300);
+	}
+}
+
+/// <summary>
+/// Moments drawn at random (Debug tab, Moments, Draw) as the player reaches them on the map, each in a game of its own:
+/// what the draws bring along stays out of the other story jobs' game.
+/// </summary>
+[Collection("Game")]
+public class StoryMomentTests
+{
+	static Kingdom Kingdom => Manager<KingdomManager>.Instance.playerKingdom;
+	static ConversationManager Conversations => Manager<ConversationManager>.Instance;
+
+	/// <summary>
+	/// Starts a game of its own and draws until a moment of the type runs. A visiting mage drawn on the way stands as an
+	/// enlisted ally once seen, which the game counts as combat, and combat ends a feast: a draw that brought one is
+	/// started over.
+	/// </summary>
+	static T DrawInAGameOfItsOwn<T>() where T : Moment
+	{
+		for (int tries = 0; ; tries++)
+		{
+			Start();
+			var moment = StoryWorldTests.DrawUntil<T>();
+			if (Manager<MomentManager>.Instance.MomentOfType<MagicianMoment>() == null || tries == 4) return moment;
+		}
+	}
+
+	/// <summary>What the party's members ask the ruler.</summary>
+	static IEnumerable<ImportantConversation> Asking(Party party) => Conversations.importantConversations.Where(c => c.pawn.party == party);
+
+	[Fact]
+	public void RecruitsWanderAtHomeUntilSentOnTheirWay()
+	{
+		// Newcomers drawn at random walk in and visit (a wander quest to the player's home).
+		var recruits = DrawInAGameOfItsOwn<RecruitsMoment>();
+		var party = recruits.party;
+		var wander = Assert.IsType<WanderQuest>(party.quest);
+		Assert.Same(Kingdom.home, wander.target);
+		Press(Key.F4);
+		Wait(() => { StoryQuestTests.AnswerAsked(party.leader); return wander.discovered && wander.went; }, 3000); // what others ask answered (a scene holds time)
+
+		// Sent on their way (Debug: Leave on one of them); one asking to join is told "Not now" first.
+		if (!Manager<CharacterManager>.Instance.debugEnabled) StoryWorldTests.Debug("Characters", "Toggle Debug");
+		if (Manager<SelectionManager>.Instance.selected.Count > 0) Press(Key.Escape);
+		var visitor = party.leader.character;
+		StoryWorldTests.RightClickEntry(visitor, "Debug: Leave").LeftClick();
+		for (int round = 0; round < 5 && wander.executor != null; round++)
+		{
+			Wait(() => { StoryQuestTests.AnswerAsked(party.leader); return wander.executor == null || Asking(party).Any(); }, 900);
+			foreach (var asking in Asking(party).ToList())
+				StoryWorldTests.Answer(asking, "Not now");
+		}
+		Assert.Null(wander.executor);
+
+		// Gone from home, the moment ends; the party takes up its next quest elsewhere.
+		Wait(() => { StoryQuestTests.AnswerAsked(party.leader); return recruits.ended; }, 3000);
+		Wait(() => party.quest != null && party.quest != wander, 300);
+		Assert.NotSame(Kingdom.home, party.place);
+	}
+
+	[Fact]
+	public void AFeastDrawnAtRandomRunsToItsEnd()
+	{
+		var feast = DrawInAGameOfItsOwn<FeastMoment>();
+		Assert.Same(Kingdom.ruler, feast.host);
+		Press(Key.F4);
+		Wait(() => { StoryQuestTests.AnswerAsked(); return feast.ended; }, 3000); // what is asked meanwhile answered (a scene holds time), the speech it calls for finished
+		Assert.True(feast.hadSpeech);
+		Assert.False(Conversations.inSpeech);
+		Assert.NotSame(feast, Manager<MomentManager>.Instance.MomentOfType<FeastMoment>()); // (the daily draw may begin another)
 	}
 }
 
