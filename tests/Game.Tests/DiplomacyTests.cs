@@ -19,9 +19,14 @@ public static class DiplomacyPlay
 
 	/// <summary>
 	/// Lets game time pass (the fastest speed, F4, is on) until done() holds, at ten frames a second, so a game second
-	/// passes each frame.
+	/// passes each frame. A mage drawn at random greets the ruler once seen, a scene that holds time: welcomed.
 	/// </summary>
-	public static void Pass(Func<bool> done, int frames) => Wait(done, frames, 0.1f);
+	public static void Pass(Func<bool> done, int frames) => Wait(() =>
+	{
+		if (Manager<ConversationManager>.Instance.scriptableInstance is ImportantConversation asked && asked.pawn == Manager<KingdomManager>.Instance.localMage)
+			StoryQuestTests.AnswerAsked();
+		return done();
+	}, frames, 0.1f);
 
 	/// <summary>Pass, pressing the fastest speed again whenever the game pauses itself (as it does when the rival's raiders
 	/// are seen), for waits that may run into the third day.</summary>
@@ -326,7 +331,7 @@ public class DiplomacyTests : IClassFixture<DiplomacyWorld>
 	public void OnTheSecondDayAPetitionIsRaisedAndItsRefusalTellsOnThePetitioner()
 	{
 		var petitions = Manager<PetitionManager>.Instance;
-		DiplomacyPlay.Pass(() => petitions.petition != null, 2000);
+		DiplomacyPlay.Pass(() => petitions.petition != null && petitions.petition.context.GetValue("petitioner") != Manager<KingdomManager>.Instance.localMage, 2000);
 		Assert.True(Manager<TimeManager>.Instance.SecondsFromStartOfPlay().value >= TimeManager.SecondsPerDay);
 		var petitioner = (Pawn)petitions.petition.context.GetValue("petitioner");
 		Assert.Same(DiplomacyPlay.Player, petitioner.title.kingdom);
