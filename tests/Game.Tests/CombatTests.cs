@@ -158,6 +158,19 @@ public class CombatTests
 	public void TheDebugCatapultIsRaisedByItsRaidersAndFires()
 	{
 		Start();
+		// Stools put up complete here and there (Debug tab, Props, Place Blueprints: now Place Complete): the catapult aims
+		// at what the kingdom has built where a stone lands on it (with nothing built, at the map's middle, which may be a
+		// lake a stone sinks through).
+		Press(Key.Backquote);
+		Tool("Debug", "Props", "Place Blueprints");
+		Press(Key.Escape);
+		Press(Key.Backquote);
+		DiplomacyPlay.Build("Furniture", "Stool", new[] { 2, 4, 6, 8 }.SelectMany(d => FreeGround(Ruler, d).Take(1)).ToArray());
+		Press(Key.Backquote);
+		Tool("Debug", "Props", "Place Complete");
+		Press(Key.Escape);
+		Press(Key.Backquote);
+		Frames(2);
 		CatapultPropActor catapult = null;
 		var crew = DebugSpawnAt(new[] { 30, 27, 24, 21, 18, 33, 15, 36 }, () =>
 		{
