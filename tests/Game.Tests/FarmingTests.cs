@@ -20,9 +20,14 @@ public class FarmingTests : IClassFixture<FastWorld>
 
 	static Character Ruler => Manager<KingdomManager>.Instance.playerKingdom.ruler.character;
 
-	/// <summary>Free ground tiles (Play.FreeGround) at this distance or a little farther from the ruler that no test took; each is marked taken.</summary>
+	/// <summary>
+	/// Free ground tiles (Play.FreeGround) at this distance or a little farther from the ruler that no test took, the camera
+	/// brought over the ruler first (a test before may have left it elsewhere); each is marked taken.
+	/// </summary>
 	IEnumerable<TilePos> FreeTiles(int distance)
 	{
+		Manager<CameraManager>.Instance.FocusOn(Ruler.pos);
+		SettleCamera();
 		foreach (var t in Enumerable.Range(distance, 10).SelectMany(r => FreeGround(Ruler, r)).Where(t => !world.taken.Contains(t)))
 		{
 			world.taken.Add(t);
