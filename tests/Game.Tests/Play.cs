@@ -14,16 +14,17 @@ public static class Play
 {
 	/// <summary>
 	/// Starts the game as the host does with -skipmenu -skipintro, saves and PlayerPrefs in a fresh folder, runs to
-	/// Playing and lets the camera settle over the ground, so what the mouse points at stays put.
+	/// Playing and lets the camera settle over the ground, so what the mouse points at stays put. A test that puts files
+	/// where a player would before the start (Mods) names the folder for saves and PlayerPrefs.
 	/// </summary>
-	public static ManagerBehavior Start()
+	public static ManagerBehavior Start(string data = null)
 	{
 		PropManager.PlaceCompletedStructures = OctSaveManager.IgnoreVersionMismatch = false;
 		// Nothing held over from a test before (one that failed may have left a key or button down).
 		foreach (var button in Keyboard.current.allKeys.Concat(Input.mouseButtons))
 			button.isPressed = button.wasPressedThisFrame = button.wasReleasedThisFrame = false;
 		Input.mouseScrollDelta = Vector2.zero;
-		var mb = StartTests.Start(skipMenu: true);
+		var mb = StartTests.Start(skipMenu: true, data);
 		Wait(() => mb.state == ManagerBehavior.GameState.Playing, 300);
 		SettleCamera();
 		return mb;

@@ -8,12 +8,12 @@ public class GameCollection { }
 [Collection("Game")]
 public class StartTests
 {
-	/// <summary>Starts the game as the host does, with saves and PlayerPrefs in a fresh folder.</summary>
-	public static ManagerBehavior Start(bool skipMenu)
+	/// <summary>Starts the game as the host does, with saves and PlayerPrefs in a fresh folder (or in data, as the host's --data).</summary>
+	public static ManagerBehavior Start(bool skipMenu, string data = null)
 	{
 		ManagerBehavior.SkipMainMenu = skipMenu;
 		KingdomManager.SkipIntro = true;
-		string data = Path.Combine(Path.GetTempPath(), "game-tests", Path.GetRandomFileName());
+		data ??= Path.Combine(Path.GetTempPath(), "game-tests", Path.GetRandomFileName());
 		Directory.CreateDirectory(data);
 		return GameScene.Build(data);
 	}
