@@ -1584,8 +1584,8 @@ public class FireManager : Manager<FireManager>
 			this.priorityCells.Sort((FireCell a, FireCell b) => b.priority.CompareTo(a.priority));
 			if (this.debugEnabled)
 			{
-				// Assumes at least 32 cells have positive priority while debug text is shown.
-				for (int k = 0; k < 32; k++)
+				// Labels the first 32 cells with positive priority, or as many as there are.
+				for (int k = 0; k < 32 && k < this.priorityCells.Count; k++)
 				{
 					this.debugText[k].SetWorldPos(this.priorityCells[k].bounds.center);
 					this.debugText[k].SetText(string.Concat(new object[]
