@@ -10,7 +10,7 @@ using static Play;
 public class ToolsGame { public readonly ManagerBehavior game = Start(); }
 
 /// <summary>
-/// The Debug tab's Time, Weather, Fire and Effects entries, a tip with its objectives, and rebinding a key, as a
+/// The Debug tab's Time, Weather, Fire, Flow and Effects entries, a tip with its objectives, and rebinding a key, as a
 /// player does them.
 /// </summary>
 [Collection("Game")]
@@ -161,6 +161,30 @@ public class ToolsTests : IClassFixture<ToolsGame>
 		Assert.Equal(normal.precipitation, back.precipitation, 0.01f);
 		Assert.Empty(back.events);
 		CloseTools();
+	}
+
+	[Fact]
+	public void DebugFlowListsAnEntryForEachGateOfTheDataThatOpensIt()
+	{
+		var flow = Manager<FlowManager>.Instance;
+		OpenDebug();
+		Tool("Debug", "Flow");
+		string[] Shown() => Manager<ToolsManager>.Instance.uiTabToolEntries.GetComponentsInChildren<UIIconButtonBehavior>()
+			.Where(b => !b.IsHidden() && b.obj is TabToolEntry e && e.parent?.caption == "Flow").Select(b => ((TabToolEntry)b.obj).caption).ToArray();
+		Wait(() => Shown().Length > 0);
+		Assert.Equal(new[] { "Open Control", "Open Orders", "Open Time Speed" }, Shown());
+		Tool("Debug", "Flow", "Open Orders");
+		CloseTools();
+		// With the Guided Experience a tutorial's gate is closed until opened: the one the entry opened is open, another not.
+		PauseMenu("Options");
+		Click("Game");
+		Wait(() => Buttons("Back").Length == 1);
+		Control<UIClickableLabelBehavior>("Guided Experience").LeftClick();
+		Assert.Equal((true, false), (flow.IsGateOpen("Oct.Flow.Orders"), flow.IsGateOpen("Oct.Flow.Control")));
+		Control<UIClickableLabelBehavior>("Guided Experience").LeftClick(); // off again, before time runs on
+		Assert.False(Manager<SettingsManager>.Instance.GetGameBoolValue("Oct.Settings.Game.GuidedExperience"));
+		Buttons("Back")[0].LeftClick();
+		CloseMenus();
 	}
 
 	[Fact]
