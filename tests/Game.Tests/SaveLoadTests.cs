@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -96,6 +97,62 @@ public class SaveLoadTests : IDisposable
 		Assert.All(items.generatedTypes, t => Assert.Contains(t, items.types));
 		Assert.Same(items.generatedTypes.Single(t => t.name == "Stool Crate"), loaded.type.crateType);
 		Assert.Equal(0.8f, settings.GetGameFloatValue("Oct.Settings.Game.RaidChance"));
+	}
+
+	/// <summary>
+	/// A workbench built and envoys welcomed and sent away keep references to data objects of their own (the bench's storage
+	/// facet type, the answers' effects): saved from the pause menu, loaded back, autosaved.
+	/// </summary>
+	[Fact]
+	public void ASaveAfterAWorkbenchAndEnvoysAnsweredLoadsBack()
+	{
+		var mb = Start();
+		Press(Key.F4);
+		var tiles = DiplomacyPlay.FreeTiles(new HashSet<TilePos>(), 3).Take(2).ToArray();
+		Spawn("Wood", 2, tiles[1]);
+		var bench = DiplomacyPlay.Build("Workshops", "Workbench", tiles[0])[0];
+		DiplomacyPlay.Pass(() => bench.buildComplete, 3000);
+		var kingdoms = Manager<KingdomManager>.Instance;
+		var answered = new List<int>(); // the envoys' kingdoms
+		foreach (string answer in new[] { "Welcome them", "Send them away" })
+		{
+			EnvoyQuest envoy = null;
+			DiplomacyPlay.Run(() =>
+			{
+				StoryQuestTests.AnswerAsked();
+				return (envoy = kingdoms.parties.Select(p => p.quest).OfType<EnvoyQuest>().FirstOrDefault(q => q.discovered && q.outcome == null
+					&& q.to.kingdom == DiplomacyPlay.Player && !(q is OfferPeaceQuest))) != null; // (the rival's envoys of peace, after a raid, ask otherwise)
+			}, 6000);
+			DiplomacyPlay.Note(n => n is DiplomaticActionPopupNotification d && d.quest == envoy).LeftClick();
+			Frames(2);
+			DiplomacyPlay.Choose(answer);
+			Assert.NotNull(envoy.outcome);
+			answered.Add(kingdoms.kingdoms.IndexOf(envoy.from.kingdom));
+		}
+		float Opinion(int kingdom) => kingdoms.kingdoms[kingdom].ruler.GetOpinionValue(DiplomacyPlay.Player.ruler); // their ruler's of the ruler
+		var opinions = answered.Select(Opinion).ToArray();
+
+		Press(Key.Escape);
+		Click("Save Game");
+		Assert.Contains(mb.canvas.GetComponentsInChildren<UILabelBehavior>(), l => l.GetText() == "Game Saved!");
+		string file = mb.filename;
+		Buttons("Dismiss")[0].LeftClick();
+		Click("Load Game");
+		Wait(() => Buttons("Load").Length > 0); // the newest first (the timer's autosaves, in a long wait, before it)
+		Buttons("Load")[0].LeftClick();
+		Wait(() => mb.state == GameState.Loading);
+		Wait(() => mb.state == GameState.Playing, 300);
+
+		Assert.Equal(file, mb.filename);
+		var loaded = PropAt(tiles[0], "Workbench");
+		Assert.True(loaded.buildComplete);
+		Assert.NotSame(bench, loaded);
+		for (int i = 0; i < answered.Count; i++)
+			Assert.Equal(opinions[i], Opinion(answered[i]), 3);
+		var saves = Saves();
+		Press(Key.F5);
+		Wait(() => mb.state == GameState.Playing);
+		Assert.EndsWith("(Auto).octsav.gz", Assert.Single(Saves().Except(saves)));
 	}
 
 	[Fact]
