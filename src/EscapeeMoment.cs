@@ -76,6 +76,10 @@ public class EscapeeMoment : Moment
 		
 		new MomentQuest(escapee.party, this);
 		escapee.party.SkipTo(Manager<KingdomManager>.Instance.playerKingdom.home);
+		// An escapee already seen at the player's home (one of a visiting party) stays in sight there with the party it
+		// formed: no arrival shows that party, and unseen it would never ask for refuge.
+		if (escapee.character.observed)
+			escapee.party.Observed();
 	}
 
 	public EscapeeMoment(OctSaveInitializer initializer) : base(initializer)
