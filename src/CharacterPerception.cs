@@ -247,8 +247,8 @@ public class CharacterPerception {
 	/// </summary>
 	public float EvaluateTarget(CharacterRangedAttackType rangedAttack, out bool ranged) {
 		bool threatenMonsters = true;
-		// Non-rabid monsters ignore genus threat and react only to accumulated aggro.
-		if (perception.character.type.genus == CharacterType.Genus.Monster) {
+		// Non-rabid monsters ignore the genus threat of other monsters and react to them only by accumulated aggro.
+		if (perception.character.type.genus == CharacterType.Genus.Monster && of.type.genus == CharacterType.Genus.Monster) {
 			threatenMonsters = perception.character.rabid;
 		}
 		ranged = (rangedAttack != null);

@@ -232,7 +232,10 @@ public class CombatTests
 	[Fact]
 	public void ADebugBreachOpensAndItsMonstersComeOutAndFight()
 	{
-		Start();
+		var game = Start();
+		// Six more of the household (the Debug tab's Spawn, Kingdom), to hold the breach: the imps finish whom they down.
+		foreach (int ring in new[] { 3, 4, 5, 3, 4, 5 })
+			DebugSpawn(ring, "Kingdom", "Human");
 		var breaches = Manager<BreachManager>.Instance.breaches;
 		DebugSpawnAt(new[] { 6, 7, 8 }, () => breaches.Count > 0, "Hostile", "Breach");
 		var breach = breaches.Single();
@@ -242,14 +245,29 @@ public class CombatTests
 		RightClick(breach, "Debug: Open");
 		Press(Key.Backquote);
 		Assert.True(breach.open);
+		// The household enlisted by their portraits (G) while the first wave's imps are on their way.
+		foreach (var fellow in game.canvas.GetComponentsInChildren<PortraitUIWindowContents>().Select(p => p.character).Where(c => c.faction == Ruler.faction).ToList())
+		{
+			SelectByPortrait(game, fellow);
+			Press(Key.G);
+		}
+		var moment = Manager<MomentManager>.Instance.MomentOfType<EndlessMonsterMoment>();
+		Wait(() => moment.participants.Count > 0);
+		var wave = moment.participants.ToList();
+		// The imps come out and go for the household, not only for who has hurt them.
 		var monsters = new List<Character>();
 		Run(Key.F3, () =>
 		{
 			monsters = Characters().Where(c => c.type.genus == CharacterType.Genus.Monster).ToList();
-			return monsters.Any(m => m.commands.command is FightCommand);
+			return monsters.Any(m => m.commands.command is FightCommand fight && fight.target.actor is Character target && m.perception.GetAggro(target, false, false) == 0);
 		}, 3000);
 		Run(Key.F3, () => monsters.Any(m => m.downed || m.dead || m.stats.GetStatValue("Health") < m.stats.GetStatValue("MaxHealth"))
 			|| Characters().Any(c => c.faction == Ruler.faction && c.stats.GetStatValue("Health") < c.stats.GetStatValue("MaxHealth")), 3000);
+		// The wave is fought to its end, past the first who falls (what is asked meanwhile answered), and the breach's moment
+		// goes on to its next wave.
+		Run(Key.F3, () => { StoryQuestTests.AnswerAsked(); return moment.ended || moment.participants.Any(next => !wave.Contains(next)); }, 4000);
+		Assert.False(moment.ended);
+		Assert.All(wave, imp => Assert.True(imp.dead));
 	}
 
 	[Fact]
