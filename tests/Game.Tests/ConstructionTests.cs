@@ -57,12 +57,12 @@ public class ConstructionTests : IClassFixture<FastWorld>
 	/// A free tile on flat ground whose four neighbours are free too, the ruler can reach them all and the mouse can
 	/// point at it and its corners: room for a one-tile house. All five are marked taken.
 	/// </summary>
-	static bool PointsAtTile(Vector3 at, TilePos t)
+	static bool PointsAtTile(Vector3 at, TilePos t, bool dig = false)
 	{
 		PointAt(at);
 		TilePos under = TilePos.Invalid;
 		Vector3 exact = Vector3.zero;
-		return Manager<SelectionManager>.Instance.SelectGroundTile(Input.mousePosition, ref under, ref exact) && under == t;
+		return Manager<SelectionManager>.Instance.SelectGroundTile(Input.mousePosition, ref under, ref exact, null, dig, dig) && under == t; // dig: as the Dig tool picks, slopes too
 	}
 
 	TilePos HouseSite()
@@ -133,23 +133,40 @@ public class ConstructionTests : IClassFixture<FastWorld>
 	}
 
 	[Fact]
-	public void ATileDugFromTheWorkTabIsEmptiedByTheCharacters()
+	public void ATileDugFromTheWorkTabIsEmptiedByTheCharactersIntoTheDirtItsOrderShows()
 	{
 		var terrain = Manager<TerrainManager>.Instance;
+		Manager<CameraManager>.Instance.FocusOn(Ruler.pos); // a test before may have left the camera elsewhere
+		SettleCamera();
 		var t = Enumerable.Range(2, 10).SelectMany(d => FreeTiles(d, false)).First(c => terrain.TileType(c + TilePos.StepYNeg) == TerrainTileType.Full
+			&& new[] { "Dirt", "Grass" }.Contains(terrain.TileSubstance(c + TilePos.StepYNeg).name) // the ground's top, not a rare bare rock
 			&& new[] { (1, 0), (-1, 0), (0, 1), (0, -1) }.All(d => terrain.GetHeight(c.x + d.Item1, c.z + d.Item2) + 1 == c.y) // flat: no slope nearer the mouse
-			&& PointsAtTile(new Vector3(c.x + 0.5f, c.y, c.z + 0.5f), c));
+			&& Shows(c) && PointsAtTile(new Vector3(c.x + 0.5f, c.y, c.z + 0.5f), c, true));
 		world.taken.Add(t);
 		var below = t + TilePos.StepYNeg;
+		int dirt = Total("Dirt");
 
 		Tool("Work", "Dig");
-		PointAt(new Vector3(t.x + 0.5f, t.y, t.z + 0.5f));
-		Frames(2);
+		var marked = new Vector3(below.x + 0.5f, below.y + 0.5f, below.z + 0.5f);
+		for (int tries = 0; tries < 5 && (tries == 0 || !Manager<PropManager>.Instance.previewBehaviors.Any(b => b.transform.position == marked)); tries++)
+		{
+			SettleCamera(); // it eases up and down to the ground under its focus, which the founders walking there change
+			PointAt(new Vector3(t.x + 0.5f, t.y, t.z + 0.5f));
+			Frames(2);
+		}
 		Click(0);
 		Manager<ToolsManager>.Instance.DeactivateAll();
-		Assert.IsType<DigTerrainCommand>(terrain.GetDigCommand(below));
+		var order = Assert.IsType<DigTerrainCommand>(terrain.GetDigCommand(below));
 
-		Wait(() => terrain.TileType(below) == TerrainTileType.Empty, 3000);
+		// the order selected shows the dirt it will give
+		FarmingOrdersTests.Select(ManagerBehavior.Instance.GetComponentsInChildren<CommandBehavior>().Select(b => b.actor).OfType<DigTerrainCommandActor>().Single(a => a.digCommand == order));
+		UILabelBehavior Yield() => ManagerBehavior.Instance.canvas.GetComponentsInChildren<UILabelBehavior>().FirstOrDefault(l => l.GetText() == "Dirt" && l.gameObject.activeInHierarchy);
+		Wait(() => Yield() != null);
+		Assert.True(int.Parse(Yield().transform.parent.GetComponentsInChildren<UILabelBehavior>().Last().GetText()) > 0);
+		FarmingTests.Deselect();
+
+		FarmingOrdersTests.WaitAnswering(() => terrain.TileType(below) == TerrainTileType.Empty, 3000);
+		Assert.True(Total("Dirt") > dirt);
 	}
 
 	[Fact]
