@@ -141,7 +141,7 @@ public class ConstructionTests : IClassFixture<FastWorld>
 		var t = Enumerable.Range(2, 10).SelectMany(d => FreeTiles(d, false)).First(c => terrain.TileType(c + TilePos.StepYNeg) == TerrainTileType.Full
 			&& new[] { "Dirt", "Grass" }.Contains(terrain.TileSubstance(c + TilePos.StepYNeg).name) // the ground's top, not a rare bare rock
 			&& new[] { (1, 0), (-1, 0), (0, 1), (0, -1) }.All(d => terrain.GetHeight(c.x + d.Item1, c.z + d.Item2) + 1 == c.y) // flat: no slope nearer the mouse
-			&& Shows(c) && PointsAtTile(new Vector3(c.x + 0.5f, c.y, c.z + 0.5f), c, true));
+			&& PointsAtTile(new Vector3(c.x + 0.5f, c.y, c.z + 0.5f), c, true));
 		world.taken.Add(t);
 		var below = t + TilePos.StepYNeg;
 		int dirt = Total("Dirt");
