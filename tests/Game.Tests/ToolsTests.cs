@@ -252,7 +252,7 @@ public class ToolsTests : IClassFixture<ToolsGame>
 
 	// Tiles on grass around the character, in rings this far away, that the mouse can point at and the character can
 	// reach: every third one of a ring, so that fires set on them don't throw their embers into each other.
-	static List<TilePos> GrassAround(Character who, params int[] distances)
+	internal static List<TilePos> GrassAround(Character who, params int[] distances)
 	{
 		var terrain = Manager<TerrainManager>.Instance;
 		return distances.SelectMany(distance => Enumerable.Range(-distance, 2 * distance + 1).SelectMany(dx => Enumerable.Range(-distance, 2 * distance + 1), (dx, dz) => (dx, dz))
@@ -269,7 +269,7 @@ public class ToolsTests : IClassFixture<ToolsGame>
 			.Where((t, i) => i % 3 == 0)).ToList();
 	}
 
-	static List<TilePos> Burning(TilePos around, int radius)
+	internal static List<TilePos> Burning(TilePos around, int radius)
 	{
 		var fires = Manager<FireManager>.Instance;
 		var burning = new List<TilePos>();
