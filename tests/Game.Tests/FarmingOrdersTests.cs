@@ -114,11 +114,11 @@ public class FarmingOrdersTests : IClassFixture<FastWorld>
 	}
 
 	/// <summary>
-	/// A hostile raider spawned from the Debug tab near the ruler and killed there with the context function Debug: Kill
-	/// (the Debug tab's Characters, Toggle Debug offers it; his corpse left once he has fallen), the game paused
-	/// meanwhile so he stays where he came.
+	/// A hostile one of the type (a Human raider, a Deer) spawned from the Debug tab near the ruler and killed there with the
+	/// context function Debug: Kill (the Debug tab's Characters, Toggle Debug offers it; the corpse left once it has fallen),
+	/// the game paused meanwhile so it stays where it came.
 	/// </summary>
-	static Character DeadRaider()
+	static Character Killed(string type)
 	{
 		if (!Manager<CharacterManager>.Instance.debugEnabled)
 		{
@@ -127,7 +127,7 @@ public class FarmingOrdersTests : IClassFixture<FastWorld>
 			Manager<ToolsManager>.Instance.DeactivateAll();
 			DebugTab(false);
 		}
-		var raider = DebugSpawn("Hostile", "Human");
+		var raider = DebugSpawn("Hostile", type);
 		if (Manager<TimeManager>.Instance.currentSpeed != 0)
 			Press(Key.Space);
 		RightClick(raider, "Debug: Kill");
@@ -145,7 +145,7 @@ public class FarmingOrdersTests : IClassFixture<FastWorld>
 	[Fact]
 	public void ADeadRaiderToldToBeLootedHasHisBelongingsTaken()
 	{
-		var raider = DeadRaider();
+		var raider = Killed("Human");
 		var belongings = raider.inventory.items.ToList();
 		Assert.NotEmpty(belongings);
 		Select(raider); // his body, where the corpse lies
@@ -155,6 +155,18 @@ public class FarmingOrdersTests : IClassFixture<FastWorld>
 		Deselect();
 		WaitAnswering(() => raider.inventory.items.Count == 0, 3000);
 		Assert.All(belongings, item => Assert.False(item.inInventory?.actor == raider));
+	}
+
+	[Fact]
+	public void AKilledDeerToldToBeButcheredIsCutIntoVenison()
+	{
+		var deer = Killed("Deer");
+		int venison = Total("Venison");
+		Select(deer); // its body, where the corpse lies
+		Press(Key.V); // Selected Secondary: Butcher, pressed once
+		Assert.NotNull(deer.butcherCommand);
+		Deselect();
+		WaitAnswering(() => Total("Venison") > venison, 3000);
 	}
 
 	/// <summary>
@@ -182,7 +194,7 @@ public class FarmingOrdersTests : IClassFixture<FastWorld>
 		var grave = (GravePropActor)PropAt(tiles[0], "Grave");
 		WaitAnswering(() => grave.buildComplete, 3000);
 
-		var raider = DeadRaider();
+		var raider = Killed("Human");
 		Select(raider); // his body, where the corpse lies
 		CommandButton("Bury").LeftClick();
 		Frames();

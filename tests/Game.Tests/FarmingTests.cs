@@ -332,14 +332,8 @@ public class FarmingTests : IClassFixture<FastWorld>
 			Press(Key.Tab); // every level shown again
 		Wait(() => deer.dead, 3000);
 
-		for (int i = 0; i < 10 && deer.butcherCommand == null; i++) // a marquee around the corpse, once nobody stands over it
-		{
-			Deselect();
-			Frames(30);
-			BoxSelect(deer.corpseItem.inActor);
-			Press(Key.V); // Selected Secondary: Butcher
-		}
-		Assert.NotNull(deer.butcherCommand);
+		Wait(() => deer.corpseItem?.inActor != null); // once it has fallen
+		Assert.NotNull(deer.butcherCommand); // the hunt orders its corpse butchered: no press of Butcher (V), which would cancel it
 		Deselect();
 		Wait(() => Total("Venison") > venison && Total("Hide") > hides, 3000); // its meat, then its hide
 
