@@ -133,10 +133,12 @@ public class FarmingTests : IClassFixture<FastWorld>
 	[Fact]
 	public void ATreeGivenTheCutOrderIsCutDownAndGivesWood()
 	{
-		NewGame(); // a game of its own: a window or conversation left by the tests before can lie where the marquee is drawn
+		NewGame(); // a game of its own: a window or conversation left by the tests before can lie over the tree
 		var tree = Tree();
 		int wood = Total("Wood");
-		Select(tree);
+		SettleCamera(); // it still glides to the ruler: a click while it moves lands beside the tree
+		PointAt(tree);
+		Click(0); // a left click on it
 		Assert.Contains(tree.behavior, Manager<SelectionManager>.Instance.selected);
 		Press(Key.C); // Selected Primary: Cut
 		Assert.NotNull(tree.cutCommand);

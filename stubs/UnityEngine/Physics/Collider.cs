@@ -307,9 +307,16 @@ namespace UnityEngine
 
 		internal override bool WorldBounds(out Vector3 min, out Vector3 max)
 		{
-			min = max = Vector3.zero;
 			if (convex)
-				return false;
+			{
+				// The turned box's reach along each world axis: the sum of its turned half sizes' lengths on that axis.
+				Quaternion rot = transform.rotation;
+				Box(transform.position, rot, out Vector3 c, out Vector3 e);
+				Vector3 x = rot * new Vector3(e.x, 0f, 0f), y = rot * new Vector3(0f, e.y, 0f), z = rot * new Vector3(0f, 0f, e.z);
+				Vector3 half = new Vector3(Math.Abs(x.x) + Math.Abs(y.x) + Math.Abs(z.x), Math.Abs(x.y) + Math.Abs(y.y) + Math.Abs(z.y), Math.Abs(x.z) + Math.Abs(y.z) + Math.Abs(z.z));
+				(min, max) = (c - half, c + half);
+				return true;
+			}
 			Refresh(transform.position, transform.rotation);
 			(min, max) = (worldBox.min, worldBox.center + worldBox.extents);
 			return true;
