@@ -62,7 +62,9 @@ public class ConstructionTests : IClassFixture<FastWorld>
 		PointAt(at);
 		TilePos under = TilePos.Invalid;
 		Vector3 exact = Vector3.zero;
-		return Manager<SelectionManager>.Instance.SelectGroundTile(Input.mousePosition, ref under, ref exact, null, dig, dig) && under == t; // dig: as the Dig tool picks, slopes too
+		var mouse = Input.mousePosition; // on the screen, as a player points
+		return mouse.x > 0 && mouse.y > 0 && mouse.x < Screen.width && mouse.y < Screen.height
+			&& Manager<SelectionManager>.Instance.SelectGroundTile(mouse, ref under, ref exact, null, dig, dig) && under == t; // dig: as the Dig tool picks, slopes too
 	}
 
 	TilePos HouseSite()
@@ -93,6 +95,8 @@ public class ConstructionTests : IClassFixture<FastWorld>
 	[Fact]
 	public void WallsADoorAFloorAndARoofDraggedAndClickedOnAreBuiltIntoARoomOfAHouse()
 	{
+		Manager<CameraManager>.Instance.FocusOn(Ruler.pos); // the camera over the ground built on, where a test before may have left it elsewhere
+		SettleCamera();
 		var t = HouseSite();
 		Spawn("Wood", 14, FreeTiles(3).First());
 		Vector3 Corner(int dx, int dz) => new Vector3(t.x + dx, t.y, t.z + dz);
@@ -102,10 +106,12 @@ public class ConstructionTests : IClassFixture<FastWorld>
 		Frames(2);
 		Click(0);
 		Tool("Build", "Walls", "Wooden Wall");
-		Drag(Corner(0, 0), Corner(1, 0)); // the south side, along x
-		Drag(Corner(0, 1), Corner(1, 1)); // the north side
-		Drag(Corner(0, 0), Corner(0, 1)); // the west and east sides, along z
-		Drag(Corner(1, 0), Corner(1, 1));
+		// the south, north, west and east sides, the farthest from the camera first: the top of a nearer wall, where a
+		// wall may be stacked, can lie on the line of sight to a farther side's corner and be picked instead
+		var camera = CameraController.Instance.camera.transform.position;
+		foreach (var (from, to) in new[] { (Corner(0, 0), Corner(1, 0)), (Corner(0, 1), Corner(1, 1)), (Corner(0, 0), Corner(0, 1)), (Corner(1, 0), Corner(1, 1)) }
+			.OrderByDescending(side => (side.Item1 + side.Item2 - 2 * camera).sqrMagnitude))
+			Drag(from, to);
 		Tool("Build", "Doors", "Wooden Door");
 		PointAt(new Vector3(t.x + 0.5f, t.y + 0.6f, t.z)); // the south wall, below the place of one stacked on it
 		Frames(2);

@@ -30,11 +30,15 @@ public static class Play
 		return mb;
 	}
 
-	/// <summary>Lets frames pass until the camera stops moving (it eases to where it was sent).</summary>
+	/// <summary>
+	/// Lets frames pass until the camera stops moving (it eases to where it was sent). It is placed from where the camera
+	/// manager had it the frame before, so it stands still for one frame as it starts moving: still for two it has stopped.
+	/// </summary>
 	public static void SettleCamera()
 	{
 		Vector3 last = Vector3.positiveInfinity;
-		Wait(() => last == (last = CameraController.Instance.camera.transform.position), 300);
+		int still = 0;
+		Wait(() => (last == (last = CameraController.Instance.camera.transform.position) ? ++still : still = 0) == 2, 300);
 	}
 
 	/// <summary>Runs frames until done() holds; fails after the given frames.</summary>
