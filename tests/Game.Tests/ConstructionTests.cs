@@ -67,6 +67,14 @@ public class ConstructionTests : IClassFixture<FastWorld>
 			&& Manager<SelectionManager>.Instance.SelectGroundTile(mouse, ref under, ref exact, null, dig, dig) && under == t; // dig: as the Dig tool picks, slopes too
 	}
 
+	/// <summary>The camera over the tile, as a player scrolls there to build on it.</summary>
+	static bool Focused(TilePos t)
+	{
+		Manager<CameraManager>.Instance.FocusOn(t);
+		SettleCamera();
+		return true;
+	}
+
 	TilePos HouseSite()
 	{
 		var terrain = Manager<TerrainManager>.Instance;
@@ -77,7 +85,7 @@ public class ConstructionTests : IClassFixture<FastWorld>
 				if (ring.All(n => n == t || terrain.GetHeight(n.x, n.z) + 1 == t.y && terrain.TileType(n + TilePos.StepYNeg) == TerrainTileType.Full
 					&& !world.taken.Contains(n) && Manager<PropManager>.Instance.PropAt(n, PropState.All) == null
 					&& Manager<FoliageManager>.Instance.FoliageAt(n) == null && Manager<PathingManager>.Instance.IsWalkableAndReachable(Ruler, n))
-					&& PointsAtTile(new Vector3(t.x + 0.5f, t.y, t.z + 0.5f), t)
+					&& Focused(t) && PointsAtTile(new Vector3(t.x + 0.5f, t.y, t.z + 0.5f), t)
 					&& new[] { (0, 0), (1, 0), (0, 1), (1, 1) }.All(c =>
 					{
 						PointAt(new Vector3(t.x + c.Item1, t.y, t.z + c.Item2));
@@ -95,8 +103,6 @@ public class ConstructionTests : IClassFixture<FastWorld>
 	[Fact]
 	public void WallsADoorAFloorAndARoofDraggedAndClickedOnAreBuiltIntoARoomOfAHouse()
 	{
-		Manager<CameraManager>.Instance.FocusOn(Ruler.pos); // the camera over the ground built on, where a test before may have left it elsewhere
-		SettleCamera();
 		var t = HouseSite();
 		Spawn("Wood", 14, FreeTiles(3).First());
 		Vector3 Corner(int dx, int dz) => new Vector3(t.x + dx, t.y, t.z + dz);
