@@ -62,7 +62,17 @@ public class ConstructionTests : IClassFixture<FastWorld>
 		PointAt(at);
 		TilePos under = TilePos.Invalid;
 		Vector3 exact = Vector3.zero;
-		return Manager<SelectionManager>.Instance.SelectGroundTile(Input.mousePosition, ref under, ref exact, null, dig, dig) && under == t; // dig: as the Dig tool picks, slopes too
+		var mouse = Input.mousePosition; // on the screen, as a player points
+		return mouse.x > 0 && mouse.y > 0 && mouse.x < Screen.width && mouse.y < Screen.height
+			&& Manager<SelectionManager>.Instance.SelectGroundTile(mouse, ref under, ref exact, null, dig, dig) && under == t; // dig: as the Dig tool picks, slopes too
+	}
+
+	/// <summary>The camera over the tile, as a player scrolls there to build on it.</summary>
+	static bool Focused(TilePos t)
+	{
+		Manager<CameraManager>.Instance.FocusOn(t);
+		SettleCamera();
+		return true;
 	}
 
 	TilePos HouseSite()
@@ -75,7 +85,7 @@ public class ConstructionTests : IClassFixture<FastWorld>
 				if (ring.All(n => n == t || terrain.GetHeight(n.x, n.z) + 1 == t.y && terrain.TileType(n + TilePos.StepYNeg) == TerrainTileType.Full
 					&& !world.taken.Contains(n) && Manager<PropManager>.Instance.PropAt(n, PropState.All) == null
 					&& Manager<FoliageManager>.Instance.FoliageAt(n) == null && Manager<PathingManager>.Instance.IsWalkableAndReachable(Ruler, n))
-					&& PointsAtTile(new Vector3(t.x + 0.5f, t.y, t.z + 0.5f), t)
+					&& Focused(t) && PointsAtTile(new Vector3(t.x + 0.5f, t.y, t.z + 0.5f), t)
 					&& new[] { (0, 0), (1, 0), (0, 1), (1, 1) }.All(c =>
 					{
 						PointAt(new Vector3(t.x + c.Item1, t.y, t.z + c.Item2));
@@ -102,10 +112,12 @@ public class ConstructionTests : IClassFixture<FastWorld>
 		Frames(2);
 		Click(0);
 		Tool("Build", "Walls", "Wooden Wall");
-		Drag(Corner(0, 0), Corner(1, 0)); // the south side, along x
-		Drag(Corner(0, 1), Corner(1, 1)); // the north side
-		Drag(Corner(0, 0), Corner(0, 1)); // the west and east sides, along z
-		Drag(Corner(1, 0), Corner(1, 1));
+		// the south, north, west and east sides, the farthest from the camera first: the top of a nearer wall, where a
+		// wall may be stacked, can lie on the line of sight to a farther side's corner and be picked instead
+		var camera = CameraController.Instance.camera.transform.position;
+		foreach (var (from, to) in new[] { (Corner(0, 0), Corner(1, 0)), (Corner(0, 1), Corner(1, 1)), (Corner(0, 0), Corner(0, 1)), (Corner(1, 0), Corner(1, 1)) }
+			.OrderByDescending(side => (side.Item1 + side.Item2 - 2 * camera).sqrMagnitude))
+			Drag(from, to);
 		Tool("Build", "Doors", "Wooden Door");
 		PointAt(new Vector3(t.x + 0.5f, t.y + 0.6f, t.z)); // the south wall, below the place of one stacked on it
 		Frames(2);
