@@ -56,6 +56,7 @@ public static class GameScene
 		mb.preferenceColors = Enumerable.Repeat(Color.white, 5).ToArray();
 		mb.prefabs = Enum.GetValues(typeof(Prefab)).Cast<Prefab>().Select(p => MakePrefab(holder, p)).ToList();
 		mb.effectPrefabs = Enum.GetNames(typeof(ManagerBehavior.EffectPrefab)).Skip(1).Select(n => New(n, holder, false)).ToList();
+		mb.PrefabsParent = holder.gameObject; // the models the data loads wait there, out of the world, for their clones
 		mb.gameUI = New("gameUI", canvas, true);
 		mb.letterbox = New("letterbox", canvas, true);
 		mb.throbber = New("throbber", canvas, true);
