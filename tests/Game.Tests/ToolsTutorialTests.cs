@@ -5,7 +5,10 @@ using Xunit;
 using static Play;
 using static ToolsTests;
 
-/// <summary>The Guided Experience: its first tutorial petition plays the torchlight scene, then the Time tutorial opens the time controls.</summary>
+/// <summary>
+/// The Guided Experience: its first tutorial petition plays the torchlight scene, then the Time tutorial opens the time controls;
+/// the tutorials after it open the toolbar.
+/// </summary>
 [Collection("Game")]
 public class ToolsTutorialTests
 {
@@ -65,5 +68,27 @@ public class ToolsTutorialTests
 		Wait(() => tutorials.IsComplete("Oct.Tutorials.Time"));
 		Assert.Null(tutorials.tutorial);
 		Assert.True(flow.IsGateOpen("Oct.Flow.Time.Speed"));
+	}
+
+	[Fact]
+	public void AGuidedGameAnsweredThroughItsTutorialsShowsTheToolbarWithItsBuildTab()
+	{
+		Start();
+		bool Shows(string tab) => ManagerBehavior.Instance.canvas.GetComponentsInChildren<UILabelBehavior>().Any(l => l.GetText() == tab && l.GetComponentInParent<UIPaddingBehavior>() != null);
+		Assert.True(Shows("Build"));
+		TurnOnGuidedExperience();
+		Assert.False(Shows("Build"));
+
+		// Time, as it asks: the torchlight scene, then the fast speed. Orders, Control and Tools come after it in turn.
+		Choose("Let the night pass");
+		Choose("Continue");
+		Wait(() => ManagerBehavior.Instance.canvas.GetComponentsInChildren<UILabelBehavior>().Any(l => l.GetText() == "Speed time up"), 300);
+		Wait(() => Manager<UIManager>.Instance.sceneStack.Count == 0);
+		Press(Key.F3);
+		Wait(() => Manager<TutorialManager>.Instance.IsComplete("Oct.Tutorials.Time"));
+		Run(Key.F4, () => Shows("Build"), 1500);
+		Assert.True(Manager<TutorialManager>.Instance.IsComplete("Oct.Tutorials.Tools"));
+		Tool("Build");
+		Assert.Equal("Build", Manager<ToolsManager>.Instance.uiTabToolEntries.tool.caption);
 	}
 }
