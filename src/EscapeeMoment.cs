@@ -58,6 +58,7 @@ public class EscapeeMoment : Moment
 			// pursuing kingdom until the desertion below.
 			using (KingdomManager.OpinionBasedTransfersBlock block = Manager<KingdomManager>.Instance.BlockOpinionBasedTransfers())
 				escapee.Transfer(PawnTransferReason.Joined, pursuingKingdom, PawnTitleType.Noble);
+			context.SetValue("escapee", escapee);
 		}
 
 		context.SetValue("pursuingRuler", pursuingKingdom.ruler);

@@ -208,7 +208,9 @@ public class CombatTests
 		// Met, the mage greets the ruler (a scene that holds time) and is welcomed.
 		var conversations = Manager<ConversationManager>.Instance;
 		Run(Key.F3, () => { StoryQuestTests.AnswerAsked(mage.pawn); return conversations.importantConversations.Any(c => c.pawn == mage.pawn); }, 3000);
-		StoryWorldTests.Choose(conversations.importantConversations.Single(c => c.pawn == mage.pawn), "Welcome the mage");
+		string greeting = StoryWorldTests.Choose(conversations.importantConversations.Single(c => c.pawn == mage.pawn), "Welcome the mage");
+		Assert.Contains(" of " + Manager<KingdomManager>.Instance.localMageCollectivePlural + " is passing by", greeting);
+		Assert.DoesNotContain("the The", greeting);
 		Run(Key.F3, () => mage.controllableAlly && mage.CanControl(false), 3000);
 		Press(Key.F2);
 		Press(Key.F7);

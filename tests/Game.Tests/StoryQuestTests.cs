@@ -60,13 +60,15 @@ public class StoryQuestTests
 			Assert.Same(Kingdom, fled.title.kingdom);
 			Assert.Null(walk.executor);
 
-			// The pursuers come (a moment quest of their own) and are sent away: the moment and their quest end, and they
-			// go home.
+			// The pursuers come (a moment quest of their own), ask for the escapee by name and are sent away: the moment and
+			// their quest end, and they go home.
 			Wait(() => escapee.pursuingParty != null, 300);
 			var pursuers = escapee.pursuingParty;
 			var pursuit = Assert.IsType<MomentQuest>(pursuers.quest);
 			Run(Key.F4, () => { AnswerAsked(pursuers.leader); return Conversations.importantConversations.Any(c => c.pawn.party == pursuers); }, 6000);
-			StoryWorldTests.Choose(Conversations.importantConversations.First(c => c.pawn.party == pursuers), "Send them away");
+			string demand = StoryWorldTests.Choose(Conversations.importantConversations.First(c => c.pawn.party == pursuers), "Send them away");
+			Assert.Contains("has come for " + fled.GetName() + " on behalf of", demand);
+			Assert.DoesNotContain("{", demand);
 			Wait(() => escapee.ended, 300);
 			Assert.Null(pursuit.executor);
 			Wait(() => pursuers.quest is GoHomeQuest, 300);

@@ -225,8 +225,8 @@ public class StoryWorldTests : IClassFixture<StoryWorld>
 		Press(Key.Escape);
 	}
 
-	/// <summary>Gives the answer in the open conversation of the one asking.</summary>
-	internal static void Choose(ImportantConversation asking, string answer)
+	/// <summary>Gives the answer in the open conversation of the one asking; returns the scene's text shown with the choice.</summary>
+	internal static string Choose(ImportantConversation asking, string answer)
 	{
 		// Their line first: a click on the scene moves on once it is written out.
 		Wait(() =>
@@ -235,8 +235,10 @@ public class StoryWorldTests : IClassFixture<StoryWorld>
 			return Buttons(answer).Length > 0;
 		}, 600);
 		Wait(() => Buttons(answer).Any(b => b.usable), 30);
+		string shown = string.Join("\n", Conversations.scriptableInstance?.scriptableScene?.GetComponentsInChildren<UILabelBehavior>().Select(l => l.GetText()) ?? new string[0]);
 		Buttons(answer).Single().LeftClick();
 		Wait(() => asking.destroyed, 300);
+		return shown;
 	}
 }
 
