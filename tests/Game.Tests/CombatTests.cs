@@ -232,6 +232,17 @@ public class CombatTests
 	[Fact]
 	public void ADebugBreachOpensAndItsMonstersComeOutAndFight()
 	{
+		// Nothing throws meanwhile (a throw ends that frame's ticking of the managers after the one that threw).
+		var exceptions = new List<string>();
+		Application.LogCallback logged = (condition, stack, type) => { if (type == LogType.Exception) exceptions.Add(condition); };
+		Application.logMessageReceived += logged;
+		try { BreachWaves(); }
+		finally { Application.logMessageReceived -= logged; }
+		Assert.Empty(exceptions);
+	}
+
+	void BreachWaves()
+	{
 		var game = Start();
 		// Six more of the household (the Debug tab's Spawn, Kingdom), to hold the breach: the imps finish whom they down.
 		foreach (int ring in new[] { 3, 4, 5, 3, 4, 5 })
@@ -268,6 +279,13 @@ public class CombatTests
 		Run(Key.F3, () => { StoryQuestTests.AnswerAsked(); return moment.ended || moment.participants.Any(next => !wave.Contains(next)); }, 4000);
 		Assert.False(moment.ended);
 		Assert.All(wave, imp => Assert.True(imp.dead));
+		// The next wave's imps and brute come onto the map (through their portals, or the breach itself), and are fought.
+		var next = moment.participants.Except(wave).ToList();
+		Assert.Contains(next, m => m.type.name == "Brute");
+		Run(Key.F3, () => { StoryQuestTests.AnswerAsked(); return next.All(m => !m.offMap || m.dead) && next.Any(m => m.stats.GetStatValue("Health") < m.stats.GetStatValue("MaxHealth")); }, 3000);
+		// The speed keys still take.
+		Press(Key.F1);
+		Assert.Equal(1, Manager<TimeManager>.Instance.currentSpeed);
 	}
 
 	[Fact]
