@@ -360,3 +360,21 @@ public class ToolsTests : IClassFixture<ToolsGame>
 		Wait(() => !(ruler.commands.command is FightFireCommand command && command.tile == fought), 300); // done there (fires left near it may follow)
 	}
 }
+
+/// <summary>The Debug tab's Fire → World, in a game of its own (the whole map burns).</summary>
+[Collection("Game")]
+public class ToolsFireWorldTests
+{
+	[Fact]
+	public void DebugFireWorldSetsTheLandAlightFarFromTheRuler()
+	{
+		Start();
+		var around = Manager<KingdomManager>.Instance.playerKingdom.ruler.character.tilePos;
+		ToolsTests.OpenDebug();
+		Tool("Debug", "Fire", "World"); // an ember dropped on every column of the map
+		Frames(30);
+		// Tiles burning more than 32 tiles from the ruler: a fire set near him would not have reached them yet.
+		int far = ToolsTests.Burning(around, 64).Count(t => Math.Max(Math.Abs(t.x - around.x), Math.Abs(t.z - around.z)) > 32);
+		Assert.True(far > 1000, far + " tiles burn far from the ruler");
+	}
+}

@@ -6,10 +6,10 @@ namespace UnityEngine
 {
 	public class Collider : Component
 	{
-		/// <summary>Every collider made; the queries skip destroyed, disabled and inactive ones.</summary>
-		internal static readonly List<Collider> all = new List<Collider>();
+		/// <summary>Where the queries find the collider (ColliderGrid); a clone gets its own.</summary>
+		internal readonly ColliderGrid.Entry entry;
 
-		public Collider() { all.Add(this); }
+		public Collider() { entry = ColliderGrid.Add(this); }
 
 		public bool enabled { get; set; } = true;
 
@@ -48,9 +48,12 @@ namespace UnityEngine
 		}
 
 		/// <summary>True when the segment from o along the unit direction d for max units meets the box min..max (or starts in it).</summary>
-		internal static bool SegmentTouchesBox(Vector3 o, Vector3 d, float max, Vector3 min, Vector3 maxCorner)
+		internal static bool SegmentTouchesBox(Vector3 o, Vector3 d, float max, Vector3 min, Vector3 maxCorner) => SegmentTouchesBox(o, d, max, min, maxCorner, out _, out _);
+
+		/// <summary>The same, with the part of the segment in the box: from enter to leave along d.</summary>
+		internal static bool SegmentTouchesBox(Vector3 o, Vector3 d, float max, Vector3 min, Vector3 maxCorner, out float enter, out float leave)
 		{
-			float enter = 0f, leave = max;
+			(enter, leave) = (0f, max);
 			for (int i = 0; i < 3; i++)
 			{
 				if (Math.Abs(Axis(d, i)) < 1e-9f)
@@ -120,9 +123,12 @@ namespace UnityEngine
 
 	public class CapsuleCollider : Collider
 	{
-		public Vector3 center { get; set; }
-		public float radius { get; set; } = 0.5f;
-		public float height { get; set; } = 2f;
+		Vector3 m_Center;
+		float m_Radius = 0.5f, m_Height = 2f;
+
+		public Vector3 center { get => m_Center; set { m_Center = value; ColliderGrid.Changed(this); } }
+		public float radius { get => m_Radius; set { m_Radius = value; ColliderGrid.Changed(this); } }
+		public float height { get => m_Height; set { m_Height = value; ColliderGrid.Changed(this); } }
 
 		/// <summary>The capsule's segment and radius in world space (along the local y axis).</summary>
 		internal void Segment(Vector3 pos, Quaternion rot, out Vector3 a, out Vector3 b, out float R)
@@ -172,8 +178,11 @@ namespace UnityEngine
 	/// </summary>
 	public class MeshCollider : Collider
 	{
-		public Mesh sharedMesh { get; set; }
-		public bool convex { get; set; }
+		Mesh m_Mesh;
+		bool m_Convex;
+
+		public Mesh sharedMesh { get => m_Mesh; set { m_Mesh = value; ColliderGrid.Changed(this); } }
+		public bool convex { get => m_Convex; set { m_Convex = value; ColliderGrid.Changed(this); } }
 
 		// World-space triangles, rebuilt when the mesh or the pose changes.
 		Vector3[] world = new Vector3[0];

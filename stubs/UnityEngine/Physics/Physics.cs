@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine): physics queries (Physics, RaycastHit), answered with plain geometry against the enabled colliders on active objects. Sphere and capsule casts are rays against shapes grown by the radius; a capsule is a row of spheres along its segment.
+// Stand-in for the Unity engine (UnityEngine): physics queries (Physics, RaycastHit), answered with plain geometry against the enabled colliders on active objects that the grid of their world boxes (ColliderGrid) finds near the query. Sphere and capsule casts are rays against shapes grown by the radius; a capsule is a row of spheres along its segment.
 using System;
 using System.Collections.Generic;
 
@@ -76,17 +76,6 @@ namespace UnityEngine
 			return n;
 		}
 
-		/// <summary>Enabled colliders on active objects in the layer mask; destroyed ones are forgotten.</summary>
-		static List<Collider> Live(int layerMask)
-		{
-			Collider.all.RemoveAll(c => c == null);
-			List<Collider> live = new List<Collider>();
-			foreach (Collider c in Collider.all)
-				if (c.enabled && c.gameObject.activeInHierarchy && (layerMask & (1 << c.gameObject.layer)) != 0)
-					live.Add(c);
-			return live;
-		}
-
 		/// <summary>Sphere centres standing in for the capsule p0-p1 of radius r (one sphere when p0 == p1).</summary>
 		static List<Vector3> Samples(Vector3 p0, Vector3 p1, float r)
 		{
@@ -119,7 +108,7 @@ namespace UnityEngine
 				return hits;
 			Vector3 d = direction / dlen;
 			List<Vector3> all = Samples(p0, p1, r);
-			foreach (Collider c in Live(layerMask))
+			foreach (Collider c in ColliderGrid.Near(all, d, maxDistance, r, layerMask))
 			{
 				List<Vector3> samples = Touching(c, all, d, maxDistance, r);
 				if (samples.Count == 0)
@@ -152,7 +141,7 @@ namespace UnityEngine
 		{
 			List<Collider> found = new List<Collider>();
 			List<Vector3> samples = Samples(p0, p1, r);
-			foreach (Collider c in Live(layerMask))
+			foreach (Collider c in ColliderGrid.Near(samples, Vector3.up, 0f, r, layerMask))
 				foreach (Vector3 s in Touching(c, samples, Vector3.up, 0f, r))
 					if (c.Near(s, r) && c.Distance(s, c.transform.position, c.transform.rotation, out _) <= r)
 					{

@@ -18,11 +18,12 @@ namespace UnityEngine
 		Vector3[] m_Vertices = new Vector3[0];
 		int[] m_Triangles = new int[0];
 
-		/// <summary>Bumped whenever the geometry changes, so colliders know to rebuild.</summary>
+		/// <summary>Bumped whenever the geometry changes, so colliders know to rebuild; changes counts every mesh's.</summary>
 		internal int version;
+		internal static int changes;
 
-		public Vector3[] vertices { get => (Vector3[])m_Vertices.Clone(); set { m_Vertices = (Vector3[])value.Clone(); version++; } }
-		public int[] triangles { get => (int[])m_Triangles.Clone(); set { m_Triangles = (int[])value.Clone(); version++; } }
+		public Vector3[] vertices { get => (Vector3[])m_Vertices.Clone(); set { m_Vertices = (Vector3[])value.Clone(); version = ++changes; } }
+		public int[] triangles { get => (int[])m_Triangles.Clone(); set { m_Triangles = (int[])value.Clone(); version = ++changes; } }
 		public Vector2[] uv { get; set; }
 		public Vector2[] uv2 { get; set; }
 		public Vector2[] uv3 { get; set; }
@@ -40,7 +41,7 @@ namespace UnityEngine
 			m_Vertices = new Vector3[0];
 			m_Triangles = new int[0];
 			uv = uv2 = uv3 = null;
-			version++;
+			version = ++changes;
 		}
 
 		/// <summary>The box around the vertices, in the mesh's own space.</summary>

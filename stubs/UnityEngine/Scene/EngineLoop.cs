@@ -60,7 +60,7 @@ namespace UnityEngine
 			behaviours.Clear();
 			coroutines.Clear();
 			destroys.Clear();
-			Collider.all.Clear(); // the colliders of the play before (its terrain stood over the next map's ground)
+			ColliderGrid.Reset(); // the colliders of the play before (its terrain stood over the next map's ground)
 			inEndOfFrame = quitSent = false;
 			Time.Reset();
 		}

@@ -74,6 +74,7 @@ namespace UnityEngine
 				m_Components[m_Components.IndexOf(old)] = t;
 				m_Transform = t;
 				old.m_Destroyed = true;
+				ColliderGrid.Moved(old); // its colliders are now under a RectTransform
 				return t;
 			}
 			var c = (Component)Activator.CreateInstance(componentType, true);

@@ -10,24 +10,25 @@ namespace UnityEngine
 		internal Vector3 m_LocalPosition;
 		internal Quaternion m_LocalRotation = Quaternion.identity;
 		internal Vector3 m_LocalScale = Vector3.one;
+		internal int m_Moved; // when the physics' grid last took note of a change (ColliderGrid.Moved)
 
 		// RectTransform keeps its x and y as an anchored position.
 		internal virtual Vector3 LocalPos { get => m_LocalPosition; set => m_LocalPosition = value; }
 
-		public Vector3 localPosition { get => LocalPos; set => LocalPos = value; }
-		public Quaternion localRotation { get => m_LocalRotation; set => m_LocalRotation = value; }
-		public Vector3 localScale { get => m_LocalScale; set => m_LocalScale = value; }
+		public Vector3 localPosition { get => LocalPos; set { LocalPos = value; ColliderGrid.Moved(this); } }
+		public Quaternion localRotation { get => m_LocalRotation; set { m_LocalRotation = value; ColliderGrid.Moved(this); } }
+		public Vector3 localScale { get => m_LocalScale; set { m_LocalScale = value; ColliderGrid.Moved(this); } }
 
 		public Vector3 position
 		{
 			get => m_Parent is null ? LocalPos : m_Parent.ToWorld(LocalPos);
-			set => LocalPos = m_Parent is null ? value : m_Parent.ToLocal(value);
+			set { LocalPos = m_Parent is null ? value : m_Parent.ToLocal(value); ColliderGrid.Moved(this); }
 		}
 
 		public Quaternion rotation
 		{
 			get => m_Parent is null ? m_LocalRotation : m_Parent.rotation * m_LocalRotation;
-			set => m_LocalRotation = m_Parent is null ? value : Quaternion.Inverse(m_Parent.rotation) * value;
+			set { m_LocalRotation = m_Parent is null ? value : Quaternion.Inverse(m_Parent.rotation) * value; ColliderGrid.Moved(this); }
 		}
 
 		public Vector3 lossyScale => m_Parent is null ? m_LocalScale : Mul(m_Parent.lossyScale, m_LocalScale);
@@ -82,6 +83,7 @@ namespace UnityEngine
 				rotation = rot;
 				position = pos;
 			}
+			ColliderGrid.Moved(this);
 			if (wasActive != gameObject.activeInHierarchy) gameObject.RefreshTree();
 		}
 
