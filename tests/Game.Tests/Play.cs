@@ -194,6 +194,10 @@ public static class Play
 		control.wasReleasedThisFrame = false;
 	}
 
+	/// <summary>The caption of the toolbar's tab, null while the tab doesn't show.</summary>
+	public static UILabelBehavior TabLabel(string tab) =>
+		ManagerBehavior.Instance.canvas.GetComponentsInChildren<UILabelBehavior>().FirstOrDefault(l => l.GetText() == tab && l.GetComponentInParent<UIPaddingBehavior>() != null);
+
 	/// <summary>
 	/// Clicks the toolbar tab with this caption unless it is open (then the tab's own caption in the window's path, back
 	/// to its first entries), then each entry of the path in turn (the icon buttons of the tab's entries window, whose
@@ -204,8 +208,7 @@ public static class Play
 		var open = Manager<ToolsManager>.Instance.uiTabToolEntries;
 		if (open?.tool.caption != tab)
 		{
-			var label = ManagerBehavior.Instance.canvas.GetComponentsInChildren<UILabelBehavior>().First(l => l.GetText() == tab && l.GetComponentInParent<UIPaddingBehavior>() != null);
-			label.GetComponentInParent<UIPaddingBehavior>().LeftClick();
+			TabLabel(tab).GetComponentInParent<UIPaddingBehavior>().LeftClick();
 			Frames();
 		}
 		else if (open.tool.activeEntry != null)

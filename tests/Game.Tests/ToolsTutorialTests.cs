@@ -36,15 +36,17 @@ public class ToolsTutorialTests
 	}
 
 	[Fact]
-	public void WithGuidedExperienceTheTimeGateStaysClosedUntilTheTimeTutorialOpensItAndItCompletes()
+	public void WithGuidedExperienceTheTimeGateStaysClosedUntilTheTimeTutorialOpensItAndTheTutorialsAfterItShowTheToolbar()
 	{
 		Start();
 		var flow = Manager<FlowManager>.Instance;
 		var time = Manager<TimeManager>.Instance;
 		var tutorials = Manager<TutorialManager>.Instance;
 		Assert.True(flow.IsGateOpen("Oct.Flow.Time.Speed")); // tutorial gates are open without it
+		Assert.NotNull(TabLabel("Build"));
 		TurnOnGuidedExperience();
 		Assert.False(flow.IsGateOpen("Oct.Flow.Time.Speed"));
+		Assert.Null(TabLabel("Build"));
 
 		// The tutorial petition: the torchlight scene first, the gate still closed.
 		Wait(() => Buttons("Let the night pass").Length == 1, 600);
@@ -68,26 +70,10 @@ public class ToolsTutorialTests
 		Wait(() => tutorials.IsComplete("Oct.Tutorials.Time"));
 		Assert.Null(tutorials.tutorial);
 		Assert.True(flow.IsGateOpen("Oct.Flow.Time.Speed"));
-	}
 
-	[Fact]
-	public void AGuidedGameAnsweredThroughItsTutorialsShowsTheToolbarWithItsBuildTab()
-	{
-		Start();
-		bool Shows(string tab) => ManagerBehavior.Instance.canvas.GetComponentsInChildren<UILabelBehavior>().Any(l => l.GetText() == tab && l.GetComponentInParent<UIPaddingBehavior>() != null);
-		Assert.True(Shows("Build"));
-		TurnOnGuidedExperience();
-		Assert.False(Shows("Build"));
-
-		// Time, as it asks: the torchlight scene, then the fast speed. Orders, Control and Tools come after it in turn.
-		Choose("Let the night pass");
-		Choose("Continue");
-		Wait(() => ManagerBehavior.Instance.canvas.GetComponentsInChildren<UILabelBehavior>().Any(l => l.GetText() == "Speed time up"), 300);
-		Wait(() => Manager<UIManager>.Instance.sceneStack.Count == 0);
-		Press(Key.F3);
-		Wait(() => Manager<TutorialManager>.Instance.IsComplete("Oct.Tutorials.Time"));
-		Run(Key.F4, () => Shows("Build"), 1500);
-		Assert.True(Manager<TutorialManager>.Instance.IsComplete("Oct.Tutorials.Tools"));
+		// Orders, Control and Tools come after it in turn; Tools shows the toolbar, whose Build tab opens.
+		Run(Key.F4, () => TabLabel("Build") != null, 1500);
+		Assert.True(tutorials.IsComplete("Oct.Tutorials.Tools"));
 		Tool("Build");
 		Assert.Equal("Build", Manager<ToolsManager>.Instance.uiTabToolEntries.tool.caption);
 	}
