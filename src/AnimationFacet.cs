@@ -150,9 +150,8 @@ public class AnimationFacet : Facet
         if (anim == null)
             return;
 
-        // Adds only one layer, so a track whose layer index is two or more past the count fails on
-        // the next line.
-        if (layers.Count <= anim.layer)
+        // Adds empty layers until the track's layer index exists.
+        while (layers.Count <= anim.layer)
             layers.Add(new AnimationLayer());
         var layer = layers[anim.layer];
         string oldAnim = layer.anim;
