@@ -174,7 +174,7 @@ public class AssetManager : Manager<AssetManager>
 			try
 			{
 				// The 2x2 size is a placeholder; LoadImage resizes the texture to the image.
-				Texture2D loaded = new Texture2D(2, 2, TextureFormat.ARGB32, false, linear);
+				Texture2D loaded = new Texture2D(2, 2, TextureFormat.ARGB32, false, normals | linear);
 				byte[] bytes = System.IO.File.ReadAllBytes(path);
 				loaded.LoadImage(bytes);
 				var pixels = loaded.GetPixels32();
@@ -201,7 +201,7 @@ public class AssetManager : Manager<AssetManager>
 
 				// The texture is rebuilt because the decode texture had no mipmaps and default
 				// sampling settings.
-				loaded = new Texture2D(loaded.width, loaded.height, TextureFormat.ARGB32, mips, linear);
+				loaded = new Texture2D(loaded.width, loaded.height, TextureFormat.ARGB32, mips, normals | linear);
 				loaded.filterMode = filter;
 				loaded.wrapMode = wrap;
 				loaded.anisoLevel = aniso;
