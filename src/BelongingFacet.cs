@@ -972,7 +972,7 @@ public class BelongingFacet : Facet, IOctSavePostLoad, IDealOn
         {
             prestige = Mathf.RoundToInt(GetValue() * to.GetValuation(GetValuable(), false));
         }
-        if (children != null)
+        if (includeChildren && children != null)
         {
             foreach (BelongingFacet child in children)
             {
