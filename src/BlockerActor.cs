@@ -312,6 +312,7 @@ public class Actor : IOctSaveLoaded, IOctSavePostLoad, IPathingTarget
 
 		if (maintainPosRot)
 		{
+			child.attachedToTransform = null;
 			Transform childTransform;
 			// If the named transform exists on the parent's behavior, the offset is stored in that
 			// transform's local space. Otherwise attachedToTransform stays null and the branch
@@ -327,8 +328,8 @@ public class Actor : IOctSaveLoaded, IOctSavePostLoad, IPathingTarget
 				child.Attached();
 			}
 
-			// This also catches a child that was attached to a named transform before and still
-			// carries it; its offset is then recomputed against the parent's own pos and rot.
+			// This also catches a child that was attached to a named transform before, as that
+			// name is cleared above; its offset is then recomputed against the parent's own pos and rot.
 			if (child.attachedToTransform == null)
 			{
 				Quaternion inverseRot = Quaternion.Inverse(rot);
