@@ -1234,8 +1234,8 @@ public class Character : Actor {
     public FeedCharacterCommand factionFeedCommand { get; private set; }
     public Command IssueFactionFeedCommand()
     {
-        // A faction feed command is only made while no player feed command exists.
-        if (downed && playerFeedCommand == null)
+        // A faction feed command is only made while no player or faction feed command exists.
+        if (downed && playerFeedCommand == null && factionFeedCommand == null)
         {
             factionFeedCommand = new FeedCharacterCommand(faction, this);
             factionFeedCommand.onDestroy += ClearFactionFeedCommand;
