@@ -409,7 +409,7 @@ public class CharacterCosmeticBehavior : OctBehavior
                   {
                      // Masking wins over item materials: another cosmetic has claimed this
                      // material name, so it is swapped for a null material.
-                     if(charBeh.MaterialMasked(mats[m].name))
+                     if(charBeh != null && charBeh.MaterialMasked(mats[m].name))
                      {
                         mats[m] = NullMaterial(mats[m].name);
                      }
@@ -438,7 +438,10 @@ public class CharacterCosmeticBehavior : OctBehavior
             }
 
             renderer.sharedMaterials = mats;
-            matProps.SetFloat("_Opacity", charBeh.opacity);
+            if(charBeh != null)
+            {
+               matProps.SetFloat("_Opacity", charBeh.opacity);
+            }
             renderer.SetPropertyBlock(matProps);
          }
       }
@@ -466,7 +469,7 @@ public class CharacterCosmeticBehavior : OctBehavior
             {
                // Masking by another cosmetic and the hidden flag both swap in a null material
                // rather than disabling the renderer, so the original name can be restored later.
-               if(charBeh.MaterialMasked(mats[m].name))
+               if(charBeh != null && charBeh.MaterialMasked(mats[m].name))
                {
                   mats[m] = NullMaterial(mats[m].name);
                }
@@ -481,7 +484,10 @@ public class CharacterCosmeticBehavior : OctBehavior
             }
 
             renderer.sharedMaterials = mats;
-            matProps.SetFloat("_Opacity", charBeh.opacity);
+            if(charBeh != null)
+            {
+               matProps.SetFloat("_Opacity", charBeh.opacity);
+            }
             renderer.SetPropertyBlock(matProps);
          }
       }
