@@ -17,11 +17,11 @@ public class CharacterJobSkillOctScriptCondition : OctScriptCondition
 		{
 			return 0f;
 		}
-		// The level is divided with integer arithmetic if level is an int, so levels 0 to 19 add
-		// nothing.
+		// The level is divided with float arithmetic, so each level adds a fraction
+		// of a unit.
 		if (job.levelBased)
 		{
-			return 0.5f + pawn.character.level / 20;
+			return 0.5f + pawn.character.level / 20f;
 		}
 		// Otherwise scores from the job's relevant attribute, e.g. value 10 gives 0.5 + 0.5 = 1.
 		float value = pawn.character.stats.GetStatValue(job.relevantAttribute);
