@@ -76,7 +76,7 @@ public class CharacterStatBarUIWindowContents : UIWindowContents {
         return this;
     }
     protected override void Awake() {
-        base.Start();
+        base.Awake();
 
         window.SetColor(Color.clear).SetPadding(new RectOffset()).SetRaycastTarget(false);
 
