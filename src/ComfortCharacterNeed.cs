@@ -90,7 +90,7 @@ public class ComfortCharacterNeed : CharacterStatNeed
 
             // Outdoors, heat must be within radius and in sight; indoors it just has to share the
             // room.
-            if (room == null)
+            if (room == null || !room.indoors)
             {
                 if ((prop.pos - needs.character.pos).magnitude > radius)
                 {
