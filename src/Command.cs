@@ -372,11 +372,12 @@ public class Command : IOctSavePostLoad {
     }
 
     /// <summary>
-    /// Only a free order can become a child: one that has no executor, no parent and no combiner.
+    /// Only a free order can become a child: one that has no executor, no parent, no combiner and
+    /// is not queued.
     /// Any previous child is unassigned first, so there is at most one child.
     /// </summary>
     public bool AttemptExecuteChild(Command command) {
-        if (command.executor != null || command.parent != null || command.combiner != null) {
+        if (command.executor != null || command.parent != null || command.combiner != null || command.queuedFor != null) {
             return false;
         }
 
@@ -407,7 +408,8 @@ public class Command : IOctSavePostLoad {
 
     public bool AttemptExecuteCombinee(Command command) {
         // A queued order is rejected here, because Assign would refuse it anyway.
-        if (command.executor != null || command.parent != null || command.queuedFor != null) {
+        if (command.executor != null || command.parent != null || command.queuedFor != null ||
+            (command.assignee != null && command.assignee != executor)) {
             return false;
         }
 
