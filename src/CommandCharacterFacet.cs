@@ -461,6 +461,8 @@ public class CommandCharacterFacet : CharacterFacet
 						else
 						{
 							this.micro = false;
+							this.command = null;
+							result = false;
 						}
 					}
 					if (character.pather.visualizer != null)
@@ -574,11 +576,11 @@ public class CommandCharacterFacet : CharacterFacet
             string attribute = jobs[i].relevantAttribute;
             if (attribute == first)
             {
-                firstIndex = i;
+                firstIndex = Math.Min(firstIndex, i);
             }
             else if (attribute == second)
             {
-                secondIndex = i;
+                secondIndex = Math.Min(secondIndex, i);
             }
         }
         if (firstIndex <= secondIndex)
