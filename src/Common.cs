@@ -828,8 +828,15 @@ public class DoesNotEqualValueOctScriptCondition : OctScriptCondition {
 		if(value == null) {
 			return 0f;
 		}
-		// There is no enum branch here, and a null value scores 0, not 1, so this is not the exact
-		// inverse of EqualsValue.
+		// Enums are parsed by name as in EqualsValue. A null value scores 0, not 1, so this is not
+		// the exact inverse of EqualsValue.
+		if(value.GetType().IsEnum) {
+			try {
+				return value.Equals(Enum.Parse(value.GetType(), this.value, true)) ? 0 : 1;
+			} catch(Exception) {
+				return 0;
+			}
+		}
 		return value.Equals(Convert.ChangeType(this.value, value.GetType(), CultureInfo.InvariantCulture)) ? 0 : 1;
 	}
 }
