@@ -56,10 +56,10 @@ public class ComplaintMoment : Moment
 
     protected override void Ended()
     {
-        if (petition != null) {
+        if (petition != null && resolvedAt.IsZero()) {
             petition.Destroy();
-            petition = null;
         }
+        petition = null;
         base.Ended();
     }
 
@@ -105,10 +105,10 @@ public class ComplaintMoment : Moment
         } else {
             // If things turn bad again before the end, the timer resets and the petition is raised
             // again.
-            resolvedAt = TimeStamp.Zero;
-            if (petition == null) {
+            if (petition == null || !resolvedAt.IsZero()) {
                 petition = Manager<PetitionManager>.Instance.TryTriggerPetition(complaintType.complaintPetition, complainer, context);
             }
+            resolvedAt = TimeStamp.Zero;
         }
         
         if (!resolvedAt.IsZero()) {
