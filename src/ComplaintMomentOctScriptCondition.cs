@@ -44,7 +44,7 @@ public class ComplaintMomentOctScriptCondition : OctScriptCondition
 					if (other == pawn) {
 						return;
 					}
-					if (pawn.title.type < PawnTitleType.Noble) {
+					if (other.title.type < PawnTitleType.Noble) {
 						return;
 					}
 					hasComplaint = false;
