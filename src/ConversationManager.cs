@@ -174,8 +174,8 @@ public class ConversationManager : Manager<ConversationManager>
 	public void ClampSubjectRelevance()
 	{
 		// Assigning an existing key while enumerating the dictionary can invalidate the enumerator
-		// on some runtimes, so this relies on that runtime allowing it.
-		foreach (var kp in subjectRelevance)
+		// on some runtimes, so this iterates over a copy.
+		foreach (var kp in subjectRelevance.ToList())
 		{
 			if (kp.Value > 1.0f)
 			{
@@ -1324,9 +1324,8 @@ public class ConversationManager : Manager<ConversationManager>
 			{
 				subjects.Remove(pawn);
 			}
-			// At this point subjects has already been replaced by the new list, so this loop runs
-			// over that same list. It adds nothing new.
-			foreach (var subject in Manager<ConversationManager>.Instance.subjects)
+			// Known subjects from the kingdom manager that are missing from the new list are added.
+			foreach (var subject in Manager<KingdomManager>.Instance.subjects)
 			{
 				if (subjects.Contains(subject) == false)
 				{
