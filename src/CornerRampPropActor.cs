@@ -56,7 +56,7 @@ public class CornerRampPropActor : RampPropActor {
 
     public CornerPos PostCorner()
     {
-        return PostCorner(pos, rot, tilePos.y);
+        return PostCorner(pos, rot, 0);
     }
 
     public CornerPos PostCorner(int y)
