@@ -50,6 +50,7 @@ public class CorpseItem : InstancedItem {
 			Character salvagorChar = salvagor as Character;
 			if(salvagorChar != null && salvagorChar.pawn != null) {
 				character.pawn.Butchered(salvagorChar.pawn);
+				butcheredInfo = character.pawn.butcheredInformation;
 			}
 		}
 	}
