@@ -14,10 +14,13 @@ public class CraftItemCommand : ProductionCommand {
     public const int CRAFT_ITEM_COMMAND_BLOCKED_NO_FUEL = 5002;
 
     /// <summary>
-    /// Per-frame cache of nutrition candidates shared by all instances; rebuilt at most once per
-    /// Time.frameCount.
+    /// Per-frame cache of nutrition candidates shared by all instances; rebuilt when the frame,
+    /// command, executor or recipe ingredient differs from the one it was built for.
     /// </summary>
     private static int availableIngredientsFrame = -1;
+    private static CraftItemCommand availableIngredientsOwner;
+    private static CommandCharacterFacet availableIngredientsExecutor;
+    private static RecipeIngredient availableIngredientsSource;
     private static List<AvailableIngredient> availableIngredients = new List<AvailableIngredient>();
     /// <summary>
     /// Pool of ingredient lists reused through AllocCasting and FreeCasting; a freed list must not
@@ -147,7 +150,7 @@ public class CraftItemCommand : ProductionCommand {
             } else {
                 NutritionRecipeIngredient nutritionIngredient = recipeIngredient as NutritionRecipeIngredient;
                 if (nutritionIngredient != null) {
-                    if (availableIngredientsFrame != Time.frameCount) {
+                    if (availableIngredientsFrame != Time.frameCount || availableIngredientsOwner != this || availableIngredientsExecutor != forExecutor || availableIngredientsSource != recipeIngredient) {
                         availableIngredients.Clear();
                         foreach (IItemType type in Manager<ItemManager>.Instance.types) {
                             if (type.IsConcrete() && filter.Includes(type)) {
@@ -189,6 +192,9 @@ public class CraftItemCommand : ProductionCommand {
                         availableIngredients.Sort((AvailableIngredient a, AvailableIngredient b) => b.Score().CompareTo(a.Score()));
 
                         availableIngredientsFrame = Time.frameCount;
+                        availableIngredientsOwner = this;
+                        availableIngredientsExecutor = forExecutor;
+                        availableIngredientsSource = recipeIngredient;
                     }
 
                     float needNutrition = nutritionIngredient.nutrition;
