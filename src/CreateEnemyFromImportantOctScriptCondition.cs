@@ -18,7 +18,7 @@ public class CreateEnemyFromImportantOctScriptCondition : OctScriptCondition
 				// last eligible one is kept.
 				if (pawn2.title.type == PawnTitleType.Ruler)
 				{
-					if (!pawn2.title.kingdom.AtWar(Manager<KingdomManager>.Instance.playerKingdom))
+					if (!Manager<KingdomManager>.Instance.IsPlayerKingdom(pawn2.title.kingdom) && !pawn2.title.kingdom.AtWar(Manager<KingdomManager>.Instance.playerKingdom))
 					{
 						pawn = pawn2;
 						break;
@@ -26,7 +26,7 @@ public class CreateEnemyFromImportantOctScriptCondition : OctScriptCondition
 				}
 				else if (pawn2.title.kingdom != null)
 				{
-					if (!pawn2.title.kingdom.AtWar(Manager<KingdomManager>.Instance.playerKingdom))
+					if (!Manager<KingdomManager>.Instance.IsPlayerKingdom(pawn2.title.kingdom) && !pawn2.title.kingdom.AtWar(Manager<KingdomManager>.Instance.playerKingdom))
 					{
 						pawn = pawn2;
 					}
