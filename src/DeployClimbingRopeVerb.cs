@@ -21,7 +21,7 @@ public class DeployClimbingRopeVerb : Verb
         this.timeToFire = Manager<TimeManager>.Instance.seconds + 0.25f;
     }
 
-    public DeployClimbingRopeVerb(OctSaveInitializer initializer)
+    public DeployClimbingRopeVerb(OctSaveInitializer initializer) : base(initializer)
     {
     }
 
