@@ -52,7 +52,7 @@ public class DioramaBehavior : OctBehavior
 
     public virtual Color GetColor(DioramaCharacterInstance character)
     {
-        return character.speaker.GetColor();
+        return character.speaker?.GetColor() ?? Color.white;
     }
 
     /// <summary>
@@ -113,7 +113,7 @@ public class DioramaBehavior : OctBehavior
 					rend.enabled = false;
                 }
 
-				var character = new DioramaCharacterInstance(context.GetValue(characterData.key) as IConversationSpeaker, trans);
+				var character = new DioramaCharacterInstance(context?.GetValue(characterData.key) as IConversationSpeaker, trans);
 				characters.Add(character);
 			}
 		}
