@@ -36,7 +36,7 @@ public class DiplomaticActionInformation : Information {
           return new InformationReaction(effect.fromOpinionDelta);
         }
       }
-    } else if (from == toRuler.pawn) {
+    } else if (from == toRuler.ruler) {
       if (effect.toOpinionDelta != 0f) {
         if (target == fromRuler.ruler) {
           return new InformationReaction(effect.toOpinionDelta);
