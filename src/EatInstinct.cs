@@ -165,7 +165,8 @@ public class EatInstinct : Instinct
             bool foodOrder = false;
             string schedule = instincts.character.GetScheduleAt(-1);
             float curFood = instincts.character.stats.GetStatValue("Food");
-            if (instincts.character.GetMoment<FeastMoment>() != null)
+            FeastMoment feastMoment = instincts.character.GetMoment<FeastMoment>();
+            if (feastMoment != null)
             {
                 if (curFood < 75f)
                 {
@@ -188,8 +189,8 @@ public class EatInstinct : Instinct
             }
             if (foodOrder)
             {
-                // Unlike Score, the scope is always the character itself, even during a feast.
-                new ItemPreds.Scope(instincts.character, instincts.character, false, false);
+                // As in Score, at a feast the item scope is built around the host.
+                new ItemPreds.Scope(feastMoment != null ? feastMoment.host.character : instincts.character, instincts.character, false, false);
                 foreach (Actor carriedActor in instincts.character.carrying)
                 {
                     if (carriedActor is ItemActor itemActor && ItemPreds.FoodItemScorePred(itemActor.item) > 0)
