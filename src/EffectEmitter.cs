@@ -80,17 +80,18 @@ public class EffectEmitter : IOctSavePostLoad {
 				emissionTimer -= perSecondDt;
 				Emit();
 			}
-		} else if (type.perSecond == 0.0f && type.loopAfter > 0.0f) {
+		} else if (type.perSecond == 0.0f && type.loopAfter > 0.0f && bursted) {
+			// Looping particles never expire, so they end with the emission once it has burst.
 			Destroy();
 			return;
 		}
 
-		// With no particles left, the emitter ends if the actor stopped, it is burst-only, or its
-		// stop time has passed.
+		// With no particles left, the emitter ends if the actor stopped, it is burst-only and has
+		// burst, or its stop time has passed.
 		if (particles.Count == 0) {
 			if (!actor.emit) {
 				Destroy();
-			} else if (type.perSecond == 0.0f) {
+			} else if (type.perSecond == 0.0f && bursted) {
 				Destroy();
 			} else if (type.stopAt > 0.0f) {
 				if (actor.time > type.stopAt) {
