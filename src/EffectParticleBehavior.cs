@@ -24,6 +24,10 @@ public class EffectParticleBehavior : MonoBehaviour {
 	public void OnDestroy() {
 		// Clears the particle's reference so it builds a new object if it is still alive.
 		SetParticle(null);
+
+		if (material != null) {
+			Destroy(material);
+		}
 	}
 
 	public virtual void UpdateParameters() {
@@ -34,6 +38,10 @@ public class EffectParticleBehavior : MonoBehaviour {
 		// The material is rebuilt when the depth mode changes and the shader no longer matches.
 		if (material == null || material.shader != useShader) {
 			renderer = GetComponentInChildren<Renderer>();
+
+			if (material != null) {
+				Destroy(material);
+			}
 
 			if (useShader == ManagerBehavior.Instance.ImageEffectWriteAndIgnoreDepthShader) {
 				material = new Material(useShader);
