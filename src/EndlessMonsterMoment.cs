@@ -228,7 +228,7 @@ public class EndlessMonsterMoment : Moment
         } else {
             // The factor is 0 in cycle 0, so the next wave waits until the monsters are all dead;
             // later cycles allow it while some health remains.
-            if (ParticipantHealth() <= waveHealth * Mathf.Lerp(0f, 75f, cycle/10f)) {
+            if (ParticipantHealth() <= waveHealth * Mathf.Lerp(0f, 0.75f, cycle/10f)) {
                 if ((participants.Count <= 0 || Manager<TimeManager>.Instance.seconds >= earliestNextSpawn) && breach.sealing == null) {
                     startedNextCountdown = true;
                     // Countdown to the next wave runs 30 seconds, shrinking to 15 by cycle 5.
