@@ -120,6 +120,10 @@ public class EscapeInstinct : Instinct
         {
             intimidationCommand.Cancel();
         }
+        if (captureCommand != null)
+        {
+            captureCommand.Cancel();
+        }
         base.Destroy();
     }
 
@@ -134,6 +138,7 @@ public class EscapeInstinct : Instinct
     /// </summary>
     public void AttemptComplete(Command command)
     {
+        escapeCommand = null;
         if (instincts == null)
         {
             return;
