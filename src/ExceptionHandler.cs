@@ -91,6 +91,10 @@ public class ExceptionHandler : MonoBehaviour
 
             // In debug mode the game keeps running after the report.
             if (!ManagerBehavior.IncludeDebug && !Manager<FlowManager>.Instance.IsGateOpen("Oct.Flow.Debug")) {
+                if (error == null) {
+                    error = condition;
+                    errorAndStack = condition + "\n" + stackTrace;
+                }
                 StartCoroutine(WaitForReportAndShowDialog());
                 return;
             }
