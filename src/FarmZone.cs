@@ -493,12 +493,14 @@ public class FarmZone : Zone
         for (int i = looseFoliage.Count - 1; i >= 0; --i)
         {
             Foliage foliage = looseFoliage[i];
-            // Existing plants of the right type are kept in place as slots instead of being cut
-            // and replanted.
+            // Existing plants of the right type are kept in place as slots, when their grid cell
+            // has no slot yet, instead of being cut and replanted.
             if (foliage != null && foliage.type == foliageType && Fits(foliage.pos))
             {
-                looseFoliage.RemoveAt(i);
                 FarmSlotPos slotPos = new FarmSlotPos(foliageType, foliage.pos);
+                if (slots.ContainsKey(slotPos))
+                    continue;
+                looseFoliage.RemoveAt(i);
                 foliage.SetFarmSlotPos(slotPos);
                 if (foliage.cutCommand != null)
                     foliage.cutCommand.Cancel();
