@@ -258,7 +258,7 @@ public class FeastMoment : Moment
 					}
 				}
 			
-			if (food)
+			if (food && participants.Count > 0)
 			{
 				state = FeastMoment.State.Feasting;
 				
