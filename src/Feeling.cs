@@ -13,6 +13,7 @@ public class Feeling
     public ISubject subject { get; private set; }
     protected float raw { get; private set; }
     List<FeelingModifier> modifiers;
+    bool replacingMemory;
 
     /// <summary>
     /// Maps raw to value by dividing by 1 plus |raw| capped at 1. For example, raw 0.5 gives
@@ -128,6 +129,7 @@ public class Feeling
             modifiers != null)
         {
             // Iterates backward because memory.Destroy may remove the memory from this list.
+            replacingMemory = true;
             for (int i = modifiers.Count - 1; i >= 0; --i)
             {
                 if (modifiers[i] is FeelingMemory memory &&
@@ -140,6 +142,7 @@ public class Feeling
             }
         }
 
+        replacingMemory = false;
         FeelingMemory feelingMemory = new FeelingMemory(this, delta, reason);
         pawn.AddShortTermMemory(feelingMemory);
 
@@ -256,7 +259,7 @@ public class Feeling
 
         if (DestroyOnEmpty)
         {
-            if (canDestroy)
+            if (canDestroy && !replacingMemory)
             {
                 // Destroys the feeling only when no modifiers are left and raw has returned to
                 // about zero, so a nonzero base raw keeps it alive.
