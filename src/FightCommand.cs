@@ -584,8 +584,7 @@ public class FightCommand : Command
 										fullbody = !targetCharacter.downed;
 									}
 
-									if (fullbody) {
-										if (attackType.fullbody) {
+										if (fullbody && attackType.fullbody) {
 											if (target.type == FightTargetType.Actor) {
 												AttemptTransitionToVerb(new RangedAttackVerb(target.actor, attackType, executor.character.type.genus == CharacterType.Genus.Humanoid ? RangedAttackSafety.ThrowSafe : RangedAttackSafety.Raw));
 											} else {
@@ -602,7 +601,6 @@ public class FightCommand : Command
 											}
 											attackCooldown = Manager<TimeManager>.Instance.seconds + (character.type.attackRate * attackType.attackRateMultiplier) / (0.5f + character.DistributedRoll(RelevantSkill(), 1f, 1f));
 										}
-									}
 								} else {
 									string attackActivity = null;
 									// Alternates left and right swing animations, flipping only
