@@ -62,7 +62,7 @@ public class FileManager : Manager<FileManager>
             foreach (var dll in dlls)
             {
                 // Every DLL found is loaded and each BaseManager subtype in it is instantiated. A
-                // type with no parameterless constructor, or an abstract one, throws here.
+                // type with no parameterless constructor, or an abstract one, is skipped.
                 var asm = Assembly.LoadFile(dll.FullName);
 
                 modAssemblies.Add(asm);
@@ -71,7 +71,7 @@ public class FileManager : Manager<FileManager>
 
                 foreach (var managerType in managerTypes)
                 {
-                    if (typeof(BaseManager).IsAssignableFrom(managerType))
+                    if (typeof(BaseManager).IsAssignableFrom(managerType) && !managerType.IsAbstract && managerType.GetConstructor(Type.EmptyTypes) != null)
                     {
                         modManagers.Add(System.Activator.CreateInstance(managerType) as BaseManager);
                     }
@@ -106,7 +106,7 @@ public class FileManager : Manager<FileManager>
     }
 
     /// <summary>
-    /// The prefix before the first underscore must parse as an int, otherwise int.Parse throws.
+    /// The prefix before the first underscore is parsed as an int; if it does not parse, the folder counts as unprefixed.
     /// </summary>
     static int GetModPriority(DirectoryInfo modRoot)
     {
@@ -117,7 +117,14 @@ public class FileManager : Manager<FileManager>
             return int.MaxValue;
         }
 
-        return int.Parse(modRoot.Name.Substring(0, underscoreIndex));
+        int priority;
+
+        if (!int.TryParse(modRoot.Name.Substring(0, underscoreIndex), out priority))
+        {
+            return int.MaxValue;
+        }
+
+        return priority;
     }
 
     [DllImport("Shlwapi.dll", CharSet = CharSet.Auto, SetLastError = true)]
