@@ -15,6 +15,7 @@ public class FireActor : Actor
     public FireActor(FireHandle handle, Actor on, Vector3 localOffset) : base(on.pos + on.DynamicFireOffset() + (localOffset * on.DynamicFireRange()))
     {
         this.handle = handle;
+        this.on = on;
         this.localOffset = localOffset;
 
         on.Attach(this);
