@@ -307,8 +307,8 @@ public class FireManager : Manager<FireManager>
 				this.actorFires[fightActorFireCommand.target] = actorFire;
 			}
 		}
-		// Rebuilds tile fight commands after a load. Changes to the local FireTile are not written
-		// back to tiles.
+		// Rebuilds tile fight commands after a load. Each rebuilt FireTile is written back to
+		// tiles.
 		foreach (FightFireCommand fightFireCommand in this.fightCommands)
 		{
 			FireTile fireTile;
@@ -316,6 +316,7 @@ public class FireManager : Manager<FireManager>
 			{
 				fireTile.handles = new List<FireHandle>();
 				fireTile.fightCommand = fightFireCommand;
+				this.tiles[fightFireCommand.tile] = fireTile;
 			}
 		}
 		// Cells, tiles and actor fires are ignored by saves and are rebuilt here from the saved
@@ -327,7 +328,7 @@ public class FireManager : Manager<FireManager>
 				this.AddToCell(keyValuePair.Key);
 				this.AddToTile((TilePos)keyValuePair.Value.toPos, keyValuePair.Key);
 			}
-			else if (keyValuePair.Value.anchor.actor != null)
+			if (keyValuePair.Value.anchor.actor != null)
 			{
 				this.AddActorFire(keyValuePair.Value.anchor.actor, keyValuePair.Key);
 			}
@@ -1351,6 +1352,7 @@ public class FireManager : Manager<FireManager>
 			if (this.tiles.TryGetValue(tile, out fireTile) && fireTile.fightCommand != null && !this.ShouldFightFiresAt(tile))
 			{
 				fireTile.fightCommand.Cancel();
+				fireTile.fightCommand = null;
 				this.tiles[tile] = fireTile;
 			}
 			if (Manager<TerrainManager>.Instance.TileType(tile) == TerrainTileType.Hollow)
