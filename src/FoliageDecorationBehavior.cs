@@ -10,7 +10,9 @@ public class FoliageDecorationBehavior : OctBehavior {
   }
 
   public void OnDestroy() {
-    foliage.SetDecorationBehavior(null);
+    // A decoration replaced before its deferred destroy leaves the new one in place.
+    if (foliage.decorationBeh == this)
+      foliage.SetDecorationBehavior(null);
   }
 
   /// <summary>

@@ -630,11 +630,13 @@ public class FoliageManager : Manager<FoliageManager>
 		}
 		if (fol.decoration != null)
 		{
+			bool decorationReplaced = false;
 			if (fol.decorationBeh != null && fol.decorationBeh.prefab != fol.decoration.prefab)
 			{
 				UnityEngine.Object.Destroy(fol.decorationBeh.gameObject);
+				decorationReplaced = true;
 			}
-			if (fol.decorationBeh == null && fol.decoration.prefab != null)
+			if ((fol.decorationBeh == null || decorationReplaced) && fol.decoration.prefab != null)
 			{
 				FoliageDecorationBehavior foliageDecorationBehavior = OctBehavior.InstantiatePrefab<FoliageDecorationBehavior>(fol.decoration.prefab);
 				foliageDecorationBehavior.transform.position = new Vector3(fol.pos.x, fol.pos.y, fol.pos.z);
@@ -696,7 +698,7 @@ public class FoliageManager : Manager<FoliageManager>
 						foliage.SetLeafState(LeafState.Falling);
 					}
 				}
-				else if (season == "Spring" && (double)foliage.burned < 1.0 && foliage.leafState != LeafState.Empty)
+				else if (season == "Spring" && (double)foliage.burned < 1.0 && foliage.leafState == LeafState.Empty)
 				{
 					foliage.SetLeafState(LeafState.Growing);
 				}
