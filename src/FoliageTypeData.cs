@@ -46,7 +46,7 @@ public class FoliageTypeData : IOctSavePostLoad {
       // Five colour variants are made per type. Plants pick one at random through RandomMaterial.
       for (int i = 0; i < 5; ++i) {
         FoliageSeasonalMaterial seasonalMat = new FoliageSeasonalMaterial();
-        seasonalMat.seasonalFrom = seasonalMat.seasonalTo = season.colors.GetRandomColor();
+        seasonalMat.seasonalFrom = seasonalMat.seasonalTo = (season != null && season.colors != null) ? season.colors.GetRandomColor() : Color.clear;
         seasonalMat.seasonalTransitionFrom = Random.value * 0.5f;
         // The transition window starts in the first half of the year and lasts up to another half,
         // so it ends at or before yearLerp 1.
