@@ -51,11 +51,12 @@ public class FoodRemainingTooltipWindowContents : UIWindowContents
 						{
 							if (type is INutrition nu && nu.NutritionPer() > 0 && kingdom.AnyTitleAllowed(type))
 							{
-								// The nutrition of the last matching type is kept, and count sums
-								// every matching type. Mixed per-item values within one category
-								// are shown as a single rate.
-								src.nutrition = nu.NutritionPer();
-								src.count += kingdom.GetAvailableItemCountByFilter(type);
+								// Nutrition is weighted by each matching type's count and averaged
+								// below, and count sums every matching type. Mixed per-item values
+								// within one category are shown as a single rate.
+								int typeCount = kingdom.GetAvailableItemCountByFilter(type);
+								src.nutrition += nu.NutritionPer() * typeCount;
+								src.count += typeCount;
 							}
 						}
 					}
@@ -65,14 +66,16 @@ public class FoodRemainingTooltipWindowContents : UIWindowContents
 						{
 							if (type is INutrition nu && nu.NutritionPer() > 0 && kingdom.AnyTitleAllowed(type))
 							{
-								src.nutrition = nu.NutritionPer();
-								src.count += kingdom.GetAvailableItemCountByFilter(type);
+								int typeCount = kingdom.GetAvailableItemCountByFilter(type);
+								src.nutrition += nu.NutritionPer() * typeCount;
+								src.count += typeCount;
 							}
 						}
 					}
 					
 					if (src.count > 0)
 					{
+						src.nutrition /= src.count;
 						totalFood += src.nutrition * src.count;
 						sources.Add(src);
 					}
