@@ -207,7 +207,7 @@ public class FruitFacet : Facet
 
 			if (!Manager<SelectionManager>.Instance.IsTactical ()) {
 				if ((this.actor as Foliage).farm != null) {
-					visitor.VisitSharedCommandProperty ("Harvest " + this.stage.name, this.GetOrIssuePickCommand, this.pickCommand, this.fruit > 0, Manager<CommandManager>.Instance.GetCommandType ("Oct.Commands.Icons.Harvest"), -10, true);
+					visitor.VisitSharedCommandProperty ("Harvest " + this.stage.name, this.GetOrIssuePickCommand, this.pickCommand, this.fruit > 0, Manager<CommandManager>.Instance.GetCommandType ("Oct.Commands.Types.Harvest"), -10, true);
 				}
 				else {
 					visitor.VisitSharedCommandProperty ("Forage", this.GetOrIssuePickCommand, this.pickCommand, this.fruit > 0, Manager<CommandManager>.Instance.GetCommandType ("Oct.Commands.Types.Forage"), -10, true);
