@@ -213,6 +213,7 @@ public class GotoVerb : Verb
           Complete();
           return;
         }
+        diffMag = this.withinDist;
       }
     }
     // A new path is requested only when none is pending or held.
