@@ -166,7 +166,7 @@ public class GrammarManager : Manager<GrammarManager>
 		// the string changes length.
 		var match = Regex.Match (subresult, @"\^.*?");
 		while (match.Success) {
-			subresult = subresult.Substring(0, Mathf.Max(match.Index - 1, 0)) + subresult.Substring(match.Index + 1, 1).ToUpper() + subresult.Substring(match.Index + 2);
+			subresult = subresult.Substring(0, match.Index) + subresult.Substring(match.Index + 1, 1).ToUpper() + subresult.Substring(match.Index + 2);
 			match = Regex.Match (subresult, @"\^.*?");
 		}
 
