@@ -56,7 +56,7 @@ public class HerdInstinct : Instinct
 			float targetScore = 0f;
 
 			target = null;
-			if(instincts.character.belonging != null)
+			if(instincts.character.belonging != null && instincts.character.belonging.owner != null)
 			{
 				var belongingFollow = instincts.character.belonging.owner.actor as Character;
 				if(belongingFollow != null)
