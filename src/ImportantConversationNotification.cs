@@ -4,7 +4,7 @@ public class ImportantConversationNotification : Notification, IOctSavePostLoad
 {
     public ImportantConversation conversation { get; private set; }
 
-    public ImportantConversationNotification(ImportantConversation conversation, string notification, float timeout = 0) : base(notification, conversation.pawn.character, timeout)
+    public ImportantConversationNotification(ImportantConversation conversation, string notification, float timeout = 0) : base(notification, conversation.pawn != null ? conversation.pawn.character : default, timeout)
     {
         this.conversation = conversation;
     }
