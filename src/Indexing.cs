@@ -384,7 +384,7 @@ public struct Rotator
     /// </summary>
     public static Rotator operator +(Rotator lhs, Rotator rhs) { return new Rotator((lhs.yaw10 + rhs.yaw10) * 0.1f, (lhs.pitch10 + rhs.pitch10) * 0.1f, (lhs.roll10 + rhs.roll10) * 0.1f); }
     public static Rotator operator -(Rotator lhs, Rotator rhs) { return new Rotator((lhs.yaw10 - rhs.yaw10) * 0.1f, (lhs.pitch10 - rhs.pitch10) * 0.1f, (lhs.roll10 - rhs.roll10) * 0.1f); }
-    public static Rotator operator *(Rotator lhs, float rhs) { return new Rotator(lhs.yaw10 * rhs, lhs.pitch10 * rhs, lhs.roll10 * rhs); }
+    public static Rotator operator *(Rotator lhs, float rhs) { return new Rotator(lhs.yaw10 * rhs * 0.1f, lhs.pitch10 * rhs * 0.1f, lhs.roll10 * rhs * 0.1f); }
     /// <summary>
     /// Rotates a vector by the equivalent quaternion. forward, right and up are built on this.
     /// </summary>
@@ -693,11 +693,11 @@ public struct QtrTilePos : System.IEquatable<QtrTilePos> {
 
     public bool IsInBounds()
     {
-        // Both limits are exclusive and are measured in half tiles on x and z.
-        if (qx <= -512) return false;
-        if (qx >= 512) return false;
-        if (qz <= -512) return false;
-        if (qz >= 512) return false;
+        // Both limits are exclusive and are measured on the containing tile on x and z.
+        if (x <= -128) return false;
+        if (x >= 128) return false;
+        if (z <= -128) return false;
+        if (z >= 128) return false;
         if (y <= -16) return false;
         if (y >= 16) return false;
         return true;
