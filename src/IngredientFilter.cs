@@ -57,8 +57,8 @@ public class IngredientFilter : IItemFilter {
 			if (allowed.Contains(type)) {
 				if (this.name != null) this.name += ", ";
 				this.name += type.GetName();
-			} else if (included != null && included(type)) {
-				// Without a delegate no exclusion is ever counted, so the name is always "Any".
+			} else if (included == null || included(type)) {
+				// Without a delegate every concrete type counts, so any excluded one rules out "Any".
 				allMatch = false;
 			}
 		}
