@@ -646,7 +646,7 @@ public class InputManager : Manager<InputManager>
             // RemoveAt indices valid.
             if (!((GetKey(held.key.GetKeyValue()) || GetKeyUp(held.key.GetKeyValue()))
                 && (
-                    (held.key.chord == Key.None && chords.Count == 0)
+                    (held.key.chord == Key.None && (chords.Count == 0 || held.key.signal == InputKeySignal.Hold))
                     || chords.Contains(held.key.chord)
                 ))
                )
