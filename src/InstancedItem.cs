@@ -275,6 +275,11 @@ public class InstancedItem : Item, IOctSavePostLoad {
                             }
                         }
 
+                        if (roll == null)
+                        {
+                            break;
+                        }
+
                         if (roll != null)
                         {
                             // A buff spends 1 to the remaining points. More points move the
@@ -575,7 +580,7 @@ public class InstancedItem : Item, IOctSavePostLoad {
     /// </summary>
     public bool GetStatSubObjectVisible(int index)
     {
-        return instancedType.stats != null && index < instancedType.stats.Count && statValues[index] > instancedType.stats[index].min;
+        return instancedType.stats != null && index < instancedType.stats.Count && statValues != null && index < statValues.Count && statValues[index] > instancedType.stats[index].min;
     }
 
     public float GetStatMax(string name)
