@@ -96,9 +96,10 @@ public class InstancedItemTypeGenerator : InstancedItemType
             }
         }
 
-		// The name comes from the first ingredient, so an empty ingredient list fails here.
+		// The name comes from the first ingredient, or is just the suffix when there are no ingredients.
 		if (test == null) {
-            test = new GeneratedInstancedItemType(this, fromIngredients[0].GetName() + " " + generatedSuffix, fromIngredients);
+            string generatedName = fromIngredients.Count > 0 ? fromIngredients[0].GetName() + " " + generatedSuffix : generatedSuffix;
+            test = new GeneratedInstancedItemType(this, generatedName, fromIngredients);
         }
 
         return test;
