@@ -402,13 +402,16 @@ public class IntroDioramaBehavior : DioramaBehavior
 				var hitCount = Physics.RaycastNonAlloc(ray, hits);
 				for (int i = 0; i < hitCount; ++i)
 				{
-					// num is never lowered, so this accepts every hit and the last hit with a
-					// CharacterBehavior wins, not the nearest.
+					// num tracks the closest accepted distance, so the nearest hit with a
+					// CharacterBehavior wins.
 					if (hits[i].distance < num)
 					{
 						var _beh = hits[i].transform.GetComponentInParent<CharacterBehavior>();
 						if (_beh != null)
+						{
 							beh = _beh;
+							num = hits[i].distance;
+						}
 					}
 				}
 			}
