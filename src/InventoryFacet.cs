@@ -255,7 +255,7 @@ public class InventoryFacet : Facet {
                 }
 
                 if (remaining == 0) {
-                    return count;
+                    break;
                 }
             }
         }
@@ -307,7 +307,7 @@ public class InventoryFacet : Facet {
 
                         remaining -= consumedHere;
                         if (remaining == 0) {
-                            return count;
+                            break;
                         }
                     }
                 } else {
