@@ -120,6 +120,10 @@ public abstract class Item : IPawnValuable {
             if (inActor != null) {
                 return inActor.tilePos;
             }
+
+            if (inProjectile != null) {
+                return inProjectile.tilePos;
+            }
             
             if (inInventory != null) {
                 return inInventory.actor.tilePos;
