@@ -992,7 +992,7 @@ public class ItemActor : Actor
     {
         if (!storageSlot.IsNone())
         {
-            if (!(storageSlot.storage.actor is StockpileActor))
+            if (storageSlot.storage.actor != null && !(storageSlot.storage.actor is StockpileActor))
             {
                 storageSlot.storage.actor.GetPathingTargetPositions(actor, positions, interaction);
                 return;
