@@ -40,7 +40,15 @@ public class ItemCategory : OctDatGlobal, IItemFilter, ISubject
         // keep stale entries.
         for (var itr = parent; itr != null; itr = itr.parent)
         {
+            if (itr.children.Exists(c => c.Includes(type)))
+            {
+                break;
+            }
             itr.childTypes.Remove(type);
+            if (itr.types.Contains(type))
+            {
+                break;
+            }
         }
     }
 
