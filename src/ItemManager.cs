@@ -872,7 +872,7 @@ public class ItemManager : Manager<ItemManager> {
 
     public ItemRecipe GetItemRecipe(string name) {
         foreach (ItemRecipe recipe in this.recipes) {
-            if (recipe.type.name == name) {
+            if (recipe.type != null && recipe.type.name == name) {
                 return recipe;
             }
         }
