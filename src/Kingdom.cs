@@ -231,9 +231,9 @@ public class Kingdom : ISubject, IOctSavePostLoad
 
     public void ClearDiplomacyQueue()
     {
-        // AddDiplomacyInfo can remove from the queued set while it is being enumerated here, which
-        // would throw; ScrapeDiplomacyQueue copies with ToList for that reason.
-        foreach (Information info in queuedDiplomacyInfo)
+        // AddDiplomacyInfo can remove from the queued set inside the loop, so a ToList copy is
+        // enumerated, as in ScrapeDiplomacyQueue.
+        foreach (Information info in queuedDiplomacyInfo.ToList())
         {
             AddDiplomacyInfo(info);
         }
