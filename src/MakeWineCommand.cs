@@ -64,7 +64,7 @@ public class MakeWineCommand : ProductionCommand
         // there is no executor; an unreserved winery matches only when there is no executor.
         if ((object)this.winery.reservedBy != (object)character)
         {
-            this.BlockedFor(forExecutor, COMMAND_BLOCKED_RESERVED, this.winery.type.name + " Reserved By " + this.winery.reservedBy.GetName());
+            this.BlockedFor(forExecutor, COMMAND_BLOCKED_RESERVED, this.winery.type.name + " Reserved By " + this.winery.reservedBy?.GetName());
             return false;
         }
         // Codes 101 and 100 come from the base command's reason table; 101 is used while the
