@@ -10,11 +10,16 @@ public class MealStackedItem : StackedItem
     public MealStackedItem(OctSaveInitializer initializer) : base(initializer) { }
 
     /// <summary>
-    /// Wraps the name in a rich-text colour tag from the rarity; assumes the type is a meal type
-    /// with a rarity set.
+    /// Wraps the name in a rich-text colour tag from the meal type's rarity; an item whose type is
+    /// not a meal type, such as Travel Meals, keeps its plain name.
     /// </summary>
     public override string GetRarityColoredName()
     {
-        return "<color=#" + ColorUtility.ToHtmlStringRGB(mealType.rarity.fontColor) + ">" + GetName() + "</color>";
+        var meal = type.definition as MealStackedItemType;
+        if (meal == null)
+        {
+            return base.GetRarityColoredName();
+        }
+        return "<color=#" + ColorUtility.ToHtmlStringRGB(meal.rarity.fontColor) + ">" + GetName() + "</color>";
     }
 }
