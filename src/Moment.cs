@@ -27,9 +27,8 @@ public class Moment
 			context.Reference();
 		}
 
-		// Runs even when context is null, so a null context throws here after the type is set but
-		// before the moment is registered.
-		context.SetValue("moment", this);
+		// Skipped when context is null, so the moment is still registered without a context.
+		context?.SetValue("moment", this);
 
 		start = Manager<TimeManager>.Instance.seconds;
 		end = Manager<TimeManager>.Instance.seconds;
