@@ -457,7 +457,7 @@ public class MomentManager : Manager<MomentManager>
 		// forceProc skip each test separately.
 		if((type.ScoreDraw(context, 1.0f) > 0.0f || forceDraw) && (type.ScoreProc(context, ignoreHeartbeats) > 0.0f || forceProc))
 		{
-			return Activator.CreateInstance(type.momentClass, type, context) as Moment;
+			return InstanceMoment(type, context);
 		}
 
 		return null;
