@@ -201,6 +201,7 @@ public struct NavigationCell
 		reachabilityIsland2 = -1;
 		ramp = 0;
 		highCorners = 0;
+		blockedCorners = 0;
 		walkableTerrain = false;
 		blockers = null;
 		links = null;
