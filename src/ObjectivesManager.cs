@@ -138,6 +138,7 @@ public class ObjectivesManager : Manager<ObjectivesManager>
                         {
                             // Fade out before an objective with wantsVisible == true
                             isFading = true;
+                            firstMissing = firstWantsShow;
                         }
 
                         if (isFading)
