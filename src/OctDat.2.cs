@@ -174,15 +174,15 @@ public class OctDatManager : Manager<OctDatManager> {
 
 				Type fieldType = value.GetType();
 				if(fieldType.IsPrimitive) {
-					output += prefix + "\t" + fieldName + " = " + value.ToString() + "\n";
+					output += prefix + "\t" + fieldName + " = " + Convert.ToString(value, CultureInfo.InvariantCulture) + "\n";
 				} else if(value is Type type) {
 					output += prefix + "\t" + fieldName + " = " + value.ToString() + "\n";
 				} else if(value is string) {
 					output += prefix + "\t" + fieldName + " = " + value + "\n";
 				} else if(value is Vector3 vec) {
-					output += prefix + "\t" + fieldName + " = vector(" + vec.x.ToString() + ", " + vec.y.ToString() + ", " + vec.z.ToString() + ")\n";
+					output += prefix + "\t" + fieldName + " = vector(" + vec.x.ToString(CultureInfo.InvariantCulture) + ", " + vec.y.ToString(CultureInfo.InvariantCulture) + ", " + vec.z.ToString(CultureInfo.InvariantCulture) + ")\n";
 				} else if(value is Color color) {
-					output += prefix + "\t" + fieldName + " = color(" + color.r.ToString() + ", " + color.g.ToString() + ", " + color.b.ToString() + ", " + color.a.ToString() + ")\n";
+					output += prefix + "\t" + fieldName + " = color(" + color.r.ToString(CultureInfo.InvariantCulture) + ", " + color.g.ToString(CultureInfo.InvariantCulture) + ", " + color.b.ToString(CultureInfo.InvariantCulture) + ", " + color.a.ToString(CultureInfo.InvariantCulture) + ")\n";
 				} else if(value is OctDatTextureReference texRef) {
 					if(texRef.path != null) {
 						output += prefix + "\t" + fieldName + " = tex(" + texRef.path + ", " + texRef.filter.ToString() + ")\n";
@@ -206,8 +206,8 @@ public class OctDatManager : Manager<OctDatManager> {
 					if(listVal.Count > 0) {
 						output += prefix + "\t" + fieldName + " = \n" + prefix + "\t[\n";
 						foreach(var val in listVal) {
-							if(val.GetType().IsPrimitive) {
-								output += prefix + "\t\t" + val.ToString() + "\n";
+							if(val.GetType().IsPrimitive || val is string) {
+								output += prefix + "\t\t" + Convert.ToString(val, CultureInfo.InvariantCulture) + "\n";
 							} else {
 								// List elements that are not primitive are written as nested
 								// blocks two tabs deeper, inside the list brackets.
