@@ -148,8 +148,8 @@ public class OctDatObject : OctDatContainer, IOctSaveAsDataRef {
       Manager<OctDatManager>.Instance.LogError(context, "Failed To Find Type: " + type );
       return default(T);
     }
-    // IsSubclassOf excludes T itself, so data typed exactly as T is rejected.
-    if (!typeObj.IsSubclassOf(typeof(T))) {
+    // The data's type must be T itself or a subclass of T.
+    if (typeObj != typeof(T) && !typeObj.IsSubclassOf(typeof(T))) {
       Manager<OctDatManager>.Instance.LogError(context, "Type mismatch: " + type );
       return default(T);
     }
