@@ -397,7 +397,7 @@ public abstract class OctSaveWriter : OctSaveSerializer
 			// This is the reverse of how SerializeObject handles them.
 			if (field.defaultValue != null)
 			{
-				if (value.Equals(field.defaultValue))
+				if (value != null && value.Equals(field.defaultValue))
 				{
 					continue;
 				}
@@ -437,7 +437,14 @@ public abstract class OctSaveWriter : OctSaveSerializer
 				}
 			}
 			SerializeMember(field.field.Name);
-			Serialize(value);
+			if (value == null)
+			{
+				SerializeNull();
+			}
+			else
+			{
+				Serialize(value);
+			}
 		}
 		SerializeEndStruct();
 	}
