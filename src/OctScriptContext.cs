@@ -179,7 +179,7 @@ public class OctScriptContext {
 						if (pluralSubvalue != null) {
 							workingString = workingString.Replace(match.Value, pluralSubvalue.ToPluralString());
 						}
-						else {
+						else if (subValue != null) {
 							workingString = workingString.Replace(match.Value, subValue.ToString());
 						}
 					}
