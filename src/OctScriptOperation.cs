@@ -299,7 +299,7 @@ public class ClearFlowFlagOctScriptOperation : OctScriptOperation {
 
 	public override void Execute(OctScriptContext context) {
 		base.Execute(context);
-		Manager<FlowManager>.Instance.SetFlag(flag);
+		Manager<FlowManager>.Instance.ClearFlag(flag);
 	}
 }
 
