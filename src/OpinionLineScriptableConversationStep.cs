@@ -72,9 +72,9 @@ public class OpinionLineScriptableConversationStep : ScriptableConversationStep
 
 						if(narration)
 						{
-							// Narration passes no speaker or listener, so the lines are built
-							// without them.
-							instance.scriptableScene.ShowNarration(opinion.information.GetLines(null, null, instance.context));
+							// Narration shows no speaker, but the lines are still built with the
+							// speaker and listener.
+							instance.scriptableScene.ShowNarration(opinion.information.GetLines(speakerPawn, listenerPawn, instance.context));
 						}
 						else
 						{
