@@ -1484,6 +1484,8 @@ public class Party : IOctSavePostLoad
                 {
                     if (dest != null)
                     {
+                        enterTimeout = TimeStamp.Zero;
+
                         dest.AddParty(this, true);
 
                         bool honoredGuest = true;
