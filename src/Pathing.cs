@@ -129,7 +129,7 @@ public class PathingFacet : Facet, IOctSavePostLoad
 
         tile = TilePos.Invalid;
         linker = null;
-        return true;
+        return false;
     }
 
     public INavigationCellLinker PeekLink()
