@@ -696,7 +696,7 @@ public partial class PathingManager : Manager<PathingManager>
             return true;
         }
         
-        if (blockerList.Contains(blocker))
+        if (blockerList != null && blockerList.Contains(blocker))
         {
             return true;
         }
@@ -4681,8 +4681,7 @@ public partial class PathingManager : Manager<PathingManager>
     public delegate float Scorer(TilePos pos);
     /// <summary>
     /// Greedy search that always expands the open cell with the highest score. It returns the first
-    /// walkable cell whose score is at least minScore. A scorer that returns -1 or less for every
-    /// cell leaves best at -1.
+    /// walkable cell whose score is at least minScore.
     /// </summary>
     public bool FindBestSpot(Actor actor, TilePos pos, ref TilePos spot, float minScore, BlockingQuery query, Scorer scorer)
     {
@@ -4704,7 +4703,7 @@ public partial class PathingManager : Manager<PathingManager>
             for (int i = 0; i < this.cellOpen.Count; ++i)
             {
                 float score = scorer(this.cellOpen[i]);
-                if (score > bestScore)
+                if (best == -1 || score > bestScore)
                 {
                     best = i;
                     bestScore = score;
