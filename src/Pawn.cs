@@ -1420,7 +1420,7 @@ public class Pawn : ISubject, IOctSavePostLoad, IConversationSpeaker, IGrammarIs
         if (raid == null && causer.party != null && causer.party.quest is RaidQuest raidQuestCauser)
           raid = raidQuestCauser.raidInfo;
 
-        if (raid == null && place.playing)
+        if (raid == null && place != null && place.playing)
           raid = Manager<FactionManager>.Instance.GetRaid(new BattleSide(character.faction), new BattleSide(causer.character.faction));
 
         if (raid != null)
