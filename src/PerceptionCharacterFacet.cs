@@ -301,7 +301,9 @@ public class PerceptionCharacterFacet : CharacterFacet, IOctSavePostLoad {
 			}
 			if (forget) {
 				this.perceived.Remove(perceived);
-				this.perceivedIndex.Remove(perceived.of);
+				if (perceived.of != null) {
+					this.perceivedIndex.Remove(perceived.of);
+				}
 			}
 		}
 		DecayBystanderRisks();
