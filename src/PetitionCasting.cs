@@ -49,7 +49,7 @@ public class PetitionerPetitionCasting : PetitionCasting {
 			if (!pawn.character.offMap && !pawn.character.downed && !pawn.character.resting) {
 				if (!sameKingdom || pawn.title.kingdom == kingdom) {
 					if (!excludeRuler || pawn != kingdom.ruler) {
-						if (!excludePrisoners || pawn.title.type != PawnTitleType.Prisoner) {
+						if ((!excludePrisoners || pawn.title.type != PawnTitleType.Prisoner) && (!excludeSerfs || pawn.title.type != PawnTitleType.Serf)) {
 							float score = requiredJob.GetLevel(pawn.character);
 							int jobIndex = pawn.character.commands.JobIndex(requiredJob);
 							if (jobIndex >= 0) {
