@@ -21,7 +21,7 @@ public class PickUpActorVerb : Verb {
 	    base.Assigned(previousVerb);
 	    
 	    // This could get called twice whenever multiple ConsumeCommands target the same Actor
-        if (target.destroyed)
+        if (target != null && target.destroyed)
         {
             Failed();
             return;
