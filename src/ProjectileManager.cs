@@ -318,7 +318,7 @@ public class ProjectileManager : Manager<ProjectileManager> {
 
     /// <summary>
     /// Steps the arc in 0.25 s intervals until a hit or the projectile leaves the world bounds;
-    /// type must not be null here.
+    /// a null type uses a gravity scale of 1.
     /// </summary>
     public ProjectileHitResult Trace(ProjectileType type, Vector3 from, Vector3 velocity, Func<ProjectileHitResult, bool> filter = null) {
         Vector3 at = from;
@@ -329,7 +329,7 @@ public class ProjectileManager : Manager<ProjectileManager> {
             float dist = velocity.magnitude;
             // Each step is tested as a straight cast along the current velocity, while the next
             // position follows the curved arc.
-            Vector3 next = at + velocity * t + 0.5f * ProjectileGravity * type.gravity * t * t;
+            Vector3 next = at + velocity * t + 0.5f * ProjectileGravity * (type != null ? type.gravity : 1f) * t * t;
             Debug.DrawLine(at, next, Color.red, 1f, false);
 
             if (ProjectileHitTest(type, at, velocity.normalized, dist * t, out ProjectileHitResult result, filter)) {
@@ -341,7 +341,7 @@ public class ProjectileManager : Manager<ProjectileManager> {
             totalDist += dist * t;
 
             at = next;
-            velocity += ProjectileGravity * type.gravity * t;
+            velocity += ProjectileGravity * (type != null ? type.gravity : 1f) * t;
         }
 
         return ProjectileHitResult.None;
@@ -369,14 +369,16 @@ public class ProjectileManager : Manager<ProjectileManager> {
     }
 
     static Collider[] overlapCache = new Collider[20];
+    static HashSet<Actor> aoeHitCache = new HashSet<Actor>();
 
     public void AOE(ProjectileType type, Vector3 at, float radius, float damage, Actor ignore = null) {
         // At most 20 colliders are considered; extra overlaps in the sphere are not damaged.
         int count = Physics.OverlapSphereNonAlloc(at, radius, overlapCache);
+        aoeHitCache.Clear();
 
         for (int i = 0; i < count; i++) {
             if (ColliderTest(type, overlapCache[i], out Actor actor) == ProjectileHitType.Actor) {
-                if (actor != ignore && actor != null) {
+                if (actor != ignore && actor != null && aoeHitCache.Add(actor)) {
                     float damageMod = damage;
 
                     switch(actor) {
@@ -388,8 +390,8 @@ public class ProjectileManager : Manager<ProjectileManager> {
                         break;
                     }
 
-                    // Damage is applied per collider, so an actor with several colliders in range
-                    // is damaged once for each.
+                    // Damage is applied once per actor, even if several of its colliders are in
+                    // range.
                     actor.Damage(null, damageMod);
                 }
             }
@@ -474,8 +476,8 @@ public class ProjectileManager : Manager<ProjectileManager> {
     }
 
     /// <summary>
-    /// Sphere casts one step; because every passing hit overwrites result, the last accepted hit in
-    /// the returned array wins, and that array is not sorted by distance.
+    /// Sphere casts one step; the nearest accepted hit wins, since the returned array is not
+    /// sorted by distance.
     /// </summary>
     public bool ProjectileHitTest(ProjectileType type, Vector3 from, Vector3 dir, float dist, out ProjectileHitResult result, Func<ProjectileHitResult, bool> filter = null) {
         //Store ray input params
@@ -526,6 +528,10 @@ public class ProjectileManager : Manager<ProjectileManager> {
 
                 //Filter result
                 if (filter != null && filter(localResult)) {
+                    continue;
+                }
+
+                if (result.type != ProjectileHitType.None && localResult.dist >= result.dist) {
                     continue;
                 }
 
