@@ -159,6 +159,7 @@ public abstract class PropBaseBehavior : ActorBehavior
         else
         {
             transform.position = to;
+            slidingPosTo = to;
         }
     }
 
@@ -386,6 +387,8 @@ public abstract class PropBaseBehavior : ActorBehavior
                 if ( Mathf.Abs( yawDiff ) < arc )
                 {
                     arc = yawDiff;
+                    slidingYawSpeed = 0.0f;
+                    slidingYaw = false;
                 }
                 else
                 {
