@@ -190,11 +190,14 @@ public class PropBehavior : PropBaseBehavior
         }
 
         // Apply facets.
-        foreach ( var facet in prop.facets )
+        if ( prop != null )
         {
-            if ( facet is PropFacet propFacet )
+            foreach ( var facet in prop.facets )
             {
-                propFacet.ApplyBuildProgress();
+                if ( facet is PropFacet propFacet )
+                {
+                    propFacet.ApplyBuildProgress();
+                }
             }
         }
 
