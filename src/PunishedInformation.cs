@@ -32,7 +32,7 @@ public class PunishedInformation : Information
     /// </summary>
     public override InformationReaction GetInitialReaction(Pawn from, ISubject target) {
         if (from != pawn.ruler) {
-            if (from == becauseOf) {
+            if (from == becauseOf.pawn) {
                 if (target == pawn.ruler) {
                     return new InformationReaction(0.25f * 0.5f, 0f);
                 }
