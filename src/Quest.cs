@@ -234,7 +234,7 @@ public class Quest
 
 	public void ForceDiscover()
 	{
-		if (executor != null && executor.place.playing)
+		if (executor != null && executor.place != null && executor.place.playing)
 		{
 			for (int num = executor.members.Count - 1; num >= 0; num--)
 			{
