@@ -26,7 +26,7 @@ public class RabidAnimalMoment : Moment, IOctSavePostLoad
             // Reservoir sampling: each eligible animal replaces a random slot with chance
             // count/seen once the list is full, so every candidate is equally likely without a
             // second pass.
-            if (Random.value * totalChance <= 1.0f)
+            if (animals.Count < count || Random.value * totalChance <= count)
             {
                 if (animals.Count < count)
                 {
@@ -67,6 +67,7 @@ public class RabidAnimalMoment : Moment, IOctSavePostLoad
             // Placement can still fail on a walkable tile; the unplaced character is destroyed so
             // it does not linger.
             if (!spawnChar.TryPlaceOnMap(spawnPos, 1.0f)) spawnChar.Destroy();
+            else animals.Add(spawnChar);
         }
         if (animals.Count > 0)
         {
