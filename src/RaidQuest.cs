@@ -597,7 +597,8 @@ public class RaidQuest : Quest {
                         action.ScoreOutcomes(this.from, this.to, out outcome, out intensity);
                         outcome.Enact(this, this.from, this.to);
                         raidInfo = new RaidInformation(
-                            executor.leader.title.kingdom.ruler, targetKingdom.ruler, targetKingdom.GetWar(from.kingdom)
+                            executor.leader.title.kingdom != null ? executor.leader.title.kingdom.ruler : executor.leader,
+                            targetKingdom.ruler, targetKingdom.GetWar(from.kingdom)
                         );
                     }
 
