@@ -126,8 +126,8 @@ public class RelaxInstinct : Instinct
 						FirePitPropActor firePit = (FirePitPropActor)prop;
 						if (firePit.fuelBurner.IsUsable())
 						{
-							// Dereferences faction without a null check, unlike the seat scorer.
-							if (prop.belonging.owner == faction.belongings)
+							// Checks faction for null, as the seat scorer does.
+							if (faction != null && prop.belonging.owner == faction.belongings)
 							{
 								return 1f + 1f / (magnitude + 1f);
 							}
@@ -441,7 +441,7 @@ public class RelaxInstinct : Instinct
 				{
 					if (firePit.fuelBurner.IsUsable())
 					{
-						if (firePit.belonging.owner == faction.belongings)
+						if (faction != null && firePit.belonging.owner == faction.belongings)
 						{
 							score += 0.5f;
 						}
