@@ -24,8 +24,7 @@ public class UIFruitTypeWindowContents : UIWindowContents {
 			.SizeWidthToContent();
 
 		// The crop counts as unavailable when its research entry is not available to the player
-		// kingdom, or to the given researcher who also lacks the prerequisite. Skill and expected
-		// yield rows are then skipped.
+		// kingdom, or to the given researcher. Skill and expected yield rows are then skipped.
 		bool unavailable = false;
 		if (type.plantResearchEntry != null) {
 			if (researcher == null) {
@@ -33,7 +32,7 @@ public class UIFruitTypeWindowContents : UIWindowContents {
 				if (Manager<KingdomManager>.Instance.playerKingdom != null && !type.plantResearchEntry.AvailableFor(Manager<KingdomManager>.Instance.playerKingdom)) {
 					unavailable = true;
 				}
-			} else if (!researcher.ResearchUnlocked(type.plantResearchEntry.prerequisite) && !type.plantResearchEntry.AvailableFor(researcher)) {
+			} else if (!researcher.ResearchUnlocked(type.plantResearchEntry.prerequisite) || !type.plantResearchEntry.AvailableFor(researcher)) {
 				unavailable = true;
 			}
 		}

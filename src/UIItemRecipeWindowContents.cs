@@ -95,9 +95,9 @@ public class UIItemRecipeWindowContents : UIWindowContents
             }
             else
             {
-                // A crafter is locked out only when both checks fail: the prerequisite is not
-                // unlocked and the entry is not available to its pawn.
-                if (!crafter.pawn.ResearchUnlocked(recipe.researchEntry.prerequisite) && !recipe.researchEntry.AvailableFor(crafter.pawn))
+                // A crafter is locked out when the prerequisite is not unlocked or the entry is
+                // not available to its pawn.
+                if (!crafter.pawn.ResearchUnlocked(recipe.researchEntry.prerequisite) || !recipe.researchEntry.AvailableFor(crafter.pawn))
                 {
                     researchLocked = true;
 
