@@ -230,6 +230,7 @@ public class RoomActor : OutlineActor
     /// </summary>
     public void UpdateType()
     {
+        bool matched = false;
         foreach (RoomType type in Manager<RoomManager>.Instance.types)
         {
             if (type.size <= 0 || type.size <= tileIndex.Count)
@@ -270,14 +271,16 @@ public class RoomActor : OutlineActor
                         Manager<BuildingManager>.Instance.MarkBuildingTypeDirty(building);
                         Manager<RoomManager>.Instance.RefreshBehavior(this);
                     }
+                    matched = true;
                     break;
                 }
             }
         }
         // With no match the building is still re-typed, because the room may just have lost its
         // type.
-        if (type == null)
+        if (!matched)
         {
+            this.type = null;
             Manager<BuildingManager>.Instance.MarkBuildingTypeDirty(building);
         }
     }
@@ -285,5 +288,5 @@ public class RoomActor : OutlineActor
     /// <summary>
     /// Relax preference counts only when the owner is its own faction's belongings.
     /// </summary>
-    public float RelaxPreference() => type != null && belonging.owner != null && belonging.owner == belonging.owner.Faction().belongings ? type.relaxPreference : 0;
+    public float RelaxPreference() => type != null && belonging.owner != null && belonging.owner.Faction() != null && belonging.owner == belonging.owner.Faction().belongings ? type.relaxPreference : 0;
 }
