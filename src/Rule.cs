@@ -61,12 +61,12 @@ public class TimeframeRule : Rule
     /// </summary>
     private void CycleFromUp()
     {
-        if (toHour == fromHour)
+        if (toHour == (fromHour + 1) % 24)
         {
-            toHour = fromHour + 1;
+            toHour = fromHour + 2;
             if (toHour > 23)
             {
-                toHour = 0;
+                toHour -= 24;
             }
         }
         fromHour += 1;
@@ -98,17 +98,17 @@ public class TimeframeRule : Rule
     }
 
     /// <summary>
-    /// Mirrors CycleFromUp: when the hours are equal, fromHour is moved back by one before toHour
-    /// decreases.
+    /// Mirrors CycleFromUp: when lowering toHour would make the hours equal, fromHour is moved back
+    /// by one before toHour decreases.
     /// </summary>
     private void CycleToDown()
     {
-        if (fromHour == toHour)
+        if (fromHour == (toHour + 23) % 24)
         {
-            fromHour -= 1;
+            fromHour = toHour - 2;
             if (fromHour < 0)
             {
-                fromHour = 23;
+                fromHour += 24;
             }
         }
         toHour -= 1;
