@@ -328,7 +328,10 @@ public class PlaymakerEventDioramaScriptableConversationStep : ScriptableConvers
 				DioramaBooth.Instance.dioramaFSM.SendEvent(eventName);
 			}
 			else
+			{
+				DioramaBooth.Instance.dioramaFSM.SendEvent(eventName);
 				instance.Progress();
+			}
 		}
 		else
 			instance.Progress();
