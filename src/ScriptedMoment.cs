@@ -136,7 +136,7 @@ public class ScriptedMoment : Moment
             HoldShot();
             return;
         }
-        if (target.character.dead == true)
+        if (target.character == null || target.character.dead == true)
         {
             HoldShot();
             return;
