@@ -63,10 +63,10 @@ public class SidedWithInformation : Information {
         // The deciding ruler never reacts to their own choice.
         if (from != with.ruler) {
             if (from == with.pawn) {
-                if (target == against.ruler) {
-                    // The favoured pawn warms to the losing side's ruler and kingdom.
+                if (target == with.ruler) {
+                    // The favoured pawn warms to the deciding ruler and kingdom.
                     return new InformationReaction(0.125f);
-                } else if (target == against.kingdom) {
+                } else if (target == with.kingdom) {
                     return new InformationReaction(0.125f);
                 }
             } else if (from == against.pawn) {
