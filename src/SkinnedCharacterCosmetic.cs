@@ -2,14 +2,14 @@ using UnityEngine;
 using System.Collections.Generic;
 
 /// <summary>
-/// Bones are stored by name so the prefab's mesh can be rebound to any character skeleton that has
-/// bones with the same names.
+/// Bones are stored by name, one list per skinned renderer in renderer order, so the prefab's meshes
+/// can be rebound to any character skeleton that has bones with the same names.
 /// </summary>
 public class SkinnedCharacterCosmetic : CharacterCosmetic {
-    public List<string> bones {
+    public List<List<string>> bones {
         get;
         private set;
-    } = new List<string>();
+    } = new List<List<string>>();
 
     public SkinnedCharacterCosmetic(OctDatGlobalInitializer initializer) : base(initializer) {
     }
@@ -17,16 +17,16 @@ public class SkinnedCharacterCosmetic : CharacterCosmetic {
     public override void PostInit() {
         base.PostInit();
 
-        // For each skinned renderer this reads the first SkinnedMeshRenderer in the children, so
-        // with several skinned renderers the same one is processed again and its names would be
-        // added twice.
+        // Each skinned renderer has its own bone names read and recorded.
         foreach(Renderer renderer in this.prefab.renderers) {
             if(renderer is SkinnedMeshRenderer) {
-                var skin = this.prefab.GetComponentInChildren<SkinnedMeshRenderer>();
+                var skin = renderer as SkinnedMeshRenderer;
                 if(skin != null) {
+                    var names = new List<string>();
                     foreach(Transform t in skin.bones) {
-                        bones.Add(t.name);
+                        names.Add(t.name);
                     }
+                    bones.Add(names);
 
                     // The prefab's own bone links and root hierarchy are dropped after their names
                     // are saved; instances are rebound to the character's bones in SetCharacter.

@@ -1,4 +1,5 @@
 using UnityEngine;
+using System.Collections.Generic;
 
 /// <summary>
 /// Rebinds each skinned renderer to the character's skeleton by bone name.
@@ -7,9 +8,12 @@ public class SkinnedCharacterCosmeticBehavior : CharacterCosmeticBehavior {
     public override void SetCharacter(CharacterBehavior charBeh) {
         base.SetCharacter(charBeh);
         
+        int skinIndex = 0;
         foreach(Renderer renderer in this.renderers) {
             if(renderer is SkinnedMeshRenderer skin) {
                 SkinnedCharacterCosmetic sCos = (SkinnedCharacterCosmetic)this.cosmetic;
+                // Each renderer takes the names stored for the prefab's renderer at the same place.
+                List<string> names = sCos.bones[skinIndex++];
                 Transform root;
                 // When the character has no "Root" child, both the root bone and the parent are
                 // left unchanged.
@@ -20,11 +24,11 @@ public class SkinnedCharacterCosmeticBehavior : CharacterCosmeticBehavior {
                 
                 // Slots stay aligned with the stored names, so a bone the character lacks leaves a
                 // null entry at that index rather than shifting the rest.
-                Transform[] bones = new Transform[sCos.bones.Count];
+                Transform[] bones = new Transform[names.Count];
                 
-                for(int i = 0; i < sCos.bones.Count; i++) {
+                for(int i = 0; i < names.Count; i++) {
                     Transform bone;
-                    if(charBeh.GetChildTransform(sCos.bones[i], out bone)) {
+                    if(charBeh.GetChildTransform(names[i], out bone)) {
                         bones[i] = bone;
                     }
                 }
