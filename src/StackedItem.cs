@@ -48,7 +48,7 @@ public class StackedItem : Item
             stack.AddInstances(1, Mathf.Clamp(0.5f + Character.DistributedRoll(Mathf.Max(craftPrecision - skill, 0f) / 20f, recipe.durabilityDifficulty + 0.5f, 2f, 1f), 0.5f, 1f));
             // Compared with == rather than >=, because AddInstances never grows a stack past
             // stackLimit.
-            if (stack.instances.Count == stackedType.stackLimit)
+            if (stack.instances.Count == stackedType.stackLimit && i + 1 < count)
             {
                 if (stack != this)
                 {
@@ -214,7 +214,10 @@ public class StackedItem : Item
         // below from throwing.
         if (instances.Count == 0)
         {
-            Destroy();
+            if (!partial)
+            {
+                Destroy();
+            }
             return;
         }
         int brokenCount = 0;
