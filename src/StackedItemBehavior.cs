@@ -19,8 +19,8 @@ public class StackedItemBehavior : ItemBehavior
             {
                 var child = transform.GetChild(c);
                 // Matching stops at the first missing index, so numbering must be contiguous from
-                // 01. A name must be longer than five characters to match.
-                if (child.name.Length > 5 && child.name.Substring(0, 5) == "num" + (i + 1).ToString("00"))
+                // 01. A name must be at least five characters long to match.
+                if (child.name.Length >= 5 && child.name.Substring(0, 5) == "num" + (i + 1).ToString("00"))
                 {
                     i++;
                     if (numObjects == null)
