@@ -231,7 +231,9 @@ public class StatFacet : Facet
         {
             stat.lastLoss = Manager<TimeManager>.Instance.seconds;
         }
-        stat.raw += delta;
+        // The overrides bound only how far the delta moves the stat: one already past them is
+        // not pulled back.
+        stat.raw = Mathf.Clamp(stat.raw + delta, Mathf.Min(minOverride, stat.raw), Mathf.Max(maxOverride, stat.raw));
         stat.ClampRaw();
         stat.ClampDependencies();
     }
