@@ -536,7 +536,7 @@ public class StockpileManager : OutlineManager<StockpileManager>
                             // A stored item is not taken to start an empty slot at the same
                             // priority, which would only move it sideways.
                             if (candidate.storageState == ItemActor.StorageState.Stored) {
-                                if (candidate.storageSlot.storage.settings.priority == storage.settings.priority) {
+                                if (candidate.storageSlot.storage != null && candidate.storageSlot.storage.settings.priority == storage.settings.priority) {
                                     continue;
                                 }
                             }
