@@ -30,12 +30,13 @@ public class StorageSettings
 	}
 
 	/// <summary>
-	/// Pasting replaces the allowed set without calling SettingsChanged.
+	/// Pasting replaces the allowed set and then calls SettingsChanged.
 	/// </summary>
 	private void Paste()
 	{
 		this.allowed.Clear();
 		this.allowed.UnionWith(StorageSettings.clipboard);
+		this.provider.SettingsChanged();
 	}
 
 	public static void PasteAll()
