@@ -69,6 +69,7 @@ public class StrategyManager : Manager<StrategyManager>
 		dirtyAddresses.Remove(address);
 		// Reset before summing, because the prop visitor below only adds to value and burnRate.
 		strategicTargets[(int)address].value = 0f;
+		strategicTargets[(int)address].burnRate = 0f;
 		TilePos b = (TilePos)(UnityEngine.Vector3)address;
 		// Scans the 3x3x3 block of tiles centred on the address's tile; out-of-bounds neighbours
 		// at the map edge are skipped.
