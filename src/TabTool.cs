@@ -224,7 +224,8 @@ public class TabToolEntry : IOctSaveIgnore
     }
 
     /// <summary>
-    /// Only a direct match makes this entry the tool's active entry and returns true.
+    /// A direct match makes this entry the tool's active entry and returns true; a matching child
+    /// is activated instead and true is returned as well.
     /// </summary>
     public virtual bool ActivateGlobalKey (string globalKey)
     {
@@ -239,12 +240,11 @@ public class TabToolEntry : IOctSaveIgnore
             {
                 if (entry.globalKey == globalKey)
                 {
-                    // A matching child is activated, but false is still returned, so
-                    // TabTool.ActivateGlobalKey keeps looking and does not activate the tab for
-                    // it.
+                    // A matching child is activated and true is returned, so
+                    // TabTool.ActivateGlobalKey stops looking and activates the tab for it.
                     if (entry.ActivateGlobalKey(globalKey))
                     {
-                        return false;
+                        return true;
                     }
                 }
             }
