@@ -125,7 +125,7 @@ public class TanHidesCommand : ProductionCommand
 		// The tannery must be reserved by this command's current executor, or by nobody when it
 		// has none.
 		if (tannery.reservedBy != tanner) {
-			BlockedFor(forExecutor, COMMAND_BLOCKED_RESERVED, tannery.type.name + " Reserved By " + tannery.reservedBy.GetName());
+			BlockedFor(forExecutor, COMMAND_BLOCKED_RESERVED, tannery.type.name + " Reserved By " + (tannery.reservedBy != null ? tannery.reservedBy.GetName() : "Nobody"));
 			return false;
 		}
 		bool hasEmptySlot = false;
