@@ -239,6 +239,7 @@ public class TanneryPropActor : ProductionPropActor, IProcessingProp
 			}
 			if (cancel)
 			{
+				slots[n].item.RemoveInstance(slots[n].instance);
 				Manager<ItemManager>.Instance.DropStackedItemInstance(pos, slots[n].item.type, slots[n].instance, Ignored.No, Log.None);
 
 				slots[n].item = null;
