@@ -2260,7 +2260,9 @@ public class TerrainManager : Manager<TerrainManager>
 
                 if (tileBurned[index] > 0)
                 {
-                    tileBurned[index] = (byte)Mathf.Clamp(tileBurned[index] - Mathf.RoundToInt(16f * dt), 0, 255);
+                    float burnDecay = 16f * dt;
+                    int burnChange = Mathf.FloorToInt(burnDecay) + (Random.value < burnDecay - Mathf.FloorToInt(burnDecay) ? 1 : 0);
+                    tileBurned[index] = (byte)Mathf.Clamp(tileBurned[index] - burnChange, 0, 255);
                     DirtyParameters(index);
                 }
             }
