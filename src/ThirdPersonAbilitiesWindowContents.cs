@@ -68,11 +68,11 @@ public class ThirdPersonAbilitiesWindowContents : UIWindowContents
 		int num = 0;
 		if (character != null)
 		{
-			for (int i = 0; i < character.abilities.abilities.Count; i++)
+			for (int i = 0; i < character.abilities.abilities.Count && num < DisplayedAbilityIcons; i++)
 			{
 				if (character.abilities.abilities[i].activation is ActiveAbilityActivation)
 				{
-					// Only active abilities take slots. More than 9 would run past the icon array.
+					// Only active abilities take slots, up to the 9 icons in the array.
 					DisplayAbility(num++, i);
 				}
 			}
