@@ -18,8 +18,8 @@ public class TillSoilVerb : Verb {
 		this.executor.character.SetForward(((UnityEngine.Vector3)this.tile - this.executor.actor.pos).normalized, false);
 		var visitee = (Character)executor.actor;
 		visitee.animations.PlayAnimation("Armature|Till");
-		// First interval rolls on Mining while later ones roll on Farming.
-		this.timeToTill = RollRate("Mining");
+		// First interval rolls on Farming, as do later ones.
+		this.timeToTill = RollRate("Farming");
 		visitee.inventory.Draw("Primary");
 	}
 
