@@ -390,7 +390,12 @@ public class HasUnsatisfiedWantOctScriptCondition : OctScriptCondition
     {
         bool hasWant = false;
 
-        // playerFaction is used with no null check here, unlike the other conditions.
+        // Without a player faction there are no members to visit, as in the other conditions.
+        if (Manager<FactionManager>.Instance.playerFaction == null)
+        {
+            return 0f;
+        }
+
         Manager<FactionManager>.Instance.playerFaction.VisitFactionMembers(new FactionMemberVisitor(delegate (Character character) {
             if (character.wants != null)
             {
