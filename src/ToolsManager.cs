@@ -126,6 +126,9 @@ public class ToolsManager : Manager<ToolsManager>
 
     public UITabToolEntriesWindowContents uiTabToolEntries { get; private set; }
 
+    [OctSaveIgnoreField]
+    UILayoutBehavior uiTabToolEntriesGroup;
+
     /// <summary>
     /// Padding before the window is the tab texture width times the tab's visible slot; slot 2 with
     /// an 88-pixel texture gives 176, so the window lines up over the tab.
@@ -134,6 +137,7 @@ public class ToolsManager : Manager<ToolsManager>
     {
         UILayoutBehavior group = Manager<UIManager>.Instance.AddHorizontalGroup(Manager<ToolsManager>.Instance.toolbar);
         group.SetAsFirst();
+        uiTabToolEntriesGroup = group;
 
         UIPaddingBehavior pad = (UIPaddingBehavior)Manager<UIManager>.Instance.AddPadding(group)
             .SetWidth(ToolsUIAssets.Instance.tab.texture.width * tool.parent.IndexOfChild(tool, true));
@@ -148,7 +152,8 @@ public class ToolsManager : Manager<ToolsManager>
     {
         if (uiTabToolEntries != null)
         {
-            UnityEngine.Object.Destroy(uiTabToolEntries.window.gameObject);
+            UnityEngine.Object.Destroy(uiTabToolEntriesGroup != null ? uiTabToolEntriesGroup.gameObject : uiTabToolEntries.window.gameObject);
+            uiTabToolEntriesGroup = null;
             uiTabToolEntries = null;
         }
     }
