@@ -480,7 +480,7 @@ public class TradePanel
 			// Text that is empty or fails to parse counts as 0. A parsed number is capped at the
 			// owned quantity.
 			if (!String.IsNullOrEmpty (value) && Int32.TryParse (value, System.Globalization.NumberStyles.Integer, System.Globalization.NumberFormatInfo.InvariantInfo, out int result)) {
-				slot.entry.included = Mathf.Min (result, slot.entry.GetQuantity ());
+				slot.entry.included = Mathf.Clamp (result, 0, slot.entry.GetQuantity ());
 			}
 			else {
 				slot.entry.included = 0;
@@ -498,7 +498,7 @@ public class TradePanel
 		if (slot != null) {
 			total -= slot.entry.GetTotal ();
 			if (!String.IsNullOrEmpty (value) && Int32.TryParse (value, System.Globalization.NumberStyles.Integer, System.Globalization.NumberFormatInfo.InvariantInfo, out int result)) {
-				slot.entry.included = Mathf.Min (result, slot.entry.GetQuantity ());
+				slot.entry.included = Mathf.Clamp (result, 0, slot.entry.GetQuantity ());
 			}
 			else {
 				slot.entry.included = 0;
