@@ -65,9 +65,9 @@ public class UIAnimationController : MonoBehaviour
 
     private void SortAnimations() {
         animations.Sort((UIAnimation anim1, UIAnimation anim2) => {
-            // The weights 3, 2 and 1 make end dominate, then start, then id, because each
+            // The weights 4, 2 and 1 make end dominate, then start, then id, because each
             // CompareTo gives -1, 0 or 1. The operand order sorts descending.
-            return anim2.end.CompareTo(anim1.end) * 3 + anim2.start.CompareTo(anim1.start) * 2 + anim2.id.CompareTo(anim1.id);
+            return anim2.end.CompareTo(anim1.end) * 4 + anim2.start.CompareTo(anim1.start) * 2 + anim2.id.CompareTo(anim1.id);
         });
     }
 
@@ -171,7 +171,7 @@ public class UIAnimationController : MonoBehaviour
     /// </summary>
     public void Snap()
     {
-        for (int i = this.animations.Count - 1; i >= 0; i--)
+        for (int i = this.animations.Count - 1; i >= 0; )
         {
             var animation = animations[i];
             this.animations.Remove(animation);
