@@ -32,7 +32,7 @@ public class UIBelongingsTransferXWindowContents : UIWindowContents
     {
         int amount;
         if (value != null && value != "" && int.TryParse(value, NumberStyles.Integer, NumberFormatInfo.InvariantInfo, out amount))
-            included = Mathf.Min(amount, available);
+            included = Mathf.Clamp(amount, 0, available);
         else
             included = 0;
 
@@ -48,7 +48,7 @@ public class UIBelongingsTransferXWindowContents : UIWindowContents
     {
         int amount;
         if (value != null && value != "" && int.TryParse(value, NumberStyles.Integer, NumberFormatInfo.InvariantInfo, out amount))
-            included = Mathf.Min(amount, available);
+            included = Mathf.Clamp(amount, 0, available);
         else
             included = 0;
 
@@ -92,7 +92,7 @@ public class UIBelongingsTransferXWindowContents : UIWindowContents
             int toTransfer = included;
             // Walks backwards because SetOwner can remove the entry from from.belongings while the
             // loop runs. Partial items are skipped.
-            for (int j = from.belongings.Count - 1; j >= 0; j--)
+            for (int j = from.belongings.Count - 1; j >= 0 && toTransfer > 0; j--)
             {
                 if (from.belongings[j] is ItemBelongingFacet targetItemBelonging && targetItemBelonging.item.type == type && !targetItemBelonging.item.partial)
                 {
