@@ -34,8 +34,9 @@ public class UIClickableBehavior : MonoBehaviour
     protected void OnDisable()
     {
         this.animate = false;
-        // Snapping clears queued completions, but `transitioning` stays as it is.
+        // Snapping clears queued completions, so `transitioning` is reset here.
         this.anims.Snap();
+        this.transitioning = false;
     }
     public void SnapToState()
     {
@@ -44,6 +45,7 @@ public class UIClickableBehavior : MonoBehaviour
         var mode = this.animate;
         this.animate = false;
         this.anims.Snap();
+        this.transitioning = false;
         EvaluateState();
         this.animate = mode;
     }
