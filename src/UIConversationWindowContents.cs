@@ -525,7 +525,7 @@ public class UIConversationWindowContents : UIWindowContents
 
             // A filterable topic puts the filter row in button 0's place, leaving three option
             // rows.
-            if (lastTopic.CanFilterOptions())
+            if (lastTopic != null && lastTopic.CanFilterOptions())
             {
                 filter.SetActive(true);
                 filterBox.SetText(lastTopic.GetFilter());
