@@ -132,11 +132,11 @@ public class UIEffectEditorColorKeysPopupWindowContents : UIEffectEditorKeysPopu
 
         // Each row's index is reset every time it is drawn, so the handlers always edit the entry
         // that row currently shows.
-        keyTimeInput[disp].SetText(keys[entry].time.ToString()).SetIndex(entry);
-        alphaInput[disp].SetText(keys[entry].value.a.ToString()).SetIndex(entry);
-        redInput[disp].SetText(keys[entry].value.r.ToString()).SetIndex(entry);
-        greenInput[disp].SetText(keys[entry].value.g.ToString()).SetIndex(entry);
-        blueInput[disp].SetText(keys[entry].value.b.ToString()).SetIndex(entry);
+        keyTimeInput[disp].SetText(keys[entry].time.ToString(CultureInfo.InvariantCulture)).SetIndex(entry);
+        alphaInput[disp].SetText(keys[entry].value.a.ToString(CultureInfo.InvariantCulture)).SetIndex(entry);
+        redInput[disp].SetText(keys[entry].value.r.ToString(CultureInfo.InvariantCulture)).SetIndex(entry);
+        greenInput[disp].SetText(keys[entry].value.g.ToString(CultureInfo.InvariantCulture)).SetIndex(entry);
+        blueInput[disp].SetText(keys[entry].value.b.ToString(CultureInfo.InvariantCulture)).SetIndex(entry);
         keyDeleteButton[disp].SetIndex(entry);
     }
 
