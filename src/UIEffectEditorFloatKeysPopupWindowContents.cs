@@ -73,8 +73,8 @@ public class UIEffectEditorFloatKeysPopupWindowContents : UIEffectEditorKeysPopu
     {
         base.DisplayKey(disp, entry);
 
-        keyTimeInput[disp].SetText(keys[entry].time.ToString()).SetIndex(entry);
-        valueInput[disp].SetText(keys[entry].value.ToString()).SetIndex(entry);
+        keyTimeInput[disp].SetText(keys[entry].time.ToString(NumberFormatInfo.InvariantInfo)).SetIndex(entry);
+        valueInput[disp].SetText(keys[entry].value.ToString(NumberFormatInfo.InvariantInfo)).SetIndex(entry);
         keyDeleteButton[disp].SetIndex(entry);
     }
 

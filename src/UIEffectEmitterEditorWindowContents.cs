@@ -394,19 +394,18 @@ public class UIEffectEmitterEditorWindowContents: UIWindowContents {
     imageNameInput.SetText(imageType.image.path);
     billboardToggle.SetValue(imageType.billboard);
     billboardRotatesToggle.SetValue(imageType.billboardRotation);
-    // This uses the current culture ToString, while the setters parse with invariant culture.
-    // Under a comma-decimal locale, the shown text will not parse back.
-    billboardOffsetXInput.SetText(imageType.billboardOffset.x.ToString());
-    billboardOffsetYInput.SetText(imageType.billboardOffset.y.ToString());
-    billboardOffsetZInput.SetText(imageType.billboardOffset.z.ToString());
-    tilingXInput.SetText(imageType.tiling.x.ToString());
-    tilingYInput.SetText(imageType.tiling.y.ToString());
-    startAtInput.SetText(type.startAt.ToString());
-    stopAtInput.SetText(type.stopAt.ToString());
-    perSecondInput.SetText(type.perSecond.ToString());
-    lifetimeInput.SetText(type.lifetime.ToString());
+    // Shown in invariant culture, as the setters parse it, so the text parses back.
+    billboardOffsetXInput.SetText(imageType.billboardOffset.x.ToString(CultureInfo.InvariantCulture));
+    billboardOffsetYInput.SetText(imageType.billboardOffset.y.ToString(CultureInfo.InvariantCulture));
+    billboardOffsetZInput.SetText(imageType.billboardOffset.z.ToString(CultureInfo.InvariantCulture));
+    tilingXInput.SetText(imageType.tiling.x.ToString(CultureInfo.InvariantCulture));
+    tilingYInput.SetText(imageType.tiling.y.ToString(CultureInfo.InvariantCulture));
+    startAtInput.SetText(type.startAt.ToString(CultureInfo.InvariantCulture));
+    stopAtInput.SetText(type.stopAt.ToString(CultureInfo.InvariantCulture));
+    perSecondInput.SetText(type.perSecond.ToString(CultureInfo.InvariantCulture));
+    lifetimeInput.SetText(type.lifetime.ToString(CultureInfo.InvariantCulture));
     burstInput.SetText(type.burst.ToString());
-    loopAfterInput.SetText(type.loopAfter.ToString());
+    loopAfterInput.SetText(type.loopAfter.ToString(CultureInfo.InvariantCulture));
     // A null range or key set is shown as "None", which is the state chosen through the popup's
     // "None" option.
     scaleRangeButton.SetText(type.scaleRange == null ? "None" : type.scaleRange.ToString());
@@ -561,27 +560,27 @@ public class UIEffectEmitterRandomVectorRangeEditorPopupWindowContents: UIEffect
     {
       // Initial text is set before the handler is attached, so filling the box does not write back
       // into the range.
-      minXInput = Manager<UIManager>.Instance.AddInputBox(AddLabeledRow("Min X"), randomRange.min.x.ToString()).AddValueChangedHandler(MinXUpdated);
+      minXInput = Manager<UIManager>.Instance.AddInputBox(AddLabeledRow("Min X"), randomRange.min.x.ToString(CultureInfo.InvariantCulture)).AddValueChangedHandler(MinXUpdated);
     }
 
     {
-      minYInput = Manager<UIManager>.Instance.AddInputBox(AddLabeledRow("Min Y"), randomRange.min.y.ToString()).AddValueChangedHandler(MinYUpdated);
+      minYInput = Manager<UIManager>.Instance.AddInputBox(AddLabeledRow("Min Y"), randomRange.min.y.ToString(CultureInfo.InvariantCulture)).AddValueChangedHandler(MinYUpdated);
     }
 
     {
-      minZInput = Manager<UIManager>.Instance.AddInputBox(AddLabeledRow("Min Z"), randomRange.min.z.ToString()).AddValueChangedHandler(MinZUpdated);
+      minZInput = Manager<UIManager>.Instance.AddInputBox(AddLabeledRow("Min Z"), randomRange.min.z.ToString(CultureInfo.InvariantCulture)).AddValueChangedHandler(MinZUpdated);
     }
 
     {
-      maxXInput = Manager<UIManager>.Instance.AddInputBox(AddLabeledRow("Max X"), randomRange.max.x.ToString()).AddValueChangedHandler(MaxXUpdated);
+      maxXInput = Manager<UIManager>.Instance.AddInputBox(AddLabeledRow("Max X"), randomRange.max.x.ToString(CultureInfo.InvariantCulture)).AddValueChangedHandler(MaxXUpdated);
     }
 
     {
-      maxYInput = Manager<UIManager>.Instance.AddInputBox(AddLabeledRow("Max Y"), randomRange.max.y.ToString()).AddValueChangedHandler(MaxYUpdated);
+      maxYInput = Manager<UIManager>.Instance.AddInputBox(AddLabeledRow("Max Y"), randomRange.max.y.ToString(CultureInfo.InvariantCulture)).AddValueChangedHandler(MaxYUpdated);
     }
 
     {
-      maxZInput = Manager<UIManager>.Instance.AddInputBox(AddLabeledRow("Max Z"), randomRange.max.z.ToString()).AddValueChangedHandler(MaxZUpdated);
+      maxZInput = Manager<UIManager>.Instance.AddInputBox(AddLabeledRow("Max Z"), randomRange.max.z.ToString(CultureInfo.InvariantCulture)).AddValueChangedHandler(MaxZUpdated);
     }
   }
 }
@@ -634,19 +633,19 @@ public class UIEffectEmitterRandomSphereVectorRangeEditorPopupWindowContents: UI
     base.Start();
 
     {
-      offsetXInput = Manager<UIManager>.Instance.AddInputBox(AddLabeledRow("Offset X"), sphereRange.offset.x.ToString()).AddValueChangedHandler(OffsetXUpdated);
+      offsetXInput = Manager<UIManager>.Instance.AddInputBox(AddLabeledRow("Offset X"), sphereRange.offset.x.ToString(CultureInfo.InvariantCulture)).AddValueChangedHandler(OffsetXUpdated);
     }
 
     {
-      offsetYInput = Manager<UIManager>.Instance.AddInputBox(AddLabeledRow("Offset Y"), sphereRange.offset.y.ToString()).AddValueChangedHandler(OffsetYUpdated);
+      offsetYInput = Manager<UIManager>.Instance.AddInputBox(AddLabeledRow("Offset Y"), sphereRange.offset.y.ToString(CultureInfo.InvariantCulture)).AddValueChangedHandler(OffsetYUpdated);
     }
 
     {
-      offsetZInput = Manager<UIManager>.Instance.AddInputBox(AddLabeledRow("Offset Z"), sphereRange.offset.z.ToString()).AddValueChangedHandler(OffsetZUpdated);
+      offsetZInput = Manager<UIManager>.Instance.AddInputBox(AddLabeledRow("Offset Z"), sphereRange.offset.z.ToString(CultureInfo.InvariantCulture)).AddValueChangedHandler(OffsetZUpdated);
     }
 
     {
-      radiusInput = Manager<UIManager>.Instance.AddInputBox(AddLabeledRow("Radius"), sphereRange.radius.ToString()).AddValueChangedHandler(RadiusUpdated);
+      radiusInput = Manager<UIManager>.Instance.AddInputBox(AddLabeledRow("Radius"), sphereRange.radius.ToString(CultureInfo.InvariantCulture)).AddValueChangedHandler(RadiusUpdated);
     }
   }
 }
@@ -744,11 +743,11 @@ public class UIEffectEmitterRandomFloatRangeEditorPopupWindowContents: UIEffectE
     base.Start();
 
     {
-      minInput = Manager<UIManager>.Instance.AddInputBox(AddLabeledRow("Min"), randomRange.min.ToString()).AddValueChangedHandler(MinUpdated);
+      minInput = Manager<UIManager>.Instance.AddInputBox(AddLabeledRow("Min"), randomRange.min.ToString(CultureInfo.InvariantCulture)).AddValueChangedHandler(MinUpdated);
     }
 
     {
-      maxInput = Manager<UIManager>.Instance.AddInputBox(AddLabeledRow("Max"), randomRange.max.ToString()).AddValueChangedHandler(MaxUpdated);
+      maxInput = Manager<UIManager>.Instance.AddInputBox(AddLabeledRow("Max"), randomRange.max.ToString(CultureInfo.InvariantCulture)).AddValueChangedHandler(MaxUpdated);
     }
   }
 }
