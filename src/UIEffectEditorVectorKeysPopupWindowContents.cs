@@ -111,10 +111,10 @@ public class UIEffectEditorVectorKeysPopupWindowContents : UIEffectEditorKeysPop
 
         // The indexes are reset on every redraw, so a reused row always edits the key it is
         // showing.
-        keyTimeInput[disp].SetText(keys[entry].time.ToString()).SetIndex(entry);
-        xInput[disp].SetText(keys[entry].value.x.ToString()).SetIndex(entry);
-        yInput[disp].SetText(keys[entry].value.y.ToString()).SetIndex(entry);
-        zInput[disp].SetText(keys[entry].value.z.ToString()).SetIndex(entry);
+        keyTimeInput[disp].SetText(keys[entry].time.ToString(CultureInfo.InvariantCulture)).SetIndex(entry);
+        xInput[disp].SetText(keys[entry].value.x.ToString(CultureInfo.InvariantCulture)).SetIndex(entry);
+        yInput[disp].SetText(keys[entry].value.y.ToString(CultureInfo.InvariantCulture)).SetIndex(entry);
+        zInput[disp].SetText(keys[entry].value.z.ToString(CultureInfo.InvariantCulture)).SetIndex(entry);
         keyDeleteButton[disp].SetIndex(entry);
     }
 
