@@ -30,6 +30,6 @@ public class UIEffectEmitterConstantFloatRangeEditorPopupWindowContents : UIEffe
     protected override void Start()
     {
         base.Start();
-        input = Manager<UIManager>.Instance.AddInputBox(AddLabeledRow("Value"), constRange.value.ToString()).AddValueChangedHandler(ValueUpdated);
+        input = Manager<UIManager>.Instance.AddInputBox(AddLabeledRow("Value"), constRange.value.ToString(CultureInfo.InvariantCulture)).AddValueChangedHandler(ValueUpdated);
     }
 }
