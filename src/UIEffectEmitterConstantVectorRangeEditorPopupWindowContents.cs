@@ -54,8 +54,8 @@ public class UIEffectEmitterConstantVectorRangeEditorPopupWindowContents : UIEff
         base.Start();
         // Each box starts with the current axis value and then writes its edits straight back to
         // the range.
-        xInput = Manager<UIManager>.Instance.AddInputBox(AddLabeledRow("X"), constRange.value.x.ToString()).AddValueChangedHandler(XUpdated);
-        yInput = Manager<UIManager>.Instance.AddInputBox(AddLabeledRow("Y"), constRange.value.y.ToString()).AddValueChangedHandler(YUpdated);
-        zInput = Manager<UIManager>.Instance.AddInputBox(AddLabeledRow("Z"), constRange.value.z.ToString()).AddValueChangedHandler(ZUpdated);
+        xInput = Manager<UIManager>.Instance.AddInputBox(AddLabeledRow("X"), constRange.value.x.ToString(CultureInfo.InvariantCulture)).AddValueChangedHandler(XUpdated);
+        yInput = Manager<UIManager>.Instance.AddInputBox(AddLabeledRow("Y"), constRange.value.y.ToString(CultureInfo.InvariantCulture)).AddValueChangedHandler(YUpdated);
+        zInput = Manager<UIManager>.Instance.AddInputBox(AddLabeledRow("Z"), constRange.value.z.ToString(CultureInfo.InvariantCulture)).AddValueChangedHandler(ZUpdated);
     }
 }
