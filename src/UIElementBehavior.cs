@@ -601,6 +601,9 @@ public class UIElementBehavior : UIElementBaseBehavior, IBeginDragHandler, IDrag
 		    leftHeldDown = false;
 		    // Stops the repeat started in OnPointerDown; both run only when a held handler exists.
 		    StopCoroutine(leftHeldCoroutine);
+	    } else if (eventData.button == PointerEventData.InputButton.Left && leftDown == null) {
+		    // The press passed up to an ancestor, which may have started its repeat.
+		    ReleaseLeftHeld();
 	    }
 	    
 	    if (eatClick) {
@@ -650,6 +653,20 @@ public class UIElementBehavior : UIElementBaseBehavior, IBeginDragHandler, IDrag
 			    if (parent != null) {
 				    parent.OnPointerUp(eventData);
 			    }
+		    }
+	    }
+    }
+
+    private void ReleaseLeftHeld() {
+	    if (leftHeld != null) {
+		    if (leftHeldDown) {
+			    leftHeldDown = false;
+			    StopCoroutine(leftHeldCoroutine);
+		    }
+	    } else if (leftDown == null && transform.parent != null) {
+		    UIElementBehavior parent = transform.parent.GetComponentInParent<UIElementBehavior>();
+		    if (parent != null) {
+			    parent.ReleaseLeftHeld();
 		    }
 	    }
     }
