@@ -534,6 +534,7 @@ public class UIKingdomsWindowContents : UIWindowContents
         {
             kingsKingdom.rulerImage.SetObject(null);
             kingsKingdom.rulerName.SetObject(null);
+            kingsKingdom.ruler = null;
 
             if (kingsKingdom.members.Count > 0)
             {
@@ -617,9 +618,9 @@ public class UIKingdomsWindowContents : UIWindowContents
                     member.Destroy();
                 }
                 
-                // A count of 1 means this was the last member, or, when animated, that it is still
+                // A count of 0 means this was the last member, or 1 when animated, since it is still
                 // listed until its destroy action runs. With no ruler, the kingdom goes too.
-                if (kingsKingdom.members.Count == 1 && kingsKingdom.ruler == null)
+                if (kingsKingdom.members.Count == (animated ? 1 : 0) && kingsKingdom.ruler == null)
                 {
                     RemoveKingdom(kingsKingdom, animated);
                 }
