@@ -11,7 +11,7 @@ public class UILineBehavior : MonoBehaviour
         // The current end point is recovered from position, rotation and width, so SetFrom keeps
         // the far end fixed while moving the start.
         var oldTo = transform.position +
-            transform.rotation * new Vector3(rt.rect.width, 0, 0);
+            transform.rotation * new Vector3(Mathf.Max(rt.rect.width - 1f, 0f), 0, 0);
         transform.position = from;
         // Coincident points collapse the line to zero size, which also stops Update from resizing
         // it.
