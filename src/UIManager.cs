@@ -1087,6 +1087,7 @@ public class UIManager : Manager<UIManager> {
                         if(shouldIgnore) continue;
                     }
 
+                    this.popupStack.RemoveAt(i);
                     GameObject.Destroy(window.gameObject);
                 }
             }
