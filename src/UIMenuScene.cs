@@ -234,11 +234,11 @@ public class UIMenuScene : UIScene {
     }
 
     private void SaveGame() {
-        // The flag is cleared before the save result is known, so a failed save still counts as
-        // saved for the discard prompts that follow.
-        hasUnsavedProgress = false;
+        // The flag is cleared only once the save has succeeded, so a failed save still counts as
+        // unsaved for the discard prompts that follow.
         string outfn;
         bool result = ManagerBehavior.Instance.SaveGame(out outfn);
+        if (result) hasUnsavedProgress = false;
         UIDismissPopupWindowContents windowContents = Manager<UIManager>.Instance.AddPopupWindow(new Vector3(Screen.width * 0.5f, Screen.height * 0.6f), false).InstanceContents<UIDismissPopupWindowContents>();
         if (result) {
             windowContents.SetTitle("Game Saved!");
