@@ -284,8 +284,8 @@ public class UIProductionJobDetailsWindowContents : UIWindowContents
 		ruleGroup = Manager<UIManager>.Instance.AddHorizontalGroup(this.window).SetChildAlignment(TextAnchor.UpperLeft);
 
 		UIWindowBehavior ruleWindow = Manager<UIManager>.Instance.AddWindow(ruleGroup);
-		// Unlike RebuildRule, this assumes command.rule is set.
-		ruleContents = ruleWindow.InstanceContents(command.rule.RuleWindowType()) as UIWorkbenchJobRuleWindowContents;
+		// As in RebuildRule, the base panel is used when there is no rule.
+		ruleContents = ruleWindow.InstanceContents(command.rule != null ? command.rule.RuleWindowType() : typeof(UIWorkbenchJobRuleWindowContents)) as UIWorkbenchJobRuleWindowContents;
 		ruleContents.SetRule(command.rule);
 		ruleContents.SetJobDetails(this);
 
