@@ -67,7 +67,7 @@ public class ResearchEntryTooltipWindowContents : UIWindowContents {
 				else
 					Manager<UIManager>.Instance.AddLabel(window, "Requires: " + entry.prerequisite.name).SizeWidthToContent();
 			}
-		} else if(!crafter.pawn.ResearchUnlocked(entry.prerequisite) || !entry.AvailableFor(crafter.pawn)) {
+		} else if((entry.prerequisite != null && !crafter.pawn.ResearchUnlocked(entry.prerequisite)) || !entry.AvailableFor(crafter.pawn)) {
 			Manager<UIManager>.Instance.AddPadding(window).SetHeight(8);
 
 			Manager<UIManager>.Instance.AddLabel(window, "Locked").SetFontColor(ManagerBehavior.Instance.badUIColor).SetFontStyle(FontStyles.Bold)

@@ -93,7 +93,7 @@ public class UIFoliageTypeWindowContents : UIWindowContents
 					}
 				}
 			}
-			else if (!this.researcher.ResearchUnlocked(this.type.plantResearchEntry.prerequisite) || !this.type.plantResearchEntry.AvailableFor(this.researcher))
+			else if ((this.type.plantResearchEntry.prerequisite != null && !this.researcher.ResearchUnlocked(this.type.plantResearchEntry.prerequisite)) || !this.type.plantResearchEntry.AvailableFor(this.researcher))
 			{
 				flag = true;
 				Manager<UIManager>.Instance.AddPadding(this.window).SetHeight(8f);

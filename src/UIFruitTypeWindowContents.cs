@@ -32,7 +32,7 @@ public class UIFruitTypeWindowContents : UIWindowContents {
 				if (Manager<KingdomManager>.Instance.playerKingdom != null && !type.plantResearchEntry.AvailableFor(Manager<KingdomManager>.Instance.playerKingdom)) {
 					unavailable = true;
 				}
-			} else if (!researcher.ResearchUnlocked(type.plantResearchEntry.prerequisite) || !type.plantResearchEntry.AvailableFor(researcher)) {
+			} else if ((type.plantResearchEntry.prerequisite != null && !researcher.ResearchUnlocked(type.plantResearchEntry.prerequisite)) || !type.plantResearchEntry.AvailableFor(researcher)) {
 				unavailable = true;
 			}
 		}

@@ -97,7 +97,7 @@ public class UIItemRecipeWindowContents : UIWindowContents
             {
                 // A crafter is locked out when the prerequisite is not unlocked or the entry is
                 // not available to its pawn.
-                if (!crafter.pawn.ResearchUnlocked(recipe.researchEntry.prerequisite) || !recipe.researchEntry.AvailableFor(crafter.pawn))
+                if ((recipe.researchEntry.prerequisite != null && !crafter.pawn.ResearchUnlocked(recipe.researchEntry.prerequisite)) || !recipe.researchEntry.AvailableFor(crafter.pawn))
                 {
                     researchLocked = true;
 

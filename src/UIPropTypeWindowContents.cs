@@ -229,10 +229,14 @@ public class UIPropTypeWindowContents : UIWindowContents
             }
             else if
             (
-                !researcher.ResearchUnlocked(
-                    type.researchEntry.prerequisite
+                (
+                    type.researchEntry.prerequisite != null
+                    &&
+                    !researcher.ResearchUnlocked(
+                        type.researchEntry.prerequisite
+                    )
                 )
-                &&
+                ||
                 !type.researchEntry.AvailableFor(
                     researcher
                 )
