@@ -739,9 +739,8 @@ public class UIResearchTreeWindowContents : UIWindowContents
                 }
             }
 
-            // This advance must match CalculateWidth exactly, or subtrees overlap. Here the tree
-            // gap is added after a child when its tree differs from the previous one. That differs
-            // slightly from the width pass, which adds the gap only between children.
+            // This advance must match CalculateWidth exactly, or subtrees overlap. As in the width
+            // pass, the tree gap is added only between children whose trees differ.
             float next = offset;
 
             ResearchTreeCell previousTree = null;
@@ -759,13 +758,6 @@ public class UIResearchTreeWindowContents : UIWindowContents
                     tier.cells
                 )
                 {
-                    PlaceControls(
-                        child,
-                        next
-                    );
-
-                    next += child.width + BetweenCells;
-
                     if
                     (
                         cell.entry == null
@@ -780,6 +772,8 @@ public class UIResearchTreeWindowContents : UIWindowContents
 
                         if
                         (
+                            next > offset
+                            &&
                             tree != previousTree
                         )
                         {
@@ -788,6 +782,13 @@ public class UIResearchTreeWindowContents : UIWindowContents
 
                         previousTree = tree;
                     }
+
+                    PlaceControls(
+                        child,
+                        next
+                    );
+
+                    next += child.width + BetweenCells;
                 }
             }
         }
