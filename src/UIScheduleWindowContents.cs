@@ -259,6 +259,10 @@ public class UIScheduleWindowContents : UIWindowContents
             foreach (UIColorButtonBehavior button in assignmentButtons) button.SetUsable(true);
         
         Refresh();
+    }
+
+    private void OnEnable()
+    {
         // Paired with the pop in OnDisable; both must stay to keep the toolbar stack balanced.
         Manager<ToolsManager>.Instance.PushToolbarInFront();
     }
