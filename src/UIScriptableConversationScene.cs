@@ -125,14 +125,14 @@ public class UIScriptableConversationScene : UIScene
                     if (dioramaSpeaker != null)
                     {
                         dioramaSpeaker.SetSpokenLine(null, false, true);
+
+                        if (speaker != null)
+                        {
+                            speaker.EndSpeaking("diorama");
+                            speaker = null;
+                        }
                     }
                     dioramaSpeaker = null;
-                    
-                    if (speaker != null)
-                    {
-                        speaker.EndSpeaking("diorama");
-                        speaker = null;
-                    }
                     break;
                 case State.SpeakerLine:
                     speakerPortrait.SetActive(false);
@@ -344,13 +344,13 @@ public class UIScriptableConversationScene : UIScene
 
         // Each push sets its flag, so leaving the Choice state or disabling the scene pops exactly
         // what was pushed.
-        if (portraits)
+        if (portraits && !pushedPortraits)
         {
             pushedPortraits = true;
             Manager<CharacterManager>.Instance.PushPortraitGroupInFront();
         }
 
-        if (visitors)
+        if (visitors && !pushedVisitors)
         {
             // If the list is missing or of another type, nothing is pushed and the flag stays
             // false.
@@ -367,8 +367,11 @@ public class UIScriptableConversationScene : UIScene
         // the whole chain down to the behaviour is non-null.
         if (properties != null)
         {
-            pushedProperties = true;
-            Manager<SelectionManager>.Instance.PushPropertiesInFront();
+            if (!pushedProperties)
+            {
+                pushedProperties = true;
+                Manager<SelectionManager>.Instance.PushPropertiesInFront();
+            }
 
             Pawn p = Manager<ConversationManager>.Instance.scriptableInstance.context.GetValue<Pawn>(properties);
             if (p != null && p.character != null && p.character.behavior != null)
@@ -735,6 +738,7 @@ public class UIScriptableConversationScene : UIScene
             // Picks the scene type the speaker began with, so the EndSpeaking call matches the
             // earlier BeginSpeaking.
             speaker.EndSpeaking(dioramaSpeaker != null ? "diorama" : "scene");
+            speaker = null;
         }
     }
 }
