@@ -66,7 +66,7 @@ public class UISettingsWindowContents : UIWindowContents
         return (!sortedDefinitions[entry].IsRelevant());
     }
     /// <summary>
-    /// The row index holds the entry index set in DispSetting, so the tooltip matches the hovered
+    /// The label index holds the entry index set in DispSetting, so the tooltip matches the hovered
     /// setting.
     /// </summary>
     public void Tooltip(UIWindowBehavior popup)
@@ -87,6 +87,7 @@ public class UISettingsWindowContents : UIWindowContents
         sortedDefinitions[entry].CreateUI(settingRow[disp]);
         // Stores the entry index for Tooltip to look up.
         settingRow[disp].SetIndex(entry);
+        settingLabel[disp].SetIndex(entry);
     }
 
     public void DispBlankSetting(int disp)
