@@ -75,11 +75,15 @@ public class UIStorageSettingsWindowContents : UIWindowContents
     //Perform an operation across every storage in the selection
     private void VisitSelected(System.Action<IStorageProvider> visitor)
     {
-        // Reverse order over the selection; the visitor receives whatever StorageFromSelected
-        // returns for each entry.
+        // Reverse order over the selection; the visitor receives each entry's storage, skipping
+        // entries that have none.
         for (var i = Manager<SelectionManager>.Instance.selected.Count - 1; i >= 0; --i)
         {
-            visitor(StockpileManager.StorageFromSelected(Manager<SelectionManager>.Instance.selected[i]));
+            var storage = StockpileManager.StorageFromSelected(Manager<SelectionManager>.Instance.selected[i]);
+            if (storage != null)
+            {
+                visitor(storage);
+            }
         }
     }
 
