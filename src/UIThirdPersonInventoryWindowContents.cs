@@ -78,6 +78,7 @@ public class UIThirdPersonInventoryWindowContents : UIWindowContents
 		else
 		{
 			rangedIcon.SetAbility(null, null, null);
+			ammoIcon.SetActive(true);
 			Item equipped = character.inventory.GetEquipped("Ammo");
 			if (equipped != null)
 			{
