@@ -102,8 +102,8 @@ public class UIVerticalScrollList : UILayoutBehavior {
 
 	public UIVerticalScrollList SetRightAlign(bool rightAlign) {
 		this.rightAlign = rightAlign;
-		// Anchors upper right whatever the rightAlign argument is.
-		GetComponent<HorizontalOrVerticalLayoutGroup>().childAlignment = TextAnchor.UpperRight;
+		// Anchors upper right or upper left according to the rightAlign argument.
+		GetComponent<HorizontalOrVerticalLayoutGroup>().childAlignment = rightAlign ? TextAnchor.UpperRight : TextAnchor.UpperLeft;
 		return this;
 	}
 
@@ -274,9 +274,9 @@ public class UIVerticalScrollList : UILayoutBehavior {
 				}
 			}
 			autoScroll = true;
-			// autoScroll clears only if more than displays unfiltered entries lie beyond the new
+			// autoScroll clears only if at least displays unfiltered entries lie beyond the new
 			// index, so a full final page counts as the bottom.
-			int visible = displays;
+			int visible = displays - 1;
 			for (i++; i < entries; i++) {
 				if (entryFilter == null || !entryFilter(i)) {
 					visible -= 1;
