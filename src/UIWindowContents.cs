@@ -52,11 +52,11 @@ public class UIWindowContents : MonoBehaviour
     }
 
     /// <summary>
-    /// The enumerable is yielded once as a coroutine step, and Refresh runs after that step.
+    /// The enumerable is run as a nested coroutine, and Refresh runs after it completes.
     /// </summary>
     private IEnumerator RefreshThroughEnumerable(IEnumerable enumerable)
     {
-        yield return enumerable;
+        yield return StartCoroutine(enumerable.GetEnumerator());
         this.Refresh();
         yield return null;
     }
