@@ -20,9 +20,9 @@ public class WalkingCharacterMovement : PhysicalCharacterMovement <WalkingCharac
         bool hitBlocker = false;
         var _dir = dir;
         var _dot = Vector3.Dot(dir, fl.normal);
-        // Adds the normal scaled by the dot of dir and the normal to bend the sweep direction
-        // relative to the floor slope.
-        _dir += fl.normal * _dot;
+        // Subtracts the normal scaled by the dot of dir and the normal to project the sweep direction
+        // onto the floor slope.
+        _dir -= fl.normal * _dot;
         _dir.Normalize();
         var num = Physics.CapsuleCastNonAlloc(to + Vector3.up * (0.45f * character.type.scale), to + Vector3.up * (character.type.scale - (0.35f + 0.2f)), 0.2f * character.type.scale, _dir, hitCache, dis, 513);
         if (num > 0)
