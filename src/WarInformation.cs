@@ -73,7 +73,7 @@ public class WarInformation : SubjectInformation, IGrammarIsDefectiveNoun {
             if (target is WarInformation) {
                 return new InformationReaction(1.0f);
             }
-        } else if (from == declaration.toRuler) {
+        } else if (from == declaration.toRuler.ruler) {
             if (target == declaration.declarer.pawn) {
                 return new InformationReaction(-0.125f);
             } else if (target == declaration.fromRuler.ruler) {
