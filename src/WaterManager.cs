@@ -308,7 +308,7 @@ public class WaterManager : Manager<WaterManager>
 				continue;
 			}
 
-			if(water.ContainsKey(tile + TilePos.StepYPos))
+			if(tile.y < Manager<PropManager>.Instance.layer && water.ContainsKey(tile + TilePos.StepYPos))
 			{
 				// We don't need to visibly render surfaces buried beneath surfaces.
 				continue;
