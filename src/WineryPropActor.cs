@@ -95,8 +95,8 @@ public class WineryPropActor : ProductionPropActor, IProcessingProp
 			int num2 = (recipe.researchEntry != null) ? recipe.researchEntry.requiredSkill : 0;
 			// Precision above the required skill raises durability; the result is clamped to
 			// 0.5..1, so a roll that adds nothing still gives 0.5.
-			float durability = Mathf.Clamp(0.5f + Character.DistributedRoll(Mathf.Max(precision - (float)num2, 0f) / 20f, recipe.durabilityDifficulty + 0.5f, 2f, 1f), 0.5f, 1f);
-			Manager<ItemManager>.Instance.DropStack(pos, recipe.type, Mathf.RoundToInt((float)(recipe.yield * num) * Character.DistributedYieldResult(UnityEngine.Random.value, precision)), durability, Ignored.No, Log.Added, "produced", onSpawn);
+			float durability = Mathf.Clamp(0.5f + Character.DistributedRoll(Mathf.Max(this.precision - (float)num2, 0f) / 20f, recipe.durabilityDifficulty + 0.5f, 2f, 1f), 0.5f, 1f);
+			Manager<ItemManager>.Instance.DropStack(pos, recipe.type, Mathf.RoundToInt((float)(recipe.yield * num) * Character.DistributedYieldResult(UnityEngine.Random.value, this.precision)), durability, Ignored.No, Log.Added, "produced", onSpawn);
 			// Resetting after the drop returns the winery to Empty so StartWine can accept the
 			// next batch.
 			recipe = null;
