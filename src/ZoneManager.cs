@@ -323,6 +323,7 @@ public class ZoneManager : Manager<ZoneManager> {
                 zone.SetBehavior(behavior);
             } else {
                 GameObject.Destroy(behaviorObject);
+                return;
             }
         }
 
