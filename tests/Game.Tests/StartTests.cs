@@ -42,6 +42,18 @@ public class StartTests
 	}
 
 	[Fact]
+	public void ModFoldersNamedWithoutANumberStillStart()
+	{
+		// Two mod folders as a player names them, one with no number before its underscore.
+		var data = Path.Combine(Path.GetTempPath(), "game-tests", Path.GetRandomFileName());
+		Directory.CreateDirectory(Path.Combine(data, "Mods", "Better_Farms"));
+		Directory.CreateDirectory(Path.Combine(data, "Mods", "2_Extra_Names"));
+		var game = Start(skipMenu: true, data);
+		GameScene.RunUntil(() => game.state == ManagerBehavior.GameState.Playing, 2000);
+		AssertNewWorld(game);
+	}
+
+	[Fact]
 	public void SkipMenuReachesPlaying()
 	{
 		var game = Start(skipMenu: true);
