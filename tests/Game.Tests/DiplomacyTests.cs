@@ -307,6 +307,30 @@ public class DiplomacyTests : IClassFixture<DiplomacyWorld>
 	}
 
 	[Day]
+	public void RaisingTheFromHourOntoTheToHourKeepsTheRuleToAnHour()
+	{
+		// Its rules window again, from the Food tab: From raised (a right click) from 23 while To is 0 pushes To on, so
+		// the hours never meet (equal hours allow all day).
+		var food = world.ruledFood; // From 23 To 0
+		Tool("Food");
+		var list = Manager<ItemManager>.Instance.foodList;
+		DiplomacyPlay.RowButton(list.GetComponentsInChildren<UILabelBehavior>().First(l => l.GetText() == food.GetName()), "From 23 To 0").LeftClick();
+		Frames();
+		try
+		{
+			var window = UIRulesWindowContents.Instance;
+			window.GetRuleControl<UIButtonBehavior>(window.rules.rules[0], "from").RightClick();
+			Frames();
+			Assert.Equal("From 0 To 1", DiplomacyPlay.Player.faction.GetItemRules(food).ToString());
+		}
+		finally
+		{
+			Manager<ToolsManager>.Instance.DeactivateAll();
+			Frames();
+		}
+	}
+
+	[Day]
 	public void LearningWhatTheKingdomKnowsGoesFasterAndPartLearnedIsNotUnlocked()
 	{
 		var beds = Manager<ResearchManager>.Instance.GetEntryByID("Oct.Research.Beds");
