@@ -150,6 +150,26 @@ public class ConstructionStockpileTests
 	}
 
 	[Fact]
+	public void SettingsPastedOnAStockpileTurnOutWhatTheyNoLongerAllow()
+	{
+		NewGame();
+		UIIconButtonBehavior Button(string caption) =>
+			ManagerBehavior.Instance.canvas.GetComponentsInChildren<UIIconButtonBehavior>().Single(b => !b.IsHidden() && b.GetText() == caption);
+		MakeAndSelect(FreeSquare()); // a new stockpile allows nothing
+		Button("Copy Settings").LeftClick();
+		Frames();
+		var stockpile = MakeAndSelect(FreeSquare());
+		Buttons("Allow All").Single().LeftClick();
+		Frames();
+		Wait(() => StoredIn(stockpile, "Cotton") > 0, 6000);
+
+		Button("Paste Settings").LeftClick();
+		Frames();
+		Assert.False(stockpile.settings.IsAllowed(Manager<ItemManager>.Instance.GetItemType("Cotton")));
+		Assert.Equal(0, StoredIn(stockpile, "Cotton"));
+	}
+
+	[Fact]
 	public void StockpilesRemoveDraggedOverAStockpileTakesItAwayAndLeavesItsItemsLoose()
 	{
 		NewGame();
