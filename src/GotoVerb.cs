@@ -244,7 +244,7 @@ public class GotoVerb : Verb
       float num1 = 0.5f + Mathf.Min((float) ((diffMag - this.withinDist) * 2.0), 1f) * 0.5f;
       // Full speed is kept when chasing a character that's moving or when following a queued
       // player goto.
-      if (this.target is Character character1 && (double) character1.moveSpeedRamp > 0.0 || executor.character.commands.command is GotoCommand && executor.character.commands.queue != null)
+      if (this.target is Character character1 && character1.moveSpeedRamp > 0f || executor.character.commands.command is GotoCommand && executor.character.commands.queue != null)
         num1 = 1f;
       // work speed is also calculated here
       if (!this.nextRate.IsZero() && Manager<TimeManager>.Instance.seconds >= this.nextRate)
@@ -265,7 +265,7 @@ public class GotoVerb : Verb
       this.delta += dt * speed;
       StepDirection direction;
       // The movement budget is spent in steps, so a large frame can cross several tiles.
-      while ((double) this.delta > 0.0)
+      while (this.delta > 0f)
       {
         direction = PathingManager.StepDirectionFromDelta(this.toTile - this.fromTile, true);
         BlockingResult blockedResult = Manager<PathingManager>.Instance.IsBlocked((Actor) executor.character, BlockingQuery.Movement, this.fromTile, direction, false, true, true);
@@ -344,7 +344,7 @@ public class GotoVerb : Verb
         }
         Vector3 vector2 = OctoberMath.DiffIgnoreFloorHeight(this.to, selfPos);
         float magnitude = vector2.magnitude;
-        if ((double) magnitude <= (double) num2)
+        if (magnitude <= num2)
         {
           if (facet.PathRemaining() > 0)
           {
@@ -414,7 +414,7 @@ public class GotoVerb : Verb
             bool hasMoved = true;
             if (magnitude == 0.0)
               hasMoved = false;
-            else if ((double) desiredMoveVec.magnitude < 0.00999999977648258)
+            else if (desiredMoveVec.magnitude < 0.01f)
               hasMoved = false;
             Actor blocker = (Actor) null;
             // The second argument is the time the step takes at the current speed.
@@ -435,7 +435,7 @@ public class GotoVerb : Verb
                 selfPos = Manager<PathingManager>.Instance.ResolveNavPos(executor.actor.pos, (Actor)null);
                 vector2 = OctoberMath.DiffIgnoreFloorHeight(this.to, selfPos);
                 magnitude = vector2.magnitude;
-                if((double) magnitude <= (double) num2)
+                if(magnitude <= num2)
                 {
                   if (facet.isIntermediatePath)
                   {

@@ -36,7 +36,7 @@ public class GrazeVerb : Verb
     vector.y = 0.0f;
     // Facing is skipped when the target is at zero horizontal distance, where there's no
     // direction.
-    if ((double) vector.magnitude > 0.0)
+    if (vector.magnitude > 0f)
       character.SetForward(vector, false);
     float num = 0.667f + UnityEngine.Random.value * 0.6667f;
     // The pace is between 0.667 and about 1.33, so the first bite lands 3.75 to 7.5 s later, and
@@ -59,7 +59,7 @@ public class GrazeVerb : Verb
     {
       Character character = (Character) executor.actor;
       // Only half the bite ticks actually eat anything.
-      if ((double) UnityEngine.Random.value > 0.5)
+      if (UnityEngine.Random.value > 0.5f)
       {
         // Each bite deals at most 10 damage; a 10-damage bite gives the full foodPerGraze, and 5
         // gives half.

@@ -80,7 +80,7 @@ public class IntimidateCharacterCommand : Command
                 return;
             // Within 0.5 the executor intimidates; otherwise it walks to the target using the same
             // 0.5 stopping distance, so arriving satisfies this check.
-            if ((double) this.targetCharacter.GetPathingTargetDistance(this.executor.character) <= 0.5)
+            if (this.targetCharacter.GetPathingTargetDistance(this.executor.character) <= 0.5f)
                 this.AttemptTransitionToVerb((Verb) new IntimidateCharacterVerb(this.targetCharacter, this.escapeInstinct));
             else
                 this.AttemptTransitionToVerb((Verb) new GotoVerb((IPathingTarget) this.targetCharacter, this.targetCharacter.pos, true, "Melee", 0.5f));

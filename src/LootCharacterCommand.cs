@@ -64,7 +64,7 @@ public class LootCharacterCommand : Command
                 return;
             // Loots within 0.5 and otherwise walks to the target with the same 0.5 stopping
             // distance; after each verb finishes the inventory check runs again.
-            if ((double) this.targetCharacter.GetPathingTargetDistance(this.executor.character) <= 0.5)
+            if (this.targetCharacter.GetPathingTargetDistance(this.executor.character) <= 0.5f)
                 this.AttemptTransitionToVerb((Verb) new LootCharacterVerb(this.targetCharacter));
             else
                 this.AttemptTransitionToVerb((Verb) new GotoVerb((IPathingTarget) this.targetCharacter, this.targetCharacter.pos, true, this.RelevantSkill(), 0.5f));

@@ -142,7 +142,7 @@ public class MakeWineCommand : ProductionCommand
             // wine is waiting.
             if (this.winery.state == WineryPropActor.State.Complete)
             {
-                if ((double) this.winery.GetPathingTargetDistance(character) > 0.25)
+                if (this.winery.GetPathingTargetDistance(character) > 0.25f)
                     this.AttemptTransitionToVerb((Verb) new GotoVerb((IPathingTarget) this.winery, this.winery.pos, true, this.RelevantSkill(), 0.25f));
                 else
                     this.AttemptTransitionToVerb((Verb) new FinishWineVerb(this.winery));
@@ -200,7 +200,7 @@ public class MakeWineCommand : ProductionCommand
                     }
                     // With all ingredients inside, the executor walks within 0.25 and starts the
                     // batch.
-                    if ((double) this.winery.GetPathingTargetDistance(character) > 0.25)
+                    if (this.winery.GetPathingTargetDistance(character) > 0.25f)
                         this.AttemptTransitionToVerb((Verb) new GotoVerb((IPathingTarget) this.winery, this.winery.pos, true, this.RelevantSkill(), 0.25f));
                     else
                         this.AttemptTransitionToVerb((Verb) new StartWineVerb(this.winery, this));

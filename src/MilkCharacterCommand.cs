@@ -35,11 +35,11 @@ public class MilkCharacterCommand : Command
             return false;
         // At under 5 milk the job is not offered to the automatic planner; when micro is set it is
         // still allowed down to 1, and below 1 it is blocked as "No Milk".
-        if ((double) this.target.stats.GetStatValue("Milk") < 5.0)
+        if (this.target.stats.GetStatValue("Milk") < 5f)
         {
             if (!micro)
                 return false;
-            if ((double) this.target.stats.GetStatValue("Milk") < 1.0)
+            if (this.target.stats.GetStatValue("Milk") < 1f)
             {
                 this.BlockedFor(forExecutor, 5000);
                 return false;
@@ -54,7 +54,7 @@ public class MilkCharacterCommand : Command
         // Nothing is done for a command without an executor.
         if (this.executor == null)
             return;
-        if ((double) this.target.stats.GetStatValue("Milk") < 1.0)
+        if (this.target.stats.GetStatValue("Milk") < 1f)
         {
             this.Blocked();
         }
@@ -76,7 +76,7 @@ public class MilkCharacterCommand : Command
             {
                 // Milks within 1.0; otherwise a child walk stops at 0.75, which lands inside that
                 // range.
-                if ((double) OctoberMath.DiffIgnoreFloorHeight(this.target.pos, this.executor.actor.pos).magnitude <= 1.0)
+                if (OctoberMath.DiffIgnoreFloorHeight(this.target.pos, this.executor.actor.pos).magnitude <= 1f)
                 {
                     if (this.AttemptTransitionToVerb((Verb) new MilkCharacterVerb(this.target)))
                     {
