@@ -4299,10 +4299,10 @@ public class Character : Actor {
                     inventory.GenerateEquipment();
                     inventory.ResetEquipmentEvaluationCooldown();
                 }
-                bool fattyLoot = false;
+                bool raiding = false;
                 if (pawn != null && pawn.party != null && pawn.party.quest is RaidQuest)
                 {
-                    fattyLoot = true;
+                    raiding = true;
                 }
 
 
@@ -4321,11 +4321,11 @@ public class Character : Actor {
                     {
                         // Kingdom pawns get loot scaled by ambition, others by prestige. Raid
                         // parties carry an eighth or a quarter of that.
-                        GenerateLoot(pawn.GetClampedAmbition() * OctoberMath.DistributedRandom(1f, 3f, 2) * (fattyLoot ? 0.125f : 1), false);
+                        GenerateLoot(pawn.GetClampedAmbition() * OctoberMath.DistributedRandom(1f, 3f, 2) * (raiding ? 0.125f : 1), false);
                     }
                     else
                     {
-                        GenerateLoot(pawn.GetPrestige() * OctoberMath.DistributedRandom(0.75f, 1.5f, 2) * (fattyLoot ? 0.25f : 1), false);
+                        GenerateLoot(pawn.GetPrestige() * OctoberMath.DistributedRandom(0.75f, 1.5f, 2) * (raiding ? 0.25f : 1), false);
                     }
                 }
                 if (faction != null && inventory != null)
@@ -4353,29 +4353,29 @@ public class Character : Actor {
                 }
                 else
                 {
-                    if (!fattyLoot)
+                    if (!raiding)
                     {
                         GivePack();
                     }
-                    bool chestnutty = fattyLoot;
+                    bool fewBerries = raiding;
                     if (Manager<KingdomManager>.Instance.IsPlayerParty(pawn.party))
                     {
-                        chestnutty = true;
+                        fewBerries = true;
                     }
                     else if (Manager<KingdomManager>.Instance.IsPlayerKingdom(pawn.title.kingdom))
                     {
-                        chestnutty = true;
+                        fewBerries = true;
                     }
                     StackedItem items = Manager<ItemManager>.Instance.GetItemType("Octoberberries").NewItem() as StackedItem;
                     items.belonging.SetOwner(faction.belongings, BelongingFacet.OwnerChangeReason.General, false);
                     // Random.Range with ints leaves out the upper bound: 0 to 4 berries for
                     // parties close to the player or raids, and 12 to 20 otherwise. Torches are 1
                     // to 3, or exactly 1 on raids.
-                    items.AddInstances(Mathf.RoundToInt(chestnutty ? UnityEngine.Random.Range(0, 5) : UnityEngine.Random.Range(12, 21)), 0.5f);
+                    items.AddInstances(Mathf.RoundToInt(fewBerries ? UnityEngine.Random.Range(0, 5) : UnityEngine.Random.Range(12, 21)), 0.5f);
                     items.SetInInventory(inventory);
                     TorchStackedItem torches = Manager<ItemManager>.Instance.GetItemType("Torches").NewItem() as TorchStackedItem;
                     torches.belonging.SetOwner(faction.belongings, BelongingFacet.OwnerChangeReason.General, false);
-                    torches.AddInstances(Mathf.RoundToInt(fattyLoot ? 1 : UnityEngine.Random.Range(1, 4)), 1f);
+                    torches.AddInstances(Mathf.RoundToInt(raiding ? 1 : UnityEngine.Random.Range(1, 4)), 1f);
                     torches.SetInInventory(inventory);
                     inventory.Equip("Torch", torches);
                 }
@@ -4433,7 +4433,7 @@ public class Character : Actor {
         // The loot budget is spent in random pieces. Coins take 12.5% to 37.5% of the worth first,
         // unless the loot is being dropped or the raid targets the player's kingdom.
         float remaining = worth;
-        bool qhc = false;
+        bool raidOnPlayer = false;
         if (pawn != null && pawn.party != null)
         {
             RaidQuest rq = pawn.party.quest as RaidQuest;
@@ -4441,11 +4441,11 @@ public class Character : Actor {
             {
                 if (Manager<KingdomManager>.Instance.IsControlledPlayerKingdom(rq.targetKingdom))
                 {
-                    qhc = true;
+                    raidOnPlayer = true;
                 }
             }
         }
-        if (!drop && !qhc)
+        if (!drop && !raidOnPlayer)
         {
             StackedItemType coinsType = Manager<ItemManager>.Instance.GetItemType("Coins") as StackedItemType;
             if (coinsType != null)
@@ -4479,11 +4479,11 @@ public class Character : Actor {
             for (int i = Manager<ItemManager>.Instance.types.Count - 1; i >= 0; i--)
             {
                 IItemType type = Manager<ItemManager>.Instance.types[i];
-                if (!type.definition.cosmeticOnly && ((type.definition.raidFlowGate == null || !qhc) || Manager<FlowManager>.Instance.IsGateOpen(type.definition.raidFlowGate)))
+                if (!type.definition.cosmeticOnly && ((type.definition.raidFlowGate == null || !raidOnPlayer) || Manager<FlowManager>.Instance.IsGateOpen(type.definition.raidFlowGate)))
                 {
                     // Food is never generated when dropping loot or for raids on the player, and
                     // the coin step is skipped in those cases too.
-                    if (qhc || drop)
+                    if (raidOnPlayer || drop)
                     {
 						INutrition test = type.definition as INutrition;
 						if (test != null && test.NutritionPer() > 0) continue;

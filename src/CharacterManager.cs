@@ -744,8 +744,8 @@ public class CharacterManager : Manager<CharacterManager> {
 		}
 		// Next population check comes after 720 times a random value in 0.5 to 1.5, so 360 to 1080
 		// seconds.
-		float hxfour = 720f * (0.5f + UnityEngine.Random.value);
-		nextPopulationControl = Manager<TimeManager>.Instance.seconds + hxfour;
+		float delay = 720f * (0.5f + UnityEngine.Random.value);
+		nextPopulationControl = Manager<TimeManager>.Instance.seconds + delay;
 	}
 
 	public override void ResetGame() {
@@ -1119,8 +1119,8 @@ public class CharacterManager : Manager<CharacterManager> {
 					}
 				} else {
 					nextPopulationControlType = 0;
-					float hxfour = 720f * (0.5f + UnityEngine.Random.value);
-					nextPopulationControl = Manager<TimeManager>.Instance.seconds + hxfour;
+					float delay = 720f * (0.5f + UnityEngine.Random.value);
+					nextPopulationControl = Manager<TimeManager>.Instance.seconds + delay;
 				}
 			}
 		}

@@ -322,8 +322,8 @@ public class Foliage : Actor
         {
             // Water scales growth by 0.5 plus watered, so between 0.5 and 1.5.
             growRate *= 0.50f + watered;
-            float nagr = (1 / (type.maturationYears * TimeManager.SecondsPerYear));
-            Grow(dt * nagr * growRate * FoliageManager.FoliageRate);
+            float growthPerSecond = (1 / (type.maturationYears * TimeManager.SecondsPerYear));
+            Grow(dt * growthPerSecond * growRate * FoliageManager.FoliageRate);
         }
 
         FoliageStage newStage = PickStage();
