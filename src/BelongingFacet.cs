@@ -772,7 +772,7 @@ public class BelongingFacet : Facet, IOctSavePostLoad, IDealOn
     {
         // Divides elapsed time by 1440, so one rental day is taken as 1440 time units. A result of
         // 0.5 means half a day has passed.
-        return ((float)(Manager<TimeManager>.Instance.seconds - rentedAt)) / 1440f;
+        return ((float)(Manager<TimeManager>.Instance.seconds - rentedAt)) / TimeManager.SecondsPerDay;
     }
 
     public int BaseRentPerDay()

@@ -147,7 +147,7 @@ public class CaptureCharacterCommand : Command {
                     // by 100 and upsets it for 30 to 90 seconds. The command keeps running and
                     // tries again on a later tick.
                     executor.character.AwardExperience("Melee", 10.0f/3.0f);
-                    this.target.perception.DeltaAggro(body, "Attempted imprisonment", 100.0f, 1440.0f, float.MinValue, float.MaxValue);
+                    this.target.perception.DeltaAggro(body, "Attempted imprisonment", 100.0f, TimeManager.SecondsPerDay, float.MinValue, float.MaxValue);
                     UpsetStatusEffect upset = (UpsetStatusEffect)Manager<StatusEffectManager>.Instance.InstanceEffect(this.target.statusEffects, "Upset");
                     upset.ExpireAfter(60.0f * (0.5f + Random.value));
                     upset.SetReason("Attempted Imprisonment");

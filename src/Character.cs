@@ -3770,7 +3770,7 @@ public class Character : Actor {
         {
             // Dead characters keep their live portrait for 1440 units after death and skip all
             // later ticking.
-            if (portrait != null && portrait.live && Manager<TimeManager>.Instance.seconds > timeOfDeath + 1440)
+            if (portrait != null && portrait.live && Manager<TimeManager>.Instance.seconds > timeOfDeath + TimeManager.SecondsPerDay)
             {
                 portrait.SetLive(WantsPortrait());
             }
@@ -5788,7 +5788,7 @@ public class Character : Actor {
             return false;
         }
         // A portrait is kept for 1440 units after death and then dropped.
-        if (dead && Manager<TimeManager>.Instance.seconds > timeOfDeath + 1440)
+        if (dead && Manager<TimeManager>.Instance.seconds > timeOfDeath + TimeManager.SecondsPerDay)
         {
             return false;
         }

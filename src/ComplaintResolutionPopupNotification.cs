@@ -8,7 +8,7 @@ public class ComplaintResolutionPopupNotification : Notification
     /// <summary>
     /// Times out after 720 to 2160 units.
     /// </summary>
-    public ComplaintResolutionPopupNotification(ComplaintMoment moment, string notification) : base(notification, moment.complainee.character, 1440 * (0.5f + UnityEngine.Random.value))
+    public ComplaintResolutionPopupNotification(ComplaintMoment moment, string notification) : base(notification, moment.complainee.character, TimeManager.SecondsPerDay * (0.5f + UnityEngine.Random.value))
     {
         this.moment = moment;
     }

@@ -235,7 +235,7 @@ public class DealsInformation : Information {
           content += UIManager.ColorText(" (" + change.ToString("+0;-#") + "%)", DealColor(1f - instance.price * 1f / instance.value));
           content += " for ";
           // Progress counts days of lodging left, taking 1440 as the seconds in one day.
-          content += Manager<TimeManager>.Instance.TimeUntil(Manager<TimeManager>.Instance.seconds + 1440f * instance.progress);
+          content += Manager<TimeManager>.Instance.TimeUntil(Manager<TimeManager>.Instance.seconds + TimeManager.SecondsPerDay * instance.progress);
           continue;
         }
       }

@@ -12,7 +12,7 @@ public class DaysPassedDiplomaticActionCondition : DiplomaticActionCondition {
 
 		// Elapsed seconds are divided by 1440 before the comparison, so "days" is in units of 1440
 		// seconds; e.g. 2880 seconds meets days = 2.
-		if ((float)(Manager<TimeManager>.Instance.SecondsFromStartOfPlay () / 1440f) >= days)
+		if ((float)(Manager<TimeManager>.Instance.SecondsFromStartOfPlay () / TimeManager.SecondsPerDay) >= days)
 			return 1f;
 		return 0f;
 	}

@@ -136,11 +136,11 @@ public class EatInstinct : Instinct
             {
                 // Health loss is spread per in-game minute across a year, 12 per deprivation unit,
                 // so starvation drains slowly.
-                health = instincts.character.stats.AddStatModifier("HealthPerMinute", "Starvation", -deprivation * 12 / (1440 * TimeManager.DaysPerYear), -1);
+                health = instincts.character.stats.AddStatModifier("HealthPerMinute", "Starvation", -deprivation * 12 / (TimeManager.SecondsPerDay * TimeManager.DaysPerYear), -1);
             }
             else
             {
-                health.SetModifier(-deprivation * 12 / (1440 * TimeManager.DaysPerYear));
+                health.SetModifier(-deprivation * 12 / (TimeManager.SecondsPerDay * TimeManager.DaysPerYear));
             }
         }
         else

@@ -37,7 +37,7 @@ public class EnvoyQuest : Quest
 		targetPlace = to.title.kingdom.home;
 		executor.GoTo(targetPlace);
 		// Initial stay of 720 to 2880 time units, replaced on arrival.
-		time = 1440f * UnityEngine.Random.Range(0.5f, 2f);
+		time = TimeManager.SecondsPerDay * UnityEngine.Random.Range(0.5f, 2f);
 	}
 
 	public EnvoyQuest(OctSaveInitializer initializer)
@@ -103,7 +103,7 @@ public class EnvoyQuest : Quest
 				went = true;
 				// The stay restarts on arrival; outcomes are enacted at once only where the place
 				// is not being played.
-				time = 1440f * OctoberMath.DistributedRandom(1f, 2f, 2f);
+				time = TimeManager.SecondsPerDay * OctoberMath.DistributedRandom(1f, 2f, 2f);
 				if (!targetPlace.playing)
 				{
 					action.ScoreOutcomes(from, to, out var bestChoice, out var totalScore);

@@ -100,7 +100,7 @@ public class EscapeInstinct : Instinct
     public EscapeInstinct()
     {
         // First escape roll comes 720 to 2160 seconds after creation.
-        nextEscapeAttempt = Manager<TimeManager>.Instance.seconds + 1440 * (0.5f + UnityEngine.Random.value);
+        nextEscapeAttempt = Manager<TimeManager>.Instance.seconds + TimeManager.SecondsPerDay * (0.5f + UnityEngine.Random.value);
         IntimidationAttempted();
     }
     public EscapeInstinct(OctSaveInitializer initializer) : base(initializer) { }
@@ -247,7 +247,7 @@ public class EscapeInstinct : Instinct
                 else
                 {
                     wantsEscape = false;
-                    nextEscapeAttempt = Manager<TimeManager>.Instance.seconds + 1440 * (0.5f + UnityEngine.Random.value);
+                    nextEscapeAttempt = Manager<TimeManager>.Instance.seconds + TimeManager.SecondsPerDay * (0.5f + UnityEngine.Random.value);
                 }
             }
         }
@@ -289,7 +289,7 @@ public class EscapeInstinct : Instinct
             // The wish and timer reset whether or not the escape command started, so a failed
             // start waits for the next roll.
             wantsEscape = false;
-            nextEscapeAttempt = Manager<TimeManager>.Instance.seconds + 1440 * (0.5f + UnityEngine.Random.value);
+            nextEscapeAttempt = Manager<TimeManager>.Instance.seconds + TimeManager.SecondsPerDay * (0.5f + UnityEngine.Random.value);
         }
         else if (escapeNotification == null && (command.bodyVerb as GotoVerb != null && !(command.bodyVerb as GotoVerb).needPath) && command.executor.character.pather.hasPath)
         {

@@ -98,7 +98,7 @@ public class FightMoment : Moment
 	public FightMoment(MomentType type, OctScriptContext context) : base(type, context)
 	{
 		// The fight times out 0.5 to 1.5 in-game days from now (1440 per day).
-		timeout = Manager<TimeManager>.Instance.seconds + 1440f * (0.5f + UnityEngine.Random.value);
+		timeout = Manager<TimeManager>.Instance.seconds + TimeManager.SecondsPerDay * (0.5f + UnityEngine.Random.value);
 
 		Pawn attacker = context.GetValue("attacker") as Pawn;
 		if (attacker == null)

@@ -81,7 +81,7 @@ public class InspireConversationTopic : ConversationTopic
             int amount = Mathf.Max(OctoberMath.FloorToInt(Mathf.Pow(UnityEngine.Random.value, 3) * 5), 1);
             // The duration is 1 to 6 times 1440. The 1.5 power favours shorter durations. For r =
             // 0.5 the result is about 1.354 * 1440, or roughly 1950.
-            float time = (1f + Mathf.Pow(UnityEngine.Random.value, 1.5f) * 5) * 1440f;
+            float time = (1f + Mathf.Pow(UnityEngine.Random.value, 1.5f) * 5) * TimeManager.SecondsPerDay;
             pawn.character.stats.AddStatModifier(job.relevantAttribute, "Inspired", amount, time);
         }
         // Stat changes can alter which pawns suit which jobs, so automatic job assignment is

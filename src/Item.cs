@@ -56,7 +56,7 @@ public abstract class Item : IPawnValuable {
     /// <summary>
     /// The default of 1440 is in game seconds.
     /// </summary>
-    public void ReturnAfter(float after = 1440f) {
+    public void ReturnAfter(float after = TimeManager.SecondsPerDay) {
         returnAfter = Manager<TimeManager>.Instance.seconds + after;
     }
 

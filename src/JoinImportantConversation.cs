@@ -6,7 +6,7 @@ public class JoinImportantConversation : ImportantConversation
     /// The timeout lies between 720 and 2160 (1440 times a value from 0.5 to 1.5), scaled as for a
     /// 1440-long day.
     /// </summary>
-    public JoinImportantConversation(Pawn pawn, Pawn ruler, Party party, ScriptableConversation conversation, string notification) : base(pawn, ruler, party, conversation, notification, 1440f * (0.5f + UnityEngine.Random.value))
+    public JoinImportantConversation(Pawn pawn, Pawn ruler, Party party, ScriptableConversation conversation, string notification) : base(pawn, ruler, party, conversation, notification, TimeManager.SecondsPerDay * (0.5f + UnityEngine.Random.value))
     {
 
     }

@@ -3,7 +3,7 @@ using UnityEngine;
 
 public class LeaveImportantConversation : ImportantConversation
 {
-    public LeaveImportantConversation(Pawn pawn, Pawn ruler, Party party, ScriptableConversation conversation, string notification) : base(pawn, ruler, party, conversation, notification, 1440f * (0.5f + UnityEngine.Random.value))
+    public LeaveImportantConversation(Pawn pawn, Pawn ruler, Party party, ScriptableConversation conversation, string notification) : base(pawn, ruler, party, conversation, notification, TimeManager.SecondsPerDay * (0.5f + UnityEngine.Random.value))
     {
 
     }

@@ -71,7 +71,7 @@ public class MagicianMoment : Moment
 			// When the mage is not helping with anything, it stays for 0.5 to 1.5 days after being
 			// discovered, and that time is set only once.
 			if (leaveAfter.IsZero())
-				leaveAfter = Manager<TimeManager>.Instance.seconds + 1440f * OctoberMath.DistributedRandom(0.5f, 1.5f, 2);
+				leaveAfter = Manager<TimeManager>.Instance.seconds + TimeManager.SecondsPerDay * OctoberMath.DistributedRandom(0.5f, 1.5f, 2);
 		}
 		
 		if (magicianType.orderable)

@@ -204,7 +204,7 @@ public class MomentManager : Manager<MomentManager>
 
 		// Whole in-game days since play began, with 1440 seconds per day, matching the days figure
 		// in UpdateSuccess.
-		lastDays = Mathf.FloorToInt((float)(Manager<TimeManager>.Instance.SecondsFromStartOfPlay() / 1440.0f));
+		lastDays = Mathf.FloorToInt((float)(Manager<TimeManager>.Instance.SecondsFromStartOfPlay() / TimeManager.SecondsPerDay));
 
 		if(heartbeatRate == 0.0f)
 		{
@@ -378,7 +378,7 @@ public class MomentManager : Manager<MomentManager>
 
 			if(survival > 0.0f)
 			{
-				int days = Mathf.FloorToInt((float)(Manager<TimeManager>.Instance.SecondsFromStartOfPlay() / 1440.0f));
+				int days = Mathf.FloorToInt((float)(Manager<TimeManager>.Instance.SecondsFromStartOfPlay() / TimeManager.SecondsPerDay));
 				float years = days / 12.0f;
 
 				success += 5.0f * survival;
@@ -402,10 +402,10 @@ public class MomentManager : Manager<MomentManager>
 
 					Analytics.CustomEvent("success", new Dictionary<string, object>
 						{
-							{ "days", Manager<TimeManager>.Instance.SecondsFromStartOfPlay() / 1440.0f }, 
+							{ "days", Manager<TimeManager>.Instance.SecondsFromStartOfPlay() / TimeManager.SecondsPerDay }, 
 							{ "prestige", prestige },
 							{ "size", size },
-							{ "lengthOfRule", timeSinceRuler / 1440.0f }, 
+							{ "lengthOfRule", timeSinceRuler / TimeManager.SecondsPerDay }, 
 							{ "food", food },
 							{ "approval", averageApproval }, 
 							{ "health", health }, 

@@ -1101,10 +1101,10 @@ public abstract class PropActor : Actor
 	{
 		// Decay rolls once per 1440 / DecayRate seconds of game time. The timestamp then advances
 		// by exactly one period rather than to now, so a long gap is worked off one roll per tick.
-		if (this.type.decays && this.buildStarted && (float)((Manager<TimeManager>.Instance.seconds - this.lastDecayTime) / (1440f / (float)PropManager.DecayRate)) >= 1f)
+		if (this.type.decays && this.buildStarted && (float)((Manager<TimeManager>.Instance.seconds - this.lastDecayTime) / (TimeManager.SecondsPerDay / (float)PropManager.DecayRate)) >= 1f)
 		{
 			this.RollDecay(1f);
-			this.lastDecayTime += 1440f / (float)PropManager.DecayRate;
+			this.lastDecayTime += TimeManager.SecondsPerDay / (float)PropManager.DecayRate;
 		}
 	}
 

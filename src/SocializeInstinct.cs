@@ -276,7 +276,7 @@ public class SocializeInstinct : Instinct
 		}
 
 		// Social drains 25 per 1440 time units, unclamped.
-		instincts.character.stats.DeltaStat("Social", 25f * -(dt / 1440f), float.MinValue, float.MaxValue);
+		instincts.character.stats.DeltaStat("Social", 25f * -(dt / TimeManager.SecondsPerDay), float.MinValue, float.MaxValue);
 	}
 
 	public override void Execute()

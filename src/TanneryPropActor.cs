@@ -260,7 +260,7 @@ public class TanneryPropActor : ProductionPropActor, IProcessingProp
 			{
 				// Progress rises by dt/1440, so a hide needs 1440 time units. At dt 1 that is 1440
 				// ticks.
-				slots[n].progress += dt / 1440f;
+				slots[n].progress += dt / TimeManager.SecondsPerDay;
 				if (slots[n].progress > 1f)
 				{
 					slots[n].progress = 1f;

@@ -86,9 +86,9 @@ public struct TimeFrame : IOctDatFromString
 		switch (units)
 		{
 		case Units.Hours:
-			return count * 60f;
+			return count * TimeManager.SecondsPerHour;
 		case Units.Days:
-			return count * 1440f;
+			return count * TimeManager.SecondsPerDay;
 		case Units.Years:
 			return count * TimeManager.SecondsPerYear;
 		default:

@@ -44,7 +44,7 @@ public class UIFoliageTypeWindowContents : UIWindowContents
 		{
 			// 1440 divided by ripeness per day; e.g. 720 per day gives 2 in the seconds TimeUntil
 			// expects.
-			Manager<UIManager>.Instance.AddLabel(this.window, "Ripe " + (this.type.fruitType.dieAfterYield ? "After" : "Every") + ": " + Manager<TimeManager>.Instance.TimeUntil(Manager<TimeManager>.Instance.seconds + 1440f / this.type.fruitType.ripenessPerDay), false).SizeWidthToContent();
+			Manager<UIManager>.Instance.AddLabel(this.window, "Ripe " + (this.type.fruitType.dieAfterYield ? "After" : "Every") + ": " + Manager<TimeManager>.Instance.TimeUntil(Manager<TimeManager>.Instance.seconds + TimeManager.SecondsPerDay / this.type.fruitType.ripenessPerDay), false).SizeWidthToContent();
 		}
 		Manager<UIManager>.Instance.AddLabel(this.window, "Lifetime: " + Manager<TimeManager>.Instance.TimeUntil(Manager<TimeManager>.Instance.seconds + TimeManager.SecondsPerYear * (float)this.type.lifetimeYears), false).SizeWidthToContent();
 		if (this.type.fruitType != null && this.type.fruitType.dieAfterYield)

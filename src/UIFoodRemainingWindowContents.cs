@@ -39,7 +39,7 @@ public class UIFoodRemainingWindowContents : UIWindowContents {
 			float daysOfFood = Manager<KingdomManager>.Instance.playerKingdom.DaysOfFood();
 			// Days become a future time at 1440 time units per day, e.g. 3 days adds 4320 to the
 			// current seconds.
-			remainingLabel.SetText(Manager<TimeManager>.Instance.TimeUntil(Manager<TimeManager>.Instance.seconds + 1440 * daysOfFood));
+			remainingLabel.SetText(Manager<TimeManager>.Instance.TimeUntil(Manager<TimeManager>.Instance.seconds + TimeManager.SecondsPerDay * daysOfFood));
 
 			// Under 2 days shows the bad colour, under 4 the second preference colour, otherwise a
 			// half-transparent default.

@@ -70,7 +70,7 @@ public class WanderQuest : Quest {
         went = true;
         // Stay is stayForDays times a random factor between 1 and 2, in days of 1440; with
         // stayForDays 1 and factor 1.5 that is 2160 after arrival.
-        leaveAfter = Manager<TimeManager>.Instance.seconds + stayForDays * OctoberMath.DistributedRandom(1, 2, 2) * 1440;
+        leaveAfter = Manager<TimeManager>.Instance.seconds + stayForDays * OctoberMath.DistributedRandom(1, 2, 2) * TimeManager.SecondsPerDay;
       }
     } else {
       // Any of these conditions cuts the stay short: no kingdom, ruler not liked, or visitors
