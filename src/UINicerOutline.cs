@@ -24,9 +24,8 @@ public class UINicerOutline : UINicerShadow {
 			verts.Capacity = neededCpacity;
 		}
 
-		float orthored = 1;
-		float effectX = this.effectDistance.x * orthored;
-		float effectY = this.effectDistance.y * orthored;
+		float effectX = this.effectDistance.x;
+		float effectY = this.effectDistance.y;
 
 		int start = 0;
 		int end = verts.Count;
