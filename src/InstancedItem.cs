@@ -275,11 +275,6 @@ public class InstancedItem : Item, IOctSavePostLoad {
                             }
                         }
 
-                        if (roll == null)
-                        {
-                            break;
-                        }
-
                         if (roll != null)
                         {
                             // A buff spends 1 to the remaining points. More points move the
@@ -300,6 +295,10 @@ public class InstancedItem : Item, IOctSavePostLoad {
                                     buffs.Add(new StatModifierInstancedItemBuff(this, statBuff, rolledModifier));
                                 }
                             }
+                        }
+                        else
+                        {
+                            break;
                         }
                     }
 
