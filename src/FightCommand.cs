@@ -584,23 +584,23 @@ public class FightCommand : Command
 										fullbody = !targetCharacter.downed;
 									}
 
-										if (fullbody && attackType.fullbody) {
-											if (target.type == FightTargetType.Actor) {
-												AttemptTransitionToVerb(new RangedAttackVerb(target.actor, attackType, executor.character.type.genus == CharacterType.Genus.Humanoid ? RangedAttackSafety.ThrowSafe : RangedAttackSafety.Raw));
-											} else {
-												AttemptTransitionToVerb(new RangedAttackVerb(target.pos, attackType, executor.character.type.genus == CharacterType.Genus.Humanoid ? RangedAttackSafety.ThrowSafe : RangedAttackSafety.Raw));
-											}
-											// Higher skill roll shortens the cooldown; a roll of 0
-											// gives attackRate*multiplier/0.5, double the base.
-											attackCooldown = Manager<TimeManager>.Instance.seconds + (character.type.attackRate * attackType.attackRateMultiplier) / (0.5f + character.DistributedRoll(RelevantSkill(), 1f, 1f));
-										} else if (Vector3.Dot(character.rot.forward, diff) > 0.5f) {
-											if (target.type == FightTargetType.Actor) {
-												AttemptTransitionToVerb(new RangedAttackUpperVerb(target.actor, attackType, trainRanged ? RangedAttackSafety.Training : RangedAttackSafety.ThrowSafe));
-											} else {
-												AttemptTransitionToVerb(new RangedAttackUpperVerb(target.pos, attackType, trainRanged ? RangedAttackSafety.Training : RangedAttackSafety.ThrowSafe));
-											}
-											attackCooldown = Manager<TimeManager>.Instance.seconds + (character.type.attackRate * attackType.attackRateMultiplier) / (0.5f + character.DistributedRoll(RelevantSkill(), 1f, 1f));
+									if (fullbody && attackType.fullbody) {
+										if (target.type == FightTargetType.Actor) {
+											AttemptTransitionToVerb(new RangedAttackVerb(target.actor, attackType, executor.character.type.genus == CharacterType.Genus.Humanoid ? RangedAttackSafety.ThrowSafe : RangedAttackSafety.Raw));
+										} else {
+											AttemptTransitionToVerb(new RangedAttackVerb(target.pos, attackType, executor.character.type.genus == CharacterType.Genus.Humanoid ? RangedAttackSafety.ThrowSafe : RangedAttackSafety.Raw));
 										}
+										// Higher skill roll shortens the cooldown; a roll of 0
+										// gives attackRate*multiplier/0.5, double the base.
+										attackCooldown = Manager<TimeManager>.Instance.seconds + (character.type.attackRate * attackType.attackRateMultiplier) / (0.5f + character.DistributedRoll(RelevantSkill(), 1f, 1f));
+									} else if (Vector3.Dot(character.rot.forward, diff) > 0.5f) {
+										if (target.type == FightTargetType.Actor) {
+											AttemptTransitionToVerb(new RangedAttackUpperVerb(target.actor, attackType, trainRanged ? RangedAttackSafety.Training : RangedAttackSafety.ThrowSafe));
+										} else {
+											AttemptTransitionToVerb(new RangedAttackUpperVerb(target.pos, attackType, trainRanged ? RangedAttackSafety.Training : RangedAttackSafety.ThrowSafe));
+										}
+										attackCooldown = Manager<TimeManager>.Instance.seconds + (character.type.attackRate * attackType.attackRateMultiplier) / (0.5f + character.DistributedRoll(RelevantSkill(), 1f, 1f));
+									}
 								} else {
 									string attackActivity = null;
 									// Alternates left and right swing animations, flipping only
