@@ -620,7 +620,8 @@ public class OctSaveReaderBin : OctSaveReader
         float r = reader.ReadSingle();
         float g = reader.ReadSingle();
         float b = reader.ReadSingle();
-        return new Color(r, g, b);
+        float a = reader.ReadSingle();
+        return new Color(r, g, b, a);
     }
 
     protected object SerializeTimeStamp()

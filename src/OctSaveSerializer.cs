@@ -928,9 +928,9 @@ public class OctSaveWriterBin : OctSaveWriter
 		Color c = (Color)obj;
 		writer.Write((byte)ByteCode.Color);
 		writer.Write(c.r);
-		// Only r, g and b are written, so alpha is not saved.
 		writer.Write(c.g);
 		writer.Write(c.b);
+		writer.Write(c.a);
 	}
 
 	public override void SerializeTimeStamp(object obj)

@@ -113,8 +113,7 @@ public class DataRulesTests : IClassFixture<DataRulesGame>
 		var a2 = (Node)reader.Root;
 		reader.Close();
 
-		// Alpha is not saved (OctSaveSerializer.cs:924): it reads back as 1.
-		Assert.Equal(("a", 7, a.pos, new Color(0.1f, 0.2f, 0.3f), SettingScope.Debug), (a2.name, a2.count, a2.pos, a2.tint, a2.scope));
+		Assert.Equal(("a", 7, a.pos, a.tint, SettingScope.Debug), (a2.name, a2.count, a2.pos, a2.tint, a2.scope));
 		Assert.Equal("b", a2.other.name);
 		Assert.Same(a2, a2.other.other);
 		Assert.Equal(new[] { a2.other, a2.other, null }, a2.kids);
