@@ -202,6 +202,7 @@ public class OctSaveReaderBin : OctSaveReader
                     string name = (string)SerializeString();
                     if(target == null)
                     {
+                        if (ReadByteCode() != OctSaveSerializer.ByteCode.EndCreateObj) throw new OctSaveException("Unexpected ByteCode");
                         return null; // Method exists but target not loaded
                     }
                     try

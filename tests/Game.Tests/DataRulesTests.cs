@@ -119,4 +119,40 @@ public class DataRulesTests : IClassFixture<DataRulesGame>
 		Assert.Equal(new[] { a2.other, a2.other, null }, a2.kids);
 		Assert.Equal(2.5f, a2.weights["x"]);
 	}
+
+	/// <summary>A class that a later version of the game no longer has (its name is changed in the saved bytes).</summary>
+	public class Gone { public Gone(OctSaveInitializer init) { } public void Go() { } }
+
+	public class Hooks
+	{
+		public System.Action first, second;
+		public Hooks(OctSaveInitializer init) { }
+		public void Go() { }
+	}
+
+	[Fact]
+	public void BinarySaveLoadsTheDelegatesAfterOneWhoseTargetClassIsGone()
+	{
+		var hooks = new Hooks(null);
+		hooks.first = new Gone(null).Go;
+		hooks.second = hooks.Go;
+
+		var writer = new OctSaveWriterBin();
+		var stream = new MemoryStream();
+		writer.Open(stream);
+		writer.GetOrAssignObjectId(hooks);
+		writer.Serialize();
+		writer.Close();
+
+		var data = System.Text.Encoding.Latin1.GetBytes(System.Text.Encoding.Latin1.GetString(stream.ToArray()).Replace("DataRulesTests+Gone,", "DataRulesTests+Lost,"));
+		var reader = new Reader();
+		reader.Open(new MemoryStream(data));
+		Assert.True(reader.CreateObjects(int.MaxValue));
+		Assert.True(reader.SerializeObjects(int.MaxValue));
+		var hooks2 = (Hooks)reader.Root;
+		reader.Close();
+
+		Assert.Null(hooks2.first);
+		Assert.Same(hooks2, hooks2.second?.Target);
+	}
 }
