@@ -41,6 +41,7 @@ public class TipObjective
         if (!destroyed)
         {
         objective = new Objective(tip.objective, Manager<InputManager>.Instance.InsertKeys(definition.caption), Manager<InputManager>.Instance.InsertKeys(definition.details), definition.optional, complete: false, firstTime: true);
+        objective.SetHighlights(definition.highlights);
         objective.SetWantsVisible(true);
         }
     }

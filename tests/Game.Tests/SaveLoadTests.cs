@@ -155,6 +155,33 @@ public class SaveLoadTests : IDisposable
 		Assert.EndsWith("(Auto).octsav.gz", Assert.Single(Saves().Except(saves)));
 	}
 
+	/// <summary>A mod gives the first tip's first objective a highlight: the tip shown when the game is saved shows it again after a load.</summary>
+	[Fact]
+	public void ATipObjectiveKeepsItsHighlightAfterALoad()
+	{
+		string data = Path.Combine(Path.GetTempPath(), "game-tests", Path.GetRandomFileName());
+		Directory.CreateDirectory(Path.Combine(data, "Mods", "1_Tips"));
+		File.WriteAllText(Path.Combine(data, "Mods", "1_Tips", "Tools.octdat"),
+			"{\n\tid Oct.Tips.Navigation.Objective1\n\thighlights =\n\t[\n\t\tOct.Tools.Jobs\n\t]\n}\n");
+		var mb = Play.Start(data);
+		dir = data;
+		var tips = Manager<TipsManager>.Instance;
+		Wait(() => tips.currentTip?.definition.id == "Oct.Tips.Navigation", 300);
+		Assert.Equal(new[] { "Oct.Tools.Jobs" }, tips.currentTip.objectives[0].objective.highlights);
+		Assert.True(mb.SaveGame(out string file));
+
+		Press(Key.Escape);
+		Click("Load Game");
+		Wait(() => Buttons("Load").Length == 1);
+		Buttons("Load")[0].LeftClick();
+		Buttons("Yes")[0].LeftClick(); // Discard Progress?
+		Wait(() => mb.state == GameState.Loading);
+		Wait(() => mb.state == GameState.Playing, 300);
+
+		Assert.Equal("Oct.Tips.Navigation", tips.currentTip?.definition.id);
+		Assert.Equal(new[] { "Oct.Tools.Jobs" }, tips.currentTip.objectives[0].objective.highlights);
+	}
+
 	[Fact]
 	public void DeleteFromTheLoadWindowRemovesTheSave_AndASaveOfAnotherVersionIsMarked()
 	{
