@@ -544,7 +544,7 @@ public class CharacterCosmeticInstance
          colorLerps = new List<Vector3>();
          for(int c = 0; c < cosmetic.instanceColors.Count; c++)
          {
-            // One random 3D lerp per colour slot; GetColor uses only x.
+            // One random 3D lerp per colour slot, one axis for each of r, g and b.
             colorLerps.Add(new Vector3(Random.value, Random.value, Random.value));
          }
       }
@@ -566,16 +566,15 @@ public class CharacterCosmeticInstance
 
             if(cosmetic.instanceColors[index].linearColor)
             {
-               // Copies x to y and z. GetColor reads only x afterwards, so this has no effect on
-               // the result.
+               // Copies x to y and z, so the colour stays on the line from from to to.
                lerp.y = lerp.z = lerp.x;
             }
          }
 
          Color color = new Color(
             Mathf.Lerp(ic.from.r, ic.to.r, lerp.x),
-            Mathf.Lerp(ic.from.g, ic.to.g, lerp.x),
-            Mathf.Lerp(ic.from.b, ic.to.b, lerp.x));
+            Mathf.Lerp(ic.from.g, ic.to.g, lerp.y),
+            Mathf.Lerp(ic.from.b, ic.to.b, lerp.z));
 
          if(charBeh != null)
          {

@@ -75,6 +75,18 @@ public class DataRulesTests : IClassFixture<DataRulesGame>
 		Assert.Equal(new Color(0f, 0f, 1f, 0.25f), light.skyboxHorizon);
 	}
 
+	[Fact]
+	public void ACosmeticColourSlotTakesEachChannelFromItsOwnLerpUnlessLinear()
+	{
+		Load("{", "id T.Tinted", "type CharacterCosmetic", "instanceColors =", "[",
+			"{", "type InstanceCosmeticMaterialColor", "materials =", "[", "Cloth", "]", "from = color(0, 0, 0)", "to = color(1, 1, 1)", "}",
+			"{", "type InstanceCosmeticMaterialColor", "linearColor = true", "materials =", "[", "Trim", "]", "from = color(0, 0, 0)", "to = color(1, 1, 1)", "}", "]", "}");
+		var instance = new CharacterCosmeticInstance(null, "Hat", Global<CharacterCosmetic>("T.Tinted"));
+		Vector3 free = instance.colorLerps[0], linear = instance.colorLerps[1];
+		Assert.Equal(new Color(free.x, free.y, free.z), instance.GetColor(null, 0));
+		Assert.Equal(new Color(linear.x, linear.x, linear.x), instance.GetColor(null, 1));
+	}
+
 	public class Node
 	{
 		public string name;
