@@ -66,7 +66,7 @@ public class FightMomentOctScriptCondition : OctScriptCondition
 				if (Opinion.ToStrength(opinion) <= Opinion.Strength.Dislikes)
 				{
 					hasFight = false;
-					character.VisitMoments(CheckForFight);
+					perceivedCharacter.VisitMoments(CheckForFight);
 					if (hasFight)
 						return;
 
@@ -194,7 +194,7 @@ public class FightMoment : Moment
 			return;
 		}
 
-		if (target.offMap)
+		if (attacker.offMap)
 		{
 			End();
 			return;
