@@ -180,7 +180,7 @@ public class StatFacet : Facet
     }
 
     /// <summary>
-    /// This returns the same value as GetStatValue, not the multiplier total.
+    /// The product of the stat's multipliers.
     /// </summary>
     public float GetStatMultipliers(string statName)
     {
@@ -189,7 +189,7 @@ public class StatFacet : Facet
         {
             return 0f;
         }
-        return stat.GetValue();
+        return stat.GetMultipliers();
     }
 
     public float GetStatRawValue(string statName)
