@@ -63,10 +63,10 @@ public class Crisis {
         if(destroyed) {
             return;
         }
+        destroyed = true;
         context.Free();
         conversation.Destroy();
         Manager<CrisisManager>.Instance.RemoveCrisis(this);
-        destroyed = true;
     }
 }
 
