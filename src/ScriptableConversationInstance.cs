@@ -192,11 +192,9 @@ public class ScriptableConversationInstance : IOctSavePostLoad
 	///<summary>Starts the conversation.</summary>
 	public virtual void Begin()
 	{
-		// Steps are entered before the operations run, so the operations' effects are not yet in
-		// place while the first step runs.
+		// The operations run before the first step is entered, so their effects are in place
+		// while it runs.
 		inProgress = true;
-
-		ExecuteStep(conversation.steps);
 
 		foreach(OctScriptOperation op in conversation.operations)
 		{
@@ -205,6 +203,8 @@ public class ScriptableConversationInstance : IOctSavePostLoad
 				op.Execute(context);
 			}
 		}
+
+		ExecuteStep(conversation.steps);
 
 		if(conversation.diorama != null)
 		{
