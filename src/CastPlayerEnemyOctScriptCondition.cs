@@ -8,13 +8,14 @@ public class CastPlayerEnemyOctScriptCondition : OctScriptCondition
 	{
 		if (Manager<KingdomManager>.Instance.playerKingdom != null)
 		{
-			// Picks the first war's declaring kingdom; the rival is skipped unless includeRival is
-			// set.
+			// Picks the first war's enemy kingdom, the side that is not the player's; the rival is
+			// skipped unless includeRival is set.
 			foreach (WarInformation warInformation in Manager<KingdomManager>.Instance.playerKingdom.wars)
 			{
-				if (this.includeRival || !(warInformation.declaration.fromRuler.kingdom == Manager<KingdomManager>.Instance.playerRival))
+				Kingdom enemy = (warInformation.declaration.fromRuler.kingdom == Manager<KingdomManager>.Instance.playerKingdom) ? warInformation.declaration.toRuler.kingdom : warInformation.declaration.fromRuler.kingdom;
+				if (this.includeRival || !(enemy == Manager<KingdomManager>.Instance.playerRival))
 				{
-					context.SetValue(this.destinationKey, warInformation.declaration.fromRuler.kingdom);
+					context.SetValue(this.destinationKey, enemy);
 					return 1f;
 				}
 			}

@@ -530,17 +530,18 @@ public class KillPlayerEnemyRulerOctScriptOperation : OctScriptOperation {
 				// Picks one of the player's wars at random; Range with int arguments leaves out
 				// its upper bound, so every index is valid.
 				WarInformation info = Manager<KingdomManager>.Instance.playerKingdom.wars[UnityEngine.Random.Range(0, Manager<KingdomManager>.Instance.playerKingdom.wars.Count)];
+				Kingdom enemy = (info.declaration.fromRuler.kingdom == Manager<KingdomManager>.Instance.playerKingdom) ? info.declaration.toRuler.kingdom : info.declaration.fromRuler.kingdom;
 				// The ruler is saved before Die runs so that its death information can still be
 				// reported afterwards.
-				Pawn deadPawn = info.declaration.fromRuler.kingdom.ruler;
+				Pawn deadPawn = enemy.ruler;
 				// With kill set, the first pawn is passed to Die as the one responsible; otherwise
 				// none is passed.
-				info.declaration.fromRuler.kingdom.ruler.Die(kill ? Manager<KingdomManager>.Instance.pawns[0] : null, false);
+				enemy.ruler.Die(kill ? Manager<KingdomManager>.Instance.pawns[0] : null, false);
 				if (informPlayerOfDeath) {
 					Manager<KingdomManager>.Instance.playerKingdom.AddInformation(deadPawn.deathInformation);
 				}
 				if (informPlayer) {
-					Manager<KingdomManager>.Instance.playerKingdom.AddInformation(info.declaration.fromRuler.kingdom.ruler.kingdomInfo);
+					Manager<KingdomManager>.Instance.playerKingdom.AddInformation(enemy.ruler.kingdomInfo);
 				}
 			}
 			else {
