@@ -59,7 +59,7 @@ public class WineryPropActor : ProductionPropActor, IProcessingProp
 			this.precision *= precision;
 			int num = 0;
 			List<IItemType> list = new List<IItemType>();
-			// Counts how many whole batches the stored ingredients cover, stopping at the first
+			// Consumes as many whole batches as the stored ingredients cover, stopping at the first
 			// short ingredient and never exceeding recipe.batch.
 			for (int i = 0; i < recipe.batch; i++)
 			{
@@ -78,7 +78,7 @@ public class WineryPropActor : ProductionPropActor, IProcessingProp
 				}
 				foreach (RecipeIngredient ingredient2 in recipe.ingredients)
 				{
-					if (ingredient2 is ItemRecipeIngredient itemRecipeIngredient3 && inventory.CountByFilter(itemRecipeIngredient3.filter) < itemRecipeIngredient3.count)
+					if (ingredient2 is ItemRecipeIngredient itemRecipeIngredient3 && inventory.ConsumeByFilter(itemRecipeIngredient3.filter, itemRecipeIngredient3.count, list) != itemRecipeIngredient3.count)
 					{
 						Debug.LogError("Failed to consume based on assumption!");
 					}

@@ -385,6 +385,7 @@ public class FarmingTests : IClassFixture<FastWorld>
 		Wait(() => winery.recipe != null, 1000); // the berries fetched and put in
 		WaitAnswering(() => winery.recipe == null, 6000, 1f); // four days, then drawn off
 		Assert.True(Total("Wine") > wine);
+		Assert.Equal(0, winery.inventory.items.Where(i => i.type.definition.GetName() == "Octoberberries").Sum(Count)); // the batch's berries used up
 	}
 
 	/// <summary>
