@@ -29,12 +29,12 @@ public class StackedItemType : ItemType
     }
 
     /// <summary>
-    /// Raises count until count*value*multiplier rounds to within 5% of its exact value. A count or
-    /// value of zero gives NaN and never ends the loop.
+    /// Raises count until count*value*multiplier rounds to within 5% of its exact value. A
+    /// multiplier or value of zero prices every count at zero, so count is returned as it is.
     /// </summary>
     public static int MaintainMultiplier(int count, float value, float multiplier)
     {
-        if (multiplier == 0f)
+        if (multiplier == 0f || value == 0f)
         {
             return count;
         }
