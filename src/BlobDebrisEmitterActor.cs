@@ -47,16 +47,17 @@ public class BlobDebrisEmitterActor : Actor {
         base.Tick(dt);
 
         lifetime += Time.deltaTime;
-        // A lifetime of zero or less means the emitter lives until its rate drops to zero.
+        // A lifetime of zero or less sets no time limit: the rate stays at its start, and a start
+        // of zero ends the emitter after its burst.
         if(type.lifetime > 0 && lifetime > type.lifetime) {
             Destroy();
             return;
         }
 
         emissionTimer += Time.deltaTime;
-        // Rate is interpolated by the fraction of lifetime elapsed and rounded; e.g. start 10, end
-        // 0, halfway gives 5 per second.
-        int ticksPerSecond = Mathf.RoundToInt(Mathf.Lerp(type.tickPerSecondStart, type.tickPerSecondEnd, (lifetime / type.lifetime)));
+        // Rate is interpolated by the fraction of lifetime elapsed (none without a lifetime) and
+        // rounded; e.g. start 10, end 0, halfway gives 5 per second.
+        int ticksPerSecond = Mathf.RoundToInt(Mathf.Lerp(type.tickPerSecondStart, type.tickPerSecondEnd, type.lifetime > 0 ? lifetime / type.lifetime : 0f));
         if(ticksPerSecond > 0) {
             float tickTime = 1.0f / ticksPerSecond;
             // At most one tick fires per frame; leftover time carries into the next frame.
