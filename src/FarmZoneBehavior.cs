@@ -19,19 +19,16 @@ public class FarmZoneBehavior : ZoneBehavior
             else
                 iconBeh = Manager<UIManager>.Instance.AddWorldIcon<UIWorldIconBehavior>((Transform)null, Vector3.zero, icon);
 
-            if (layerVisible)
+            // The centre is the average of the tile corners, set even while the layer is hidden,
+            // as LayerShown shows the icon where it stands.
+            Vector3 center = Vector3.zero;
+            if (farmZone.tiles.Count > 0)
             {
-                // The centre is the average of the tile corners, computed only while the layer is
-                // visible.
-                Vector3 center = Vector3.zero;
-                if (farmZone.tiles.Count > 0)
-                {
-                    foreach (TilePos tile in farmZone.tiles)
-                        center += (Vector3)tile;
-                    center /= farmZone.tiles.Count;
-                }
-                iconBeh.SetWorldPos(center);
+                foreach (TilePos tile in farmZone.tiles)
+                    center += (Vector3)tile;
+                center /= farmZone.tiles.Count;
             }
+            iconBeh.SetWorldPos(center);
             iconBeh.SetActive(layerVisible);
         }
         else if (iconBeh != null)
