@@ -11,11 +11,11 @@ public class StatusEffectDamagePerMinute : StatusEffect
 	}
 
 	/// <summary>
-	/// A positive damagePerMinute is added to HealthPerMinute as it stands, with no sign flip.
+	/// A positive damagePerMinute is taken from HealthPerMinute, so the character loses that much health a minute.
 	/// </summary>
 	public StatusEffectDamagePerMinute(StatusEffectType type, StatusEffectFacet affected) : base(type, affected)
 	{
-		this.healthMod = affected.character.stats.AddStatModifier("HealthPerMinute", type.name, this.damageType.damagePerMinute, -1f);
+		this.healthMod = affected.character.stats.AddStatModifier("HealthPerMinute", type.name, -this.damageType.damagePerMinute, -1f);
 	}
 
 	public StatusEffectDamagePerMinute(OctSaveInitializer initializer) : base(initializer)
