@@ -12,7 +12,7 @@ public class CastPlayerEnemyOctScriptCondition : OctScriptCondition
 			// skipped unless includeRival is set.
 			foreach (WarInformation warInformation in Manager<KingdomManager>.Instance.playerKingdom.wars)
 			{
-				Kingdom enemy = (warInformation.declaration.fromRuler.kingdom == Manager<KingdomManager>.Instance.playerKingdom) ? warInformation.declaration.toRuler.kingdom : warInformation.declaration.fromRuler.kingdom;
+				Kingdom enemy = warInformation.EnemyOf(Manager<KingdomManager>.Instance.playerKingdom);
 				if (this.includeRival || !(enemy == Manager<KingdomManager>.Instance.playerRival))
 				{
 					context.SetValue(this.destinationKey, enemy);

@@ -530,7 +530,7 @@ public class KillPlayerEnemyRulerOctScriptOperation : OctScriptOperation {
 				// Picks one of the player's wars at random; Range with int arguments leaves out
 				// its upper bound, so every index is valid.
 				WarInformation info = Manager<KingdomManager>.Instance.playerKingdom.wars[UnityEngine.Random.Range(0, Manager<KingdomManager>.Instance.playerKingdom.wars.Count)];
-				Kingdom enemy = (info.declaration.fromRuler.kingdom == Manager<KingdomManager>.Instance.playerKingdom) ? info.declaration.toRuler.kingdom : info.declaration.fromRuler.kingdom;
+				Kingdom enemy = info.EnemyOf(Manager<KingdomManager>.Instance.playerKingdom);
 				// The ruler is saved before Die runs so that its death information can still be
 				// reported afterwards.
 				Pawn deadPawn = enemy.ruler;

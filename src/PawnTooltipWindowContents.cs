@@ -148,18 +148,9 @@ public class PawnTooltipWindowContents : UIWindowContents
 							AddedSpace = true;
 						}
 						
-						Kingdom enemy = null;
-						
 						// The enemy is whichever side of the declaration is not this character's
 						// kingdom.
-						if (warInfo.declaration.fromRuler.kingdom == inKingdom.pawn.kingdom)
-						{
-							enemy = warInfo.declaration.toRuler.kingdom;
-						}
-						else
-						{
-							enemy = warInfo.declaration.fromRuler.kingdom;
-						}
+						Kingdom enemy = warInfo.EnemyOf(inKingdom.pawn.kingdom);
 						
 						Manager<UIManager>.Instance.AddLabel(window, "At War with " + enemy.GetName())
 							.SetFontColor(ManagerBehavior.Instance.badUIColor).SizeWidthToContent();

@@ -60,6 +60,11 @@ public class WarInformation : SubjectInformation, IGrammarIsDefectiveNoun {
     public WarInformation(OctSaveInitializer initializer) : base(initializer) {
     }
 
+    /// <summary>The side of the declaration that is not the given kingdom.</summary>
+    public Kingdom EnemyOf(Kingdom kingdom) {
+        return declaration.fromRuler.kingdom == kingdom ? declaration.toRuler.kingdom : declaration.fromRuler.kingdom;
+    }
+
     protected override void VisitSubjects() {
         VisitContextSubject(declaration.fromRuler);
         VisitContextSubject(declaration.toRuler);
