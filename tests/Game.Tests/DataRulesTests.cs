@@ -102,6 +102,30 @@ public class DataRulesTests : IClassFixture<DataRulesGame>
 
 	class Reader : OctSaveReaderBin { public object Root => objects[0]; }
 
+	/// <summary>Writes the object and what it reaches as the binary writer saves a game.</summary>
+	static byte[] Saved(object root)
+	{
+		var writer = new OctSaveWriterBin();
+		var stream = new MemoryStream();
+		writer.Open(stream);
+		writer.GetOrAssignObjectId(root);
+		writer.Serialize();
+		writer.Close();
+		return stream.ToArray();
+	}
+
+	/// <summary>Reads saved bytes back as the binary reader loads a game; gives the first object.</summary>
+	static object Loaded(byte[] data)
+	{
+		var reader = new Reader();
+		reader.Open(new MemoryStream(data));
+		Assert.True(reader.CreateObjects(int.MaxValue));
+		Assert.True(reader.SerializeObjects(int.MaxValue));
+		var root = reader.Root;
+		reader.Close();
+		return root;
+	}
+
 	[Fact]
 	public void BinarySaveRoundTripKeepsValuesSharedObjectsAndCycles()
 	{
@@ -111,19 +135,7 @@ public class DataRulesTests : IClassFixture<DataRulesGame>
 		a.kids.AddRange(new[] { b, b, null });
 		a.weights["x"] = 2.5f;
 
-		var writer = new OctSaveWriterBin();
-		var stream = new MemoryStream();
-		writer.Open(stream);
-		writer.GetOrAssignObjectId(a);
-		writer.Serialize();
-		writer.Close();
-
-		var reader = new Reader();
-		reader.Open(new MemoryStream(stream.ToArray()));
-		Assert.True(reader.CreateObjects(int.MaxValue));
-		Assert.True(reader.SerializeObjects(int.MaxValue));
-		var a2 = (Node)reader.Root;
-		reader.Close();
+		var a2 = (Node)Loaded(Saved(a));
 
 		Assert.Equal(("a", 7, a.pos, a.tint, SettingScope.Debug), (a2.name, a2.count, a2.pos, a2.tint, a2.scope));
 		Assert.Equal("b", a2.other.name);
@@ -149,20 +161,8 @@ public class DataRulesTests : IClassFixture<DataRulesGame>
 		hooks.first = new Gone(null).Go;
 		hooks.second = hooks.Go;
 
-		var writer = new OctSaveWriterBin();
-		var stream = new MemoryStream();
-		writer.Open(stream);
-		writer.GetOrAssignObjectId(hooks);
-		writer.Serialize();
-		writer.Close();
-
-		var data = System.Text.Encoding.Latin1.GetBytes(System.Text.Encoding.Latin1.GetString(stream.ToArray()).Replace("DataRulesTests+Gone,", "DataRulesTests+Lost,"));
-		var reader = new Reader();
-		reader.Open(new MemoryStream(data));
-		Assert.True(reader.CreateObjects(int.MaxValue));
-		Assert.True(reader.SerializeObjects(int.MaxValue));
-		var hooks2 = (Hooks)reader.Root;
-		reader.Close();
+		var data = System.Text.Encoding.Latin1.GetBytes(System.Text.Encoding.Latin1.GetString(Saved(hooks)).Replace("DataRulesTests+Gone,", "DataRulesTests+Lost,"));
+		var hooks2 = (Hooks)Loaded(data);
 
 		Assert.Null(hooks2.first);
 		Assert.Same(hooks2, hooks2.second?.Target);

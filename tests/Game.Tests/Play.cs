@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -28,6 +29,15 @@ public static class Play
 		Wait(() => mb.state == ManagerBehavior.GameState.Playing, 300);
 		SettleCamera();
 		return mb;
+	}
+
+	/// <summary>A fresh folder for saves and PlayerPrefs whose Mods folder holds one mod of one file, for Start(data).</summary>
+	public static string WithMod(string mod, string file, string text)
+	{
+		string data = Path.Combine(Path.GetTempPath(), "game-tests", Path.GetRandomFileName());
+		Directory.CreateDirectory(Path.Combine(data, "Mods", mod));
+		File.WriteAllText(Path.Combine(data, "Mods", mod, file), text);
+		return data;
 	}
 
 	/// <summary>

@@ -46,6 +46,18 @@ public class SaveLoadTests : IDisposable
 		return stool;
 	}
 
+	/// <summary>Loads the one save from the pause menu's Load Game, discarding the game played, and runs to Playing.</summary>
+	static void LoadTheOnlySave(ManagerBehavior mb)
+	{
+		Press(Key.Escape);
+		Click("Load Game");
+		Wait(() => Buttons("Load").Length == 1);
+		Buttons("Load")[0].LeftClick();
+		Buttons("Yes")[0].LeftClick(); // Discard Progress?
+		Wait(() => mb.state == GameState.Loading);
+		Wait(() => mb.state == GameState.Playing, 300);
+	}
+
 	[Fact]
 	public void SaveGameFromThePauseMenuWritesTheSave()
 	{
@@ -74,13 +86,7 @@ public class SaveLoadTests : IDisposable
 		Assert.True(mb.SaveGame(out string file));
 		settings.SetGameFloatValue("Oct.Settings.Game.RaidChance", 0.2f);
 
-		Press(Key.Escape);
-		Click("Load Game");
-		Wait(() => Buttons("Load").Length == 1);
-		Buttons("Load")[0].LeftClick();
-		Buttons("Yes")[0].LeftClick(); // Discard Progress?
-		Wait(() => mb.state == GameState.Loading);
-		Wait(() => mb.state == GameState.Playing, 300);
+		LoadTheOnlySave(mb);
 
 		Assert.Equal(file, mb.filename);
 		Assert.Equal(kingdom, kingdoms.playerKingdom.GetName());
@@ -159,9 +165,7 @@ public class SaveLoadTests : IDisposable
 	[Fact]
 	public void ATipObjectiveKeepsItsHighlightAfterALoad()
 	{
-		string data = Path.Combine(Path.GetTempPath(), "game-tests", Path.GetRandomFileName());
-		Directory.CreateDirectory(Path.Combine(data, "Mods", "1_Tips"));
-		File.WriteAllText(Path.Combine(data, "Mods", "1_Tips", "Tools.octdat"),
+		string data = WithMod("1_Tips", "Tools.octdat",
 			"{\n\tid Oct.Tips.Navigation.Objective1\n\thighlights =\n\t[\n\t\tOct.Tools.Jobs\n\t]\n}\n");
 		var mb = Play.Start(data);
 		dir = data;
@@ -170,13 +174,7 @@ public class SaveLoadTests : IDisposable
 		Assert.Equal(new[] { "Oct.Tools.Jobs" }, tips.currentTip.objectives[0].objective.highlights);
 		Assert.True(mb.SaveGame(out string file));
 
-		Press(Key.Escape);
-		Click("Load Game");
-		Wait(() => Buttons("Load").Length == 1);
-		Buttons("Load")[0].LeftClick();
-		Buttons("Yes")[0].LeftClick(); // Discard Progress?
-		Wait(() => mb.state == GameState.Loading);
-		Wait(() => mb.state == GameState.Playing, 300);
+		LoadTheOnlySave(mb);
 
 		Assert.Equal("Oct.Tips.Navigation", tips.currentTip?.definition.id);
 		Assert.Equal(new[] { "Oct.Tools.Jobs" }, tips.currentTip.objectives[0].objective.highlights);

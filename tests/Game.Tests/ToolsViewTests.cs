@@ -1,4 +1,3 @@
-using System.IO;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -68,9 +67,7 @@ public class ToolsModTests
 	[Fact]
 	public void ModSettingsOverrideTheDebugKey()
 	{
-		string data = Path.Combine(Path.GetTempPath(), "game-tests", Path.GetRandomFileName());
-		Directory.CreateDirectory(Path.Combine(data, "Mods", "1_Keys"));
-		File.WriteAllText(Path.Combine(data, "Mods", "1_Keys", "Settings.octdat"),
+		string data = WithMod("1_Keys", "Settings.octdat",
 			"{\n\tid Oct.Settings.Global.Controls.Debug.Toggle\n\ttype KeyBindingSettingDefinition\n\tdefaultValue = F11\n}\n");
 		Start(data);
 		var flow = Manager<FlowManager>.Instance;
